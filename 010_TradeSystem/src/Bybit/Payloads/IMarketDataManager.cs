@@ -1,0 +1,23 @@
+namespace Bybit.Payloads;
+
+/// <summary>
+/// One page of results plus the cursor for the next request; a null or empty cursor presumably ends
+/// paging.
+/// </summary>
+internal sealed class PagedTickerResult
+{
+    [System.Text.Json.Serialization.JsonPropertyName("list")]
+    public List<InstrumentInfo2>? List { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("nextPageCursor")]
+    public string? NextPageCursor { get; set; }
+}
+
+internal sealed class PagedTickerResponse
+{
+    [System.Text.Json.Serialization.JsonPropertyName("retCode")]
+    public int RetCode { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("result")]
+    public PagedTickerResult? Result { get; set; }
+}
