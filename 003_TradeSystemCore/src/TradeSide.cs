@@ -1,3 +1,5 @@
+namespace TradeSystem.Core.Market;
+
 /// <summary>
 /// Side of a trade (buy or sell)
 /// </summary>

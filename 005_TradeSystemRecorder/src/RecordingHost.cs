@@ -66,7 +66,7 @@ internal sealed class RecordingHost
         {
             RecorderStatus.Recording => RecordingState.Recording,
             RecorderStatus.Paused => RecordingState.Paused,
-            RecorderStatus.Finishing => RecordingState.Stopping,
+            RecorderStatus.Finishing => RecordingState.Finishing,
             _ => RecordingState.Idle
         });
     }
@@ -112,7 +112,7 @@ internal sealed class RecordingHost
 
         switch (settings.SourceKind)
         {
-            case RecordingSourceKind.Window:
+            case RecordingSourceKind.ApplicationWindow:
             {
                 // A zero handle means the parent supplied no window.
                 if (windowHandle == IntPtr.Zero)
@@ -146,7 +146,7 @@ internal sealed class RecordingHost
                     }
                 };
             }
-            case RecordingSourceKind.SelectedMonitors:
+            case RecordingSourceKind.Monitors:
             {
                 // Unknown monitor names are dropped with case-insensitive matching; if none
                 // remain, the first display is recorded instead of failing.

@@ -33,7 +33,7 @@ public sealed class BingXAccountInfoServiceFactory : IAccountInfoServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _usdtFuturesService,
+            MarketType.Futures => _usdtFuturesService,
             _ => null
         };
     }
@@ -46,6 +46,6 @@ public sealed class BingXAccountInfoServiceFactory : IAccountInfoServiceFactory
             return Array.Empty<MarketType>();
 
         // This list must stay in step with the switch in GetService.
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

@@ -34,7 +34,7 @@ public sealed class BingXInstrumentServiceFactory : IInstrumentServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }
@@ -53,6 +53,6 @@ public sealed class BingXInstrumentServiceFactory : IInstrumentServiceFactory
 
         // Keep this list matching the switch in GetService, or callers will be offered a market
         // type that then resolves to null.
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

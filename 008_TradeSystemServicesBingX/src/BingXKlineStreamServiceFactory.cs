@@ -45,7 +45,7 @@ public sealed class BingXKlineStreamServiceFactory : IKlineStreamServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }

@@ -46,7 +46,7 @@ public sealed class BingXMarketDataStreamServiceFactory : IMarketDataStreamServi
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }
@@ -69,6 +69,6 @@ public sealed class BingXMarketDataStreamServiceFactory : IMarketDataStreamServi
 
         // This must list exactly the market types handled by the switch in GetService, otherwise
         // discovery and lookup disagree.
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

@@ -42,7 +42,7 @@ public sealed class BingXTickerServiceFactory : ITickerServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }
@@ -61,6 +61,6 @@ public sealed class BingXTickerServiceFactory : ITickerServiceFactory
         if (!string.Equals(exchangeId, "BingX", StringComparison.OrdinalIgnoreCase))
             return Array.Empty<MarketType>();
 
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

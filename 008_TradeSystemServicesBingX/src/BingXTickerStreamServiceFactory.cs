@@ -43,7 +43,7 @@ public sealed class BingXTickerStreamServiceFactory : ITickerStreamServiceFactor
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }

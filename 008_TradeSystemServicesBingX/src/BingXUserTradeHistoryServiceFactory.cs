@@ -37,7 +37,7 @@ public sealed class BingXUserTradeHistoryServiceFactory : IUserTradeHistoryServi
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _usdtFuturesService,
+            MarketType.Futures => _usdtFuturesService,
             _ => null
         };
     }

@@ -24,7 +24,7 @@ public sealed class GateIoAccountInfoServiceFactory : IAccountInfoServiceFactory
     {
         // Exchange ids are matched case-insensitively, so any casing of the GATE.IO id selects
         // these services; any other id gets null rather than an exception.
-        if (!string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // Only Spot and UsdtFutures have services here; every other market type yields null, so
@@ -32,19 +32,19 @@ public sealed class GateIoAccountInfoServiceFactory : IAccountInfoServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _usdtFuturesService,
+            MarketType.Futures => _usdtFuturesService,
             _ => null,
         };
     }
 
-    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoApi.ExchangeId];
+    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoExchange.Id];
 
     public IReadOnlyList<MarketType> GetSupportedMarketTypes(string exchangeId)
     {
         // Kept in step with GetService: the markets listed here are exactly the ones that return a
         // service.
-        return string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase)
-            ? [MarketType.Spot, MarketType.UsdtFutures]
+        return string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase)
+            ? [MarketType.Spot, MarketType.Futures]
             : [];
     }
 }

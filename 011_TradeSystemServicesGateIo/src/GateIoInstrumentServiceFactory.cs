@@ -22,7 +22,7 @@ public sealed class GateIoInstrumentServiceFactory : IInstrumentServiceFactory
     {
         // Case-insensitive id match; a foreign exchange id returns null so the caller can try
         // another factory.
-        if (!string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // Any market type other than Spot or UsdtFutures has no instrument service and returns
@@ -30,19 +30,19 @@ public sealed class GateIoInstrumentServiceFactory : IInstrumentServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null,
         };
     }
 
-    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoApi.ExchangeId];
+    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoExchange.Id];
 
     public IReadOnlyList<MarketType> GetSupportedMarketTypes(string exchangeId)
     {
         // Must list the same markets GetService answers for, or callers would offer a market that
         // then resolves to null.
-        return string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase)
-            ? [MarketType.Spot, MarketType.UsdtFutures]
+        return string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase)
+            ? [MarketType.Spot, MarketType.Futures]
             : [];
     }
 }

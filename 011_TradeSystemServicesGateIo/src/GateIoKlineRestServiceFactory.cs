@@ -23,7 +23,7 @@ public sealed class GateIoKlineRestServiceFactory : IKlineRestServiceFactory
     {
         // Case-insensitive match on the exchange id; an unknown id returns null rather than
         // throwing.
-        if (!string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // Markets other than Spot and UsdtFutures return null; this factory exposes no
@@ -31,7 +31,7 @@ public sealed class GateIoKlineRestServiceFactory : IKlineRestServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null,
         };
     }

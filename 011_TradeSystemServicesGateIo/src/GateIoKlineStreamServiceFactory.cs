@@ -24,7 +24,7 @@ public sealed class GateIoKlineStreamServiceFactory : IKlineStreamServiceFactory
 
     public IKlineStreamService? GetService(string exchangeId, MarketType marketType)
     {
-        if (!string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // UsdtFutures can return null when no futures service was supplied, the same as an
@@ -32,7 +32,7 @@ public sealed class GateIoKlineStreamServiceFactory : IKlineStreamServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null,
         };
     }

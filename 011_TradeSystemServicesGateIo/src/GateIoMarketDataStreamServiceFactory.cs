@@ -23,25 +23,25 @@ public sealed class GateIoMarketDataStreamServiceFactory : IMarketDataStreamServ
     public IMarketDataStreamService? GetService(string exchangeId, MarketType marketType)
     {
         // Case-insensitive exchange id match; any other exchange gets null.
-        if (!string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // Only Spot and UsdtFutures map to a stream service; other market types return null.
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null,
         };
     }
 
-    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoApi.ExchangeId];
+    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoExchange.Id];
 
     public IReadOnlyList<MarketType> GetSupportedMarketTypes(string exchangeId)
     {
         // Lists the same two markets GetService serves; an unknown exchange gets an empty list.
-        return string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase)
-            ? [MarketType.Spot, MarketType.UsdtFutures]
+        return string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase)
+            ? [MarketType.Spot, MarketType.Futures]
             : [];
     }
 }

@@ -25,7 +25,7 @@ public sealed class GateIoTickerServiceFactory : ITickerServiceFactory
 
     public ITickerService? GetService(string exchangeId, MarketType marketType)
     {
-        if (!string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // UsdtFutures yields the futures service, which can be null; other markets always yield
@@ -33,18 +33,18 @@ public sealed class GateIoTickerServiceFactory : ITickerServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null,
         };
     }
 
-    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoApi.ExchangeId];
+    public IReadOnlyList<string> GetSupportedExchanges() => [GateIoExchange.Id];
 
     public IReadOnlyList<MarketType> GetSupportedMarketTypes(string exchangeId)
     {
         // Lists UsdtFutures whether or not a futures service was supplied.
-        return string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase)
-            ? [MarketType.Spot, MarketType.UsdtFutures]
+        return string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase)
+            ? [MarketType.Spot, MarketType.Futures]
             : [];
     }
 }

@@ -24,7 +24,7 @@ public sealed class GateIoTickerStreamServiceFactory : ITickerStreamServiceFacto
 
     public ITickerStreamService? GetService(string exchangeId, MarketType marketType)
     {
-        if (!string.Equals(exchangeId, GateIoApi.ExchangeId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // Other market types return null; UsdtFutures returns null too when no futures service was
@@ -32,7 +32,7 @@ public sealed class GateIoTickerStreamServiceFactory : ITickerStreamServiceFacto
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null,
         };
     }

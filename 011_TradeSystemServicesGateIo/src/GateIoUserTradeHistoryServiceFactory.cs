@@ -26,7 +26,7 @@ public sealed class GateIoUserTradeHistoryServiceFactory : IUserTradeHistoryServ
     public IUserTradeHistoryService? GetService(MarketType marketType) => marketType switch
     {
         MarketType.Spot => _spotService,
-        MarketType.UsdtFutures => _usdtFuturesService,
+        MarketType.Futures => _usdtFuturesService,
         _ => null,
     };
 

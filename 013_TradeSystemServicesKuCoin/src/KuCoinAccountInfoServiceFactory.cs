@@ -36,12 +36,12 @@ public sealed class KuCoinAccountInfoServiceFactory : IAccountInfoServiceFactory
             return null;
         }
 
-        // Only Spot and UsdtFutures map to a service; every other market type returns null, so
+        // Only Spot and Futures map to a service; every other market type returns null, so
         // callers must handle a missing service.
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _usdtFuturesService,
+            MarketType.Futures => _usdtFuturesService,
             _ => null
         };
     }
@@ -65,6 +65,6 @@ public sealed class KuCoinAccountInfoServiceFactory : IAccountInfoServiceFactory
         }
 
         // This list must stay in step with the arms of the switch in GetService.
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

@@ -35,12 +35,12 @@ public sealed class KuCoinInstrumentServiceFactory : IInstrumentServiceFactory
             return null;
         }
 
-        // The futures service answers only for UsdtFutures; unlisted market types fall through to
+        // The futures service answers only for Futures; unlisted market types fall through to
         // null.
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }
@@ -64,6 +64,6 @@ public sealed class KuCoinInstrumentServiceFactory : IInstrumentServiceFactory
         }
 
         // Must list exactly the market types the switch in GetService handles.
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

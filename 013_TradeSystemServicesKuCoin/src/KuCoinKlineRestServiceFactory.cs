@@ -35,12 +35,12 @@ public sealed class KuCoinKlineRestServiceFactory : IKlineRestServiceFactory
             return null;
         }
 
-        // Market types other than Spot and UsdtFutures have no klines service here and return
+        // Market types other than Spot and Futures have no klines service here and return
         // null.
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }

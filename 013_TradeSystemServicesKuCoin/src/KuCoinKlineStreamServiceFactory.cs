@@ -36,7 +36,7 @@ public sealed class KuCoinKlineStreamServiceFactory : IKlineStreamServiceFactory
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }

@@ -40,7 +40,7 @@ public sealed class KuCoinMarketDataStreamServiceFactory : IMarketDataStreamServ
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }
@@ -64,6 +64,6 @@ public sealed class KuCoinMarketDataStreamServiceFactory : IMarketDataStreamServ
         }
 
         // Must match the market types covered by the switch in GetService.
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

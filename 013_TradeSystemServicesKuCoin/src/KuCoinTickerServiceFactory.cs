@@ -34,11 +34,11 @@ public sealed class KuCoinTickerServiceFactory : ITickerServiceFactory
             return null;
         }
 
-        // Only Spot and UsdtFutures resolve; any other market type gives null.
+        // Only Spot and Futures resolve; any other market type gives null.
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }
@@ -56,6 +56,6 @@ public sealed class KuCoinTickerServiceFactory : ITickerServiceFactory
             return [];
         }
 
-        return [MarketType.Spot, MarketType.UsdtFutures];
+        return [MarketType.Spot, MarketType.Futures];
     }
 }

@@ -38,7 +38,7 @@ public sealed class KuCoinTickerStreamServiceFactory : ITickerStreamServiceFacto
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
     }

@@ -33,7 +33,7 @@ public sealed class KuCoinUserTradeHistoryServiceFactory : IUserTradeHistoryServ
         => marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.UsdtFutures => _futuresService,
+            MarketType.Futures => _futuresService,
             _ => null
         };
 

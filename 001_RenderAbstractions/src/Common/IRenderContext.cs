@@ -40,8 +40,8 @@ public interface IRenderContext : IDisposable
     /// <param name="height">Высота</param>
     /// <param name="color">Цвет</param>
     /// <param name="filled">Заполнен ли прямоугольник</param>
-    /// <param name="cornerRadius">Радиус скругления</param>
-    void DrawRoundedRectangle(int x, int y, int width, int height, RenderColor color, bool filled, int cornerRadius);
+    /// <param name="radius">Радиус скругления</param>
+    void DrawRoundedRectangle(int x, int y, int width, int height, RenderColor color, bool filled, int radius);
 
     /// <summary>
     /// Отрисовать линию

@@ -131,7 +131,7 @@ public interface ITradesRenderer : IDisposable
     /// <summary>
     /// Получить позиции сигнальных уровней (для позиционирования кнопок)
     /// </summary>
-    IReadOnlyList<(decimal price, int y, RenderColor? color)> GetSignalLevelPositions();
+    IReadOnlyList<(decimal Price, int Y, RenderColor? Color)> GetSignalLevelPositions();
 
     /// <summary>
     /// Инициировать анимацию мигания сигнального уровня по цене

@@ -21,6 +21,10 @@ public interface IActiveConnectionLifecycle : System.ComponentModel.INotifyPrope
     /// An asynchronous event: RaiseSwitchedAsync awaits the handlers with the given token.
     /// </summary>
     event Func<string, CancellationToken, Task>? Switched;
+    /// <summary>
+    /// Raised after a private stream has reconnected and its state was reloaded over REST.
+    /// </summary>
+    event Func<string, CancellationToken, Task>? Resynced;
 }
 
 /// <summary>
@@ -36,5 +40,6 @@ public interface IActiveConnectionLifecycleController : IActiveConnectionLifecyc
     /// </summary>
     void BeginSwitch(string exchangeId);
     Task RaiseSwitchedAsync(string exchangeId, CancellationToken cancellationToken);
+    Task RaiseResyncedAsync(string exchangeId, CancellationToken cancellationToken);
     void EndSwitch();
 }

@@ -16,4 +16,4 @@ public sealed record ParsedAnnouncementCacheEntry(
     string? QuoteAsset,
     DateTime? ListingTimeUtc,
     DateTime ParsedAtUtc,
-    ParsedAnnouncementStatus Status = ParsedAnnouncementStatus.Success);
+    ParsedAnnouncementStatus Status = ParsedAnnouncementStatus.Ok);

@@ -118,7 +118,7 @@ public sealed class KlineSubscriberTracker
         }
 
         public void Update(
-            IReadOnlyCollection<(string Symbol, Core.Screener.ScreenerTimeFrame TimeFrame)> subscriptions)
+            IReadOnlyCollection<(string symbol, Core.Screener.ScreenerTimeFrame timeFrame)> subscriptions)
         {
             if (_disposed)
                 return;

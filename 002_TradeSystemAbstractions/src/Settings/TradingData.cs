@@ -48,6 +48,10 @@ public sealed class TradingData
     /// Глобальные стили инструментов рисования (линии, прямоугольники, лучи и т.д.).
     /// </summary>
     public GlobalChartDrawingSettings GlobalChartDrawing { get; set; } = new();
+
+    public GlobalTradingSettings GlobalTrading { get; set; } = new();
+
+    public Dictionary<string, string> GateIoConditionalOrderKinds { get; set; } = [];
 }
 
 public sealed class FavoriteInstrument
@@ -74,16 +78,15 @@ public sealed class FavoriteInstrument
         // get fixed placeholder values (2 decimal places, size 1, not trading), so real metadata
         // must come from elsewhere.
         return new Instrument(
-            ExchangeId: ExchangeId,
-            Symbol: Symbol,
-            MarketType: marketType,
-            PriceDecimalPlaces: 2,
-            QuantityDecimalPlaces: 2,
-            BaseAsset: "",
-            QuoteAsset: "",
-            IsTrading: false,
-            ContractSize: 1m,
-            MaxLeverage: null);
+            exchangeId: ExchangeId,
+            symbol: Symbol,
+            marketType: marketType,
+            pricePrecision: 2,
+            quantityPrecision: 2,
+            baseAsset: "",
+            quoteAsset: "",
+            isPreLaunch: false,
+            contractSize: 1m);
     }
 }
 

@@ -85,6 +85,8 @@ public sealed class UserPreferences
     /// <summary>Пресеты объёмов пользователя (ключ — назначение, значение — массив объёмов).</summary>
     public Dictionary<string, decimal[]> VolumePresets { get; set; } = new();
 
+    public GlobalPanelSettings PanelDefaults { get; set; } = new();
+
     /// <summary>Показывать уведомления об изменении статуса подключения.</summary>
     public bool ShowConnectionStatusNotifications { get; set; } = true;
 

@@ -61,6 +61,6 @@ public interface IOrderExecutionService
         decimal newPrice,
         decimal quantity,
         TradeSystem.Core.UserData.OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Limit,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default);
 }

@@ -23,5 +23,5 @@ public interface IUserDataService
     /// <summary>
     /// Получить список позиций с биржи
     /// </summary>
-    Task<IReadOnlyList<Position>> GetPositions(CancellationToken cancellationToken);
+    Task<IReadOnlyList<Core.Account.Position>> GetPositions(CancellationToken cancellationToken);
 }

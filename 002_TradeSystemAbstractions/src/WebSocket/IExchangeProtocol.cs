@@ -75,4 +75,24 @@ public interface IExchangeProtocol
     /// Checks if a received text message is a PONG response.
     /// </summary>
     bool IsPongMessage(string text);
+
+    /// <summary>
+    /// Reply to a server heartbeat frame, or null when the frame is no heartbeat.
+    /// </summary>
+    string? GetHeartbeatReply(ReadOnlyMemory<byte> rawBytes, string? decodedText) => null;
+
+    /// <summary>
+    /// Error carried by a system message (a failed subscribe acknowledgement), or null.
+    /// </summary>
+    string? GetSystemMessageError(string decodedText) => null;
+
+    /// <summary>
+    /// Text of a binary system message, or null when the protocol has none.
+    /// </summary>
+    string? DecodeBinarySystemMessage(ReadOnlyMemory<byte> bytes) => null;
+
+    /// <summary>
+    /// Extra headers for the WebSocket handshake, or null.
+    /// </summary>
+    IReadOnlyDictionary<string, string>? HandshakeHeaders => null;
 }

@@ -16,6 +16,9 @@ public sealed class ClusterData
     public DateTimeOffset LastUpdateTime { get; }
     public Price? OpenPrice { get; }
     public Price? ClosePrice { get; }
+    public Price? LogicalHigh { get; }
+    public Price? LogicalLow { get; }
+    public decimal? LogicalVolume { get; }
 
     /// <summary>
     /// If either price is missing, or open equals close, the result is Neutral. Only a strict move
@@ -41,7 +44,10 @@ public sealed class ClusterData
         IReadOnlyList<ClusterLevel> levels,
         DateTimeOffset lastUpdateTime,
         Price? openPrice = null,
-        Price? closePrice = null)
+        Price? closePrice = null,
+        Price? logicalHigh = null,
+        Price? logicalLow = null,
+        decimal? logicalVolume = null)
     {
         Symbol = symbol;
         TimeInterval = timeInterval;
@@ -49,6 +55,9 @@ public sealed class ClusterData
         LastUpdateTime = lastUpdateTime;
         OpenPrice = openPrice;
         ClosePrice = closePrice;
+        LogicalHigh = logicalHigh;
+        LogicalLow = logicalLow;
+        LogicalVolume = logicalVolume;
     }
 
     /// <summary>

@@ -1,13 +1,15 @@
+using TradeSystem.Core.Common;
+
 namespace TradeSystem.Core.Flip;
 
 public sealed class FlipSettings
 {
     public bool AutoLeader { get; set; } = true;
-    public string LeaderExchangeId { get; set; } = KnownExchangeIds.Aster;
+    public string LeaderExchangeId { get; set; } = ExchangeIds.Aster;
 
     public List<string> FollowerExchangeIds { get; set; } = new()
     {
-        KnownExchangeIds.Hyperliquid
+        ExchangeIds.Hyperliquid
     };
 
     /// <summary>

@@ -4,4 +4,4 @@ namespace TradeSystem.Core.Listings;
 public sealed record ListingChange(
     ListingChangeKind Kind,
     Listing Listing,
-    ListingStatus? PreviousStatus);
+    ListingStatus? PreviousStatus = null);

@@ -18,6 +18,9 @@ namespace TradeSystem.Core.Screener
         public decimal BidPrice { get; }
         public decimal AskPrice { get; }
         public string QuoteAsset { get; }
+        public decimal? FundingRate { get; }
+        public DateTime? NextFundingTime { get; }
+        public int? FundingIntervalHours { get; }
 
         // 시세 값으로부터 계산된 파생 지표들
         public decimal NatrPercent => LastPrice > 0 ? (HighPrice - LowPrice) / LastPrice * 100m : 0m;
@@ -40,7 +43,10 @@ namespace TradeSystem.Core.Screener
             decimal lowPrice,
             decimal bidPrice,
             decimal askPrice,
-            string quoteAsset = "")
+            string quoteAsset = "",
+            decimal? fundingRate = null,
+            DateTime? nextFundingTime = null,
+            int? fundingIntervalHours = null)
         {
             Symbol = symbol;
             LastPrice = lastPrice;
@@ -52,6 +58,9 @@ namespace TradeSystem.Core.Screener
             BidPrice = bidPrice;
             AskPrice = askPrice;
             QuoteAsset = quoteAsset;
+            FundingRate = fundingRate;
+            NextFundingTime = nextFundingTime;
+            FundingIntervalHours = fundingIntervalHours;
         }
     }
 

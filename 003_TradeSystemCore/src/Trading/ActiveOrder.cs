@@ -125,7 +125,7 @@ public readonly struct ActiveOrder : IEquatable<ActiveOrder>
     /// <summary>
     /// 是否仍处于活跃状态（业务状态判断：订单在交易所是否仍在活动中）
     /// </summary>
-    public bool IsActive => Status == OrderStatus.PendingNew ||
+    public bool IsActive => Status == OrderStatus.Pending ||
                             Status == OrderStatus.New ||
                             Status == OrderStatus.PartiallyFilled ||
                             Status == OrderStatus.PendingCancel;

@@ -169,14 +169,14 @@ public sealed class OrderIntentBuilder
         _price = clickData.Price;
         _source = OrderIntentSource.OrderBook;
         
-        // Inverted, a bid-side click yields an Ask order and an ask-side click a Bid order.
+        // Inverted, a bid-side click yields a Sell order and an ask-side click a Buy order.
         if (invertSide)
         {
-            _side = clickData.IsBidSide ? OrderSide.Ask : OrderSide.Bid;
+            _side = clickData.IsBidSide ? OrderSide.Sell : OrderSide.Buy;
         }
         else
         {
-            _side = clickData.IsBidSide ? OrderSide.Bid : OrderSide.Ask;
+            _side = clickData.IsBidSide ? OrderSide.Buy : OrderSide.Sell;
         }
         
         return this;

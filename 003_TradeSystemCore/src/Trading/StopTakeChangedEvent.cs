@@ -17,7 +17,7 @@ public sealed class StopTakeChangedEvent
         Instrument instrument,
         StopTakeType type,
         StopTakeChangeReason reason,
-        StopTakeOrder order)
+        StopTakeOrder? order = null)
     {
         Instrument = instrument;
         Type = type;

@@ -53,6 +53,9 @@ public sealed class CompletedTrade
     /// <summary>Exchange-side identifier — the exit fill's TradeId, useful for deep-linking to the exchange UI.</summary>
     public string ExchangeId { get; init; } = string.Empty;
 
+    /// <summary>True while the round trip has no closing fill yet.</summary>
+    public bool IsOpen { get; init; }
+
     /// <summary>
     /// Per-point P&amp;L in the trade's own direction: exit - entry for longs,
     /// entry - exit otherwise. Useful for non-currency asset classes where

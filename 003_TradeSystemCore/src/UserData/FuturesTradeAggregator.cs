@@ -241,9 +241,9 @@ public static class FuturesTradeAggregator
         if (currentLegFills.Count == 0 || filledByNext.Count == 0) return;
 
         string direction = currentLegFills[0].Side == OrderSide.Buy
-            ? TradingConstants.DirectionLong
-            : TradingConstants.DirectionShort;
-        int dirSign = direction == TradingConstants.DirectionLong ? 1 : -1;
+            ? TradingDirection.Long
+            : TradingDirection.Short;
+        int dirSign = direction == TradingDirection.Long ? 1 : -1;
 
         decimal entryNotional = currentLegFills.Sum(f => f.Price * f.Quantity);
         decimal entryQuantity = currentLegFills.Sum(f => f.Quantity);
@@ -341,8 +341,8 @@ public static class FuturesTradeAggregator
 
         // These fills are closing fills, so a Sell side means the closed position was long.
         string direction = legFills[0].Side == OrderSide.Sell
-            ? TradingConstants.DirectionLong
-            : TradingConstants.DirectionShort;
+            ? TradingDirection.Long
+            : TradingDirection.Short;
 
         decimal notional = legFills.Sum(f => f.Price * f.Quantity);
         decimal quantity = legFills.Sum(f => f.Quantity);
@@ -393,8 +393,8 @@ public static class FuturesTradeAggregator
         if (legFills.Count == 0) return;
 
         string direction = legFills[0].Side == OrderSide.Buy
-            ? TradingConstants.DirectionLong
-            : TradingConstants.DirectionShort;
+            ? TradingDirection.Long
+            : TradingDirection.Short;
 
         decimal notional = legFills.Sum(f => f.Price * f.Quantity);
         decimal quantity = legFills.Sum(f => f.Quantity);

@@ -266,5 +266,10 @@ public interface IExecutionReport : IUserDataEvent
     /// </summary>
     decimal? ClosedSize => null;
 
+    /// <summary>True when the report is a fill of its own, not a repeat of a fill already reported
+    /// (default true; only some exchanges report fills twice)
+    /// </summary>
+    bool IsStandaloneFill => true;
+
     #endregion
 }

@@ -59,6 +59,33 @@ internal sealed class ClusterSecondsAggregator : IClusterAggregator
         _logger = logger;
     }
 
+    /// <summary>
+    /// Opens the current interval, subscribes to the trade stream and starts the interval timer.
+    /// A second call while started does nothing.
+    /// </summary>
+    public void Start()
+    {
+        lock (_lock)
+        {
+            if (_isStarted || _isDisposed)
+            {
+                return;
+            }
+
+            _isStarted = true;
+            StartNewInterval();
+            _subscription = _tradeStream.Subscribe(trade =>
+            {
+                OnTradeReceived(trade);
+                CheckAndCompleteOldIntervals();
+            });
+            // Checked several times per second so a one-second interval is closed promptly.
+            _intervalTimer = new System.Threading.Timer(OnIntervalCheck, null, IntervalCheckPeriod, IntervalCheckPeriod);
+        }
+    }
+
+    private static readonly TimeSpan IntervalCheckPeriod = TimeSpan.FromMilliseconds(100);
+
     public void Stop()
     {
         lock (_lock)

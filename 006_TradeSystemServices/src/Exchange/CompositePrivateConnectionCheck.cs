@@ -29,7 +29,7 @@ public sealed class CompositePrivateConnectionCheck : IPrivateConnectionCheck, I
         lock (_lock)
         {
             _trackedServices.Add(serviceName);
-            // A tracked exchange starts not ready until a Connected or Error event arrives for one
+            // A tracked exchange starts not ready until a Connected or Disconnected event arrives for one
             // of its services.
             _readyByExchange[exchangeId] = false;
         }
@@ -47,9 +47,9 @@ public sealed class CompositePrivateConnectionCheck : IPrivateConnectionCheck, I
 
     private void OnStatusChanged(ConnectionStatusInfo info)
     {
-        // Error also marks the exchange ready: the check waits for the first outcome, not for
+        // Disconnected also marks the exchange ready: the check waits for the first outcome, not for
         // success.
-        if (info.State != ConnectionState.Connected && info.State != ConnectionState.Error)
+        if (info.State != ConnectionState.Connected && info.State != ConnectionState.Disconnected)
         {
             return;
         }

@@ -1,5 +1,4 @@
 using TradeSystem.Abstractions.MarketData;
-using TradeSystem.Abstractions.Options;
 using TradeSystem.Core.Common;
 
 namespace TradeSystem.Services.Exchange;

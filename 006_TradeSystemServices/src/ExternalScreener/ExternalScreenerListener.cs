@@ -74,7 +74,7 @@ namespace TradeSystem.Services.ExternalScreener
         }
 
         /// <summary>
-        /// 현재 바인딩된 포트(<see cref="ExternalScreenerListenerStatus.Active"/>일 때만 유효)
+        /// 현재 바인딩된 포트(<see cref="ExternalScreenerListenerStatus.Listening"/>일 때만 유효)
         /// </summary>
         public int? BoundPort
         {
@@ -127,7 +127,7 @@ namespace TradeSystem.Services.ExternalScreener
 
             // The source is disposed after Cancel, and the running loop holds only the token.
             cancellation.Dispose();
-            SetStatus(ExternalScreenerListenerStatus.Disabled);
+            SetStatus(ExternalScreenerListenerStatus.Stopped);
             _logger.LogInformation("외부 스크리너 리스너 종료");
         }
 
@@ -175,7 +175,7 @@ namespace TradeSystem.Services.ExternalScreener
                     _boundPort = bound.Value.Port;
                 }
 
-                SetStatus(ExternalScreenerListenerStatus.Active);
+                SetStatus(ExternalScreenerListenerStatus.Listening);
                 _logger.LogInformation("외부 스크리너 리스너 시작 http://{host}:{port}/ version={version} routes={routes}", ExternalScreenerConfig.Host, bound.Value.Port, _version, JsonCodec.OpenRouteExchangeList);
 
                 // This returns only on cancellation or when the listener breaks. The outer loop
@@ -191,7 +191,7 @@ namespace TradeSystem.Services.ExternalScreener
         }
 
         /// <summary>
-        /// 고정 포트에 리스너를 한 번 바인딩한다. 실패하면 상태를 Standby로 두고 null을 반환한다.
+        /// 고정 포트에 리스너를 한 번 바인딩한다. 실패하면 상태를 PortBusy로 두고 null을 반환한다.
         /// </summary>
         private (HttpListener Listener, int Port)? BindListener()
         {
@@ -212,8 +212,8 @@ namespace TradeSystem.Services.ExternalScreener
                 catch {/* 无需处理 */}
 
                 // Status is read before SetStatus, so only the first failure after another state
-                // logs a warning. Repeats while already in Standby log at debug level, every 60 s.
-                if(Status != ExternalScreenerListenerStatus.Standby)
+                // logs a warning. Repeats while already in PortBusy log at debug level, every 60 s.
+                if(Status != ExternalScreenerListenerStatus.PortBusy)
                 {
                     _logger.LogWarning("ExternalScreener listener failed to bind port {port} (code {code}); retry in {retry}s", port, exception.ErrorCode, (int)PortRetry.TotalSeconds );
                 }
@@ -221,9 +221,9 @@ namespace TradeSystem.Services.ExternalScreener
                 {
                     _logger.LogDebug("외부 스크리너 리스너 포트 {port} 바인딩 재시도 실패(대기 중)" ,port);
                 }
-                // Standby is set on every failure, but SetStatus raises StatusChanged only on the
+                // PortBusy is set on every failure, but SetStatus raises StatusChanged only on the
                 // transition.
-                SetStatus(ExternalScreenerListenerStatus.Standby);
+                SetStatus(ExternalScreenerListenerStatus.PortBusy);
                 return null;
             }
         }
@@ -431,16 +431,16 @@ namespace TradeSystem.Services.ExternalScreener
             ExternalScreenerOutcome outcome = await _handler.OpenAsync(open);
             switch (outcome)
             {
-                case ExternalScreenerOutcome.Success:
+                case ExternalScreenerOutcome.Opened:
                     SetJsonResponse(response, 200, JsonCodec.Success(), trace);
                     break;
-                case ExternalScreenerOutcome.Failed:
-                    // In the route form, Failed answers 404, while the body form answers 400 for
+                case ExternalScreenerOutcome.InstrumentNotFound:
+                    // In the route form, InstrumentNotFound answers 404, while the body form answers 400 for
                     // the same outcome.
                     SetJsonResponse(response, 404, JsonCodec.Error("요청한 종목을 찾지 못했습니다."), trace, $"종목={open.Symbol}, 거래소={open.ExchangeId}/{open.MarketType} 조합을 확인해 주세요.");
                     break;
                 default:
-                    // Any outcome other than Success or Failed, including values added later,
+                    // Any outcome other than Opened or InstrumentNotFound, including values added later,
                     // answers 503.
                     SetJsonResponse(response, 503, JsonCodec.Error("지금은 요청을 처리할 수 없습니다. 응용 프로그램 상태를 확인해 주세요."), trace, "앱 로그인/연결/모드(주문 전용 vs 하이브리드) 확인, 또는 앱 종료 중인지 확인.");
                     break;
@@ -474,10 +474,10 @@ namespace TradeSystem.Services.ExternalScreener
             ExternalScreenerOutcome outcome = await _handler.OpenAsync(open);
             switch (outcome)
             {
-                case ExternalScreenerOutcome.Success:
+                case ExternalScreenerOutcome.Opened:
                     SetJsonResponse(response, 200, JsonCodec.Success(), trace);
                     break;
-                case ExternalScreenerOutcome.Failed:
+                case ExternalScreenerOutcome.InstrumentNotFound:
                     // A missing exchange is reported as AnyExchange in the error text.
                     SetJsonResponse(response, 400, JsonCodec.Error($"종목 {open.Symbol}을(를) 열지 못했습니다. 거래소={open.ExchangeId ?? ExternalScreenerConfig.AnyExchange}/{open.MarketType}"), trace, "거래소・시장 구분・종목코드 조합이 틀렸을 수 있음.");
                     break;
@@ -559,7 +559,7 @@ namespace TradeSystem.Services.ExternalScreener
         {
             lock (_sync)
             {
-                // Same-state updates return early, so repeated Standby or Active calls do not
+                // Same-state updates return early, so repeated PortBusy or Listening calls do not
                 // re-raise the event.
                 if(_status == status) return;
                 _status = status;

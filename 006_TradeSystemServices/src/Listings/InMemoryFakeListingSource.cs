@@ -38,36 +38,36 @@ public sealed class InMemoryFakeListingSource : IListingAnnouncementSource
         _samples = new List<Listing>
         {
             new("deribit", new Symbol("BTC-PERP"), MarketType.Spot,
-                "BTC Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.UnifiedScan,
-                EffectiveTime: now.AddHours(2), DelistTime: null, CreatedAt: now),
+                "BTC Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.Aggregator,
+                ScheduledLaunchAt: now.AddHours(2), FirstSeenLiveAt: null, ObservedAt: now),
 
             new("deribit", new Symbol("ETH-PERP"), MarketType.Futures,
-                "ETH Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.UnifiedScan,
-                EffectiveTime: now.AddHours(6), DelistTime: null, CreatedAt: now),
+                "ETH Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.Aggregator,
+                ScheduledLaunchAt: now.AddHours(6), FirstSeenLiveAt: null, ObservedAt: now),
 
             new("deribit", new Symbol("DOGE-PERP"), MarketType.Spot,
-                "DOGE Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.UnifiedScan,
-                EffectiveTime: now.AddHours(24), DelistTime: null, CreatedAt: now),
+                "DOGE Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.Aggregator,
+                ScheduledLaunchAt: now.AddHours(24), FirstSeenLiveAt: null, ObservedAt: now),
 
             new("deribit", new Symbol("SOL-PERP"), MarketType.Futures,
-                "SOL Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.UnifiedScan,
-                EffectiveTime: now.AddHours(48), DelistTime: null, CreatedAt: now),
+                "SOL Perpetual", "测试来源", ListingStatus.Upcoming, ListingSource.Aggregator,
+                ScheduledLaunchAt: now.AddHours(48), FirstSeenLiveAt: null, ObservedAt: now),
 
             new("deribit", new Symbol("BTC-PERP"), MarketType.Spot,
-                "BTC Perpetual", "测试来源", ListingStatus.Active, ListingSource.UnifiedScan,
-                EffectiveTime: now.AddMinutes(-10), DelistTime: now.AddMinutes(-10), CreatedAt: now),
+                "BTC Perpetual", "测试来源", ListingStatus.Live, ListingSource.Aggregator,
+                ScheduledLaunchAt: now.AddMinutes(-10), FirstSeenLiveAt: now.AddMinutes(-10), ObservedAt: now),
 
             new("deribit", new Symbol("XRP-PERP"), MarketType.Futures,
-                "XRP Perpetual", "测试来源", ListingStatus.Active, ListingSource.UnifiedScan,
-                EffectiveTime: null, DelistTime: now.AddHours(-3), CreatedAt: now),
+                "XRP Perpetual", "测试来源", ListingStatus.Live, ListingSource.Aggregator,
+                ScheduledLaunchAt: null, FirstSeenLiveAt: now.AddHours(-3), ObservedAt: now),
 
             new("deribit", new Symbol("ETH-PERP"), MarketType.Futures,
-                "ETH Perpetual", "测试来源", ListingStatus.Active, ListingSource.UnifiedScan,
-                EffectiveTime: null, DelistTime: now.AddDays(-1), CreatedAt: now),
+                "ETH Perpetual", "测试来源", ListingStatus.Live, ListingSource.Aggregator,
+                ScheduledLaunchAt: null, FirstSeenLiveAt: now.AddDays(-1), ObservedAt: now),
 
             new("deribit", new Symbol("ETH-PERP"), MarketType.Futures,
-                "ETH Perpetual", "测试来源", ListingStatus.Delisted, ListingSource.UnifiedScan,
-                EffectiveTime: null, DelistTime: now.AddDays(-15), CreatedAt: now),
+                "ETH Perpetual", "测试来源", ListingStatus.Delisted, ListingSource.Aggregator,
+                ScheduledLaunchAt: null, FirstSeenLiveAt: now.AddDays(-15), ObservedAt: now),
         };
     }
 

@@ -195,7 +195,7 @@ public sealed class StrapiTraderDiaryClient : ITraderDiaryClient
         var body = new CreateReasonEnvelope
         {
             Name = name,
-            Type = type == DiaryReasonType.Loss ? "loss" : "win",
+            Type = type == DiaryReasonType.Exit ? "exit" : "entry",
         };
         request.Content = System.Net.Http.Json.JsonContent.Create(body, options: _writeJsonOpts);
 

@@ -460,9 +460,9 @@ public sealed class JsonInstrumentSettingsStorage : IInstrumentSettingsStorage
         {
             return entry.RulerDisplayMode;
         }
-        // With no entry the ruler mode defaults to the text "BasePercent", taken from the
+        // With no entry the ruler mode defaults to the text "Percent", taken from the
         // PnlDisplayMode member name.
-        return nameof(PnlDisplayMode.BasePercent);
+        return nameof(PnlDisplayMode.Percent);
     }
 
     public async Task SaveRulerDisplayMode(string instrumentKey, string mode)
@@ -1045,8 +1045,8 @@ public sealed class JsonInstrumentSettingsStorage : IInstrumentSettingsStorage
         // from the saved string. An empty set gives "", which reads back as Points.
         var parts = new List<string>();
         if (modes.HasFlag(PnlDisplayMode.Points)) parts.Add(nameof(PnlDisplayMode.Points));
-        if (modes.HasFlag(PnlDisplayMode.BasePercent)) parts.Add(nameof(PnlDisplayMode.BasePercent));
-        if (modes.HasFlag(PnlDisplayMode.QuoteCurrency)) parts.Add(nameof(PnlDisplayMode.QuoteCurrency));
+        if (modes.HasFlag(PnlDisplayMode.Percent)) parts.Add(nameof(PnlDisplayMode.Percent));
+        if (modes.HasFlag(PnlDisplayMode.Currency)) parts.Add(nameof(PnlDisplayMode.Currency));
         return string.Join(",", parts);
     }
 }

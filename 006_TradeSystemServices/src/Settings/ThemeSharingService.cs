@@ -119,8 +119,8 @@ public sealed class ThemeSharingService
             // Imported themes never keep an empty or built-in ID, so a shared file cannot replace
             // or impersonate the light or dark built-in theme.
             if (string.IsNullOrWhiteSpace(themeId)
-                || themeId == EldeVexThemeIds.Light
-                || themeId == EldeVexThemeIds.Dark)
+                || themeId == RenderThemeDefinition.LightId
+                || themeId == RenderThemeDefinition.DarkId)
             {
                 themeId = Guid.NewGuid().ToString("N");
             }

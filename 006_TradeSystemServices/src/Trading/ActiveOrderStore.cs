@@ -124,7 +124,7 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
                         sourceWindowId: existing.SourceWindowId,
                         createdAt: order.CreatedAt,
                         intendedQuoteAmount: existing.IntendedQuoteAmount ?? order.IntendedQuoteAmount,
-                        kind: existing.Kind != ActiveOrderKind.Unknown ? existing.Kind : order.Kind);
+                        kind: existing.Kind != ActiveOrderKind.Regular ? existing.Kind : order.Kind);
                 }
                 // When the update already has a window id, or the cache has none, the incoming
                 // order replaces the cached one wholesale.
@@ -156,7 +156,7 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
 
     /// <summary>
     /// 按 (OrderId, Symbol) 删除（兼容入口）。
-    /// <para>同时尝试 Spot/UsdFutures 两个市场类型，向后兼容调用方未指定 marketType
+    /// <para>同时尝试 Spot/Futures 两个市场类型，向后兼容调用方未指定 marketType
     /// 的旧路径。多币种持仓场景推荐调用 <see cref="Remove(long, string, MarketType)"/>
     /// 精确指定市场类型，避免无谓的两次 ConcurrentDictionary 查找。
     /// </para>
@@ -164,9 +164,9 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
     public bool Remove(long orderId, string symbol)
     {
         // Both markets are always tried, with no short-circuit, so matching orders in both Spot
-        // and UsdFutures are removed together.
+        // and Futures are removed together.
         var spotRemoved = RemoveSpecific(orderId, symbol, MarketType.Spot);
-        var futuresRemoved = RemoveSpecific(orderId, symbol, MarketType.UsdFutures);
+        var futuresRemoved = RemoveSpecific(orderId, symbol, MarketType.Futures);
         return spotRemoved || futuresRemoved;
     }
 
@@ -219,7 +219,7 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
     public bool RemoveByClientOrderId(string clientOrderId, string symbol)
     {
         var spotRemoved = RemoveSpecificByClientOrderId(clientOrderId, symbol, MarketType.Spot);
-        var futuresRemoved = RemoveSpecificByClientOrderId(clientOrderId, symbol, MarketType.UsdFutures);
+        var futuresRemoved = RemoveSpecificByClientOrderId(clientOrderId, symbol, MarketType.Futures);
         return spotRemoved || futuresRemoved;
     }
 
@@ -260,7 +260,7 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
     public bool UpdatePrice(long orderId, string symbol, decimal newPrice)
     {
         var spotUpdated = UpdateSpecificPrice(orderId, symbol, MarketType.Spot, newPrice);
-        var futuresUpdated = UpdateSpecificPrice(orderId, symbol, MarketType.UsdFutures, newPrice);
+        var futuresUpdated = UpdateSpecificPrice(orderId, symbol, MarketType.Futures, newPrice);
         return spotUpdated || futuresUpdated;
     }
 
@@ -293,8 +293,8 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
         if (spotOrder != null)
             return spotOrder;
 
-        // 再尝试UsdFutures
-        return GetSpecific(orderId, symbol, MarketType.UsdFutures);
+        // 再尝试Futures
+        return GetSpecific(orderId, symbol, MarketType.Futures);
     }
 
     private ActiveOrder? GetSpecific(long orderId, string symbol, MarketType marketType)
@@ -313,8 +313,8 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
         if (spotOrder != null)
             return spotOrder;
 
-        // 再尝试UsdFutures
-        return GetSpecificByClientOrderId(clientOrderId, symbol, MarketType.UsdFutures);
+        // 再尝试Futures
+        return GetSpecificByClientOrderId(clientOrderId, symbol, MarketType.Futures);
     }
 
     private ActiveOrder? GetSpecificByClientOrderId(string clientOrderId, string symbol, MarketType marketType)
@@ -339,7 +339,7 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
 
         // 查询所有市场类型
         GetOrdersBySymbolAndMarket(results, symbol, MarketType.Spot);
-        GetOrdersBySymbolAndMarket(results, symbol, MarketType.UsdFutures);
+        GetOrdersBySymbolAndMarket(results, symbol, MarketType.Futures);
 
         return results;
     }

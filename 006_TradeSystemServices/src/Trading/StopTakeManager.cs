@@ -98,12 +98,12 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
         var closingSide = isLongPosition ? OrderSide.Sell : OrderSide.Buy;
 
         var order = new StopTakeOrder(
-            Instrument: instrument,
-            Type: StopTakeType.TakeProfit,
-            TriggerPrice: triggerPrice,
-            Quantity: quantity,
-            ClosingSide: closingSide,
-            Mode: mode);
+            instrument: instrument,
+            type: StopTakeType.TakeProfit,
+            triggerPrice: triggerPrice,
+            quantity: quantity,
+            closingSide: closingSide,
+            mode: mode);
 
         var key = GetKey(instrument, StopTakeType.TakeProfit);
         lock (_lock)
@@ -119,7 +119,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
 
         // 推送变更事件（供调试器显示）
         var savedEvent = new StopTakeChangedEvent(instrument, StopTakeType.TakeProfit,
-            StopTakeChangeReason.Saved, order);
+            StopTakeChangeReason.Set, order);
         _changesSubject.OnNext(savedEvent);
 
         return StopTakeResult.Ok(order);
@@ -153,12 +153,12 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
         var closingSide = isLongPosition ? OrderSide.Sell : OrderSide.Buy;
 
         var order = new StopTakeOrder(
-            Instrument: instrument,
-            Type: StopTakeType.StopLoss,
-            TriggerPrice: triggerPrice,
-            Quantity: quantity,
-            ClosingSide: closingSide,
-            Mode: mode);
+            instrument: instrument,
+            type: StopTakeType.StopLoss,
+            triggerPrice: triggerPrice,
+            quantity: quantity,
+            closingSide: closingSide,
+            mode: mode);
 
         var key = GetKey(instrument, StopTakeType.StopLoss);
         lock (_lock)
@@ -174,7 +174,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
 
         // 推送变更事件（供调试器显示）
         var savedEvent = new StopTakeChangedEvent(instrument, StopTakeType.StopLoss,
-            StopTakeChangeReason.Saved, order);
+            StopTakeChangeReason.Set, order);
         _changesSubject.OnNext(savedEvent);
 
         return StopTakeResult.Ok(order);
@@ -211,7 +211,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
     }
 
     /// <summary>
-    /// Only Simulated entries are evaluated here. Orders resting on the exchange are triggered
+    /// Only Local entries are evaluated here. Orders resting on the exchange are triggered
     /// there. When both conditions hold on the same price, the take-profit wins and the stop-loss
     /// is left in place.
     /// </summary>
@@ -232,13 +232,13 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
             _stopTakeList.TryGetValue(stopKey, out stopOrder);
         }
 
-        if (takeOrder != null && takeOrder.Mode == StopTakeExecutionMode.Simulated &&
+        if (takeOrder != null && takeOrder.Mode == StopTakeExecutionMode.Local &&
             IsTakeProfitTriggered(takeOrder, currentPrice))
         {
             return TriggerStopTake(instrument, StopTakeType.TakeProfit, takeOrder, currentPrice);
         }
 
-        if (stopOrder != null && stopOrder.Mode == StopTakeExecutionMode.Simulated &&
+        if (stopOrder != null && stopOrder.Mode == StopTakeExecutionMode.Local &&
             IsStopLossTriggered(stopOrder, currentPrice))
         {
             return TriggerStopTake(instrument, StopTakeType.StopLoss, stopOrder, currentPrice);
@@ -407,7 +407,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
                     return true;
 
                 // 独立模式下，创建中的止盈止损单尚未获得交易所订单ID
-                if (kvp.Value.Mode == StopTakeExecutionMode.Standalone && kvp.Value.ExchangeOrderId == null)
+                if (kvp.Value.Mode == StopTakeExecutionMode.Exchange && kvp.Value.ExchangeOrderId == null)
                     return true;
             }
         }
@@ -469,7 +469,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
 
                     // 推送变更事件
                     _changesSubject.OnNext(new StopTakeChangedEvent(
-                        order.Instrument, order.Type, StopTakeChangeReason.Saved, updated));
+                        order.Instrument, order.Type, StopTakeChangeReason.Set, updated));
 
                     return true;
                 }
@@ -501,7 +501,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
                 _changesSubject.OnNext(new StopTakeChangedEvent(
                     instrument,
                     StopTakeType.TakeProfit,
-                    StopTakeChangeReason.PositionUpdated,
+                    StopTakeChangeReason.QuantityUpdated,
                     updated));
             }
 
@@ -518,7 +518,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
                 _changesSubject.OnNext(new StopTakeChangedEvent(
                     instrument,
                     StopTakeType.StopLoss,
-                    StopTakeChangeReason.PositionUpdated,
+                    StopTakeChangeReason.QuantityUpdated,
                     updated));
             }
         }
@@ -530,11 +530,11 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
     /// <param name="order">交易所委托单</param>
     public void RestoreFromExchangeOrder(ActiveOrder order)
     {
-        if (order.Kind != ActiveOrderKind.TakeProfitAlgo && order.Kind != ActiveOrderKind.StopLossAlgo)
+        if (order.Kind != ActiveOrderKind.TakeProfit && order.Kind != ActiveOrderKind.StopLoss)
             return;
 
         // Only take-profit and stop-loss algo orders are restored. Every other kind is ignored.
-        var type = order.Kind == ActiveOrderKind.TakeProfitAlgo ? StopTakeType.TakeProfit : StopTakeType.StopLoss;
+        var type = order.Kind == ActiveOrderKind.TakeProfit ? StopTakeType.TakeProfit : StopTakeType.StopLoss;
 
         // 构造临时 Instrument 用于生成 key（实际查询时会用真实 Instrument 覆盖）
         var instrument = new Instrument(
@@ -546,14 +546,14 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
         var key = GetKey(instrument, type);
 
         var trackedOrder = new StopTakeOrder(
-            Instrument: instrument,
-            Type: type,
-            TriggerPrice: order.Price,
-            Quantity: order.OriginalQuantity,
-            ClosingSide: order.Side,
-            Mode: StopTakeExecutionMode.Standalone,
-            ExchangeOrderId: order.OrderId,
-            ClientOrderId: order.ClientOrderId);
+            instrument: instrument,
+            type: type,
+            triggerPrice: order.Price,
+            quantity: order.OriginalQuantity,
+            closingSide: order.Side,
+            mode: StopTakeExecutionMode.Exchange,
+            exchangeOrderId: order.OrderId,
+            exchangeClientOrderId: order.ClientOrderId);
 
         lock (_lock)
         {
@@ -575,7 +575,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
             type, order.Symbol, order.Price, order.OrderId, order.ClientOrderId);
 
         _changesSubject.OnNext(new StopTakeChangedEvent(
-            instrument, type, StopTakeChangeReason.Saved, trackedOrder));
+            instrument, type, StopTakeChangeReason.Set, trackedOrder));
     }
 
     /// <summary>
@@ -603,12 +603,12 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
         if (hadTake)
         {
             _changesSubject.OnNext(new StopTakeChangedEvent(
-                instrument, StopTakeType.TakeProfit, StopTakeChangeReason.Reset));
+                instrument, StopTakeType.TakeProfit, StopTakeChangeReason.Cancelled));
         }
         if (hadStop)
         {
             _changesSubject.OnNext(new StopTakeChangedEvent(
-                instrument, StopTakeType.StopLoss, StopTakeChangeReason.Reset));
+                instrument, StopTakeType.StopLoss, StopTakeChangeReason.Cancelled));
         }
     }
 
@@ -649,7 +649,7 @@ public sealed class StopTakeManager : IStopTakeManager, IActiveConnectionAwareRe
         foreach (var (_, order) in removedList)
         {
             _changesSubject.OnNext(new StopTakeChangedEvent(
-                order.Instrument, order.Type, StopTakeChangeReason.Reset));
+                order.Instrument, order.Type, StopTakeChangeReason.Cancelled));
         }
 
         _logger.LogInformation(

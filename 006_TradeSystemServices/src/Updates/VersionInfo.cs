@@ -4,6 +4,21 @@ using System.Text.Json.Serialization;
 namespace TradeSystem.Services.Updates;
 
 /// <summary>
+/// Describes the current release: its changelog links and release notes.
+/// </summary>
+public class VersionInfo
+{
+    [JsonPropertyName("changelog")]
+    public string? Changelog { get; set; }
+
+    [JsonPropertyName("changelogEn")]
+    public string? ChangelogEn { get; set; }
+
+    [JsonPropertyName("notes")]
+    public ReleaseNotesInfo? Notes { get; set; }
+}
+
+/// <summary>
 /// Holds one localized release-notes block.
 /// </summary>
 public class ReleaseNotesInfo

@@ -351,7 +351,7 @@ public abstract class AsterListingSourceBase : IListingAnnouncementSource, IDisp
                 if (previous.ScheduledLaunchAt != listing.ScheduledLaunchAt)
                 {
                     _known[key] = listing;
-                    changes.Add(new ListingChange(ListingChangeKind.Updated, listing));
+                    changes.Add(new ListingChange(ListingChangeKind.ScheduleChanged, listing));
 
                     if (listing.Status == ListingStatus.Upcoming)
                     {

@@ -91,7 +91,7 @@ public sealed class AsterSpotListingAnnouncementSource : AsterListingSourceBase
             BaseAsset: symbol.BaseAsset,
             QuoteAsset: symbol.QuoteAsset,
             Status: status,
-            Source: ListingSource.RestFallback,
+            Source: ListingSource.OfficialExchangeApi,
             ScheduledLaunchAt: listingTime,
             FirstSeenLiveAt: firstSeenLive,
             ObservedAt: now);

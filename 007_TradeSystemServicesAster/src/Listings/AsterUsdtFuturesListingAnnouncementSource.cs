@@ -20,7 +20,7 @@ namespace TradeSystem.Services.Aster.Listings;
 ///   </item>
 ///   <item>
 ///     <b>PRE_SETTLE / SETTLING / CLOSE</b> → по DeliveryDate: дата в будущем —
-///     <see cref="ListingStatus.Delisting"/>; дата в прошлом или заглушка —
+///     <see cref="ListingStatus.DelistScheduled"/>; дата в прошлом или заглушка —
 ///     <see cref="ListingStatus.Delisted"/> (в пределах <see cref="DelistedWindow"/>).
 ///   </item>
 ///   <item>
@@ -121,7 +121,7 @@ public sealed class AsterUsdtFuturesListingAnnouncementSource : AsterListingSour
             // ages out of DelistedWindow.
             if (delistDate.HasValue && delistDate.Value > now)
             {
-                status = ListingStatus.Delisting;
+                status = ListingStatus.DelistScheduled;
                 scheduled = delistDate;
             }
             else
@@ -145,7 +145,7 @@ public sealed class AsterUsdtFuturesListingAnnouncementSource : AsterListingSour
             BaseAsset: symbol.BaseAsset,
             QuoteAsset: symbol.QuoteAsset,
             Status: status,
-            Source: ListingSource.RestFallback,
+            Source: ListingSource.OfficialExchangeApi,
             ScheduledLaunchAt: scheduled,
             FirstSeenLiveAt: firstSeenLive,
             ObservedAt: now);

@@ -104,7 +104,7 @@ public sealed class AsterExchangeProtocol : IExchangeProtocol
     }
 
     /// <inheritdoc />
-    public (string? Stream, string? Body) ParseTextMessage(string text)
+    public (string? streamName, string? jsonPayload) ParseTextMessage(string text)
     {
         try
         {
@@ -151,7 +151,7 @@ public sealed class AsterExchangeProtocol : IExchangeProtocol
     }
 
     /// <inheritdoc />
-    public (string? Stream, string? Body) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => (null, null);
+    public (string? streamName, string? jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => (null, null);
 
     /// <inheritdoc />
     public TimeSpan SubscribeMessageThrottle => TimeSpan.FromMilliseconds(200);

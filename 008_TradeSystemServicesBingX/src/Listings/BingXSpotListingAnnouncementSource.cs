@@ -271,11 +271,11 @@ public sealed class BingXSpotListingAnnouncementSource : IListingAnnouncementSou
         if (offTime.HasValue)
         {
             ListingStatus st;
-            if (offTime.Value > now) st = ListingStatus.Delisting;
+            if (offTime.Value > now) st = ListingStatus.DelistScheduled;
             else if (now - offTime.Value > DelistedWindow) return null;
             else st = ListingStatus.Delisted;
             return new Listing("BingX", new Symbol(symbol), MarketType.Spot,
-                baseAsset, quoteAsset, st, ListingSource.Web, offTime, null, now);
+                baseAsset, quoteAsset, st, ListingSource.Scraper, offTime, null, now);
         }
 
         var timeOnline = TryReadUnixMs(sym, "timeOnline");
@@ -298,7 +298,7 @@ public sealed class BingXSpotListingAnnouncementSource : IListingAnnouncementSou
         // time.
         var firstSeenLive = status == ListingStatus.Live ? timeOnline : null;
         return new Listing("BingX", new Symbol(symbol), MarketType.Spot,
-            baseAsset, quoteAsset, status, ListingSource.Web, scheduled, firstSeenLive, now);
+            baseAsset, quoteAsset, status, ListingSource.Scraper, scheduled, firstSeenLive, now);
     }
 
     private static DateTime? TryReadUnixMs(JsonElement parent, string name)

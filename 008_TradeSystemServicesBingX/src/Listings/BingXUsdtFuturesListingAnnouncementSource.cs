@@ -57,7 +57,7 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
     }
 
     public string ExchangeId => "BingX";
-    public MarketType MarketType => MarketType.UsdtPerpetual;
+    public MarketType MarketType => MarketType.Futures;
     public bool SupportsUpcoming => true;
     public IObservable<ListingChange> Changes => _changes;
 
@@ -146,7 +146,7 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
                             ? fresh with { FirstSeenLiveAt = DateTime.UtcNow }
                             : fresh;
                         _known[key] = withTimestamp;
-                        pending.Add(new ListingChange(ListingChangeKind.StatusTransition, withTimestamp, existing.Status));
+                        pending.Add(new ListingChange(ListingChangeKind.StatusChanged, withTimestamp, existing.Status));
 
                         // A listing that leaves Upcoming must not keep a pending timer, or it
                         // would later be promoted to Live by mistake.
@@ -162,7 +162,7 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
                         if (oldLaunch != newLaunch)
                         {
                             _known[key] = fresh;
-                            pending.Add(new ListingChange(ListingChangeKind.ScheduledLaunchChanged, fresh, null));
+                            pending.Add(new ListingChange(ListingChangeKind.ScheduleChanged, fresh, null));
 
                             if (fresh.Status == ListingStatus.Upcoming)
                                 ScheduleLaunchTimer(fresh);
@@ -175,7 +175,7 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
                         ? fresh with { FirstSeenLiveAt = DateTime.UtcNow }
                         : fresh;
                     _known[key] = live;
-                    pending.Add(new ListingChange(ListingChangeKind.NewListing, live, null));
+                    pending.Add(new ListingChange(ListingChangeKind.Added, live, null));
 
                     if (live.Status == ListingStatus.Upcoming)
                         ScheduleLaunchTimer(live);
@@ -259,7 +259,7 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
                     ObservedAt = DateTime.UtcNow,
                 };
                 _known[symbol] = promoted;
-                change = new ListingChange(ListingChangeKind.StatusTransition, promoted, ListingStatus.Upcoming);
+                change = new ListingChange(ListingChangeKind.StatusChanged, promoted, ListingStatus.Upcoming);
             }
         }
 
@@ -341,20 +341,20 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
             // carries the off time rather than a launch time. Past off times older than
             // DelistedWindow are dropped, so a later poll reports them as Removed.
             if (offTime.Value > now)
-                delistedStatus = ListingStatus.DelistingScheduled;
+                delistedStatus = ListingStatus.DelistScheduled;
             else if (now - offTime.Value > DelistedWindow)
                 return null;
             else
                 delistedStatus = ListingStatus.Delisted;
 
             return new Listing(
-                Exchange: "BingX",
+                ExchangeId: "BingX",
                 Symbol: new Symbol(symbol),
-                MarketType: MarketType.UsdtPerpetual,
+                MarketType: MarketType.Futures,
                 BaseAsset: asset,
                 QuoteAsset: currency,
                 Status: delistedStatus,
-                Source: ListingSource.Rest,
+                Source: ListingSource.OfficialExchangeApi,
                 ScheduledLaunchAt: offTime,
                 FirstSeenLiveAt: null,
                 ObservedAt: now);
@@ -386,13 +386,13 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
         }
 
         return new Listing(
-            Exchange: "BingX",
+            ExchangeId: "BingX",
             Symbol: new Symbol(symbol),
-            MarketType: MarketType.UsdtPerpetual,
+            MarketType: MarketType.Futures,
             BaseAsset: asset,
             QuoteAsset: currency,
             Status: status,
-            Source: ListingSource.Rest,
+            Source: ListingSource.OfficialExchangeApi,
             ScheduledLaunchAt: launchTime,
             FirstSeenLiveAt: status == ListingStatus.Live ? launchTime : null,
             ObservedAt: now);

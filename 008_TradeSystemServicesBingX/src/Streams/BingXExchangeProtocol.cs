@@ -90,13 +90,13 @@ public sealed class BingXExchangeProtocol : IExchangeProtocol
     /// <summary>
     /// Извлекает dataType и исходный JSON сообщения с данными.
     /// </summary>
-    public (string? StreamName, string? PayloadJson) ParseTextMessage(string text)
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text)
         => ExtractDataMessage(text);
 
     /// <summary>
     /// GZIP-фрейм разворачивается и разбирается как текстовое сообщение.
     /// </summary>
-    public (string? StreamName, string? PayloadJson) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
     {
         var json = BingXWsCodec.TryDecompress(bytes);
         // A frame that does not decompress is dropped as (null, null) rather than raising an
@@ -104,7 +104,7 @@ public sealed class BingXExchangeProtocol : IExchangeProtocol
         return json is null ? (null, null) : ExtractDataMessage(json);
     }
 
-    private static (string? StreamName, string? PayloadJson) ExtractDataMessage(string text)
+    private static (string? streamName, string jsonPayload) ExtractDataMessage(string text)
     {
         // Heartbeats are filtered out before parsing so they are never passed on as data; they are
         // answered through GetHeartbeatReply instead.

@@ -109,7 +109,7 @@ public sealed class GateIoSpotListingAnnouncementSource : GateIoListingSourceBas
             // Delisting.
             if (delistingTime.Value > now)
             {
-                status = ListingStatus.Delisting;
+                status = ListingStatus.DelistScheduled;
             }
             else if (now - delistingTime.Value > DelistedWindow)
             {
@@ -122,7 +122,7 @@ public sealed class GateIoSpotListingAnnouncementSource : GateIoListingSourceBas
 
             return new Listing(
                 "GateIo", new Symbol(symbolValue), MarketType.Spot, baseAsset, quote,
-                status, ListingSource.Rest, MetricsStarted: delistingTime, TradeStarted: null, now);
+                status, ListingSource.OfficialExchangeApi, ScheduledLaunchAt: delistingTime, FirstSeenLiveAt: null, now);
         }
 
         // Листинг — по buy_start: будущий или премаркет, иначе недавно открытая торговля.
@@ -139,7 +139,7 @@ public sealed class GateIoSpotListingAnnouncementSource : GateIoListingSourceBas
         // for it.
         if (buyStart.Value > now || isPremarket)
         {
-            listingStatus = ListingStatus.Premarket;
+            listingStatus = ListingStatus.Upcoming;
         }
         else
         {
@@ -157,11 +157,11 @@ public sealed class GateIoSpotListingAnnouncementSource : GateIoListingSourceBas
             listingStatus = ListingStatus.Live;
         }
 
-        // TradeStarted is filled only for Live; for Premarket buy_start is still in MetricsStarted
+        // FirstSeenLiveAt is filled only for Live; for Upcoming buy_start is still in ScheduledLaunchAt
         // as the expected start.
         return new Listing(
             "GateIo", new Symbol(symbolValue), MarketType.Spot, baseAsset, quote,
-            listingStatus, ListingSource.Rest, MetricsStarted: buyStart,
-            TradeStarted: listingStatus == ListingStatus.Live ? buyStart : null, now);
+            listingStatus, ListingSource.OfficialExchangeApi, ScheduledLaunchAt: buyStart,
+            FirstSeenLiveAt: listingStatus == ListingStatus.Live ? buyStart : null, now);
     }
 }

@@ -33,7 +33,7 @@ public sealed class GateIoUsdtFuturesListingAnnouncementSource : GateIoListingSo
     {
     }
 
-    public override MarketType MarketType => MarketType.UsdtFutures;
+    public override MarketType MarketType => MarketType.Futures;
 
     protected override string MarketLabel => "USDT-Futures";
 
@@ -161,7 +161,7 @@ public sealed class GateIoUsdtFuturesListingAnnouncementSource : GateIoListingSo
             // Delisting.
             if (delistingTime.Value > now)
             {
-                delistingStatus = ListingStatus.Delisting;
+                delistingStatus = ListingStatus.DelistScheduled;
             }
             else if (now - delistingTime.Value > DelistedWindow)
             {
@@ -173,8 +173,8 @@ public sealed class GateIoUsdtFuturesListingAnnouncementSource : GateIoListingSo
             }
 
             return new Listing(
-                "GateIo", new Symbol(name), MarketType.UsdtFutures, baseAsset, quote,
-                delistingStatus, ListingSource.Rest, MetricsStarted: delistingTime, TradeStarted: null, now);
+                "GateIo", new Symbol(name), MarketType.Futures, baseAsset, quote,
+                delistingStatus, ListingSource.OfficialExchangeApi, ScheduledLaunchAt: delistingTime, FirstSeenLiveAt: null, now);
         }
 
         // A contract with no launch_time is dropped, even when trading.
@@ -188,7 +188,7 @@ public sealed class GateIoUsdtFuturesListingAnnouncementSource : GateIoListingSo
         if (launchTime.Value > now || string.Equals(status, "prelaunch", StringComparison.OrdinalIgnoreCase))
         {
             // status=prelaunch — контракт ещё не в торговле, даже если launch_time уже прошёл.
-            listingStatus = ListingStatus.Premarket;
+            listingStatus = ListingStatus.Upcoming;
         }
         else
         {
@@ -207,8 +207,8 @@ public sealed class GateIoUsdtFuturesListingAnnouncementSource : GateIoListingSo
         }
 
         return new Listing(
-            "GateIo", new Symbol(name), MarketType.UsdtFutures, baseAsset, quote,
-            listingStatus, ListingSource.Rest, MetricsStarted: launchTime,
-            TradeStarted: listingStatus == ListingStatus.Live ? launchTime : null, now);
+            "GateIo", new Symbol(name), MarketType.Futures, baseAsset, quote,
+            listingStatus, ListingSource.OfficialExchangeApi, ScheduledLaunchAt: launchTime,
+            FirstSeenLiveAt: listingStatus == ListingStatus.Live ? launchTime : null, now);
     }
 }

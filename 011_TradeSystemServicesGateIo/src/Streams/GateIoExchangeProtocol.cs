@@ -198,7 +198,7 @@ public sealed class GateIoExchangeProtocol : IExchangeProtocol
 
     // --- разбор входящих сообщений ---
 
-    public (string? StreamKey, string? Envelope) ParseTextMessage(string text)
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text)
     {
         try
         {
@@ -291,7 +291,7 @@ public sealed class GateIoExchangeProtocol : IExchangeProtocol
         return null;
     }
 
-    public (string? StreamKey, string? Envelope) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
     {
         // GateIo WS v4 бинарных ответов не шлёт.
         return (null, null);

@@ -10,17 +10,17 @@ internal static class ChartTimeFrameHyperliquidExtensions
     /// </summary>
     public static string? ToHyperliquidInterval(this ChartTimeFrame timeFrame) => timeFrame switch
     {
-        ChartTimeFrame.Min1 => "1m",
-        ChartTimeFrame.Min3 => "3m",
-        ChartTimeFrame.Min5 => "5m",
-        ChartTimeFrame.Min15 => "15m",
-        ChartTimeFrame.Min30 => "30m",
-        ChartTimeFrame.Hour1 => "1h",
-        ChartTimeFrame.Hour2 => "2h",
-        ChartTimeFrame.Hour4 => "4h",
-        ChartTimeFrame.Day1 => "1d",
-        ChartTimeFrame.Week1 => "1w",
-        ChartTimeFrame.Month1 => "1M",
+        ChartTimeFrame.OneMinute => "1m",
+        ChartTimeFrame.ThreeMinutes => "3m",
+        ChartTimeFrame.FiveMinutes => "5m",
+        ChartTimeFrame.FifteenMinutes => "15m",
+        ChartTimeFrame.ThirtyMinutes => "30m",
+        ChartTimeFrame.OneHour => "1h",
+        ChartTimeFrame.TwoHours => "2h",
+        ChartTimeFrame.FourHours => "4h",
+        ChartTimeFrame.OneDay => "1d",
+        ChartTimeFrame.OneWeek => "1w",
+        ChartTimeFrame.OneMonth => "1M",
         _ => null
     };
 }

@@ -39,5 +39,5 @@ public sealed record HyperliquidMarket(
     public decimal? LastPrice => MidPx ?? MarkPx;
 
     /// <summary>现货资产的 Hyperliquid assetId=10000+index。永续资产的 assetId=index。</summary>
-    public int AssetId => MarketType == MarketType.SPOT ? 10000 + UniverseIndex : UniverseIndex;
+    public int AssetId => MarketType == MarketType.Spot ? 10000 + UniverseIndex : UniverseIndex;
 }

@@ -7,8 +7,9 @@ namespace TradeSystem.Services.Hyperliquid.Common;
 public enum HyperliquidRestPriority
 {
     /// <summary>
-    /// Lower value means higher priority, so High sorts ahead of Low.
+    /// Lower value means higher priority, so High sorts ahead of Normal and Normal ahead of Low.
     /// </summary>
     High = 0,
-    Low = 1
+    Normal = 1,
+    Low = 2
 }

@@ -241,16 +241,16 @@ public abstract class HyperliquidListingSourceBase : IListingAnnouncementSource,
     private void AddLive(HyperliquidMarket market, DateTime launchAt)
     {
         var listing = new Listing(
-            exchange: ExchangeId,
-            symbol: new Symbol(market.Symbol),
-            marketType: MarketType,
-            baseAsset: market.BaseAsset,
-            quoteAsset: market.QuoteAsset,
-            status: ListingStatus.Live,
-            source: ListingSource.MetaTrade,
-            announcedAt: launchAt,
-            launchAt: launchAt,
-            observedAt: DateTime.UtcNow);
+            ExchangeId: ExchangeId,
+            Symbol: new Symbol(market.Symbol),
+            MarketType: MarketType,
+            BaseAsset: market.BaseAsset,
+            QuoteAsset: market.QuoteAsset,
+            Status: ListingStatus.Live,
+            Source: ListingSource.OfficialExchangeApi,
+            ScheduledLaunchAt: launchAt,
+            FirstSeenLiveAt: launchAt,
+            ObservedAt: DateTime.UtcNow);
 
         lock (_sync)
         {
@@ -263,7 +263,7 @@ public abstract class HyperliquidListingSourceBase : IListingAnnouncementSource,
             MarketLabel, market.Symbol, launchAt);
         // Events are raised outside the lock so that subscribers cannot block or deadlock other
         // threads that take _sync.
-        _changes.OnNext(new ListingChange(ListingChangeKind.New, listing));
+        _changes.OnNext(new ListingChange(ListingChangeKind.Added, listing));
     }
 
     // ---------------- делистинг ----------------
@@ -278,25 +278,25 @@ public abstract class HyperliquidListingSourceBase : IListingAnnouncementSource,
             {
                 var entry = _known[symbol];
                 // Delisted entries are kept for DelistedWindow after ObservedAt, then removed with
-                // an Upserted change that carries the old entry.
+                // a Removed change that carries the old entry.
                 if (entry.Status == ListingStatus.Delisted)
                 {
                     if (now - entry.ObservedAt > DelistedWindow)
                     {
                         _known.Remove(symbol);
-                        emit.Add(new ListingChange(ListingChangeKind.Upserted, entry, entry.Status));
+                        emit.Add(new ListingChange(ListingChangeKind.Removed, entry, entry.Status));
                     }
                 }
                 else if (!present.Contains(symbol))
                 {
                     var delisted = entry with { Status = ListingStatus.Delisted, ObservedAt = now };
                     _known[symbol] = delisted;
-                    emit.Add(new ListingChange(ListingChangeKind.Delisted, delisted, entry.Status));
+                    emit.Add(new ListingChange(ListingChangeKind.StatusChanged, delisted, entry.Status));
                 }
                 else if (entry.FirstSeenLiveAt is { } firstSeen && now - firstSeen > LiveListingWindow)
                 {
                     _known.Remove(symbol);
-                    emit.Add(new ListingChange(ListingChangeKind.Upserted, entry, entry.Status));
+                    emit.Add(new ListingChange(ListingChangeKind.Removed, entry, entry.Status));
                 }
             }
             // Символ с уже определённой датой запуска, которого нет ни в каталоге, ни среди
@@ -305,7 +305,7 @@ public abstract class HyperliquidListingSourceBase : IListingAnnouncementSource,
             {
                 // This catches symbols that were resolved but never tracked, such as those
                 // launched outside the window, once they leave the catalogue. They are reported as
-                // New with Delisted status.
+                // Added with Delisted status.
                 if (!present.Contains(symbol) && !_known.ContainsKey(symbol))
                 {
                     // Дата запуска символа ещё определяется — пропускаем до следующего опроса.
@@ -316,7 +316,7 @@ public abstract class HyperliquidListingSourceBase : IListingAnnouncementSource,
                         // The launch date is dropped along with the record, so the symbol is
                         // resolved afresh if it returns to the catalogue.
                         _launchAt.TryRemove(symbol, out _);
-                        emit.Add(new ListingChange(ListingChangeKind.New, delisted));
+                        emit.Add(new ListingChange(ListingChangeKind.Added, delisted));
                     }
                 }
             }
@@ -338,16 +338,16 @@ public abstract class HyperliquidListingSourceBase : IListingAnnouncementSource,
             ? symbol[..^quote.Length]
             : symbol;
         listing = new Listing(
-            exchange: ExchangeId,
-            symbol: new Symbol(symbol),
-            marketType: MarketType,
+            ExchangeId: ExchangeId,
+            Symbol: new Symbol(symbol),
+            MarketType: MarketType,
             baseAsset,
-            quoteAsset: quote,
-            status: ListingStatus.Delisted,
-            source: ListingSource.MetaTrade,
-            announcedAt: null,
-            launchAt: null,
-            observedAt: now);
+            QuoteAsset: quote,
+            Status: ListingStatus.Delisted,
+            Source: ListingSource.OfficialExchangeApi,
+            ScheduledLaunchAt: null,
+            FirstSeenLiveAt: null,
+            ObservedAt: now);
         return true;
     }
 

@@ -123,7 +123,7 @@ public sealed class HyperliquidExchangeProtocol : IExchangeProtocol
         null; // Hyperliquid does not support a combined-stream URL — every subscription is a `method` body.
 
     /// <inheritdoc />
-    public (string? Key, string? Payload) ParseTextMessage(string text)
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text)
     {
         try
         {
@@ -208,7 +208,7 @@ public sealed class HyperliquidExchangeProtocol : IExchangeProtocol
     }
 
     /// <inheritdoc />
-    public (string? Key, string? Payload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) =>
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) =>
         (null, null);
 
     /// <inheritdoc />

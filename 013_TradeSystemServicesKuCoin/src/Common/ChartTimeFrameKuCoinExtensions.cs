@@ -13,17 +13,17 @@ internal static class ChartTimeFrameKuCoinExtensions
     /// </summary>
     public static string ToKuCoinInterval(this ChartTimeFrame timeFrame) => timeFrame switch
     {
-        ChartTimeFrame.M1 => "1min",
-        ChartTimeFrame.M3 => "3min",
-        ChartTimeFrame.M5 => "5min",
-        ChartTimeFrame.M15 => "15min",
-        ChartTimeFrame.M30 => "30min",
-        ChartTimeFrame.H1 => "1hour",
-        ChartTimeFrame.H2 => "2hour",
-        ChartTimeFrame.H4 => "4hour",
-        ChartTimeFrame.D1 => "1day",
-        ChartTimeFrame.W1 => "1week",
-        ChartTimeFrame.MN1 => "1month",
+        ChartTimeFrame.OneMinute => "1min",
+        ChartTimeFrame.ThreeMinutes => "3min",
+        ChartTimeFrame.FiveMinutes => "5min",
+        ChartTimeFrame.FifteenMinutes => "15min",
+        ChartTimeFrame.ThirtyMinutes => "30min",
+        ChartTimeFrame.OneHour => "1hour",
+        ChartTimeFrame.TwoHours => "2hour",
+        ChartTimeFrame.FourHours => "4hour",
+        ChartTimeFrame.OneDay => "1day",
+        ChartTimeFrame.OneWeek => "1week",
+        ChartTimeFrame.OneMonth => "1month",
         _ => "1min"
     };
 }

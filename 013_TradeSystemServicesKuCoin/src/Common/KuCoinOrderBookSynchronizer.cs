@@ -38,15 +38,15 @@ internal sealed class KuCoinOrderBookSynchronizer
     public KuCoinOrderBookSynchronizer(
         Symbol symbol,
         System.Reactive.Subjects.Subject<OrderBookUpdate> subject,
-        Action resubscribeAction,
-        Action onSynchronized,
+        Action requestResync,
+        Action onSynced,
         ILogger logger,
         string marketTypeLabel)
     {
         _symbol = symbol;
         _subject = subject;
-        _resubscribeAction = resubscribeAction;
-        _onSynchronized = onSynchronized;
+        _resubscribeAction = requestResync;
+        _onSynchronized = onSynced;
         _logger = logger;
         _marketTypeLabel = marketTypeLabel;
 
@@ -57,6 +57,121 @@ internal sealed class KuCoinOrderBookSynchronizer
 
     public int ResyncCount => _resyncCount;
     public bool IsSynchronized => _initialized && !_stopped;
+
+    public void SetMaxEmitLevels(int levels)
+    {
+        lock (_sync)
+        {
+            _maxEmitLevels = levels > 0 ? levels : _maxEmitLevels;
+        }
+    }
+
+    /// <summary>
+    /// Снимок стакана (подписка depth 50): заменяет книгу целиком. Первый снимок после
+    /// (пере)подписки делает книгу синхронной и вызывает onSynced, который закрывает подписку снимков.
+    /// </summary>
+    public void OnPreview(string json)
+    {
+        bool synced;
+        lock (_sync)
+        {
+            if (_stopped || _initialized)
+                return;
+
+            using var document = JsonDocument.Parse(json);
+            if (!TryGetData(document.RootElement, out var d))
+                return;
+
+            ReplaceBook(GetLevels(d, "b"), GetLevels(d, "a"));
+            _lastUpdateId = KuCoinJson.ReadInt64(d, "C", out var sequence) ? sequence : 0L;
+            _lastEventTimeMs = KuCoinJson.ReadUnixMs(d, "M", out var ms) ? ms : null;
+            _initialized = true;
+            synced = true;
+            EmitUpdate();
+        }
+
+        if (synced)
+        {
+            _logger.LogInformation("[Service] [KuCoin] [{MarketType}] [{Symbol}] OrderBook синхронизирован снимком: bids={Bids}, asks={Asks}, seq={Seq}",
+                _marketTypeLabel, _symbol.Value, _bids.Count, _asks.Count, _lastUpdateId);
+            _onSynchronized();
+        }
+    }
+
+    /// <summary>
+    /// Инкремент стакана: нулевой объём удаляет уровень, прочие заменяют. До первого снимка
+    /// инкременты пропускаются. Если биржа передаёт номера (O — первый, C — последний),
+    /// устаревшие инкременты пропускаются, а разрыв последовательности ведёт к ресинку.
+    /// </summary>
+    public void OnMessage(string json)
+    {
+        var resync = false;
+        lock (_sync)
+        {
+            if (_stopped || !_initialized)
+                return;
+
+            using var document = JsonDocument.Parse(json);
+            if (!TryGetData(document.RootElement, out var d))
+                return;
+
+            var hasSequence = KuCoinJson.ReadInt64(d, "C", out var last);
+            if (hasSequence)
+            {
+                if (_lastUpdateId > 0 && last <= _lastUpdateId)
+                    return;
+                var first = KuCoinJson.ReadInt64(d, "O", out var o) ? o : last;
+                if (_lastUpdateId > 0 && first > _lastUpdateId + 1)
+                {
+                    _logger.LogWarning("[Service] [KuCoin] [{MarketType}] [{Symbol}] OrderBook разрыв последовательности: ожидали {Expected}, пришло {First} — ресинк",
+                        _marketTypeLabel, _symbol.Value, _lastUpdateId + 1, first);
+                    _initialized = false;
+                    _resyncCount++;
+                    resync = true;
+                }
+            }
+
+            if (!resync)
+            {
+                ApplyLevels(_bids, GetLevels(d, "b"));
+                ApplyLevels(_asks, GetLevels(d, "a"));
+                if (hasSequence)
+                    _lastUpdateId = last;
+                if (KuCoinJson.ReadUnixMs(d, "M", out var ms))
+                    _lastEventTimeMs = ms;
+                EmitUpdate();
+            }
+        }
+
+        if (resync)
+            _resubscribeAction();
+    }
+
+    /// <summary>Останавливает синхронизатор: дальнейшие сообщения игнорируются.</summary>
+    public void Stop()
+    {
+        lock (_sync)
+        {
+            _stopped = true;
+            _initialized = false;
+            _bids.Clear();
+            _asks.Clear();
+        }
+    }
+
+    private static JsonElement GetLevels(JsonElement d, string side) =>
+        d.TryGetProperty(side, out var levels) ? levels : default;
+
+    private static void ApplyLevels(SortedDictionary<Price, Quantity> book, JsonElement levels)
+    {
+        foreach (var level in KuCoinOrderBookMapper.ParseLevels(levels))
+        {
+            if (level.Quantity.Value == 0)
+                book.Remove(level.Price);
+            else
+                book[level.Price] = level.Quantity;
+        }
+    }
 
     private static bool TryGetData(JsonElement root, out JsonElement d)
     {

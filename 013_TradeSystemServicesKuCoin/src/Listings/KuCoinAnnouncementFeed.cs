@@ -132,9 +132,9 @@ namespace TradeSystem.Services.KuCoin.Listings
 			var description = KuCoinJson.ReadString(item, "description") ?? string.Empty;
 
 			return new KuCoinListingAnnouncement(
-				Symbol: match.Groups[1].Value.ToUpperInvariant(),
-				ReleaseTimeUtc: DateTimeOffset.FromUnixTimeMilliseconds(releaseTime).UtcDateTime,
-				TradingTimeUtc: ParseTradingTime(description),
+				Asset: match.Groups[1].Value.ToUpperInvariant(),
+				PublishedAtUtc: DateTimeOffset.FromUnixTimeMilliseconds(releaseTime).UtcDateTime,
+				ScheduledAtUtc: ParseTradingTime(description),
 				Title: title
 			);
 		}

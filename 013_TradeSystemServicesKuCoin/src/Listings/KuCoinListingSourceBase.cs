@@ -153,7 +153,7 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
                 BaseAsset: announcement.Asset,
                 QuoteAsset: "USDT",
                 Status: status,
-                Source: ListingSource.Announcement,
+                Source: ListingSource.Scraper,
                 ScheduledLaunchAt: announcement.ScheduledAtUtc,
                 FirstSeenLiveAt: null,
                 ObservedAt: now);
@@ -206,7 +206,7 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
                 var key = listing.Symbol.Value;
                 if (_known.TryGetValue(key, out var prev))
                 {
-                    // A status change is reported as Promoted together with the previous status.
+                    // A status change is reported as StatusChanged together with the previous status.
                     // When only the launch time moves, the change is Updated. If neither differs,
                     // no event is raised and the stored listing is kept.
                     if (prev.Status != listing.Status)
@@ -216,7 +216,7 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
                         if (listing.Status == ListingStatus.Live && prev.FirstSeenLiveAt is null)
                             listing = listing with { FirstSeenLiveAt = DateTime.UtcNow };
                         _known[key] = listing;
-                        changes.Add(new ListingChange(ListingChangeKind.Promoted, listing, prev.Status));
+                        changes.Add(new ListingChange(ListingChangeKind.StatusChanged, listing, prev.Status));
 
                         // The launch timer only exists while a listing is Upcoming. Any other
                         // status cancels it, and a return to Upcoming reschedules it for the new
@@ -229,7 +229,7 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
                     else if (prev.ScheduledLaunchAt != listing.ScheduledLaunchAt)
                     {
                         _known[key] = listing;
-                        changes.Add(new ListingChange(ListingChangeKind.Updated, listing));
+                        changes.Add(new ListingChange(ListingChangeKind.ScheduleChanged, listing));
                         if (listing.Status == ListingStatus.Upcoming)
                             ScheduleLaunchTimer(listing);
                     }
@@ -253,11 +253,11 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
                 CancelLaunchTimer(key);
                 // Only a listing in Delisting state is kept and moved to Delisted. Any other
                 // symbol missing from the snapshot is dropped with a Removed event.
-                if (prev.Status == ListingStatus.Delisting)
+                if (prev.Status == ListingStatus.DelistScheduled)
                 {
                     var delisted = prev with { Status = ListingStatus.Delisted, ObservedAt = DateTime.UtcNow };
                     _known[key] = delisted;
-                    changes.Add(new ListingChange(ListingChangeKind.Promoted, delisted, prev.Status));
+                    changes.Add(new ListingChange(ListingChangeKind.StatusChanged, delisted, prev.Status));
                 }
                 else
                 {
@@ -326,7 +326,7 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
                     ObservedAt = DateTime.UtcNow,
                 };
                 _known[symbol] = promoted;
-                change = new ListingChange(ListingChangeKind.Promoted, promoted, ListingStatus.Upcoming);
+                change = new ListingChange(ListingChangeKind.StatusChanged, promoted, ListingStatus.Upcoming);
             }
         }
 

@@ -82,7 +82,7 @@ public sealed class KuCoinSpotListingAnnouncementSource : KuCoinListingSourceBas
         // A start time equal to now counts as already started, not scheduled.
         if (trading.Value > now)
         {
-            status = ListingStatus.Scheduled;
+            status = ListingStatus.Upcoming;
         }
         else
         {
@@ -93,15 +93,15 @@ public sealed class KuCoinSpotListingAnnouncementSource : KuCoinListingSourceBas
             status = ListingStatus.Live;
         }
         return new Listing(
-            Exchange: "KuCoin",
+            ExchangeId: "KuCoin",
             Symbol: new Symbol(symbol),
             MarketType: MarketType.Spot,
             BaseAsset: baseCcy,
             QuoteAsset: quoteCcy,
             Status: status,
-            Source: ListingSource.Rest,
-            ListedAtUtc: trading,
-            ActiveFromUtc: status == ListingStatus.Live ? trading : null,
-            DetectedAtUtc: now);
+            Source: ListingSource.OfficialExchangeApi,
+            ScheduledLaunchAt: trading,
+            FirstSeenLiveAt: status == ListingStatus.Live ? trading : null,
+            ObservedAt: now);
     }
 }

@@ -21,7 +21,7 @@ public sealed class KuCoinUsdtFuturesListingAnnouncementSource : KuCoinListingSo
     public KuCoinUsdtFuturesListingAnnouncementSource(HttpClient httpClient, ILogger<KuCoinUsdtFuturesListingAnnouncementSource> logger)
         : base(httpClient, null, logger) { }
 
-    public override MarketType MarketType => MarketType.UsdtFutures;
+    public override MarketType MarketType => MarketType.Futures;
     protected override string MarketLabel => "USDT-Futures";
 
     protected override async Task<IReadOnlyList<Listing>> FetchRestSnapshotAsync(DateTime now, CancellationToken cancellationToken)
@@ -70,7 +70,7 @@ public sealed class KuCoinUsdtFuturesListingAnnouncementSource : KuCoinListingSo
         ListingStatus status;
         if (trading.Value > now)
         {
-            status = ListingStatus.Scheduled;
+            status = ListingStatus.Upcoming;
         }
         else
         {
@@ -82,15 +82,15 @@ public sealed class KuCoinUsdtFuturesListingAnnouncementSource : KuCoinListingSo
             status = ListingStatus.Live;
         }
         return new Listing(
-            Exchange: "KuCoin",
+            ExchangeId: "KuCoin",
             Symbol: new Symbol(symbol),
-            MarketType: MarketType.UsdtFutures,
+            MarketType: MarketType.Futures,
             BaseAsset: KuCoinSymbols.NormalizeBaseAsset(baseCcy),
             QuoteAsset: quoteCcy,
             Status: status,
-            Source: ListingSource.Rest,
-            ListedAtUtc: trading,
-            ActiveFromUtc: status == ListingStatus.Live ? trading : null,
-            DetectedAtUtc: now);
+            Source: ListingSource.OfficialExchangeApi,
+            ScheduledLaunchAt: trading,
+            FirstSeenLiveAt: status == ListingStatus.Live ? trading : null,
+            ObservedAt: now);
     }
 }

@@ -160,7 +160,7 @@ public sealed class KuCoinExchangeProtocol : IExchangeProtocol
 
     public string BuildCombinedStreamUrl(string baseUrl, IReadOnlyCollection<string> streams) => null;
 
-    public (string StreamKey, string Payload) ParseTextMessage(string text)
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text)
     {
         // The whole text is encoded to UTF-8 because Utf8JsonReader only reads bytes; the original
         // text is returned as the payload.
@@ -168,7 +168,7 @@ public sealed class KuCoinExchangeProtocol : IExchangeProtocol
         return key == null ? (null, null) : (key, text);
     }
 
-    public (string StreamKey, string Payload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
     {
         var key = ExtractStreamKey(bytes.Span);
         return key == null ? (null, null) : (key, Encoding.UTF8.GetString(bytes.Span));

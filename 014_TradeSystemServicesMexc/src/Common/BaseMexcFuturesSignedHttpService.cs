@@ -117,7 +117,7 @@ public abstract partial class BaseMexcFuturesSignedHttpService
             var errorCode = root.TryGetProperty(ApiResponseFields.MexcCode, out JsonElement codeElement) ? codeElement.GetInt32() : -1;
             var message = root.TryGetProperty(ApiResponseFields.MexcMessage, out JsonElement msgElement) ? msgElement.GetString() : null;
             Logger.LogError(ErrorMessages.MexcContractApiError, MarketTypeLabel, operation, errorCode, message);
-            throw new HttpRequestException(
+            throw new MexcFuturesApiException(errorCode,
                 $"{MarketTypeLabel} API error: {errorCode} - {message ?? ErrorValues.UnknownError}");
         }
         // When a data field is present, only that payload is deserialized; without one, the whole

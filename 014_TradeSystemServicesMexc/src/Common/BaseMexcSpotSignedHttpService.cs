@@ -5,7 +5,7 @@ using TradeSystem.Services.Common;
 
 namespace TradeSystem.Services.Mexc.Common;
 
-public abstract class BaseMexcSpotSignedHttpService
+public abstract partial class BaseMexcSpotSignedHttpService
 {
     protected readonly HttpClient HttpClient;
     protected readonly ILogger Logger;

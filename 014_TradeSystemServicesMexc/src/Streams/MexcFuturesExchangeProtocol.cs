@@ -93,7 +93,7 @@ public sealed class MexcFuturesExchangeProtocol : IExchangeProtocol
 
     public string? BuildCombinedStreamUrl(string baseUrl, IReadOnlyCollection<string> streams) => null;
 
-    public (string? stream, string? data) ParseTextMessage(string text)
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text)
     {
         try
         {
@@ -151,7 +151,7 @@ public sealed class MexcFuturesExchangeProtocol : IExchangeProtocol
         }
     }
 
-    public (string? stream, string? data) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => (null, null);
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => (null, null);
 
     public string? CreatePingMessage() => """{"method":"ping"}""";
 

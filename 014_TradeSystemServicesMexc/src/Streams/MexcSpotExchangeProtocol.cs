@@ -105,14 +105,14 @@ public sealed class MexcSpotExchangeProtocol : IExchangeProtocol
     /// Every text frame yields no stream; acknowledgements and pongs are still seen by
     /// IsPongMessage.
     /// </summary>
-    public (string? stream, string? data) ParseTextMessage(string text)
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text)
     {
         // Spot text frames are control responses only.
         // Push data arrives as binary protobuf.
         return (null, null);
     }
 
-    public (string? stream, string? data) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
     {
         try
         {

@@ -107,7 +107,7 @@ public sealed class AccountSnapshotCache : IActiveConnectionAwareReset, IDisposa
             // Task.Yield で残りの処理を非同期に回し、Remove が登録後に行われるようにする。
             await Task.Yield();
 
-            result = await _useCase.Execute(exchangeId, marketType, forceRefresh: false, CancellationToken.None).ConfigureAwait(false);
+            result = await _useCase.Execute(exchangeId, marketType, cancellationToken: CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -18,6 +18,7 @@ public sealed class ActiveConnectionLifecycle : IActiveConnectionLifecycleContro
     private string? _switchingExchangeId;
     private PropertyChangedEventHandler? _propertyChanged;
     private Func<string, CancellationToken, Task>? _switched;
+    private Func<string, CancellationToken, Task>? _resynced;
 
     public ActiveConnectionLifecycle(ILogger<ActiveConnectionLifecycle> logger)
     {
@@ -44,6 +45,12 @@ public sealed class ActiveConnectionLifecycle : IActiveConnectionLifecycleContro
     {
         add => _switched += value;
         remove => _switched -= value;
+    }
+
+    public event Func<string, CancellationToken, Task>? Resynced
+    {
+        add => _resynced += value;
+        remove => _resynced -= value;
     }
 
     public void BeginSwitch(string exchangeId)
@@ -89,6 +96,24 @@ public sealed class ActiveConnectionLifecycle : IActiveConnectionLifecycleContro
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Switched 通知の例外: {ExchangeId}", exchangeId);
+            }
+        }
+    }
+
+    public async Task RaiseResyncedAsync(string exchangeId, CancellationToken cancellationToken)
+    {
+        var handler = _resynced;
+        if (handler == null) return;
+
+        foreach (var subscriber in handler.GetInvocationList().Cast<Func<string, CancellationToken, Task>>())
+        {
+            try
+            {
+                await subscriber(exchangeId, cancellationToken);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Resynced 通知の例外: {ExchangeId}", exchangeId);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace TradeSystem.UseCases.Account
         {
             // Money mode formats the raw profit and needs no size or price, so it returns before
             // the zero-size check.
-            if (mode == PnlDisplayMode.Dollars)
+            if (mode == PnlDisplayMode.Currency)
                 return FormatCurrency(unrealizedProfit);
             // A percent or tick figure needs a nonzero size to divide by, so a dash is shown
             // instead.
@@ -30,7 +30,7 @@ namespace TradeSystem.UseCases.Account
                     // Truncates to two places first, e.g. 1.239 becomes 1.23, so the percent is
                     // never rounded up.
                     return entryPrice == 0 ? Ti.L("common.dash") : FormatCurrency(Truncate(pnlPercent, 2), Ti.L("common.amountFormat")) + Ti.L("common.percent");
-                case PnlDisplayMode.Ticks:
+                case PnlDisplayMode.Points:
                     // Without a positive tick size the ticks are always 0, so signed money is
                     // shown instead.
                     return tickSize <= 0
@@ -47,7 +47,7 @@ namespace TradeSystem.UseCases.Account
             string s;
             // The size is taken as an absolute value, so short positions show a positive volume
             // and no plus sign.
-            if (mode == PositionsVolumeDisplayMode.Dollars)
+            if (mode == PositionsVolumeDisplayMode.Quote)
                 s = FormatCurrency(absAmt * entryPrice, false);
             else
                 s = absAmt.ToString(Ti.L("common.amtFormat"), CultureInfo.InvariantCulture);

@@ -17,7 +17,7 @@ namespace TradeSystem.UseCases.Account;
 ///
 /// アクティブ接続切替（ch02 Path 1）は不発と規定：register に ExchangeName を渡さない限り
 /// ConnectionStatusInfo.ServiceName は lifecycle 規約のサービス名 (= ExchangeName) になる。
-/// 切替直後の傍受リセット/逆引き無効化は ReconcileOpenOrdersForExchangeAsync 契約どおり Path 2 の責務。
+/// 切替直後の傍受リセット/逆引き無効化は ReloadOpenOrdersForExchangeAsync 契約どおり Path 2 の責務。
 /// 切替未完了中の再接続は種別ごとのガードで捨てる（リセットしない＝prev 優先）。
 /// </summary>
 public sealed class PrivateStreamResyncCoordinator : IDisposable
@@ -130,9 +130,9 @@ public sealed class PrivateStreamResyncCoordinator : IDisposable
 
         logger.LogInformation(
             "プライベート WS 再接続を検知 → REST 重複排除を {Seconds} 秒デバウンス: サービス={ServiceName}、取引所={ExchangeName}",
+            DebounceWindow.TotalSeconds,
             status.ServiceName,
-            key,
-            DebounceWindow.TotalSeconds);
+            key);
         RunDebouncedResync(key);
     }
 
@@ -218,7 +218,7 @@ public sealed class PrivateStreamResyncCoordinator : IDisposable
 
             try
             {
-                await userDataSync.ReconcileOpenOrdersForExchangeAsync(key, CancellationToken.None).ConfigureAwait(false);
+                await userDataSync.ReloadOpenOrdersForExchangeAsync(key, CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -35,13 +35,13 @@ public sealed class ClusterKlineEnvelopeFeed : IDisposable
     /// </summary>
     public static ChartTimeFrame? MapTimeFrame(int intervalMinutes) => intervalMinutes switch
     {
-        1 => ChartTimeFrame.M1,
-        3 => ChartTimeFrame.M3,
-        5 => ChartTimeFrame.M5,
-        15 => ChartTimeFrame.M15,
-        30 => ChartTimeFrame.M30,
-        60 => ChartTimeFrame.H1,
-        1440 => ChartTimeFrame.D1,
+        1 => ChartTimeFrame.OneMinute,
+        3 => ChartTimeFrame.ThreeMinutes,
+        5 => ChartTimeFrame.FiveMinutes,
+        15 => ChartTimeFrame.FifteenMinutes,
+        30 => ChartTimeFrame.ThirtyMinutes,
+        60 => ChartTimeFrame.OneHour,
+        1440 => ChartTimeFrame.OneDay,
         _ => null
     };
 

@@ -178,8 +178,7 @@ public sealed class GetInstrumentsUseCase
             var instruments = new List<Instrument>(dtos.Count);
             foreach (var dto in dtos)
             {
-                // Instruments rebuilt from disk are always created with isEnabled false, priority
-                // 1 and no lastApiSync, because those fields are not stored in the DTO. They stay
+                // Instruments rebuilt from disk carry only the fields stored in the DTO. They stay
                 // that way until the background refresh replaces them.
                 instruments.Add(new Instrument(
                     exchangeId: dto.ExchangeId,
@@ -188,10 +187,7 @@ public sealed class GetInstrumentsUseCase
                     pricePrecision: dto.PricePrecision,
                     quantityPrecision: dto.QuantityPrecision,
                     baseAsset: dto.BaseAsset,
-                    quoteAsset: dto.QuoteAsset,
-                    isEnabled: false,
-                    priority: 1m,
-                    lastApiSync: null
+                    quoteAsset: dto.QuoteAsset
                 ));
             }
             return instruments;
@@ -239,7 +235,7 @@ public sealed class GetInstrumentsUseCase
     {
         _logger.LogInformation("GetInstrumentsUseCase.ExecuteAll 開始：{ExchangeId}（雙市場）", exchangeId);
 
-        var t = FetchAnyMarketAsync(exchangeId, MarketType.Linear, cancellationToken);
+        var t = FetchAnyMarketAsync(exchangeId, MarketType.Futures, cancellationToken);
         var s = FetchAnyMarketAsync(exchangeId, MarketType.Spot, cancellationToken);
         // Both tasks are started before the await, so the two markets load at the same time.
         // FetchAnyMarketAsync never throws, so WhenAll never faults here, and reading Result

@@ -108,7 +108,7 @@ public sealed class SignalLevelMonitoringService : IDisposable
                 {
                     lock (_lock)
                     {
-                        _openInstrumentKeys.Add(tabItem.Instrument.Value.Key);
+                        _openInstrumentKeys.Add(ToInstrumentKey(tabItem.Instrument.Value));
                     }
                 }
             }
@@ -144,7 +144,7 @@ public sealed class SignalLevelMonitoringService : IDisposable
         // closing is what checks for other tabs.
         if (!tabItem.Instrument.HasValue) return;
 
-        var key = tabItem.Instrument.Value.Key;
+        var key = ToInstrumentKey(tabItem.Instrument.Value);
         lock (_lock)
         {
             _openInstrumentKeys.Add(key);
@@ -159,7 +159,7 @@ public sealed class SignalLevelMonitoringService : IDisposable
     {
         if (!tabItem.Instrument.HasValue) return;
 
-        var key = tabItem.Instrument.Value.Key;
+        var key = ToInstrumentKey(tabItem.Instrument.Value);
         lock (_lock)
         {
             _openInstrumentKeys.Add(key);
@@ -177,7 +177,7 @@ public sealed class SignalLevelMonitoringService : IDisposable
             return;
         }
 
-        var key = tabItem.Instrument.Value.Key;
+        var key = ToInstrumentKey(tabItem.Instrument.Value);
 
         // 他のタブにまだ同じ銘柄があるか確認
         var stillOpen = false;
@@ -189,7 +189,7 @@ public sealed class SignalLevelMonitoringService : IDisposable
                 // so that it does not count itself as still open.
                 if (ReferenceEquals(tab, tabItem)) continue;
                 if (!tab.Instrument.HasValue) continue;
-                if (tab.Instrument.Value.Key == key)
+                if (ToInstrumentKey(tab.Instrument.Value) == key)
                 {
                     stillOpen = true;
                     break;
@@ -351,7 +351,7 @@ public sealed class SignalLevelMonitoringService : IDisposable
             }
 
             // サウンド & 通知
-            _soundService.Play(SoundEventType.TriggerActive);
+            _soundService.Play(SoundEventType.SignalLevelTriggered);
 
             // 履歴に追加
             var historyEntry = new SignalLevelHistoryEntry
@@ -404,6 +404,12 @@ public sealed class SignalLevelMonitoringService : IDisposable
     }
 
     /// <summary>
+    /// タブの Instrument を InstrumentKey の形（"Exchange:Symbol:MarketType"）にする。
+    /// </summary>
+    private static string ToInstrumentKey(Instrument instrument)
+        => $"{instrument.ExchangeId}:{instrument.Symbol.Value}:{instrument.MarketType}";
+
+    /// <summary>
     /// InstrumentKey（例: "Binance:BTC_USDT:Spot"）から Instrument を復元する。
     /// </summary>
     private static bool TryGetInstrument(string key, out Instrument instrument)
@@ -423,15 +429,15 @@ public sealed class SignalLevelMonitoringService : IDisposable
         // and contract size are fixed values that are enough to pick the stream, so they must not
         // be used for pricing.
         instrument = new Instrument(
-            ExchangeId: parts[0],
-            Symbol: parts[1],
-            MarketType: marketType,
-            PriceScale: 2,        // 復元用のダミー値
-            QuantityScale: 2,
-            BaseCurrency: "",
-            QuoteCurrency: "",
-            IsActive: false,
-            ContractSize: 1m);    // 復元用のダミー値
+            exchangeId: parts[0],
+            symbol: parts[1],
+            marketType: marketType,
+            pricePrecision: 2,        // 復元用のダミー値
+            quantityPrecision: 2,
+            baseAsset: "",
+            quoteAsset: "",
+            isPreLaunch: false,
+            contractSize: 1m);    // 復元用のダミー値
 
         return true;
     }

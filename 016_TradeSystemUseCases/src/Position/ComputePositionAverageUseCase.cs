@@ -89,7 +89,7 @@ public sealed class ComputePositionAverageUseCase
         // replay is still returned with matched false.
         for (var page = 0; page < MaxPagesPerExchange; page++)
         {
-            var rows = await service.GetTradeHistory(symbol, startTimeMs: null, endTimeMs: endTimeMs, limit: PageSize);
+            var rows = await service.GetTradeHistory(symbol, startTime: null, endTime: endTimeMs, limit: PageSize);
             // Cancellation is checked only after each request returns, since the token is not
             // passed to the service.
             ct.ThrowIfCancellationRequested();

@@ -67,8 +67,8 @@ public sealed class PositionAverageCache
     public void Request(string exchangeId, MarketType market, string symbol,
         string baseAsset, AverageCostMethod method, decimal positionQty, decimal contractSize = 1m)
     {
-        // None means no costing, so nothing is scheduled and no timer is created.
-        if (method == AverageCostMethod.None)
+        // A method outside the defined ones means no costing, so nothing is scheduled and no timer is created.
+        if (!Enum.IsDefined(method))
             return;
 
         var key = BuildKey(exchangeId, market, symbol, method);
@@ -98,7 +98,7 @@ public sealed class PositionAverageCache
         string symbol, string baseAsset, AverageCostMethod method, decimal positionQty,
         decimal contractSize = 1m)
     {
-        if (method == AverageCostMethod.None)
+        if (!Enum.IsDefined(method))
             return null;
 
         var key = BuildKey(exchangeId, market, symbol, method);

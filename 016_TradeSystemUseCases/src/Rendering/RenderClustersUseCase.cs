@@ -288,7 +288,7 @@ public sealed class ClusterRenderSession : IDisposable
             if (total > maxVolume) maxVolume = total;
         }
 
-        var direction = data.Direction;
+        var direction = (Render.Abstractions.Cluster.Models.ClusterDirection)data.Direction;
         return new ClusterRenderInterval(
             data.TimeInterval.Start,
             data.TimeInterval.End,

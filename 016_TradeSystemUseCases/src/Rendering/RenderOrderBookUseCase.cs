@@ -348,13 +348,13 @@ public sealed class OrderBookRenderSession(
             // A zero base (an empty book with no custom base) makes every level 0 instead of
             // dividing by zero.
             var normVol = baseVolume > 0 ? (float)(metric / baseVolume) : 0f;
-            // Volume keeps the raw quantity in both modes; only NormalizedVolume follows the
+            // quantity keeps the raw quantity in both modes; only volumePercentage follows the
             // quote/absolute metric.
             _tempBidLevels.Add(new(
-                Price: bid.Price.Value,
-                Volume: bid.Quantity.Value,
-                Side: OrderBookSide.Bid,
-                NormalizedVolume: normVol
+                price: bid.Price.Value,
+                quantity: bid.Quantity.Value,
+                side: OrderBookSide.Bid,
+                volumePercentage: normVol
             ));
         }
 
@@ -366,12 +366,15 @@ public sealed class OrderBookRenderSession(
                 : ask.Quantity.Value;
             var normVol = baseVolume > 0 ? (float)(metric / baseVolume) : 0f;
             _tempAskLevels.Add(new(
-                Price: ask.Price.Value,
-                Volume: ask.Quantity.Value,
-                Side: OrderBookSide.Ask,
-                NormalizedVolume: normVol
+                price: ask.Price.Value,
+                quantity: ask.Quantity.Value,
+                side: OrderBookSide.Ask,
+                volumePercentage: normVol
             ));
         }
+        // The update lists asks best (lowest) first, while the renderer takes asks highest first
+        // with the best ask last, as bids are listed highest first.
+        _tempAskLevels.Reverse();
 
         // Alternate between two snapshot buffers per side so the previously
         // returned data is not overwritten by this update.

@@ -69,16 +69,16 @@ public sealed class RenderPnlUseCase(
         var overlayPricePnl = priceDiff * position.PositionAmt;
 
         return PnlRenderData.Create(
-            quantity: position.PositionAmt,
-            pnlPercent: overlayPricePct,
-            pnlAmount: overlayPriceAmt,
-            unrealizedPnl: overlayPricePnl,
+            positionAmount: position.PositionAmt,
+            unrealizedProfitPercent: overlayPricePct,
+            unrealizedProfitPoints: overlayPriceAmt,
+            unrealizedProfit: overlayPricePnl,
             quantityPrecision: quantityPrecision,
             pricePrecision: pricePrecision,
             entryPrice: position.EntryPrice,
             currentPrice: currentPrice,
-            priceDisplayMode: PnlDisplayMode.TwoLine,
-            pnlDisplayMode: PnlDisplayMode.TwoLine);
+            enabledModes: PnlDisplayMode.Currency | PnlDisplayMode.Percent,
+            primaryMode: PnlDisplayMode.Currency | PnlDisplayMode.Percent);
     }
 
     /// <summary>
@@ -99,18 +99,18 @@ public sealed class RenderPnlUseCase(
             ? position.UnrealizedProfit / entryNotional * 100m
             : 0m;
 
-        // pnlAmount and currentPrice are set to 0 here because this overload has no live price to
+        // unrealizedProfitPoints and currentPrice are set to 0 here because this overload has no live price to
         // derive them from.
         return PnlRenderData.Create(
-            quantity: position.PositionAmt,
-            pnlPercent: uPnlPct,
-            pnlAmount: 0m,
-            unrealizedPnl: position.UnrealizedProfit,
+            positionAmount: position.PositionAmt,
+            unrealizedProfitPercent: uPnlPct,
+            unrealizedProfitPoints: 0m,
+            unrealizedProfit: position.UnrealizedProfit,
             quantityPrecision: quantityPrecision,
             pricePrecision: pricePrecision,
             entryPrice: position.EntryPrice,
             currentPrice: 0m,
-            priceDisplayMode: PnlDisplayMode.TwoLine,
-            pnlDisplayMode: PnlDisplayMode.TwoLine);
+            enabledModes: PnlDisplayMode.Currency | PnlDisplayMode.Percent,
+            primaryMode: PnlDisplayMode.Currency | PnlDisplayMode.Percent);
     }
 }

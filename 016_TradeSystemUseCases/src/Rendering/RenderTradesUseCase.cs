@@ -1,7 +1,7 @@
 using Render.Abstractions.Common.Models;
 using Render.Abstractions.Trades;
 using Render.Abstractions.Trades.Models;
-using AbstractionTradeSide = TradeSystem.Abstractions.Rendering.Models.TradeSide;
+using AbstractionTradeSide = TradeSystem.Core.Market.TradeSide;
 using RenderTradeSide = Render.Abstractions.Trades.Models.TradeSide;
 using Microsoft.Extensions.Logging;
 using TradeSystem.Core.Market;
@@ -60,10 +60,10 @@ public sealed class RenderTradesUseCase
         // The aggregate trade id becomes the render id, and Price and Quantity are unwrapped to
         // their raw values.
         return new TradeRenderTick(
-            TradeId: trade.AggregateTradeId,
-            Price: trade.Price.Value,
-            Quantity: trade.Quantity.Value,
-            Side: side,
-            Timestamp: trade.TradeTime);
+            tradeId: trade.AggregateTradeId,
+            price: trade.Price.Value,
+            quantity: trade.Quantity.Value,
+            side: side,
+            tradeTime: trade.TradeTime);
     }
 }

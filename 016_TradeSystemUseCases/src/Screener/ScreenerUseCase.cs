@@ -260,13 +260,13 @@ public sealed class ScreenerUseCase
         field switch
         {
             ScreenerSortField.Exchange            => string.Compare(a.ExchangeId, b.ExchangeId, StringComparison.OrdinalIgnoreCase),
-            ScreenerSortField.MarketType          => a.MarketType.CompareTo(b.MarketType),
+            ScreenerSortField.Market              => a.MarketType.CompareTo(b.MarketType),
             ScreenerSortField.Symbol              => string.Compare(a.Ticker.Symbol, b.Ticker.Symbol, StringComparison.OrdinalIgnoreCase),
             ScreenerSortField.PriceChangePercent  => a.Ticker.PriceChangePercent.CompareTo(b.Ticker.PriceChangePercent),
             ScreenerSortField.TradeCount          => a.Ticker.TradeCount.CompareTo(b.Ticker.TradeCount),
             ScreenerSortField.QuoteVolume         => a.Ticker.QuoteVolume.CompareTo(b.Ticker.QuoteVolume),
             ScreenerSortField.SpreadPercent       => a.Ticker.SpreadPercent.CompareTo(b.Ticker.SpreadPercent),
-            ScreenerSortField.NatrPercent         => a.Ticker.NatrPercent.CompareTo(b.Ticker.NatrPercent),
+            ScreenerSortField.Natr                => a.Ticker.NatrPercent.CompareTo(b.Ticker.NatrPercent),
             _                                     => 0,
         };
 }

@@ -100,13 +100,13 @@ public sealed class CancelOrderUseCase
 
             // Latency is published for failed cancels too, with Success marking the outcome.
             _latencyMetricsService.Publish(new LatencyMetric(
-                ActionType: LatencyActionType.Cancel,
-                ExchangeId: exchangeId,
-                Symbol: symbol,
-                Market: marketType,
-                TimeSpan: realLatency,
-                Success: result.Success,
-                Timestamp: DateTimeOffset.UtcNow));
+                actionType: LatencyActionType.CancelOrder,
+                exchangeId: exchangeId,
+                symbol: symbol,
+                marketType: marketType,
+                latency: realLatency,
+                success: result.Success,
+                timestamp: DateTimeOffset.UtcNow));
 
             // 4. Обработать результат с учетом биржи.
             return HandleCancellationResult(result, symbol, orderId, exchangeId, marketType);

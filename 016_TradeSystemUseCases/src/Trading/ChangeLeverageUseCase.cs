@@ -34,7 +34,7 @@ public sealed class ChangeLeverageUseCase
         CancellationToken cancellationToken = default)
     {
         // Unknown market type is refused before the factory lookup, and this return is not logged.
-        if (instrument.MarketType == MarketType.Unknown)
+        if (!Enum.IsDefined(instrument.MarketType))
         {
             return LeverageChangeResult.Failed(Strings.ChangeLeverageUseCase.CannotExecuteForUnknownMarketType);
         }
@@ -77,7 +77,7 @@ public sealed class ChangeLeverageUseCase
     {
         // Null covers an unknown market type, a missing service and a null from the service
         // itself, so callers cannot tell these cases apart. Nothing is logged on this path.
-        if (instrument.MarketType == MarketType.Unknown)
+        if (!Enum.IsDefined(instrument.MarketType))
             return null;
 
         var service = _leverageServiceFactory.GetService(instrument.ExchangeId, instrument.MarketType);
@@ -96,7 +96,7 @@ public sealed class ChangeLeverageUseCase
     {
         // As in GetMaxLeverage, null here means an unknown market type, no service, or a null from
         // the service.
-        if (instrument.MarketType == MarketType.Unknown)
+        if (!Enum.IsDefined(instrument.MarketType))
             return null;
 
         var service = _leverageServiceFactory.GetService(instrument.ExchangeId, instrument.MarketType);

@@ -254,10 +254,10 @@ public sealed class ExecuteOrderUseCase : IDisposable
                 intent.Instrument.ExchangeId, intent.Instrument.MarketType, executionResult.OrderId, executionResult.ClientOrderId,
                 executionResult.Status, executionResult.ExecutedQuantity, intent.Instrument.Symbol.Value, intent.Side, intent.Type, (int)totalDuration.TotalMilliseconds);
 
-            var isStopLimit = intent.Type == OrderType.StopLimit || intent.Type == OrderType.StopMarket ||
-                              intent.Type == OrderType.TakeProfitLimit || intent.Type == OrderType.TakeProfitMarket;
-            var isStrategicCancel = isStopLimit && intent.Source == OrderIntentSource.UserCancel;
-            // Stop and take-profit orders whose intent came from UserCancel are never registered
+            var isStopLimit = intent.Type == OrderType.StopLossLimit || intent.Type == OrderType.StopLoss ||
+                              intent.Type == OrderType.TakeProfitLimit || intent.Type == OrderType.TakeProfit;
+            var isStrategicCancel = isStopLimit && intent.Source == OrderIntentSource.Unknown;
+            // Stop and take-profit orders whose intent source is Unknown are never registered
             // as active. Orders missing an OrderId or ClientOrderId, and orders already filled,
             // are also skipped. Only an order that is still open and has both identifiers gets
             // tracked.
@@ -274,9 +274,9 @@ public sealed class ExecuteOrderUseCase : IDisposable
                 // VChart 주문 구분 계산
                 ActiveOrderKind kind = intent.Type switch
                 {
-                    OrderType.StopLimit or OrderType.StopMarket =>
-                        intent.Source == OrderIntentSource.VChartStopMove ? ActiveOrderKind.VChart : ActiveOrderKind.Stop,
-                    OrderType.TakeProfitLimit or OrderType.TakeProfitMarket =>
+                    OrderType.StopLossLimit or OrderType.StopLoss =>
+                        intent.Source == OrderIntentSource.Chart ? ActiveOrderKind.StopLoss : ActiveOrderKind.PendingStop,
+                    OrderType.TakeProfitLimit or OrderType.TakeProfit =>
                         ActiveOrderKind.TakeProfit,
                     _ => ActiveOrderKind.Regular,
                 };

@@ -142,12 +142,10 @@ public sealed class ExecutionBadgesUseCase
             isBuy,
             intendedQuoteAmount);
 
-        // The template names Side before Symbol, but the symbol is passed first, so the two values
-        // land in each other's placeholders.
         _logger.LogDebug(
             "Recorded {Side} execution for {Symbol}: {Quantity} @ {Price}",
-            report.Symbol,
             isBuy ? "buy" : "sell",
+            report.Symbol,
             report.LastExecutedQuantity,
             report.LastExecutedPrice);
     }

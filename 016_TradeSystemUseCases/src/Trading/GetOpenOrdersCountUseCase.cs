@@ -140,8 +140,8 @@ namespace TradeSystem.UseCases.Trading
 
             switch (change.Reason)
             {
-                case StopTakeChangeReason.Registered:
-                case StopTakeChangeReason.StateChanged:
+                case StopTakeChangeReason.Set:
+                case StopTakeChangeReason.QuantityUpdated:
                     // Registered and StateChanged without an order are ignored, so the key is
                     // neither added nor removed.
                     if (change.Order is null)
@@ -153,7 +153,7 @@ namespace TradeSystem.UseCases.Trading
                     break;
                 case StopTakeChangeReason.Triggered:
                 case StopTakeChangeReason.Cancelled:
-                case StopTakeChangeReason.Error:
+                case StopTakeChangeReason.PositionClosed:
                     lock (this.syncRoot)
                         this.stopTakeKeys.Remove(key);
 

@@ -37,11 +37,11 @@ public sealed class HandleOrderBookClickUseCase
         Instrument instrument,
         decimal? defaultQuantity = null,
         OrderType defaultOrderType = OrderType.Limit,
-        TimeInForce defaultTimeInForce = TimeInForce.GoodTillCancelled,
+        TimeInForce defaultTimeInForce = TimeInForce.GTC,
         bool invertSide = false)
     {
         // Ignore mid spread clicks
-        if (clickEventArgs.ClickArea == OrderBookClickArea.MidSpread)
+        if (clickEventArgs.ClickArea == OrderBookClickArea.None)
         {
             _logger.LogDebug("Ignoring click on mid spread area");
             return;
@@ -94,8 +94,7 @@ public sealed class HandleOrderBookClickUseCase
         // Price and quantity clicks are mutually exclusive here; any other area sets both flags
         // false and only the bid-side flag and raw values reach the builder.
         var isPriceClick = eventArgs.ClickArea == OrderBookClickArea.Price;
-        var isQuantityClick = eventArgs.ClickArea == OrderBookClickArea.BidQuantity
-            || eventArgs.ClickArea == OrderBookClickArea.AskQuantity;
+        var isQuantityClick = eventArgs.ClickArea == OrderBookClickArea.Quantity;
 
         return new OrderBookClickData(
             new Price(eventArgs.Price),
@@ -120,11 +119,11 @@ public sealed class HandleOrderBookClickUseCase
         Instrument instrument,
         decimal? defaultQuantity = null,
         OrderType defaultOrderType = OrderType.Limit,
-        TimeInForce defaultTimeInForce = TimeInForce.GoodTillCancelled,
+        TimeInForce defaultTimeInForce = TimeInForce.GTC,
         bool invertSide = false)
     {
         // Mirrors HandleClick's mid-spread filter so both paths reject the same clicks.
-        if (clickEventArgs.ClickArea == OrderBookClickArea.MidSpread)
+        if (clickEventArgs.ClickArea == OrderBookClickArea.None)
         {
             return null;
         }

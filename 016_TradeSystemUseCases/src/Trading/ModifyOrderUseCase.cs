@@ -45,7 +45,7 @@ public sealed class ModifyOrderUseCase
         DateTimeOffset requestTimestamp,
         decimal? intendedQuoteAmount = null,
         string? sourceWindowId = null,
-        ActiveOrderKind kind = ActiveOrderKind.LimitOpen,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         _logger.LogInformation(
@@ -87,7 +87,7 @@ public sealed class ModifyOrderUseCase
 
             // 发布延迟指标
             _latencyMetricsService.Publish(new LatencyMetric(
-                LatencyActionType.Modify,
+                LatencyActionType.ModifyOrder,
                 exchangeId,
                 symbol,
                 marketType,
@@ -100,7 +100,7 @@ public sealed class ModifyOrderUseCase
         catch (Exception ex)
         {
             _logger.LogError(ex, "ModifyOrder exception. OrderId={OrderId}", orderId);
-            return ModifyOrderResult.Failed($"取消单异常: {ex.Message}");
+            return ModifyOrderResult.Failed($"改单异常: {ex.Message}");
         }
     }
 
@@ -135,20 +135,20 @@ public sealed class ModifyOrderUseCase
             {
                 // OrderId 变化
                 var newOrder = new ActiveOrder(
-                    OrderId: actualOrderId,
-                    ClientOrderId: actualClientOrderId,
-                    Symbol: symbol,
-                    ExchangeId: exchangeId,
-                    MarketType: marketType,
-                    Price: newPrice,
-                    Amount: quantity,
-                    RemainingAmount: quantity,
-                    Side: side,
-                    Status: OrderStatus.Open,
-                    SourceWindowId: sourceWindowId,
-                    CreatedTimestamp: null,
-                    IntendedQuoteAmount: intendedQuoteAmount,
-                    Kind: kind);
+                    orderId: actualOrderId,
+                    clientOrderId: actualClientOrderId,
+                    symbol: symbol,
+                    exchangeId: exchangeId,
+                    marketType: marketType,
+                    price: newPrice,
+                    originalQuantity: quantity,
+                    remainingQuantity: quantity,
+                    side: side,
+                    status: OrderStatus.New,
+                    sourceWindowId: sourceWindowId,
+                    createdAt: null,
+                    intendedQuoteAmount: intendedQuoteAmount,
+                    kind: kind);
                 // RemainingAmount is reset to the full new quantity and CreatedTimestamp left
                 // null, since the reply gives neither a fill state nor a creation time.
                 _activeOrderStore.AddOrUpdate(newOrder);

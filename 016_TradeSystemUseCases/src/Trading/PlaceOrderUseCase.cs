@@ -43,7 +43,7 @@ public sealed class PlaceOrderUseCase
         decimal? intendedQuoteAmount = null,
         OrderIntentSource source = OrderIntentSource.Manual,
         bool reduceOnly = false,
-        TimeInForce timeInForce = TimeInForce.Gtc)
+        TimeInForce timeInForce = TimeInForce.GTC)
     {
         // Zero or negative size is rejected before anything is written to the store, so no pending
         // record needs cleanup on this path.
@@ -65,20 +65,20 @@ public sealed class PlaceOrderUseCase
         
         // 2. 立即写入 ActiveOrderStore（pending 状态），解决 fill 先于 ActiveOrder 到达的时序竞态
         var activeOrder = new ActiveOrder(
-            OrderId: tempOrderId,
-            ClientOrderId: pendingClientOrderId,
-            Symbol: instrument.Symbol.Value,
-            ExchangeId: instrument.ExchangeId,
-            MarketType: instrument.MarketType,
-            Price: price,
-            Amount: quantityInLots,
-            RemainingAmount: quantityInLots,
-            Side: side,
-            Status: OrderStatus.New,
-            SourceWindowId: sourceWindowId,
-            CreatedTimestamp: DateTimeOffset.UtcNow,
-            IntendedQuoteAmount: intendedQuoteAmount,
-            Kind: ActiveOrderKind.LimitOpen); // 普通限价单默认为开仓挂单
+            orderId: tempOrderId,
+            clientOrderId: pendingClientOrderId,
+            symbol: instrument.Symbol.Value,
+            exchangeId: instrument.ExchangeId,
+            marketType: instrument.MarketType,
+            price: price,
+            originalQuantity: quantityInLots,
+            remainingQuantity: quantityInLots,
+            side: side,
+            status: OrderStatus.New,
+            sourceWindowId: sourceWindowId,
+            createdAt: DateTimeOffset.UtcNow,
+            intendedQuoteAmount: intendedQuoteAmount,
+            kind: ActiveOrderKind.Regular); // 普通限价单默认为开仓挂单
         
         // Written before the intent is published so a fill arriving ahead of the order
         // acknowledgement still finds a matching open order; the write must stay ahead of
@@ -170,8 +170,8 @@ public sealed class PlaceOrderUseCase
             .WithType(OrderType.Market)
             .WithPrice(price)
             .WithQuantity(quantityInLots)
-            .WithTimeInForce(TimeInForce.Gtc)
-            .WithSource(OrderIntentSource.QuickOrder)
+            .WithTimeInForce(TimeInForce.GTC)
+            .WithSource(OrderIntentSource.Hotkey)
             .WithBestPrices(bestBidPrice, bestAskPrice)
             .WithIntendedQuoteAmount(intendedQuoteAmount)
             .WithReduceOnly(isReduceOnly);

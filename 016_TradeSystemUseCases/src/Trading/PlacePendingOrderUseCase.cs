@@ -66,20 +66,20 @@ public sealed class PlacePendingOrderUseCase
 
         // 2. 立即写入 ActiveOrderStore（pending 状态）
         var activeOrder = new ActiveOrder(
-            OrderId: tempOrderId,
-            ClientOrderId: pendingClientOrderId,
-            Symbol: instrument.Symbol.Value,
-            ExchangeId: instrument.ExchangeId,
-            MarketType: instrument.MarketType,
-            Price: triggerPrice,
-            Amount: quantityInLots,
-            RemainingAmount: quantityInLots,
-            Side: side,
-            Status: OrderStatus.New,
-            SourceWindowId: sourceWindowId,
-            CreatedTimestamp: DateTimeOffset.UtcNow,
-            IntendedQuoteAmount: intendedQuoteAmount,
-            Kind: ActiveOrderKind.ConditionalCloseTp);
+            orderId: tempOrderId,
+            clientOrderId: pendingClientOrderId,
+            symbol: instrument.Symbol.Value,
+            exchangeId: instrument.ExchangeId,
+            marketType: instrument.MarketType,
+            price: triggerPrice,
+            originalQuantity: quantityInLots,
+            remainingQuantity: quantityInLots,
+            side: side,
+            status: OrderStatus.New,
+            sourceWindowId: sourceWindowId,
+            createdAt: DateTimeOffset.UtcNow,
+            intendedQuoteAmount: intendedQuoteAmount,
+            kind: ActiveOrderKind.PendingStop);
 
         _activeOrderStore.AddOrUpdate(activeOrder);
 
@@ -91,11 +91,11 @@ public sealed class PlacePendingOrderUseCase
         var intentBuilder = new OrderIntentBuilder()
             .WithInstrument(instrument)
             .WithSide(side)
-            .WithType(OrderType.StopMarket)
+            .WithType(OrderType.StopLoss)
             .WithPrice(triggerPrice)
             .WithQuantity(quantityInLots)
             .WithStopPrice(triggerPrice)
-            .WithTimeInForce(TimeInForce.Gtc)
+            .WithTimeInForce(TimeInForce.GTC)
             .WithSource(OrderIntentSource.Manual)
             .WithBestPrices(bestBidPrice, bestAskPrice)
             .WithIntendedQuoteAmount(intendedQuoteAmount)

@@ -47,7 +47,7 @@ public sealed class SyncActiveOrdersUseCase
                 HandleTerminalStatus(report);
                 break;
 
-            case OrderStatus.PartialFill:
+            case OrderStatus.PartiallyFilled:
                 HandlePartialFill(report, marketType);
                 break;
 
@@ -91,7 +91,7 @@ public sealed class SyncActiveOrdersUseCase
         {
             // Updating the existing entry keeps its SourceWindowId, Kind and StopPrice, which a
             // report-built entry would lose.
-            var updated = existing.Value.WithUpdatedStatus(OrderStatus.PartialFill, report.CumulativeFilledQuantity);
+            var updated = existing.Value.WithUpdatedStatus(OrderStatus.PartiallyFilled, report.CumulativeFilledQuantity);
             _activeOrderStore.AddOrUpdate(updated);
             _logger.LogDebug(
                 "Updated partially filled order: OrderId={OrderId}, RemainingQty={RemainingQty}",
@@ -99,7 +99,7 @@ public sealed class SyncActiveOrdersUseCase
         }
         else
         {
-            AddFromExecutionReport(report, OrderStatus.PartialFill, marketType);
+            AddFromExecutionReport(report, OrderStatus.PartiallyFilled, marketType);
         }
     }
 
@@ -127,20 +127,19 @@ public sealed class SyncActiveOrdersUseCase
         var remainingQty = report.OriginalQuantity - report.CumulativeFilledQuantity;
 
         var order = new ActiveOrder(
-            OrderId: report.OrderId,
-            ClientOrderId: report.ClientOrderId,
-            Symbol: report.Symbol,
-            ExchangeId: report.ExchangeId,
-            MarketType: marketType,
-            Price: report.Price,
-            RemainingQuantity: remainingQty,
-            OriginalQuantity: report.OriginalQuantity,
-            Side: report.Side,
-            Status: status,
-            SourceWindowId: null,
-            CreatedAt: DateTimeOffset.FromUnixTimeMilliseconds(report.OrderCreationTime),
-            StopPrice: null,
-            Kind: ActiveOrderKind.Unknown);
+            orderId: report.OrderId,
+            clientOrderId: report.ClientOrderId,
+            symbol: report.Symbol,
+            exchangeId: report.ExchangeId,
+            marketType: marketType,
+            price: report.Price,
+            remainingQuantity: remainingQty,
+            originalQuantity: report.OriginalQuantity,
+            side: report.Side,
+            status: status,
+            sourceWindowId: null,
+            createdAt: DateTimeOffset.FromUnixTimeMilliseconds(report.OrderCreationTime),
+            kind: ActiveOrderKind.Regular);
 
         _activeOrderStore.AddOrUpdate(order);
 

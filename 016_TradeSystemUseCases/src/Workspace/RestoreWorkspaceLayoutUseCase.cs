@@ -215,13 +215,13 @@ public sealed class RestoreWorkspaceLayoutUseCase
         try
         {
             // Для инструментов без MarketType
-            if (tabInfo.ContentType == TabContentType.Customer)
+            if (tabInfo.ContentType == TabContentType.Screener)
             {
                 var tabId = _tabService.CreateTabWithId(tabInfo.TabId);
                 var tab = _tabService.FindTabByContentId(tabId);
                 if (tab is not null)
                 {
-                    tab.ContentType = TabContentType.Customer;
+                    tab.ContentType = TabContentType.Screener;
                     // A stored channel number outside the enum is ignored and the tab keeps its
                     // default channel instead of getting an undefined value.
                     if (Enum.IsDefined(typeof(ScreenerChannel), tabInfo.LinkChannel))
@@ -232,11 +232,12 @@ public sealed class RestoreWorkspaceLayoutUseCase
                 return;
             }
 
-            // Для вкладок без инструмента (Setting, Screener, News...)
-            if (tabInfo.ContentType is TabContentType.Setting 
+            // Для вкладок без инструмента (FinRes, Screener, Trades, Orders, Positions)
+            if (tabInfo.ContentType is TabContentType.FinRes
                 or TabContentType.Screener
-                or TabContentType.HeatMap 
-                or TabContentType.News)
+                or TabContentType.Trades
+                or TabContentType.Orders
+                or TabContentType.Positions)
             {
                 var tabId = _tabService.CreateTabWithId(tabInfo.TabId);
                 var tab = _tabService.FindTabByContentId(tabId);
@@ -470,7 +471,7 @@ public sealed class RestoreWorkspaceLayoutUseCase
             quantityPrecision: quantityPrecision,
             baseAsset: tabInfo.BaseAsset ?? RestoreWorkspaceLayoutLogMessages.DefaultInstrumentAsset,
             quoteAsset: tabInfo.QuoteAsset ?? RestoreWorkspaceLayoutLogMessages.DefaultInstrumentAsset,
-            isCombo: false,
+            isPreLaunch: false,
             contractSize: contractSize,
             quotePrecision: tabInfo.QuotePrecision);
     }

@@ -118,18 +118,18 @@ public sealed class SaveWorkspaceLayoutUseCase
         foreach (var tab in tabs)
         {
             // Screener-вкладки: особый формат с настройками сканера в последней колонке.
-            if (tab.ContentType == TabContentType.ScreenerChart)
+            if (tab.ContentType == TabContentType.Screener)
             {
                 // Instrument fields are empty strings and widths are null; only the link channel
                 // and the screener settings JSON are kept.
                 result.Add(new TabLayoutInfo(
-                    Id: tab.Id,
-                    ExchangeId: string.Empty,
-                    Symbol: string.Empty,
-                    MarketType: string.Empty,
-                    ClustersWidth: null, TradesWidth: null, OrderBookWidth: null,
-                    Volumes: null, PriceStepMultiplier: null,
-                    ContentType: TabContentType.ScreenerChart)
+                    tabId: tab.Id,
+                    exchangeId: string.Empty,
+                    symbol: string.Empty,
+                    marketType: string.Empty,
+                    clustersWidth: null, tradesWidth: null, orderBookWidth: null,
+                    volumes: null, priceStepMultiplier: null,
+                    contentType: TabContentType.Screener)
                 {
                     LinkChannel = (int)tab.LinkChannel,
                     ScreenerSettingsJson = tab.ScreenerSettingsJson,
@@ -138,19 +138,19 @@ public sealed class SaveWorkspaceLayoutUseCase
             }
 
             // Grid-вкладки (тип "Таблица"): минимальный формат без стакана/графика.
-            if (tab.ContentType is TabContentType.Grid
-                or TabContentType.Delta or TabContentType.Derivatives or TabContentType.Headers)
+            if (tab.ContentType is TabContentType.FinRes
+                or TabContentType.Trades or TabContentType.Orders or TabContentType.Positions)
             {
-                // Delta, Derivatives and Headers are stored the same way as Grid: id and content
+                // Trades, Orders and Positions are stored the same way as FinRes: id and content
                 // type only, with no link channel.
                 result.Add(new TabLayoutInfo(
-                    Id: tab.Id,
-                    ExchangeId: string.Empty,
-                    Symbol: string.Empty,
-                    MarketType: string.Empty,
-                    ClustersWidth: null, TradesWidth: null, OrderBookWidth: null,
-                    Volumes: null, PriceStepMultiplier: null,
-                    ContentType: tab.ContentType));
+                    tabId: tab.Id,
+                    exchangeId: string.Empty,
+                    symbol: string.Empty,
+                    marketType: string.Empty,
+                    clustersWidth: null, tradesWidth: null, orderBookWidth: null,
+                    volumes: null, priceStepMultiplier: null,
+                    contentType: tab.ContentType));
                 continue;
             }
 
@@ -161,26 +161,26 @@ public sealed class SaveWorkspaceLayoutUseCase
             var instrument = tab.Instrument.Value;
 
             var info = new TabLayoutInfo(
-                Id: tab.Id,
-                ExchangeId: instrument.ExchangeId,
-                Symbol: instrument.Symbol.Value,
-                MarketType: instrument.MarketType.ToString(),
-                ClustersWidth: tab.ClustersWidth,
-                TradesWidth: tab.TradesWidth,
-                OrderBookWidth: tab.OrderBookWidth,
-                Volumes: tab.Volumes,
-                PriceStepMultiplier: tab.PriceStepMultiplier,
-                ContentType: tab.ContentType,
-                PricePrecision: instrument.PricePrecision,
-                QuantityPrecision: instrument.QuantityPrecision,
-                VolumesInQuote: tab.VolumesInQuote,
-                VolumeMode: tab.VolumeMode,
-                SelectedVolumeIndex: tab.SelectedVolumeIndex,
-                ChartBarsCount: tab.ChartBarsCount,
-                ChartScrollOffset: tab.ChartScrollOffset,
-                ChartTimeFrame: tab.ChartTimeFrame,
-                ChartType: tab.ChartType,
-                ChartDrawings: tab.ChartDrawings)
+                tabId: tab.Id,
+                exchangeId: instrument.ExchangeId,
+                symbol: instrument.Symbol.Value,
+                marketType: instrument.MarketType.ToString(),
+                clustersWidth: tab.ClustersWidth,
+                tradesWidth: tab.TradesWidth,
+                orderBookWidth: tab.OrderBookWidth,
+                volumes: tab.Volumes,
+                priceStepMultiplier: tab.PriceStepMultiplier,
+                contentType: tab.ContentType,
+                pricePrecision: instrument.PricePrecision,
+                quantityPrecision: instrument.QuantityPrecision,
+                volumesInQuote: tab.VolumesInQuote,
+                volumeMode: tab.VolumeMode,
+                selectedVolumeIndex: tab.SelectedVolumeIndex,
+                chartBarsCount: tab.ChartBarsCount,
+                chartScrollOffset: tab.ChartScrollOffset,
+                chartTimeFrame: tab.ChartTimeFrame,
+                chartTypeName: tab.ChartType,
+                chartDrawingsJson: tab.ChartDrawings)
             {
                 BaseAsset = instrument.BaseAsset,
                 QuoteAsset = instrument.QuoteAsset,
@@ -309,11 +309,11 @@ public sealed class SaveWorkspaceLayoutUseCase
             var dockLayoutXml = getDockLayoutXml(tabGroup.Id);
 
             result.Add(new TabGroupLayoutInfo(
-                Id: tabGroup.Id,
-                Name: tabGroup.Name,
-                Tabs: tabInfos,
-                DockLayoutXml: dockLayoutXml,
-                IsActive: tabGroup.IsActive));
+                tabGroupId: tabGroup.Id,
+                name: tabGroup.Name,
+                panels: tabInfos,
+                dockLayoutXml: dockLayoutXml,
+                isActive: tabGroup.IsActive));
         }
 
         return result;
@@ -330,11 +330,11 @@ public sealed class SaveWorkspaceLayoutUseCase
         {
             var tabInfos = CollectTabInfos(tabGroup.Panels);
             result.Add(new TabGroupLayoutInfo(
-                Id: tabGroup.Id,
-                Name: tabGroup.Name,
-                Tabs: tabInfos,
-                DockLayoutXml: null,
-                IsActive: tabGroup.IsActive));
+                tabGroupId: tabGroup.Id,
+                name: tabGroup.Name,
+                panels: tabInfos,
+                dockLayoutXml: null,
+                isActive: tabGroup.IsActive));
         }
 
         return result;

@@ -129,6 +129,9 @@ public sealed class ClusterRenderer : IClusterRenderer, IDisposable
         _currentData = data;
         // Инвалидировать кэш для активного (последнего) интервала — его уровни изменились
         InvalidateActiveIntervalCache(data);
+
+        if (_colorsInitialized)
+            Render();
     }
 
     public void UpdateWithoutRender(ClusterRenderData data)

@@ -26,7 +26,7 @@ namespace Render.Wpf.OrderBook
         /// <summary>
         /// Создает пару рендерер + контекст для OrderBook
         /// </summary>
-        public (IOrderBookRenderer renderer, IOrderBookRenderContext context) CreateRenderer()
+        public (IOrderBookRenderer Renderer, IOrderBookRenderContext Context) CreateRenderer()
         {
             // Each call builds a fresh context and renderer; the renderer is handed the same
             // context instance that is returned, so a caller sets the canvas on the returned

@@ -1312,7 +1312,7 @@ namespace Render.Wpf.OrderBook
                     _logger?.LogInformation("[PENDING_ORDER] V-mode: Клик по цене {Price}, qty={Qty}, side={Side}",
                         price, level.Value.Quantity, level.Value.Side);
                     // A placement-mode click returns the level but does not raise LevelClicked.
-                    return new OrderBookClickEventArgs(price, level.Value.Quantity, level.Value.Side, x, y, OrderBookClickArea.PriceCell);
+                    return new OrderBookClickEventArgs(price, level.Value.Quantity, level.Value.Side, x, y, OrderBookClickArea.Price);
                 }
                 else
                 {
@@ -1340,7 +1340,7 @@ namespace Render.Wpf.OrderBook
                             : StopTakeLineType.StopLoss;
                         _logger?.LogInformation("[STOP_TAKE] Z-mode: Клик на {Type} по цене {Price}", stopTakeType, clickedPrice);
                         StopTakeButtonClicked?.Invoke(this, new StopTakeButtonClickEventArgs(
-                            stopTakeType, StopTakeButtonAction.Place, clickedPrice));
+                            stopTakeType, StopTakeButtonAction.Set, clickedPrice));
                     }
                 }
                 return null;
@@ -1417,13 +1417,13 @@ namespace Render.Wpf.OrderBook
             int volumeCellX = priceCellX - EffectiveCellGap - _volumeCellWidth;
 
             if (x >= priceCellX && x < priceCellX + _priceCellWidth)
-                return OrderBookClickArea.PriceCell;
+                return OrderBookClickArea.Price;
 
             if (x >= volumeCellX && x < volumeCellX + _volumeCellWidth)
-                return OrderBookClickArea.VolumeCell;
+                return OrderBookClickArea.Quantity;
 
             if (x < volumeCellX && x >= 0)
-                return OrderBookClickArea.Level;
+                return OrderBookClickArea.VolumeIndicator;
 
             return OrderBookClickArea.None;
         }
@@ -1472,7 +1472,7 @@ namespace Render.Wpf.OrderBook
             Render();
         }
 
-        public (int? bestAskY, int? bestBidY, int rowHeight) GetBestPriceRowPositions()
+        public (int? BestBidY, int? BestAskY, int RowHeight) GetBestPriceRowPositions()
         {
             if (_currentData == null || _priceToRowCenterY.Count == 0)
             {
@@ -1493,7 +1493,7 @@ namespace Render.Wpf.OrderBook
                 bestBidRowTop = bestBidCenterY - halfRow;
             }
 
-            return (bestAskRowTop, bestBidRowTop, _settings.RowHeight);
+            return (bestBidRowTop, bestAskRowTop, _settings.RowHeight);
         }
 
         public int GetRequiredMinWidth()
@@ -1962,7 +1962,7 @@ namespace Render.Wpf.OrderBook
             && IsCancelButtonClick(_mouseX, _mouseY, _hoveredBadgeIndex);
 
         private static bool IsDraggableKind(ActiveOrderKind kind)
-            => kind == ActiveOrderKind.Order || kind == ActiveOrderKind.Pending;
+            => kind == ActiveOrderKind.Regular || kind == ActiveOrderKind.PendingStop;
 
         public void SetClosePositionLimitMode(bool active)
         {
@@ -2865,7 +2865,7 @@ namespace Render.Wpf.OrderBook
                 case ActiveOrderKind.TakeProfit:
                     baseText = "TP";
                     break;
-                case ActiveOrderKind.Pending:
+                case ActiveOrderKind.PendingStop:
                     baseText = "S " + FormatBadgeQuantity(badge);
                     break;
                 default:

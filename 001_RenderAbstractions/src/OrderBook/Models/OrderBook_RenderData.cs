@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using TradeSystem.Core.Enums;
 using TradeSystem.Core.Trading;
 
 namespace Render.Abstractions.OrderBook.Models

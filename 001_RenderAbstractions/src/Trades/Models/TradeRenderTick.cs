@@ -1,5 +1,3 @@
-using TradeSystem.Core.Market.Models;
-
 namespace Render.Abstractions.Trades.Models;
 
 /// <summary>

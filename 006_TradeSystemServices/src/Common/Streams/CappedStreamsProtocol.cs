@@ -42,9 +42,9 @@ public sealed class CappedStreamsProtocol : IExchangeProtocol
     public string BuildCombinedStreamUrl(string baseUrl, IReadOnlyCollection<string> streams)
         => _inner.BuildCombinedStreamUrl(baseUrl, streams);
 
-    public (string? StreamName, string? Data) ParseTextMessage(string text) => _inner.ParseTextMessage(text);
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text) => _inner.ParseTextMessage(text);
 
-    public (string? StreamName, string? Data) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => _inner.ParseBinaryMessage(bytes);
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => _inner.ParseBinaryMessage(bytes);
 
     public TimeSpan SubscribeMessageThrottle => _inner.SubscribeMessageThrottle;
 

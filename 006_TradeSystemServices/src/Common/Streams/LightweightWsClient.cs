@@ -101,6 +101,11 @@ public sealed class LightweightWsClient : IDisposable
         _ws.Options.KeepAliveInterval = _protocol.CreatePingMessage() != null
             ? TimeSpan.Zero
             : TimeSpan.FromSeconds(20);
+        if (_protocol.HandshakeHeaders != null)
+        {
+            foreach (var header in _protocol.HandshakeHeaders)
+                _ws.Options.SetRequestHeader(header.Key, header.Value);
+        }
 
         var url = _baseUrl;
 
@@ -126,6 +131,7 @@ public sealed class LightweightWsClient : IDisposable
         _lastMessageAt = DateTime.UtcNow;
         _lastPongAt = DateTime.UtcNow;
         _logger.LogInformation("[WS] {Label} connected", _label);
+        NotifyStatus(ConnectionState.Connected);
 
         // 수신 루프 시작 (Fire-and-forget)
         _receiveTask = Task.Run(ReceiveLoopAsync, _cts.Token);
@@ -257,12 +263,14 @@ public sealed class LightweightWsClient : IDisposable
     private void HandleMessage(WebSocketMessageType messageType, MemoryStream stream)
     {
         (string? eventType, string? symbol) parsed;
+        string? text = null;
+        var data = new ReadOnlyMemory<byte>(stream.GetBuffer(), 0, (int)stream.Length);
 
         if (messageType == WebSocketMessageType.Text)
         {
             // GetBuffer returns the backing array without copying. Its capacity can exceed the
             // written data, so the read must be bounded by Length.
-            var text = Encoding.UTF8.GetString(stream.GetBuffer(), 0, (int)stream.Length);
+            text = Encoding.UTF8.GetString(stream.GetBuffer(), 0, (int)stream.Length);
 
             // Pong replies only refresh the pong timestamp and are never passed to the message
             // callback.
@@ -276,7 +284,6 @@ public sealed class LightweightWsClient : IDisposable
         }
         else if (messageType == WebSocketMessageType.Binary)
         {
-            var data = new ReadOnlyMemory<byte>(stream.GetBuffer(), 0, (int)stream.Length);
             parsed = _protocol.ParseBinaryMessage(data);
         }
         else
@@ -284,13 +291,41 @@ public sealed class LightweightWsClient : IDisposable
             return;
         }
 
-        // Messages without both an event type and a symbol are dropped silently.
+        // Messages without both an event type and a symbol are not data: a server heartbeat is
+        // answered, a failed acknowledgement is logged, the rest are dropped silently.
         if (parsed.eventType == null || parsed.symbol == null)
         {
+            HandleSystemMessage(data, text);
             return;
         }
 
         _onMessage(parsed.eventType, parsed.symbol);
+    }
+
+    /// <summary>
+    /// 시스템 메시지 처리 (서버 하트비트 응답, 구독 실패 로그)
+    /// </summary>
+    private void HandleSystemMessage(ReadOnlyMemory<byte> data, string? text)
+    {
+        var reply = _protocol.GetHeartbeatReply(data, text);
+        if (reply != null)
+        {
+            SendAsync(reply, _cts.Token)
+                .ContinueWith(OnPingCompleted, TaskScheduler.Default);
+            return;
+        }
+
+        var systemText = text ?? _protocol.DecodeBinarySystemMessage(data);
+        if (systemText == null)
+        {
+            return;
+        }
+
+        var error = _protocol.GetSystemMessageError(systemText);
+        if (error != null)
+        {
+            _logger.LogWarning("[WS] {Label} system message error: {Error}", _label, error);
+        }
     }
 
     /// <summary>
@@ -324,6 +359,7 @@ public sealed class LightweightWsClient : IDisposable
         {
             // A throwing handler is logged and swallowed, so the receive loop still exits normally
             // after raising the event.
+            NotifyStatus(ConnectionState.Disconnected);
             OnDisconnected?.Invoke();
         }
         catch (Exception ex)

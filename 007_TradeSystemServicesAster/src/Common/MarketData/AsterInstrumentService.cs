@@ -97,7 +97,7 @@ public sealed class AsterInstrumentService : IInstrumentService
 
                 // Фьючерсный рынок Aster также содержит кварталы (_240329 и т.п.);
                 // в торговлю входит только вечная USDT-M perpetual.
-                if (_marketType == MarketType.UsdMFutures &&
+                if (_marketType == MarketType.Futures &&
                     !string.Equals(symbol.ContractType, PerpetualContractType,
                         StringComparison.OrdinalIgnoreCase))
                 {
@@ -126,18 +126,14 @@ public sealed class AsterInstrumentService : IInstrumentService
                 // Precision fields from the symbol are only defaults; ReadFilters overrides them
                 // from the filter blocks when those are present.
                 instruments.Add(new Instrument(
-                    ExchangeId: "Aster",
-                    Symbol: symbol.Symbol,
-                    MarketType: _marketType,
-                    PricePrecision: pricePrecision,
-                    QuantityPrecision: quantityPrecision,
-                    BaseAsset: symbol.BaseAsset,
-                    QuoteAsset: symbol.QuoteAsset,
-                    IsUsdtSettled: false,
-                    QuoteToUsdtRate: 1m,
-                    QuotePrecision: symbol.QuotePrecision > 0 ? symbol.QuotePrecision : null,
-                    MinQuantity: minQuantity,
-                    MinNotionalUsdt: minNotionalUsdt));
+                    exchangeId: "Aster",
+                    symbol: symbol.Symbol,
+                    marketType: _marketType,
+                    pricePrecision: pricePrecision,
+                    quantityPrecision: quantityPrecision,
+                    baseAsset: symbol.BaseAsset,
+                    quoteAsset: symbol.QuoteAsset,
+                    quotePrecision: symbol.QuotePrecision > 0 ? symbol.QuotePrecision : null));
             }
 
             // Ordinal sort gives a stable, culture-independent order, so consumers see the same

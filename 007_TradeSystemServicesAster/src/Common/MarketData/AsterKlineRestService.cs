@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 using TradeSystem.Abstractions.Chart;
 using TradeSystem.Abstractions.MarketData;
 using TradeSystem.Core.Chart;
-using TradeSystem.Core.Chart.Extensions;
+using TradeSystem.Services.Chart;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.Market;
 using TradeSystem.Services.Aster.Common.Mapping;
@@ -48,7 +48,7 @@ public sealed class AsterKlineRestService : IKlineRestService, IRecentTradesRest
         // Limits outside 1..1500 are pulled into range, e.g. 0 becomes 1 and 5000 becomes 1500, so
         // the request never goes out with a limit the endpoint would reject.
         var effectiveLimit = Math.Clamp(limit, 1, MaxKlineLimit);
-        var interval = timeFrame.ToAsterInterval();
+        var interval = timeFrame.ToBinanceInterval();
         var url = $"{_prefix}/klines?symbol={symbol.Value}&interval={interval}&limit={effectiveLimit}";
         if (startTime.HasValue) url += $"&startTime={startTime.Value}";
         if (endTime.HasValue) url += $"&endTime={endTime.Value}";

@@ -67,11 +67,11 @@ public sealed class AsterKlineStreamService : IKlineStreamService, IDisposable
     /// </summary>
     private static string? IntervalSuffix(ScreenerTimeFrame tf) => tf switch
     {
-        ScreenerTimeFrame.OneMinute => "1m",
-        ScreenerTimeFrame.FiveMinute => "5m",
-        ScreenerTimeFrame.FifteenMinute => "15m",
-        ScreenerTimeFrame.OneHour => "1h",
-        ScreenerTimeFrame.FourHour => "4h",
+        ScreenerTimeFrame.M1 => "1m",
+        ScreenerTimeFrame.M5 => "5m",
+        ScreenerTimeFrame.M15 => "15m",
+        ScreenerTimeFrame.H1 => "1h",
+        ScreenerTimeFrame.H4 => "4h",
         _ => null
     };
 
@@ -137,16 +137,16 @@ public sealed class AsterKlineStreamService : IKlineStreamService, IDisposable
             if (!_streamToTimeFrame.TryGetValue(streamKey, out var timeFrame)) return;
 
             var update = new KlineUpdate(
-                ExchangeId: ExchangeId,
-                MarketType: MarketType,
-                Symbol: dto.Symbol,
-                TimeFrame: timeFrame,
-                Open: AsterJson.ParseDecimal(dto.Kline.Open),
-                Close: AsterJson.ParseDecimal(dto.Kline.Close),
-                High: AsterJson.ParseDecimal(dto.Kline.High),
-                Low: AsterJson.ParseDecimal(dto.Kline.Low),
-                QuoteVolume: AsterJson.ParseDecimal(dto.Kline.QuoteVolume),
-                TradeCount: dto.Kline.TradeCount
+                exchangeId: ExchangeId,
+                marketType: MarketType,
+                symbol: dto.Symbol,
+                timeFrame: timeFrame,
+                openPrice: AsterJson.ParseDecimal(dto.Kline.Open),
+                closePrice: AsterJson.ParseDecimal(dto.Kline.Close),
+                highPrice: AsterJson.ParseDecimal(dto.Kline.High),
+                lowPrice: AsterJson.ParseDecimal(dto.Kline.Low),
+                quoteVolume: AsterJson.ParseDecimal(dto.Kline.QuoteVolume),
+                tradeCount: dto.Kline.TradeCount
             );
 
             // Counted only for messages that mapped to a wanted stream; unknown or malformed

@@ -6,6 +6,7 @@ using System.Text.Json;
 using TradeSystem.Abstractions.MarketData;
 using TradeSystem.Abstractions.Exchange;
 using TradeSystem.Core.Chart;
+using TradeSystem.Services.Chart;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.Market;
 using TradeSystem.Core.OrderBook;
@@ -468,7 +469,7 @@ public sealed class AsterMarketDataStreamService : IMarketDataStreamService
     private KlineStreamEntry CreateKlineStreamEntry(Symbol symbol, ChartTimeFrame timeFrame)
     {
         var subject = new Subject<Candle>();
-        var streamName = $"{symbol.Value.ToLowerInvariant()}@kline_{timeFrame.ToAsterInterval()}";
+        var streamName = $"{symbol.Value.ToLowerInvariant()}@kline_{timeFrame.ToBinanceInterval()}";
 
         _logger.LogInformation("[Service] [Aster] [{MarketType}] [{Symbol}] Creating kline stream entry, stream: {Stream}", _marketLabel, symbol.Value, streamName);
 

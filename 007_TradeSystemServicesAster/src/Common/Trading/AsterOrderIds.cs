@@ -37,9 +37,9 @@ internal static class AsterOrderIds
         TradeSystem.Core.Trading.OrderIntentSource source) =>
         type switch
         {
-            OrderType.Stop or OrderType.TrailingStop =>
-                source is OrderIntentSource.PositionSizingStopFollow ? "PS" : "SL",
-            OrderType.TakeProfit or OrderType.TakeProfitTrailing => "TP",
+            OrderType.StopLoss or OrderType.TrailingStopMarket =>
+                source is OrderIntentSource.Manual ? "PS" : "SL",
+            OrderType.TakeProfit => "TP",
             _ => string.Empty
         };
 
@@ -67,8 +67,8 @@ internal static class AsterOrderIds
     public static ActiveOrderKind? KindFromPrefix(string? clientOrderId)
         => ExtractPrefix(clientOrderId) switch
         {
-            "PS" => ActiveOrderKind.PositionSizingStop,
-            "SL" => ActiveOrderKind.Stop,
+            "PS" => ActiveOrderKind.PendingStop,
+            "SL" => ActiveOrderKind.StopLoss,
             "TP" => ActiveOrderKind.TakeProfit,
             _ => null
         };

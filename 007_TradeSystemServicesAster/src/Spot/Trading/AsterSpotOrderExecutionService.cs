@@ -50,7 +50,7 @@ public sealed class AsterSpotOrderExecutionService : IOrderExecutionService
         _logger = logger;
     }
 
-    public (bool IsValid, string? ErrorMessage) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         if (string.IsNullOrEmpty(intent.Instrument.Symbol.Value))
             return (false, "Trading.Error.SymbolMissing");
@@ -133,7 +133,7 @@ public sealed class AsterSpotOrderExecutionService : IOrderExecutionService
                     p["price"] = AsterTradingMath.FormatDecimal(intent.Price.Value);
                     // LimitMaker always becomes GTX whatever TimeInForce says. Any time-in-force
                     // other than PostOnly or IOC is sent as GTC.
-                    p["timeInForce"] = intent.Type == OrderType.LimitMaker || intent.TimeInForce == TimeInForce.PostOnly
+                    p["timeInForce"] = intent.Type == OrderType.LimitMaker || intent.TimeInForce == TimeInForce.GTX
                         ? "GTX" // Post-Only — rejected if it would cross the book
                         : intent.TimeInForce == TimeInForce.IOC ? "IOC" : "GTC";
                     break;
@@ -308,7 +308,7 @@ public sealed class AsterSpotOrderExecutionService : IOrderExecutionService
     public async Task<OrderModifyResult> Modify(
         string symbol, long? orderId, string? clientOrderId, decimal newPrice,
         decimal quantity, OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Resting, CancellationToken cancellationToken = default)
+        ActiveOrderKind kind = ActiveOrderKind.Regular, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(symbol))
             return OrderModifyResult.Failed("Trading.Error.SymbolMissing");
@@ -319,7 +319,7 @@ public sealed class AsterSpotOrderExecutionService : IOrderExecutionService
         if (newPrice <= 0)
             return OrderModifyResult.Failed("Trading.Error.PriceZero");
         // Only resting and conditional orders can be moved.
-        if (kind is not (ActiveOrderKind.Resting or ActiveOrderKind.Conditional))
+        if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.PendingStop))
             return OrderModifyResult.Failed(
                 TradingError.Key("Trading.Error.ModifyUnsupported", kind));
 

@@ -17,33 +17,33 @@ internal static class AsterSpotUserDataMapper
         if (dto is null) return null;
 
         return new AsterSpotExecutionReport(
-            EventTime: dto.EventTime,
-            Symbol: dto.Symbol,
-            ClientOrderId: dto.ClientOrderId,
-            Side: AsterFuturesUserDataMapper.ParseSide(dto.Side, null),
-            OrderType: ParseSpotOrderType(dto.OrderType),
-            TimeInForce: AsterFuturesUserDataMapper.ParseTimeInForce(dto.TimeInForce),
-            OriginalQuantity: AsterJson.ParseDecimal(dto.OriginalQuantity),
-            Price: AsterJson.ParseDecimal(dto.Price),
-            StopPrice: AsterJson.ParseDecimal(dto.StopPrice),
-            OriginalClientOrderId: dto.OriginalClientOrderId,
-            ExecutionType: AsterFuturesUserDataMapper.ParseExecutionType(dto.ExecutionType),
-            OrderStatus: AsterFuturesUserDataMapper.ParseOrderStatus(dto.OrderStatus),
-            RejectReason: dto.RejectReason,
-            OrderId: dto.OrderId,
-            LastExecutedQuantity: AsterJson.ParseDecimal(dto.LastExecutedQuantity),
-            CumulativeFilledQuantity: AsterJson.ParseDecimal(dto.CumulativeFilledQuantity),
-            LastExecutedPrice: AsterJson.ParseDecimal(dto.LastExecutedPrice),
-            CommissionAmount: AsterJson.ParseDecimal(dto.CommissionAmount),
-            CommissionAsset: dto.CommissionAsset,
-            TransactionTime: dto.TransactionTime,
-            TradeId: dto.TradeId,
-            IsOnBook: dto.IsOnBook,
-            IsMaker: dto.IsMaker,
-            OrderCreationTime: dto.OrderCreationTime,
-            CumulativeQuoteQuantity: AsterJson.ParseDecimal(dto.CumulativeQuoteQuantity),
-            LastQuoteQuantity: AsterJson.ParseDecimal(dto.LastQuoteQuantity),
-            QuoteOrderQuantity: AsterJson.ParseDecimal(dto.QuoteOrderQuantity));
+            eventTime: dto.EventTime,
+            symbol: dto.Symbol,
+            clientOrderId: dto.ClientOrderId,
+            side: AsterFuturesUserDataMapper.ParseSide(dto.Side, null),
+            orderType: ParseSpotOrderType(dto.OrderType),
+            timeInForce: AsterFuturesUserDataMapper.ParseTimeInForce(dto.TimeInForce),
+            originalQuantity: AsterJson.ParseDecimal(dto.OriginalQuantity),
+            price: AsterJson.ParseDecimal(dto.Price),
+            stopPrice: AsterJson.ParseDecimal(dto.StopPrice),
+            originalClientOrderId: dto.OriginalClientOrderId,
+            executionType: AsterFuturesUserDataMapper.ParseExecutionType(dto.ExecutionType),
+            orderStatus: AsterFuturesUserDataMapper.ParseOrderStatus(dto.OrderStatus),
+            rejectReason: dto.RejectReason,
+            orderId: dto.OrderId,
+            lastExecutedQuantity: AsterJson.ParseDecimal(dto.LastExecutedQuantity),
+            cumulativeFilledQuantity: AsterJson.ParseDecimal(dto.CumulativeFilledQuantity),
+            lastExecutedPrice: AsterJson.ParseDecimal(dto.LastExecutedPrice),
+            commissionAmount: AsterJson.ParseDecimal(dto.CommissionAmount),
+            commissionAsset: dto.CommissionAsset,
+            transactionTime: dto.TransactionTime,
+            tradeId: dto.TradeId,
+            isOnBook: dto.IsOnBook,
+            isMaker: dto.IsMaker,
+            orderCreationTime: dto.OrderCreationTime,
+            cumulativeQuoteQuantity: AsterJson.ParseDecimal(dto.CumulativeQuoteQuantity),
+            lastQuoteQuantity: AsterJson.ParseDecimal(dto.LastQuoteQuantity),
+            quoteOrderQuantity: AsterJson.ParseDecimal(dto.QuoteOrderQuantity));
     }
 
     /// <summary>
@@ -74,16 +74,16 @@ internal static class AsterSpotUserDataMapper
     {
         return dtos
             .Select(d => (IUserTrade)new AsterSpotUserTrade(
-                Symbol: d.Symbol,
-                TradeId: d.Id,
-                OrderId: d.OrderId,
-                Side: AsterFuturesUserDataMapper.ParseSide(d.Side ?? string.Empty, d.Buyer),
-                Price: AsterJson.ParseDecimal(d.Price),
-                Quantity: AsterJson.ParseDecimal(d.Quantity),
-                Commission: AsterJson.ParseDecimal(d.Commission),
-                CommissionAsset: d.CommissionAsset,
-                Time: d.Time,
-                Maker: d.Maker))
+                symbol: d.Symbol,
+                tradeId: d.Id,
+                orderId: d.OrderId,
+                side: AsterFuturesUserDataMapper.ParseSide(d.Side ?? string.Empty, d.Buyer),
+                price: AsterJson.ParseDecimal(d.Price),
+                quantity: AsterJson.ParseDecimal(d.Quantity),
+                commission: AsterJson.ParseDecimal(d.Commission),
+                commissionAsset: d.CommissionAsset,
+                time: d.Time,
+                isMaker: d.Maker))
             .ToList();
     }
 

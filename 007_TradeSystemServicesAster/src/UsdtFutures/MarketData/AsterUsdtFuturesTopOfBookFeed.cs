@@ -17,7 +17,7 @@ public sealed class AsterUsdtFuturesTopOfBookFeed : TopOfBookFeedBase
     public AsterUsdtFuturesTopOfBookFeed(
         IExchangeStreamCoordinator coordinator,
         ILogger<AsterUsdtFuturesTopOfBookFeed> logger)
-        : base(coordinator, logger, useCombinedStreams: false)
+        : base(coordinator, logger, delayDiagnostics: false)
     {
     }
 

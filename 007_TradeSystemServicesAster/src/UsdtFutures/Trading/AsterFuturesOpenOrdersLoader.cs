@@ -106,7 +106,7 @@ public sealed class AsterFuturesOpenOrdersLoader : IOpenOrdersLoader
             kind = AsterOrderIds.KindFromPrefix(r.ClientOrderId) ??
                 (r.Type.StartsWith("TAKE_PROFIT", StringComparison.Ordinal) ? ActiveOrderKind.TakeProfit
                     : r.ClosePosition || r.ReduceOnly ? ActiveOrderKind.StopLoss
-                    : ActiveOrderKind.Conditional);
+                    : ActiveOrderKind.PendingStop);
 
             // У условного ордера цена — порог срабатывания, если он задан.
             price = r.StopPrice > 0 ? r.StopPrice : r.Price;
@@ -123,7 +123,7 @@ public sealed class AsterFuturesOpenOrdersLoader : IOpenOrdersLoader
         {
             // A plain order with no positive price is dropped here, before its kind is worked out.
             if (r.Price <= 0) return null;
-            kind = AsterOrderIds.KindFromPrefix(r.ClientOrderId) ?? ActiveOrderKind.Manual;
+            kind = AsterOrderIds.KindFromPrefix(r.ClientOrderId) ?? ActiveOrderKind.Regular;
             price = r.Price;
         }
 
@@ -137,7 +137,7 @@ public sealed class AsterFuturesOpenOrdersLoader : IOpenOrdersLoader
             r.OrderId, r.ClientOrderId, r.Symbol, exchangeId, market, price, remaining, quantity,
             AsterTradingMath.ParseSide(r.Side),
             r.ExecutedQty > 0 ? OrderStatus.PartiallyFilled : OrderStatus.New,
-            TimestampUtc: ts > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ts) : DateTimeOffset.UtcNow,
-            Kind: kind);
+            createdAt: ts > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ts) : DateTimeOffset.UtcNow,
+            kind: kind);
     }
 }

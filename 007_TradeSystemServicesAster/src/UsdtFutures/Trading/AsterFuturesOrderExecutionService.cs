@@ -33,7 +33,7 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
 
     public string ExchangeId => ExchangeLabel;
 
-    public MarketType MarketType => MarketType.UsdtFutures;
+    public MarketType MarketType => MarketType.Futures;
 
     public AsterFuturesOrderExecutionService(
         AsterAuthenticatedHttpService http,
@@ -48,7 +48,7 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
     }
 
     /// <inheritdoc/>
-    public (bool IsValid, string? ErrorMessage) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         if (string.IsNullOrEmpty(intent.Instrument.Symbol.Value))
             return (false, TradingError.SymbolMissing);
@@ -66,12 +66,12 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
                 if (intent.Price.Value <= 0m)
                     return (false, TradingError.PriceZero);
                 break;
-            case OrderType.StopMarket:
-            case OrderType.TakeProfitMarket:
+            case OrderType.StopLoss:
+            case OrderType.TakeProfit:
                 if (intent.StopPrice is not > 0m)
                     return (false, TradingError.TriggerPriceZero);
                 break;
-            case OrderType.StopLimit:
+            case OrderType.StopLossLimit:
             case OrderType.TakeProfitLimit:
                 if (intent.StopPrice is not > 0m)
                     return (false, TradingError.TriggerPriceZero);
@@ -136,14 +136,14 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
                     p["type"] = "MARKET";
                     if (intent.ReduceOnly) p["reduceOnly"] = "true";
                     break;
-                case OrderType.StopMarket:
-                case OrderType.TakeProfitMarket:
+                case OrderType.StopLoss:
+                case OrderType.TakeProfit:
                     p["stopPrice"] = AsterTradingMath.FormatDecimal(intent.StopPrice!.Value);
                     // Positional stops close the whole position and trigger on mark price; other
                     // conditional market orders trigger on contract price and may be reduce-only.
                     if (IsPositionalStop(intent))
                     {
-                        p["type"] = intent.Type == OrderType.StopMarket ? "STOP_MARKET" : "TAKE_PROFIT_MARKET";
+                        p["type"] = intent.Type == OrderType.StopLoss ? "STOP_MARKET" : "TAKE_PROFIT_MARKET";
                         p["closePosition"] = "true";
                         p["workingType"] = "MARK_PRICE";
                     }
@@ -154,16 +154,16 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
                         if (intent.ReduceOnly) p["reduceOnly"] = "true";
                     }
                     break;
-                case OrderType.StopLimit:
+                case OrderType.StopLossLimit:
                 case OrderType.TakeProfitLimit:
-                    p["type"] = intent.Type == OrderType.StopLimit ? "STOP" : "TAKE_PROFIT";
+                    p["type"] = intent.Type == OrderType.StopLossLimit ? "STOP" : "TAKE_PROFIT";
                     p["stopPrice"] = AsterTradingMath.FormatDecimal(intent.StopPrice!.Value);
                     p["price"] = AsterTradingMath.FormatDecimal(intent.Price.Value);
                     p["timeInForce"] = "GTC";
                     // Stop-loss limit orders trigger on mark price and are always reduce-only,
                     // whatever the intent says.
-                    p["workingType"] = intent.Source == OrderIntentSource.StopLoss ? "MARK_PRICE" : "CONTRACT_PRICE";
-                    if (intent.ReduceOnly || intent.Source == OrderIntentSource.StopLoss)
+                    p["workingType"] = intent.Source == OrderIntentSource.Algorithm ? "MARK_PRICE" : "CONTRACT_PRICE";
+                    if (intent.ReduceOnly || intent.Source == OrderIntentSource.Algorithm)
                         p["reduceOnly"] = "true";
                     break;
             }
@@ -196,16 +196,16 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
     /// Позиционные стопы (<c>closePosition=true</c>) — условные <c>STOP_MARKET</c>/<c>TAKE_PROFIT_MARKET</c>.
     /// </summary>
     private static bool IsPositionalStop(OrderIntent intent) =>
-        intent.Source == OrderIntentSource.StopLoss
-        && intent.Type is OrderType.StopMarket or OrderType.TakeProfitMarket;
+        intent.Source == OrderIntentSource.Algorithm
+        && intent.Type is OrderType.StopLoss or OrderType.TakeProfit;
 
     private static string TimeInForceOf(OrderIntent intent)
     {
         // LimitMaker always maps to GTX (post-only); an unrecognised TimeInForce falls back to
         // GTC.
-        if (intent.Type == OrderType.LimitMaker || intent.TimeInForce == TimeInForce.Gtx)
+        if (intent.Type == OrderType.LimitMaker || intent.TimeInForce == TimeInForce.GTX)
             return "GTX";
-        return intent.TimeInForce == TimeInForce.Ioc ? "IOC" : "GTC";
+        return intent.TimeInForce == TimeInForce.IOC ? "IOC" : "GTC";
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
         // Without a valid best price on the relevant side, the order type alone decides:
         // StopMarket becomes STOP_MARKET, anything else becomes TAKE_PROFIT_MARKET.
         var trigger = intent.StopPrice!.Value;
-        var classicalStop = intent.Type == OrderType.StopMarket;
+        var classicalStop = intent.Type == OrderType.StopLoss;
         if (intent.Side == OrderSide.Buy)
         {
             // A buy trigger at or above the ask is a classic stop; below it, a take-profit.
@@ -340,7 +340,7 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
         decimal newPrice,
         decimal quantity,
         OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Entry,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(symbol))
@@ -351,7 +351,7 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
             return OrderModifyResult.Failed(TradingError.PriceZero);
         // Only entry and stop-loss orders can be moved; any other kind is refused before
         // credentials are loaded.
-        if (kind is not (ActiveOrderKind.Entry or ActiveOrderKind.StopLoss))
+        if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.StopLoss))
             return OrderModifyResult.Failed(TradingError.Key(TradingError.ModifyUnsupported, kind));
 
         var credentials = await _credentialStorage.Get(ExchangeLabel).ConfigureAwait(false);

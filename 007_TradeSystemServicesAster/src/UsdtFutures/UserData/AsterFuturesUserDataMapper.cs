@@ -24,33 +24,33 @@ namespace TradeSystem.Services.Aster.UsdtFutures.UserData
             var o = dto.Order;
 
             return new AsterFuturesOrderTradeUpdate(
-                EventTime: dto.EventTime,
-                TransactionTime: dto.TransactionTime,
-                Symbol: o.Symbol,
-                ClientOrderId: o.ClientOrderId,
-                Side: ParseSide(o.Side),
-                OrderType: ParseOrderType(o.OrderType),
-                TimeInForce: ParseTimeInForce(o.TimeInForce),
-                OriginalQuantity: AsterJson.ParseDecimal(o.OriginalQuantity),
-                OriginalPrice: AsterJson.ParseDecimal(o.OriginalPrice),
-                AveragePrice: AsterJson.ParseDecimal(o.AveragePrice),
-                StopPrice: AsterJson.ParseDecimal(o.StopPrice),
-                ExecutionType: ParseExecutionType(o.ExecutionType),
-                OrderStatus: ParseOrderStatus(o.OrderStatus),
-                OrderId: o.OrderId,
-                LastExecutedQuantity: AsterJson.ParseDecimal(o.LastFilledQuantity),
-                CumulativeFilledQuantity: AsterJson.ParseDecimal(o.FilledAccumulatedQuantity),
-                LastExecutedPrice: AsterJson.ParseDecimal(o.LastFilledPrice),
-                CommissionAsset: o.CommissionAsset,
-                Commission: AsterJson.ParseDecimal(o.Commission),
-                TradeId: o.TradeId,
-                IsMaker: o.IsMaker,
-                IsReduceOnly: o.IsReduceOnly,
-                WorkingType: o.WorkingType,
-                OriginalOrderType: o.OriginalOrderType,
-                ExchangePositionSide: o.PositionSide,
-                IsCloseAllPosition: o.IsCloseAll,
-                RealizedProfit: AsterJson.ParseDecimal(o.RealizedProfit));
+                eventTime: dto.EventTime,
+                transactionTime: dto.TransactionTime,
+                symbol: o.Symbol,
+                clientOrderId: o.ClientOrderId,
+                side: ParseSide(o.Side),
+                orderType: ParseOrderType(o.OrderType),
+                timeInForce: ParseTimeInForce(o.TimeInForce),
+                originalQuantity: AsterJson.ParseDecimal(o.OriginalQuantity),
+                price: AsterJson.ParseDecimal(o.OriginalPrice),
+                averagePrice: AsterJson.ParseDecimal(o.AveragePrice),
+                stopPrice: AsterJson.ParseDecimal(o.StopPrice),
+                executionType: ParseExecutionType(o.ExecutionType),
+                orderStatus: ParseOrderStatus(o.OrderStatus),
+                orderId: o.OrderId,
+                lastExecutedQuantity: AsterJson.ParseDecimal(o.LastFilledQuantity),
+                cumulativeFilledQuantity: AsterJson.ParseDecimal(o.FilledAccumulatedQuantity),
+                lastExecutedPrice: AsterJson.ParseDecimal(o.LastFilledPrice),
+                commissionAsset: o.CommissionAsset,
+                commissionAmount: AsterJson.ParseDecimal(o.Commission),
+                tradeId: o.TradeId,
+                isMaker: o.IsMaker,
+                isReduceOnly: o.IsReduceOnly,
+                workingType: o.WorkingType,
+                originalOrderType: o.OriginalOrderType,
+                positionSide: o.PositionSide,
+                isCloseAll: o.IsCloseAll,
+                realizedProfit: AsterJson.ParseDecimal(o.RealizedProfit));
         }
 
         /// <summary>
@@ -65,22 +65,22 @@ namespace TradeSystem.Services.Aster.UsdtFutures.UserData
             // the account update model expects, rather than the concrete class.
             var balances = dto.Data.Balances
                 .Select<AsterFuturesBalanceUpdateDto, IBalance>(b => new AsterFuturesBalanceFromUpdate(
-                    Asset: b.Asset,
-                    WalletBalance: AsterJson.ParseDecimal(b.WalletBalance),
-                    CrossWalletBalance: AsterJson.ParseDecimal(b.CrossWalletBalance),
-                    BalanceChange: AsterJson.ParseDecimal(b.BalanceChange)))
+                    asset: b.Asset,
+                    walletBalance: AsterJson.ParseDecimal(b.WalletBalance),
+                    crossWalletBalance: AsterJson.ParseDecimal(b.CrossWalletBalance),
+                    balanceChange: AsterJson.ParseDecimal(b.BalanceChange)))
                 .ToList();
 
             var positions = dto.Data.Positions
                 .Select(p => new AsterFuturesPositionUpdate(
-                    Symbol: p.Symbol,
-                    PositionAmount: AsterJson.ParseDecimal(p.PositionAmount),
-                    EntryPrice: AsterJson.ParseDecimal(p.EntryPrice),
-                    AccumulatedRealized: AsterJson.ParseDecimal(p.AccumulatedRealized),
-                    UnrealizedProfit: AsterJson.ParseDecimal(p.UnrealizedProfit),
-                    MarginType: p.MarginType,
-                    IsolatedWallet: AsterJson.ParseDecimal(p.IsolatedWallet),
-                    PositionSide: p.PositionSide))
+                    symbol: p.Symbol,
+                    positionAmt: AsterJson.ParseDecimal(p.PositionAmount),
+                    entryPrice: AsterJson.ParseDecimal(p.EntryPrice),
+                    accumulatedRealized: AsterJson.ParseDecimal(p.AccumulatedRealized),
+                    unrealizedProfit: AsterJson.ParseDecimal(p.UnrealizedProfit),
+                    marginType: p.MarginType,
+                    isolatedWallet: AsterJson.ParseDecimal(p.IsolatedWallet),
+                    positionSide: p.PositionSide))
                 .ToList();
 
             return new AsterFuturesAccountUpdate(
@@ -126,11 +126,11 @@ namespace TradeSystem.Services.Aster.UsdtFutures.UserData
         {
             "LIMIT" => OrderType.Limit,
             "MARKET" => OrderType.Market,
-            "STOP" => OrderType.Stop,
-            "STOP_MARKET" => OrderType.Stop,
+            "STOP" => OrderType.StopLoss,
+            "STOP_MARKET" => OrderType.StopLoss,
             "TAKE_PROFIT" => OrderType.TakeProfit,
             "TAKE_PROFIT_MARKET" => OrderType.TakeProfit,
-            "TRAILING_STOP_MARKET" => OrderType.TrailingStop,
+            "TRAILING_STOP_MARKET" => OrderType.TrailingStopMarket,
             "LIQUIDATION" => OrderType.Liquidation,
             _ => OrderType.Limit,
         };
@@ -140,11 +140,11 @@ namespace TradeSystem.Services.Aster.UsdtFutures.UserData
         /// </summary>
         public static TimeInForce ParseTimeInForce(string value) => value.ToUpperInvariant() switch
         {
-            "GTC" => TimeInForce.Gtc,
-            "IOC" => TimeInForce.Ioc,
-            "FOK" => TimeInForce.Fok,
-            "GTX" => TimeInForce.PostOnly,
-            _ => TimeInForce.Gtc,
+            "GTC" => TimeInForce.GTC,
+            "IOC" => TimeInForce.IOC,
+            "FOK" => TimeInForce.FOK,
+            "GTX" => TimeInForce.GTX,
+            _ => TimeInForce.GTC,
         };
 
         /// <summary>

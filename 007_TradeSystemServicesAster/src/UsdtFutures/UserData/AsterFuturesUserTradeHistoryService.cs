@@ -30,7 +30,7 @@ namespace TradeSystem.Services.Aster.UsdtFutures.UserData
         private readonly ILogger<AsterFuturesUserTradeHistoryService> _logger;
 
         public string ExchangeId => "Aster";
-        public MarketType MarketType => MarketType.UsdtFutures;
+        public MarketType MarketType => MarketType.Futures;
         /// <summary>
         /// The endpoint needs a symbol, so callers must pass one; without it an empty list is
         /// returned.

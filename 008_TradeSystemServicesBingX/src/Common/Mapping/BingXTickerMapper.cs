@@ -46,19 +46,18 @@ internal static class BingXTickerMapper
         }
 
         return new TickerData(
-            Symbol: symbol,
-            LastPrice: price,
-            PriceChange24h: pc,
-            QtyChange24h: 0,
-            Volume24h: vol,
-            High24h: high,
-            Low24h: low,
-            Bid: bid,
-            Ask: ask,
-            Currency: quote,
-            FundingRate: fundingPct,
-            FundingTime: fundingNext,
-            OpenInterest: null);
+            symbol: symbol,
+            lastPrice: price,
+            priceChangePercent: pc,
+            tradeCount: 0,
+            quoteVolume: vol,
+            highPrice: high,
+            lowPrice: low,
+            bidPrice: bid,
+            askPrice: ask,
+            quoteAsset: quote,
+            fundingRate: fundingPct,
+            nextFundingTime: fundingNext);
     }
 
     private static string? Str(JsonElement t, string name) =>

@@ -96,7 +96,7 @@ public sealed class BingXTickerService : ITickerService
     private async Task<Dictionary<string, (decimal RatePercent, DateTime FundingTime)>> GetFunding(CancellationToken cancellationToken)
     {
         var result = new Dictionary<string, (decimal, DateTime)>(StringComparer.Ordinal);
-        if (MarketType != MarketType.Perpetual) return result;
+        if (MarketType != MarketType.Futures) return result;
 
         try
         {

@@ -69,13 +69,10 @@ public sealed class BingXSpotInstrumentService : IInstrumentService
                     exchangeId: "BingX",
                     symbol: symbol,
                     marketType: MarketType.Spot,
-                    priceDecimals: priceDecimals,
-                    quantityDecimals: quantityDecimals,
+                    pricePrecision: priceDecimals,
+                    quantityPrecision: quantityDecimals,
                     baseAsset: baseAsset,
-                    quoteAsset: quoteAsset,
-                    supportsHedgeMode: false,
-                    minQuantity: minQty,
-                    minNotional: minNotional));
+                    quoteAsset: quoteAsset));
             }
 
             // Ordinal sort gives a stable order that does not depend on culture.

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using System.Runtime.CompilerServices;
-using TradeSystem.Core.UserData.Extensions;
 using TradeSystem.Abstractions.UserData;
 
 namespace TradeSystem.Services.BingX.Spot.Position;

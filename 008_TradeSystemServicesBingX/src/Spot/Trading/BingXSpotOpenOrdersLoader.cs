@@ -125,12 +125,12 @@ public sealed class BingXSpotOpenOrdersLoader : IOpenOrdersLoader
         // (FILLED, CANCELED и т.п. для него смысла не имеет).
         string status = dto.Status?.ToUpperInvariant() ?? string.Empty;
         // "PENDING" is accepted alongside "NEW" because the push stream reports an open order as
-        // PENDING; both map to New, and anything else falls to Unknown and is rejected below.
+        // PENDING; both map to New, and anything else falls to Pending and is rejected below.
         OrderStatus mappedStatus = status switch
         {
             "NEW" or "PENDING" => OrderStatus.New,
             "PARTIALLY_FILLED" => OrderStatus.PartiallyFilled,
-            _ => OrderStatus.Unknown
+            _ => OrderStatus.Pending
         };
         if (mappedStatus is not (OrderStatus.New or OrderStatus.PartiallyFilled))
         {
@@ -180,20 +180,18 @@ public sealed class BingXSpotOpenOrdersLoader : IOpenOrdersLoader
         ActiveOrderKind kind = DetermineKind(clientOrderId, typeUpper, isConditional);
 
         return new ActiveOrder(
-            ExchangeOrderId: dto.OrderId,
-            ClientOrderId: clientOrderId,
-            Symbol: dto.Symbol!,
-            ExchangeName: "BingX",
-            MarketType: MarketType.Spot,
-            Price: price,
-            RemainingQuantity: remainingQuantity,
-            OriginalQuantity: quantity,
-            Side: side,
-            Status: mappedStatus,
-            PositionSide: null,
-            CreatedAtUtc: createdAtUtc,
-            TriggerPrice: null,
-            Kind: kind);
+            orderId: dto.OrderId,
+            clientOrderId: clientOrderId,
+            symbol: dto.Symbol!,
+            exchangeId: "BingX",
+            marketType: MarketType.Spot,
+            price: price,
+            remainingQuantity: remainingQuantity,
+            originalQuantity: quantity,
+            side: side,
+            status: mappedStatus,
+            createdAt: createdAtUtc,
+            kind: kind);
     }
 
     /// <summary>
@@ -209,7 +207,7 @@ public sealed class BingXSpotOpenOrdersLoader : IOpenOrdersLoader
             // fall through to the type-based fallback.
             ActiveOrderKind? marked = clientOrderId[..2] switch
             {
-                "PS" => ActiveOrderKind.PrematureExit,
+                "PS" => ActiveOrderKind.PendingStop,
                 "SL" => ActiveOrderKind.StopLoss,
                 "TP" => ActiveOrderKind.TakeProfit,
                 _ => null
@@ -222,13 +220,13 @@ public sealed class BingXSpotOpenOrdersLoader : IOpenOrdersLoader
 
         if (!isConditional)
         {
-            return ActiveOrderKind.Entry;
+            return ActiveOrderKind.Regular;
         }
 
         // Without a prefix, TRIGGER_* orders count as early exits and TAKE_STOP_* as stop-losses;
         // plain LIMIT/MARKET orders are always entries.
         return type.StartsWith("TRIGGER", StringComparison.Ordinal)
-            ? ActiveOrderKind.PrematureExit
+            ? ActiveOrderKind.PendingStop
             : ActiveOrderKind.StopLoss;
     }
 

@@ -68,7 +68,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
     /// Валидирует intent перед отправкой ордера: symbol, тип, объём, цена,
     /// триггерная цена.
     /// </summary>
-    public (bool IsValid, string? ErrorMessage) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         if (string.IsNullOrEmpty(intent.Instrument.Symbol.Value))
             return (false, "Trading.Error.SymbolMissing");
@@ -79,7 +79,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
         if (intent.Quantity.Value <= 0)
             return (false, "Trading.Error.VolumeZero");
 
-        if (intent.Type is OrderType.Limit or OrderType.LimitMaker or OrderType.StopLimit or OrderType.TakeProfitLimit)
+        if (intent.Type is OrderType.Limit or OrderType.LimitMaker or OrderType.StopLossLimit or OrderType.TakeProfitLimit)
         {
             if (intent.Price.Value <= 0)
                 return (false, "Trading.Error.PriceZero");
@@ -97,14 +97,14 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
     private static bool IsSupportedOrderType(OrderType type) => type switch
     {
         OrderType.Market or OrderType.Limit or OrderType.LimitMaker
-            or OrderType.StopMarket or OrderType.StopLimit
-            or OrderType.TakeProfitMarket or OrderType.TakeProfitLimit => true,
+            or OrderType.StopLoss or OrderType.StopLossLimit
+            or OrderType.TakeProfit or OrderType.TakeProfitLimit => true,
         _ => false
     };
 
     /// <summary>Условный (триггерный) тип ордера — нужен stopPrice.</summary>
     private static bool IsConditionalOrderType(OrderType type) => type is
-        OrderType.StopMarket or OrderType.StopLimit or OrderType.TakeProfitMarket or OrderType.TakeProfitLimit;
+        OrderType.StopLoss or OrderType.StopLossLimit or OrderType.TakeProfit or OrderType.TakeProfitLimit;
 
     /// <summary>Размещает ордер через BingX Spot API.</summary>
     public async Task<OrderExecutionResult> Execute(OrderIntent intent, CancellationToken cancellationToken = default)
@@ -184,12 +184,12 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
         if (!IsConditionalOrderType(intent.Type))
             return intent.Type == OrderType.Market ? "MARKET" : "LIMIT";
 
-        var isLimit = intent.Type is OrderType.StopLimit or OrderType.TakeProfitLimit;
+        var isLimit = intent.Type is OrderType.StopLossLimit or OrderType.TakeProfitLimit;
         // Only StopTake-sourced conditional orders use the TAKE_STOP_* types. Every other source,
         // PreStep included, gets TRIGGER_*.
         return intent.Source switch
         {
-            OrderIntentSource.StopTake => isLimit ? "TAKE_STOP_LIMIT" : "TAKE_STOP_MARKET",
+            OrderIntentSource.Algorithm => isLimit ? "TAKE_STOP_LIMIT" : "TAKE_STOP_MARKET",
             _ => isLimit ? "TRIGGER_LIMIT" : "TRIGGER_MARKET"
         };
     }
@@ -430,7 +430,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
         decimal newPrice,
         decimal quantity,
         OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.PreStep,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(symbol))
@@ -446,7 +446,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
         if (kind is ActiveOrderKind.StopLoss or ActiveOrderKind.TakeProfit)
             return Task.FromResult(OrderModifyResult.Failed("Modify SL/TP не поддерживается на BingX Spot (перенос линии — через cancel+place в StopTakeUseCase)"));
 
-        if (kind != ActiveOrderKind.PreStep && kind != ActiveOrderKind.Trigger)
+        if (kind != ActiveOrderKind.Regular && kind != ActiveOrderKind.PendingStop)
             return Task.FromResult(OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyUnsupported", kind)));
 
         return ModifyAsync();
@@ -490,7 +490,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
                 var newClientOrderId = GenerateClientOrderId(ExtractClientOidPrefix(clientOrderId));
 
                 // Условные ордера переносятся через cancel + place.
-                if (kind == ActiveOrderKind.Trigger)
+                if (kind == ActiveOrderKind.PendingStop)
                     return await ModifyConditionalViaCancelPlace(symbol, orderId.Value, clientOrderId, newPrice, side, current, currentType, remainingQty, newClientOrderId, credentials, cancellationToken);
 
                 var parameters = new Dictionary<string, string>
@@ -656,7 +656,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
             // The order type is derived from the exchange type suffix only, so TAKE_STOP_* and
             // TRIGGER_* both map to Stop types here. Failures inside the sink are logged and never
             // reach the modify result.
-            var orderType = exchangeType.EndsWith("_LIMIT", StringComparison.Ordinal) ? OrderType.StopLimit : OrderType.StopMarket;
+            var orderType = exchangeType.EndsWith("_LIMIT", StringComparison.Ordinal) ? OrderType.StopLossLimit : OrderType.StopLoss;
             _syntheticReportSink(new BingXSpotExecutionReport(
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
@@ -820,10 +820,10 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
     /// <summary>Конвертирует TimeInForce в строку BingX API.</summary>
     private static string ConvertTimeInForce(TimeInForce tif) => tif switch
     {
-        TimeInForce.Gtc => "GTC",
-        TimeInForce.Ioc => "IOC",
-        TimeInForce.Fok => "FOK",
-        TimeInForce.PostOnly => "PostOnly",
+        TimeInForce.GTC => "GTC",
+        TimeInForce.IOC => "IOC",
+        TimeInForce.FOK => "FOK",
+        TimeInForce.GTX => "PostOnly",
         _ => "GTC"
     };
 
@@ -837,9 +837,9 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
     /// </summary>
     private static string BuildClientOidPrefix(OrderType type, OrderIntentSource source) => type switch
     {
-        OrderType.StopMarket or OrderType.StopLimit when source == OrderIntentSource.PreStep => "PS",
-        OrderType.StopMarket or OrderType.StopLimit => "SL",
-        OrderType.TakeProfitMarket or OrderType.TakeProfitLimit => "TP",
+        OrderType.StopLoss or OrderType.StopLossLimit when source == OrderIntentSource.Manual => "PS",
+        OrderType.StopLoss or OrderType.StopLossLimit => "SL",
+        OrderType.TakeProfit or OrderType.TakeProfitLimit => "TP",
         _ => string.Empty
     };
 

@@ -86,8 +86,8 @@ public sealed class BingXSpotOrderSyncPoller : IDisposable
 
         var key = $"{evt.Instrument.Symbol.Value}|{evt.Type}";
         // Трекаем ключ, пока по нему у менеджера стоит ордер в режиме Order; иначе ключ снимается.
-        var isConditionalOrderKey = evt.Reason is StopTakeChangeReason.Added or StopTakeChangeReason.Updated &&
-                                    evt.Order is { Mode: StopTakeExecutionMode.Order };
+        var isConditionalOrderKey = evt.Reason is StopTakeChangeReason.Set or StopTakeChangeReason.QuantityUpdated &&
+                                    evt.Order is { Mode: StopTakeExecutionMode.Exchange };
         lock (_sync)
         {
             if (isConditionalOrderKey)
@@ -132,7 +132,7 @@ public sealed class BingXSpotOrderSyncPoller : IDisposable
 
                     // Триггерная цена могла дрейфовать после модификации — подтягиваем свежее значение
                     // из ответа openOrders (только если биржевой ордер реально трекается StopTakeManager-ом).
-                    if ((o.Kind == ActiveOrderKind.TakeProfitMarket || o.Kind == ActiveOrderKind.StopMarket) &&
+                    if ((o.Kind == ActiveOrderKind.TakeProfit || o.Kind == ActiveOrderKind.StopLoss) &&
                         _stopTakeManager.IsTrackedByExchangeOrderId(o.OrderId))
                     {
                         _stopTakeManager.UpdateTriggerPrice(o.OrderId, o.Price);
@@ -212,17 +212,14 @@ public sealed class BingXSpotOrderSyncPoller : IDisposable
     }
 
     private static bool IsConditional(ActiveOrderKind kind) =>
-        kind is ActiveOrderKind.TakeProfitMarket
-            or ActiveOrderKind.StopMarket
-            or ActiveOrderKind.Stop;
+        kind is ActiveOrderKind.TakeProfit
+            or ActiveOrderKind.StopLoss
+            or ActiveOrderKind.PendingStop;
 
     private void EmitSyntheticCanceled(ActiveOrder order)
     {
         try
         {
-            // Only StopMarket maps to OrderType.StopMarket; TakeProfitMarket and Stop are both
-            // reported as OrderType.Stop.
-            var isStopMarket = order.Kind == ActiveOrderKind.StopMarket;
             // Event and transaction time both use the moment of detection, not the exchange's
             // cancel time, which the fetch does not give.
             var nowUnixTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -231,9 +228,7 @@ public sealed class BingXSpotOrderSyncPoller : IDisposable
                 nowUnixTime,
                 order.Symbol,
                 order.Side,
-                isStopMarket
-                    ? TradeSystem.Core.UserData.OrderType.StopMarket
-                    : TradeSystem.Core.UserData.OrderType.Stop,
+                TradeSystem.Core.UserData.OrderType.StopLoss,
                 order.OriginalQuantity,
                 order.Price,
                 TradeSystem.Core.UserData.OrderStatus.Canceled,

@@ -41,7 +41,7 @@ public sealed class BingXSpotExecutionReport : IExecutionReport
     /// Mirrors ClientOrderId, so it is never null.
     /// </summary>
     public string OriginalClientOrderId => ClientOrderId;
-    public TimeInForce TimeInForce => TimeInForce.GoodTillCanceled;
+    public TimeInForce TimeInForce => TimeInForce.GTC;
     public string RejectReason => string.Empty;
     public decimal StopPrice => 0m;
     public decimal IcebergQuantity => 0m;
@@ -52,8 +52,8 @@ public sealed class BingXSpotExecutionReport : IExecutionReport
     /// <summary>
     /// Derived from status: true only for NEW and PARTIALLY_FILLED.
     /// </summary>
-    public bool IsOnBook => OrderStatus == OrderStatus.NEW || OrderStatus == OrderStatus.PARTIALLY_FILLED;
-    public SelfTradePreventionMode SelfTradePreventionMode => SelfTradePreventionMode.NONE;
+    public bool IsOnBook => OrderStatus == OrderStatus.New || OrderStatus == OrderStatus.PartiallyFilled;
+    public SelfTradePreventionMode SelfTradePreventionMode => SelfTradePreventionMode.None;
     public long? WorkingTime => null;
     public int? TrailingDelta => null;
     public long? TrailingTime => null;

@@ -69,16 +69,12 @@ public sealed class BingXUsdtFuturesInstrumentService : IInstrumentService
                 instruments.Add(new Instrument(
                     exchangeId: "BingX",
                     symbol: symbol,
-                    marketType: MarketType.Margin, // USDT-Futures зарегистрирован как Margin категория
+                    marketType: MarketType.Futures,
                     pricePrecision: pricePrecision,
                     quantityPrecision: quantityPrecision,
                     baseAsset: baseAsset,
                     quoteAsset: quoteAsset,
-                    isWorking: false,
-                    contractSize: 1m,
-                    maxOrderSize: null,
-                    minOrderSize: Common.BingXRestParse.PositiveDecimal(item, "tradeMinQuantity"),
-                    minOrderUsdt: Common.BingXRestParse.PositiveDecimal(item, "tradeMinUSDT")));
+                    contractSize: 1m));
             }
 
             // Ordinal sort gives a stable, culture-independent order, e.g. "BTC-USDT" before

@@ -20,7 +20,7 @@ public sealed class BingXUsdtFuturesTopOfBookFeed : TopOfBookFeedBase
     }
 
     public override string ExchangeId => "BingX";
-    public override MarketType MarketType => MarketType.Margin;
+    public override MarketType MarketType => MarketType.Futures;
 
     /// <summary>
     /// Example: symbol "BTC-USDT" subscribes to "BTC-USDT@bookTicker".

@@ -89,7 +89,7 @@ public sealed class BingXUsdtFuturesPositionStreamService : IPositionStreamServi
             var execSubscription = _userDataStream
                 .SubscribeExecutionReports()
                 .Where(report => string.Equals(report.Symbol, symbol, StringComparison.OrdinalIgnoreCase)
-                              && report.OrderStatus == OrderStatus.FILLED)
+                              && report.OrderStatus == OrderStatus.Filled)
                 .Subscribe(report => _ = ResyncAfterFillAsync(symbol, observer, cancellationToken));
 
             // The snapshot is awaited before the disposable is returned, so WS updates arriving

@@ -62,20 +62,18 @@ public sealed class BingXStopTakeRebinder : IDisposable
                 return;
 
             var active = new ActiveOrder(
-                Id: report.OrderId,
-                ExchangeOrderId: null,
-                ClientOrderId: report.ClientOrderId,
-                Symbol: report.Symbol,
-                ExchangeName: "BingX",
-                MarketType: MarketType.UsdtFutures,
-                Price: trigger,
-                Quantity: report.OriginalQuantity,
-                OriginalQuantity: report.OriginalQuantity,
-                Side: report.Side,
-                Status: OrderStatus.New,
-                AvgExecutedPrice: null,
-                CreatedAt: DateTimeOffset.UtcNow,
-                CloseOrderType: isTake ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss);
+                orderId: report.OrderId,
+                clientOrderId: report.ClientOrderId,
+                symbol: report.Symbol,
+                exchangeId: "BingX",
+                marketType: MarketType.Futures,
+                price: trigger,
+                remainingQuantity: report.OriginalQuantity,
+                originalQuantity: report.OriginalQuantity,
+                side: report.Side,
+                status: OrderStatus.New,
+                createdAt: DateTimeOffset.UtcNow,
+                kind: isTake ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss);
 
             _stopTakeManager.RestoreFromExchangeOrder(active);
 

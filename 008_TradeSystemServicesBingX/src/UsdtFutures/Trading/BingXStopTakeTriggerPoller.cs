@@ -52,8 +52,8 @@ public sealed class BingXStopTakeTriggerPoller : IDisposable
         var key = $"{evt.Instrument.Symbol.Value}|{evt.Type}";
         // Only exchange-side orders (BirzaOrder mode) that were added or updated stay tracked; any
         // other reason or mode removes the key.
-        var track = evt.Reason is StopTakeChangeReason.Added or StopTakeChangeReason.Updated
-            && evt.Order?.Mode == StopTakeExecutionMode.BirzaOrder;
+        var track = evt.Reason is StopTakeChangeReason.Set or StopTakeChangeReason.QuantityUpdated
+            && evt.Order?.Mode == StopTakeExecutionMode.Exchange;
 
         // The lock is needed because this handler and the poll loop run on different threads and
         // share the set.
@@ -86,7 +86,7 @@ public sealed class BingXStopTakeTriggerPoller : IDisposable
                 var list = await _openOrdersLoader.LoadOpenOrders(null, token);
                 foreach (var o in list)
                 {
-                    if (o.Kind is not (ActiveOrderKind.StopOrder or ActiveOrderKind.TakeOrder)) continue;
+                    if (o.Kind is not (ActiveOrderKind.StopLoss or ActiveOrderKind.TakeProfit)) continue;
                     // Orders that the manager does not track by exchange order id are skipped,
                     // even when their symbol and type match a tracked key.
                     if (!_stopTakeManager.IsTrackedByExchangeOrderId(o.OrderId)) continue;

@@ -129,32 +129,30 @@ public sealed class BingXUsdtFuturesOpenOrdersLoader : IOpenOrdersLoader
             : DateTimeOffset.UtcNow;
 
         return new ActiveOrder(
-            OrderId: dto.OrderId,
-            ClientOrderId: dto.ClientOrderId ?? string.Empty,
-            Symbol: dto.Symbol,
-            ExchangeId: "BingX",
-            MarketType: MarketType.Futures,
-            Price: price,
-            RemainingQuantity: remaining,
-            OriginalQuantity: origQty,
-            Side: side,
-            Status: status,
-            TimeInForce: null,
-            CreatedAtUtc: createdAt,
-            Notional: null,
-            Kind: kind
+            orderId: dto.OrderId,
+            clientOrderId: dto.ClientOrderId ?? string.Empty,
+            symbol: dto.Symbol,
+            exchangeId: "BingX",
+            marketType: MarketType.Futures,
+            price: price,
+            remainingQuantity: remaining,
+            originalQuantity: origQty,
+            side: side,
+            status: status,
+            createdAt: createdAt,
+            kind: kind
         );
     }
 
     private static ActiveOrderKind DetermineKind(string type, bool isConditional)
     {
-        if (!isConditional) return ActiveOrderKind.TradeOrder;
+        if (!isConditional) return ActiveOrderKind.Regular;
 
         return type switch
         {
-            "TAKE_PROFIT_MARKET" or "TAKE_PROFIT" => ActiveOrderKind.TakeOrder,
-            "STOP_MARKET" or "STOP" => ActiveOrderKind.StopOrder,
-            _ => ActiveOrderKind.TriggerOrder
+            "TAKE_PROFIT_MARKET" or "TAKE_PROFIT" => ActiveOrderKind.TakeProfit,
+            "STOP_MARKET" or "STOP" => ActiveOrderKind.StopLoss,
+            _ => ActiveOrderKind.PendingStop
         };
     }
 

@@ -34,7 +34,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
 
     public string ExchangeId => "BingX";
 
-    public MarketType MarketType => MarketType.Perpetual;
+    public MarketType MarketType => MarketType.Futures;
 
     public BingXUsdtFuturesOrderExecutionService(
         HttpClient httpClient,
@@ -48,7 +48,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
         _positionModeCache = positionModeCache;
     }
 
-    public (bool Ok, string? Error) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         if (string.IsNullOrEmpty(intent.Instrument.Symbol.Value))
             return (false, "Trading.Error.SymbolMissing");
@@ -56,7 +56,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
             return (false, TradingError.Key("Trading.Error.OrderTypeUnsupported", intent.Type, "BingX Futures"));
         if (intent.Quantity.Value <= 0)
             return (false, "Trading.Error.VolumeZero");
-        if (intent.Type is OrderType.Limit or OrderType.TakeProfitLimit or OrderType.StopLimit or OrderType.LimitMaker)
+        if (intent.Type is OrderType.Limit or OrderType.TakeProfitLimit or OrderType.StopLossLimit or OrderType.LimitMaker)
         {
             if (intent.Price.Value <= 0)
                 return (false, "Trading.Error.PriceZero");
@@ -77,8 +77,8 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
         type is >= OrderType.Limit and <= OrderType.LimitMaker;
 
     private static bool IsConditionalOrderType(OrderType type) =>
-        type is OrderType.TakeProfitMarket or OrderType.TakeProfitLimit
-            or OrderType.StopMarket or OrderType.StopLimit;
+        type is OrderType.TakeProfit or OrderType.TakeProfitLimit
+            or OrderType.StopLoss or OrderType.StopLossLimit;
 
     public async Task<OrderExecutionResult> Execute(OrderIntent intent, CancellationToken cancellationToken = default)
     {
@@ -125,7 +125,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
 
             // A non-numeric exchange code leaves exchangeCode at 0.
             int.TryParse(apiEx.ErrorCode, out var exchangeCode);
-            return OrderExecutionResult.Failed(FriendlyError(apiEx), exchangeErrorCode: exchangeCode, timestamp: DateTimeOffset.UtcNow);
+            return OrderExecutionResult.Failed(FriendlyError(apiEx), errorCode: exchangeCode, responseTimestamp: DateTimeOffset.UtcNow);
         }
         catch (Exception ex)
         {
@@ -182,10 +182,10 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
         // Стоп позиции (SL/TP, Source == StopOrder): закрываем ВСЮ позицию через closePosition="true".
         // Если биржа отвергает такой стоп с кодом 109400 — fallback на стоп фиксированного
         // объёма с reduceOnly=true, чтобы стоп не мог открыть встречную позицию.
-        if (intent.Source == OrderIntentSource.StopOrder &&
-            intent.Type is OrderType.TakeProfitMarket or OrderType.StopMarket)
+        if (intent.Source == OrderIntentSource.Algorithm &&
+            intent.Type is OrderType.TakeProfit or OrderType.StopLoss)
         {
-            var conditionalType = intent.Type == OrderType.TakeProfitMarket
+            var conditionalType = intent.Type == OrderType.TakeProfit
                 ? "TAKE_PROFIT_MARKET"
                 : "STOP_MARKET";
 
@@ -200,10 +200,10 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
             };
             try
             {
-                var response = await PostSigned<BingXUsdtFuturesOrderEnvelope>(OrderEndpoint, closePositionParams, credentials, cancellationToken);
+                var closePositionResponse = await PostSigned<BingXUsdtFuturesOrderEnvelope>(OrderEndpoint, closePositionParams, credentials, cancellationToken);
                 // A closePosition stop sends no quantity and no clientOrderId, so the result falls
                 // back to an empty client id.
-                return ParseOrderResult(response.Data, string.Empty);
+                return ParseOrderResult(closePositionResponse.Data, string.Empty);
             }
             catch (BingXApiException ex) when (ex.ErrorCode == "109400")
             {
@@ -238,7 +238,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
 
         // Take-profit and stop-limit both map to TRIGGER_LIMIT, and the market kinds to
         // TRIGGER_MARKET.
-        var isLimit = intent.Type is OrderType.TakeProfitLimit or OrderType.StopLimit;
+        var isLimit = intent.Type is OrderType.TakeProfitLimit or OrderType.StopLossLimit;
         var marketType = isLimit ? "TRIGGER_LIMIT" : "TRIGGER_MARKET";
 
         var parameters = new Dictionary<string, string>
@@ -268,7 +268,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
         // carry either shape; an id of zero or less is a failed placement.
         var orderId = data?.Order?.OrderId ?? data?.OrderId ?? 0L;
         if (orderId <= 0)
-            return OrderExecutionResult.Failed("Пустой ответ от биржи (нет orderId)", timestamp: timestamp);
+            return OrderExecutionResult.Failed("Пустой ответ от биржи (нет orderId)", responseTimestamp: timestamp);
 
         var clientOrderId = data?.Order?.ClientOrderId
                             ?? data?.Order?.ClientOrderIdAlt
@@ -341,7 +341,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
                 apiEx.ErrorCode, apiEx.Message);
 
             int.TryParse(apiEx.ErrorCode, out var exchangeCode);
-            return OrderCancelResult.Failed(apiEx.Message, exchangeErrorCode: exchangeCode, timestamp: DateTimeOffset.UtcNow);
+            return OrderCancelResult.Failed(apiEx.Message, errorCode: exchangeCode, responseTimestamp: DateTimeOffset.UtcNow);
         }
         catch (Exception ex)
         {
@@ -357,7 +357,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
         decimal newPrice,
         decimal quantity,
         OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Entry,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(symbol))
@@ -371,11 +371,11 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
 
         // Позиционные SL/TP (closePosition-стопы) переносятся через cancel + place:
         // cancelReplace не поддерживает closePosition-параметры.
-        if (kind is ActiveOrderKind.PositionStopLoss or ActiveOrderKind.PositionTakeProfit)
+        if (kind is ActiveOrderKind.StopLoss or ActiveOrderKind.TakeProfit)
             return OrderModifyResult.Failed(
                 "Modify позиционных SL/TP не поддерживается на BingX Futures (перенос линии — через cancel+place в StopTakeUseCase)");
 
-        if (kind is not (ActiveOrderKind.Entry or ActiveOrderKind.Conditional))
+        if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.PendingStop))
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyUnsupported", kind));
 
         var credentials = await _credentialStorage.Get("BingX");
@@ -415,7 +415,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
                 ["quantity"] = FormatDecimal(remainingQty)
             };
 
-            if (kind == ActiveOrderKind.Conditional)
+            if (kind == ActiveOrderKind.PendingStop)
             {
                 // Перенос триггера: тип ордера сохраняется, stopPrice — новая цена;
                 // для лимитных триггерных типов новая цена ставится и в price.
@@ -474,7 +474,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
             Logger.LogWarning("[Service] [BingX] [Swap] [Trading] Modify отклонён: code={Code}, msg={Msg}",
                 apiEx.ErrorCode, apiEx.Message);
             int.TryParse(apiEx.ErrorCode, out var exchangeCode);
-            return OrderModifyResult.Failed(apiEx.Message, exchangeErrorCode: exchangeCode, timestamp: DateTimeOffset.UtcNow);
+            return OrderModifyResult.Failed(apiEx.Message, errorCode: exchangeCode, responseTimestamp: DateTimeOffset.UtcNow);
         }
         catch (Exception ex)
         {
@@ -587,9 +587,9 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
 
     private static string ConvertTimeInForce(TimeInForce tif) => tif switch
     {
-        TimeInForce.Ioc => "IOC",
-        TimeInForce.Fok => "FOK",
-        TimeInForce.PostOnly => "PostOnly",
+        TimeInForce.IOC => "IOC",
+        TimeInForce.FOK => "FOK",
+        TimeInForce.GTX => "PostOnly",
         _ => "GTC"
     };
 

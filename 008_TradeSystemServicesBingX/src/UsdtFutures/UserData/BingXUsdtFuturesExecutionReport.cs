@@ -91,7 +91,7 @@ public sealed class BingXUsdtFuturesExecutionReport : IExecutionReport
     public OrderType OrderType { get; }
 
     /// <inheritdoc />
-    public TimeInForce TimeInForce => TimeInForce.Gtc; // BingX по умолчанию GTC
+    public TimeInForce TimeInForce => TimeInForce.GTC; // BingX по умолчанию GTC
 
     /// <inheritdoc />
     public decimal OriginalQuantity { get; }

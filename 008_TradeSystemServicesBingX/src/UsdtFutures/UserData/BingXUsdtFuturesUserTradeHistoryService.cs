@@ -30,7 +30,7 @@ public sealed partial class BingXUsdtFuturesUserTradeHistoryService : BingXAuthe
 	public string ExchangeId => BingXExchange.Id;
 
 	/// <inheritdoc />
-	public MarketType MarketType => MarketType.UsdtFutures;
+	public MarketType MarketType => MarketType.Futures;
 
 	/// <summary>BingX требует symbol в каждом запросе fillHistory.</summary>
 	public bool RequiresSymbol => true;

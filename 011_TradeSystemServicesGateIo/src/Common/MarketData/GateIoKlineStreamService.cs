@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using TradeSystem.Abstractions.Chart;
 using TradeSystem.Abstractions.MarketData;
 using TradeSystem.Abstractions.WebSocket;
+using TradeSystem.Core.Common;
 using TradeSystem.Core.Screener;
 using TradeSystem.Services.GateIo.Common.Mapping;
 using TradeSystem.Services.GateIo.Streams;
@@ -50,11 +51,11 @@ public sealed class GateIoKlineStreamService : IKlineStreamService, IDisposable
 
     private static string? Interval(ScreenerTimeFrame tf) => tf switch
     {
-        ScreenerTimeFrame.OneMinute => "1m",
-        ScreenerTimeFrame.FiveMinutes => "5m",
-        ScreenerTimeFrame.FifteenMinutes => "15m",
-        ScreenerTimeFrame.OneHour => "1h",
-        ScreenerTimeFrame.FourHours => "4h",
+        ScreenerTimeFrame.M1 => "1m",
+        ScreenerTimeFrame.M5 => "5m",
+        ScreenerTimeFrame.M15 => "15m",
+        ScreenerTimeFrame.H1 => "1h",
+        ScreenerTimeFrame.H4 => "4h",
         _ => null,
     };
 

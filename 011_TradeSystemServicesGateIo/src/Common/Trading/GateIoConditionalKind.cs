@@ -44,7 +44,7 @@ namespace TradeSystem.Services.GateIo.Common.Trading
             if (bestAsk is > decimal.Zero && trigger > bestAsk.Value) return RuleGte;
             if (bestBid is > decimal.Zero && trigger < bestBid.Value) return RuleLte;
             // This fallback is used when the trigger is inside the spread or book data is absent.
-            return RuleFor(ActiveOrderKind.BreakEven, side);
+            return RuleFor(ActiveOrderKind.PendingStop, side);
         }
 
         /// <summary>Вид условного ордера по стороне, правилу и признаку закрытия позиции.</summary>
@@ -56,15 +56,15 @@ namespace TradeSystem.Services.GateIo.Common.Trading
             if (closesPosition)
                 return side == OrderSide.Sell ? (gte ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss)
                     : (gte ? ActiveOrderKind.StopLoss : ActiveOrderKind.TakeProfit);
-            // A non-closing Buy is always BreakEven, whatever the rule.
-            return side == OrderSide.Sell ? (gte ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss) : ActiveOrderKind.BreakEven;
+            // A non-closing Buy is always PendingStop, whatever the rule.
+            return side == OrderSide.Sell ? (gte ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss) : ActiveOrderKind.PendingStop;
         }
 
         /// <summary>Тип ордера по виду условного ордера и признаку лимитного исполнения.</summary>
         public static OrderType OrderTypeFor(ActiveOrderKind kind, bool isLimit)
         {
             if (kind == ActiveOrderKind.TakeProfit) return isLimit ? OrderType.TakeProfitLimit : OrderType.TakeProfit;
-            // Every kind other than TakeProfit, BreakEven included, maps to a stop-loss order
+            // Every kind other than TakeProfit, PendingStop included, maps to a stop-loss order
             // type.
             return isLimit ? OrderType.StopLossLimit : OrderType.StopLoss;
         }

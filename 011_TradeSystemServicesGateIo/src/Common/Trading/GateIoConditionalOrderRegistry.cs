@@ -42,9 +42,9 @@ public sealed class GateIoConditionalOrderRegistry
     /// не перезаписывается и не вызывает сохранение. </summary>
     public void Set(MarketType market, string symbol, long id, ActiveOrderKind kind)
     {
-        // Ids of zero or below and the Unknown kind are never recorded, so TryGet can only hand
+        // Ids of zero or below and the Regular kind are never recorded, so TryGet can only hand
         // back a real role.
-        if (id <= 0 || kind == ActiveOrderKind.Unknown)
+        if (id <= 0 || kind == ActiveOrderKind.Regular)
             return;
 
         var key = MakeKey(market, symbol, id);
@@ -95,7 +95,7 @@ public sealed class GateIoConditionalOrderRegistry
                 return true;
             }
         }
-        kind = ActiveOrderKind.Unknown;
+        kind = ActiveOrderKind.Regular;
         return false;
     }
 

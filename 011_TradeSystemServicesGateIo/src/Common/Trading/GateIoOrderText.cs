@@ -36,17 +36,17 @@ internal static class GateIoOrderText
     public static string PrefixFor(OrderType type, OrderIntentSource source) =>
         type switch
         {
-            OrderType.StopLimit or OrderType.StopMarket => source == default
+            OrderType.StopLossLimit or OrderType.StopLoss => source == default
                 ? "PS"
                 : "SL",
-            OrderType.TakeProfitLimit or OrderType.TakeProfitMarket => "TP",
+            OrderType.TakeProfitLimit or OrderType.TakeProfit => "TP",
             _ => string.Empty,
         };
 
     /// <summary> Префикс по виду активного ордера. </summary>
     public static string PrefixFor(ActiveOrderKind kind) => kind switch
     {
-        ActiveOrderKind.PartialStop => "PS",
+        ActiveOrderKind.PendingStop => "PS",
         ActiveOrderKind.StopLoss => "SL",
         ActiveOrderKind.TakeProfit => "TP",
         _ => string.Empty,
@@ -69,7 +69,7 @@ internal static class GateIoOrderText
     public static ActiveOrderKind? KindFromPrefix(string clientOrderId) =>
         ExtractPrefix(clientOrderId) switch
         {
-            "PS" => ActiveOrderKind.PartialStop,
+            "PS" => ActiveOrderKind.PendingStop,
             "SL" => ActiveOrderKind.StopLoss,
             "TP" => ActiveOrderKind.TakeProfit,
             _ => null,

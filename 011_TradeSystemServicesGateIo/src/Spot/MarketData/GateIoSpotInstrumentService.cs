@@ -81,19 +81,15 @@ public sealed class GateIoSpotInstrumentService : IInstrumentService
                     GateIoJson.ReadString(item, "type"), "premarket", StringComparison.OrdinalIgnoreCase);
 
                 instruments.Add(new Instrument(
-                    exchange: "GateIo",
+                    exchangeId: "GateIo",
                     symbol: id,
                     marketType: MarketType.Spot,
                     pricePrecision: pricePrecision,
-                    volumePrecision: volumePrecision,
+                    quantityPrecision: volumePrecision,
                     baseAsset: baseAsset,
                     quoteAsset: quoteAsset,
-                    isPremarket: isPremarket,
-                    contractSize: 1m,
-                    maxLeverage: null,
-                    // Gate.io выдаёт лимиты min_base_amount / min_quote_amount в составе самой валютной пары.
-                    minOrderQuantity: GateIoJson.PositiveDecimal(item, "min_base_amount"),
-                    minOrderAmount: GateIoJson.PositiveDecimal(item, "min_quote_amount")));
+                    isPreLaunch: isPremarket,
+                    contractSize: 1m));
             }
 
             // Ordinal sort by symbol so the returned list has a fixed, culture-independent order.

@@ -49,7 +49,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
         _logger = logger;
     }
 
-    public (bool isValid, string? errorMessage) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         if (string.IsNullOrEmpty(intent.Instrument.Symbol.Value))
             return (false, "Trading.Error.SymbolMissing");
@@ -75,23 +75,23 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
     private static bool IsSupportedOrderType(OrderType type) => type is
         OrderType.Limit or
         OrderType.Market or
-        OrderType.StopLimit or
-        OrderType.StopMarket or
+        OrderType.StopLossLimit or
+        OrderType.StopLoss or
         OrderType.TakeProfitLimit or
-        OrderType.TakeProfitMarket or
-        OrderType.TakeProfitStopLossLimit;
+        OrderType.TakeProfit or
+        OrderType.LimitMaker;
 
     private static bool IsConditionalOrderType(OrderType type) => type is
-        OrderType.StopLimit or
-        OrderType.StopMarket or
+        OrderType.StopLossLimit or
+        OrderType.StopLoss or
         OrderType.TakeProfitLimit or
-        OrderType.TakeProfitMarket;
+        OrderType.TakeProfit;
 
     private static bool IsLimitLike(OrderType type) => type is
         OrderType.Limit or
-        OrderType.StopLimit or
+        OrderType.StopLossLimit or
         OrderType.TakeProfitLimit or
-        OrderType.TakeProfitStopLossLimit;
+        OrderType.LimitMaker;
 
     public async Task<OrderExecutionResult> Execute(
         OrderIntent intent,
@@ -178,11 +178,11 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
         OrderIntent intent, string symbol, ExchangeCredentials credentials, CancellationToken cancellationToken)
     {
         var kind = ResolveKind(intent);
-        var isLimit = intent.Type is OrderType.StopLimit or OrderType.TakeProfitLimit;
+        var isLimit = intent.Type is OrderType.StopLossLimit or OrderType.TakeProfitLimit;
         var triggerPrice = intent.StopPrice ?? intent.Price.Value;
         // Pending conditional orders take their rule from the trigger's position against the
         // current best bid and ask. TP/SL orders take a fixed rule from kind and side.
-        var rule = kind == ActiveOrderKind.PendingConditional
+        var rule = kind == ActiveOrderKind.PendingStop
             ? GateIoConditionalKind.RuleForPending(intent.Side, triggerPrice, intent.BestBidPrice, intent.BestAskPrice)
             : GateIoConditionalKind.RuleFor(kind, intent.Side);
 
@@ -246,9 +246,9 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
     /// </summary>
     private static ActiveOrderKind ResolveKind(OrderIntent intent)
     {
-        if (intent.Source != OrderIntentSource.TpSl)
-            return ActiveOrderKind.PendingConditional;
-        return intent.Type is OrderType.StopLimit or OrderType.StopMarket
+        if (intent.Source != OrderIntentSource.Algorithm)
+            return ActiveOrderKind.PendingStop;
+        return intent.Type is OrderType.StopLossLimit or OrderType.StopLoss
             ? ActiveOrderKind.StopLoss
             : ActiveOrderKind.TakeProfit;
     }
@@ -474,7 +474,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
             return OrderModifyResult.Failed("Trading.Error.PriceZero");
 
         // Поддерживаются только обычные и pending-условные ордера.
-        if (kind is not ActiveOrderKind.Regular and not ActiveOrderKind.PendingConditional)
+        if (kind is not ActiveOrderKind.Regular and not ActiveOrderKind.PendingStop)
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyUnsupported", kind));
 
         var credentials = await _credentialStorage.Get(ExchangeId);
@@ -491,7 +491,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
         {
             // A caller-supplied PendingConditional kind or a registry hit takes the
             // cancel-and-repost path, since conditional orders have no native amend here.
-            if (kind == ActiveOrderKind.PendingConditional
+            if (kind == ActiveOrderKind.PendingStop
                 || _registry.IsConditional(MarketType.Spot, orderId.Value))
             {
                 return await ModifyConditionalViaCancelPlace(symbol, orderId.Value, newPrice, credentials, cancellationToken);
@@ -585,7 +585,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
             // Тип ордера: из реестра, иначе — pending.
             _registry.TryGet(MarketType.Spot, symbol, oldId, out var kind);
             if (kind == ActiveOrderKind.Regular)
-                kind = ActiveOrderKind.PendingConditional;
+                kind = ActiveOrderKind.PendingStop;
 
             // oldBody holds copies of trigger and put taken before the price is changed below, so
             // a restore re-posts the order exactly as it was read, including its original rule and
@@ -722,12 +722,12 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
 
     private static string ConvertTimeInForce(OrderIntent intent) => intent.Type switch
     {
-        OrderType.TakeProfitStopLossLimit => "poc", // TP/SL-лимит: Post-Only
+        OrderType.LimitMaker => "poc", // TP/SL-лимит: Post-Only
         _ => intent.TimeInForce switch
         {
-            TimeInForce.Ioc => "ioc",
-            TimeInForce.Fok => "fok",
-            TimeInForce.PostOnly => "poc",
+            TimeInForce.IOC => "ioc",
+            TimeInForce.FOK => "fok",
+            TimeInForce.GTX => "poc",
             _ => "gtc",
         },
     };

@@ -104,18 +104,15 @@ public sealed class GateIoUsdtFuturesInstrumentService : IInstrumentService
 
                 // Контракты в статусе prelaunch или с флагом `is_pre_market` помечаются как пре-маркет.
                 instruments.Add(new Instrument(
-                    exchange: "GateIo",
+                    exchangeId: "GateIo",
                     symbol: name,
                     marketType: MarketType.Futures,
                     pricePrecision: pricePrecision,
                     quantityPrecision: quantityPrecision,
                     baseAsset: baseAsset,
                     quoteAsset: quoteAsset,
-                    isPreMarket: isPreMarket,
-                    contractSize: contractSize,
-                    quantityStep: null,
-                    minQty: minQty is not null ? minQty.Value * contractSize : null,
-                    minNotional: null));
+                    isPreLaunch: isPreMarket,
+                    contractSize: contractSize));
             }
 
             // Ordinal ordering keeps the list stable across loads regardless of the response

@@ -16,7 +16,7 @@ public sealed class GateIoUsdtFuturesTopOfBookFeed : TopOfBookFeedBase
     public GateIoUsdtFuturesTopOfBookFeed(
         IExchangeStreamCoordinator coordinator,
         ILogger<GateIoUsdtFuturesTopOfBookFeed> logger)
-        : base(coordinator, logger, isSpot: false)
+        : base(coordinator, logger, delayDiagnostics: false)
     {
     }
 
@@ -72,7 +72,7 @@ public sealed class GateIoUsdtFuturesTopOfBookFeed : TopOfBookFeedBase
             ? TopOfBookJson.ReadUnixMs(tEl, receivedMs)
             : receivedMs;
 
-        quote = new TopOfBookQuote(symbol, bid, ask, bidQty, askQty, ServerTimeMs: serverTime, ObservedTimeMs: receivedMs);
+        quote = new TopOfBookQuote(symbol, bid, ask, bidQty, askQty, exchangeTimeMs: serverTime, receivedTimeMs: receivedMs);
         return true;
     }
 }

@@ -29,7 +29,7 @@ public sealed class GateIoUsdtFuturesLeverageService : ILeverageService
     private readonly ILogger<GateIoUsdtFuturesLeverageService> _logger;
 
     public string ExchangeId => "GateIo";
-    public MarketType MarketType => MarketType.UsdtFutures;
+    public MarketType MarketType => MarketType.Futures;
 
     public GateIoUsdtFuturesLeverageService(
         GateIoAuthenticatedHttpService http,

@@ -21,7 +21,7 @@ public sealed class GateIoUsdtFuturesOpenOrdersLoader : IOpenOrdersLoader
     private readonly GateIoContractSizeCache _contractSizes;
     private readonly ILogger<GateIoUsdtFuturesOpenOrdersLoader> _logger;
 
-    public MarketType MarketType => MarketType.UsdtFutures;
+    public MarketType MarketType => MarketType.Futures;
 
     public GateIoUsdtFuturesOpenOrdersLoader(
         GateIoAuthenticatedHttpService http,
@@ -129,20 +129,18 @@ public sealed class GateIoUsdtFuturesOpenOrdersLoader : IOpenOrdersLoader
         var createTimeMs = GateIoUserDataMapping.ReadTimeMs(order, "create_time_ms", "create_time");
 
         return new ActiveOrder(
-            Id: id,
-            ClientOrderId: clientId,
-            Symbol: contract,
-            ExchangeName: "GateIo",
-            MarketType: MarketType,
-            OrderPrice: orderPrice,
-            LeftQuantityBase: leftQty,
-            QuantityBase: quantity,
-            Side: side,
-            Status: leftQty < quantity ? OrderStatus.PartiallyFilled : OrderStatus.New,
-            Type: null,
-            CreateDate: createTimeMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(createTimeMs) : DateTimeOffset.UtcNow,
-            AveragePrice: null,
-            Kind: GateIoOrderText.KindFromPrefix(clientId).GetValueOrDefault());
+            orderId: id,
+            clientOrderId: clientId,
+            symbol: contract,
+            exchangeId: "GateIo",
+            marketType: MarketType,
+            price: orderPrice,
+            remainingQuantity: leftQty,
+            originalQuantity: quantity,
+            side: side,
+            status: leftQty < quantity ? OrderStatus.PartiallyFilled : OrderStatus.New,
+            createdAt: createTimeMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(createTimeMs) : DateTimeOffset.UtcNow,
+            kind: GateIoOrderText.KindFromPrefix(clientId).GetValueOrDefault());
     }
 
     private async Task<List<ActiveOrder>> LoadConditional(string? symbol, TradeSystem.Core.Credentials.ExchangeCredentials credentials, CancellationToken cancellationToken)
@@ -170,26 +168,24 @@ public sealed class GateIoUsdtFuturesOpenOrdersLoader : IOpenOrdersLoader
                     ? GateIoJson.ReadString(initial, "contract")
                     : null;
                 var info = GateIoUsdtFuturesUserDataWsMapper.ResolveConditional(item, _contractSizes.GetOrDefault(contract),
-                    (s, id) => _registry.TryGet(MarketType.UsdtFutures, s, id, out var kind) ? kind : null);
+                    (s, id) => _registry.TryGet(MarketType.Futures, s, id, out var kind) ? kind : null);
                 if (info is null || info.TriggerPrice <= 0)
                     continue;
 
                 var createTimeMs = GateIoUserDataMapping.ReadTimeMs(item, "create_time_ms", "create_time");
                 result.Add(new ActiveOrder(
-                    Id: info.Id,
-                    ClientOrderId: GateIoOrderText.Marker(info.Kind, info.Id),
-                    Symbol: info.Contract,
-                    ExchangeName: "GateIo",
-                    MarketType: MarketType,
-                    OrderPrice: info.TriggerPrice,
-                    LeftQuantityBase: info.QuantityBase,
-                    QuantityBase: info.QuantityBase,
-                    Side: info.Side,
-                    Status: OrderStatus.New,
-                    Type: null,
-                    CreateDate: createTimeMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(createTimeMs) : DateTimeOffset.UtcNow,
-                    AveragePrice: null,
-                    Kind: info.Kind));
+                    orderId: info.Id,
+                    clientOrderId: GateIoOrderText.Marker(info.Kind, info.Id),
+                    symbol: info.Contract,
+                    exchangeId: "GateIo",
+                    marketType: MarketType,
+                    price: info.TriggerPrice,
+                    remainingQuantity: info.QuantityBase,
+                    originalQuantity: info.QuantityBase,
+                    side: info.Side,
+                    status: OrderStatus.New,
+                    createdAt: createTimeMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(createTimeMs) : DateTimeOffset.UtcNow,
+                    kind: info.Kind));
                 // Only orders that made it into the result count as active; items skipped for a
                 // missing mapping or a non-positive trigger price are treated as stale by the
                 // prune below.
@@ -198,7 +194,7 @@ public sealed class GateIoUsdtFuturesOpenOrdersLoader : IOpenOrdersLoader
 
             // Очищаем реестр только после полной выборки по всем контрактам.
             if (string.IsNullOrEmpty(symbol))
-                _registry.PruneStale(MarketType.UsdtFutures, activeIds);
+                _registry.PruneStale(MarketType.Futures, activeIds);
         }
         catch (GateIoApiException ex) when (ex.IsFuturesAccountMissing)
         {

@@ -48,7 +48,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
             // A conditional is only routed directly when a positive id exists, because
             // /price_orders deletes by id only.
             if (orderId is > 0L
-                && (_registry.IsConditional(MarketType.FuturesUsdt, orderId.Value) || IsMarker(clientOrderId)))
+                && (_registry.IsConditional(MarketType.Futures, orderId.Value) || IsMarker(clientOrderId)))
             {
                 return await CancelConditional(symbol, orderId.Value, clientOrderId, credentials, cancellationToken);
             }
@@ -108,7 +108,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
 
         // The registry entry is dropped on both success and "already gone", so stale conditional
         // ids never linger.
-        _registry.Remove(MarketType.FuturesUsdt, id);
+        _registry.Remove(MarketType.Futures, id);
         return OrderCancelResult.Succeeded(id, clientOrderId ?? string.Empty, DateTimeOffset.UtcNow);
     }
 

@@ -37,7 +37,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
         decimal newPrice,
         decimal quantity,
         OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Order,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(symbol))
@@ -50,7 +50,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
             return OrderModifyResult.Failed("Trading.Error.PriceZero");
 
         // Перенос поддерживается только для обычных и условных ордеров.
-        if (kind is not (ActiveOrderKind.Order or ActiveOrderKind.ConditionalOrder))
+        if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.PendingStop))
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyUnsupported", kind));
 
         ExchangeCredentials? credentials = await _credentialStorage.Get(ExchangeId);
@@ -67,8 +67,8 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
         try
         {
             // Условный ордер (по kind или по реестру) переносится через cancel+place, обычный — amend цены.
-            if (kind == ActiveOrderKind.ConditionalOrder
-                || _registry.IsConditional(MarketType.FuturesUsdt, orderId.Value))
+            if (kind == ActiveOrderKind.PendingStop
+                || _registry.IsConditional(MarketType.Futures, orderId.Value))
             {
                 return await ModifyConditionalViaCancelPlace(symbol, orderId.Value, newPrice, credentials, cancellationToken);
             }
@@ -82,7 +82,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
             using var root = await _http.PutAsync(
                 $"{OrdersPath}/{orderId.Value}",
                 query: null,
-                json: GateIoTradingMath.ToJson(body),
+                jsonBody: GateIoTradingMath.ToJson(body),
                 credentials, cancellationToken);
 
             long newId = GateIoTradingMath.ReadId(root.RootElement);
@@ -159,9 +159,9 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
             trigger = ToDictionary(triggerEl, "strategy_type", "price_type", "price", "rule", "expiration");
             // Multiplier 1 because only the kind is used here; a registry hit for the contract and
             // id wins over decoding.
-            var decoded = GateIoUsdtFuturesUserDataWsMapper.ResolveConditional(probeRoot, quantoMultiplier: 1m,
-                (contractName, id) => _registry.TryGet(MarketType.FuturesUsdt, contractName, id, out var existing) ? existing : (ActiveOrderKind?)null);
-            resolvedKind = decoded?.Kind ?? ActiveOrderKind.ConditionalOrder;
+            var decoded = GateIoUsdtFuturesUserDataWsMapper.ResolveConditional(probeRoot, contractSize: 1m,
+                (contractName, id) => _registry.TryGet(MarketType.Futures, contractName, id, out var existing) ? existing : (ActiveOrderKind?)null);
+            resolvedKind = decoded?.Kind ?? ActiveOrderKind.PendingStop;
         }
 
         // Copies are taken before the trigger and initial dictionaries are edited below, so the
@@ -201,7 +201,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
 
         // The old id is forgotten before placing; a restore re-registers under the id returned by
         // the restore.
-        _registry.Remove(MarketType.FuturesUsdt, oldId);
+        _registry.Remove(MarketType.Futures, oldId);
 
         try
         {
@@ -214,7 +214,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
                 await TryRestoreConditional(symbol, oldBody, resolvedKind, credentials, cancellationToken);
                 return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyRestored", "empty response"));
             }
-            _registry.Set(MarketType.FuturesUsdt, symbol, newId, resolvedKind);
+            _registry.Set(MarketType.Futures, symbol, newId, resolvedKind);
             _logger.LogInformation("[Service] [GateIo] [Futures] [Trading] Перенос условного: {Symbol} {OldId} → {NewId} trigger={Trigger}", symbol, oldId, newId, newPrice);
             return OrderModifyResult.Succeeded(newId, GateIoOrderText.Marker(resolvedKind, newId), DateTimeOffset.UtcNow);
         }
@@ -244,7 +244,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
             // A restored order gets a new exchange id; it is registered only when the response
             // carries a positive one.
             if (restoredId > 0)
-                _registry.Set(MarketType.FuturesUsdt, symbol, restoredId, kind);
+                _registry.Set(MarketType.Futures, symbol, restoredId, kind);
             _logger.LogWarning("[Service] [GateIo] [Futures] [Trading] Условный ордер восстановлен на старом месте: {Symbol} id={Id}", symbol, restoredId);
         }
         catch (Exception ex)
@@ -279,13 +279,13 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
     private static string ConvertTimeInForce(OrderIntent intent)
     {
         // PostOnly always maps to "poc" regardless of the intent's TimeInForce.
-        if (intent.Type == OrderType.PostOnly)
+        if (intent.Type == OrderType.LimitMaker)
             return "poc"; // PendingOrCancelled = post-only
         return intent.TimeInForce switch
         {
-            TimeInForce.Ioc => "ioc",
-            TimeInForce.Fok => "fok",
-            TimeInForce.Poc => "poc",
+            TimeInForce.IOC => "ioc",
+            TimeInForce.FOK => "fok",
+            TimeInForce.GTX => "poc",
             _ => "gtc"
         };
     }

@@ -45,7 +45,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
     public string ExchangeId => "GateIo";
 
     /// <summary>Рынок.</summary>
-    public MarketType MarketType => MarketType.FuturesUsdt;
+    public MarketType MarketType => MarketType.Futures;
 
     /// <summary>Id ордеров, по которым сейчас идёт перенос (Modify): повторный перенос того же ордера отклоняется, пока первый не завершён.</summary>
     private readonly ConcurrentDictionary<long, byte> _modifyInFlight = new();
@@ -72,7 +72,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
     /// <summary>
     /// Проверяет параметры перед отправкой.
     /// </summary>
-    public (bool Valid, string? Error) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         // Validation order matters: the first failing check decides the single error key returned.
         Symbol symbol = intent.Instrument.Symbol;
@@ -87,7 +87,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
 
         // Market, StopMarket and TakeProfitMarket need no limit price; only these four types must
         // carry a positive Price.
-        bool needsPrice = intent.Type is OrderType.Limit or OrderType.StopLimit or OrderType.TakeProfitLimit or OrderType.PostOnly;
+        bool needsPrice = intent.Type is OrderType.Limit or OrderType.StopLossLimit or OrderType.TakeProfitLimit or OrderType.LimitMaker;
         if (needsPrice && intent.Price.Value <= 0m)
             return (false, "Trading.Error.PriceZero");
 
@@ -107,9 +107,9 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
     private static bool IsSupportedOrderType(OrderType type)
     {
         return type is OrderType.Market or OrderType.Limit
-            or OrderType.StopMarket or OrderType.StopLimit
-            or OrderType.TakeProfitMarket or OrderType.TakeProfitLimit
-            or OrderType.PostOnly;
+            or OrderType.StopLoss or OrderType.StopLossLimit
+            or OrderType.TakeProfit or OrderType.TakeProfitLimit
+            or OrderType.LimitMaker;
     }
 
     /// <summary>
@@ -118,8 +118,8 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
     /// </summary>
     private static bool IsConditionalOrderType(OrderType type)
     {
-        return type is OrderType.StopMarket or OrderType.StopLimit
-            or OrderType.TakeProfitMarket or OrderType.TakeProfitLimit;
+        return type is OrderType.StopLoss or OrderType.StopLossLimit
+            or OrderType.TakeProfit or OrderType.TakeProfitLimit;
     }
 
     /// <summary>
@@ -204,7 +204,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
         var body = new Dictionary<string, object?>
         {
             ["contract"] = symbol,
-            ["size"] = GateIoTradingMath.FormatSignedSize(contracts, intent.Side == OrderSide.Buy),
+            ["size"] = GateIoTradingMath.FormatSignedSize(contracts, intent.Side == OrderSide.Sell),
             // Market: price=0 + tif=ioc.
             ["price"] = isMarket ? "0" : GateIoTradingMath.Price(intent.Price.Value),
             ["tif"] = isMarket ? "ioc" : ConvertTimeInForce(intent),
@@ -218,7 +218,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
         using var root = await _http.PostAsync(
             OrdersPath,
             query: null,
-            json: GateIoTradingMath.ToJson(body),
+            jsonBody: GateIoTradingMath.ToJson(body),
             credentials, cancellationToken);
         return ParseOrderResult(root.RootElement, clientOrderId, intent.Instrument.ContractSize);
     }
@@ -237,11 +237,11 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
         // Same fallback as Validate: StopPrice if present, otherwise Price is the trigger.
         decimal triggerPrice = intent.StopPrice ?? intent.Price.Value;
         // Protective stops привязаны к позиции: StopMarket → stop-loss, TakeProfitMarket → take-profit.
-        bool isPositionStop = intent.Source == OrderIntentSource.UserProtective
-            && intent.Type is OrderType.StopMarket or OrderType.TakeProfitMarket;
+        bool isPositionStop = intent.Source == OrderIntentSource.Algorithm
+            && intent.Type is OrderType.StopLoss or OrderType.TakeProfit;
         ActiveOrderKind kind = isPositionStop
-            ? (intent.Type == OrderType.TakeProfitMarket ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss)
-            : ActiveOrderKind.ConditionalOrder;
+            ? (intent.Type == OrderType.TakeProfit ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss)
+            : ActiveOrderKind.PendingStop;
 
         Dictionary<string, object?> initial;
         Dictionary<string, object?> trigger;
@@ -275,11 +275,11 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
 
             // Limit variants rest as gtc at Price once triggered; market variants fire with price
             // "0" and ioc.
-            bool isLimit = intent.Type is OrderType.StopLimit or OrderType.TakeProfitLimit;
+            bool isLimit = intent.Type is OrderType.StopLossLimit or OrderType.TakeProfitLimit;
             initial = new Dictionary<string, object?>
             {
                 ["contract"] = symbol,
-                ["size"] = GateIoTradingMath.SignedSize(contracts, intent.Side == OrderSide.Buy),
+                ["size"] = GateIoTradingMath.SignedSize(contracts, intent.Side == OrderSide.Sell),
                 ["price"] = isLimit ? GateIoTradingMath.Price(intent.Price.Value) : "0",
                 ["tif"] = isLimit ? "gtc" : "ioc"
             };
@@ -300,7 +300,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
         using var root = await _http.PostAsync(
             PriceOrdersPath,
             query: null,
-            json: GateIoTradingMath.ToJson(body),
+            jsonBody: GateIoTradingMath.ToJson(body),
             credentials, cancellationToken);
 
         // The price_orders response carries only an id, so no fill status is parsed; a missing or
@@ -311,13 +311,13 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
 
         // Registering the id lets Cancel and Modify route it to /price_orders later without a
         // failed lookup on /orders.
-        _registry.Set(MarketType.FuturesUsdt, symbol, id, kind);
+        _registry.Set(MarketType.Futures, symbol, id, kind);
         _logger.LogInformation("[Service] [GateIo] [Futures] [Trading] Условный ордер поставлен: {Symbol} {Kind} id={Id} trigger={Trigger} rule={Rule} positionStop={PS}",
             symbol, kind, id, triggerPrice, trigger["rule"], isPositionStop);
 
         // The returned client id is a kind-prefixed marker built from the exchange id, which
         // IsMarker in Cancel recognises.
-        return OrderExecutionResult.Succeeded(id, GateIoOrderText.Marker(kind, id), "NEW", 0m, timestamp: DateTimeOffset.UtcNow);
+        return OrderExecutionResult.Succeeded(id, GateIoOrderText.Marker(kind, id), "NEW", 0m, responseTimestamp: DateTimeOffset.UtcNow);
     }
 
     /// <summary>Trigger rule в REST-JSON — числовой код: 1 для "&gt;=", иначе 2 ("&lt;=").</summary>
@@ -337,7 +337,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
         DateTimeOffset now = DateTimeOffset.UtcNow;
         long id = GateIoTradingMath.ReadId(order);
         if (id <= 0)
-            return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.EmptyResponse", "futures/orders"), timestamp: now);
+            return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.EmptyResponse", "futures/orders"), responseTimestamp: now);
 
         string? clientOrderId = GateIoUserDataMapping.ClientOrderIdFromText(GateIoJson.ReadString(order, "text"));
         if (string.IsNullOrEmpty(clientOrderId))
@@ -359,6 +359,6 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
             ? (left == 0m && abs > 0m ? "FILLED" : "CANCELED")
             : (filledQty > 0m ? "PARTIALLY_FILLED" : "NEW");
 
-        return OrderExecutionResult.Succeeded(id, clientOrderId, status, filledQty, timestamp: now);
+        return OrderExecutionResult.Succeeded(id, clientOrderId, status, filledQty, responseTimestamp: now);
     }
 }

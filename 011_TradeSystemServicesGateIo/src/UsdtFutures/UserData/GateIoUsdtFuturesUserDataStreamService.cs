@@ -90,7 +90,7 @@ public sealed class GateIoUsdtFuturesUserDataStreamService : GateIoUserDataStrea
         // Статус, отличный от New, означает, что правило больше не активно:
         // запись из реестра выкидывается сразу.
         if (report != null && report.OrderStatus != OrderStatus.New)
-            _registry.Remove(MarketType.UsdtFutures, report.OrderId);
+            _registry.Remove(MarketType.Futures, report.OrderId);
 
         return report;
     }
@@ -109,5 +109,5 @@ public sealed class GateIoUsdtFuturesUserDataStreamService : GateIoUserDataStrea
     /// Lookups are always scoped to UsdtFutures, so Spot rules with the same id never match.
     /// </summary>
     private ActiveOrderKind? LookupKind(string? symbol, long id)
-        => _registry.TryGet(MarketType.UsdtFutures, symbol, id, out var kind) ? kind : null;
+        => _registry.TryGet(MarketType.Futures, symbol, id, out var kind) ? kind : null;
 }

@@ -43,8 +43,8 @@ public sealed class GateIoUsdtFuturesUserTradeHistoryService : IUserTradeHistory
         _logger = logger;
     }
 
-    public string ExchangeId => GateIoApi.ExchangeId;
-    public MarketType MarketType => MarketType.UsdtFutures;
+    public string ExchangeId => GateIoExchange.Id;
+    public MarketType MarketType => MarketType.Futures;
     public bool RequiresSymbol => false;
 
     /// <inheritdoc />

@@ -39,7 +39,7 @@ internal static class HyperliquidTickerMapper {
         // instead of dividing by zero.
         var changePercent = prevDayPx is > 0m ? (last / prevDayPx.Value - 1m) * 100m : 0m;
 
-        var isPerp = marketType == MarketType.Perp;
+        var isPerp = marketType == MarketType.Futures;
         return new TickerData(
             symbol,
             last,

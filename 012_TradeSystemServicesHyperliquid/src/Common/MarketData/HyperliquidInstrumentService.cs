@@ -41,9 +41,7 @@ public sealed class HyperliquidInstrumentService : IInstrumentService
                     market.QuoteAsset,
                     false,
                     1m,
-                    null,
-                    null,
-                    10m));
+                    null));
             }
 
             return instruments;

@@ -62,11 +62,11 @@ public sealed class HyperliquidKlineStreamService : IKlineStreamService, IDispos
     /// <summary>Суффикс интервала Hyperliquid (нативные таймфреймы ScreenerTimeFrame).</summary>
     private static string? IntervalSuffix(ScreenerTimeFrame tf) => tf switch
     {
-        ScreenerTimeFrame.Minute1 => "1m",
-        ScreenerTimeFrame.Minute5 => "5m",
-        ScreenerTimeFrame.Minute15 => "15m",
-        ScreenerTimeFrame.Hour1 => "1h",
-        ScreenerTimeFrame.Hour4 => "4h",
+        ScreenerTimeFrame.M1 => "1m",
+        ScreenerTimeFrame.M5 => "5m",
+        ScreenerTimeFrame.M15 => "15m",
+        ScreenerTimeFrame.H1 => "1h",
+        ScreenerTimeFrame.H4 => "4h",
         _ => null,
     };
 
@@ -162,16 +162,16 @@ public sealed class HyperliquidKlineStreamService : IKlineStreamService, IDispos
                 return;
 
             var update = new KlineUpdate(
-                ExchangeId: ExchangeId,
-                MarketType: MarketType,
-                Symbol: info.Symbol,
-                TimeFrame: info.TimeFrame,
-                Open: open.Value,
-                Close: close.Value,
-                High: high.Value,
-                Low: low.Value,
-                Volume: baseVol.Value * close.Value, // HL отдаёт объём в монете → в котируемой валюте
-                CloseTime: HyperliquidJson.ReadInt64(root, "n", 0L));
+                exchangeId: ExchangeId,
+                marketType: MarketType,
+                symbol: info.Symbol,
+                timeFrame: info.TimeFrame,
+                openPrice: open.Value,
+                closePrice: close.Value,
+                highPrice: high.Value,
+                lowPrice: low.Value,
+                quoteVolume: baseVol.Value * close.Value, // HL отдаёт объём в монете → в котируемой валюте
+                tradeCount: HyperliquidJson.ReadInt64(root, "n", 0L));
 
             // The counter is atomic because messages may arrive on several threads; the stats
             // fields in LogStatsIfDue are not locked.

@@ -12,7 +12,6 @@ using TradeSystem.Core.Common;
 using TradeSystem.Core.Market;
 using TradeSystem.Core.OrderBook;
 using TradeSystem.Services.Hyperliquid.Common.Mapping;
-using TradeSystem.Services.Hyperliquid.Rest;
 using TradeSystem.Services.Hyperliquid.Streams;
 
 namespace TradeSystem.Services.Hyperliquid.Common.MarketData

@@ -4,7 +4,6 @@ using TradeSystem.Abstractions.MarketData;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.Screener;
 using TradeSystem.Services.Hyperliquid.Common.Mapping;
-using TradeSystem.Services.Hyperliquid.Info;
 
 namespace TradeSystem.Services.Hyperliquid.Common.MarketData;
 

@@ -6,7 +6,6 @@ using TradeSystem.Abstractions.WebSocket;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.Screener;
 using TradeSystem.Services.Hyperliquid.Common.Mapping;
-using TradeSystem.Services.Hyperliquid.Info;
 using TradeSystem.Services.Hyperliquid.Streams;
 
 namespace TradeSystem.Services.Hyperliquid.Common.MarketData;
@@ -99,7 +98,7 @@ public sealed class HyperliquidTickerStreamService : ITickerStreamService, IDisp
                 return;
             }
 
-            if (MarketType == MarketType.Perp) {
+            if (MarketType == MarketType.Futures) {
                 // Only one shared stream subscription or one poll loop exists at a time, whichever
                 // fits the market type.
                 _streamSubscription ??= _coordinator.Subscribe(
@@ -114,7 +113,7 @@ public sealed class HyperliquidTickerStreamService : ITickerStreamService, IDisp
 
     private void OnAllDexsAssetCtxs(string json) {
         try {
-            var snapshot = _catalog.Current(MarketType.Perp);
+            var snapshot = _catalog.Current(MarketType.Futures);
             if (snapshot == null) {
                 // Warns only on the first miss so a slow catalog load does not flood the log.
                 if (Interlocked.Increment(ref _catalogMissingLogged) <= 1) {

@@ -207,7 +207,7 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
     {
         try
         {
-            var symbol = await _info.SymbolAsync(order.Coin).ConfigureAwait(false);
+            var symbol = await _info.SymbolAsync(order.Coin, CancellationToken.None).ConfigureAwait(false);
             if (symbol is null)
             {
                 _logger.LogDebug(Tag + " orderUpdates: монета {Coin} вне каталога — пропуск", order.Coin);
@@ -219,7 +219,7 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
 
             // Terminal statuses drop the cached meta, so any fill processed after this point finds
             // no meta and reports only its own size as cumulative quantity.
-            if (orderStatus is OrderStatus.Filled or OrderStatus.Cancelled
+            if (orderStatus is OrderStatus.Filled or OrderStatus.Canceled
                 or OrderStatus.Expired or OrderStatus.Rejected)
             {
                 _orders.TryRemove(order.Oid, out _);
@@ -233,7 +233,7 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
 
             var report = new HyperliquidExecutionReport(
                 OrderUpdatesChannel, statusTime, symbol,
-                meta.ClientOrderId, order.Side, meta.OrderType, TimeInForce.None,
+                meta.ClientOrderId, order.Side, meta.OrderType, TimeInForce.GTC,
                 origQty, order.LimitPx, meta.StopPrice,
                 executionType, orderStatus,
                 order.Oid, 0m, executedQty, 0m,
@@ -336,7 +336,7 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
                 await Task.Delay(wait).ConfigureAwait(false);
             _lastMetaFetchUtc = DateTime.UtcNow;
 
-            var orders = await _info.FrontendOpenOrdersAsync(user).ConfigureAwait(false);
+            var orders = await _info.FrontendOpenOrdersAsync(user, CancellationToken.None).ConfigureAwait(false);
             foreach (var o in orders)
             {
                 if (HyperliquidUserInfoClient.MarketTypeOf(o.Coin) != _marketType)
@@ -363,15 +363,15 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
 
     private static (OrderStatus Status, ExecutionType Type, bool Triggered) MapStatus(string status) => status switch
     {
-        "open" => (OrderStatus.Working, ExecutionType.New, false),
-        "triggered" => (OrderStatus.Working, ExecutionType.New, true),
+        "open" => (OrderStatus.New, ExecutionType.New, false),
+        "triggered" => (OrderStatus.New, ExecutionType.New, true),
         "filled" => (OrderStatus.Filled, ExecutionType.Trade, false),
-        "canceled" => (OrderStatus.Cancelled, ExecutionType.Cancelled, false),
+        "canceled" => (OrderStatus.Canceled, ExecutionType.Canceled, false),
         _ when status.EndsWith("Canceled", StringComparison.Ordinal) || status == "scheduledCancel"
-            => (OrderStatus.Cancelled, ExecutionType.Cancelled, false),
+            => (OrderStatus.Canceled, ExecutionType.Canceled, false),
         _ when status.EndsWith("Rejected", StringComparison.Ordinal) || status == "rejected"
             => (OrderStatus.Rejected, ExecutionType.Rejected, false),
-        _ => (OrderStatus.Working, ExecutionType.New, false)
+        _ => (OrderStatus.New, ExecutionType.New, false)
     };
 
     // --- userFills ---
@@ -415,7 +415,7 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
     {
         try
         {
-            var symbol = await _info.SymbolAsync(fill.Coin).ConfigureAwait(false);
+            var symbol = await _info.SymbolAsync(fill.Coin, CancellationToken.None).ConfigureAwait(false);
             if (symbol is null)
                 return;
 
@@ -438,7 +438,7 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
                 UserFillsChannel, fill.Time, symbol,
                 clientOrderId, fill.Side,
                 meta?.OrderType ?? OrderType.Limit,
-                TimeInForce.None,
+                TimeInForce.GTC,
                 meta?.OrigSz ?? 0m, fill.Px, meta?.StopPrice ?? 0m,
                 ExecutionType.Trade, OrderStatus.PartiallyFilled,
                 fill.Oid, fill.Sz, cumQty, fill.Px,

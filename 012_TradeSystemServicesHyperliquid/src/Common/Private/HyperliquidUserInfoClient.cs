@@ -24,7 +24,7 @@ public sealed class HyperliquidUserInfoClient
 
     /// <summary>Рынок по имени монеты: <c>@10</c> и пара <c>BASE/USDC</c> — спот, остальное — перп.</summary>
     public static MarketType MarketTypeOf(string coin) => coin.StartsWith('@') || coin.Contains('/')
-        ? MarketType.Spot : MarketType.Perpetual;
+        ? MarketType.Spot : MarketType.Futures;
 
     /// <summary>Символ Пульта по имени монеты биржи, если пара уже известна из каталога.</summary>
     public string? TrySymbol(string coin)
@@ -49,7 +49,7 @@ public sealed class HyperliquidUserInfoClient
     {
         // The perpetual catalog is loaded first so that TrySymbol in ParseClearinghouseState can
         // map coins to symbols; otherwise positions would fall back to raw coin names.
-        await _catalog.GetAsync(MarketType.Perpetual, cancellationToken).ConfigureAwait(false);
+        await _catalog.GetAsync(MarketType.Futures, cancellationToken).ConfigureAwait(false);
         using var doc = await QueryAsync($"{{\"type\":\"clearinghouseState\",\"user\":\"{Address(user)}\"}}", 2, cancellationToken).ConfigureAwait(false);
         return ParseClearinghouseState(doc.RootElement);
     }
@@ -128,7 +128,7 @@ public sealed class HyperliquidUserInfoClient
             Coin: coin,
             IsCross: !string.Equals(HyperliquidJson.ReadString(lev, "type"), "isolated", StringComparison.OrdinalIgnoreCase),
             Leverage: HyperliquidJson.ReadInt32(lev, "value"),
-            MarkPrice: HyperliquidJson.ReadDecimal(root, "markPx") ?? 0m);
+            MarkPx: HyperliquidJson.ReadDecimal(root, "markPx") ?? 0m);
     }
 
     public async Task<string> UserRoleAsync(string user, CancellationToken cancellationToken)
@@ -177,18 +177,18 @@ public sealed class HyperliquidUserInfoClient
                 var symbol = TrySymbol(coin) ?? coin;
                 var lev = p.TryGetProperty("leverage", out var l) ? l : default;
                 positions.Add(new HyperliquidPerpPosition(
-                    Symbol: symbol,
-                    Coin: coin,
-                    EntryPrice: HyperliquidJson.ReadDecimal(p, "entryPx") ?? 0m,
-                    Size: HyperliquidJson.ReadDecimal(p, "szi") ?? 0m,
-                    UnrealizedPnl: HyperliquidJson.ReadDecimal(p, "unrealizedPnl") ?? 0m,
-                    Leverage: lev.ValueKind == JsonValueKind.Object ? HyperliquidJson.ReadInt32(lev, "value") : 0,
-                    IsCross: lev.ValueKind == JsonValueKind.Object &&
-                             !string.Equals(HyperliquidJson.ReadString(lev, "type"), "isolated", StringComparison.OrdinalIgnoreCase),
-                    LiquidationPrice: HyperliquidJson.ReadDecimal(p, "liquidationPx") ?? 0m,
-                    MarginUsed: HyperliquidJson.ReadDecimal(p, "marginUsed") ?? 0m,
-                    PositionValue: HyperliquidJson.ReadDecimal(p, "positionValue") ?? 0m,
-                    MaxLeverage: HyperliquidJson.ReadInt32(p, "maxLeverage")));
+                    symbol: symbol,
+                    coin: coin,
+                    entryPrice: HyperliquidJson.ReadDecimal(p, "entryPx") ?? 0m,
+                    positionAmt: HyperliquidJson.ReadDecimal(p, "szi") ?? 0m,
+                    unrealizedProfit: HyperliquidJson.ReadDecimal(p, "unrealizedPnl") ?? 0m,
+                    leverage: lev.ValueKind == JsonValueKind.Object ? HyperliquidJson.ReadInt32(lev, "value") : 0,
+                    isolated: lev.ValueKind == JsonValueKind.Object &&
+                              string.Equals(HyperliquidJson.ReadString(lev, "type"), "isolated", StringComparison.OrdinalIgnoreCase),
+                    liquidationPrice: HyperliquidJson.ReadDecimal(p, "liquidationPx") ?? 0m,
+                    marginUsed: HyperliquidJson.ReadDecimal(p, "marginUsed") ?? 0m,
+                    positionValue: HyperliquidJson.ReadDecimal(p, "positionValue") ?? 0m,
+                    maxLeverage: HyperliquidJson.ReadInt32(p, "maxLeverage")));
             }
 
         return new HyperliquidClearinghouseState(
@@ -229,18 +229,18 @@ public sealed class HyperliquidUserInfoClient
 
         return new HyperliquidOpenOrder(
             Coin: coin,
-            OrderId: id,
-            ClientOrderId: HyperliquidJson.ReadString(o, "cloid"),
+            Oid: id,
+            Cloid: HyperliquidJson.ReadString(o, "cloid"),
             Side: ParseSide(HyperliquidJson.ReadString(o, "side")),
-            LimitPrice: HyperliquidJson.ReadDecimal(o, "limitPx") ?? 0m,
-            Quantity: HyperliquidJson.ReadDecimal(o, "sz") ?? 0m,
-            OriginalQuantity: HyperliquidJson.ReadDecimal(o, "origSz") ?? 0m,
+            LimitPx: HyperliquidJson.ReadDecimal(o, "limitPx") ?? 0m,
+            Sz: HyperliquidJson.ReadDecimal(o, "sz") ?? 0m,
+            OrigSz: HyperliquidJson.ReadDecimal(o, "origSz") ?? 0m,
             Timestamp: HyperliquidJson.ReadInt64(o, "timestamp"),
             OrderType: HyperliquidJson.ReadString(o, "orderType") ?? string.Empty,
-            TimeInForce: HyperliquidJson.ReadString(o, "tif") ?? string.Empty,
-            IsReduceOnly: HyperliquidJson.ReadBool(o, "reduceOnly"),
+            Tif: HyperliquidJson.ReadString(o, "tif") ?? string.Empty,
+            ReduceOnly: HyperliquidJson.ReadBool(o, "reduceOnly"),
             IsTrigger: HyperliquidJson.ReadBool(o, "isTrigger"),
-            TriggerPrice: HyperliquidJson.ReadDecimal(o, "triggerPx") ?? 0m,
+            TriggerPx: HyperliquidJson.ReadDecimal(o, "triggerPx") ?? 0m,
             TriggerCondition: HyperliquidJson.ReadString(o, "triggerCondition") ?? string.Empty,
             IsPositionTpsl: HyperliquidJson.ReadBool(o, "isPositionTpsl"));
     }

@@ -68,7 +68,7 @@ public sealed class HyperliquidUserTradeHistoryService : IUserTradeHistoryServic
     /// Постраничный вариант: курсор — <c>startTime</c> следующей страницы (следующая миллисекунда
     /// после последней сделки в текущей). Без курсора — с начала истории.
     /// </summary>
-    public async Task<(IReadOnlyList<IUserTrade> Trades, string? Cursor)> GetTradeHistoryByCursor(
+    public async Task<(IReadOnlyList<IUserTrade> Trades, string NextCursor)> GetTradeHistoryByCursor(
         string? symbol, string? cursor, int limit)
     {
         var user = await UserAsync().ConfigureAwait(false);
@@ -140,18 +140,18 @@ public sealed class HyperliquidUserTradeHistoryService : IUserTradeHistoryServic
     /// <summary>Fill Hyperliquid ⇒ единый <see cref="HyperliquidUserTrade"/>.</summary>
     public static HyperliquidUserTrade ToTrade(HyperliquidFill fill, string symbol)
         => new(
-            Symbol: symbol,
-            TradeId: fill.Tid,
-            OrderId: fill.Oid,
-            Side: fill.Side,
-            Price: fill.Px,
-            Quantity: fill.Sz,
-            RealizedPnl: fill.ClosedPnl,
-            Fee: fill.Fee,
-            FeeAsset: fill.FeeToken,
-            Time: fill.Time,
-            IsMaker: !fill.Crossed,
-            ClientOrderId: fill.Cloid);
+            symbol: symbol,
+            tradeId: fill.Tid,
+            orderId: fill.Oid,
+            side: fill.Side,
+            price: fill.Px,
+            quantity: fill.Sz,
+            realizedPnl: fill.ClosedPnl,
+            commission: fill.Fee,
+            commissionAsset: fill.FeeToken,
+            time: fill.Time,
+            isMaker: !fill.Crossed,
+            cloid: fill.Cloid);
 
     private async Task<string?> UserAsync()
     {

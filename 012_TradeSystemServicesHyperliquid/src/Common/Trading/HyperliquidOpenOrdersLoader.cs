@@ -96,20 +96,19 @@ public sealed class HyperliquidOpenOrdersLoader : IOpenOrdersLoader
                 // is PartiallyFilled only when some of the size has filled and some still remains
                 // (OrigSz > Sz > 0).
                 result.Add(new ActiveOrder(
-                    ExchangeOrderId: o.Oid,
-                    Id: id,
-                    Symbol: internalSymbol,
-                    Exchange: "Hyperliquid",
-                    MarketType: _marketType,
-                    OrigPrice: price,
-                    OrigQty: o.Sz,
-                    OrigQuantity: o.OrigSz > 0 ? o.OrigSz : o.Sz,
-                    OrderSide: o.Side,
-                    Status: o.OrigSz > o.Sz && o.Sz > 0 ? OrderStatus.PartiallyFilled : OrderStatus.New,
-                    ClientOrderId: null,
-                    TransactionTime: o.Timestamp > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(o.Timestamp) : null,
-                    Opened: null,
-                    Kind: kind));
+                    orderId: o.Oid,
+                    clientOrderId: id,
+                    symbol: internalSymbol,
+                    exchangeId: "Hyperliquid",
+                    marketType: _marketType,
+                    price: price,
+                    remainingQuantity: o.Sz,
+                    originalQuantity: o.OrigSz > 0 ? o.OrigSz : o.Sz,
+                    side: o.Side,
+                    status: o.OrigSz > o.Sz && o.Sz > 0 ? OrderStatus.PartiallyFilled : OrderStatus.New,
+                    sourceWindowId: null,
+                    createdAt: o.Timestamp > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(o.Timestamp) : null,
+                    kind: kind));
             }
 
             // Total counts every open order on the account, so it can be larger than the number of
@@ -135,16 +134,16 @@ public sealed class HyperliquidOpenOrdersLoader : IOpenOrdersLoader
     {
         if (!o.IsTrigger)
         {
-            return ActiveOrderKind.Limit;
+            return ActiveOrderKind.Regular;
         }
 
         // Position TP/SL orders and reduce-only triggers both count as protective. IsTakeProfit
         // alone decides between take-profit and stop-loss.
         if (o.IsPositionTpsl || o.ReduceOnly)
         {
-            return o.IsTakeProfit ? ActiveOrderKind.ReduceOnlyTakeProfit : ActiveOrderKind.ReduceOnlyStopLoss;
+            return o.IsTakeProfit ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss;
         }
 
-        return ActiveOrderKind.Trigger;
+        return ActiveOrderKind.PendingStop;
     }
 }

@@ -63,7 +63,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
 
     private string Tag => "[Service] [Hyperliquid] [" + HyperliquidCatalog.Label(_marketType) + "] [Trading]";
 
-    public (bool IsValid, string? ErrorMessage) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         if (string.IsNullOrEmpty(intent.Instrument.Symbol.Value))
             return (false, "Trading.Error.SymbolMissing");
@@ -80,14 +80,14 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                 break;
             case OrderType.Market:
                 break;
-            case OrderType.Stop:
+            case OrderType.StopLoss:
             case OrderType.TakeProfit:
                 if (IsSpot)
                     return (false, TradingError.Key("Trading.Error.OrderTypeUnsupported", intent.Type, "Hyperliquid Spot"));
                 if (intent.StopPrice is not > 0)
                     return (false, "Trading.Error.TriggerPriceZero");
                 break;
-            case OrderType.StopLimit:
+            case OrderType.StopLossLimit:
             case OrderType.TakeProfitLimit:
                 if (IsSpot)
                     return (false, TradingError.Key("Trading.Error.OrderTypeUnsupported", intent.Type, "Hyperliquid Spot"));
@@ -144,8 +144,8 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                     price = HyperliquidTradingMath.NormalizePrice(intent.Price.Value, intent.Side, market.SzDecimals, IsSpot);
                     size = SizeFor(intent, price, market);
                     orderType = HyperliquidOrderActions.LimitType(
-                        intent.Type == OrderType.LimitMaker || intent.TimeInForce == TimeInForce.PostOnly ? "Alo" :
-                        intent.TimeInForce == TimeInForce.ImmediateOrCancel ? "Ioc" : "Gtc");
+                        intent.Type == OrderType.LimitMaker || intent.TimeInForce == TimeInForce.GTX ? "Alo" :
+                        intent.TimeInForce == TimeInForce.IOC ? "Ioc" : "Gtc");
                     reportedType = intent.Type;
                     break;
 
@@ -166,12 +166,12 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                     reportedType = OrderType.Market;
                     break;
 
-                case OrderType.Stop:
-                case OrderType.StopLimit:
+                case OrderType.StopLoss:
+                case OrderType.StopLossLimit:
                 case OrderType.TakeProfit:
                 case OrderType.TakeProfitLimit:
                     var trigger = HyperliquidTradingMath.NormalizePrice(intent.StopPrice!.Value, intent.Side, market.SzDecimals, IsSpot);
-                    var isLimit = intent.Type is OrderType.StopLimit or OrderType.TakeProfitLimit;
+                    var isLimit = intent.Type is OrderType.StopLossLimit or OrderType.TakeProfitLimit;
                     price = isLimit
                         ? HyperliquidTradingMath.NormalizePrice(intent.Price.Value, intent.Side, market.SzDecimals, IsSpot)
                         : trigger;                       // market-триггер: лимит = триггер
@@ -249,7 +249,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
             }
 
             // Запоминаем тип/параметры ордера для push-событий и отчётов.
-            var initialStopPrice = (intent.Type is OrderType.Stop or OrderType.StopLimit or OrderType.TakeProfit or OrderType.TakeProfitLimit)
+            var initialStopPrice = (intent.Type is OrderType.StopLoss or OrderType.StopLossLimit or OrderType.TakeProfit or OrderType.TakeProfitLimit)
                 ? HyperliquidTradingMath.NormalizePrice(intent.StopPrice!.Value, intent.Side, market.SzDecimals, IsSpot)
                 : 0m;
             _userData.RememberOrder(
@@ -279,8 +279,8 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
 
     // Стоп/тейк со вкладки позиций: размер можно не задавать — берётся размер позиции.
     private static bool IsPositionalStop(OrderIntent intent) =>
-        intent.Source == OrderIntentSource.Position
-        && intent.Type is OrderType.Stop or OrderType.StopLimit or OrderType.TakeProfit or OrderType.TakeProfitLimit;
+        intent.Source == OrderIntentSource.Algorithm
+        && intent.Type is OrderType.StopLoss or OrderType.StopLossLimit or OrderType.TakeProfit or OrderType.TakeProfitLimit;
 
     /// <summary>Размер в базовом активе; если задан из UI в котируемой — пересчёт по цене входа,
     /// с усечением по <c>szDecimals</c> (точность размера биржи).</summary>
@@ -396,7 +396,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
             return OrderModifyResult.Failed("Trading.Error.PriceZero");
         // Only regular and mimic orders can be moved. Any other kind is refused before anything is
         // sent.
-        if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.Mimic))
+        if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.PendingStop))
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyUnsupported", kind));
 
         var creds = await CredentialsAsync().ConfigureAwait(false);
@@ -490,7 +490,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
         _userData.RememberOrder(newOid, new HyperliquidUserDataStreamService.OrderMeta(
             internalId,
             open.IsTrigger
-                ? (open.IsTakeProfit ? OrderType.TakeProfit : OrderType.Stop)
+                ? (open.IsTakeProfit ? OrderType.TakeProfit : OrderType.StopLoss)
                 : OrderType.Limit,
             open.IsTrigger ? HyperliquidTradingMath.NormalizePrice(newPrice, open.Side, market.SzDecimals, IsSpot) : 0m,
             open.ReduceOnly, open.IsPositionTpsl, remaining));
@@ -561,7 +561,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                 _logger.LogWarning(Tag + " Ордер восстановлен на старом месте: {Symbol} oid={Oid}", symbol, placed.Oid);
                 _userData.RememberOrder(placed.Oid, new HyperliquidUserDataStreamService.OrderMeta(
                     restoreId,
-                    old.IsTrigger ? (old.IsTakeProfit ? OrderType.TakeProfit : OrderType.Stop) : OrderType.Limit,
+                    old.IsTrigger ? (old.IsTakeProfit ? OrderType.TakeProfit : OrderType.StopLoss) : OrderType.Limit,
                     old.TriggerPx, old.ReduceOnly, old.IsPositionTpsl, old.Sz));
             }
         }

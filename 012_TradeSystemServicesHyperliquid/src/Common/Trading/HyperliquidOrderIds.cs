@@ -43,10 +43,10 @@ public static class HyperliquidOrderIds
     {
         return type switch
         {
-            OrderType.StopMarket or OrderType.StopLimit => source is OrderIntentSource.PlacedStopSeries
+            OrderType.StopLoss or OrderType.StopLossLimit => source is OrderIntentSource.Manual
                 ? "PS"
                 : "SL",
-            OrderType.TakeMarket or OrderType.TakeLimit => "TP",
+            OrderType.TakeProfit or OrderType.TakeProfitLimit => "TP",
             _ => string.Empty,
         };
     }

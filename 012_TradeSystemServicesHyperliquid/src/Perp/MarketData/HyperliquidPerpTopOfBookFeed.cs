@@ -29,7 +29,7 @@ public sealed class HyperliquidPerpTopOfBookFeed : TopOfBookFeedBase
 
     public override string ExchangeId => "Hyperliquid";
 
-    public override MarketType MarketType => MarketType.Perp;
+    public override MarketType MarketType => MarketType.Futures;
 
     /// <summary>
     /// Symbols the catalog cannot resolve get a skip key instead of a bbo subscription keyed by
@@ -37,7 +37,7 @@ public sealed class HyperliquidPerpTopOfBookFeed : TopOfBookFeedBase
     /// </summary>
     protected override string BuildStreamKey(string symbol)
     {
-        var market = _catalog.TryResolve(new Symbol(symbol), MarketType.Perp);
+        var market = _catalog.TryResolve(new Symbol(symbol), MarketType.Futures);
         return market != null ? HyperliquidStreamKeys.Bbo(market.Coin) : HyperliquidStreamKeys.Skip(symbol);
     }
 

@@ -56,7 +56,7 @@ public sealed class HyperliquidPerpPositionStreamService : IPositionStreamServic
         // both streams.
         return Observable.Create<IPosition>(async (observer, cancellationToken) =>
         {
-            var market = await _info.Catalog.ResolveAsync(instrument.Symbol, MarketType.Perp, cancellationToken).ConfigureAwait(false);
+            var market = await _info.Catalog.ResolveAsync(instrument.Symbol, MarketType.Futures, cancellationToken).ConfigureAwait(false);
             // If the catalog cannot resolve the symbol, the base asset stands in as the coin, so
             // REST matching by coin still has a key.
             var coin = market?.Coin ?? instrument.BaseAsset;

@@ -29,12 +29,12 @@ public sealed class HyperliquidPerpLeverageService(
     private const string ExchangeLabel = "Hyperliquid";
 
     public string ExchangeId => ExchangeLabel;
-    public MarketType MarketType => MarketType.Perpetual;
+    public MarketType MarketType => MarketType.Futures;
 
     /// <inheritdoc />
     public async Task<int?> GetMaxLeverage(string symbol, CancellationToken cancellationToken = default)
     {
-        var market = await info.Catalog.ResolveAsync(new Symbol(symbol), MarketType.Perpetual, cancellationToken)
+        var market = await info.Catalog.ResolveAsync(new Symbol(symbol), MarketType.Futures, cancellationToken)
             .ConfigureAwait(false);
         // A missing market, or a maximum of zero or less, is reported as null rather than as a
         // leverage of 0.
@@ -45,7 +45,7 @@ public sealed class HyperliquidPerpLeverageService(
     public async Task<int?> GetCurrentLeverage(string symbol, CancellationToken cancellationToken = default)
     {
         var creds = await CredentialsAsync().ConfigureAwait(false);
-        var market = await info.Catalog.ResolveAsync(new Symbol(symbol), MarketType.Perpetual, cancellationToken)
+        var market = await info.Catalog.ResolveAsync(new Symbol(symbol), MarketType.Futures, cancellationToken)
             .ConfigureAwait(false);
         // Credentials and the market are both fetched before either is checked, so the catalog
         // lookup runs even when there are no valid credentials.
@@ -68,7 +68,7 @@ public sealed class HyperliquidPerpLeverageService(
 
         try
         {
-            var market = await info.Catalog.ResolveAsync(new Symbol(symbol), MarketType.Perpetual, cancellationToken)
+            var market = await info.Catalog.ResolveAsync(new Symbol(symbol), MarketType.Futures, cancellationToken)
                 .ConfigureAwait(false);
             if (market == null)
                 return LeverageChangeResult.Failed(TradingError.Key("Trading.Error.UnknownSymbol", symbol));

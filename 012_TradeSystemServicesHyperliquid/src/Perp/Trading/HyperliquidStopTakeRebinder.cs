@@ -75,19 +75,18 @@ public sealed class HyperliquidStopTakeRebinder : IDisposable
             // The remaining quantity is taken as the full original size because the order is new
             // and so has no fills yet.
             var active = new ActiveOrder(
-                exchangeOrderId: report.OrderId,
+                orderId: report.OrderId,
                 clientOrderId: report.ClientOrderId,
                 symbol: report.Symbol,
                 exchangeId: "Hyperliquid",
-                marketType: MarketType.Perpetual,
+                marketType: MarketType.Futures,
                 price: trigger,
-                quantity: report.OriginalQuantity,
                 remainingQuantity: report.OriginalQuantity,
+                originalQuantity: report.OriginalQuantity,
                 side: report.Side,
-                orderStatus: OrderStatus.New,
-                statusReason: null,
-                timestamp: DateTimeOffset.UtcNow,
-                placementBestPrice: null,
+                status: OrderStatus.New,
+                sourceWindowId: null,
+                createdAt: DateTimeOffset.UtcNow,
                 kind: isTakeProfit ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss);
 
             _stopTakeManager.RestoreFromExchangeOrder(active);

@@ -195,12 +195,12 @@ public sealed class KuCoinClassicPrivateWebSocketClient : IDisposable
                 topicsToResubscribe = _subscriptions.Keys.ToArray();
             }
             _logger.LogInformation("[WebSocket] [KuCoin] [{Label}] [Private] Подключено. Топиков: {Count}", _label, topicsToResubscribe.Length);
-            // The first success reports Ready with attempt 0; later successes report Restored with
+            // The first success reports Connected with attempt 0; later successes report Reconnected with
             // the number of losses counted since the last success.
             _statusNotifier.Notify(new TradeSystem.Abstractions.Notifications.ConnectionStatusInfo(
                 wasEver
-                    ? TradeSystem.Abstractions.Notifications.ConnectionState.Restored
-                    : TradeSystem.Abstractions.Notifications.ConnectionState.Ready,
+                    ? TradeSystem.Abstractions.Notifications.ConnectionState.Reconnected
+                    : TradeSystem.Abstractions.Notifications.ConnectionState.Connected,
                 _serviceName,
                 wasEver ? _reconnectAttempt : 0));
             _reconnectAttempt = 0;
@@ -364,7 +364,7 @@ public sealed class KuCoinClassicPrivateWebSocketClient : IDisposable
     }
 
     /// <summary>
-    /// Reports Lost once per outage and only after a first success. The attempt counter still grows
+    /// Reports Disconnected once per outage and only after a first success. The attempt counter still grows
     /// on every loss.
     /// </summary>
     private void OnConnectionLost()
@@ -381,7 +381,7 @@ public sealed class KuCoinClassicPrivateWebSocketClient : IDisposable
 
         if (shouldNotify)
             _statusNotifier.Notify(new TradeSystem.Abstractions.Notifications.ConnectionStatusInfo(
-                TradeSystem.Abstractions.Notifications.ConnectionState.Lost,
+                TradeSystem.Abstractions.Notifications.ConnectionState.Disconnected,
                 _serviceName,
                 _reconnectAttempt));
     }

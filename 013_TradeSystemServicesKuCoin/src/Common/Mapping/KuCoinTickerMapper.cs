@@ -54,8 +54,8 @@ internal static class KuCoinTickerMapper
             bid,
             ask,
             quoteAsset,
-            FundingRate: funding?.Rate,
-            NextFundingTime: funding?.NextFundingTime,
-            FundingIntervalHours: funding?.IntervalHours);
+            fundingRate: funding?.Rate,
+            nextFundingTime: funding?.NextFundingTime,
+            fundingIntervalHours: funding?.IntervalHours);
     }
 }

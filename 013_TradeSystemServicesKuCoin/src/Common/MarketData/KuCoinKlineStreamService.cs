@@ -126,7 +126,8 @@ public sealed class KuCoinKlineStreamService : IKlineStreamService, IDisposable
                 candle.Close,
                 candle.High,
                 candle.Low,
-                volume));
+                volume,
+                null));
         }
         catch (Exception ex)
         {

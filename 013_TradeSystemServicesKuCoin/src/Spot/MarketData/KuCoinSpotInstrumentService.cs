@@ -98,9 +98,7 @@ public sealed class KuCoinSpotInstrumentService : IInstrumentService
                     quoteCurrency,
                     false,
                     1,
-                    quotePrecision,
-                    KuCoinJson.PositiveDecimal(item, "minBaseOrderSize"),
-                    KuCoinJson.PositiveDecimal(item, "minFunds")));
+                    quotePrecision));
             }
 
             // Sorted by ordinal symbol so the order stays the same from call to call.

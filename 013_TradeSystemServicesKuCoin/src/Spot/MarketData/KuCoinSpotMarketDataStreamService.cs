@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using TradeSystem.Abstractions.Exchange;
 using TradeSystem.Abstractions.WebSocket;
-using TradeSystem.Core.Common.Contracts;
 using TradeSystem.Services.KuCoin.Common;
 
 namespace TradeSystem.Services.KuCoin.Spot.MarketData;

@@ -12,7 +12,7 @@ namespace TradeSystem.Services.KuCoin.UsdtFutures.MarketData;
 /// KuCoin USDT-margined perpetual contract list, loaded from
 /// <c>GET /api/ua/v2/market/instrument?tradeType=FUTURES</c>. Only open contracts with a base
 /// and quote currency are kept. The contract multiplier (<c>unitSize</c>) becomes the contract
-/// size, and the minimum quantity is expressed in base coins. Pre-market contracts are flagged
+/// size. Pre-market contracts are flagged
 /// from <c>marketStage</c>. Results are cached for a minute and seed the contract size cache.
 /// </summary>
 public sealed class KuCoinUsdtFuturesInstrumentService : IInstrumentService
@@ -100,25 +100,20 @@ public sealed class KuCoinUsdtFuturesInstrumentService : IInstrumentService
                 // A missing or non-positive unitSize counts as 1, so each contract equals one base
                 // coin.
                 var multiplier = KuCoinJson.PositiveDecimal(contract, "unitSize") ?? 1m;
-                // If minBaseOrderSize is absent the lot size serves as the minimum; if neither is
-                // positive MinQuantity stays null.
-                var minLots = KuCoinJson.PositiveDecimal(contract, "minBaseOrderSize")
-                              ?? KuCoinJson.PositiveDecimal(contract, "lotSize");
                 var isPreMarket = string.Equals(
                     KuCoinJson.ReadString(contract, "marketStage"),
                     "PRE_MARKET",
                     StringComparison.OrdinalIgnoreCase);
                 list.Add(new Instrument(
-                    ExchangeId: "KuCoin",
-                    Symbol: exchangeSymbol,
-                    MarketType: MarketType.UsdtFutures,
-                    PricePrecision: pricePrecision,
-                    QuantityPrecision: quantityPrecision,
-                    BaseAsset: KuCoinSymbols.NormalizeBaseAsset(rawBase),
-                    QuoteAsset: quoteAsset,
-                    IsPreMarket: isPreMarket,
-                    ContractSize: multiplier,
-                    MinQuantity: minLots.HasValue ? minLots.Value * multiplier : null));
+                    exchangeId: "KuCoin",
+                    symbol: exchangeSymbol,
+                    marketType: MarketType.Futures,
+                    pricePrecision: pricePrecision,
+                    quantityPrecision: quantityPrecision,
+                    baseAsset: KuCoinSymbols.NormalizeBaseAsset(rawBase),
+                    quoteAsset: quoteAsset,
+                    isPreLaunch: isPreMarket,
+                    contractSize: multiplier));
             }
 
             // Ordinal sort gives a stable, culture-independent order across loads.

@@ -22,7 +22,7 @@ public sealed class KuCoinUsdtFuturesTopOfBookFeed : TopOfBookFeedBase
     public KuCoinUsdtFuturesTopOfBookFeed(
         IExchangeStreamCoordinator coordinator,
         ILogger<KuCoinUsdtFuturesTopOfBookFeed> logger)
-        : base(coordinator, logger, keepAliveEnabled: false)
+        : base(coordinator, logger, delayDiagnostics: false)
     {
     }
 
@@ -34,7 +34,7 @@ public sealed class KuCoinUsdtFuturesTopOfBookFeed : TopOfBookFeedBase
     /// <summary>
     /// The market type this feed covers.
     /// </summary>
-    public override MarketType MarketType => MarketType.UsdtFutures;
+    public override MarketType MarketType => MarketType.Futures;
 
     /// <summary>
     /// Builds the order book stream key for a contract.

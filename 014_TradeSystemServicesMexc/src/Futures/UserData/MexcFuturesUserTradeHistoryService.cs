@@ -1,9 +1,9 @@
+using App.Market.Models;
 using Microsoft.Extensions.Logging;
 using System.Net.Http;
 using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.UserData;
 using TradeSystem.Core.Common;
-using TradeSystem.Core.Constants;
 using TradeSystem.Core.Credentials;
 using TradeSystem.Core.UserData;
 using TradeSystem.Services.Mexc.Common;
@@ -117,7 +117,7 @@ public sealed class MexcFuturesUserTradeHistoryService
                 // quantity in the base asset.
                 var quantity = dto.Volume * meta.ContractSize;
 
-                allTradesList.Add(new MexcFuturesUserTrade(
+                allTradesList.Add(new UserTrade(
                     dto.Symbol,
                     MexcIdConverter.ParseOrderId(dto.Id),
                     MexcIdConverter.ParseOrderId(dto.OrderId),
@@ -168,10 +168,10 @@ public sealed class MexcFuturesUserTradeHistoryService
     private Task<List<MexcFuturesHistoryOrderDto>> FetchHistoryOrdersPage(
         int pageNum, long startTime, long endTime, int timeDivisor, ExchangeCredentials credentials)
     {
-        var endpoint = $"/api/v1/private/order/list/history_orders?states=3&category=1&page_num={pageNum}" +
+        var query = $"states=3&category=1&page_num={pageNum}" +
             $"&page_size={100}" +
             $"&start_time={startTime / timeDivisor}&end_time={endTime / timeDivisor}";
-        return GetSigned<List<MexcFuturesHistoryOrderDto>>("GET", endpoint, credentials);
+        return GetSigned<List<MexcFuturesHistoryOrderDto>>("/api/v1/private/order/list/history_orders", query, credentials);
     }
 
     private async Task<List<MexcFuturesUserTradeDto>> FetchTradesForSymbol(
@@ -219,10 +219,10 @@ public sealed class MexcFuturesUserTradeHistoryService
     private Task<List<MexcFuturesUserTradeDto>> FetchTradesInner(
         string symbol, int pageSize, long startTime, long endTime, int timeDivisor, ExchangeCredentials credentials)
     {
-        var endpoint = $"/api/v1/private/order/list/order_deals?symbol={symbol}" +
+        var query = $"symbol={symbol}" +
             $"&page_num=1&page_size={pageSize}" +
             $"&start_time={startTime / timeDivisor}&end_time={endTime / timeDivisor}";
-        return GetSigned<List<MexcFuturesUserTradeDto>>("GET", endpoint, credentials);
+        return GetSigned<List<MexcFuturesUserTradeDto>>("/api/v1/private/order/list/order_deals", query, credentials);
     }
 
     private static string NormalizeMexcSymbol(string symbol)

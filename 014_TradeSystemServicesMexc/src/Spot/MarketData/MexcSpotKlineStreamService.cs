@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using TradeSystem.Abstractions.MarketData;
 using TradeSystem.Abstractions.WebSocket;
 using TradeSystem.Core.Screener;
-using TradeSystem.Services.WebSocket;
 
 namespace TradeSystem.Services.Mexc.Spot.MarketData;
 

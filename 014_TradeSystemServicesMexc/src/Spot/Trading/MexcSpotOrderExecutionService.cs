@@ -156,7 +156,7 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
 
     // ── Вспомогательные методы ───────────────────────────────────────────────
 
-    public (bool IsValid, string? ErrorMessage) Validate(Core.Trading.OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(Core.Trading.OrderIntent intent)
     {
         if (string.IsNullOrEmpty(intent.Instrument.Symbol.Value))
             return (false, MexcOrderErrorMessages.InstrumentMissing);
@@ -250,11 +250,11 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
         decimal newPrice,
         decimal quantity,
         Core.UserData.OrderSide side,
-        Core.Trading.ActiveOrderKind kind = Core.Trading.ActiveOrderKind.Limit,
+        Core.Trading.ActiveOrderKind kind = Core.Trading.ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
         => Task.FromResult(
             OrderModifyResult.Failed(
-                kind == Core.Trading.ActiveOrderKind.Limit
+                kind == Core.Trading.ActiveOrderKind.Regular
                     ? MexcOrderErrorMessages.SpotLimitNotModifiable
                     : MexcOrderErrorMessages.SpotStopPrefix));
 

@@ -316,7 +316,7 @@ public sealed class SpotPositionTracker
                 "[PosTracker] {Symbol}: BUY {Qty:F8} @ {Price:F2} " +
                 "(net={NetQty:F8}, cost={Cost:F4}, comm={Comm:F8} {CommAsset}) | " +
                 "Qty: {OldQty:F8} → {NewQty:F8}, AvgPrice: {OldAvg:F2} → {NewAvg:F2}",
-                _symbol, trade.Price, trade.Quantity, netQty, cost, commission, trade.CommissionAsset, oldQty, _quantity, oldAvg, newAvg);
+                _symbol, trade.Quantity, trade.Price, netQty, cost, commission, trade.CommissionAsset, oldQty, _quantity, oldAvg, newAvg);
 
             _logger.LogDebug(
                 "[PosTracker] {Symbol}: AvgPrice calculated. " +
@@ -360,7 +360,7 @@ public sealed class SpotPositionTracker
                     "RealizedPnL={RealizedPnl:F4} | " +
                     "Qty: {OldQty:F8} → {NewQty:F8}, AvgPrice: {OldAvg:F2} → {NewAvg:F2}, " +
                     "TotalRealizedPnL={TotalPnl:F4}",
-                    _symbol, trade.Price, trade.Quantity, soldQty, proceeds, costOfSold, pnl, oldQty, _quantity, oldAvg, newAvg, _realizedPnl);
+                    _symbol, trade.Quantity, trade.Price, soldQty, proceeds, costOfSold, pnl, oldQty, _quantity, oldAvg, newAvg, _realizedPnl);
 
                 _logger.LogDebug(
                     "[PosTracker] {Symbol}: RealizedPnL calculated. " +
@@ -373,7 +373,7 @@ public sealed class SpotPositionTracker
                 _logger.LogWarning(
                     "[PosTracker] {Symbol}: SELL {Qty:F8} @ {Price:F2} but Qty=0. " +
                     "Possible missed buy trades. RealizedPnL calculation skipped.",
-                    _symbol, trade.Price, trade.Quantity);
+                    _symbol, trade.Quantity, trade.Price);
             }
         }
     }

@@ -38,7 +38,7 @@ namespace TradeSystem.Services.BingX.Spot.UserData.Mapping
                 side: side,
                 orderType: MapOrderType(data.OrderType),
                 originalQuantity: originalQuantity,
-                originalPrice: Parse(data.Price),
+                price: Parse(data.Price),
                 orderStatus: MapOrderStatus(data.OrderStatus),
                 executionType: MapExecutionType(data.ExecutionType),
                 orderId: data.OrderId,
@@ -47,8 +47,8 @@ namespace TradeSystem.Services.BingX.Spot.UserData.Mapping
                 lastExecutedPrice: Parse(data.LastExecutedPrice),
                 cumulativeQuoteQuantity: Parse(data.CumulativeQuoteQuantity),
                 quoteOrderQuantity: Parse(data.QuoteOrderQuantity),
-                isMakerSide: data.IsMaker ?? false,
-                commission: Math.Abs(Parse(data.Commission)),
+                isMaker: data.IsMaker ?? false,
+                commissionAmount: Math.Abs(Parse(data.Commission)),
                 commissionAsset: string.IsNullOrEmpty(data.CommissionAsset) ? null : data.CommissionAsset,
                 clientOrderId: data.ClientOrderId);
         }
@@ -59,11 +59,11 @@ namespace TradeSystem.Services.BingX.Spot.UserData.Mapping
             {
                 "MARKET"              => OrderType.Market,
                 "LIMIT"               => OrderType.Limit,
-                "TAKE_STOP_MARKET"    => OrderType.StopMarket,
-                "TAKE_STOP_LIMIT"     => OrderType.StopLimit,
+                "TAKE_STOP_MARKET"    => OrderType.StopLoss,
+                "TAKE_STOP_LIMIT"     => OrderType.StopLossLimit,
                 // BingX Spot пишет STOP-семейство как TRIGGER_*; классифицируем в общие типы ядра.
-                "TRIGGER_MARKET"      => OrderType.StopMarket,
-                "TRIGGER_LIMIT"       => OrderType.StopLimit,
+                "TRIGGER_MARKET"      => OrderType.StopLoss,
+                "TRIGGER_LIMIT"       => OrderType.StopLossLimit,
                 _                     => OrderType.Limit
             };
         }
@@ -76,7 +76,7 @@ namespace TradeSystem.Services.BingX.Spot.UserData.Mapping
                 "PENDING"            => OrderStatus.New,
                 "PARTIALLY_FILLED"   => OrderStatus.PartiallyFilled,
                 "FILLED"             => OrderStatus.Filled,
-                "CANCELED"           => OrderStatus.Cancelled,
+                "CANCELED"           => OrderStatus.Canceled,
                 "EXPIRED"            => OrderStatus.Expired,
                 // BingX Spot описывает отказ как "FAILED" — классифицируем как отказ биржи.
                 "FAILED"             => OrderStatus.Rejected,
@@ -90,7 +90,7 @@ namespace TradeSystem.Services.BingX.Spot.UserData.Mapping
             {
                 "NEW"      => ExecutionType.New,
                 "TRADE"    => ExecutionType.Trade,
-                "CANCELED" => ExecutionType.Cancelled,
+                "CANCELED" => ExecutionType.Canceled,
                 "EXPIRED"  => ExecutionType.Expired,
                 _          => ExecutionType.New
             };

@@ -26,7 +26,7 @@ internal static class BingXUsdtFuturesOrderWsMapper
         // Realized PnL is set only for trades and liquidations; other events leave it null, not
         // zero, so "no PnL" stays distinct from a flat fill.
         decimal? rpl = null;
-        if (execType == ExecutionType.Trade || execType == ExecutionType.Liquidation)
+        if (execType == ExecutionType.Trade || execType == ExecutionType.Calculated)
             rpl = Parse(o.RealizedProfit);
 
         // Time fallback: order trade time, then message update time, then event time; the first
@@ -36,25 +36,25 @@ internal static class BingXUsdtFuturesOrderWsMapper
                       : msg.EventTime;
 
         return new BingXUsdtFuturesExecutionReport(
-            EventTime: msg.EventTime,
-            TransactionTime: eventTime,
-            Symbol: o.Symbol,
-            ClientOrderId: BuildClientOrderId(o),
-            Side: side,
-            OrderType: MapOrderType(o.OrderType),
-            OriginalQuantity: Parse(o.OriginalQuantity),
-            Price: Parse(o.Price),
-            StopPrice: Parse(o.StopPrice),
-            OrderStatus: MapOrderStatus(o.OrderStatus),
-            ExecutionType: execType,
-            OrderId: o.OrderId,
-            CumulativeFilledQuantity: Parse(o.CumulativeFilledQuantity),
-            LastExecutedQuantity: Parse(o.LastExecutedQuantity),
-            LastExecutedPrice: Parse(o.LastExecutedPrice),
-            Commission: Math.Abs(Parse(o.Commission)),
-            CommissionAsset: string.IsNullOrEmpty(o.CommissionAsset) ? null : o.CommissionAsset,
-            RealizedPnl: rpl,
-            RawOrderType: o.OrderType?.ToUpperInvariant() ?? string.Empty);
+            eventTime: msg.EventTime,
+            transactionTime: eventTime,
+            symbol: o.Symbol,
+            clientOrderId: BuildClientOrderId(o),
+            side: side,
+            orderType: MapOrderType(o.OrderType),
+            originalQuantity: Parse(o.OriginalQuantity),
+            price: Parse(o.Price),
+            stopPrice: Parse(o.StopPrice),
+            orderStatus: MapOrderStatus(o.OrderStatus),
+            executionType: execType,
+            orderId: o.OrderId,
+            cumulativeFilledQuantity: Parse(o.CumulativeFilledQuantity),
+            lastExecutedQuantity: Parse(o.LastExecutedQuantity),
+            lastExecutedPrice: Parse(o.LastExecutedPrice),
+            commissionAmount: Math.Abs(Parse(o.Commission)),
+            commissionAsset: string.IsNullOrEmpty(o.CommissionAsset) ? null : o.CommissionAsset,
+            realizedPnl: rpl,
+            rawOrderType: o.OrderType?.ToUpperInvariant() ?? string.Empty);
     }
 
     /// <summary>
@@ -85,14 +85,14 @@ internal static class BingXUsdtFuturesOrderWsMapper
     {
         "MARKET" => OrderType.Market,
         "LIMIT" => OrderType.Limit,
-        "STOP" => OrderType.StopLimit,
-        "STOP_MARKET" => OrderType.Stop,
+        "STOP" => OrderType.StopLossLimit,
+        "STOP_MARKET" => OrderType.StopLoss,
         "TAKE_PROFIT" => OrderType.TakeProfitLimit,
         "TAKE_PROFIT_MARKET" => OrderType.TakeProfit,
-        "TRIGGER_LIMIT" => OrderType.StopLimit,
-        "TRIGGER_MARKET" => OrderType.Stop,
-        "TRAILING_STOP_MARKET" => OrderType.TrailingStop,
-        "TRAILING_TP_SL" => OrderType.TrailingStop,
+        "TRIGGER_LIMIT" => OrderType.StopLossLimit,
+        "TRIGGER_MARKET" => OrderType.StopLoss,
+        "TRAILING_STOP_MARKET" => OrderType.TrailingStopMarket,
+        "TRAILING_TP_SL" => OrderType.TrailingStopMarket,
         "LIQUIDATION" => OrderType.Liquidation,
         _ => OrderType.Limit
     };
@@ -125,7 +125,7 @@ internal static class BingXUsdtFuturesOrderWsMapper
         "CANCELED" => ExecutionType.Canceled,
         "CANCELLED" => ExecutionType.Canceled,
         "EXPIRED" => ExecutionType.Expired,
-        "CALCULATED" => ExecutionType.Liquidation,
+        "CALCULATED" => ExecutionType.Calculated,
         _ => ExecutionType.New
     };
 

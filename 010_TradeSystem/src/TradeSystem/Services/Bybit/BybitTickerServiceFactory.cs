@@ -45,7 +45,7 @@ public sealed class BybitTickerServiceFactory : ITickerServiceFactory
         {
             case MarketType.Spot:
                 return _spotService;
-            case MarketType.Linear:
+            case MarketType.Futures:
                 return _linearService;
             default:
                 return null;
@@ -73,6 +73,6 @@ public sealed class BybitTickerServiceFactory : ITickerServiceFactory
             return Array.Empty<MarketType>();
         // Must stay in step with the cases handled in GetService.
         return new[] { MarketType.Spot,
-        MarketType.Linear};
+        MarketType.Futures};
     }
 }

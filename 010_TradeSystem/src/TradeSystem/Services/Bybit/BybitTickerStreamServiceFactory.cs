@@ -44,7 +44,7 @@ public sealed class BybitTickerStreamServiceFactory : ITickerStreamServiceFactor
         {
             case MarketType.Spot:
                 return _spotService;
-            case MarketType.Linear:
+            case MarketType.Futures:
                 return _linearService;
             default:
                 return null;

@@ -32,10 +32,10 @@ namespace TradeSystem.Services.GateIo.Common.UserData.Mapping
         /// </summary>
         public static TimeInForce TimeInForceFromString(string? tif) => tif?.ToLowerInvariant() switch
         {
-            "ioc" => TimeInForce.Ioc,
-            "fok" => TimeInForce.Fok,
-            "poc" => TimeInForce.Poc,
-            _ => TimeInForce.Gtc,
+            "ioc" => TimeInForce.IOC,
+            "fok" => TimeInForce.FOK,
+            "poc" => TimeInForce.GTX,
+            _ => TimeInForce.GTC,
         };
 
         /// <summary>Время в миллисекундах из поля <paramref name="msField"/>, если оно положительно;

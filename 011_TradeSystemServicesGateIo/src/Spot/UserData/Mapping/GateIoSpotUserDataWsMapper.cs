@@ -128,7 +128,7 @@ internal static class GateIoSpotUserDataWsMapper
             ClientOrderId: GateIoUserDataMapping.ClientOrderIdFromText(GateIoJson.ReadString(item, "text")),
             Side: GateIoUserDataMapping.SideFromString(GateIoJson.ReadString(item, "side")),
             Type: OrderType.Limit,
-            TimeInForce: TimeInForce.Gtc,
+            TimeInForce: TimeInForce.GTC,
             OrderQuantity: quantity,
             OrderPrice: price,
             Status: OrderStatus.Filled,
@@ -140,9 +140,9 @@ internal static class GateIoSpotUserDataWsMapper
             LastQuoteQuantity: quantity * price,
             CommissionAmount: Math.Abs(GateIoJson.ReadDecimalOrDefault(item, "fee")),
             CommissionAsset: string.IsNullOrEmpty(feeCurrency) ? null : feeCurrency,
-            OrderIsWorking: string.Equals(GateIoJson.ReadString(item, "role"), "maker", StringComparison.OrdinalIgnoreCase),
+            OrderIsWorking: false,
             TradeId: tradeId,
-            IsMaker: true,
+            IsMaker: string.Equals(GateIoJson.ReadString(item, "role"), "maker", StringComparison.OrdinalIgnoreCase),
             RealizedProfit: null,
             ExecutionMethod: string.Empty,
             StopPrice: 0m);
@@ -181,12 +181,12 @@ internal static class GateIoSpotUserDataWsMapper
         var limitPrice = GateIoJson.ReadDecimalOrDefault(orderEl, "price");
         var isMarketBuy = !isLimit && side == OrderSide.Buy;
 
-        // Lookup wins over the text marker, which wins over inference; inference always passes
-        // isLimit false, so the inferred kind ignores the order's limit flag, which only feeds the
-        // order type below.
+        // Lookup wins over the text marker, which wins over inference; a spot order closes no
+        // position, so inference passes closesPosition false, and the order's limit flag only feeds
+        // the order type below.
         var kind = kindLookup(symbol, orderId)
             ?? GateIoOrderText.KindFromText(GateIoJson.ReadString(orderEl, "text"))
-            ?? GateIoConditionalKind.Infer(side, rule, isLimit: false);
+            ?? GateIoConditionalKind.Infer(side, rule, closesPosition: false);
 
         var status = GateIoJson.ReadString(item, "status") ?? string.Empty;
         var reason = GateIoJson.ReadString(item, "reason") ?? string.Empty;
@@ -196,7 +196,7 @@ internal static class GateIoSpotUserDataWsMapper
         var isCreation = put
             ? string.Equals(status, "open", StringComparison.OrdinalIgnoreCase)
             : string.IsNullOrEmpty(reason) || string.Equals(reason, "open", StringComparison.OrdinalIgnoreCase);
-        var orderStatus = isCreation ? OrderStatus.New : OrderStatus.Cancelled;
+        var orderStatus = isCreation ? OrderStatus.New : OrderStatus.Canceled;
 
         var executionMethod = string.IsNullOrEmpty(reason)
             ? (string.IsNullOrEmpty(status) ? "open" : status)
@@ -266,13 +266,13 @@ internal static class GateIoSpotUserDataWsMapper
         {
             "filled" => (OrderStatus.Filled, ExecutionType.New),
             "cancelled" or "canceled" => (
-                fullyFilled ? OrderStatus.Filled : OrderStatus.Cancelled,
+                fullyFilled ? OrderStatus.Filled : OrderStatus.Canceled,
                 ExecutionType.Canceled),
             "ioc" or "fok" or "poc" => fullyFilled
                 ? (OrderStatus.Filled, ExecutionType.New)
                 : (OrderStatus.Expired, ExecutionType.Expired),
             _ => fullyFilled
                 ? (OrderStatus.Filled, ExecutionType.New)
-                : (OrderStatus.Cancelled, ExecutionType.Canceled)
+                : (OrderStatus.Canceled, ExecutionType.Canceled)
         };
 }

@@ -32,7 +32,7 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
         string tif = Common.GateIoJson.ReadString(item, "tif") ?? "gtc";
         // A finished order can report size as zero, so the sign of left decides the side then; a
         // zero size and zero left gives Long.
-        OrderSide side = (size != decimal.Zero ? size : left) < decimal.Zero ? OrderSide.Short : OrderSide.Long;
+        OrderSide side = (size != decimal.Zero ? size : left) < decimal.Zero ? OrderSide.Sell : OrderSide.Buy;
         decimal quantityBase = decimal.Abs(size) * contractSize;
         // Filled contracts are size minus left, clamped at zero and scaled; e.g. size -30, left
         // -10, contractSize 0.01 gives 0.2 filled and 0.3 ordered.
@@ -125,9 +125,9 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
             0,
             contract,
             GateIoUserDataMapping.ClientOrderIdFromText(Common.GateIoJson.ReadString(item, "text")),
-            size < decimal.Zero ? OrderSide.Short : OrderSide.Long,
+            size < decimal.Zero ? OrderSide.Sell : OrderSide.Buy,
             OrderType.Limit,
-            TimeInForce.GoodTillCancel,
+            TimeInForce.GTC,
             quantityBase,
             price,
             OrderStatus.Filled,
@@ -139,9 +139,9 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
             quantityBase * price,
             decimal.Abs(Common.GateIoJson.ReadDecimalOrDefault(item, "fee")),
             "USDT",
-            string.Equals(Common.GateIoJson.ReadString(item, "role"), "maker", StringComparison.OrdinalIgnoreCase),
+            false,
             tradeId,
-            true,
+            string.Equals(Common.GateIoJson.ReadString(item, "role"), "maker", StringComparison.OrdinalIgnoreCase),
             null,
             string.Empty,
             decimal.Zero);
@@ -176,11 +176,11 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
             GateIoOrderText.Marker(info.Kind, info.Id),
             info.Side,
             GateIoConditionalKind.OrderTypeFor(info.Kind, info.IsLimit),
-            TimeInForce.GoodTillCancel,
+            TimeInForce.GTC,
             info.QuantityBase,
             info.Price,
             active ? OrderStatus.New : OrderStatus.Canceled,
-            active ? ExecutionType.New : ExecutionType.Cancelled,
+            active ? ExecutionType.New : ExecutionType.Canceled,
             info.Id,
             decimal.Zero,
             decimal.Zero,
@@ -240,12 +240,12 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
         // and closing a short buys. The size sign comes next, then the known kind with the
         // comparison, and Long is the last resort.
         OrderSide side = (kind.StartsWith("close-long", StringComparison.OrdinalIgnoreCase) ||
-            kind.StartsWith("plan-close-long", StringComparison.OrdinalIgnoreCase)) ? OrderSide.Short
+            kind.StartsWith("plan-close-long", StringComparison.OrdinalIgnoreCase)) ? OrderSide.Sell
             : (kind.StartsWith("close-short", StringComparison.OrdinalIgnoreCase) ||
-            kind.StartsWith("plan-close-short", StringComparison.OrdinalIgnoreCase)) ? OrderSide.Long
-            : size != decimal.Zero ? (size < decimal.Zero ? OrderSide.Short : OrderSide.Long)
+            kind.StartsWith("plan-close-short", StringComparison.OrdinalIgnoreCase)) ? OrderSide.Buy
+            : size != decimal.Zero ? (size < decimal.Zero ? OrderSide.Sell : OrderSide.Buy)
             : knownKind is not null ? GateIoConditionalKind.SideFor(knownKind.Value, comparison)
-            : OrderSide.Long;
+            : OrderSide.Buy;
         // The kind is inferred only when neither the lookup nor the text gives one.
         ActiveOrderKind conditionalKind = knownKind
             ?? GateIoConditionalKind.Infer(side, comparison, closesPosition);
@@ -303,14 +303,14 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
         {
             "filled" => (OrderStatus.Filled, ExecutionType.New),
             "cancelled" or "canceled" => (fullyFilled ? OrderStatus.Filled : OrderStatus.Canceled,
-                ExecutionType.Cancelled),
+                ExecutionType.Canceled),
             "ioc" or "fok" or "poc" => fullyFilled ? (OrderStatus.Filled, ExecutionType.New)
                 : (OrderStatus.Expired, ExecutionType.Expired),
             "liquidated" or "auto_deleveraged" => fullyFilled
-                ? (OrderStatus.Filled, ExecutionType.Settlement)
-                : (OrderStatus.Canceled, ExecutionType.Cancelled),
+                ? (OrderStatus.Filled, ExecutionType.Calculated)
+                : (OrderStatus.Canceled, ExecutionType.Canceled),
             _ => fullyFilled ? (OrderStatus.Filled, ExecutionType.New)
-                : (OrderStatus.Canceled, ExecutionType.Cancelled)
+                : (OrderStatus.Canceled, ExecutionType.Canceled)
         };
     }
 

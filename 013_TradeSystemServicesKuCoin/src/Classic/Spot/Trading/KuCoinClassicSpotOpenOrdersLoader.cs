@@ -42,7 +42,7 @@ public sealed class KuCoinClassicSpotOpenOrdersLoader : IOpenOrdersLoader {
     public async Task<IReadOnlyList<ActiveOrder>> LoadOpenOrders(
         string? symbol = null, CancellationToken cancellationToken = default) {
         // Missing or invalid credentials give an empty list rather than an error.
-        var credentials = await _credentialStorage.Get(Exchange.KuCoin);
+        var credentials = await _credentialStorage.Get(KuCoinExchange.Id);
         if (credentials == null || !credentials.IsValid) return Array.Empty<ActiveOrder>();
 
         var orders = new List<ActiveOrder>();
@@ -130,21 +130,19 @@ public sealed class KuCoinClassicSpotOpenOrdersLoader : IOpenOrdersLoader {
         // Any fill at all marks the order PartiallyFilled. When the clientOid prefix is not
         // recognised, Kind falls back to the enum default.
         return new ActiveOrder(
-            Id: longId,
-            Symbol: symbol,
-            ClientOrderId: clientOid,
-            Exchange: Exchange.KuCoin,
-            MarketType: MarketType.Spot,
-            Price: price,
-            Quantity: remaining,
-            OriginalQuantity: size,
-            Side: string.Equals(KuCoinJson.ReadString(o, "side"), "sell", StringComparison.OrdinalIgnoreCase)
+            orderId: longId,
+            symbol: symbol,
+            clientOrderId: clientOid,
+            exchangeId: KuCoinExchange.Id,
+            marketType: MarketType.Spot,
+            price: price,
+            remainingQuantity: remaining,
+            originalQuantity: size,
+            side: string.Equals(KuCoinJson.ReadString(o, "side"), "sell", StringComparison.OrdinalIgnoreCase)
                 ? OrderSide.Sell : OrderSide.Buy,
-            Status: dealSize > 0 ? OrderStatus.PartiallyFilled : OrderStatus.Active,
-            UpdateId: null,
-            Timestamp: ts > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ts) : DateTimeOffset.UtcNow,
-            StopPrice: null,
-            Kind: KuCoinOrderIds.KindFromPrefix(clientOid).GetValueOrDefault()
+            status: dealSize > 0 ? OrderStatus.PartiallyFilled : OrderStatus.New,
+            createdAt: ts > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ts) : DateTimeOffset.UtcNow,
+            kind: KuCoinOrderIds.KindFromPrefix(clientOid).GetValueOrDefault()
         );
     }
 
@@ -184,24 +182,22 @@ public sealed class KuCoinClassicSpotOpenOrdersLoader : IOpenOrdersLoader {
                 var size = KuCoinJson.ReadDecimalOrDefault(o, "size");
                 var ts = KuCoinJson.ReadUnixMs(o, "createdAt", out var ms) ? ms : 0;
 
-                // Status is always Active. When the clientOid prefix gives no kind, it falls back
-                // to StopOrder.
+                // Status is always New. When the clientOid prefix gives no kind, it falls back
+                // to PendingStop.
                 result.Add(new ActiveOrder(
-                    Id: longId,
-                    Symbol: symbolStr,
-                    ClientOrderId: clientOid,
-                    Exchange: Exchange.KuCoin,
-                    MarketType: MarketType.Spot,
-                    Price: stopPrice,
-                    Quantity: size,
-                    OriginalQuantity: size,
-                    Side: string.Equals(KuCoinJson.ReadString(o, "side"), "sell", StringComparison.OrdinalIgnoreCase)
+                    orderId: longId,
+                    symbol: symbolStr,
+                    clientOrderId: clientOid,
+                    exchangeId: KuCoinExchange.Id,
+                    marketType: MarketType.Spot,
+                    price: stopPrice,
+                    remainingQuantity: size,
+                    originalQuantity: size,
+                    side: string.Equals(KuCoinJson.ReadString(o, "side"), "sell", StringComparison.OrdinalIgnoreCase)
                         ? OrderSide.Sell : OrderSide.Buy,
-                    Status: OrderStatus.Active,
-                    UpdateId: null,
-                    Timestamp: ts > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ts) : DateTimeOffset.UtcNow,
-                    StopPrice: null,
-                    Kind: KuCoinOrderIds.KindFromPrefix(clientOid) ?? ActiveOrderKind.StopOrder
+                    status: OrderStatus.New,
+                    createdAt: ts > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ts) : DateTimeOffset.UtcNow,
+                    kind: KuCoinOrderIds.KindFromPrefix(clientOid) ?? ActiveOrderKind.PendingStop
                 ));
             }
         } catch (OperationCanceledException) { throw; }

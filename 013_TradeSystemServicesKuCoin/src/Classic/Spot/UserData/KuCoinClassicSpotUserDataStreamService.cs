@@ -303,7 +303,7 @@ namespace TradeSystem.Services.KuCoin.Classic.Spot.UserData
 
                 case "update":
                     status = filledSize > 0m ? OrderStatus.PartiallyFilled : OrderStatus.New;
-                    execType = ExecutionType.Modify;
+                    execType = ExecutionType.Amendment;
                     break;
 
                 // "filled" has no trade fields of its own. lastQty and lastPx stay 0 and tradeId
@@ -385,7 +385,7 @@ namespace TradeSystem.Services.KuCoin.Classic.Spot.UserData
                     KuCoinJson.ReadUnixMs(d, "createdAt", out var ctMs) ? ctMs : 0L,
                     symbol, clientOid,
                     string.Equals(KuCoinJson.ReadString(d, "side"), "sell", StringComparison.OrdinalIgnoreCase) ? OrderSide.Sell : OrderSide.Buy,
-                    orderPrice > 0m ? OrderType.StopLimit : OrderType.StopMarket,
+                    orderPrice > 0m ? OrderType.StopLossLimit : OrderType.StopLoss,
                     TimeInForce.GTC,
                     KuCoinJson.ReadDecimalOrDefault(d, "size"), orderPrice,
                     isOpen ? OrderStatus.New : OrderStatus.Canceled,

@@ -24,7 +24,7 @@ public sealed class KuCoinClassicSpotUserTradeHistoryService : IUserTradeHistory
     private readonly KuCoinClassicOrderRegistry _registry;
     private readonly ILogger<KuCoinClassicSpotUserTradeHistoryService> _logger;
 
-    public string ExchangeId => nameof(Exchange.KuCoin);
+    public string ExchangeId => KuCoinExchange.Id;
     public MarketType MarketType => MarketType.Spot;
     public bool RequiresSymbol => true;
 
@@ -50,7 +50,7 @@ public sealed class KuCoinClassicSpotUserTradeHistoryService : IUserTradeHistory
             return Array.Empty<IUserTrade>();
         }
 
-        var credentials = await _credentialStorage.Get(Exchange.KuCoin).ConfigureAwait(false);
+        var credentials = await _credentialStorage.Get(KuCoinExchange.Id).ConfigureAwait(false);
         if (credentials == null || !credentials.IsValid) return Array.Empty<IUserTrade>();
 
         var all = new List<IUserTrade>();
@@ -81,7 +81,7 @@ public sealed class KuCoinClassicSpotUserTradeHistoryService : IUserTradeHistory
 
     public async Task<(IReadOnlyList<IUserTrade> Trades, string? NextCursor)> GetTradeHistoryByCursor(
         string symbol, string? cursor, int limit) {
-        var credentials = await _credentialStorage.Get(Exchange.KuCoin).ConfigureAwait(false);
+        var credentials = await _credentialStorage.Get(KuCoinExchange.Id).ConfigureAwait(false);
         if (credentials == null || !credentials.IsValid)
             return (Array.Empty<IUserTrade>(), null);
 

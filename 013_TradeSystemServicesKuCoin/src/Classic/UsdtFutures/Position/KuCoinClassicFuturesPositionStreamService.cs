@@ -97,7 +97,7 @@ public sealed class KuCoinClassicFuturesPositionStreamService
                             && (r.OrderStatus == OrderStatus.Filled
                                 || (r.IsStandaloneFill && r.ExecutionType == ExecutionType.Trade)))
                 .Throttle(TimeSpan.FromMilliseconds(400))
-                .Subscribe(_ =>
+                .Subscribe(report =>
                 {
                     // Fire-and-forget so the Rx callback is not blocked; ResyncAsync catches its
                     // own errors, and a resync can still finish after the observer is disposed

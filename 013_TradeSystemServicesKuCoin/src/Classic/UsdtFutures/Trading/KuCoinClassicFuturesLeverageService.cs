@@ -50,7 +50,7 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
             new ConcurrentDictionary<string, int>(StringComparer.Ordinal);
 
         public string ExchangeId => ExchangeLabel;
-        public MarketType MarketType => MarketType.UsdtMarginedPerpetual;
+        public MarketType MarketType => MarketType.Futures;
 
         public KuCoinClassicFuturesLeverageService(
             KuCoinAuthenticatedHttpService http,
@@ -160,7 +160,7 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
                     _logger.LogInformation(
                         "[Service] [KuCoin] [Futures] [Leverage] {Symbol}: isolated — плечо {Leverage} запомнено для следующих ордеров (позиция открыта: {HasPos})",
                         symbol, leverage, mode?.HasPosition ?? false);
-                    return LeverageChangeResult.Succeeded(leverage);
+                    return LeverageChangeResult.Succeeded(leverage, 0m);
                 }
 
                 // cross: плечо меняется на бирже через changeCrossUserLeverage.
@@ -177,7 +177,7 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
                 _logger.LogInformation(
                     "[Service] [KuCoin] [Futures] [Leverage] {Symbol}: cross-плечо {Leverage} применено",
                     symbol, leverage);
-                return LeverageChangeResult.Succeeded(leverage);
+                return LeverageChangeResult.Succeeded(leverage, 0m);
             }
             catch (KuCoinApiException ex)
             {

@@ -31,7 +31,7 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
         private readonly KuCoinContractSizeCache _contractSizes;
         private readonly ILogger<KuCoinClassicFuturesOpenOrdersLoader> _logger;
 
-        public MarketType MarketType => MarketType.UsdtMarginedPerpetual;
+        public MarketType MarketType => MarketType.Futures;
 
         public KuCoinClassicFuturesOpenOrdersLoader(
             KuCoinAuthenticatedHttpService http,
@@ -183,8 +183,8 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
                 return null;
 
             return new ActiveOrder(id, clientOid, symbol, "KuCoin",
-                MarketType.UsdtMarginedPerpetual, resultPrice, remainingBase, totalBase, side,
-                filledBase > 0m ? OrderStatus.Open : OrderStatus.New, timestamp: time > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(time) : DateTimeOffset.UtcNow,
+                MarketType.Futures, resultPrice, remainingBase, totalBase, side,
+                filledBase > 0m ? OrderStatus.PartiallyFilled : OrderStatus.New, createdAt: time > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(time) : DateTimeOffset.UtcNow,
                 kind: kind);
         }
     }

@@ -69,7 +69,7 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
     }
 
     /// <inheritdoc />
-    public (bool IsValid, string? ErrorMessage) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         var instrument = intent.Instrument;
         var symbol = instrument.Symbol;
@@ -85,7 +85,7 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
 
         // The pattern binds tighter than &&, so the positive-price check covers all four
         // limit-style types. Market-style types skip it.
-        if (intent.Type is OrderType.Limit or OrderType.StopLimit or OrderType.TakeProfitLimit or OrderType.LimitMaker && intent.Price.Value <= 0m)
+        if (intent.Type is OrderType.Limit or OrderType.StopLossLimit or OrderType.TakeProfitLimit or OrderType.LimitMaker && intent.Price.Value <= 0m)
             return (false, "Trading.Error.PriceZero");
 
         // The trigger is StopPrice when present, otherwise Price. ExecuteConditional resolves it
@@ -97,13 +97,13 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
     }
 
     private static bool IsSupportedOrderType(OrderType type) =>
-        type is OrderType.Market or OrderType.Limit or OrderType.StopMarket
-            or OrderType.StopLimit or OrderType.TakeProfitMarket
+        type is OrderType.Market or OrderType.Limit or OrderType.StopLoss
+            or OrderType.StopLossLimit or OrderType.TakeProfit
             or OrderType.TakeProfitLimit or OrderType.LimitMaker;
 
     private static bool IsConditionalOrderType(OrderType type) =>
-        type is OrderType.StopMarket or OrderType.StopLimit
-            or OrderType.TakeProfitMarket or OrderType.TakeProfitLimit;
+        type is OrderType.StopLoss or OrderType.StopLossLimit
+            or OrderType.TakeProfit or OrderType.TakeProfitLimit;
 
     /// <inheritdoc />
     public async Task<OrderExecutionResult> Execute(OrderIntent intent, CancellationToken cancellationToken = default)
@@ -183,13 +183,13 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
         // Only HealthCheck market stops and take-profits count as position protection. Every other
         // conditional order, including limit stops from HealthCheck, takes the plain conditional
         // path.
-        var isPositionStop = intent.Source == OrderIntentSource.HealthCheck
-                             && intent.Type is OrderType.StopMarket or OrderType.TakeProfitMarket;
+        var isPositionStop = intent.Source == OrderIntentSource.Algorithm
+                             && intent.Type is OrderType.StopLoss or OrderType.TakeProfit;
         var kind = isPositionStop
-            ? intent.Type == OrderType.TakeProfitMarket
-                ? ActiveOrderKind.PositionTakeProfit
-                : ActiveOrderKind.PositionStop
-            : ActiveOrderKind.Conditional;
+            ? intent.Type == OrderType.TakeProfit
+                ? ActiveOrderKind.TakeProfit
+                : ActiveOrderKind.StopLoss
+            : ActiveOrderKind.PendingStop;
 
         var contracts = KuCoinTradingMath.ToContracts(intent.Quantity.Value, intent.Instrument);
         if (contracts <= 0m)
@@ -211,9 +211,9 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
         body["stopPrice"] = KuCoinTradingMath.Price(triggerPrice);
         // Position stops use trigger price type "MP", and all other conditional orders use "TP".
         body["stopPriceType"] = isPositionStop ? "MP" : "TP";
-        var isMarketTrigger = intent.Type is OrderType.StopMarket or OrderType.TakeProfitMarket;
+        var isMarketTrigger = intent.Type is OrderType.StopLoss or OrderType.TakeProfit;
         // Conditional limit orders always go out as GTC, whatever TimeInForce the intent carries.
-        ApplyPriceAndType(body, isMarketTrigger ? OrderType.Market : OrderType.Limit, intent.Price.Value, TimeInForce.Gtc);
+        ApplyPriceAndType(body, isMarketTrigger ? OrderType.Market : OrderType.Limit, intent.Price.Value, TimeInForce.GTC);
 
         if (isPositionStop)
         {
@@ -295,10 +295,10 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
         body["price"] = KuCoinTradingMath.Price(price);
         // postOnly and timeInForce are mutually exclusive here. A post-only order never gets a
         // timeInForce key, and IOC is the only value besides GTC.
-        if (type == OrderType.LimitMaker || tif == TimeInForce.PostOnly)
+        if (type == OrderType.LimitMaker || tif == TimeInForce.GTX)
             body["postOnly"] = true;
         else
-            body["timeInForce"] = tif == TimeInForce.Ioc ? "IOC" : "GTC";
+            body["timeInForce"] = tif == TimeInForce.IOC ? "IOC" : "GTC";
     }
 
     private static string FormatSize(decimal contracts) =>
@@ -359,7 +359,7 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
                 clientOid,
                 status: "NEW",
                 executedQuantity: 0m,
-                timestamp: DateTimeOffset.UtcNow);
+                responseTimestamp: DateTimeOffset.UtcNow);
         }
     }
 
@@ -446,7 +446,7 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
         decimal newPrice,
         decimal quantity,
         OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Unknown,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(symbol))
@@ -460,7 +460,7 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
 
         // Only plain and conditional orders can be moved. Position stops and take-profits are
         // rejected before any request is made.
-        if (kind is not (ActiveOrderKind.Unknown or ActiveOrderKind.Conditional))
+        if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.PendingStop))
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyUnsupported", kind));
 
         var exchangeOrderId = _registry.Ids.Resolve(orderId.Value);

@@ -9,7 +9,6 @@ using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.UserData;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.UserData;
-using TradeSystem.Core.UserData.Filters;
 using TradeSystem.Services.KuCoin.Classic.Common;
 using TradeSystem.Services.KuCoin.Common;
 using TradeSystem.Services.KuCoin.Common.UserData;
@@ -37,7 +36,7 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.UserData
         private readonly ILogger<KuCoinClassicFuturesUserTradeHistoryService> _logger;
 
         public string ExchangeId => "KuCoin";
-        public MarketType MarketType => MarketType.UsdtMarginedPerpetual;
+        public MarketType MarketType => MarketType.Futures;
         public bool RequiresSymbol => false;
 
         public KuCoinClassicFuturesUserTradeHistoryService(

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using TradeSystem.Abstractions.WebSocket;
+using TradeSystem.Core.Common;
 
 namespace TradeSystem.Services.Bitget.Streams;
 
@@ -110,7 +111,7 @@ public sealed class BitgetExchangeProtocol : IExchangeProtocol
 
     public string? BuildCombinedStreamUrl(string baseUrl, IReadOnlyCollection<string> streams) => null;
 
-    public (string? Key, string? Payload) ParseTextMessage(string text)
+    public (string? streamName, string jsonPayload) ParseTextMessage(string text)
     {
         // 서버 pong keepalive 문자열은 데이터가 아니다.
         if (text == "pong")
@@ -156,7 +157,7 @@ public sealed class BitgetExchangeProtocol : IExchangeProtocol
     /// <summary>
     /// Binary frames are never routed.
     /// </summary>
-    public (string? Key, string? Payload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => (null, null);
+    public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes) => (null, null);
 
     public string CreatePingMessage() => "ping";
 

@@ -70,11 +70,10 @@ public sealed class BybitKlineStreamService : IKlineStreamService, IDisposable
         // rebuild.
         return timeFrame switch
         {
-            ScreenerTimeFrame.OneSecond => "1s",
-            ScreenerTimeFrame.OneMinute => "1m",
-            ScreenerTimeFrame.FiveMinute => "5m",
-            ScreenerTimeFrame.FifteenMinute => "15m",
-            ScreenerTimeFrame.ThirtyMinute => "30m",
+            ScreenerTimeFrame.S1 => "1s",
+            ScreenerTimeFrame.M1 => "1",
+            ScreenerTimeFrame.M5 => "5",
+            ScreenerTimeFrame.M15 => "15",
             _ => throw new ArgumentOutOfRangeException(nameof(timeFrame), timeFrame, "Unsupported timeframe for kline subscription")
         };
     }
@@ -94,7 +93,7 @@ public sealed class BybitKlineStreamService : IKlineStreamService, IDisposable
         foreach (var subscriber in subscribers)
         {
             // Subscribers with no time frame contribute no topic.
-            if (subscriber.TimeFrame == ScreenerTimeFrame.None)
+            if (subscriber.TimeFrame == ScreenerTimeFrame.H24)
                 continue;
 
             var topic = GetKlineTopic(subscriber.Symbol, subscriber.TimeFrame);
@@ -209,7 +208,8 @@ public sealed class BybitKlineStreamService : IKlineStreamService, IDisposable
                     close,
                     high,
                     low,
-                    quoteVolume);
+                    quoteVolume,
+                    null);
 
                 // Counted per kline item, not per message, so a message with three items adds
                 // three.

@@ -121,15 +121,15 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
 
             // Стоп-ордера выставляются как MARKET/LIMIT с параметрами triggerPrice/triggerDirection
             var isStopOrder =
-                intent.Type == OrderType.Sl ||
-                intent.Type == OrderType.SlStop ||
-                intent.Type == OrderType.Tp ||
-                intent.Type == OrderType.TpStop;
+                intent.Type == OrderType.StopLossLimit ||
+                intent.Type == OrderType.StopLoss ||
+                intent.Type == OrderType.TakeProfitLimit ||
+                intent.Type == OrderType.TakeProfit;
 
             var isMarketOrder =
                 intent.Type == OrderType.Market ||
-                intent.Type == OrderType.SlStop ||
-                intent.Type == OrderType.TpStop;
+                intent.Type == OrderType.StopLoss ||
+                intent.Type == OrderType.TakeProfit;
 
             // Bybit SPOT не принимает параметр price для MARKET ордера
             // Получатель ошибки: "The limitPrice cannot be set for market order"
@@ -151,7 +151,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
             {
                 // Автоматически выставленные стоп-ордера только сокращают позицию
                 var isAttachedChild =
-                    isStopOrder && intent.Source == OrderIntentSource.Auto;
+                    isStopOrder && intent.Source == OrderIntentSource.Algorithm;
                 if (intent.ReduceOnly || isAttachedChild)
                     reduceOnly = true;
             }
@@ -166,8 +166,8 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
             // Согласно Bybit регламенту orderLinkId: max 36 символов, только [a-zA-Z0-9_-]
             var prefix = intent.Type switch
             {
-                OrderType.SlStop or OrderType.Sl => intent.Source == OrderIntentSource.Manual ? "stop-" : "fill-",
-                OrderType.TpStop or OrderType.Tp => "take-",
+                OrderType.StopLoss or OrderType.StopLossLimit => intent.Source == OrderIntentSource.Manual ? "stop-" : "fill-",
+                OrderType.TakeProfit or OrderType.TakeProfitLimit => "take-",
                 _ => ""
             };
 
@@ -343,7 +343,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         decimal newPrice,
         decimal quantity,
         OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Limit,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         Logger.LogInformation("[{MarketType}] Старт замены заявки {Symbol} orderId={OrderId} orderLinkId={ClientOrderId} newPrice={NewPrice} quantity={Quantity} side={Side} kind={Kind}",
@@ -351,7 +351,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
 
         // Only Limit and Condition orders can be repriced; every other kind is rejected before
         // credentials are loaded.
-        if (kind != ActiveOrderKind.Limit && kind != ActiveOrderKind.Condition)
+        if (kind != ActiveOrderKind.Regular && kind != ActiveOrderKind.PendingStop)
         {
             return OrderModifyResult.Failed($"Не поддерживается replace-replacement для типа ордера {kind}");
         }
@@ -372,7 +372,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         }
 
         // Quantity is checked only for conditions, because only the reversal path sends it again.
-        if (kind == ActiveOrderKind.Condition && quantity <= 0)
+        if (kind == ActiveOrderKind.PendingStop && quantity <= 0)
         {
             return OrderModifyResult.Failed("Количеством условия должно быть положительное для замены");
         }
@@ -386,7 +386,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         }
 
         // Если новая цена условия лежит по другую сторону рынка, заявку нужно выставить заново с другим triggerDirection
-        if (kind == ActiveOrderKind.Condition)
+        if (kind == ActiveOrderKind.PendingStop)
         {
             // Derives the current direction from side alone as for a stop-loss (Sell gives 2, Buy
             // gives 1), so a take-profit condition is read with the stop-loss rule.
@@ -416,7 +416,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
 
             // A condition's trigger price changes while its limit price, if it has one, stays as
             // it was; a limit order changes price only.
-            if (kind == ActiveOrderKind.Condition)
+            if (kind == ActiveOrderKind.PendingStop)
             {
                 request.TriggerPrice = FormatDecimal(newPrice);
             }
@@ -571,7 +571,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         return newPrice > midPrice.Value ? 1 : 2;
     }
 
-    public (bool IsValid, string? ErrorMessage) Validate(OrderIntent intent)
+    public (bool IsValid, string? Error) Validate(OrderIntent intent)
     {
         if (string.IsNullOrWhiteSpace(intent.Instrument.Symbol.Value))
         {
@@ -584,7 +584,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         }
 
         // Для рыночных ордеров цена не указывается
-        if (intent.Type != OrderType.Market && intent.Type != OrderType.SlStop && intent.Type != OrderType.TpStop)
+        if (intent.Type != OrderType.Market && intent.Type != OrderType.StopLoss && intent.Type != OrderType.TakeProfit)
         {
             if (intent.Price.Value <= 0)
             {
@@ -593,7 +593,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         }
 
         // Covers all four stop types, both market and limit triggered.
-        if (intent.Type == OrderType.SlStop || intent.Type == OrderType.TpStop || (intent.Type == OrderType.Sl || intent.Type == OrderType.Tp))
+        if (intent.Type == OrderType.StopLoss || intent.Type == OrderType.TakeProfit || (intent.Type == OrderType.StopLossLimit || intent.Type == OrderType.TakeProfitLimit))
         {
             if (!intent.StopPrice.HasValue || intent.StopPrice.Value <= 0)
             {
@@ -615,10 +615,10 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
     {
         OrderType.Limit => true,
         OrderType.Market => true,
-        OrderType.SlStop => true,
-        OrderType.Sl => true,
-        OrderType.TpStop => true,
-        OrderType.Tp => true,
+        OrderType.StopLoss => true,
+        OrderType.StopLossLimit => true,
+        OrderType.TakeProfit => true,
+        OrderType.TakeProfitLimit => true,
         _ => false
     };
 
@@ -629,7 +629,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
     /// </summary>
     private static int GetTriggerDirection(OrderIntent intent)
     {
-        if (intent.Type == OrderType.SlStop || intent.Type == OrderType.Sl)
+        if (intent.Type == OrderType.StopLoss || intent.Type == OrderType.StopLossLimit)
         {
             // A stop-loss sell fires when the price falls (2), a stop-loss buy when it rises (1).
             return intent.Side == OrderSide.Sell ? 2 : 1;
@@ -661,10 +661,10 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
     {
         OrderType.Limit => "Limit",
         OrderType.Market => "Market",
-        OrderType.SlStop => "Market",  // Bybit API v5: условный ордер Market с triggerPrice
-        OrderType.TpStop => "Market", // Bybit API v5: условный ордер Market с triggerPrice
-        OrderType.Sl => "Limit",    // условный ордер Limit с triggerPrice
-        OrderType.Tp => "Limit",   // условный ордер Limit с triggerPrice
+        OrderType.StopLoss => "Market",  // Bybit API v5: условный ордер Market с triggerPrice
+        OrderType.TakeProfit => "Market", // Bybit API v5: условный ордер Market с triggerPrice
+        OrderType.StopLossLimit => "Limit",    // условный ордер Limit с triggerPrice
+        OrderType.TakeProfitLimit => "Limit",   // условный ордер Limit с triggerPrice
         _ => throw new ArgumentException($"Unknown order type: {type}")
     };
 
@@ -673,9 +673,9 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
     /// </summary>
     private static string GetTimeInForce(TimeInForce timeInForce) => timeInForce switch
     {
-        TimeInForce.GoodTillCancel => "GTC",
-        TimeInForce.ImmediateOrCancel => "IOC",
-        TimeInForce.FillOrKill => "FOK",
+        TimeInForce.GTC => "GTC",
+        TimeInForce.IOC => "IOC",
+        TimeInForce.FOK => "FOK",
         _ => "GTC"
     };
 

@@ -110,7 +110,7 @@ public sealed class BybitLinearInstrumentService : IInstrumentService
                         instruments.Add(new Instrument(
                             ExchangeIds.Bybit,
                             instrument.Symbol,
-                            MarketType.LinearPerpetual,
+                            MarketType.Futures,
                             priceDecimals,
                             quantityDecimals,
                             instrument.BaseCoin ?? string.Empty,
@@ -194,7 +194,7 @@ public sealed class BybitLinearInstrumentService : IInstrumentService
                 instruments.Add(new Instrument(
                     ExchangeIds.Bybit,
                     instrument.Symbol,
-                    MarketType.LinearPerpetual,
+                    MarketType.Futures,
                     priceDecimals,
                     quantityDecimals,
                     instrument.BaseCoin ?? string.Empty,

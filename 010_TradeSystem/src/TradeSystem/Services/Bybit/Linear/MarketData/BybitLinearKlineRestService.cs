@@ -16,7 +16,7 @@ public sealed class BybitLinearKlineRestService : BybitKlineRestServiceBase
     /// </summary>
     protected override string Category => "linear";
     public override string ExchangeId => Core.Common.ExchangeIds.Bybit;
-    public override MarketType MarketType => MarketType.LinearPerpetual;
+    public override MarketType MarketType => MarketType.Futures;
 
     /// <summary>
     /// All request and parsing logic lives in the base class; this type supplies the category and

@@ -18,7 +18,7 @@ public sealed class BybitLinearTickerService : ITickerService
     private readonly ILogger<BybitLinearTickerService> _logger;
 
     public string ExchangeId => BybitConstants.ExchangeId;
-    public MarketType MarketType => MarketType.Perpetual;
+    public MarketType MarketType => MarketType.Futures;
 
     public BybitLinearTickerService(HttpClient httpClient, ILogger<BybitLinearTickerService> logger)
     {

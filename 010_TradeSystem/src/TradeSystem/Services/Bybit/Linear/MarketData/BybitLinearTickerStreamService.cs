@@ -53,7 +53,7 @@ public sealed class BybitLinearTickerStreamService : ITickerStreamService, IDisp
     private DateTime _lastStatusLog = DateTime.UtcNow;
 
     public string ExchangeId => BybitConstants.ExchangeId;
-    public MarketType MarketType => MarketType.Perpetual;
+    public MarketType MarketType => MarketType.Futures;
     public IObservable<IReadOnlyList<TickerData>> Stream => _stream;
 
     public BybitLinearTickerStreamService(

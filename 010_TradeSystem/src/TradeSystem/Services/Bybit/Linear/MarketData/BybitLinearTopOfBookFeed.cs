@@ -23,13 +23,13 @@ public sealed class BybitLinearTopOfBookFeed : TopOfBookFeedBase
     public BybitLinearTopOfBookFeed(
         IExchangeStreamCoordinator coordinator,
         ILogger<BybitLinearTopOfBookFeed> logger)
-        : base(coordinator, logger, allowPrivateStreams: false)
+        : base(coordinator, logger, delayDiagnostics: false)
     {
     }
 
     public override string ExchangeId => BybitLinearConstants.ExchangeId;
 
-    public override MarketType MarketType => MarketType.Linear;
+    public override MarketType MarketType => MarketType.Futures;
 
     protected override string BuildStreamKey(string symbol) =>
         BybitLinearConstants.TopOfBookChannel + symbol;

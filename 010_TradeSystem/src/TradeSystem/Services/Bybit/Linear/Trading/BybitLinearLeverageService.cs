@@ -27,7 +27,7 @@ public sealed class BybitLinearLeverageService : BaseBybitSignedHttpService, ILe
 
     public string ExchangeId => StringTable.GetString0();
 
-    public MarketType MarketType => MarketType.Linear;
+    public MarketType MarketType => MarketType.Futures;
 
     public BybitLinearLeverageService(HttpClient httpClient, ICredentialStorage credentialStorage, ILogger<BybitLinearLeverageService> logger, IServerTimeSynchronizer timeSynchronizer) : base(httpClient, logger, timeSynchronizer)
     {

@@ -31,7 +31,7 @@ public sealed class BybitLinearOpenOrdersLoader
     private readonly ICredentialStorage _credentialStorage;
 
     protected override string MarketTypeLabel => StringTable.GetString174();
-    public MarketType MarketType => MarketType.USDT;
+    public MarketType MarketType => MarketType.Futures;
 
     public BybitLinearOpenOrdersLoader(
         HttpClient               httpClient,
@@ -103,7 +103,7 @@ public sealed class BybitLinearOpenOrdersLoader
         }
 
         // A missing result or list is treated as zero rows, not as an error.
-        var rows = sign.Result?.List ?? new List<OrderRecord>();
+        var rows = sign.Result?.List ?? new List<OrderItem>();
         var list = new List<ActiveOrder>(rows.Count);
         foreach (var row in rows)
         {
@@ -158,7 +158,7 @@ public sealed class BybitLinearOpenOrdersLoader
 
     // ---------------- parsing ----------------
 
-    private ActiveOrder? ParseOrder(OrderRecord row)
+    private ActiveOrder? ParseOrder(OrderItem row)
     {
         // Without a symbol or an order id the row cannot be keyed or shown, so it is dropped.
         if (string.IsNullOrEmpty(row.Symbol) || string.IsNullOrEmpty(row.OrderId))
@@ -229,7 +229,7 @@ public sealed class BybitLinearOpenOrdersLoader
             ClientOrderId: row.OrderLinkId ?? string.Empty,
             Symbol: row.Symbol,
             Exchange: StringTable.GetString0(),
-            Market: MarketType.USDT,
+            Market: MarketType.Futures,
             Price: price,
             OrigQty: origQty,
             ExecutedQty: remaining,

@@ -22,7 +22,7 @@ public sealed class BybitLinearClosedPnlService : BaseBybitSignedHttpService, IC
 
     protected override string MarketTypeLabel => "Linear";
     public string ExchangeId => "bybit";
-    public MarketType MarketType => MarketType.Combined;
+    public MarketType MarketType => MarketType.Futures;
 
     public BybitLinearClosedPnlService(
         HttpClient httpClient,

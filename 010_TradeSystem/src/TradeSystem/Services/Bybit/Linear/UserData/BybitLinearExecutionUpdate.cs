@@ -37,7 +37,7 @@ public sealed class BybitLinearExecutionUpdate : IExecutionReport, IUserDataEven
     /// IExecutionReport 구현
     /// </summary>
     public string ClientOrderId => string.Empty;
-    public TimeInForce TimeInForce => TimeInForce.GoodTillCanceled;
+    public TimeInForce TimeInForce => TimeInForce.GTC;
     /// <summary>
     /// Original and cumulative quantity both equal the fill quantity because the report covers one
     /// fill only.
@@ -69,7 +69,7 @@ public sealed class BybitLinearExecutionUpdate : IExecutionReport, IUserDataEven
     public decimal CumulativeQuoteQuantity => LastExecutedPrice * LastExecutedQuantity;
     public decimal LastQuoteQuantity => LastExecutedPrice * LastExecutedQuantity;
     public decimal QuoteOrderQuantity => decimal.Zero;
-    public SelfTradePreventionMode SelfTradePreventionMode => SelfTradePreventionMode.NONE;
+    public SelfTradePreventionMode SelfTradePreventionMode => SelfTradePreventionMode.None;
     /// <summary>
     /// Fields with no counterpart in this fill model are null rather than zero, so they read as
     /// absent.

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Bybit.Payloads;
 using Microsoft.Extensions.Logging;
 using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.Exchange;
@@ -30,7 +31,7 @@ public sealed class BybitLinearUserTradeHistoryService : BaseBybitSignedHttpServ
 
     public string ExchangeId => BybitLinearConstants.ExchangeId;
 
-    public MarketType MarketType => MarketType.Linear;
+    public MarketType MarketType => MarketType.Futures;
 
     public bool RequiresSymbol => false;
 
@@ -228,6 +229,6 @@ public sealed class BybitLinearUserTradeHistoryService : BaseBybitSignedHttpServ
     /// </summary>
     private static long FormatExecutionId(string executionId)
     {
-        return BybitUserTradeIds.Format(executionId);
+        return SymbolIdHasher.ParseSymbolId(executionId);
     }
 }

@@ -96,7 +96,7 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
             return new List<ActiveOrder>();
         }
 
-        var items = orders.Result?.List ?? new List<OrderRecord>();
+        var items = orders.Result?.List ?? new List<OrderItem>();
         var mapped = new List<ActiveOrder>(items.Count);
         foreach (var dto in items)
         {
@@ -134,7 +134,7 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
     /// `New` and `Untriggered` are mapped to `OrderStatus.New`, `PartiallyFilled`
     /// to `OrderStatus.PartiallyFilled`, with `remainingQty = qty - cumExecQty`.
     /// </summary>
-    private ActiveOrder? MapOrder(OrderRecord dto)
+    private ActiveOrder? MapOrder(OrderItem dto)
     {
         // Symbol and OrderId are both required, because they identify the order in the resulting
         // record.
@@ -213,8 +213,8 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
             originalQty,
             side,
             status2,
-            CreatedAt: createdAt,
-            Kind: kind);
+            createdAt: createdAt,
+            kind: kind);
 
         return activeOrder;
     }
@@ -229,17 +229,17 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
         {
             if (orderLinkId.StartsWith(ClientOrderIdConstants.Grid, StringComparison.Ordinal))
             {
-                return ActiveOrderKind.Grid;
+                return ActiveOrderKind.PendingStop;
             }
 
             if (orderLinkId.StartsWith(ClientOrderIdConstants.Dca, StringComparison.Ordinal))
             {
-                return ActiveOrderKind.Dca;
+                return ActiveOrderKind.TakeProfit;
             }
 
             if (orderLinkId.StartsWith(ClientOrderIdConstants.Terminator, StringComparison.Ordinal))
             {
-                return ActiveOrderKind.Terminator;
+                return ActiveOrderKind.StopLoss;
             }
         }
 
@@ -249,10 +249,10 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
         {
             return stopOrderType switch
             {
-                QueryConstants.TakeProfit or QueryConstants.PartialTakeProfit => ActiveOrderKind.Dca,
-                QueryConstants.StopLoss or QueryConstants.PartialStopLoss => ActiveOrderKind.Terminator,
-                QueryConstants.TrailingStop => ActiveOrderKind.Grid,
-                _ => ActiveOrderKind.Unknown
+                QueryConstants.TakeProfit or QueryConstants.PartialTakeProfit => ActiveOrderKind.TakeProfit,
+                QueryConstants.StopLoss or QueryConstants.PartialStopLoss => ActiveOrderKind.StopLoss,
+                QueryConstants.TrailingStop => ActiveOrderKind.PendingStop,
+                _ => ActiveOrderKind.Regular
             };
         }
 
@@ -261,15 +261,15 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
         var upper = (orderType ?? string.Empty).ToUpperInvariant();
         if (upper == NormalOrderType.Limit || upper == NormalOrderType.LimitMaker)
         {
-            return ActiveOrderKind.Dca;
+            return ActiveOrderKind.TakeProfit;
         }
 
         if (upper is NormalOrderType.Market)
         {
-            return ActiveOrderKind.Terminator;
+            return ActiveOrderKind.StopLoss;
         }
 
-        return ActiveOrderKind.Unknown;
+        return ActiveOrderKind.Regular;
     }
 
     private static long ParseOrderId(string orderId)

@@ -170,7 +170,7 @@ public sealed class BybitSpotUserTradeHistoryService : BaseBybitSignedHttpServic
     /// Returns the trades for the page plus the next cursor (null when there
     /// are no more pages).
     /// </summary>
-    public async Task<(IReadOnlyList<IUserTrade> Items, string? NextCursor)> GetTradeHistoryByCursor(
+    public async Task<(IReadOnlyList<IUserTrade> Trades, string? NextCursor)> GetTradeHistoryByCursor(
         string symbol,
         string? cursor,
         int limit)

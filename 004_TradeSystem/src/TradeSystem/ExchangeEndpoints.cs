@@ -1,0 +1,76 @@
+namespace TradeSystem;
+
+/// <summary>
+/// Every REST base address and WebSocket URL that the composition hands to a connector. The defaults are the
+/// exchanges' real addresses; the setting <see cref="SettingName"/> ("name=url;name=url") overrides entries, so a run
+/// or a test can point them at a stand-in on this machine.
+/// </summary>
+public sealed class ExchangeEndpoints
+{
+    public const string SettingName = "TRADESYSTEM_ENDPOINTS";
+
+    private static readonly Dictionary<string, string> Defaults = new(StringComparer.OrdinalIgnoreCase)
+    {
+        // The personal-account server: no address in the code, so none until the setting gives one.
+        ["lk.rest"] = "",
+        ["bingx.spot.rest"] = Services.BingX.BingXExchange.BaseRestUrl,
+        ["bingx.spot.ws"] = Services.BingX.BingXExchange.SpotWsUrl,
+        ["bingx.spot.privatews"] = Services.BingX.BingXExchange.SpotWsUrl,
+        ["bingx.futures.rest"] = Services.BingX.BingXExchange.BaseRestUrl,
+        ["bingx.futures.ws"] = Services.BingX.BingXExchange.SwapWsUrl,
+        ["bingx.futures.privatews"] = Services.BingX.BingXExchange.SwapWsUrl,
+        ["aster.spot.rest"] = "https://sapi.asterdex.com",
+        ["aster.spot.ws"] = "wss://sstream.asterdex.com/stream",
+        ["aster.spot.privatews"] = "wss://sstream.asterdex.com/ws",
+        ["aster.futures.rest"] = "https://fapi.asterdex.com",
+        ["aster.futures.ws"] = "wss://fstream.asterdex.com/stream",
+        ["aster.futures.privatews"] = "wss://fstream.asterdex.com/ws",
+        ["kucoin.spot.rest"] = Services.KuCoin.KuCoinExchange.BaseRestUrl,
+        ["kucoin.spot.ws"] = Services.KuCoin.KuCoinExchange.SpotWsUrl,
+        ["kucoin.futures.rest"] = "https://api-futures.kucoin.com",
+        ["kucoin.futures.ws"] = Services.KuCoin.KuCoinExchange.FuturesWsUrl,
+        ["hyperliquid.all.rest"] = "https://api.hyperliquid.xyz",
+        ["hyperliquid.all.ws"] = "wss://api.hyperliquid.xyz/ws",
+        ["hyperliquid.all.privatews"] = "wss://api.hyperliquid.xyz/ws",
+        ["gateio.spot.rest"] = Services.GateIo.GateIoExchange.BaseRestUrl,
+        ["gateio.spot.ws"] = Services.GateIo.GateIoExchange.SpotWsUrl,
+        ["gateio.futures.rest"] = Services.GateIo.GateIoExchange.BaseRestUrl,
+        ["gateio.futures.ws"] = Services.GateIo.GateIoExchange.FuturesWsUrl,
+        ["gateio.announcements.rest"] = "https://www.gate.io",
+        ["bybit.spot.rest"] = "https://api.bybit.com",
+        ["bybit.futures.rest"] = "https://api.bybit.com",
+    };
+
+    private readonly Dictionary<string, string> _urls;
+
+    public ExchangeEndpoints(IReadOnlyDictionary<string, string>? overrides = null)
+    {
+        _urls = new Dictionary<string, string>(Defaults, StringComparer.OrdinalIgnoreCase);
+        if (overrides is null) return;
+        foreach (var (name, url) in overrides)
+        {
+            if (!_urls.ContainsKey(name))
+                throw new ArgumentException($"Unknown endpoint '{name}'. Known: {string.Join(", ", _urls.Keys)}");
+            _urls[name] = url;
+        }
+    }
+
+    /// <summary>Reads the overrides from the environment variable <see cref="SettingName"/>.</summary>
+    public static ExchangeEndpoints FromEnvironment() => Parse(Environment.GetEnvironmentVariable(SettingName));
+
+    public static ExchangeEndpoints Parse(string? setting)
+    {
+        var overrides = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in (setting ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var eq = entry.IndexOf('=');
+            if (eq <= 0) throw new FormatException($"{SettingName}: '{entry}' is not name=url");
+            overrides[entry[..eq].Trim()] = entry[(eq + 1)..].Trim();
+        }
+        return new ExchangeEndpoints(overrides);
+    }
+
+    public string this[string name] => _urls[name];
+
+    public IReadOnlyDictionary<string, string> All => _urls;
+}
