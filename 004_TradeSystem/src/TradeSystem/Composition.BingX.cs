@@ -173,6 +173,12 @@ public sealed partial class Composition
         services.AddSingleton<ITopOfBookFeed>(sp => new BingXUsdtFuturesTopOfBookFeed(
             sp.GetRequiredKeyedService<IExchangeStreamCoordinator>(BingXExchange.Id + MarketType.Futures),
             sp.GetRequiredService<ILogger<BingXUsdtFuturesTopOfBookFeed>>()));
+
+        // Account switching: the private streams reconnect and the spot position trackers reset. The two position streams
+        // (BingXSpotPositionStreamService, BingXUsdtFuturesPositionStreamService) stand as themselves while
+        // PositionStreamServiceFactory is out of the services' build.
+        services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<BingXSpotUserDataStreamService>());
+        services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<BingXUsdtFuturesUserDataStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<BingXSpotPositionStreamService>());
 
         // The clock offset for signed requests is measured once at the start.
@@ -180,19 +186,15 @@ public sealed partial class Composition
             () => Task.CompletedTask);
 
         // Stop/take helpers run by themselves once built: the spot conditional-order poller, the futures rebinder of
-        // stops placed outside the program and the futures trigger-price poller. They need the stop/take manager.
+        // stops placed outside the program and the futures trigger-price poller.
         var helpers = new List<IDisposable>();
         Runs(_ =>
         {
-            if (_provider.GetService<IStopTakeManager>() is not { } stopTake)
-                return Task.CompletedTask;
-            if (_provider.GetService<IActiveOrderStore>() is { } activeOrders)
-            {
-                helpers.Add(new BingXSpotOrderSyncPoller(
-                    _provider.GetRequiredService<BingXSpotOpenOrdersLoader>(), stopTake, activeOrders,
-                    _provider.GetRequiredService<BingXSpotUserDataStreamService>().EmitSyntheticReport,
-                    _provider.GetRequiredService<ILogger<BingXSpotOrderSyncPoller>>()));
-            }
+            var stopTake = _provider.GetRequiredService<IStopTakeManager>();
+            helpers.Add(new BingXSpotOrderSyncPoller(
+                _provider.GetRequiredService<BingXSpotOpenOrdersLoader>(), stopTake, _provider.GetRequiredService<IActiveOrderStore>(),
+                _provider.GetRequiredService<BingXSpotUserDataStreamService>().EmitSyntheticReport,
+                _provider.GetRequiredService<ILogger<BingXSpotOrderSyncPoller>>()));
             helpers.Add(new BingXStopTakeRebinder(
                 _provider.GetRequiredService<BingXUsdtFuturesUserDataStreamService>(), stopTake,
                 _provider.GetRequiredService<ILogger<BingXStopTakeRebinder>>()));

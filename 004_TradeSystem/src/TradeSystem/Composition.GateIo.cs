@@ -33,7 +33,6 @@ using TradeSystem.Services.GateIo.UsdtFutures.Position;
 using TradeSystem.Services.GateIo.UsdtFutures.Trading;
 using TradeSystem.Services.GateIo.UsdtFutures.UserData;
 using TradeSystem.Services.Notifications;
-using TradeSystem.Services.Trading;
 
 namespace TradeSystem;
 
@@ -166,9 +165,6 @@ public sealed partial class Composition
             sp.GetRequiredService<GateIoContractSizeCache>(), sp.GetRequiredService<ILogger<GateIoUsdtFuturesPositionStreamService>>()));
         services.AddSingleton(sp => new GateIoUsdtFuturesListingAnnouncementSource(
             futuresHttp, sp.GetRequiredService<GateIoAnnouncementFeed>(), sp.GetRequiredService<ILogger<GateIoUsdtFuturesListingAnnouncementSource>>()));
-        services.AddSingleton(sp => new GateIoUsdtFuturesTopOfBookFeed(
-            sp.GetRequiredKeyedService<IExchangeStreamCoordinator>(GateIoCoordinatorKey + MarketType.Futures),
-            sp.GetRequiredService<ILogger<GateIoUsdtFuturesTopOfBookFeed>>()));
 
         // Gate.io's per-exchange factories, found by the composite factories that take them all.
         services.AddSingleton<IMarketDataStreamServiceFactory>(sp => new GateIoMarketDataStreamServiceFactory(
@@ -188,33 +184,30 @@ public sealed partial class Composition
         services.AddSingleton<IUserTradeHistoryServiceFactory>(sp => new GateIoUserTradeHistoryServiceFactory(
             sp.GetRequiredService<GateIoSpotUserTradeHistoryService>(), sp.GetRequiredService<GateIoUsdtFuturesUserTradeHistoryService>()));
 
-        // Loaders, streams, sources and feeds that their composites take as a list.
+        // Services, loaders, streams, sources and feeds that the composites and registries take as a list
+        // (the user-data streams also keyed by market, for the user-data sync).
+        services.AddSingleton<IOrderExecutionService>(sp => sp.GetRequiredService<GateIoSpotOrderExecutionService>());
+        services.AddSingleton<IOrderExecutionService>(sp => sp.GetRequiredService<GateIoUsdtFuturesOrderExecutionService>());
+        services.AddSingleton<ILeverageService>(sp => sp.GetRequiredService<GateIoUsdtFuturesLeverageService>());
         services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<GateIoSpotOpenOrdersLoader>());
         services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<GateIoUsdtFuturesOpenOrdersLoader>());
         services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<GateIoSpotUserDataStreamService>());
         services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<GateIoUsdtFuturesUserDataStreamService>());
+        services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Spot, (sp, _) => sp.GetRequiredService<GateIoSpotUserDataStreamService>());
+        services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Futures, (sp, _) => sp.GetRequiredService<GateIoUsdtFuturesUserDataStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<GateIoSpotPositionStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<GateIoUsdtFuturesPositionStreamService>());
         services.AddSingleton<IListingAnnouncementSource>(sp => sp.GetRequiredService<GateIoSpotListingAnnouncementSource>());
         services.AddSingleton<IListingAnnouncementSource>(sp => sp.GetRequiredService<GateIoUsdtFuturesListingAnnouncementSource>());
-        services.AddSingleton<ITopOfBookFeed>(sp => sp.GetRequiredService<GateIoUsdtFuturesTopOfBookFeed>());
+        // Registered once, as the feed only: the container disposes it once (its Dispose may not run twice).
+        services.AddSingleton<ITopOfBookFeed>(sp => new GateIoUsdtFuturesTopOfBookFeed(
+            sp.GetRequiredKeyedService<IExchangeStreamCoordinator>(GateIoCoordinatorKey + MarketType.Futures),
+            sp.GetRequiredService<ILogger<GateIoUsdtFuturesTopOfBookFeed>>()));
 
-        // Registries with Register(...) and the storage of conditional-order roles: joined once the provider is built,
-        // where the lead has registered them.
+        // The roles of conditional orders (PS/SL/TP) are kept in the trading-data storage, joined once the provider
+        // is built; the position streams stand as themselves (PositionStreamServiceFactory is out of 006's build).
         Join(sp =>
         {
-            if (sp.GetService<IOrderExecutionServiceFactory>() is OrderExecutionServiceFactory execution)
-            {
-                execution.Register(sp.GetRequiredService<GateIoSpotOrderExecutionService>());
-                execution.Register(sp.GetRequiredService<GateIoUsdtFuturesOrderExecutionService>());
-            }
-
-            if (sp.GetService<ILeverageServiceFactory>() is CompositeLeverageServiceFactory leverage)
-                leverage.Register(sp.GetRequiredService<GateIoUsdtFuturesLeverageService>());
-
-            // PositionStreamServiceFactory is out of 006's build (hidden strings): the two position streams are
-            // registered above as themselves and as IActiveConnectionAwareReset only.
-
             if (sp.GetService<ITradingDataStorage>() is { } tradingData)
                 sp.GetRequiredService<GateIoConditionalOrderRegistry>().Attach(tradingData);
         });

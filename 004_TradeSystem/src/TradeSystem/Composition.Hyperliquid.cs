@@ -27,7 +27,6 @@ using TradeSystem.Services.Hyperliquid.Perp.Trading;
 using TradeSystem.Services.Hyperliquid.Spot.Position;
 using TradeSystem.Services.Hyperliquid.Streams;
 using TradeSystem.Services.Notifications;
-using TradeSystem.Services.Trading;
 
 namespace TradeSystem;
 

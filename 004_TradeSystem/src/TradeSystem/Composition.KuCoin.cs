@@ -31,7 +31,6 @@ using TradeSystem.Services.KuCoin.Spot.MarketData;
 using TradeSystem.Services.KuCoin.Streams;
 using TradeSystem.Services.KuCoin.UsdtFutures.MarketData;
 using TradeSystem.Services.Notifications;
-using TradeSystem.Services.Trading;
 
 namespace TradeSystem;
 
@@ -177,33 +176,30 @@ public sealed partial class Composition
             sp.GetRequiredService<KuCoinClassicSpotUserTradeHistoryService>(), sp.GetRequiredService<KuCoinClassicFuturesUserTradeHistoryService>()));
         services.AddSingleton<IRecentTradesRestService>(sp => sp.GetRequiredKeyedService<KuCoinKlineRestService>(MarketType.Spot));
         services.AddSingleton<IRecentTradesRestService>(sp => sp.GetRequiredKeyedService<KuCoinKlineRestService>(MarketType.Futures));
-        services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<KuCoinClassicSpotOpenOrdersLoader>());
-        services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<KuCoinClassicFuturesOpenOrdersLoader>());
-        services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<KuCoinClassicSpotUserDataStreamService>());
-        services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<KuCoinClassicFuturesUserDataStreamService>());
         services.AddSingleton<IListingAnnouncementSource>(sp => sp.GetRequiredService<KuCoinSpotListingAnnouncementSource>());
         services.AddSingleton<IListingAnnouncementSource>(sp => sp.GetRequiredService<KuCoinUsdtFuturesListingAnnouncementSource>());
         services.AddSingleton<ITopOfBookFeed>(sp => new KuCoinUsdtFuturesTopOfBookFeed(
             sp.GetRequiredKeyedService<IExchangeStreamCoordinator>(KuCoinExchange.Id + MarketType.Futures),
             sp.GetRequiredService<ILogger<KuCoinUsdtFuturesTopOfBookFeed>>()));
 
+        // Services, loaders and streams that the composites and registries take as a list (the user-data streams also
+        // keyed by market, for the user-data sync). KuCoin has futures order execution and leverage only; its position
+        // streams (KuCoinClassicSpotPositionStreamService, KuCoinClassicFuturesPositionStreamService) stand as themselves
+        // while PositionStreamServiceFactory is out of the services' build.
+        services.AddSingleton<IOrderExecutionService>(sp => sp.GetRequiredService<KuCoinClassicFuturesOrderExecutionService>());
+        services.AddSingleton<ILeverageService>(sp => sp.GetRequiredService<KuCoinClassicFuturesLeverageService>());
+        services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<KuCoinClassicSpotOpenOrdersLoader>());
+        services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<KuCoinClassicFuturesOpenOrdersLoader>());
+        services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<KuCoinClassicSpotUserDataStreamService>());
+        services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<KuCoinClassicFuturesUserDataStreamService>());
+        services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Spot, (sp, _) => sp.GetRequiredService<KuCoinClassicSpotUserDataStreamService>());
+        services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Futures, (sp, _) => sp.GetRequiredService<KuCoinClassicFuturesUserDataStreamService>());
+
         // Account switching: the private streams reconnect and the position trackers reset.
         services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<KuCoinClassicSpotUserDataStreamService>());
         services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<KuCoinClassicFuturesUserDataStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<KuCoinClassicSpotPositionStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<KuCoinClassicFuturesPositionStreamService>());
-
-        // Registries with Register(...), joined once the provider is built, where the lead has registered them: KuCoin has
-        // futures order execution and leverage, and positions on both markets (KuCoinClassicSpotPositionStreamService,
-        // KuCoinClassicFuturesPositionStreamService: PositionStreamServiceFactory is not in the services' build yet).
-        Join(sp =>
-        {
-            if (sp.GetService<IOrderExecutionServiceFactory>() is OrderExecutionServiceFactory execution)
-                execution.Register(sp.GetRequiredService<KuCoinClassicFuturesOrderExecutionService>());
-
-            if (sp.GetService<ILeverageServiceFactory>() is CompositeLeverageServiceFactory leverage)
-                leverage.Register(sp.GetRequiredService<KuCoinClassicFuturesLeverageService>());
-        });
 
         // The clock offset for signed requests is measured once at the start.
         Runs(cancellationToken => _provider.GetRequiredService<KuCoinServerTimeSynchronizer>().Synchronize(cancellationToken),

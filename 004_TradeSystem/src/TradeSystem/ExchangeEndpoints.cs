@@ -37,8 +37,25 @@ public sealed class ExchangeEndpoints
         ["gateio.futures.rest"] = Services.GateIo.GateIoExchange.BaseRestUrl,
         ["gateio.futures.ws"] = Services.GateIo.GateIoExchange.FuturesWsUrl,
         ["gateio.announcements.rest"] = "https://www.gate.io",
+        // MEXC futures paths are both root-relative (/api/v1/...) and relative (contract/...): the base ends in /api/v1/.
+        ["mexc.spot.rest"] = "https://api.mexc.com",
+        ["mexc.spot.ws"] = "wss://wbs-api.mexc.com/ws",
+        ["mexc.spot.privatews"] = "wss://wbs-api.mexc.com/ws",
+        ["mexc.futures.rest"] = "https://contract.mexc.com/api/v1/",
+        ["mexc.futures.ws"] = "wss://contract.mexc.com/edge",
         ["bybit.spot.rest"] = "https://api.bybit.com",
         ["bybit.futures.rest"] = "https://api.bybit.com",
+        ["okx.spot.rest"] = "https://www.okx.com",
+        ["okx.spot.ws"] = "wss://ws.okx.com:8443/ws/v5/public",
+        ["okx.spot.businessws"] = "wss://ws.okx.com:8443/ws/v5/business",
+        ["okx.futures.rest"] = "https://www.okx.com",
+        ["okx.futures.ws"] = "wss://ws.okx.com:8443/ws/v5/public",
+        ["okx.futures.businessws"] = "wss://ws.okx.com:8443/ws/v5/business",
+        ["bitget.spot.rest"] = "https://api.bitget.com",
+        ["bitget.futures.rest"] = "https://api.bitget.com",
+        ["bitget.spot.ws"] = "wss://ws.bitget.com/v2/ws/public",
+        ["bitget.futures.ws"] = "wss://ws.bitget.com/v2/ws/public",
+        ["bitget.all.privatews"] = "wss://ws.bitget.com/v2/ws/private",
     };
 
     private readonly Dictionary<string, string> _urls;

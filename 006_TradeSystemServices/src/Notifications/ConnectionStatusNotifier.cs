@@ -19,6 +19,8 @@ public sealed class ConnectionStatusNotifier : IConnectionStatusNotifier, IDispo
 
     public void Dispose()
     {
+        // The container disposes it once for each name it is registered under.
+        if (_statusChanges.IsDisposed) return;
         _statusChanges.OnCompleted();
         _statusChanges.Dispose();
     }

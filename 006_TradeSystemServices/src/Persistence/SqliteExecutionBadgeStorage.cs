@@ -51,10 +51,18 @@ public sealed class SqliteExecutionBadgeStorage : IExecutionBadgeStorage
             """;
         await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
 
-        // Migrate from old column name if needed
-        await using var alterCmd = conn.CreateCommand();
-        alterCmd.CommandText = "ALTER TABLE execution_badges RENAME COLUMN net_quantity TO net_quantity_lots";
-        await alterCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
+        // Migrate from old column name if needed; a table without the old column fails the rename, which is
+        // expected and ignored.
+        try
+        {
+            await using var alterCmd = conn.CreateCommand();
+            alterCmd.CommandText = "ALTER TABLE execution_badges RENAME COLUMN net_quantity TO net_quantity_lots";
+            await alterCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
+        }
+        catch (SqliteException)
+        {
+            // No old column
+        }
 
         // ADD COLUMN fails on a table that already has this column, including one just created
         // above, so that error is expected and ignored.

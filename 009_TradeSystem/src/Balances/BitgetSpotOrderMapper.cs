@@ -40,20 +40,20 @@ internal static class BitgetSpotOrderMapper
         var orderType = order.OrderType switch
         {
             var value when value == StringCache.GetText23() => ToOrderType(order.Force),
-            var value when value == StringCache.GetText24() => OrderType.Limit,
+            var value when value == StringCache.GetText24() => OrderType.Market,
             _ => OrderType.Market
         };
         // Unrecognised statuses are reported as Submitted/New rather than rejected.
         var (orderStatus, executionType) = order.Status switch
         {
-            var value when value == StringCache.GetText25() => (OrderStatus.Submitted, ExecutionType.New),
-            var value when value == StringCache.GetText26() => (OrderStatus.Submitted, ExecutionType.New),
+            var value when value == StringCache.GetText25() => (OrderStatus.New, ExecutionType.New),
+            var value when value == StringCache.GetText26() => (OrderStatus.New, ExecutionType.New),
             var value when value == StringCache.GetText27() => (OrderStatus.PartiallyFilled, ExecutionType.Trade),
             var value when value == StringCache.GetText28() => (OrderStatus.Filled, ExecutionType.Trade),
             var value when value == StringCache.GetText89() => (OrderStatus.Filled, ExecutionType.Trade),
-            var value when value == StringCache.GetText30() => (OrderStatus.Cancelled, ExecutionType.Cancelled),
-            var value when value == StringCache.GetText29() => (OrderStatus.Cancelled, ExecutionType.Cancelled),
-            _ => (OrderStatus.Submitted, ExecutionType.New)
+            var value when value == StringCache.GetText30() => (OrderStatus.Canceled, ExecutionType.Canceled),
+            var value when value == StringCache.GetText29() => (OrderStatus.Canceled, ExecutionType.Canceled),
+            _ => (OrderStatus.New, ExecutionType.New)
         };
         var placedQuantity = ParseDecimal(order.Size);
         var limitPrice = ParseDecimal(order.Price);
@@ -120,43 +120,41 @@ internal static class BitgetSpotOrderMapper
         var (commissionAmount, commissionAsset) = ExtractCommission(order);
 
         // TransactionTime takes the update time and OrderCreationTime the creation time.
-        // LastExecutedQuantity gets the filled value and OrderQuantity the fill amount, as these
-        // arguments are written.
         return new BitgetSpotExecutionReport(
-            EventTime: eventTime,
-            TransactionTime: eventTime,
-            OrderCreationTime: transactionTime,
-            Symbol: order.InstId,
-            ClientOrderId: order.ClientOid ?? string.Empty,
-            Side: side,
-            OrderType: orderType,
-            Quantity: orderQuantity,
-            Price: limitPrice,
-            OrderStatus: orderStatus,
-            ExecutionType: executionType,
-            OrderId: orderId,
-            FilledQuantity: filledBase,
-            RemainingPlacedQuantity: remainingPlacedQuantity,
-            LastExecutedPrice: lastPrice > 0m ? lastPrice : priceAverage,
-            LastExecutedQuantity: referencePrice,
-            OrderQuantity: lastQuantity,
-            Notional: orderNotional,
-            TradeId: tradeId,
-            IsMaker: isMaker,
-            CommissionAmount: commissionAmount,
-            CommissionAsset: commissionAsset);
+            eventTime: eventTime,
+            transactionTime: eventTime,
+            orderCreationTime: transactionTime,
+            symbol: order.InstId,
+            clientOrderId: order.ClientOid ?? string.Empty,
+            side: side,
+            orderType: orderType,
+            originalQuantity: orderQuantity,
+            price: limitPrice,
+            orderStatus: orderStatus,
+            executionType: executionType,
+            orderId: orderId,
+            cumulativeFilledQuantity: filledBase,
+            lastExecutedQuantity: remainingPlacedQuantity,
+            lastExecutedPrice: lastPrice > 0m ? lastPrice : priceAverage,
+            cumulativeQuoteQuantity: referencePrice,
+            lastQuoteQuantity: lastQuantity,
+            quoteOrderQuantity: orderNotional,
+            tradeId: tradeId,
+            isMaker: isMaker,
+            commissionAmount: commissionAmount,
+            commissionAsset: commissionAsset);
     }
 
     /// <summary>
     /// Only the one recognised force value maps to PostOnly; anything else, including null, gives
-    /// Market.
+    /// Limit.
     /// </summary>
     private static OrderType ToOrderType(string? force)
     {
         return force switch
         {
-            var value when value == StringCache.GetText32() => OrderType.PostOnly,
-            _ => OrderType.Market
+            var value when value == StringCache.GetText32() => OrderType.LimitMaker,
+            _ => OrderType.Limit
         };
     }
 

@@ -36,20 +36,20 @@ internal static class BitgetSpotPlanOrderMapper
         // Only the one recognised type maps to Limit; everything else is reported as Market.
         var orderType = order.OrderType switch
         {
-            var value when value == StringCache.GetText24() => OrderType.Limit,
+            var value when value == StringCache.GetText23() => OrderType.Limit,
             _ => OrderType.Market
         };
         // Several terminal statuses all collapse to Cancelled; unknown ones are reported as
         // Submitted/New.
         var (orderStatus, executionType) = order.Status switch
         {
-            var value when value == StringCache.GetText25() => (OrderStatus.Submitted, ExecutionType.New),
-            var value when value == StringCache.GetText30() => (OrderStatus.Cancelled, ExecutionType.Cancelled),
-            var value when value == StringCache.GetText29() => (OrderStatus.Cancelled, ExecutionType.Cancelled),
-            var value when value == StringCache.GetText33() => (OrderStatus.Cancelled, ExecutionType.Cancelled),
-            var value when value == StringCache.GetText35() => (OrderStatus.Cancelled, ExecutionType.Cancelled),
-            var value when value == StringCache.GetText36() => (OrderStatus.Cancelled, ExecutionType.Cancelled),
-            _ => (OrderStatus.Submitted, ExecutionType.New)
+            var value when value == StringCache.GetText25() => (OrderStatus.New, ExecutionType.New),
+            var value when value == StringCache.GetText30() => (OrderStatus.Canceled, ExecutionType.Canceled),
+            var value when value == StringCache.GetText29() => (OrderStatus.Canceled, ExecutionType.Canceled),
+            var value when value == StringCache.GetText33() => (OrderStatus.Canceled, ExecutionType.Canceled),
+            var value when value == StringCache.GetText35() => (OrderStatus.Canceled, ExecutionType.Canceled),
+            var value when value == StringCache.GetText36() => (OrderStatus.Canceled, ExecutionType.Canceled),
+            _ => (OrderStatus.New, ExecutionType.New)
         };
         var quantity = ParseDecimal(order.Size);
         var executePrice = ParseDecimal(order.ExecutePrice);
@@ -66,28 +66,28 @@ internal static class BitgetSpotPlanOrderMapper
         var utime = ParseLong(order.UTime);
 
         return new BitgetSpotExecutionReport(
-            EventTime: utime,
-            TransactionTime: utime,
-            OrderCreationTime: ctime,
-            Symbol: order.InstId,
-            ClientOrderId: order.ClientOid ?? string.Empty,
-            Side: side,
-            OrderType: orderType,
-            Quantity: orderQuantity,
-            Price: effectiveOrderPrice,
-            OrderStatus: orderStatus,
-            ExecutionType: executionType,
-            OrderId: orderId,
-            FilledQuantity: 0m,
-            RemainingPlacedQuantity: 0m,
-            LastExecutedPrice: 0m,
-            LastExecutedQuantity: 0m,
-            OrderQuantity: 0m,
-            Notional: 0m,
-            TradeId: 0,
-            IsMaker: false,
-            CommissionAmount: 0m,
-            CommissionAsset: null);
+            eventTime: utime,
+            transactionTime: utime,
+            orderCreationTime: ctime,
+            symbol: order.InstId,
+            clientOrderId: order.ClientOid ?? string.Empty,
+            side: side,
+            orderType: orderType,
+            originalQuantity: orderQuantity,
+            price: effectiveOrderPrice,
+            orderStatus: orderStatus,
+            executionType: executionType,
+            orderId: orderId,
+            cumulativeFilledQuantity: 0m,
+            lastExecutedQuantity: 0m,
+            lastExecutedPrice: 0m,
+            cumulativeQuoteQuantity: 0m,
+            lastQuoteQuantity: 0m,
+            quoteOrderQuantity: 0m,
+            tradeId: 0,
+            isMaker: false,
+            commissionAmount: 0m,
+            commissionAsset: null);
     }
 
     private static decimal ParseDecimal(string? value)

@@ -30,13 +30,13 @@ internal static class CandleMapper
             return null;
 
         return new Candle(
-            Timestamp: timestampMs / 1000,
-            Open: open,
-            High: high,
-            Low: low,
-            Close: close,
-            Volume: volume,
-            IsClosed: false);
+            openTime: timestampMs / 1000,
+            open: open,
+            high: high,
+            low: low,
+            close: close,
+            volume: volume,
+            isClosed: false);
     }
 
     private static bool TryParseDecimal(string? value, out decimal result)

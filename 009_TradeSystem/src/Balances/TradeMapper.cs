@@ -53,12 +53,12 @@ internal static class TradeMapper
             long.TryParse(item.TradeId, out tradeId);
 
         return new Trade(
-            Symbol: new Symbol(instId),
-            Price: new Price(price),
-            Quantity: new Quantity(size),
-            Timestamp: DateTimeOffset.FromUnixTimeMilliseconds(tsMs),
-            Side: side,
-            Id: tradeId);
+            symbol: new Symbol(instId),
+            price: new Price(price),
+            quantity: new Quantity(size),
+            tradeTime: DateTimeOffset.FromUnixTimeMilliseconds(tsMs),
+            side: side,
+            aggregateTradeId: tradeId);
     }
 
     private static bool TryParseDecimal(string? value, out decimal result)

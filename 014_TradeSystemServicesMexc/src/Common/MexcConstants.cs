@@ -5,7 +5,7 @@ namespace TradeSystem.Services.Mexc
     /// <summary>
     /// MEXC spot REST constants: exchange id, the order path and the order field values of the v3 API.
     /// </summary>
-    public static class MexcConstants
+    internal static class MexcConstants
     {
         public const string ExchangeId = ExchangeIds.Mexc;
 
@@ -24,13 +24,13 @@ namespace TradeSystem.Services.Mexc
     }
 
     /// <summary>MEXC spot services' exchange id.</summary>
-    public static class MexcSpotConstants
+    internal static class MexcSpotConstants
     {
         public const string ExchangeId = ExchangeIds.Mexc;
     }
 
     /// <summary>Exchange ids under the names the MEXC services use.</summary>
-    public static class Exchanges
+    internal static class Exchanges
     {
         public const string MexcId = ExchangeIds.Mexc;
         public const string MexcSpot = ExchangeIds.Mexc;
@@ -40,7 +40,7 @@ namespace TradeSystem.Services.Mexc
     /// MEXC futures WebSocket stream names. A stream is named <c>channel:SYMBOL</c> or
     /// <c>channel:SYMBOL:INTERVAL</c> (see MexcFuturesExchangeProtocol).
     /// </summary>
-    public static class MexcConfig
+    internal static class MexcConfig
     {
         public const string ExchangeId = ExchangeIds.Mexc;
 
@@ -63,7 +63,7 @@ namespace TradeSystem.Services.Mexc
     }
 
     /// <summary>MEXC futures WebSocket channel prefixes (stream name = prefix + symbol).</summary>
-    public static class MexcFuturesConstants
+    internal static class MexcFuturesConstants
     {
         public static class Channels
         {
@@ -72,20 +72,20 @@ namespace TradeSystem.Services.Mexc
     }
 
     /// <summary>JSON property names read by the MEXC futures converters.</summary>
-    public static class MexcFuturesJsonProperty
+    internal static class MexcFuturesJsonProperty
     {
         public const string OrderIdName = "orderId";
     }
 
     /// <summary>MEXC futures REST paths (root-relative).</summary>
-    public static class AppConstants
+    internal static class AppConstants
     {
         /// <summary>Contract list, polled by the futures listing source.</summary>
         public const string MexcContractListApi = "/api/v1/contract/detail";
     }
 
     /// <summary>Spot exchangeInfo endpoint, polled by the spot listing source.</summary>
-    public static class MexcSpotExchangeInfoEndpoint
+    internal static class MexcSpotExchangeInfoEndpoint
     {
         /// <summary>Status of a symbol that is online and trading.</summary>
         public const string TradingStatus = "1";
@@ -94,7 +94,7 @@ namespace TradeSystem.Services.Mexc
     }
 
     /// <summary>Log templates of the MEXC futures listing source.</summary>
-    public static class AppLog
+    internal static class AppLog
     {
         public const string L503008 = "MEXC futures listings: started, refresh every {Seconds} s";
         public const string L503009 = "MEXC futures listings: refresh failed";
@@ -105,7 +105,7 @@ namespace TradeSystem.Services.Mexc
     }
 
     /// <summary>User-facing texts of the MEXC spot order service.</summary>
-    public static class MexcOrderErrorMessages
+    internal static class MexcOrderErrorMessages
     {
         public const string CredentialsNotAvailable = "MEXC API keys are not set";
         public const string CredentialsMarketMismatch = "MEXC API keys are not enabled for spot trading";
@@ -141,7 +141,7 @@ namespace TradeSystem.Services.Mexc
     }
 
     /// <summary>Log templates of the MEXC spot order service.</summary>
-    public static class MexcOrderLogMessages
+    internal static class MexcOrderLogMessages
     {
         public const string PlacingOrder = "[MEXC Spot] Placing order {Symbol} {Side} {Type} qty={Quantity} price={Price}";
         public const string OrderAccepted = "[MEXC Spot] Order accepted: {OrderId} ({RawOrderId}) {Symbol}";

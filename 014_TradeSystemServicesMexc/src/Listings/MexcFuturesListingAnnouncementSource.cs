@@ -55,7 +55,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
                 _listings[listing.Symbol.Value] = listing;
         }
         foreach (var listing in scheduled)
-            if (listing.Status == ListingStatus.Scheduled && listing.ScheduledLaunchAt.HasValue)
+            if (listing.Status == ListingStatus.Upcoming && listing.ScheduledLaunchAt.HasValue)
                 AttachLaunchTimer(listing);
         // The refresh timer is created only on the first call. Later calls just reload the cache
         // and reattach launch timers.
@@ -118,15 +118,15 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
                         _listings[key] = enriched;
                         changes.Add(new ListingChange(ListingChangeKind.StatusChanged, enriched, old.Status));
                         // Вышел из Scheduled — таймер запуска больше не нужен.
-                        if (enriched.Status != ListingStatus.Scheduled)
+                        if (enriched.Status != ListingStatus.Upcoming)
                             DetachLaunchTimer(key);
                     }
                     else if (old.ScheduledLaunchAt != listing.ScheduledLaunchAt)
                     {
                         _listings[key] = listing;
-                        changes.Add(new ListingChange(ListingChangeKind.Updated, listing, null));
+                        changes.Add(new ListingChange(ListingChangeKind.ScheduleChanged, listing, null));
                         // Обновилось время — перепланируем запуск.
-                        if (listing.Status == ListingStatus.Scheduled)
+                        if (listing.Status == ListingStatus.Upcoming)
                             AttachLaunchTimer(listing);
                     }
                 }
@@ -137,7 +137,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
                         : listing;
                     _listings[key] = added;
                     changes.Add(new ListingChange(ListingChangeKind.Added, added, null));
-                    if (added.Status == ListingStatus.Scheduled)
+                    if (added.Status == ListingStatus.Upcoming)
                         AttachLaunchTimer(added);
                 }
             }
@@ -211,7 +211,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
             // The timer can fire after a refresh has already moved the symbol out of Scheduled or
             // removed it. The status check stops a second StatusChanged event in that case.
             if (_listings.TryGetValue(symbol, out var listing)
-                && listing.Status == ListingStatus.Scheduled)
+                && listing.Status == ListingStatus.Upcoming)
             {
                 var promoted = listing with
                 {
@@ -220,7 +220,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
                     ObservedAt = DateTime.UtcNow
                 };
                 _listings[symbol] = promoted;
-                change = new ListingChange(ListingChangeKind.StatusChanged, promoted, ListingStatus.Scheduled);
+                change = new ListingChange(ListingChangeKind.StatusChanged, promoted, ListingStatus.Upcoming);
             }
         }
 
@@ -284,8 +284,8 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
                 MarketType: MarketType.Futures,
                 BaseAsset: data.BaseCoin ?? string.Empty,
                 QuoteAsset: data.QuoteCoin ?? string.Empty,
-                Status: ListingStatus.Scheduled,
-                Source: ListingSource.CalendarApi,
+                Status: ListingStatus.Upcoming,
+                Source: ListingSource.OfficialExchangeApi,
                 ScheduledLaunchAt: launchAt,
                 FirstSeenLiveAt: null,
                 ObservedAt: now);
@@ -308,7 +308,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
             BaseAsset: data.BaseCoin ?? string.Empty,
             QuoteAsset: data.QuoteCoin ?? string.Empty,
             Status: ListingStatus.Live,
-            Source: ListingSource.CalendarApi,
+            Source: ListingSource.OfficialExchangeApi,
             ScheduledLaunchAt: scheduled,
             FirstSeenLiveAt: anchor,
             ObservedAt: now);

@@ -32,32 +32,3 @@ public sealed class MexcContractData
     [JsonPropertyName("createTime")]
     public long CreateTime { get; set; }
 }
-
-/// <summary>Spot exchangeInfo (<c>GET /api/v3/exchangeInfo</c>) as the listing source reads it.</summary>
-public sealed class MexcExchangeInfoResponse
-{
-    [JsonPropertyName("symbols")]
-    public List<MexcExchangeInfoSymbol>? Symbols { get; set; }
-}
-
-public sealed class MexcExchangeInfoSymbol
-{
-    [JsonPropertyName("symbol")]
-    public string? Symbol { get; set; }
-
-    [JsonPropertyName("status")]
-    public string? Status { get; set; }
-
-    [JsonPropertyName("baseAsset")]
-    public string? BaseAsset { get; set; }
-
-    [JsonPropertyName("quoteAsset")]
-    public string? QuoteAsset { get; set; }
-
-    [JsonPropertyName("isSpotTradingAllowed")]
-    public bool IsSpotTradingAllowed { get; set; }
-
-    /// <summary>First trading time in ms; 0 when the exchange gives none.</summary>
-    [JsonPropertyName("firstOpenTime")]
-    public long FirstOpenTime { get; set; }
-}

@@ -57,7 +57,7 @@ public sealed class MexcSpotListingAnnouncementSource : IListingAnnouncementSour
     public string ExchangeId => Exchanges.MexcId;
 
     /// <inheritdoc />
-    public MarketType MarketType => MarketType.SPOT;
+    public MarketType MarketType => MarketType.Spot;
 
     /// <inheritdoc />
     public bool SupportsUpcoming => false;
@@ -163,7 +163,7 @@ public sealed class MexcSpotListingAnnouncementSource : IListingAnnouncementSour
 
                         _currentListings[key] = changedListing;
                         changes.Add(new ListingChange(
-                            ListingChangeKind.CHANGED,
+                            ListingChangeKind.ScheduleChanged,
                             changedListing,
                             null));
                     }
@@ -180,7 +180,7 @@ public sealed class MexcSpotListingAnnouncementSource : IListingAnnouncementSour
 
                 _currentListings[key] = firstSeenAddedListing;
                 changes.Add(new ListingChange(
-                    ListingChangeKind.ADDED,
+                    ListingChangeKind.Added,
                     firstSeenAddedListing,
                     null));
             }
@@ -191,7 +191,7 @@ public sealed class MexcSpotListingAnnouncementSource : IListingAnnouncementSour
                 var removed = _currentListings[key];
                 _currentListings.Remove(key);
                 changes.Add(new ListingChange(
-                    ListingChangeKind.REMOVED,
+                    ListingChangeKind.Removed,
                     removed,
                     removed.Status));
             }
@@ -257,11 +257,11 @@ public sealed class MexcSpotListingAnnouncementSource : IListingAnnouncementSour
             listings.Add(new Listing(
                 Exchanges.MexcId,
                 new Symbol(item.Symbol),
-                MarketType.SPOT,
+                MarketType.Spot,
                 item.BaseAsset ?? string.Empty,
                 item.QuoteAsset ?? string.Empty,
-                ListingStatus.LIVE,
-                ListingSource.EXCHANGE_API,
+                ListingStatus.Live,
+                ListingSource.OfficialExchangeApi,
                 openedAt,
                 openedAt,
                 now));

@@ -93,6 +93,17 @@ public sealed class MexcFuturesExchangeProtocol : IExchangeProtocol
 
     public string? BuildCombinedStreamUrl(string baseUrl, IReadOnlyCollection<string> streams) => null;
 
+    private const string DepthFullChannel = "depth.full";
+
+    /// <summary>Fields of a push.depth.full frame: {"channel","data":{"asks","bids","version"},"symbol","ts"}.</summary>
+    public const string PushDepthFullTimestampFieldName = "ts";
+    public const string PushDepthFullDataFieldName = "data";
+    public const string PushDepthFullBidsFieldName = "bids";
+    public const string PushDepthFullAsksFieldName = "asks";
+
+    /// <summary>Stream name of the full-depth channel of a symbol, e.g. <c>depth.full:BTC_USDT</c>.</summary>
+    public static string BuildDepthFullStreamKey(string symbol) => $"{DepthFullChannel}:{symbol}";
+
     public (string? streamName, string jsonPayload) ParseTextMessage(string text)
     {
         try
@@ -114,13 +125,13 @@ public sealed class MexcFuturesExchangeProtocol : IExchangeProtocol
             // push.deal → deal, push.kline → kline (match internal names)
             var shortChannel = channel.StartsWith("push.", StringComparison.Ordinal) ? channel[5..] : channel;
 
-            // A frame without symbol still yields a key such as "deal_", never a null stream.
+            // A frame without symbol still yields a key such as "deal:", never a null stream.
             var symbol = root.TryGetProperty("symbol", out var symEl) ? symEl.GetString() ?? string.Empty : string.Empty;
             // Futures kline frames carry the interval inside `data.interval`
             // (e.g. "Min1"); it is appended so each period gets its own stream key.
             string streamStr;
             // Only kline frames whose data is an object with an interval get a third key part; a
-            // missing or empty interval falls back to channel_symbol, so two periods would then
+            // missing or empty interval falls back to channel:symbol, so two periods would then
             // share one key.
             if (shortChannel == "kline" &&
                 root.TryGetProperty("data", out var klineData) &&
@@ -129,13 +140,17 @@ public sealed class MexcFuturesExchangeProtocol : IExchangeProtocol
             {
                 var wireIv = ivEl.GetString();
                 streamStr = !string.IsNullOrEmpty(wireIv)
-                    ? $"{shortChannel}_{symbol}_{wireIv}"
-                    : $"{shortChannel}_{symbol}";
+                    ? $"{shortChannel}:{symbol}:{wireIv}"
+                    : $"{shortChannel}:{symbol}";
             }
             else
             {
-                streamStr = $"{shortChannel}_{symbol}";
+                streamStr = $"{shortChannel}:{symbol}";
             }
+
+            // Full-depth frames go on whole: the top-of-book feed reads their ts beside data.
+            if (shortChannel == DepthFullChannel)
+                return (streamStr, text);
 
             // For data, extract "data" prop if present
             if (root.TryGetProperty("data", out var dataEl))

@@ -12,7 +12,7 @@ namespace AlgoOrderModels;
 /// Local order book for one symbol. It keeps typed levels for publishing, and raw strings plus a
 /// decimal ordering for checksum verification.
 /// </summary>
-internal sealed class OrderBookState
+internal sealed partial class OrderBookState
 {
 	private const int ObStringCacheMaxEntries = 400;
 

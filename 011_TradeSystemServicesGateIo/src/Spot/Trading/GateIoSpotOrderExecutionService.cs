@@ -115,7 +115,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
 
         try
         {
-            // TakeProfitStopLossLimit is not conditional here; it goes out as a regular limit
+            // LimitMaker is not conditional here; it goes out as a regular limit
             // order and ConvertTimeInForce forces it to post-only.
             return IsConditionalOrderType(intent.Type)
                 ? await ExecuteConditional(intent, symbol, credentials, cancellationToken)
@@ -242,7 +242,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
     }
 
     /// <summary>
-    /// Источник → тип условного ордера: не TpSl — pending; TpSl — стоп-лосс или тейк-профит по типу ордера.
+    /// Источник → тип условного ордера: не Algorithm — pending; Algorithm — стоп-лосс или тейк-профит по типу ордера.
     /// </summary>
     private static ActiveOrderKind ResolveKind(OrderIntent intent)
     {
@@ -489,7 +489,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
 
         try
         {
-            // A caller-supplied PendingConditional kind or a registry hit takes the
+            // A caller-supplied PendingStop kind or a registry hit takes the
             // cancel-and-repost path, since conditional orders have no native amend here.
             if (kind == ActiveOrderKind.PendingStop
                 || _registry.IsConditional(MarketType.Spot, orderId.Value))

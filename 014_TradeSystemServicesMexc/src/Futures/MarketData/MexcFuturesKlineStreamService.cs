@@ -43,14 +43,14 @@ public sealed class MexcFuturesKlineStreamService : IKlineStreamService, IDispos
         // Cached once so every stream definition shares the same delegate instance.
         _handleMessage = Handle;
         _tracker = new KlineSubscriberTracker(
-            onUpdate: keys =>
+            onUnionChanged: keys =>
             {
                 var streams = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var key in keys)
                 {
                     // Unknown timeframes are skipped here because ToIntervalName would throw on
                     // them.
-                    if (key.TimeFrame == ScreenerTimeFrame.Unknown)
+                    if (key.TimeFrame == ScreenerTimeFrame.H24)
                         continue;
                     streams.Add($"{MexcConfig.Streams.KlineStreamPrefix}{key.Symbol}{MexcConfig.Streams.KlineStreamSuffix}{ToIntervalName(key.TimeFrame)}");
                 }
@@ -61,26 +61,24 @@ public sealed class MexcFuturesKlineStreamService : IKlineStreamService, IDispos
     public IKlineSubscription RegisterSubscriber() => _tracker.Register();
 
     /// <summary>
-    /// Throws for timeframes outside the five supported ones; FromMexcInterval below is its inverse
+    /// Throws for timeframes outside the four supported ones; FromMexcInterval below is its inverse
     /// and returns null instead of throwing.
     /// </summary>
     internal static string ToIntervalName(ScreenerTimeFrame tf) => tf switch
     {
-        ScreenerTimeFrame.OneMinute => MexcConfig.Intervals.Kline1m,
-        ScreenerTimeFrame.FiveMinutes => MexcConfig.Intervals.Kline5m,
-        ScreenerTimeFrame.FifteenMinutes => MexcConfig.Intervals.Kline15m,
-        ScreenerTimeFrame.ThirtyMinutes => MexcConfig.Intervals.Kline30m,
-        ScreenerTimeFrame.OneHour => MexcConfig.Intervals.Kline60m,
+        ScreenerTimeFrame.M1 => MexcConfig.Intervals.Kline1m,
+        ScreenerTimeFrame.M5 => MexcConfig.Intervals.Kline5m,
+        ScreenerTimeFrame.M15 => MexcConfig.Intervals.Kline15m,
+        ScreenerTimeFrame.H1 => MexcConfig.Intervals.Kline60m,
         _ => throw new ArgumentOutOfRangeException(nameof(tf), tf, "Unsupported time frame")
     };
 
     private static ScreenerTimeFrame? FromMexcInterval(string interval) => interval switch
     {
-        MexcConfig.Intervals.Kline1m => ScreenerTimeFrame.OneMinute,
-        MexcConfig.Intervals.Kline5m => ScreenerTimeFrame.FiveMinutes,
-        MexcConfig.Intervals.Kline15m => ScreenerTimeFrame.FifteenMinutes,
-        MexcConfig.Intervals.Kline30m => ScreenerTimeFrame.ThirtyMinutes,
-        MexcConfig.Intervals.Kline60m => ScreenerTimeFrame.OneHour,
+        MexcConfig.Intervals.Kline1m => ScreenerTimeFrame.M1,
+        MexcConfig.Intervals.Kline5m => ScreenerTimeFrame.M5,
+        MexcConfig.Intervals.Kline15m => ScreenerTimeFrame.M15,
+        MexcConfig.Intervals.Kline60m => ScreenerTimeFrame.H1,
         _ => null
     };
 

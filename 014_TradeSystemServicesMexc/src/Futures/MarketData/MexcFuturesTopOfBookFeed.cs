@@ -29,7 +29,7 @@ public sealed class MexcFuturesTopOfBookFeed : TopOfBookFeedBase
     public override string ExchangeId => Exchanges.MexcId;
 
     /// <inheritdoc />
-    public override MarketType MarketType => MarketType.PERPETUAL;
+    public override MarketType MarketType => MarketType.Futures;
 
     protected override string BuildStreamKey(string symbol) =>
         MexcFuturesExchangeProtocol.BuildDepthFullStreamKey(symbol);

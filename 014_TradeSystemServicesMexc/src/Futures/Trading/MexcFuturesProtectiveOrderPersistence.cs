@@ -131,7 +131,7 @@ public sealed class MexcFuturesProtectiveOrderPersistence
             }
         }
 
-        kind = ActiveOrderKind.Unknown;
+        kind = ActiveOrderKind.Regular;
         return false;
     }
 

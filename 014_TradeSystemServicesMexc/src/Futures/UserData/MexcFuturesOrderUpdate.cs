@@ -42,7 +42,7 @@ public sealed class MexcFuturesOrderUpdate : IExecutionReport
 
     public OrderType OrderType => orderType;
 
-    public TimeInForce TimeInForce => TimeInForce.GoodTillCancel;
+    public TimeInForce TimeInForce => TimeInForce.GTC;
 
     /// <summary>
     /// Every update reports Trade, even for new or cancelled orders, so callers must use

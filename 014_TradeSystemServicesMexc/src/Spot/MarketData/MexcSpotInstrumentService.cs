@@ -15,7 +15,7 @@ public sealed class MexcSpotInstrumentService : IInstrumentService
 {
     private readonly HttpClient _httpClient;
     private readonly ILogger<MexcSpotInstrumentService> _logger;
-    private const string ExchangeInfoEndpoint = "1";
+    private const string ExchangeInfoEndpoint = "/api/v3/exchangeInfo";
 
     public MexcSpotInstrumentService(HttpClient httpClient, ILogger<MexcSpotInstrumentService> logger)
     {
@@ -34,7 +34,7 @@ public sealed class MexcSpotInstrumentService : IInstrumentService
             response.EnsureSuccessStatusCode();
 
             var content = await response.Content.ReadAsStringAsync(cancellationToken);
-            var exchangeInfo = System.Text.Json.JsonSerializer.Deserialize<ExchangeInfoResponse>(content);
+            var exchangeInfo = System.Text.Json.JsonSerializer.Deserialize<MexcExchangeInfoResponse>(content);
             
             // A missing or null symbols array returns an empty collection rather than throwing.
             if (exchangeInfo?.Symbols == null)
@@ -92,9 +92,9 @@ public sealed class MexcSpotInstrumentService : IInstrumentService
                     pricePrecision,
                     mexcSymbol.BaseAsset,
                     mexcSymbol.QuoteAsset,
-                    IsInverse: false,
-                    ContractSize: 1,
-                    MinNotional: minNotional
+                    isPreLaunch: false,
+                    contractSize: 1,
+                    quotePrecision: minNotional
                 );
 
                 instruments.Add(instrument);

@@ -55,11 +55,11 @@ public sealed class MexcSpotKlineStreamService : IKlineStreamService, IDisposabl
     internal static string TimeFrameToInterval(ScreenerTimeFrame timeFrame) =>
         timeFrame switch
         {
-            ScreenerTimeFrame.Second1 => "Min1",
-            ScreenerTimeFrame.Minute1 => "Min1",
-            ScreenerTimeFrame.Minute5 => "Min5",
-            ScreenerTimeFrame.Minute15 => "Min15",
-            ScreenerTimeFrame.Minute60 => "Min60",
+            ScreenerTimeFrame.S1 => "Min1",
+            ScreenerTimeFrame.M1 => "Min1",
+            ScreenerTimeFrame.M5 => "Min5",
+            ScreenerTimeFrame.M15 => "Min15",
+            ScreenerTimeFrame.H1 => "Min60",
             _ => throw new ArgumentOutOfRangeException(nameof(timeFrame), timeFrame, "Unsupported chart time frame for MEXC")
         };
 
@@ -82,7 +82,7 @@ public sealed class MexcSpotKlineStreamService : IKlineStreamService, IDisposabl
         foreach (var key in keys)
         {
             // Keys with timeframe None never produce a channel.
-            if (key.TimeFrame == ScreenerTimeFrame.None) continue;
+            if (key.TimeFrame == ScreenerTimeFrame.H24) continue;
 
             var channel = BuildChannel(key.Symbol, key.TimeFrame);
             // Locals are copied so each handler keeps its own symbol and timeframe.
@@ -149,7 +149,7 @@ public sealed class MexcSpotKlineStreamService : IKlineStreamService, IDisposabl
                 high,
                 low,
                 volume,
-                CloseTime: null);
+                tradeCount: null);
 
             var count = Interlocked.Increment(ref _totalMessages);
             LogRateIfNeeded(count);

@@ -99,7 +99,7 @@ public sealed class MexcSpotPositionStreamService(
                 observer.OnNext(initialPosition);
 
                 var subscription = _userDataStreamService.SubscribeExecutionReports()
-                    .Where(rep => string.Equals(rep.Symbol, symbol, StringComparison.OrdinalIgnoreCase) && rep.ExecutionType == ExecutionType.TradeExecution)
+                    .Where(rep => string.Equals(rep.Symbol, symbol, StringComparison.OrdinalIgnoreCase) && rep.ExecutionType == ExecutionType.Trade)
                     .Subscribe(
                         report => ProcessExecutionReport(tracker, report, observer),
                         ex => {

@@ -15,7 +15,7 @@ public sealed class MexcSpotOpenOrdersLoader : BaseMexcSpotSignedHttpService, IO
 {
     private readonly ICredentialStorage _credentialStorage;
 
-    protected override string MarketTypeLabel { get; } = "о";
+    protected override string MarketTypeLabel { get; } = "Spot";
     public TradeSystem.Core.Common.MarketType MarketType { get; } = TradeSystem.Core.Common.MarketType.Spot;
 
     public MexcSpotOpenOrdersLoader(
@@ -32,7 +32,7 @@ public sealed class MexcSpotOpenOrdersLoader : BaseMexcSpotSignedHttpService, IO
         string? symbol = null,
         CancellationToken cancellationToken = default)
     {
-        Logger.LogInformation("Loading open orders from MEXC futures. Symbol: {Symbol}",
+        Logger.LogInformation("Loading open orders from MEXC spot. Symbol: {Symbol}",
             symbol ?? "all");
 
         // Any failure, including cancellation, is logged and turned into an empty list, so callers
@@ -49,10 +49,10 @@ public sealed class MexcSpotOpenOrdersLoader : BaseMexcSpotSignedHttpService, IO
             // An empty query string requests open orders for every symbol.
             var queryString = string.IsNullOrEmpty(symbol)
                 ? ""
-                : $"category=linear&symbol={symbol}";
+                : $"symbol={symbol}";
 
             var dtos = await GetSigned<List<MexcSpotOpenOrderDto>>(
-                "contract/openOrders",
+                "/api/v3/openOrders",
                 queryString,
                 credentials,
                 cancellationToken).ConfigureAwait(false);
@@ -65,12 +65,12 @@ public sealed class MexcSpotOpenOrdersLoader : BaseMexcSpotSignedHttpService, IO
                     orders.Add(order.Value);
             }
 
-            Logger.LogInformation("Loaded {Count} open orders from MEXC futures", orders.Count);
+            Logger.LogInformation("Loaded {Count} open orders from MEXC spot", orders.Count);
             return orders;
         }
         catch (Exception ex)
         {
-            Logger.LogError(ex, "Failed to load open orders from MEXC futures");
+            Logger.LogError(ex, "Failed to load open orders from MEXC spot");
             return Array.Empty<ActiveOrder>();
         }
     }
@@ -121,18 +121,18 @@ public sealed class MexcSpotOpenOrdersLoader : BaseMexcSpotSignedHttpService, IO
             : DateTimeOffset.UtcNow;
 
         return new ActiveOrder(
-            OrderId: orderIdLong,
-            ClientOrderId: dto.ClientOrderId ?? string.Empty,
-            Symbol: dto.Symbol!,
-            Exchange: StringTable.GetString1(),
-            MarketType: TradeSystem.Core.Common.MarketType.Spot,
-            Price: price,
-            LeftVolume: leftVol,
-            InitialVolume: vol,
-            Side: side,
-            Status: status,
-            Posisde: null,
-            CreatedTime: created,
-            EntrustPrice: null);
+            orderId: orderIdLong,
+            clientOrderId: dto.ClientOrderId ?? string.Empty,
+            symbol: dto.Symbol!,
+            exchangeId: StringTable.GetString1(),
+            marketType: TradeSystem.Core.Common.MarketType.Spot,
+            price: price,
+            remainingQuantity: leftVol,
+            originalQuantity: vol,
+            side: side,
+            status: status,
+            sourceWindowId: null,
+            createdAt: created,
+            intendedQuoteAmount: null);
     }
 }

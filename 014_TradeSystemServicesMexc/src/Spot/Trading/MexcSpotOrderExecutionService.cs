@@ -67,7 +67,7 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
             // Validation failures return early, before credentials are loaded or anything is sent.
             if (!isValid)
                 return OrderExecutionResult.Failed(validationError!,
-                    failedAt: DateTimeOffset.UtcNow);
+                    responseTimestamp: DateTimeOffset.UtcNow);
 
             // 2. Получение учётных данных
             var credentials = await _credentialStorage
@@ -77,14 +77,14 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
             if (credentials is null || !credentials.IsValid)
                 return OrderExecutionResult.Failed(
                     MexcOrderErrorMessages.CredentialsNotAvailable,
-                    failedAt: DateTimeOffset.UtcNow);
+                    responseTimestamp: DateTimeOffset.UtcNow);
 
             // Keys can be valid in general but not allowed for spot. That case gets its own
             // message.
             if (!credentials.IsValidForMarket(Core.Common.MarketType.Spot))
                 return OrderExecutionResult.Failed(
                     MexcOrderErrorMessages.CredentialsMarketMismatch,
-                    failedAt: DateTimeOffset.UtcNow);
+                    responseTimestamp: DateTimeOffset.UtcNow);
 
             // 3. Параметры ордера
             string symbolVal = intent.Instrument.Symbol.Value;
@@ -143,14 +143,14 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
             // caller gets the mapped message.
             string friendly = MapLocalizedApiError(hex.Message);
             Logger.LogError(hex, MexcOrderLogMessages.OrderPlaceFailed, hex.Message);
-            return OrderExecutionResult.Failed(friendly, failedAt: DateTimeOffset.UtcNow);
+            return OrderExecutionResult.Failed(friendly, responseTimestamp: DateTimeOffset.UtcNow);
         }
         catch (Exception ex)
         {
             Logger.LogError(ex, MexcOrderLogMessages.OrderPlaceError);
             // Any other failure, including a parse error on the reply, returns the raw exception
             // message.
-            return OrderExecutionResult.Failed(ex.Message, failedAt: DateTimeOffset.UtcNow);
+            return OrderExecutionResult.Failed(ex.Message, responseTimestamp: DateTimeOffset.UtcNow);
         }
     }
 
@@ -169,14 +169,14 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
 
         // Stop and take-profit types are always rejected on spot. The message depends on whether
         // the intent is a custom, non-reduce-only order or an exit order.
-        if (intent.Type is Core.UserData.OrderType.StopLimit
-            or Core.UserData.OrderType.StopMarket
+        if (intent.Type is Core.UserData.OrderType.StopLossLimit
+            or Core.UserData.OrderType.StopLoss
             or Core.UserData.OrderType.TakeProfitLimit
-            or Core.UserData.OrderType.TakeProfitMarket)
+            or Core.UserData.OrderType.TakeProfit)
         {
             // A custom intent that does not reduce a position gets the "not supported" text, and
             // all other sources get the exit-rejection text.
-            if (intent.Source == Core.Trading.OrderIntentSource.Custom && !intent.ReduceOnly)
+            if (intent.Source == Core.Trading.OrderIntentSource.Algorithm && !intent.ReduceOnly)
                 return (false, MexcOrderErrorMessages.SpotStopNotSupported);
             return (false, MexcOrderErrorMessages.SpotExitOrderRejected);
         }

@@ -81,7 +81,7 @@ public sealed class MexcSpotOrderUpdate : IExecutionReport
     public decimal StopPrice { get; } = 0;
 
     /// <inheritdoc/>
-    public TimeInForce TimeInForce { get; } = TimeInForce.Gtc;
+    public TimeInForce TimeInForce { get; } = TimeInForce.GTC;
 
     /// <inheritdoc/>
     public ExecutionType ExecutionType { get; }

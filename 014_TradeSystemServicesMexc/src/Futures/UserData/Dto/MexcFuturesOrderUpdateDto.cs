@@ -42,7 +42,8 @@ public sealed class MexcFuturesOrderUpdateDto
     public int OrderType { get; set; }
 
     /// <summary>
-    /// The mapper reads 1 and 2 as New, 3 as partially filled, 4 as filled and 5 as cancelled.
+    /// The mapper reads 1 and 2 as New, 3 (completed) as filled, 4 as cancelled and 5 (invalid) as
+    /// rejected.
     /// </summary>
     [JsonPropertyName("state")]
     public int State { get; set; }

@@ -46,24 +46,24 @@ public static class MexcFuturesOrderUpdateMapper
             status = OrderStatus.Filled;
 
         return new MexcFuturesOrderUpdate(
-            Timestamp:      dto.UpdateTime,
-            Sequence:       dto.UpdateTime,
-            Symbol:         symbol,
-            ClientOrderId:  dto.ExternalOid ?? string.Empty,
-            Side:           side,
-            Type:           orderType,
-            BaseQty:        baseQty,
-            Price:          dto.Price,
-            Status:         status,
-            OrderId:        MexcIdConverter.ParseOrderId(dto.OrderId),
-            ExecutedQty:    executedQty,
-            FilledQty:      executedQty,
-            AvgPrice:       dto.DealAvgPrice,
-            CreateTime:     dto.CreateTime,
-            Fee:            totalFee,
-            FeeCurrency:    dto.FeeCurrency,
-            TradeId:        0m,
-            RealizedPnl:    realizedPnl);
+            eventTime:      dto.UpdateTime,
+            transactionTime:       dto.UpdateTime,
+            symbol:         symbol,
+            clientOrderId:  dto.ExternalOid ?? string.Empty,
+            side:           side,
+            orderType:           orderType,
+            originalQuantity:        baseQty,
+            price:          dto.Price,
+            orderStatus:         status,
+            orderId:        MexcIdConverter.ParseOrderId(dto.OrderId),
+            cumulativeFilledQuantity:    executedQty,
+            lastExecutedQuantity:      executedQty,
+            lastExecutedPrice:       dto.DealAvgPrice,
+            orderCreationTime:     dto.CreateTime,
+            commissionAmount:            totalFee,
+            commissionAsset:    dto.FeeCurrency,
+            stopPrice:        0m,
+            realizedPnl:    realizedPnl);
     }
 
     /// <summary>
@@ -93,15 +93,16 @@ public static class MexcFuturesOrderUpdateMapper
     };
 
     /// <summary>
-    /// Codes 1 and 2 both map to New, and any unrecognised state also becomes New.
+    /// MEXC contract order states: 1 uninformed, 2 uncompleted, 3 completed, 4 cancelled,
+    /// 5 invalid. Codes 1 and 2 both map to New, and any unrecognised state also becomes New.
     /// </summary>
     private static OrderStatus MapStatus(int state) => state switch
     {
         1 => OrderStatus.New,
         2 => OrderStatus.New,
-        3 => OrderStatus.PartiallyFilled,
-        4 => OrderStatus.Filled,
-        5 => OrderStatus.Cancelled,
+        3 => OrderStatus.Filled,
+        4 => OrderStatus.Canceled,
+        5 => OrderStatus.Rejected,
         _ => OrderStatus.New
     };
 }

@@ -31,24 +31,24 @@ public static class MexcFuturesPlanOrderUpdateMapper
         var ts = dto.UpdateTime > 0 ? dto.UpdateTime : dto.CreateTime;
 
         return new MexcFuturesOrderUpdate(
-            Timestamp:      ts,
-            Sequence:       ts,
-            Symbol:         dto.Symbol,
-            ClientOrderId:  string.Empty,
-            Side:           side,
-            Type:           orderType,
-            BaseQty:        baseQty,
-            Price:          dto.Price,
-            Status:         status,
-            OrderId:        MexcIdConverter.ParseOrderId(dto.Id),
-            ExecutedQty:    0m,
-            FilledQty:      0m,
-            AvgPrice:       0m,
-            CreateTime:     dto.CreateTime,
-            Fee:            0m,
-            FeeCurrency:    null,
+            eventTime:      ts,
+            transactionTime:       ts,
+            symbol:         dto.Symbol,
+            clientOrderId:  string.Empty,
+            side:           side,
+            orderType:           orderType,
+            originalQuantity:        baseQty,
+            price:          dto.Price,
+            orderStatus:         status,
+            orderId:        MexcIdConverter.ParseOrderId(dto.Id),
+            cumulativeFilledQuantity:    0m,
+            lastExecutedQuantity:      0m,
+            lastExecutedPrice:       0m,
+            orderCreationTime:     dto.CreateTime,
+            commissionAmount:            0m,
+            commissionAsset:    null,
                             dto.TriggerPrice,
-            RealizedPnl:    null);
+            realizedPnl:    null);
     }
 
     /// <summary>
@@ -62,11 +62,11 @@ public static class MexcFuturesPlanOrderUpdateMapper
     };
 
     /// <summary>
-    /// Maps plan order type. 1-4 conditional types → Conditional. 5 (profit/loss) → TakeProfit.
+    /// Maps plan order type. 1-4 conditional types → StopLoss. 5 (profit/loss) → TakeProfit.
     /// </summary>
     private static OrderType MapOrderType(int orderType) => orderType switch
     {
-        1 or 2 or 3 or 4 => OrderType.Conditional,
+        1 or 2 or 3 or 4 => OrderType.StopLoss,
         5                 => OrderType.TakeProfit,
         _                 => OrderType.TakeProfit
     };
@@ -82,9 +82,9 @@ public static class MexcFuturesPlanOrderUpdateMapper
     private static OrderStatus MapStatus(int state) => state switch
     {
         1 => OrderStatus.New,
-        2 => OrderStatus.Cancelled,
-        3 => OrderStatus.Cancelled,
-        4 => OrderStatus.Cancelled,
+        2 => OrderStatus.Canceled,
+        3 => OrderStatus.Canceled,
+        4 => OrderStatus.Canceled,
         5 => OrderStatus.Rejected,
         _ => OrderStatus.New
     };

@@ -36,16 +36,16 @@ public static class MexcFuturesPositionUpdateMapper
         // UnrealizedPnl is always zero here, and the liquidation price takes the hold average
         // price.
         return new MexcFuturesPosition(
-            Symbol: dto.Symbol,
-            EntryPrice: dto.HoldAvgPrice,
-            Quantity: quantity,
-            UnrealizedPnl: 0m,
-            Leverage: dto.Leverage,
-            MarginMode: marginMode,
-            IsIsolated: isIsolated,
-            PositionId: dto.PositionId,
-            InitialMargin: dto.InitialMargin,
-            LiquidationPrice: dto.HoldAvgPrice,
-            UpdateTime: dto.UpdateTime);
+            symbol: dto.Symbol,
+            entryPrice: dto.HoldAvgPrice,
+            positionAmt: quantity,
+            unrealizedProfit: 0m,
+            leverage: dto.Leverage,
+            positionSide: marginMode,
+            isolated: isIsolated,
+            positionId: dto.PositionId,
+            initialMargin: dto.InitialMargin,
+            holdAvgPrice: dto.HoldAvgPrice,
+            updateTime: dto.UpdateTime);
     }
 }

@@ -19,8 +19,8 @@ public static class MexcSpotAccountPositionMapper
 
         // Falls back to Time when EventTime is missing or zero.
         return new MexcSpotAccountPositionUpdate(
-            EventTime: dto.EventTime > 0 ? dto.EventTime : dto.Time,
-            Balances: new[] { balance });
+            eventTime: dto.EventTime > 0 ? dto.EventTime : dto.Time,
+            balances: new[] { balance });
     }
 
     private static decimal ParseDecimal(string? s) =>

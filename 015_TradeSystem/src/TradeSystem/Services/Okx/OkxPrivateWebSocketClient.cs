@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.Exchange;
 using TradeSystem.Abstractions.Notifications;
+using TradeSystem.Core.Common;
 using TradeSystem.Core.Credentials;
 using TradeSystem.Services.Common;
 
@@ -156,7 +157,7 @@ public sealed class OkxPrivateWebSocketClient : IDisposable
             OkxCredentials? credentials;
             try
             {
-                credentials = await _credentialStorage.Get(OkxConstant.EXCHANGE_ID) as OkxCredentials;
+                credentials = await _credentialStorage.Get(ExchangeIds.Okx) as OkxCredentials;
                 if (credentials == null || !credentials.IsValid)
                 {
                     _logger.LogWarning("OKX 凭证未配置，无法连接私有 WS");

@@ -21,23 +21,23 @@ public sealed class OkxTickerServiceFactory : ITickerServiceFactory
     public ITickerService? GetService(string exchangeId, MarketType marketType)
     {
         // Case-insensitive match, so any casing of the exchange id picks the same services.
-        if (!string.Equals(exchangeId, OkxConstant.EXCHANGE_ID, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(exchangeId, ExchangeIds.Okx, StringComparison.OrdinalIgnoreCase))
             return null;
         // Unknown market types give null instead of throwing, so callers must check for null.
         return marketType switch
         {
             MarketType.Spot => _spotService,
-            MarketType.Swap => _swapService,
+            MarketType.Futures => _swapService,
             _               => null
         };
     }
 
-    public IReadOnlyList<string> GetSupportedExchanges() => new[] { OkxConstant.EXCHANGE_ID };
+    public IReadOnlyList<string> GetSupportedExchanges() => new[] { ExchangeIds.Okx };
 
     public IReadOnlyList<MarketType> GetSupportedMarketTypes(string exchangeId)
     {
-        return string.Equals(exchangeId, OkxConstant.EXCHANGE_ID, StringComparison.OrdinalIgnoreCase)
-            ? new[] { MarketType.Spot, MarketType.Swap }
+        return string.Equals(exchangeId, ExchangeIds.Okx, StringComparison.OrdinalIgnoreCase)
+            ? new[] { MarketType.Spot, MarketType.Futures }
             : Array.Empty<MarketType>();
     }
 }

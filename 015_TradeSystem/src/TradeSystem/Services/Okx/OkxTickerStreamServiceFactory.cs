@@ -53,7 +53,7 @@ public sealed class OkxTickerStreamServiceFactory : ITickerStreamServiceFactory
         return marketType switch
         {
             MarketType.Spot => spotService,
-            MarketType.Swap => swapService,
+            MarketType.Futures => swapService,
             _ => null
         };
     }

@@ -41,7 +41,7 @@ public sealed class OkxUserTradeHistoryServiceFactory : IUserTradeHistoryService
         return marketType switch
         {
             MarketType.Spot => spotService,
-            MarketType.Swap => swapService,
+            MarketType.Futures => swapService,
             _ => null
         };
     }

@@ -255,7 +255,7 @@ public abstract class BaseBitgetMarketDataStreamService : IMarketDataStreamServi
             {
                 // The requested mode is capped by the exchange's book level limit when converted
                 // to a per-side level count.
-                var levelsPerSide = OrderBookDepthConstants.GetLevelsPerSide(mode, BitgetConstants.BookMaxLevels);
+                var levelsPerSide = OrderBookDepthConstants.GetLevelsPerSide(mode, BitgetConstants.ExchangeId);
                 subscription.Synchronizer.SetMaxLevels(levelsPerSide);
                 Logger.LogInformation("Bitget {MarketType} order book depth updated for {Symbol} to {Mode} ({Levels}/side)",
                     MarketTypeLabel, symbol.Value, mode, levelsPerSide);
@@ -310,8 +310,8 @@ public abstract class BaseBitgetMarketDataStreamService : IMarketDataStreamServi
         var interval = timeFrame.ToBitgetInterval();
 
         // The interval is embedded in the channel name, giving for example
-        // "<InstType>:candles?interval=1m:BTCUSDT".
-        var normalizedInterval = $"candles?interval={interval}";
+        // "<InstType>:candle1m:BTCUSDT".
+        var normalizedInterval = $"candle{interval}";
 
         var channel = $"{InstType}:{normalizedInterval}:{symbol.Value.ToUpperInvariant()}";
 

@@ -201,7 +201,7 @@ public sealed class BitgetPrivateWebSocketClient : IDisposable
             }
 
             _logger.LogInformation("プライベート WebSocket 接続完了");
-            _statusNotifier.Notify(new ConnectionStatusInfo(ConnectionState.Connected, DestinationName: "Bitget Private"));
+            _statusNotifier.Notify(new ConnectionStatusInfo(ConnectionState.Connected, serviceName: "Bitget Private"));
 
             StartPingTimer();
 
@@ -457,10 +457,10 @@ public sealed class BitgetPrivateWebSocketClient : IDisposable
     private void SendSubscribeRequest(string stream)
     {
         var (channel, instType, instId) = ParseStream(stream);
-        // Streams whose instType is "default" name the instrument under "coin" instead of
+        // Streams whose instId is "default" name the instrument under "coin" instead of
         // "instId". HandleMessage reads either field back, so the dispatch key matches the stream
         // string.
-        var mmField = instType == "default" ? "coin" : "instId";
+        var mmField = instId == "default" ? "coin" : "instId";
 
         var msg = $"{{\"op\":\"subscribe\",\"args\":[{{\"channel\":\"{channel}\",\"instType\":\"{instType}\",\"{mmField}\":\"{instId}\"}}]}}";
         SendRaw(msg);
@@ -469,7 +469,7 @@ public sealed class BitgetPrivateWebSocketClient : IDisposable
     private void SendUnsubscribeRequest(string stream)
     {
         var (channel, instType, instId) = ParseStream(stream);
-        var mmField = instType == "default" ? "coin" : "instId";
+        var mmField = instId == "default" ? "coin" : "instId";
 
         var msg = $"{{\"op\":\"unsubscribe\",\"args\":[{{\"channel\":\"{channel}\",\"instType\":\"{instType}\",\"{mmField}\":\"{instId}\"}}]}}";
         SendRaw(msg);

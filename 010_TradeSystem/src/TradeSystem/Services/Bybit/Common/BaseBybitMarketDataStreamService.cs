@@ -271,7 +271,7 @@ namespace TradeSystem.Services.Bybit.Common
                 {
                     // Display levels are derived from the mode, capped by the topic depth the
                     // socket was opened with (200 unless a subclass overrides it).
-                    var size = OrderBookDepthConstants.GetLevelsPerSide(mode, OrderBookWebSocketDepth);
+                    var size = Math.Min(OrderBookDepthConstants.GetLevelsPerSide(mode, "Bybit"), OrderBookWebSocketDepth);
                     sub.Synchronizer.SetDisplayLevels(size);
                     Logger.LogInformation("{MarketType}: Order book depth set for {Symbol}: mode={Mode}, levelsPerSide={Size}", MarketTypeLabel, symbol.Value, mode, size);
                 }

@@ -98,9 +98,9 @@ public abstract class BaseOkxMarketDataStreamService : IMarketDataStreamService
                 {
                     try
                     {
-                        var dataPoints = JsonSerializer.Deserialize<List<TradeFill>>(json);
-                        // If the payload deserialises to null, the message is dropped without
-                        // error.
+                        // The payload is the whole push message {arg, data}; the fills are its data.
+                        var dataPoints = JsonSerializer.Deserialize<TradeMessage>(json)?.Data;
+                        // If the payload has no data, the message is dropped without error.
                         if (dataPoints == null) return;
 
                         foreach (var dataPoint in dataPoints)
@@ -274,9 +274,8 @@ public abstract class BaseOkxMarketDataStreamService : IMarketDataStreamService
             // default.
             if (_orderBookSubscriptions.TryGetValue(symbol, out var subscription))
             {
-                // The level count for the chosen mode is bounded by the protocol's per-side
-                // maximum.
-                var levels = OrderBookDepthConstants.GetLevelsPerSide(mode, OkxExchangeProtocol.MaxBookLevelsPerSide);
+                // The level count for the chosen mode is the one set for OKX.
+                var levels = OrderBookDepthConstants.GetLevelsPerSide(mode, OkxExchangeProtocol.Instance.ExchangeId);
                 subscription.SyncHolder[0]?.SetMaxBookLevels(levels);
             }
         }
@@ -320,7 +319,8 @@ public abstract class BaseOkxMarketDataStreamService : IMarketDataStreamService
                 {
                     try
                     {
-                        var dataPoints = JsonSerializer.Deserialize<List<List<string>>>(json);
+                        // The payload is the whole push message {arg, data}; the rows are its data.
+                        var dataPoints = JsonSerializer.Deserialize<CandleMessage>(json)?.Data;
                         // A null or empty array yields nothing. Only the first row is mapped, so
                         // any extra rows in the same message are not delivered.
                         if (dataPoints == null || dataPoints.Count == 0) return;

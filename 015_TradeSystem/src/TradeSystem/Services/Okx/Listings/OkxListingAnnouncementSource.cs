@@ -51,7 +51,7 @@ public sealed class OkxListingAnnouncementSource : IListingAnnouncementSource, I
         this.restPollInterval = restPollInterval ?? DefaultRestPollInterval;
     }
 
-    public string ExchangeId => OkxExchange.ExchangeId;
+    public string ExchangeId => ExchangeIds.Okx;
 
     public MarketType MarketType { get; }
 
@@ -188,7 +188,7 @@ public sealed class OkxListingAnnouncementSource : IListingAnnouncementSource, I
                     else if (existing.ScheduledLaunchAt != listing.ScheduledLaunchAt)
                     {
                         cache[key] = listing;
-                        changes.Add(new ListingChange(ListingChangeKind.Updated, listing));
+                        changes.Add(new ListingChange(ListingChangeKind.ScheduleChanged, listing));
                     }
                 }
                 else
@@ -282,7 +282,7 @@ public sealed class OkxListingAnnouncementSource : IListingAnnouncementSource, I
             baseSymbol,
             quoteSymbol,
             status,
-            ListingSource.RestPoll,
+            ListingSource.OfficialExchangeApi,
             scheduled,
             firstSeenLiveAt,
             DateTime.UtcNow);
@@ -296,15 +296,15 @@ public sealed class OkxListingAnnouncementSource : IListingAnnouncementSource, I
                 status = ListingStatus.Live;
                 return true;
             case OkxConstants.InstrumentStatePreOpen:
-                status = ListingStatus.Scheduled;
+                status = ListingStatus.Upcoming;
                 return true;
             case OkxConstants.InstrumentStateSuspended:
-                status = ListingStatus.Suspended;
+                status = ListingStatus.Delisted;
                 return true;
             default:
-                // Unknown or null states are rejected. The Scheduled value here is only there to
+                // Unknown or null states are rejected. The Upcoming value here is only there to
                 // satisfy the out parameter.
-                status = ListingStatus.Scheduled;
+                status = ListingStatus.Upcoming;
                 return false;
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
 using TradeSystem.Abstractions.WebSocket;
+using TradeSystem.Core.Common;
 using TradeSystem.Services.Okx.Common;
 
 namespace TradeSystem.Services.Okx.Streams
@@ -27,7 +28,7 @@ namespace TradeSystem.Services.Okx.Streams
         }
 
         /// <inheritdoc />
-        public string ExchangeId => OkxApiEndpoints.ExchangeId;
+        public string ExchangeId => ExchangeIds.Okx;
 
         /// <inheritdoc />
         public int MaxStreamsPerConnection => 2000;
@@ -109,7 +110,7 @@ namespace TradeSystem.Services.Okx.Streams
         }
 
         /// <inheritdoc />
-        public (string? StreamKey, string? NormalizedMessage) ParseTextMessage(string text)
+        public (string? streamName, string jsonPayload) ParseTextMessage(string text)
         {
             if (text == OkxWebSocketConstants.PongMessage)
             {
@@ -159,7 +160,7 @@ namespace TradeSystem.Services.Okx.Streams
         }
 
         /// <inheritdoc />
-        public (string? StreamKey, string? NormalizedMessage) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
+        public (string? streamName, string jsonPayload) ParseBinaryMessage(ReadOnlyMemory<byte> bytes)
         {
             return (null, null);
         }
@@ -177,6 +178,23 @@ namespace TradeSystem.Services.Okx.Streams
         public bool IsPongMessage(string text)
         {
             return text == OkxWebSocketConstants.PongMessage;
+        }
+
+        /// <summary>
+        /// Public channel names: trades on the business endpoint, the order book on the public one.
+        /// </summary>
+        public static class Channels
+        {
+            public const string Trades = "trades-all";
+            public const string Books = "books";
+        }
+
+        /// <summary>
+        /// Relative REST path of the candle history of one instrument.
+        /// </summary>
+        public static string GetHistoryCandlesPath(string instId, string bar, int limit)
+        {
+            return $"/api/v5/market/history-candles?instId={instId}&bar={bar}&limit={limit}";
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ public sealed class BitgetKlineStreamService : IKlineStreamService
         _coordinator = coordinator;
         MarketType = marketType;
         _instType = instType;
-        _category = marketType == MarketType.USDT ? BitgetConstants.MarketTypes.USDT_CONTRACT : BitgetConstants.MarketTypes.USDC_CONTRACT;
+        _category = marketType == MarketType.Futures ? BitgetConstants.MarketTypes.USDT_CONTRACT : BitgetConstants.MarketTypes.USDC_CONTRACT;
         _logger = logger;
         // The tracker calls ReplaceSubscriptions with the complete key set each time it changes,
         // so that method always sees the full desired set and never a diff.
@@ -89,7 +89,7 @@ public sealed class BitgetKlineStreamService : IKlineStreamService
         foreach (var key in keys)
         {
             // Keys with a TBD timeframe get no stream, because they have no exchange interval.
-            if (key.TimeFrame != ScreenerTimeFrame.TBD)
+            if (key.TimeFrame != ScreenerTimeFrame.H24)
             {
                 var binanceInterval = ToBitgetInterval(key.TimeFrame);
                 // A key has the form instType:interval:symbol. Handlers are looked up by this same
@@ -173,7 +173,8 @@ public sealed class BitgetKlineStreamService : IKlineStreamService
                         close,
                         high,
                         low,
-                        volume);
+                        volume,
+                        null);
 
                     // Counted with Interlocked because handlers may run on different threads.
                     var count = Interlocked.Increment(ref _messageCount);

@@ -208,15 +208,15 @@ public sealed class BitgetTickerStreamService : ITickerStreamService, IDisposabl
 
         // Volume is always 0 here; only quote volume is taken from the payload.
         return new TickerData(
-            Symbol: t.InstId,
-            PriceChange: lastPr,
-            PriceChangePercent: changeRatePercent,
-            Volume: 0,
-            QuoteVolume: volumeQuote24h,
-            HighPrice: high24h,
-            LowPrice: low24h,
-            BidPrice: bestBid,
-            AskPrice: bestAsk,
+            symbol: t.InstId,
+            lastPrice: lastPr,
+            priceChangePercent: changeRatePercent,
+            tradeCount: 0,
+            quoteVolume: volumeQuote24h,
+            highPrice: high24h,
+            lowPrice: low24h,
+            bidPrice: bestBid,
+            askPrice: bestAsk,
             StringCache.GetText168());
 
     }

@@ -424,14 +424,14 @@ public sealed class BitgetSpotOpenOrdersLoader : BitgetAuthenticatedHttpService,
 
     /// <summary>
     /// Plan 주문 유형 판별 (clientOid 앞 두 글자):
-    /// StopLoss / TakeProfit 로 판별되지 않으면 ActiveOrderKind.Other.
+    /// StopLoss / TakeProfit 로 판별되지 않으면 ActiveOrderKind.PendingStop.
     /// </summary>
     private static ActiveOrderKind TryClassifyPlanKindFromClientOid(string? clientOid)
     {
         // Client ids shorter than two characters cannot carry a prefix and count as Other.
         if (string.IsNullOrEmpty(clientOid) || clientOid.Length < 2)
         {
-            return ActiveOrderKind.Other;
+            return ActiveOrderKind.PendingStop;
         }
 
         // The first two characters decide the kind; the first recognised prefix maps to Other, the
@@ -439,10 +439,10 @@ public sealed class BitgetSpotOpenOrdersLoader : BitgetAuthenticatedHttpService,
         var prefix = clientOid[..2];
         return prefix switch
         {
-            var value when value == StringCache.GetText223() => ActiveOrderKind.Other,
+            var value when value == StringCache.GetText223() => ActiveOrderKind.PendingStop,
             var value when value == StringCache.GetText224() => ActiveOrderKind.StopLoss,
             var value when value == StringCache.GetText225() => ActiveOrderKind.TakeProfit,
-            _ => ActiveOrderKind.Other
+            _ => ActiveOrderKind.PendingStop
         };
     }
 

@@ -100,7 +100,7 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
             if (trigger <= 0) return (false, "StopPrice (or Price as fallback) is required for trigger order types");
             // Only limit-style triggers need a positive Price, because Price becomes their execute
             // price.
-            if ((intent.Type == CoreOrderType.StopLimit || intent.Type == CoreOrderType.TakeProfitLimit) && intent.Price.Value <= 0)
+            if ((intent.Type == CoreOrderType.StopLossLimit || intent.Type == CoreOrderType.TakeProfitLimit) && intent.Price.Value <= 0)
                 return (false, "Price is required for StopMarket/TakeProfitMarket (market slippage anchor)");
         }
         else
@@ -272,11 +272,11 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
             return OrderModifyResult.Failed("Quantity must be positive");
         }
         // OCO and TPSL are rejected before credentials are loaded, so no request is made for them.
-        if (kind == ActiveOrderKind.Oco || kind == ActiveOrderKind.Tpsl)
+        if (kind == ActiveOrderKind.TakeProfit || kind == ActiveOrderKind.StopLoss)
         {
             return OrderModifyResult.Failed("OCO/TPSL orders cannot be modified");
         }
-        if (kind != ActiveOrderKind.Regular && kind != ActiveOrderKind.TrailingStop)
+        if (kind != ActiveOrderKind.Regular && kind != ActiveOrderKind.PendingStop)
         {
             return OrderModifyResult.Failed($"Unsupported ActiveOrderKind for modify: {kind}");
         }
@@ -291,7 +291,7 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
 
         // Trailing stops are plan orders, so they skip cancel-replace and go straight to plan
         // modify.
-        if (kind == ActiveOrderKind.TrailingStop)
+        if (kind == ActiveOrderKind.PendingStop)
         {
             return await ModifyPlanOrder(symbol, orderId, clientOrderId, newPrice, quantity, side, credentials, cancellationToken);
         }
@@ -486,25 +486,25 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
         errorCode is 22001 or 43001;
 
     internal static bool IsStopOrderType(CoreOrderType orderType) =>
-        orderType == CoreOrderType.StopLimit ||
-        orderType == CoreOrderType.StopMarket ||
+        orderType == CoreOrderType.StopLossLimit ||
+        orderType == CoreOrderType.StopLoss ||
         orderType == CoreOrderType.TakeProfitLimit ||
-        orderType == CoreOrderType.TakeProfitMarket;
+        orderType == CoreOrderType.TakeProfit;
 
     private static bool IsValidOrderType(CoreOrderType orderType) => orderType is
         CoreOrderType.Limit or
         CoreOrderType.Market or
-        CoreOrderType.PostOnly or
-        CoreOrderType.StopLimit or
-        CoreOrderType.StopMarket or
+        CoreOrderType.LimitMaker or
+        CoreOrderType.StopLossLimit or
+        CoreOrderType.StopLoss or
         CoreOrderType.TakeProfitLimit or
-        CoreOrderType.TakeProfitMarket;
+        CoreOrderType.TakeProfit;
 
     private static bool IsValidTimeInForce(CoreTimeInForce timeInForce) => timeInForce is
-        CoreTimeInForce.GoodTillCancel or
-        CoreTimeInForce.ImmediateOrCancel or
-        CoreTimeInForce.FillOrKill or
-        CoreTimeInForce.PostOnly;
+        CoreTimeInForce.GTC or
+        CoreTimeInForce.IOC or
+        CoreTimeInForce.FOK or
+        CoreTimeInForce.GTX;
 
     private static string MapOrderSide(CoreOrderSide side) => side switch
     {
@@ -521,13 +521,13 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
         orderType switch
         {
             CoreOrderType.Market => null,
-            CoreOrderType.PostOnly => BitgetConstants.TimeInForce.PostOnly,
+            CoreOrderType.LimitMaker => BitgetConstants.TimeInForce.PostOnly,
             _ => timeInForce switch
             {
-                CoreTimeInForce.GoodTillCancel => BitgetConstants.TimeInForce.GoodTillCancel,
-                CoreTimeInForce.ImmediateOrCancel => BitgetConstants.TimeInForce.ImmediateOrCancel,
-                CoreTimeInForce.FillOrKill => BitgetConstants.TimeInForce.FillOrKill,
-                CoreTimeInForce.PostOnly => BitgetConstants.TimeInForce.PostOnly,
+                CoreTimeInForce.GTC => BitgetConstants.TimeInForce.GoodTillCancel,
+                CoreTimeInForce.IOC => BitgetConstants.TimeInForce.ImmediateOrCancel,
+                CoreTimeInForce.FOK => BitgetConstants.TimeInForce.FillOrKill,
+                CoreTimeInForce.GTX => BitgetConstants.TimeInForce.PostOnly,
                 _ => BitgetConstants.TimeInForce.GoodTillCancel
             }
         };
@@ -567,7 +567,7 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
     private (string? Size, string? Error) ResolveTriggerOrderSize(OrderIntent intent, decimal triggerPrice)
     {
         var baseQty = TruncateDecimal(intent.Quantity.Value, intent.Instrument.QuantityPrecision);
-        var isMarketTrigger = intent.Type == CoreOrderType.StopMarket || intent.Type == CoreOrderType.TakeProfitMarket;
+        var isMarketTrigger = intent.Type == CoreOrderType.StopLoss || intent.Type == CoreOrderType.TakeProfit;
 
         if (isMarketTrigger && intent.Side == CoreOrderSide.Buy)
         {
@@ -663,7 +663,7 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
                 return OrderExecutionResult.Failed(sizeError ?? "Failed to resolve order size");
             }
 
-            var isLimit = intent.Type == CoreOrderType.StopLimit || intent.Type == CoreOrderType.TakeProfitLimit;
+            var isLimit = intent.Type == CoreOrderType.StopLossLimit || intent.Type == CoreOrderType.TakeProfitLimit;
             var orderType = isLimit ? BitgetConstants.OrderType.Limit : BitgetConstants.OrderType.Market;
             // The execute price is sent only for limit triggers; market triggers leave it null.
             var executePrice = isLimit ? FormatPrice(intent.Price.Value) : null;
@@ -722,11 +722,11 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
         // the source.
         return orderType switch
         {
-            CoreOrderType.StopLimit or CoreOrderType.StopMarket =>
-                source == OrderIntentSource.Trail
+            CoreOrderType.StopLossLimit or CoreOrderType.StopLoss =>
+                source == OrderIntentSource.Algorithm
                     ? BitgetConstants.ClientOidPrefix.TrailingStop
                     : BitgetConstants.ClientOidPrefix.StopLimit,
-            CoreOrderType.TakeProfitLimit or CoreOrderType.TakeProfitMarket =>
+            CoreOrderType.TakeProfitLimit or CoreOrderType.TakeProfit =>
                 BitgetConstants.ClientOidPrefix.TakeProfitLimit,
             _ => BitgetConstants.ClientOidPrefix.Entry
         };

@@ -41,7 +41,7 @@ public sealed class BitgetSpotExecutionReport : IExecutionReport
     /// <summary>
     /// Fixed for every report, whatever time-in-force the order actually used.
     /// </summary>
-    public TimeInForce TimeInForce => TimeInForce.GoodTillCancel;
+    public TimeInForce TimeInForce => TimeInForce.GTC;
     public string RejectReason => string.Empty;
     public string OriginalClientOrderId => string.Empty;
     public decimal IcebergQuantity => decimal.Zero;

@@ -206,9 +206,9 @@ namespace TradeSystem.Services.Bitget.Spot.UserData
             // side: "buy"/"sell" → OrderSide
             var side = dto.Side switch
             {
-                BitgetConstants.OrderStatus.Buy => OrderSide.BUY,
-                BitgetConstants.OrderStatus.Sell => OrderSide.SELL,
-                _ => OrderSide.BUY
+                BitgetConstants.OrderStatus.Buy => OrderSide.Buy,
+                BitgetConstants.OrderStatus.Sell => OrderSide.Sell,
+                _ => OrderSide.Buy
             };
 
             // tradeScope: "taker" / "maker" → IsMaker

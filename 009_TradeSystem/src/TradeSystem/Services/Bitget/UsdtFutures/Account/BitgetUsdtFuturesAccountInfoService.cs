@@ -134,13 +134,13 @@ public sealed class BitgetUsdtFuturesAccountInfoService : BitgetAuthenticatedHtt
                 // Any hold side other than long or short, including null, is treated as a buy.
                 var positionSide = p.HoldSide?.ToLowerInvariant() switch
                 {
-                    BitgetUsdtFuturesSides.Long => Sides.Buy,
-                    BitgetUsdtFuturesSides.Short => Sides.Sell,
-                    _ => Sides.Buy,
+                    BitgetUsdtFuturesSides.Long => BitgetConstants.OrderSide.Buy,
+                    BitgetUsdtFuturesSides.Short => BitgetConstants.OrderSide.Sell,
+                    _ => BitgetConstants.OrderSide.Buy,
                 };
                 // Short positions carry a negative amount, e.g. a short of 2 becomes -2, so the
                 // sign encodes the direction.
-                var positionAmt = positionSide == Sides.Sell ? -total : total;
+                var positionAmt = positionSide == BitgetConstants.OrderSide.Sell ? -total : total;
 
                 positions.Add(new PositionEntry(
                     Symbol: p.Symbol ?? string.Empty,

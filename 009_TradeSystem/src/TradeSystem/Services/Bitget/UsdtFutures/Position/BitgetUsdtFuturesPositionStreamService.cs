@@ -105,7 +105,7 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
             var trigger = _userDataStream.SubscribeExecutionReports()
                 .Where(r => string.Equals(r.Symbol, symbol, StringComparison.OrdinalIgnoreCase)
                          && r.OrderStatus == OrderStatus.Filled)
-                .Subscribe(_ => _ = RefreshOnFillAsync(symbol, observer, ct));
+                .Subscribe(report => _ = RefreshOnFillAsync(symbol, observer, ct));
 
             // The initial snapshot is awaited before the disposable is returned, so the caller
             // gets a REST value even if the feed stays quiet.
@@ -248,7 +248,7 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
     {
         try
         {
-            var credentials = await _credentialStorage.Get(ExchangeId.Bitget);
+            var credentials = await _credentialStorage.Get(ExchangeIds.Bitget);
             // Without valid credentials nothing is emitted, so the subscriber sees no initial
             // value.
             if (credentials == null || !credentials.IsValid)
@@ -285,7 +285,7 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
     {
         try
         {
-            var credentials = await _credentialStorage.Get(ExchangeId.Bitget);
+            var credentials = await _credentialStorage.Get(ExchangeIds.Bitget);
             if (credentials == null || !credentials.IsValid)
                 return;
 

@@ -48,9 +48,9 @@ public sealed class BitgetUsdtFuturesAccountSettingsCache : BitgetAuthenticatedH
                 return cached;
         }
 
-        var path = $"/api/v2/mix/account/account?symbol={symbol}&productType={ProductType}&marginCoin={MarginCoin}";
+        var query = $"symbol={symbol}&productType={ProductType}&marginCoin={MarginCoin}";
         var response = await GetSigned<BitgetUsdtFuturesAccountSettingsDto>(
-            "/api/v2/mix/account/account", path, credentials, cancellationToken);
+            "/api/v2/mix/account/account", query, credentials, cancellationToken);
 
         var dto = response.Data;
         // An empty response is returned as defaults but not cached, so the next call queries the

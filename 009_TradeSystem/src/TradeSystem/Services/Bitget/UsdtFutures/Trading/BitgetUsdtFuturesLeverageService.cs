@@ -26,7 +26,7 @@ public sealed class BitgetUsdtFuturesLeverageService : BitgetAuthenticatedHttpSe
     private readonly BitgetUsdtFuturesAccountSettingsCache _settingsCache;
 
     public string ExchangeId => "bitget";
-    public MarketType MarketType => MarketType.UsdtPerpetual;
+    public MarketType MarketType => MarketType.Futures;
     protected override string MarketTypeLabel => "永续";
 
     public BitgetUsdtFuturesLeverageService(

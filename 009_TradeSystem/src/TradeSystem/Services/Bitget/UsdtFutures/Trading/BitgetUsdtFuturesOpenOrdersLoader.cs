@@ -19,7 +19,7 @@ namespace TradeSystem.Services.Bitget.UsdtFutures.Trading;
 ///
 /// Тип заявки plan-ордера определяется по двухсимвольному префиксу <c>clientOid</c>,
 /// а при его отсутствии — по <c>planType</c>. Обычные ордера всегда
-/// <see cref="ActiveOrderKind.Limit"/>.
+/// <see cref="ActiveOrderKind.Regular"/>.
 /// </summary>
 public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpService, IOpenOrdersLoader
 {
@@ -239,7 +239,7 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
       null,
       updateTime,
       null,
-      ActiveOrderKind.Limit);
+      ActiveOrderKind.Regular);
   }
 
   private static ActiveOrder? TryMapPlanOrder(BitgetUsdtFuturesPlanOrderDto order, string defaultPlanType)
@@ -311,7 +311,7 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
       var prefix = clientOid.Substring(0, 2);
       var byPrefix = prefix switch
       {
-        _ when prefix == StringCache.GetText223() => ActiveOrderKind.Trigger,
+        _ when prefix == StringCache.GetText223() => ActiveOrderKind.PendingStop,
         _ when prefix == StringCache.GetText224() => ActiveOrderKind.StopLoss,
         _ when prefix == StringCache.GetText225() => ActiveOrderKind.TakeProfit,
         _ => (ActiveOrderKind?)null,
@@ -329,7 +329,7 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
       _ when planType == StringCache.GetText228() => ActiveOrderKind.StopLoss,
       _ when planType == StringCache.GetText229() => ActiveOrderKind.TakeProfit,
       _ when planType == StringCache.GetText230() => ActiveOrderKind.StopLoss,
-      _ => ActiveOrderKind.Trigger,
+      _ => ActiveOrderKind.PendingStop,
     };
   }
 }

@@ -21,7 +21,7 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
     private readonly BitgetUsdtFuturesAccountSettingsCache _settingsCache;
 
     public string ExchangeId => StringCache.GetText2();
-    public MarketType MarketType => MarketType.UsdtFutures;
+    public MarketType MarketType => MarketType.Futures;
 
     protected override string MarketTypeLabel => "UsdtFutures";
 
@@ -218,10 +218,10 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
 
         // Source alone decides the route. The same stop type from any other source becomes a
         // generic plan order that carries margin mode and reduce-only.
-        var isTpslOrder = intent.Source == OrderIntentSource.TpSl
-            && (intent.Type == OrderType.StopMarket
-                || intent.Type == OrderType.TakeProfitMarket
-                || intent.Type == OrderType.StopLimit
+        var isTpslOrder = intent.Source == OrderIntentSource.Algorithm
+            && (intent.Type == OrderType.StopLoss
+                || intent.Type == OrderType.TakeProfit
+                || intent.Type == OrderType.StopLossLimit
                 || intent.Type == OrderType.TakeProfitLimit);
         if (isTpslOrder)
         {
@@ -246,7 +246,7 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
         {
             var symbol = intent.Instrument.Symbol.Value;
             var side = MapSide(intent.Side);
-            var isLimit = intent.Type == OrderType.StopLimit || intent.Type == OrderType.TakeProfitLimit;
+            var isLimit = intent.Type == OrderType.StopLossLimit || intent.Type == OrderType.TakeProfitLimit;
             var orderType = isLimit ? StringCache.GetText23() : StringCache.GetText24();
 
             // StopPrice wins when it is set; otherwise Price doubles as the trigger. Validate has
@@ -324,7 +324,7 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
             var holdSide = intent.Side == OrderSide.Sell ? StringCache.GetText21() : StringCache.GetText22();
             // Both take-profit types share one plan type, and everything else here counts as
             // stop-loss. A limit variant still goes out with the fixed execute price set below.
-            var isTakeProfit = intent.Type == OrderType.TakeProfitMarket || intent.Type == OrderType.TakeProfitLimit;
+            var isTakeProfit = intent.Type == OrderType.TakeProfit || intent.Type == OrderType.TakeProfitLimit;
             var planType = isTakeProfit ? StringCache.GetText227() : StringCache.GetText226();
             // The trigger falls back to Price when StopPrice is null, the same rule Validate
             // applies.
@@ -407,7 +407,7 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
             // Limit trigger variants need both a positive trigger and a positive limit price.
             // StopPrice may be null as long as Price is positive, because Price then serves as
             // both.
-            if (intent.Type == OrderType.StopLimit || intent.Type == OrderType.TakeProfitLimit)
+            if (intent.Type == OrderType.StopLossLimit || intent.Type == OrderType.TakeProfitLimit)
             {
                 if (intent.Price.Value <= 0)
                 {
@@ -595,7 +595,7 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
         decimal newPrice,
         decimal quantity,
         OrderSide side,
-        ActiveOrderKind kind = ActiveOrderKind.Init,
+        ActiveOrderKind kind = ActiveOrderKind.Regular,
         CancellationToken cancellationToken = default)
     {
         Logger.LogInformation(
@@ -624,7 +624,7 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
             return OrderModifyResult.Failed("Take-Profit/Stop-Loss plan 주문은 WS 수정을 지원하지 않습니다. 호출 측에서 cancel+place를 사용하세요.");
         }
 
-        if (kind != ActiveOrderKind.Init && kind != ActiveOrderKind.Over)
+        if (kind != ActiveOrderKind.Regular && kind != ActiveOrderKind.PendingStop)
         {
             return OrderModifyResult.Failed($"지원하지 않는 주문 종류입니다: {kind}");
         }
@@ -637,7 +637,7 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
 
         // Over orders are repriced through the plan-order modify, where newPrice becomes the new
         // trigger price, not a limit price.
-        if (kind == ActiveOrderKind.Over)
+        if (kind == ActiveOrderKind.PendingStop)
         {
             return await ModifyOverOrder(symbol, orderId, clientOrderId, newPrice, quantity, credentials, cancellationToken);
         }
@@ -799,9 +799,9 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
     {
         return timeInForce switch
         {
-            TimeInForce.Ioc => StringCache.GetText240(),
-            TimeInForce.Fok => StringCache.GetText241(),
-            TimeInForce.PostOnly => StringCache.GetText32(),
+            TimeInForce.IOC => StringCache.GetText240(),
+            TimeInForce.FOK => StringCache.GetText241(),
+            TimeInForce.GTX => StringCache.GetText32(),
             _ => StringCache.GetText242(),
         };
     }
@@ -824,10 +824,10 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
     {
         switch (type)
         {
-            case OrderType.StopMarket:
-            case OrderType.StopLimit:
+            case OrderType.StopLoss:
+            case OrderType.StopLossLimit:
                 return source == OrderIntentSource.Manual ? StringCache.GetText223() : StringCache.GetText224();
-            case OrderType.TakeProfitMarket:
+            case OrderType.TakeProfit:
             case OrderType.TakeProfitLimit:
                 return StringCache.GetText225();
             default:
@@ -841,9 +841,9 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
         {
             OrderType.Limit => true,
             OrderType.Market => true,
-            OrderType.StopMarket => true,
-            OrderType.StopLimit => true,
-            OrderType.TakeProfitMarket => true,
+            OrderType.StopLoss => true,
+            OrderType.StopLossLimit => true,
+            OrderType.TakeProfit => true,
             OrderType.TakeProfitLimit => true,
             _ => false,
         };
@@ -857,9 +857,9 @@ public sealed class BitgetUsdtFuturesOrderExecutionService : BitgetAuthenticated
     {
         return type switch
         {
-            OrderType.StopMarket => true,
-            OrderType.StopLimit => true,
-            OrderType.TakeProfitMarket => true,
+            OrderType.StopLoss => true,
+            OrderType.StopLossLimit => true,
+            OrderType.TakeProfit => true,
             OrderType.TakeProfitLimit => true,
             _ => false,
         };

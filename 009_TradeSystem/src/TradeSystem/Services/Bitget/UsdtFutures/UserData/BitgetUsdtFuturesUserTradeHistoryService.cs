@@ -25,7 +25,7 @@ public sealed class BitgetUsdtFuturesUserTradeHistoryService : BitgetAuthenticat
 
     public string ExchangeId => BitgetCredentialStorage.DefaultExchangeId;
 
-    public TradeSystem.Core.Common.MarketType MarketType => TradeSystem.Core.Common.MarketType.UsdtFutures;
+    public TradeSystem.Core.Common.MarketType MarketType => TradeSystem.Core.Common.MarketType.Futures;
 
     /// <summary>
     /// 合约成交流水端点按全账户成交扫描；symbol 为可选过滤项（传 null 返回所有合约的成交）。

@@ -213,7 +213,7 @@ public sealed class BybitLinearInstrumentService : IInstrumentService
 
     private static string BuildInstrumentUrl(string? cursor)
     {
-        var url = $"v5/market/instruments-info?category={CategoryLinearPerpetual}&limit={PageSize}";
+        var url = $"v5/market/instruments-info?category=linear&limit={PageSize}";
         if (!string.IsNullOrEmpty(cursor))
         {
             // The cursor comes from the server and is escaped so its reserved characters survive

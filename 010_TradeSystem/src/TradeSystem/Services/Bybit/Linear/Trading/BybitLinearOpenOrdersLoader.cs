@@ -225,20 +225,18 @@ public sealed class BybitLinearOpenOrdersLoader
         }
 
         return new ActiveOrder(
-            OrderId: ParseOrderId(row.OrderId),
-            ClientOrderId: row.OrderLinkId ?? string.Empty,
-            Symbol: row.Symbol,
-            Exchange: StringTable.GetString0(),
-            Market: MarketType.Futures,
-            Price: price,
-            OrigQty: origQty,
-            ExecutedQty: remaining,
-            Side: side,
-            Status: status,
-            TimeInForce: null,
-            UpdateTime: time,
-            IcebergQty: null,
-            Kind: kind);
+            orderId: ParseOrderId(row.OrderId),
+            clientOrderId: row.OrderLinkId ?? string.Empty,
+            symbol: row.Symbol,
+            exchangeId: StringTable.GetString0(),
+            marketType: MarketType.Futures,
+            price: price,
+            remainingQuantity: remaining,
+            originalQuantity: origQty,
+            side: side,
+            status: status,
+            createdAt: time,
+            kind: kind);
     }
 
     /// <summary>
@@ -251,7 +249,7 @@ public sealed class BybitLinearOpenOrdersLoader
         {
             if (linkId.StartsWith(StringTable.GetString236(), StringComparison.Ordinal))
             {
-                return ActiveOrderKind.TrailingStop;
+                return ActiveOrderKind.PendingStop;
             }
 
             if (linkId.StartsWith(StringTable.GetString205(), StringComparison.Ordinal))
@@ -272,7 +270,7 @@ public sealed class BybitLinearOpenOrdersLoader
             return stopOrderType switch
             {
                 var s when s == StringTable.GetString202() || s == StringTable.GetString208() => ActiveOrderKind.TakeProfit,
-                var s when s == StringTable.GetString207() => ActiveOrderKind.TrailingStop,
+                var s when s == StringTable.GetString207() => ActiveOrderKind.PendingStop,
                 var s when s == StringTable.GetString203() || s == StringTable.GetString209() => ActiveOrderKind.StopLoss,
                 _                              => ActiveOrderKind.Regular
             };

@@ -43,7 +43,8 @@ public abstract class OkxKlineRestServiceBase : IKlineRestService
         // most 300 candles back.
         var effectiveLimit = Math.Min(limit, MaxLimitPerRequest);
         var bar = timeFrame.ToOkxBar();
-        var url = $"{OkxExchangeProtocol.RestBaseUrl}{OkxExchangeProtocol.GetHistoryCandlesPath(symbol.Value, bar, effectiveLimit)}";
+        // The path is relative: the host is the HttpClient's BaseAddress.
+        var url = OkxExchangeProtocol.GetHistoryCandlesPath(symbol.Value, bar, effectiveLimit);
 
         // Pagination runs backwards: "after" takes endTime and "before" takes startTime, both as
         // passed in, with no unit conversion.

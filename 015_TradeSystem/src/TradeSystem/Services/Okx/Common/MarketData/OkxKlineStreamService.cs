@@ -29,7 +29,7 @@ public sealed class OkxKlineStreamService : IKlineStreamService, IDisposable
     private long _tickCount;
     private DateTime _prevTickLogTime = DateTime.UtcNow;
     private long _prevTickCount;
-    public string ExchangeId => OkxExchangeProtocol.ExchangeId;
+    public string ExchangeId => OkxExchangeProtocol.Instance.ExchangeId;
     public MarketType MarketType => _marketType;
     public IObservable<KlineUpdate> Stream => _subject;
 
@@ -49,11 +49,11 @@ public sealed class OkxKlineStreamService : IKlineStreamService, IDisposable
     /// <summary>ScreenerTimeFrame → OKX bar 映射。</summary>
     internal static string GetTimeFrameCode(ScreenerTimeFrame tf) => tf switch
     {
-        ScreenerTimeFrame.OneMinute => "1m",
-        ScreenerTimeFrame.FiveMinute => "5m",
-        ScreenerTimeFrame.FifteenMinute => "15m",
-        ScreenerTimeFrame.OneHour => "1H",
-        ScreenerTimeFrame.FourHours => "4H",
+        ScreenerTimeFrame.M1 => "1m",
+        ScreenerTimeFrame.M5 => "5m",
+        ScreenerTimeFrame.M15 => "15m",
+        ScreenerTimeFrame.H1 => "1H",
+        ScreenerTimeFrame.H4 => "4H",
         _ => throw new ArgumentOutOfRangeException(nameof(tf), tf, "Unsupported OKX timeframe")
     };
 
@@ -69,7 +69,8 @@ public sealed class OkxKlineStreamService : IKlineStreamService, IDisposable
                 continue;
             var bar = GetTimeFrameCode(key.TimeFrame);
             var instId = key.Symbol;
-            var streamKey = OkxExchangeProtocol.BuildStreamKey(bar, instId);
+            // OKX candle channels are named "candle" + bar (candle1m, candle1H…).
+            var streamKey = OkxExchangeProtocol.BuildStreamKey("candle" + bar, instId);
 
             newInstIds.Add(streamKey);
             var timeFrame = key.TimeFrame;

@@ -44,7 +44,7 @@ public sealed class OkxTickerStreamService : ITickerStreamService, IDisposable
     private DateTime _lastReportTime = DateTime.UtcNow;
     private long _lastReportedMessageCount;
 
-    public string ExchangeId => OkxExchangeProtocol.ExchangeId;
+    public string ExchangeId => OkxExchangeProtocol.Instance.ExchangeId;
     public MarketType MarketType { get; }
 
     public IObservable<IReadOnlyList<TickerData>> Stream => _subject;
@@ -255,7 +255,7 @@ public sealed class OkxTickerStreamService : ITickerStreamService, IDisposable
             low24h,
             bidPx,
             askPx,
-            OkxExchangeProtocol.ExchangeId);
+            OkxExchangeProtocol.Instance.ExchangeId);
     }
 
     public void Dispose()

@@ -178,14 +178,14 @@ public sealed class OkxSwapInstrumentService : IInstrumentService
                 _contractSizeCache[item.InstId] = contractSize;
 
                 var instrument = new Instrument(
-                    exchangeId: OkxConstants.ExchangeId,
+                    exchangeId: ExchangeIds.Okx,
                     symbol: item.InstId,
-                    marketType: Core.Common.MarketType.SWAP,
+                    marketType: Core.Common.MarketType.Futures,
                     pricePrecision: pricePrecision,
-                    sizePrecision: sizePrecision,
-                    baseCcy: baseCcy,
-                    quoteCcy: quoteCcy,
-                    isActive: isActive,
+                    quantityPrecision: sizePrecision,
+                    baseAsset: baseCcy,
+                    quoteAsset: quoteCcy,
+                    isPreLaunch: !isActive,
                     contractSize: contractSize);
 
                 instruments.Add(instrument);

@@ -15,9 +15,9 @@ public sealed class OkxSwapKlineRestService : OkxKlineRestServiceBase
     /// Only the identity and label differ per market; request building and parsing live in the base
     /// class.
     /// </summary>
-    public override string ExchangeId => OkxConstants.ExchangeId;
+    public override string ExchangeId => ExchangeIds.Okx;
 
-    public override MarketType MarketType => MarketType.SWAP;
+    public override MarketType MarketType => MarketType.Futures;
 
     protected override string MarketTypeLabel => OkxConstants.MarketTypeSwapLabel;
 

@@ -16,11 +16,11 @@ public sealed class OkxSwapTopOfBookFeed : TopOfBookFeedBase
     public OkxSwapTopOfBookFeed(IExchangeStreamCoordinator coordinator, ILogger<OkxSwapTopOfBookFeed> logger)
         : base(coordinator, logger, false) { }
 
-    public override string ExchangeId => OkxExchangeProtocol.ExchangeId;
-    public override MarketType MarketType => MarketType.Swap;
+    public override string ExchangeId => OkxExchangeProtocol.Instance.ExchangeId;
+    public override MarketType MarketType => MarketType.Futures;
 
     protected override string BuildStreamKey(string symbol) =>
-        OkxExchangeProtocol.BuildStreamKey(OkxExchangeId.Okx, symbol);
+        OkxExchangeProtocol.BuildStreamKey(BboChannel, symbol);
 
     protected override bool TryParse(string symbol, string payload, long receivedMs, out TopOfBookQuote quote)
     {
@@ -62,12 +62,12 @@ public sealed class OkxSwapTopOfBookFeed : TopOfBookFeedBase
         // On every false return, quote stays default.
         quote = default;
 
-        if (!TopOfBookJson.TryReadTopLevel(item, OkxWireField.AskPx, out var bid, out var bidSize))
+        if (!TopOfBookJson.TryReadTopLevel(item, OkxWireField.BidPx, out var bid, out var bidSize))
         {
             return false;
         }
 
-        if (!TopOfBookJson.TryReadTopLevel(item, OkxWireField.BidPx, out var ask, out var askSize))
+        if (!TopOfBookJson.TryReadTopLevel(item, OkxWireField.AskPx, out var ask, out var askSize))
         {
             return false;
         }

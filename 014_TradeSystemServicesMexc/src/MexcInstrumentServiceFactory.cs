@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using TradeSystem.Abstractions.Exchange;
+using TradeSystem.Core.Common;
+
+namespace TradeSystem.Services.Mexc;
+
+/// <summary>
+/// Maps a ("mexc", <see cref="MarketType"/>) pair to the matching instrument listing service instance.
+/// A market whose service is not built is passed as null and resolves to null.
+/// </summary>
+public sealed class MexcInstrumentServiceFactory : IInstrumentServiceFactory
+{
+    private readonly IInstrumentService? _spotService;
+    private readonly IInstrumentService? _futuresService;
+
+    public MexcInstrumentServiceFactory(
+        IInstrumentService? spotService,
+        IInstrumentService? futuresService)
+    {
+        _spotService = spotService;
+        _futuresService = futuresService;
+    }
+
+    public IInstrumentService? GetService(string exchangeId, MarketType marketType)
+    {
+        if (!string.Equals(exchangeId, ExchangeIds.Mexc, StringComparison.OrdinalIgnoreCase))
+        {
+            return null;
+        }
+
+        return marketType switch
+        {
+            MarketType.Spot => _spotService,
+            MarketType.Futures => _futuresService,
+            _ => null
+        };
+    }
+
+    public IReadOnlyList<string> GetSupportedExchanges()
+        => [ExchangeIds.Mexc];
+
+    public IReadOnlyList<MarketType> GetSupportedMarketTypes(string exchangeId)
+    {
+        if (!string.Equals(exchangeId, ExchangeIds.Mexc, StringComparison.OrdinalIgnoreCase))
+        {
+            return [];
+        }
+
+        var marketTypes = new List<MarketType>(2);
+        if (_spotService is not null) marketTypes.Add(MarketType.Spot);
+        if (_futuresService is not null) marketTypes.Add(MarketType.Futures);
+        return marketTypes;
+    }
+}
