@@ -191,7 +191,7 @@ public sealed class LoopbackServer : IAsyncDisposable, IDisposable
                 return;
             }
 
-            var route = FindHttpRoute(request.HttpMethod, path, request.QueryString);
+            var route = FindHttpRoute(request.HttpMethod, path, request.QueryString, body);
             var status = route?.Status ?? 404;
             Record(new RecordedRequest(request.HttpMethod, path, query, headers, body, status));
             var bytes = Encoding.UTF8.GetBytes(route?.Body ?? "{}");
@@ -278,14 +278,15 @@ public sealed class LoopbackServer : IAsyncDisposable, IDisposable
         return sent;
     }
 
-    private HttpRoute? FindHttpRoute(string method, string path, System.Collections.Specialized.NameValueCollection query)
+    private HttpRoute? FindHttpRoute(string method, string path, System.Collections.Specialized.NameValueCollection query, string body)
     {
         lock (_gate)
         {
             return _http.FirstOrDefault(r =>
                 string.Equals(r.Method, method, StringComparison.OrdinalIgnoreCase)
                 && SamePath(r.Path, path)
-                && QueryMatches(r.Query, query));
+                && QueryMatches(r.Query, query)
+                && (r.BodyContains is null || body.Contains(r.BodyContains, StringComparison.Ordinal)));
         }
     }
 

@@ -34,6 +34,8 @@ public sealed class HttpRoute
     public string Method { get; set; } = "GET";
     public string Path { get; set; } = "/";
     public string? Query { get; set; }
+    /// <summary>When set, the request body must contain this text (routes POST bodies such as {"type":"..."}).</summary>
+    public string? BodyContains { get; set; }
     public int Status { get; set; } = 200;
     public string Body { get; set; } = "";
     public string? ContentType { get; set; }

@@ -119,8 +119,11 @@ public sealed partial class Composition
             sp.GetRequiredService<MexcSpotKlineStreamService>(), sp.GetRequiredService<MexcFuturesKlineStreamService>()));
         services.AddSingleton<IAccountInfoServiceFactory>(sp => new MexcAccountInfoServiceFactory(
             sp.GetRequiredService<MexcSpotAccountInfoService>(), sp.GetRequiredService<MexcFuturesAccountInfoService>()));
+        // The spot trade history reads its ExchangeId through a hidden string (StringTable.GetString1, no data), which
+        // throws; the use cases that search every history service by ExchangeId would then fail for the exchanges
+        // after MEXC too, so it is handed only to the spot position stream.
         services.AddSingleton<IUserTradeHistoryServiceFactory>(sp => new MexcUserTradeHistoryServiceFactory(
-            sp.GetRequiredService<MexcSpotUserTradeHistoryService>(), sp.GetRequiredService<MexcFuturesUserTradeHistoryService>()));
+            null, sp.GetRequiredService<MexcFuturesUserTradeHistoryService>()));
 
         // Services, loaders, streams, sources and feeds that the composites and registries take as a list
         // (the user-data stream also keyed by market, for the user-data sync).

@@ -85,7 +85,7 @@ public abstract partial class BaseMexcOrderBookSynchronizer
 
     public async Task Initialize()
     {
-        var result = await SnapshotProvider.GetInitialSnapshot(Symbol);
+        var result = await SnapshotProvider.GetSnapshot(Symbol, new OrderBookDepth(SnapshotDepth), CancellationToken.None);
 
         // The snapshot is awaited outside the lock so incoming diffs keep buffering during the
         // fetch; Stopped is rechecked because stopping may happen meanwhile.
@@ -135,7 +135,7 @@ public abstract partial class BaseMexcOrderBookSynchronizer
             OnBeforeReinitialize();
         }
 
-        var result = await SnapshotProvider.GetResyncSnapshot(Symbol);
+        var result = await SnapshotProvider.GetSnapshot(Symbol, new OrderBookDepth(SnapshotDepth), CancellationToken.None);
 
         lock (Sync)
         {

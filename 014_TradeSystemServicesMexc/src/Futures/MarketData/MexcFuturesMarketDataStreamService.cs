@@ -28,9 +28,9 @@ public sealed class MexcFuturesMarketDataStreamService(
     /// </summary>
     protected override string MarketTypeLabel => "Futures";
 
-    protected override string GetTradeStreamName(Symbol symbol) => $"push.deal.{symbol.Value}";
+    protected override string GetTradeStreamName(Symbol symbol) => $"deal:{symbol.Value}";
 
-    protected override string GetDepthStreamName(Symbol symbol) => $"push.depth.{symbol.Value}";
+    protected override string GetDepthStreamName(Symbol symbol) => $"depth:{symbol.Value}";
 
     protected override string GetKlineStreamName(Symbol symbol, ChartTimeFrame timeFrame)
     {

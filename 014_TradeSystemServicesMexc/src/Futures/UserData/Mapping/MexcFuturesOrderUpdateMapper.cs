@@ -46,24 +46,24 @@ public static class MexcFuturesOrderUpdateMapper
             status = OrderStatus.Filled;
 
         return new MexcFuturesOrderUpdate(
-            eventTime:      dto.UpdateTime,
-            transactionTime:       dto.UpdateTime,
-            symbol:         symbol,
-            clientOrderId:  dto.ExternalOid ?? string.Empty,
-            side:           side,
-            orderType:           orderType,
-            originalQuantity:        baseQty,
-            price:          dto.Price,
-            orderStatus:         status,
-            orderId:        MexcIdConverter.ParseOrderId(dto.OrderId),
-            cumulativeFilledQuantity:    executedQty,
-            lastExecutedQuantity:      executedQty,
-            lastExecutedPrice:       dto.DealAvgPrice,
-            orderCreationTime:     dto.CreateTime,
-            commissionAmount:            totalFee,
-            commissionAsset:    dto.FeeCurrency,
-            stopPrice:        0m,
-            realizedPnl:    realizedPnl);
+            eventTime:                dto.UpdateTime,
+            transactionTime:          dto.UpdateTime,
+            symbol:                   symbol,
+            clientOrderId:            dto.ExternalOid ?? string.Empty,
+            side:                     side,
+            orderType:                orderType,
+            originalQuantity:         baseQty,
+            price:                    dto.Price,
+            orderStatus:              status,
+            orderId:                  MexcIdConverter.ParseOrderId(dto.OrderId),
+            cumulativeFilledQuantity: executedQty,
+            lastExecutedQuantity:     executedQty,
+            lastExecutedPrice:        dto.DealAvgPrice,
+            orderCreationTime:        dto.CreateTime,
+            commissionAmount:         totalFee,
+            commissionAsset:          dto.FeeCurrency,
+            stopPrice:                0m,
+            realizedPnl:              realizedPnl);
     }
 
     /// <summary>

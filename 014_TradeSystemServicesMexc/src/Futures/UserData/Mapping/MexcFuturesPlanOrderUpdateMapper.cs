@@ -31,24 +31,24 @@ public static class MexcFuturesPlanOrderUpdateMapper
         var ts = dto.UpdateTime > 0 ? dto.UpdateTime : dto.CreateTime;
 
         return new MexcFuturesOrderUpdate(
-            eventTime:      ts,
-            transactionTime:       ts,
-            symbol:         dto.Symbol,
-            clientOrderId:  string.Empty,
-            side:           side,
-            orderType:           orderType,
-            originalQuantity:        baseQty,
-            price:          dto.Price,
-            orderStatus:         status,
-            orderId:        MexcIdConverter.ParseOrderId(dto.Id),
-            cumulativeFilledQuantity:    0m,
-            lastExecutedQuantity:      0m,
-            lastExecutedPrice:       0m,
-            orderCreationTime:     dto.CreateTime,
-            commissionAmount:            0m,
-            commissionAsset:    null,
-                            dto.TriggerPrice,
-            realizedPnl:    null);
+            eventTime:                ts,
+            transactionTime:          ts,
+            symbol:                   dto.Symbol,
+            clientOrderId:            string.Empty,
+            side:                     side,
+            orderType:                orderType,
+            originalQuantity:         baseQty,
+            price:                    dto.Price,
+            orderStatus:              status,
+            orderId:                  MexcIdConverter.ParseOrderId(dto.Id),
+            cumulativeFilledQuantity: 0m,
+            lastExecutedQuantity:     0m,
+            lastExecutedPrice:        0m,
+            orderCreationTime:        dto.CreateTime,
+            commissionAmount:         0m,
+            commissionAsset:          null,
+                                      dto.TriggerPrice,
+            realizedPnl:              null);
     }
 
     /// <summary>
