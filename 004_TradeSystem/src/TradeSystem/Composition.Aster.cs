@@ -159,6 +159,15 @@ public sealed partial class Composition
         services.AddSingleton<ITopOfBookFeed>(sp => new AsterUsdtFuturesTopOfBookFeed(
             sp.GetRequiredKeyedService<IExchangeStreamCoordinator>(AsterFutures), sp.GetRequiredService<ILogger<AsterUsdtFuturesTopOfBookFeed>>()));
 
+        // Open-order loaders and user-data streams that the user-data sync and its composite take as a list (the
+        // streams also keyed by market, for the user-data sync).
+        services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<AsterSpotOpenOrdersLoader>());
+        services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<AsterFuturesOpenOrdersLoader>());
+        services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<AsterSpotUserDataStreamService>());
+        services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<AsterFuturesUserDataStreamService>());
+        services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Spot, (sp, _) => sp.GetRequiredService<AsterSpotUserDataStreamService>());
+        services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Futures, (sp, _) => sp.GetRequiredService<AsterFuturesUserDataStreamService>());
+
         // Account switching: the private streams reconnect and the position trackers reset.
         services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<AsterSpotUserDataStreamService>());
         services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<AsterFuturesUserDataStreamService>());

@@ -241,8 +241,8 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
             // MEXC-8：防竞态 — 若订单尚未被服务器确认（OrderId == 0），
             // 说明在竞态窗口内 ExecutionReport(New) 已删了乐观条目，
             // 此处执行 REMOVE 会清掉双端都未确认的订单，反而更糟。
-            // 仅在 OrderId > 0（真实服务器端编号）时执行清理。
-            if (order.OrderId <= 0L)
+            // 仅跳过 OrderId == 0；负数是本地 pending 占位编号，照常清理。
+            if (order.OrderId == 0L)
             {
                 _logger.LogInformation("[MEXC-8-防竞态] RemoveByClientOrderId 跳过删除非确认订单 Exchange={Exchange} MarketType={Mk} ClientOrderId={CId} Symbol={Sym} OrderId={Oid}（OrderId 为 0，订单可能已被 ExecutionReport(New) 处理）", order.ExchangeId, marketType, clientOrderId, symbol, order.OrderId);
                 return false;

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using TradeSystem.Abstractions.Settings;
 using TradeSystem.Core.Account;
 
@@ -43,13 +42,17 @@ internal static class ServiceTestSupport
 
     /// <summary>A unique symbol for a test whose data lands in the files shared by the whole run.</summary>
     public static string UniqueSymbol(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
-
-    public static T GetService<T>(this TestHost host, Func<T, bool> match) where T : notnull =>
-        host.Composition.Services.GetServices<T>().First(match);
 }
 
 /// <summary>An open position as the position streams report it (long when the amount is positive).</summary>
 internal sealed record TestPosition(string Symbol, decimal EntryPrice, decimal PositionAmt, decimal UnrealizedProfit = 0m) : IPosition
 {
     public bool HasPosition => PositionAmt != 0m;
+}
+
+/// <summary>A composition for a synchronous test, disposed at its end.</summary>
+internal sealed class SyncHost : IDisposable
+{
+    public TestHost Host { get; } = TestHost.Create();
+    public void Dispose() => Host.DisposeAsync().AsTask().GetAwaiter().GetResult();
 }

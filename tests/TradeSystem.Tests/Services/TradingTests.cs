@@ -74,6 +74,33 @@ public class TradingTests
         });
     }
 
+    [Fact]
+    public async Task T1_market_order_filled_at_once_is_not_tracked_as_open()
+    {
+        await using var host = TestHost.Create();
+        host.Server.AddHttpRoute("POST", OrderPath, BingXOrder(4343, "FILLED"));
+        await WithBingXCredentials(host, async () =>
+        {
+            await host.Composition.StartAsync();
+            var placeOrder = host.Get<PlaceOrderUseCase>();
+            var done = new TaskCompletionSource<OrderExecutionResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var subscription = placeOrder.SubscribeToResults((_, result) => done.TrySetResult(result));
+
+            // A market sell is priced at the best bid.
+            Assert.True(placeOrder.PlaceMarket(BingXSpot, OrderSide.Sell, 0.002m, bestBidPrice: 49990m, bestAskPrice: 50010m));
+            var result = await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.True(result.IsFilled);
+            Assert.Null(host.Get<IActiveOrderStore>().Get(4343, "BTC-USDT"));
+            var sent = host.Server.Requests.Single(r => r.Path == OrderPath).Query;
+            Assert.Contains("type=MARKET", sent);
+            Assert.Contains("side=SELL", sent);
+            Assert.Contains("quantity=0.002", sent);
+            Assert.DoesNotContain("price=", sent);
+        });
+    }
+
     [Theory]
     [InlineData("BingX", """{"code":100400,"msg":"insufficient balance"}""", 100400)]
     [InlineData("NoSuchExchange", null, null)]
@@ -127,7 +154,7 @@ public class TradingTests
     [Fact]
     public void T5_local_stop_take_fires_on_price_and_exchange_mode_is_left_to_the_exchange()
     {
-        using var hostScope = new HostScope();
+        using var hostScope = new SyncHost();
         var manager = hostScope.Host.Get<IStopTakeManager>();
         var reasons = new List<StopTakeChangeReason>();
         using var changes = manager.Changes.Subscribe(e => reasons.Add(e.Reason));
@@ -164,7 +191,7 @@ public class TradingTests
     [Fact]
     public void T5_exchange_mode_order_is_bound_to_its_exchange_id_and_a_router_cancel_is_absorbed_once()
     {
-        using var hostScope = new HostScope();
+        using var hostScope = new SyncHost();
         var manager = hostScope.Host.Get<IStopTakeManager>();
         var instrument = new Instrument("BingX", "ETH-USDT", MarketType.Futures);
         manager.SetStopLoss(instrument, 95m, new TestPosition("ETH-USDT", 100m, 1m), StopTakeExecutionMode.Exchange);
@@ -228,11 +255,4 @@ public class TradingTests
     private static IExecutionReport Fill(string symbol, OrderSide side, decimal price, decimal quantity) =>
         new BingXSpotExecutionReport(0, 0, symbol, side, OrderType.Limit, quantity, price, OrderStatus.Filled,
             ExecutionType.Trade, 1, quantity, quantity, price, price * quantity, 0, false, 0, "USDT", "c");
-
-    /// <summary>A composition without the stand-in's help, disposed synchronously at the end of a test.</summary>
-    private sealed class HostScope : IDisposable
-    {
-        public TestHost Host { get; } = TestHost.Create();
-        public void Dispose() => Host.DisposeAsync().AsTask().GetAwaiter().GetResult();
-    }
 }

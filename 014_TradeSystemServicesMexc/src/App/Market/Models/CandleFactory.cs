@@ -9,8 +9,9 @@ namespace App.Market.Models;
 internal static class CandleFactory
 {
     /// <summary>
-    /// Returns null when a price or the volume is not a number. The candle is closed once its close
-    /// time has passed.
+    /// Returns null when a price or the volume is not a number. The open time comes in milliseconds
+    /// and goes out in seconds, as every candle carries it; the candle is closed once its close time
+    /// (milliseconds) has passed.
     /// </summary>
     public static Candle? FromStrings(long openTime, string open, string high, string low, string close, string volume, long closeTime)
     {
@@ -19,7 +20,7 @@ internal static class CandleFactory
             return null;
 
         var isClosed = closeTime <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        return new Candle(openTime, o, h, l, c, v, isClosed);
+        return new Candle(openTime / 1000, o, h, l, c, v, isClosed);
     }
 
     private static bool TryParse(string text, out decimal value)

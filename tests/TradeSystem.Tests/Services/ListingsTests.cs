@@ -1,0 +1,46 @@
+using TradeSystem.Core.Common;
+using TradeSystem.Core.Listings;
+using TradeSystem.UseCases.Listings;
+using static TradeSystem.Tests.ServiceTestSupport;
+
+namespace TradeSystem.Tests;
+
+/// <summary>M6 listings: the started coordinator seeds from the announcement sources and relays their changes.</summary>
+public class ListingsTests
+{
+    [Fact]
+    public async Task M6_an_upcoming_listing_is_seeded_at_start_and_its_launch_is_relayed_and_stored()
+    {
+        await using var host = TestHost.Create();
+        var upcoming = UniqueSymbol("NEW") + "USDT";
+        var old = UniqueSymbol("OLD") + "USDT";
+        var now = DateTimeOffset.UtcNow;
+        host.Server.AddHttpRoute("GET", "/api/v3/exchangeInfo", $$$"""
+            {"symbols":[
+              {"symbol":"{{{upcoming}}}","status":"TRADING","baseAsset":"NEW","quoteAsset":"USDT","listingTime":{{{now.AddSeconds(3).ToUnixTimeMilliseconds()}}}},
+              {"symbol":"{{{old}}}","status":"TRADING","baseAsset":"OLD","quoteAsset":"USDT","listingTime":{{{now.AddDays(-40).ToUnixTimeMilliseconds()}}}},
+              {"symbol":"NEWBTC","status":"TRADING","baseAsset":"NEW","quoteAsset":"BTC","listingTime":{{{now.AddSeconds(3).ToUnixTimeMilliseconds()}}}}
+            ]}
+            """);
+        var changes = new List<ListingChange>();
+        using var subscription = host.Get<SubscribeToListingsUseCase>().Execute().Subscribe(c => { lock (changes) changes.Add(c); });
+
+        await host.Composition.StartAsync();
+
+        var getListings = host.Get<GetListingsUseCase>();
+        var filter = new ListingFilter { Exchanges = ["Aster"], MarketType = MarketType.Spot, SymbolContains = upcoming };
+        // Seeded at start (still upcoming, unless a slow start let the launch pass already).
+        Assert.Single(await getListings.Execute(filter, CancellationToken.None));
+        Assert.Empty(await getListings.Execute(filter with { SymbolContains = old }, CancellationToken.None));
+        Assert.Empty(await getListings.Execute(filter with { SymbolContains = "NEWBTC" }, CancellationToken.None));
+
+        await Eventually(() => { lock (changes) return changes.Any(c => c.Listing.Symbol.Value == upcoming); }, "the launch to be relayed");
+        lock (changes)
+        {
+            var launch = changes.Single(c => c.Listing.Symbol.Value == upcoming);
+            Assert.Equal((ListingChangeKind.StatusChanged, ListingStatus.Live, ListingStatus.Upcoming),
+                (launch.Kind, launch.Listing.Status, launch.PreviousStatus));
+        }
+        Assert.Equal(ListingStatus.Live, Assert.Single(await getListings.Execute(filter, CancellationToken.None)).Status);
+    }
+}
