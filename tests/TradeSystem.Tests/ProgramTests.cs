@@ -10,8 +10,21 @@ public class ProgramTests
     {
         await using var host = TestHost.Create();
         await host.Composition.StartAsync();
-        Assert.NotNull(host.Get<TradingUseCases>());
         await host.Composition.StopAsync();
+    }
+
+    [Fact]
+    public async Task Composition_resolves_every_use_case_it_registers()
+    {
+        await using var host = TestHost.Create();
+        var registered = host.Get<IServiceProviderIsService>();
+        var useCases = typeof(TradingUseCases).Assembly.GetExportedTypes()
+            .Where(t => t.IsClass && !t.IsAbstract && (t.Name.EndsWith("UseCase") || t.Name.EndsWith("UseCases")))
+            .Where(registered.IsService)
+            .ToList();
+
+        Assert.True(useCases.Count > 40, $"only {useCases.Count} use cases registered");
+        Assert.All(useCases, t => Assert.NotNull(host.Composition.Services.GetRequiredService(t)));
     }
 
     [Fact]

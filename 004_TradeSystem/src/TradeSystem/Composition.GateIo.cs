@@ -83,7 +83,8 @@ public sealed partial class Composition
                 sp.GetRequiredService<IGlobalConnectionRateCoordinator>(), sp.GetRequiredService<ILogger<ExchangeStreamCoordinator>>(),
                 "GateIo " + label + " WebSocket Streams", sp.GetService<IConnectionStatusNotifier>()));
             services.AddKeyedSingleton(market, (sp, _) => new GateIoPrivateWebSocketClient(
-                wsUrl, label, protocol, "GateIo " + label + " User Data",
+                // Published under the exchange name, the service name PrivateStreamResyncCoordinator resyncs Gate.io by.
+                wsUrl, label, protocol, TradeSystem.UseCases.Account.GateIoPositionStreamService.ExchangeNameValue,
                 sp.GetRequiredService<ICredentialStorage>(), sp.GetRequiredService<GateIoServerTimeSynchronizer>(),
                 sp.GetRequiredService<GateIoUserIdProvider>(), sp.GetRequiredService<IConnectionStatusNotifier>(),
                 sp.GetRequiredService<ILogger<GateIoPrivateWebSocketClient>>()));

@@ -142,6 +142,21 @@ public class HyperliquidTests
     // ---------------------------------------------------------------- market data
 
     [Fact]
+    public void Signing_an_L1_action_gives_the_known_vector_on_each_network()
+    {
+        // A fixed action, nonce and key, with the signature the exchange's own SDK gives for them.
+        var action = new HyperliquidMap().With("type", "dummy").With("num", 100000000000L);
+        const string key = "0x0123456789012345678901234567890123456789012345678901234567890123";
+
+        var mainnet = HyperliquidSigner.SignL1Action(action, 0, key, isMainnet: true);
+
+        Assert.Equal("0x53749d5b30552aeb2fca34b530185976545bb22d0b3ce6f62e31be961a59298", mainnet.R);
+        Assert.Equal("0x755c40ba9bf05223521753995abb2f73ab3229be8ec921f350cb447e384d8ed8", mainnet.S);
+        Assert.Equal(27, mainnet.V);
+        Assert.NotEqual(mainnet.R, HyperliquidSigner.SignL1Action(action, 0, key, isMainnet: false).R);
+    }
+
+    [Fact]
     public async Task M1_instruments_are_named_base_plus_quote_with_five_significant_price_digits_and_no_delisted_perp()
     {
         await using var host = CreateHost();
