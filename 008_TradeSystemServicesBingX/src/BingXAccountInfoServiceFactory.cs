@@ -21,7 +21,7 @@ public sealed class BingXAccountInfoServiceFactory : IAccountInfoServiceFactory
 
     /// <summary>
     /// The exchange id match ignores case, so "bingx" and "BINGX" both resolve. Any market type
-    /// other than Spot or UsdtFutures gives null rather than an exception.
+    /// other than Spot or Futures gives null rather than an exception.
     /// </summary>
     public IAccountInfoService? GetService(string exchangeId, MarketType marketType)
     {

@@ -30,7 +30,7 @@ public sealed class BingXInstrumentServiceFactory : IInstrumentServiceFactory
         if (!string.Equals(exchangeId, "BingX", StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // Only Spot and UsdtFutures map to a service. Every other market type returns null.
+        // Only Spot and Futures map to a service. Every other market type returns null.
         return marketType switch
         {
             MarketType.Spot => _spotService,

@@ -40,7 +40,7 @@ public sealed class BingXKlineRestServiceFactory : IKlineRestServiceFactory
             return null;
         }
 
-        // The futures service is returned only for UsdtFutures. Every other market type falls
+        // The futures service is returned only for Futures. Every other market type falls
         // through to null instead of throwing.
         return marketType switch
         {

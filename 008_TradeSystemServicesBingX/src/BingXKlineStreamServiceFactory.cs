@@ -41,7 +41,7 @@ public sealed class BingXKlineStreamServiceFactory : IKlineStreamServiceFactory
         }
 
         // The same stream service instance is handed to every caller for a given market. Market
-        // types other than Spot and UsdtFutures give null.
+        // types other than Spot and Futures give null.
         return marketType switch
         {
             MarketType.Spot => _spotService,

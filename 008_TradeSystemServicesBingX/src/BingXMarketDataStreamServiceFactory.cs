@@ -6,7 +6,7 @@ namespace TradeSystem.Services.BingX;
 /// <summary>
 /// Фабрика для создания BingXMarketDataStreamService.
 /// Использует паттерн Strategy для выбора правильной реализации в зависимости от типа рынка.
-/// Поддерживает Spot и UsdtFutures рынки (depth).
+/// Поддерживает Spot и Futures рынки (depth).
 /// </summary>
 public sealed class BingXMarketDataStreamServiceFactory : IMarketDataStreamServiceFactory
 {

@@ -38,7 +38,7 @@ public sealed class BingXTickerServiceFactory : ITickerServiceFactory
             return null;
 
         // Both services are fixed at construction and shared by every caller. Market types other
-        // than Spot and UsdtFutures yield null.
+        // than Spot and Futures yield null.
         return marketType switch
         {
             MarketType.Spot => _spotService,

@@ -39,7 +39,7 @@ public sealed class BingXTickerStreamServiceFactory : ITickerStreamServiceFactor
             return null;
 
         // The same stream service instance is returned on every call for a market type. Market
-        // types other than Spot and UsdtFutures give null.
+        // types other than Spot and Futures give null.
         return marketType switch
         {
             MarketType.Spot => _spotService,

@@ -33,7 +33,7 @@ public sealed class BingXUserTradeHistoryServiceFactory : IUserTradeHistoryServi
     public IUserTradeHistoryService? GetService(MarketType marketType)
     {
         // Unlike the other factories, there is no exchange id check here. Selection is by market
-        // type alone, and anything other than Spot or UsdtFutures returns null.
+        // type alone, and anything other than Spot or Futures returns null.
         return marketType switch
         {
             MarketType.Spot => _spotService,

@@ -27,7 +27,7 @@ public sealed class GateIoAccountInfoServiceFactory : IAccountInfoServiceFactory
         if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // Only Spot and UsdtFutures have services here; every other market type yields null, so
+        // Only Spot and Futures have services here; every other market type yields null, so
         // callers must handle a missing service.
         return marketType switch
         {

@@ -25,7 +25,7 @@ public sealed class GateIoInstrumentServiceFactory : IInstrumentServiceFactory
         if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // Any market type other than Spot or UsdtFutures has no instrument service and returns
+        // Any market type other than Spot or Futures has no instrument service and returns
         // null.
         return marketType switch
         {

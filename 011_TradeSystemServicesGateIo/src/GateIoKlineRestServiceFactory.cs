@@ -26,7 +26,7 @@ public sealed class GateIoKlineRestServiceFactory : IKlineRestServiceFactory
         if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // Markets other than Spot and UsdtFutures return null; this factory exposes no
+        // Markets other than Spot and Futures return null; this factory exposes no
         // supported-market list.
         return marketType switch
         {

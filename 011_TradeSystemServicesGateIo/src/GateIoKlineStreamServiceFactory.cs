@@ -10,7 +10,7 @@ public sealed class GateIoKlineStreamServiceFactory : IKlineStreamServiceFactory
 {
     private readonly IKlineStreamService _spotService;
     /// <summary>
-    /// Nullable: the futures stream may be absent, and then UsdtFutures also resolves to null.
+    /// Nullable: the futures stream may be absent, and then Futures also resolves to null.
     /// </summary>
     private readonly IKlineStreamService? _futuresService;
 
@@ -27,7 +27,7 @@ public sealed class GateIoKlineStreamServiceFactory : IKlineStreamServiceFactory
         if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // UsdtFutures can return null when no futures service was supplied, the same as an
+        // Futures can return null when no futures service was supplied, the same as an
         // unsupported market.
         return marketType switch
         {

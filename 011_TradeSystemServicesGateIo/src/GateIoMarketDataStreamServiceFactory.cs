@@ -26,7 +26,7 @@ public sealed class GateIoMarketDataStreamServiceFactory : IMarketDataStreamServ
         if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // Only Spot and UsdtFutures map to a stream service; other market types return null.
+        // Only Spot and Futures map to a stream service; other market types return null.
         return marketType switch
         {
             MarketType.Spot => _spotService,

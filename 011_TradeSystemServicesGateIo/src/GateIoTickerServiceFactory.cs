@@ -12,7 +12,7 @@ public sealed class GateIoTickerServiceFactory : ITickerServiceFactory
 {
     private readonly ITickerService _spotService;
     /// <summary>
-    /// May be null, in which case UsdtFutures is reported as supported but GetService returns null
+    /// May be null, in which case Futures is reported as supported but GetService returns null
     /// for it.
     /// </summary>
     private readonly ITickerService? _futuresService;
@@ -28,7 +28,7 @@ public sealed class GateIoTickerServiceFactory : ITickerServiceFactory
         if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // UsdtFutures yields the futures service, which can be null; other markets always yield
+        // Futures yields the futures service, which can be null; other markets always yield
         // null.
         return marketType switch
         {
@@ -42,7 +42,7 @@ public sealed class GateIoTickerServiceFactory : ITickerServiceFactory
 
     public IReadOnlyList<MarketType> GetSupportedMarketTypes(string exchangeId)
     {
-        // Lists UsdtFutures whether or not a futures service was supplied.
+        // Lists Futures whether or not a futures service was supplied.
         return string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase)
             ? [MarketType.Spot, MarketType.Futures]
             : [];

@@ -10,7 +10,7 @@ public sealed class GateIoTickerStreamServiceFactory : ITickerStreamServiceFacto
 {
     private readonly ITickerStreamService _spotService;
     /// <summary>
-    /// Nullable: with no futures ticker stream, UsdtFutures resolves to null.
+    /// Nullable: with no futures ticker stream, Futures resolves to null.
     /// </summary>
     private readonly ITickerStreamService? _futuresService;
 
@@ -27,7 +27,7 @@ public sealed class GateIoTickerStreamServiceFactory : ITickerStreamServiceFacto
         if (!string.Equals(exchangeId, GateIoExchange.Id, StringComparison.OrdinalIgnoreCase))
             return null;
 
-        // Other market types return null; UsdtFutures returns null too when no futures service was
+        // Other market types return null; Futures returns null too when no futures service was
         // supplied.
         return marketType switch
         {

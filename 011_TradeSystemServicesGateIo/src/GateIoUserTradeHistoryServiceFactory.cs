@@ -31,7 +31,7 @@ public sealed class GateIoUserTradeHistoryServiceFactory : IUserTradeHistoryServ
     };
 
     /// <summary>
-    /// Always both services, in Spot then UsdtFutures order.
+    /// Always both services, in Spot then Futures order.
     /// </summary>
     public IReadOnlyList<IUserTradeHistoryService> GetAvailableServices() => [_spotService, _usdtFuturesService];
 }

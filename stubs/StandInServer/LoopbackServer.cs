@@ -136,13 +136,6 @@ public sealed class LoopbackServer : IAsyncDisposable, IDisposable
         return found!;
     }
 
-    public async Task<RecordedRequest> WaitForRequestAsync(Func<RecordedRequest, bool> match, TimeSpan timeout)
-    {
-        RecordedRequest? found = null;
-        await WaitUntilAsync(() => (found = Requests.FirstOrDefault(match)) is not null, timeout, "a matching request");
-        return found!;
-    }
-
     public void ClearRecords()
     {
         lock (_gate) { _requests.Clear(); _messages.Clear(); }

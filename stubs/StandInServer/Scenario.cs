@@ -85,7 +85,6 @@ public sealed class WsFrame
     public bool Gzip { get; set; }
 
     public static WsFrame OfText(string text) => new() { Text = text };
-    public static WsFrame OfBinary(byte[] data) => new() { Base64 = Convert.ToBase64String(data) };
 
     public bool IsBinary => Base64 is not null || Gzip;
 

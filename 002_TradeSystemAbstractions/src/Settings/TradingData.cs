@@ -49,8 +49,14 @@ public sealed class TradingData
     /// </summary>
     public GlobalChartDrawingSettings GlobalChartDrawing { get; set; } = new();
 
+    /// <summary>
+    /// Глобальные настройки торговли по умолчанию.
+    /// </summary>
     public GlobalTradingSettings GlobalTrading { get; set; } = new();
 
+    /// <summary>
+    /// Роли условных ордеров Gate.io по ордеру (ключ «рынок:символ:id» → ActiveOrderKind).
+    /// </summary>
     public Dictionary<string, string> GateIoConditionalOrderKinds { get; set; } = [];
 }
 
@@ -75,7 +81,7 @@ public sealed class FavoriteInstrument
         // An unknown or empty market-type name falls back to the enum default instead of throwing.
         var marketType = Enum.TryParse<MarketType>(MarketType, out var mt) ? mt : default;
         // Only ExchangeId, Symbol and MarketType are restored. Precision, assets and contract size
-        // get fixed placeholder values (2 decimal places, size 1, not trading), so real metadata
+        // get fixed placeholder values (2 decimal places, size 1, not pre-launch), so real metadata
         // must come from elsewhere.
         return new Instrument(
             exchangeId: ExchangeId,

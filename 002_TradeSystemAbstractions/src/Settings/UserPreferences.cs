@@ -85,6 +85,7 @@ public sealed class UserPreferences
     /// <summary>Пресеты объёмов пользователя (ключ — назначение, значение — массив объёмов).</summary>
     public Dictionary<string, decimal[]> VolumePresets { get; set; } = new();
 
+    /// <summary>Настройки панелей по умолчанию.</summary>
     public GlobalPanelSettings PanelDefaults { get; set; } = new();
 
     /// <summary>Показывать уведомления об изменении статуса подключения.</summary>

@@ -47,11 +47,6 @@ public sealed partial class Composition
 
     partial void AddAster(IServiceCollection services)
     {
-        // Shared pieces the connectors need; the lead's own registrations, when added later, take precedence.
-        services.TryAddSingleton<IConnectionStatusNotifier, ConnectionStatusNotifier>();
-        services.TryAddSingleton<IGlobalConnectionRateCoordinator>(sp => new GlobalConnectionRateCoordinator(
-            new Dictionary<string, ExchangeConnectLimit>(), sp.GetRequiredService<ILogger<GlobalConnectionRateCoordinator>>()));
-
         foreach (var (key, market) in new[] { (AsterSpot, MarketType.Spot), (AsterFutures, MarketType.Futures) })
         {
             var label = AsterPaths.Label(market);
@@ -174,18 +169,10 @@ public sealed partial class Composition
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<AsterSpotPositionStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<AsterFuturesPositionStreamService>());
 
-        // Registries with Register(...): joined once the provider is built, where the lead has registered them.
-        Join(sp =>
-        {
-            if (sp.GetService<IOrderExecutionServiceFactory>() is OrderExecutionServiceFactory execution)
-            {
-                execution.Register(sp.GetRequiredService<AsterSpotOrderExecutionService>());
-                execution.Register(sp.GetRequiredService<AsterFuturesOrderExecutionService>());
-            }
-
-            if (sp.GetService<ILeverageServiceFactory>() is CompositeLeverageServiceFactory leverage)
-                leverage.Register(sp.GetRequiredService<AsterFuturesLeverageService>());
-        });
+        // Execution and leverage services, which the composition registers with their factories.
+        services.AddSingleton<IOrderExecutionService>(sp => sp.GetRequiredService<AsterSpotOrderExecutionService>());
+        services.AddSingleton<IOrderExecutionService>(sp => sp.GetRequiredService<AsterFuturesOrderExecutionService>());
+        services.AddSingleton<ILeverageService>(sp => sp.GetRequiredService<AsterFuturesLeverageService>());
     }
 
     private static ILogger AsterLogger(IServiceProvider sp)

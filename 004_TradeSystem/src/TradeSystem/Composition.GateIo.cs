@@ -54,11 +54,6 @@ public sealed partial class Composition
         var spotWsUrl = Endpoints["gateio.spot.ws"];
         var futuresWsUrl = Endpoints["gateio.futures.ws"];
 
-        // Shared pieces the connectors need; the lead's own registrations, when added later, take precedence.
-        services.TryAddSingleton<IConnectionStatusNotifier, ConnectionStatusNotifier>();
-        services.TryAddSingleton<IGlobalConnectionRateCoordinator>(sp => new GlobalConnectionRateCoordinator(
-            new Dictionary<string, ExchangeConnectLimit>(), sp.GetRequiredService<ILogger<GlobalConnectionRateCoordinator>>()));
-
         // Shared Gate.io parts: clock offset, signed REST clients, contract sizes, conditional-order roles, user id.
         services.AddSingleton(sp => new GateIoServerTimeSynchronizer(spotHttp, sp.GetRequiredService<ILogger<GateIoServerTimeSynchronizer>>()));
         services.AddKeyedSingleton(MarketType.Spot, (sp, _) => new GateIoAuthenticatedHttpService(
@@ -83,8 +78,11 @@ public sealed partial class Composition
                 sp.GetRequiredService<IGlobalConnectionRateCoordinator>(), sp.GetRequiredService<ILogger<ExchangeStreamCoordinator>>(),
                 "GateIo " + label + " WebSocket Streams", sp.GetService<IConnectionStatusNotifier>()));
             services.AddKeyedSingleton(market, (sp, _) => new GateIoPrivateWebSocketClient(
-                // Published under the exchange name, the service name PrivateStreamResyncCoordinator resyncs Gate.io by.
-                wsUrl, label, protocol, TradeSystem.UseCases.Account.GateIoPositionStreamService.ExchangeNameValue,
+                // The futures socket publishes under the exchange name, the service name PrivateStreamResyncCoordinator
+                // resyncs Gate.io by.
+                wsUrl, label, protocol, market == MarketType.Futures
+                    ? TradeSystem.UseCases.Account.GateIoPositionStreamService.ExchangeNameValue
+                    : "GateIo " + label + " User Data",
                 sp.GetRequiredService<ICredentialStorage>(), sp.GetRequiredService<GateIoServerTimeSynchronizer>(),
                 sp.GetRequiredService<GateIoUserIdProvider>(), sp.GetRequiredService<IConnectionStatusNotifier>(),
                 sp.GetRequiredService<ILogger<GateIoPrivateWebSocketClient>>()));
@@ -196,6 +194,8 @@ public sealed partial class Composition
         services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<GateIoUsdtFuturesUserDataStreamService>());
         services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Spot, (sp, _) => sp.GetRequiredService<GateIoSpotUserDataStreamService>());
         services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Futures, (sp, _) => sp.GetRequiredService<GateIoUsdtFuturesUserDataStreamService>());
+        services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<GateIoSpotUserDataStreamService>());
+        services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<GateIoUsdtFuturesUserDataStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<GateIoSpotPositionStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<GateIoUsdtFuturesPositionStreamService>());
         services.AddSingleton<IListingAnnouncementSource>(sp => sp.GetRequiredService<GateIoSpotListingAnnouncementSource>());
@@ -207,11 +207,7 @@ public sealed partial class Composition
 
         // The roles of conditional orders (PS/SL/TP) are kept in the trading-data storage, joined once the provider
         // is built; the position streams stand as themselves (PositionStreamServiceFactory is out of 006's build).
-        Join(sp =>
-        {
-            if (sp.GetService<ITradingDataStorage>() is { } tradingData)
-                sp.GetRequiredService<GateIoConditionalOrderRegistry>().Attach(tradingData);
-        });
+        Join(sp => sp.GetRequiredService<GateIoConditionalOrderRegistry>().Attach(sp.GetRequiredService<ITradingDataStorage>()));
 
         // Self-running: the server-clock offset that signs REST requests and private subscriptions.
         Runs(cancellationToken => _provider.GetRequiredService<GateIoServerTimeSynchronizer>().Synchronize(cancellationToken),

@@ -34,20 +34,15 @@ namespace TradeSystem;
 /// Hyperliquid: spot and perp on one venue. One REST host (<c>hyperliquid.all.rest</c>: POST /info and the signed
 /// POST /exchange) shared by both markets, with one info client (its weight budget), one market catalog and one
 /// private socket (<c>hyperliquid.all.privatews</c>); one public stream coordinator per market on
-/// <c>hyperliquid.all.ws</c>. Spot and perp instances of one class are keyed "spot" / "futures".
+/// <c>hyperliquid.all.ws</c>. Spot and perp instances of one class are keyed "hyperliquid.spot" / "hyperliquid.futures".
 /// </summary>
 public sealed partial class Composition
 {
-    private const string HyperliquidSpot = "spot";
-    private const string HyperliquidFutures = "futures";
+    private const string HyperliquidSpot = "hyperliquid.spot";
+    private const string HyperliquidFutures = "hyperliquid.futures";
 
     partial void AddHyperliquid(IServiceCollection services)
     {
-        // Shared pieces the connectors need; the lead's own registrations, when added later, take precedence.
-        services.TryAddSingleton<IConnectionStatusNotifier, ConnectionStatusNotifier>();
-        services.TryAddSingleton<IGlobalConnectionRateCoordinator>(sp => new GlobalConnectionRateCoordinator(
-            new Dictionary<string, ExchangeConnectLimit>(), sp.GetRequiredService<ILogger<GlobalConnectionRateCoordinator>>()));
-
         var restUrl = Endpoints["hyperliquid.all.rest"];
         // The signature's source is "a" on mainnet and "b" on the testnet host.
         var isMainnet = !restUrl.Contains("testnet", StringComparison.OrdinalIgnoreCase);
@@ -114,6 +109,7 @@ public sealed partial class Composition
             services.AddSingleton<IRecentTradesRestService>(sp => sp.GetRequiredKeyedService<HyperliquidKlineRestService>(key));
             services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredKeyedService<HyperliquidUserDataStreamService>(key));
             services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredKeyedService<HyperliquidOpenOrdersLoader>(key));
+            services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredKeyedService<HyperliquidUserDataStreamService>(key));
         }
 
         // Positions and leverage.
@@ -125,6 +121,8 @@ public sealed partial class Composition
             sp.GetRequiredKeyedService<HyperliquidUserDataStreamService>(HyperliquidFutures),
             sp.GetRequiredService<HyperliquidUserInfoClient>(), sp.GetRequiredService<ICredentialStorage>(),
             sp.GetRequiredService<ILogger<HyperliquidPerpPositionStreamService>>()));
+        services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<HyperliquidSpotPositionStreamService>());
+        services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<HyperliquidPerpPositionStreamService>());
         services.AddSingleton(sp => new HyperliquidPerpLeverageService(
             sp.GetRequiredService<HyperliquidExchangeClient>(), sp.GetRequiredService<HyperliquidUserInfoClient>(),
             sp.GetRequiredService<ICredentialStorage>(), sp.GetRequiredService<ILogger<HyperliquidPerpLeverageService>>()));
@@ -176,16 +174,16 @@ public sealed partial class Composition
         // The position registry (006 PositionStreamServiceFactory) is out of 006's build: the two position services
         // above (Hyperliquid/Spot and Hyperliquid/Futures) wait for its Register call.
 
-        // Self-running: the server-clock offset (three measurements, then a resync every minute) and, where the
-        // lead has registered the stop/take manager, the rebinder that adopts stop/take orders placed outside.
+        // Self-running: the server-clock offset (three measurements, then a resync every minute) and the rebinder
+        // that adopts stop/take orders placed outside.
         HyperliquidStopTakeRebinder? rebinder = null;
         Runs(async cancellationToken =>
             {
                 await _provider.GetRequiredService<HyperliquidServerTimeSynchronizer>().Synchronize(cancellationToken).ConfigureAwait(false);
-                if (_provider.GetService<IStopTakeManager>() is { } stopTakeManager)
-                    rebinder = new HyperliquidStopTakeRebinder(
-                        _provider.GetRequiredKeyedService<HyperliquidUserDataStreamService>(HyperliquidFutures), stopTakeManager,
-                        _provider.GetRequiredService<ILogger<HyperliquidStopTakeRebinder>>());
+                rebinder = new HyperliquidStopTakeRebinder(
+                    _provider.GetRequiredKeyedService<HyperliquidUserDataStreamService>(HyperliquidFutures),
+                    _provider.GetRequiredService<IStopTakeManager>(),
+                    _provider.GetRequiredService<ILogger<HyperliquidStopTakeRebinder>>());
             },
             () =>
             {

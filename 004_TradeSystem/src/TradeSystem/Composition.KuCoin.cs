@@ -48,11 +48,6 @@ public sealed partial class Composition
         var spotWsUrl = Endpoints["kucoin.spot.ws"];
         var futuresWsUrl = Endpoints["kucoin.futures.ws"];
 
-        // Shared pieces the connectors need; the lead's own registrations, when added later, take precedence.
-        services.TryAddSingleton<IConnectionStatusNotifier, ConnectionStatusNotifier>();
-        services.TryAddSingleton<IGlobalConnectionRateCoordinator>(sp => new GlobalConnectionRateCoordinator(
-            new Dictionary<string, ExchangeConnectLimit>(), sp.GetRequiredService<ILogger<GlobalConnectionRateCoordinator>>()));
-
         // Shared parts: clock offset, signed REST clients (one per host), contract sizes, order-id registry.
         services.AddSingleton(sp => new KuCoinServerTimeSynchronizer(spotHttp, sp.GetRequiredService<ILogger<KuCoinServerTimeSynchronizer>>()));
         services.AddSingleton(sp => new KuCoinRestThrottle(10, TimeSpan.FromSeconds(1)));

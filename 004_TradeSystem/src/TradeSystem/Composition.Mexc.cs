@@ -131,6 +131,7 @@ public sealed partial class Composition
         services.AddSingleton<IOpenOrdersLoader>(sp => sp.GetRequiredService<MexcSpotOpenOrdersLoader>());
         services.AddSingleton<IUserDataStreamService>(sp => sp.GetRequiredService<MexcSpotUserDataStreamService>());
         services.AddKeyedSingleton<IUserDataStreamService>(MarketType.Spot, (sp, _) => sp.GetRequiredService<MexcSpotUserDataStreamService>());
+        services.AddSingleton<IReconnectableUserDataStream>(sp => sp.GetRequiredService<MexcSpotUserDataStreamService>());
         services.AddSingleton<IActiveConnectionAwareReset>(sp => sp.GetRequiredService<MexcSpotPositionStreamService>());
         services.AddSingleton<IListingAnnouncementSource>(sp => sp.GetRequiredService<MexcSpotListingAnnouncementSource>());
         services.AddSingleton<IListingAnnouncementSource>(sp => sp.GetRequiredService<MexcFuturesListingAnnouncementSource>());

@@ -125,6 +125,8 @@ public sealed partial class Composition
         services.AddSingleton<CompositePrivateConnectionCheck>();
         services.AddSingleton<IPrivateConnectionCheck>(sp => sp.GetRequiredService<CompositePrivateConnectionCheck>());
         services.AddSingleton<IPrivateAuthErrorNotifier, PrivateAuthErrorNotifier>();
+        services.AddSingleton<IActiveConnectionAwareReset>(sp => (ActiveOrderStore)sp.GetRequiredService<IActiveOrderStore>());
+        services.AddSingleton<IActiveConnectionAwareReset>(sp => (StopTakeManager)sp.GetRequiredService<IStopTakeManager>());
         services.AddSingleton<ILeverageServiceFactory, CompositeLeverageServiceFactory>();
         services.AddSingleton<ITopOfBookFeedFactory, CompositeTopOfBookFeedFactory>();
         services.AddSingleton<IRecentTradesRestServiceFactory, RecentTradesRestServiceFactory>();

@@ -92,7 +92,7 @@ namespace TradeSystem.Services.ExternalScreener
                 return false;
             }
 
-            string marketText = ReadString(root, "market") ?? ReadString(root, "marketType");
+            string marketText = ReadString(root, "market");
             MarketType market;
             if (string.IsNullOrWhiteSpace(marketText))
             {

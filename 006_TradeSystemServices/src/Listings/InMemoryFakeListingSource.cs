@@ -10,7 +10,7 @@ namespace TradeSystem.Services.Listings;
 /// <summary>
 /// 假上币源。
 /// 用来在没有真实交易所接口时测试上币处理链路。
-/// 数据：内置 8 条样本，含 Upcoming/Active/Delisted 三种状态。
+/// 数据：内置 8 条样本，含 Upcoming/Live/Delisted 三种状态。
 /// </summary>
 public sealed class InMemoryFakeListingSource : IListingAnnouncementSource
 {
@@ -32,8 +32,8 @@ public sealed class InMemoryFakeListingSource : IListingAnnouncementSource
         // All times are relative to construction, so upcoming items stay in the future only for a
         // while after the source is created.
         var now = DateTime.UtcNow;
-        // Samples repeat symbols on purpose: BTC-PERP appears as Upcoming and Active, ETH-PERP as
-        // Upcoming, Active twice and Delisted, so consumers meet duplicate keys. Several samples
+        // Samples repeat symbols on purpose: BTC-PERP appears as Upcoming and Live, ETH-PERP as
+        // Upcoming, Live twice and Delisted, so consumers meet duplicate keys. Several samples
         // carry MarketType.Spot although this source reports Futures.
         _samples = new List<Listing>
         {
@@ -71,7 +71,7 @@ public sealed class InMemoryFakeListingSource : IListingAnnouncementSource
         };
     }
 
-    /// <summary>返回预置的 8 条样本：4 个 Upcoming（即将上线）+ 4 个 Active/Delisted（已上线/已下线）</summary>
+    /// <summary>返回预置的 8 条样本：4 个 Upcoming（即将上线）+ 4 个 Live/Delisted（已上线/已下线）</summary>
     public System.Threading.Tasks.Task<IReadOnlyList<Listing>> GetCurrentAsync(
         System.Threading.CancellationToken cancellationToken)
     {

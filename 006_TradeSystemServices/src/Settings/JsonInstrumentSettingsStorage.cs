@@ -167,7 +167,7 @@ public sealed class JsonInstrumentSettingsStorage : IInstrumentSettingsStorage
     }
 
     /// <summary>
-    /// Stores the flags as a comma list, e.g. Points|QuoteCurrency becomes "Points,QuoteCurrency";
+    /// Stores the flags as a comma list, e.g. Points|Currency becomes "Points,Currency";
     /// ParsePnlDisplayModes reads it back.
     /// </summary>
     public async Task SavePnlDisplayModes(string instrumentKey, PnlDisplayMode modes)

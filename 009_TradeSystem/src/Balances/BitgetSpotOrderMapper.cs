@@ -43,7 +43,7 @@ internal static class BitgetSpotOrderMapper
             var value when value == StringCache.GetText24() => OrderType.Market,
             _ => OrderType.Market
         };
-        // Unrecognised statuses are reported as Submitted/New rather than rejected.
+        // Unrecognised statuses are reported as New rather than rejected.
         var (orderStatus, executionType) = order.Status switch
         {
             var value when value == StringCache.GetText25() => (OrderStatus.New, ExecutionType.New),

@@ -36,11 +36,11 @@ internal static class BitgetSpotPlanOrderMapper
         // Only the one recognised type maps to Limit; everything else is reported as Market.
         var orderType = order.OrderType switch
         {
-            var value when value == StringCache.GetText23() => OrderType.Limit,
+            var value when value == StringCache.GetText24() => OrderType.Limit,
             _ => OrderType.Market
         };
-        // Several terminal statuses all collapse to Cancelled; unknown ones are reported as
-        // Submitted/New.
+        // Several terminal statuses all collapse to Canceled; unknown ones are reported as
+        // New.
         var (orderStatus, executionType) = order.Status switch
         {
             var value when value == StringCache.GetText25() => (OrderStatus.New, ExecutionType.New),

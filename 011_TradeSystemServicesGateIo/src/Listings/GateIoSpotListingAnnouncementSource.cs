@@ -67,8 +67,8 @@ public sealed class GateIoSpotListingAnnouncementSource : GateIoListingSourceBas
 
     /// <summary>
     /// Элемент <c>GET /api/v4/spot/currency_pairs</c> → листинг. <c>delisting_time</c> задан —
-    /// <c>Delisting</c> (в будущем) или <c>Delisted</c> в окне <see cref="DelistedWindow"/> назад, иначе дроп.
-    /// Иначе по <c>buy_start</c>: в будущем или <c>type=premarket</c> — <c>Premarket</c>; <c>tradable</c>
+    /// <c>DelistScheduled</c> (в будущем) или <c>Delisted</c> в окне <see cref="DelistedWindow"/> назад, иначе дроп.
+    /// Иначе по <c>buy_start</c>: в будущем или <c>type=premarket</c> — <c>Upcoming</c>; <c>tradable</c>
     /// с <c>buy_start</c> в окне <see cref="LiveListingWindow"/> назад — <c>Live</c>; прочее — дроп.
     /// </summary>
     public static Listing? MapToListing(JsonElement pair, DateTime now)
@@ -100,13 +100,13 @@ public sealed class GateIoSpotListingAnnouncementSource : GateIoListingSourceBas
         var tradeStatus = GateIoJson.ReadString(pair, "trade_status") ?? string.Empty;
         var delistingTime = ReadUnixSeconds(pair, "delisting_time");
         // A set delisting_time takes precedence over buy_start; such a pair is never reported as
-        // Premarket or Live.
+        // Upcoming or Live.
         if (delistingTime is not null)
         {
             // Делистинг/sunset: только будущий или только что ушедший в делистинг — давний дроп.
             ListingStatus status;
             // A delisting exactly at now counts as Delisted, since only a strictly later time is
-            // Delisting.
+            // DelistScheduled.
             if (delistingTime.Value > now)
             {
                 status = ListingStatus.DelistScheduled;

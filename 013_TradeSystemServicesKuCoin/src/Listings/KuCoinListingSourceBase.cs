@@ -207,7 +207,7 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
                 if (_known.TryGetValue(key, out var prev))
                 {
                     // A status change is reported as StatusChanged together with the previous status.
-                    // When only the launch time moves, the change is Updated. If neither differs,
+                    // When only the launch time moves, the change is ScheduleChanged. If neither differs,
                     // no event is raised and the stored listing is kept.
                     if (prev.Status != listing.Status)
                     {
@@ -251,7 +251,7 @@ public abstract class KuCoinListingSourceBase : IListingAnnouncementSource, IDis
             {
                 var prev = _known[key];
                 CancelLaunchTimer(key);
-                // Only a listing in Delisting state is kept and moved to Delisted. Any other
+                // Only a listing in DelistScheduled state is kept and moved to Delisted. Any other
                 // symbol missing from the snapshot is dropped with a Removed event.
                 if (prev.Status == ListingStatus.DelistScheduled)
                 {

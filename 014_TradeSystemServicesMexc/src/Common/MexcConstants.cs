@@ -57,7 +57,6 @@ namespace TradeSystem.Services.Mexc
             public const string Kline1m = "Min1";
             public const string Kline5m = "Min5";
             public const string Kline15m = "Min15";
-            public const string Kline30m = "Min30";
             public const string Kline60m = "Min60";
         }
     }

@@ -117,7 +117,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
                             : listing;
                         _listings[key] = enriched;
                         changes.Add(new ListingChange(ListingChangeKind.StatusChanged, enriched, old.Status));
-                        // Вышел из Scheduled — таймер запуска больше не нужен.
+                        // Вышел из Upcoming — таймер запуска больше не нужен.
                         if (enriched.Status != ListingStatus.Upcoming)
                             DetachLaunchTimer(key);
                     }
@@ -159,7 +159,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
             _changes.OnNext(change);
     }
 
-    /// <summary>Планирует таймер на момент запуска: в этот момент Scheduled контракт
+    /// <summary>Планирует таймер на момент запуска: в этот момент Upcoming контракт
     /// переводится в Live, не дожидаясь следующего рефреша.</summary>
     private void AttachLaunchTimer(Listing listing)
     {
@@ -208,7 +208,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
         ListingChange? change = null;
         lock (_lock)
         {
-            // The timer can fire after a refresh has already moved the symbol out of Scheduled or
+            // The timer can fire after a refresh has already moved the symbol out of Upcoming or
             // removed it. The status check stops a second StatusChanged event in that case.
             if (_listings.TryGetValue(symbol, out var listing)
                 && listing.Status == ListingStatus.Upcoming)
@@ -274,7 +274,7 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
         var scheduled = data.OpeningTime > 0
             ? DateTimeOffset.FromUnixTimeMilliseconds(data.OpeningTime).UtcDateTime
             : (DateTime?)null;
-        // An OpeningTime after now marks the contract Scheduled; an OpeningTime of zero or already
+        // An OpeningTime after now marks the contract Upcoming; an OpeningTime of zero or already
         // passed falls through to the Live branch.
         if (scheduled is { } launchAt && launchAt > now)
         {

@@ -271,7 +271,7 @@ public sealed class ExecuteOrderUseCase : IDisposable
                 // StopPrice 95 tracks 95.
                 var trackedPrice = intent.StopPrice is > 0 ? intent.StopPrice.Value : intent.Price.Value;
 
-                // VChart 주문 구분 계산
+                // 주문 유형과 출처로 ActiveOrderKind 계산
                 ActiveOrderKind kind = intent.Type switch
                 {
                     OrderType.StopLossLimit or OrderType.StopLoss =>

@@ -142,7 +142,7 @@ namespace TradeSystem.UseCases.Trading
             {
                 case StopTakeChangeReason.Set:
                 case StopTakeChangeReason.QuantityUpdated:
-                    // Registered and StateChanged without an order are ignored, so the key is
+                    // Set and QuantityUpdated without an order are ignored, so the key is
                     // neither added nor removed.
                     if (change.Order is null)
                         return;

@@ -40,10 +40,10 @@ public sealed class HandleOrderBookClickUseCase
         TimeInForce defaultTimeInForce = TimeInForce.GTC,
         bool invertSide = false)
     {
-        // Ignore mid spread clicks
+        // Ignore clicks outside the cells (ClickArea None)
         if (clickEventArgs.ClickArea == OrderBookClickArea.None)
         {
-            _logger.LogDebug("Ignoring click on mid spread area");
+            _logger.LogDebug("Ignoring click outside the order book cells");
             return;
         }
 
@@ -122,7 +122,7 @@ public sealed class HandleOrderBookClickUseCase
         TimeInForce defaultTimeInForce = TimeInForce.GTC,
         bool invertSide = false)
     {
-        // Mirrors HandleClick's mid-spread filter so both paths reject the same clicks.
+        // Mirrors HandleClick's outside-the-cells filter so both paths reject the same clicks.
         if (clickEventArgs.ClickArea == OrderBookClickArea.None)
         {
             return null;

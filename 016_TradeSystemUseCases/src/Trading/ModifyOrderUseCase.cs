@@ -149,7 +149,7 @@ public sealed class ModifyOrderUseCase
                     createdAt: null,
                     intendedQuoteAmount: intendedQuoteAmount,
                     kind: kind);
-                // RemainingAmount is reset to the full new quantity and CreatedTimestamp left
+                // remainingQuantity is reset to the full new quantity and createdAt left
                 // null, since the reply gives neither a fill state nor a creation time.
                 _activeOrderStore.AddOrUpdate(newOrder);
                 _logger.LogInformation(

@@ -137,7 +137,7 @@ public sealed class SaveWorkspaceLayoutUseCase
                 continue;
             }
 
-            // Grid-вкладки (тип "Таблица"): минимальный формат без стакана/графика.
+            // Вкладки FinRes, Trades, Orders и Positions: минимальный формат без стакана/графика.
             if (tab.ContentType is TabContentType.FinRes
                 or TabContentType.Trades or TabContentType.Orders or TabContentType.Positions)
             {

@@ -1971,7 +1971,7 @@ namespace Render.Wpf.OrderBook
         }
 
         /// <summary>
-        /// Only Order and Pending badges can be dragged. TP/SL kinds return false so the caller can
+        /// Only Regular and PendingStop badges can be dragged. TP/SL kinds return false so the caller can
         /// fall back to other handling.
         /// </summary>
         public bool StartBadgeDrag(int x, int y)

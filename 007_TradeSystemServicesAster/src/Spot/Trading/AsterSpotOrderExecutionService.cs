@@ -132,7 +132,7 @@ public sealed class AsterSpotOrderExecutionService : IOrderExecutionService
                     p["type"] = "LIMIT";
                     p["price"] = AsterTradingMath.FormatDecimal(intent.Price.Value);
                     // LimitMaker always becomes GTX whatever TimeInForce says. Any time-in-force
-                    // other than PostOnly or IOC is sent as GTC.
+                    // other than GTX or IOC is sent as GTC.
                     p["timeInForce"] = intent.Type == OrderType.LimitMaker || intent.TimeInForce == TimeInForce.GTX
                         ? "GTX" // Post-Only — rejected if it would cross the book
                         : intent.TimeInForce == TimeInForce.IOC ? "IOC" : "GTC";

@@ -215,7 +215,7 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
     private static string ConditionalMarketType(OrderIntent intent)
     {
         // Without a valid best price on the relevant side, the order type alone decides:
-        // StopMarket becomes STOP_MARKET, anything else becomes TAKE_PROFIT_MARKET.
+        // StopLoss becomes STOP_MARKET, anything else becomes TAKE_PROFIT_MARKET.
         var trigger = intent.StopPrice!.Value;
         var classicalStop = intent.Type == OrderType.StopLoss;
         if (intent.Side == OrderSide.Buy)

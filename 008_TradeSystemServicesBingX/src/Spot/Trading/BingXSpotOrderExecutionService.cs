@@ -185,8 +185,8 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
             return intent.Type == OrderType.Market ? "MARKET" : "LIMIT";
 
         var isLimit = intent.Type is OrderType.StopLossLimit or OrderType.TakeProfitLimit;
-        // Only StopTake-sourced conditional orders use the TAKE_STOP_* types. Every other source,
-        // PreStep included, gets TRIGGER_*.
+        // Only Algorithm-sourced conditional orders use the TAKE_STOP_* types. Every other source,
+        // Manual included, gets TRIGGER_*.
         return intent.Source switch
         {
             OrderIntentSource.Algorithm => isLimit ? "TAKE_STOP_LIMIT" : "TAKE_STOP_MARKET",
@@ -833,7 +833,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
 
     /// <summary>
     /// Маппинг <see cref="OrderType"/> + <see cref="OrderIntentSource"/> в 2-символьный префикс clientOrderId:
-    /// стоп от PreStep → "PS", прочий стоп → "SL", тейк-профит → "TP", иначе пусто.
+    /// стоп от Manual → "PS", прочий стоп → "SL", тейк-профит → "TP", иначе пусто.
     /// </summary>
     private static string BuildClientOidPrefix(OrderType type, OrderIntentSource source) => type switch
     {

@@ -50,7 +50,7 @@ public sealed class BingXStopTakeTriggerPoller : IDisposable
         // The key is symbol plus stop/take type, so one symbol can hold one tracked stop and one
         // tracked take at the same time.
         var key = $"{evt.Instrument.Symbol.Value}|{evt.Type}";
-        // Only exchange-side orders (BirzaOrder mode) that were added or updated stay tracked; any
+        // Only exchange-side orders (Exchange mode) that were added or updated stay tracked; any
         // other reason or mode removes the key.
         var track = evt.Reason is StopTakeChangeReason.Set or StopTakeChangeReason.QuantityUpdated
             && evt.Order?.Mode == StopTakeExecutionMode.Exchange;

@@ -179,7 +179,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
     {
         var triggerPrice = intent.StopPrice ?? intent.Price.Value;
 
-        // Стоп позиции (SL/TP, Source == StopOrder): закрываем ВСЮ позицию через closePosition="true".
+        // Стоп позиции (SL/TP, Source == Algorithm): закрываем ВСЮ позицию через closePosition="true".
         // Если биржа отвергает такой стоп с кодом 109400 — fallback на стоп фиксированного
         // объёма с reduceOnly=true, чтобы стоп не мог открыть встречную позицию.
         if (intent.Source == OrderIntentSource.Algorithm &&

@@ -278,7 +278,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
 
     private static string ConvertTimeInForce(OrderIntent intent)
     {
-        // PostOnly always maps to "poc" regardless of the intent's TimeInForce.
+        // LimitMaker always maps to "poc" regardless of the intent's TimeInForce.
         if (intent.Type == OrderType.LimitMaker)
             return "poc"; // PendingOrCancelled = post-only
         return intent.TimeInForce switch

@@ -85,7 +85,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
         if (intent.Quantity.Value <= 0m)
             return (false, "Trading.Error.VolumeZero");
 
-        // Market, StopMarket and TakeProfitMarket need no limit price; only these four types must
+        // Market, StopLoss and TakeProfit need no limit price; only these four types must
         // carry a positive Price.
         bool needsPrice = intent.Type is OrderType.Limit or OrderType.StopLossLimit or OrderType.TakeProfitLimit or OrderType.LimitMaker;
         if (needsPrice && intent.Price.Value <= 0m)
@@ -236,7 +236,7 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService : IOrderExecu
     {
         // Same fallback as Validate: StopPrice if present, otherwise Price is the trigger.
         decimal triggerPrice = intent.StopPrice ?? intent.Price.Value;
-        // Protective stops привязаны к позиции: StopMarket → stop-loss, TakeProfitMarket → take-profit.
+        // Protective stops привязаны к позиции: StopLoss → stop-loss, TakeProfit → take-profit.
         bool isPositionStop = intent.Source == OrderIntentSource.Algorithm
             && intent.Type is OrderType.StopLoss or OrderType.TakeProfit;
         ActiveOrderKind kind = isPositionStop

@@ -394,7 +394,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
             return OrderModifyResult.Failed("Trading.Error.OrderIdMissing");
         if (newPrice <= 0)
             return OrderModifyResult.Failed("Trading.Error.PriceZero");
-        // Only regular and mimic orders can be moved. Any other kind is refused before anything is
+        // Only Regular and PendingStop orders can be moved. Any other kind is refused before anything is
         // sent.
         if (kind is not (ActiveOrderKind.Regular or ActiveOrderKind.PendingStop))
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyUnsupported", kind));

@@ -48,7 +48,7 @@ public sealed class MexcFuturesKlineStreamService : IKlineStreamService, IDispos
                 var streams = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var key in keys)
                 {
-                    // Unknown timeframes are skipped here because ToIntervalName would throw on
+                    // H24 timeframes are skipped here because ToIntervalName would throw on
                     // them.
                     if (key.TimeFrame == ScreenerTimeFrame.H24)
                         continue;

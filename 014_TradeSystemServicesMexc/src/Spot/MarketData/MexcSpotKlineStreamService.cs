@@ -49,7 +49,7 @@ public sealed class MexcSpotKlineStreamService : IKlineStreamService, IDisposabl
     public IKlineSubscription RegisterSubscriber() => _tracker.Register();
 
     /// <summary>
-    /// Second1 maps to Min1, so one-second subscribers receive one-minute candles. Any other
+    /// S1 maps to Min1, so one-second subscribers receive one-minute candles. Any other
     /// unlisted frame throws.
     /// </summary>
     internal static string TimeFrameToInterval(ScreenerTimeFrame timeFrame) =>
@@ -81,7 +81,7 @@ public sealed class MexcSpotKlineStreamService : IKlineStreamService, IDisposabl
 
         foreach (var key in keys)
         {
-            // Keys with timeframe None never produce a channel.
+            // Keys with timeframe H24 never produce a channel.
             if (key.TimeFrame == ScreenerTimeFrame.H24) continue;
 
             var channel = BuildChannel(key.Symbol, key.TimeFrame);

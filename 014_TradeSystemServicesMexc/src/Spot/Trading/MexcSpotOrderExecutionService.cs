@@ -168,13 +168,13 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
             return (false, MexcOrderErrorMessages.PriceRequired);
 
         // Stop and take-profit types are always rejected on spot. The message depends on whether
-        // the intent is a custom, non-reduce-only order or an exit order.
+        // the intent is an Algorithm, non-reduce-only order or an exit order.
         if (intent.Type is Core.UserData.OrderType.StopLossLimit
             or Core.UserData.OrderType.StopLoss
             or Core.UserData.OrderType.TakeProfitLimit
             or Core.UserData.OrderType.TakeProfit)
         {
-            // A custom intent that does not reduce a position gets the "not supported" text, and
+            // An Algorithm intent that does not reduce a position gets the "not supported" text, and
             // all other sources get the exit-rejection text.
             if (intent.Source == Core.Trading.OrderIntentSource.Algorithm && !intent.ReduceOnly)
                 return (false, MexcOrderErrorMessages.SpotStopNotSupported);

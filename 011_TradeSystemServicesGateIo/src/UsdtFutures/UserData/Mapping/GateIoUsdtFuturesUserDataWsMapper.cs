@@ -31,7 +31,7 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
         string finish = Common.GateIoJson.ReadString(item, "finish_as") ?? string.Empty;
         string tif = Common.GateIoJson.ReadString(item, "tif") ?? "gtc";
         // A finished order can report size as zero, so the sign of left decides the side then; a
-        // zero size and zero left gives Long.
+        // zero size and zero left gives Buy.
         OrderSide side = (size != decimal.Zero ? size : left) < decimal.Zero ? OrderSide.Sell : OrderSide.Buy;
         decimal quantityBase = decimal.Abs(size) * contractSize;
         // Filled contracts are size minus left, clamped at zero and scaled; e.g. size -30, left
@@ -238,7 +238,7 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
             ?? GateIoOrderText.KindFromText(Common.GateIoJson.ReadString(order, "text"));
         // Close-long and close-short order types fix the side first, because closing a long sells
         // and closing a short buys. The size sign comes next, then the known kind with the
-        // comparison, and Long is the last resort.
+        // comparison, and Buy is the last resort.
         OrderSide side = (kind.StartsWith("close-long", StringComparison.OrdinalIgnoreCase) ||
             kind.StartsWith("plan-close-long", StringComparison.OrdinalIgnoreCase)) ? OrderSide.Sell
             : (kind.StartsWith("close-short", StringComparison.OrdinalIgnoreCase) ||

@@ -180,8 +180,8 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
         OrderIntent intent, string symbol, ExchangeCredentials credentials, CancellationToken cancellationToken)
     {
         var triggerPrice = intent.StopPrice ?? intent.Price.Value;
-        // Only HealthCheck market stops and take-profits count as position protection. Every other
-        // conditional order, including limit stops from HealthCheck, takes the plain conditional
+        // Only Algorithm market stops and take-profits count as position protection. Every other
+        // conditional order, including limit stops from Algorithm, takes the plain conditional
         // path.
         var isPositionStop = intent.Source == OrderIntentSource.Algorithm
                              && intent.Type is OrderType.StopLoss or OrderType.TakeProfit;

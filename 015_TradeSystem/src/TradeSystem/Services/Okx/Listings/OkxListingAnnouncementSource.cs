@@ -265,7 +265,7 @@ public sealed class OkxListingAnnouncementSource : IListingAnnouncementSource, I
         var scheduled = ParseListTimeMs(tick.ListTime);
         // Live instruments listed more than 30 days ago are dropped. For example, a listTime 45
         // days back gives a difference of 45 days, which is over ListingHorizon, so the instrument
-        // is skipped. Scheduled and suspended instruments are kept whatever their time.
+        // is skipped. Upcoming and Delisted instruments are kept whatever their time.
         if (status == ListingStatus.Live && scheduled is not null && DateTime.UtcNow - scheduled.Value > ListingHorizon)
         {
             return null;

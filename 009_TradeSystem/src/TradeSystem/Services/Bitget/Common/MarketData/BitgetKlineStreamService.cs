@@ -66,7 +66,7 @@ public sealed class BitgetKlineStreamService : IKlineStreamService
 
     /// <summary>
     /// Supports only M1, M5, M15, H1 and H4. Any other timeframe throws. ReplaceSubscriptions
-    /// screens out only TBD, so a new timeframe needs a case here first.
+    /// screens out only H24, so a new timeframe needs a case here first.
     /// </summary>
     internal static string ToBitgetInterval(ScreenerTimeFrame tf) => tf switch
     {
@@ -88,7 +88,7 @@ public sealed class BitgetKlineStreamService : IKlineStreamService
 
         foreach (var key in keys)
         {
-            // Keys with a TBD timeframe get no stream, because they have no exchange interval.
+            // Keys with an H24 timeframe get no stream, because they have no exchange interval.
             if (key.TimeFrame != ScreenerTimeFrame.H24)
             {
                 var binanceInterval = ToBitgetInterval(key.TimeFrame);

@@ -428,13 +428,13 @@ public sealed class BitgetSpotOpenOrdersLoader : BitgetAuthenticatedHttpService,
     /// </summary>
     private static ActiveOrderKind TryClassifyPlanKindFromClientOid(string? clientOid)
     {
-        // Client ids shorter than two characters cannot carry a prefix and count as Other.
+        // Client ids shorter than two characters cannot carry a prefix and count as PendingStop.
         if (string.IsNullOrEmpty(clientOid) || clientOid.Length < 2)
         {
             return ActiveOrderKind.PendingStop;
         }
 
-        // The first two characters decide the kind; the first recognised prefix maps to Other, the
+        // The first two characters decide the kind; the first recognised prefix maps to PendingStop, the
         // same as an unknown prefix.
         var prefix = clientOid[..2];
         return prefix switch

@@ -289,7 +289,7 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
             return OrderModifyResult.Failed(error);
         }
 
-        // Trailing stops are plan orders, so they skip cancel-replace and go straight to plan
+        // Pending stops are plan orders, so they skip cancel-replace and go straight to plan
         // modify.
         if (kind == ActiveOrderKind.PendingStop)
         {
@@ -718,7 +718,7 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
 
     private static string ResolveClientOidPrefix(CoreOrderType orderType, OrderIntentSource source)
     {
-        // Stop types with a Trail source get the trailing-stop prefix. Take-profit types ignore
+        // Stop types with an Algorithm source get the trailing-stop prefix. Take-profit types ignore
         // the source.
         return orderType switch
         {

@@ -321,7 +321,7 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
         return byPrefix.Value;
     }
 
-    // Any planType not matched here, including an empty one, is treated as Trigger.
+    // Any planType not matched here, including an empty one, is treated as PendingStop.
     return planType switch
     {
       _ when planType == StringCache.GetText226() => ActiveOrderKind.StopLoss,

@@ -349,7 +349,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         Logger.LogInformation("[{MarketType}] Старт замены заявки {Symbol} orderId={OrderId} orderLinkId={ClientOrderId} newPrice={NewPrice} quantity={Quantity} side={Side} kind={Kind}",
             MarketTypeLabel, symbol, orderId?.ToString() ?? "нет", clientOrderId ?? "нет", newPrice, quantity, side, kind);
 
-        // Only Limit and Condition orders can be repriced; every other kind is rejected before
+        // Only Regular and PendingStop orders can be repriced; every other kind is rejected before
         // credentials are loaded.
         if (kind != ActiveOrderKind.Regular && kind != ActiveOrderKind.PendingStop)
         {
