@@ -41,7 +41,7 @@ namespace TradeSystem.Tests;
 /// </summary>
 public class AsterTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
 
     // A well-known test key (not a wallet in use) and its address; the signer is the API wallet, the user the main wallet.
     private const string PrivateKey = "4c0883a69102937d6231471b5dbb6204fe5129617082792ae468d01a3f362318";

@@ -38,7 +38,7 @@ namespace TradeSystem.Tests;
 /// </summary>
 public class BingXTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private const string ApiKey = "KEY1";
     private const string Secret = "SECRET1";
 

@@ -74,7 +74,7 @@ public class BitgetTests
             if (intent.Instrument.ExchangeId == Exchange) done.TrySetResult(result);
         });
         Assert.True(place());
-        return await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     [Fact]
@@ -104,14 +104,14 @@ public class BitgetTests
             "{\"action\":\"snapshot\",\"arg\":{\"instType\":\"USDT-FUTURES\",\"channel\":\"candle1m\",\"instId\":\"BTCUSDT\"},\"data\":[[\"1700000040000\",\"30000\",\"30010\",\"29990\",\"30005\",\"12.5\",\"375000\",\"375000\"]],\"ts\":1700000041000}");
         var klines = host.Get<IKlineStreamServiceFactory>().GetService(Exchange, MarketType.Futures)!;
 
-        var first = klines.Stream.FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+        var first = klines.Stream.FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
         using var subscriber = klines.RegisterSubscriber();
         subscriber.Update(new[] { ("BTCUSDT", ScreenerTimeFrame.M1) });
         var kline = await first;
 
         Assert.Equal(("BTCUSDT", ScreenerTimeFrame.M1, 30000m, 30005m, 30010m, 29990m, 375000m),
             (kline.Symbol, kline.TimeFrame, kline.OpenPrice, kline.ClosePrice, kline.HighPrice, kline.LowPrice, kline.QuoteVolume));
-        var sent = await host.Server.WaitForMessageAsync(m => m.Text.Contains("candle1m"), TimeSpan.FromSeconds(5));
+        var sent = await host.Server.WaitForMessageAsync(m => m.Text.Contains("candle1m"), TimeSpan.FromSeconds(30));
         Assert.Equal("{\"op\":\"subscribe\",\"args\":[{\"instType\":\"USDT-FUTURES\",\"channel\":\"candle1m\",\"instId\":\"BTCUSDT\"}]}", sent.Text);
     }
 

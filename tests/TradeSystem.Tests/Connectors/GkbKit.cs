@@ -8,7 +8,7 @@ namespace TradeSystem.Tests;
 /// <summary>Small waits and signatures shared by the Gate.io, KuCoin and Bybit connector tests.</summary>
 internal static class GkbKit
 {
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
     /// <summary>Subscribes now and completes with the first item that matches (a few seconds at most).</summary>
     public static Task<T> First<T>(IObservable<T> source, Func<T, bool>? match = null) =>

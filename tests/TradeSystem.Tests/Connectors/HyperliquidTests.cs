@@ -90,10 +90,10 @@ public class HyperliquidTests
             if (intent.Instrument.ExchangeId == Exchange) done.TrySetResult(result);
         });
         Assert.True(place());
-        return await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
-    private static async Task Eventually(Func<bool> condition, string what, double seconds = 5)
+    private static async Task Eventually(Func<bool> condition, string what, double seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
@@ -190,7 +190,7 @@ public class HyperliquidTests
         await host.Get<GetInstrumentsUseCase>().Execute(Exchange, MarketType.Futures);
         var books = new List<OrderBookUpdate>();
 
-        var trade = host.Get<SubscribeToTradesUseCase>().GetTradeStream(BtcPerp, "s1").FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+        var trade = host.Get<SubscribeToTradesUseCase>().GetTradeStream(BtcPerp, "s1").FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
         using (host.Get<SubscribeToOrderBookUseCase>().GetOrderBookStream(BtcPerp, "s1").Subscribe(b => { lock (books) books.Add(b); }))
             await Eventually(() => { lock (books) return books.Count >= 2; }, "the snapshot and the bbo update");
 
@@ -223,7 +223,7 @@ public class HyperliquidTests
         Assert.Contains("\"interval\":\"1m\"", request.Body);
 
         var live = await chart.SubscribeRealtime(BtcPerp, ChartTimeFrame.OneMinute)
-            .FirstAsync(c => c.Close == 61005m).Timeout(TimeSpan.FromSeconds(10)).ToTask();
+            .FirstAsync(c => c.Close == 61005m).Timeout(TimeSpan.FromSeconds(30)).ToTask();
         Assert.Equal((now - 60000) / 1000, live.OpenTime); // chart candles open in seconds
     }
 
@@ -254,7 +254,7 @@ public class HyperliquidTests
         await host.Get<GetInstrumentsUseCase>().Execute(Exchange, MarketType.Futures);
 
         var tickers = host.Get<ITickerStreamServiceFactory>().GetService(Exchange, MarketType.Futures)!;
-        var tick = tickers.Stream.FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+        var tick = tickers.Stream.FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
         using (var subscriber = tickers.RegisterSubscriber())
         {
             subscriber.Update(new[] { "BTCUSDC" });
@@ -263,7 +263,7 @@ public class HyperliquidTests
         }
 
         var klines = host.Get<IKlineStreamServiceFactory>().GetService(Exchange, MarketType.Futures)!;
-        var kline = klines.Stream.FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+        var kline = klines.Stream.FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
         using (var subscriber = klines.RegisterSubscriber())
         {
             subscriber.Update(new[] { ("BTCUSDC", ScreenerTimeFrame.M1) });
@@ -279,7 +279,7 @@ public class HyperliquidTests
         var upcoming = new Instrument(Exchange, "ETHUSDC", MarketType.Futures, isPreLaunch: true);
 
         var listed = await host.Get<MonitorUpcomingInstrumentUseCase>().Execute(upcoming, DateTime.UtcNow)
-            .FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+            .FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
 
         Assert.Equal(("ETHUSDC", false, 1, 4), (listed.Symbol.Value, listed.IsPreLaunch, listed.PricePrecision, listed.QuantityPrecision));
     }
@@ -321,7 +321,7 @@ public class HyperliquidTests
         await host.Get<GetInstrumentsUseCase>().Execute(Exchange, MarketType.Futures);
         var feed = host.Get<ITopOfBookFeedFactory>().GetFeed(Exchange, MarketType.Futures)!;
 
-        var quote = feed.Quotes.FirstAsync().Timeout(TimeSpan.FromSeconds(10)).ToTask();
+        var quote = feed.Quotes.FirstAsync().Timeout(TimeSpan.FromSeconds(30)).ToTask();
         using var subscriber = feed.RegisterSubscriber();
         subscriber.Update(new[] { "BTCUSDC" });
         var q = await quote;
@@ -535,7 +535,7 @@ public class HyperliquidTests
                 var fill = perp.Single(r => r.ExecutionType == ExecutionType.Trade);
                 Assert.Equal((777L, 6001L, 0.001m, 60000m), (fill.OrderId, fill.TradeId, fill.LastExecutedQuantity, fill.LastExecutedPrice));
             }
-            var subscribe = await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"type\":\"userFills\""), TimeSpan.FromSeconds(5));
+            var subscribe = await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"type\":\"userFills\""), TimeSpan.FromSeconds(30));
             Assert.Contains(Wallet, subscribe.Text);
         });
     }

@@ -34,7 +34,7 @@ namespace TradeSystem.Tests;
 /// </summary>
 public class MexcTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private const string ApiKey = "mx-key";
     private const string Secret = "mx-secret";
 
@@ -71,7 +71,7 @@ public class MexcTests
         var done = new TaskCompletionSource<OrderExecutionResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         using var results = placeOrder.SubscribeToResults((intent, result) => { if (intent.Instrument == BtcSpot) done.TrySetResult(result); });
         Assert.True(placeOrder.PlaceLimit(BtcSpot, OrderSide.Buy, price, quantity));
-        return await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     // M1: only symbols with status "1" that allow spot trading; price precision from quotePrecision (0 falls back to

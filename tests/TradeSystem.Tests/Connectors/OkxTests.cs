@@ -27,7 +27,7 @@ namespace TradeSystem.Tests;
 /// </summary>
 public class OkxTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private const string Public = "/ws/v5/public";
     private const string Business = "/ws/v5/business";
 

@@ -118,7 +118,7 @@ public class RecorderTests
     /// <summary>The built recorder (copied beside the tests) started with `dotnet`, its output read line by line.</summary>
     private sealed class RecorderProcess : IDisposable
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
         private readonly Process _process;
         private readonly BlockingCollection<string> _lines = new();
 

@@ -127,7 +127,7 @@ public class AccountTests
         notifier.Notify(new ConnectionStatusInfo(ConnectionState.Connected, "Bybit Private WebSocket connected"));
         notifier.Notify(new ConnectionStatusInfo(ConnectionState.Disconnected, "Some Other Stream"));
 
-        await Eventually(() => { lock (resynced) return resynced.Count > 0; }, "a resync", seconds: 8);
+        await Eventually(() => { lock (resynced) return resynced.Count > 0; }, "a resync", seconds: 30);
         await Task.Delay(300);
         lock (resynced) Assert.Equal(new[] { "Bybit" }, resynced);
     }

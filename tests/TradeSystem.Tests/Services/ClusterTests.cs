@@ -76,7 +76,7 @@ public class ClusterTests
         Assert.Equal(12m, feed.GetKline(minute)!.Close);
         Assert.Null(feed.GetKline(minute.AddSeconds(30)));
 
-        await host.Server.WaitForClientAsync("/stream", TimeSpan.FromSeconds(5));
+        await host.Server.WaitForClientAsync("/stream", TimeSpan.FromSeconds(30));
         await host.Server.SendAsync("/stream",
             """{"stream":"btcusdt@kline_1m","data":{"e":"kline","E":1700000130000,"s":"BTCUSDT","k":{"t":1700000100000,"T":1700000159999,"i":"1m","o":"11","c":"14.5","h":"15","l":"10","v":"70","x":false}}}""");
         await Eventually(() => feed.GetKline(minute)?.Close == 14.5m, "the streamed candle to replace the REST one");

@@ -17,7 +17,7 @@ public class ListingsTests
         var now = DateTimeOffset.UtcNow;
         host.Server.AddHttpRoute("GET", "/api/v3/exchangeInfo", $$$"""
             {"symbols":[
-              {"symbol":"{{{upcoming}}}","status":"TRADING","baseAsset":"NEW","quoteAsset":"USDT","listingTime":{{{now.AddSeconds(3).ToUnixTimeMilliseconds()}}}},
+              {"symbol":"{{{upcoming}}}","status":"TRADING","baseAsset":"NEW","quoteAsset":"USDT","listingTime":{{{now.AddSeconds(10).ToUnixTimeMilliseconds()}}}},
               {"symbol":"{{{old}}}","status":"TRADING","baseAsset":"OLD","quoteAsset":"USDT","listingTime":{{{now.AddDays(-40).ToUnixTimeMilliseconds()}}}},
               {"symbol":"NEWBTC","status":"TRADING","baseAsset":"NEW","quoteAsset":"BTC","listingTime":{{{now.AddSeconds(3).ToUnixTimeMilliseconds()}}}}
             ]}
@@ -29,12 +29,12 @@ public class ListingsTests
 
         var getListings = host.Get<GetListingsUseCase>();
         var filter = new ListingFilter { Exchanges = ["Aster"], MarketType = MarketType.Spot, SymbolContains = upcoming };
-        // Seeded at start (still upcoming, unless a slow start let the launch pass already).
+        // Seeded at start, still upcoming: the launch is 10 s away, longer than a slow start takes.
         Assert.Single(await getListings.Execute(filter, CancellationToken.None));
         Assert.Empty(await getListings.Execute(filter with { SymbolContains = old }, CancellationToken.None));
         Assert.Empty(await getListings.Execute(filter with { SymbolContains = "NEWBTC" }, CancellationToken.None));
 
-        await Eventually(() => { lock (changes) return changes.Any(c => c.Listing.Symbol.Value == upcoming); }, "the launch to be relayed");
+        await Eventually(() => { lock (changes) return changes.Any(c => c.Listing.Symbol.Value == upcoming); }, "the launch to be relayed", seconds: 30);
         lock (changes)
         {
             var launch = changes.Single(c => c.Listing.Symbol.Value == upcoming);

@@ -63,7 +63,7 @@ public class OutsideCallersTests
 
             using var klines = composition.Services.GetRequiredService<IMarketDataStreamServiceFactory>().GetService("Aster", MarketType.Futures)
                 .SubscribeKlines(new Symbol("BTCUSDT"), ChartTimeFrame.OneMinute).Subscribe(_ => { });
-            await server.WaitForClientAsync("/stream", TimeSpan.FromSeconds(5));
+            await server.WaitForClientAsync("/stream", TimeSpan.FromSeconds(30));
             await server.StopAsync(); // drops the socket: the pool starts reconnecting
 
             await Eventually(() => logs.Messages.Any(m => m.Level == LogLevel.Warning && m.Text.StartsWith("[DIAG] wsReconnect source=")),

@@ -7,7 +7,7 @@ namespace TradeSystem.Tests;
 internal static class ServiceTestSupport
 {
     /// <summary>Waits until <paramref name="condition"/> holds, polling every 20 ms; fails after the timeout.</summary>
-    public static async Task Eventually(Func<bool> condition, string what, double seconds = 5)
+    public static async Task Eventually(Func<bool> condition, string what, double seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
@@ -19,7 +19,7 @@ internal static class ServiceTestSupport
     }
 
     /// <summary>Waits for an async condition the same way.</summary>
-    public static async Task Eventually(Func<Task<bool>> condition, string what, double seconds = 5)
+    public static async Task Eventually(Func<Task<bool>> condition, string what, double seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!await condition())

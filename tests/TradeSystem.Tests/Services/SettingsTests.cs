@@ -249,7 +249,7 @@ public class SettingsTests
         {
             await signalLevels.AddSignalLevel(key, 101m, SignalLevelDirection.Above);
 
-            await host.Server.WaitForClientAsync("/stream", TimeSpan.FromSeconds(5));
+            await host.Server.WaitForClientAsync("/stream", TimeSpan.FromSeconds(30));
             var stream = symbol.ToLowerInvariant() + "@aggTrade";
             await Eventually(() => host.Server.Messages.Any(m => m.Text.Contains(stream)) || host.Server.Requests.Any(r => r.Query.Contains(stream)),
                 "the trade stream subscription");

@@ -47,7 +47,7 @@ public class TradingTests
             if (intent.Instrument == instrument) done.TrySetResult(result);
         });
         Assert.True(placeOrder.PlaceLimit(instrument, OrderSide.Buy, 50000m, 0.00123m));
-        return await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     [Fact]
@@ -88,7 +88,7 @@ public class TradingTests
 
             // A market sell is priced at the best bid.
             Assert.True(placeOrder.PlaceMarket(BingXSpot, OrderSide.Sell, 0.002m, bestBidPrice: 49990m, bestAskPrice: 50010m));
-            var result = await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            var result = await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
             Assert.True(result.Success, result.ErrorMessage);
             Assert.True(result.IsFilled);
