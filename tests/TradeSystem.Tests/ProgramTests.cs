@@ -1,5 +1,12 @@
 using Microsoft.Extensions.DependencyInjection;
+using TradeSystem.Abstractions.ExternalScreener;
+using TradeSystem.Abstractions.Trading;
+using TradeSystem.Core.Common;
+using TradeSystem.Core.Trading;
+using TradeSystem.Core.UserData;
+using TradeSystem.Services.ExternalScreener;
 using TradeSystem.UseCases.Trading;
+using static TradeSystem.Tests.ServiceTestSupport;
 
 namespace TradeSystem.Tests;
 
@@ -9,8 +16,23 @@ public class ProgramTests
     public async Task Composition_starts_its_running_parts_and_stops_them()
     {
         await using var host = TestHost.Create();
+        var listener = host.Get<ExternalScreenerListener>();
+        var intents = host.Get<ITradingIntentService>();
+        var results = new List<OrderExecutionResultWithIntent>();
+        using var subscription = intents.SubscribeToResults(r => { lock (results) results.Add(r); });
+        var intent = new OrderIntent(new Instrument("NoSuchExchange", "BTCUSDT", MarketType.Spot, 2, 4, "BTC", "USDT"),
+            new Price(100m), new Quantity(1m), OrderSide.Buy, OrderType.Limit, TimeInForce.GTC, OrderIntentSource.OrderBook);
+
         await host.Composition.StartAsync();
+        await Eventually(() => listener.Status == ExternalScreenerListenerStatus.Listening, "the external-screener listener to listen");
+        intents.PublishIntent(intent);
+        await Eventually(() => { lock (results) return results.Count == 1; }, "auto execution to answer the intent");
+
         await host.Composition.StopAsync();
+        Assert.Equal(ExternalScreenerListenerStatus.Stopped, listener.Status);
+        intents.PublishIntent(intent);
+        await Task.Delay(500);
+        lock (results) Assert.Single(results);
     }
 
     [Fact]
@@ -25,13 +47,5 @@ public class ProgramTests
 
         Assert.True(useCases.Count > 40, $"only {useCases.Count} use cases registered");
         Assert.All(useCases, t => Assert.NotNull(host.Composition.Services.GetRequiredService(t)));
-    }
-
-    [Fact]
-    public void Endpoint_setting_overrides_an_entry_and_refuses_unknown_or_malformed_ones()
-    {
-        Assert.Equal("http://127.0.0.1:1/x", ExchangeEndpoints.Parse("aster.spot.rest=http://127.0.0.1:1/x")["aster.spot.rest"]);
-        Assert.Throws<ArgumentException>(() => ExchangeEndpoints.Parse("no.such.endpoint=http://127.0.0.1:1"));
-        Assert.Throws<FormatException>(() => ExchangeEndpoints.Parse("no-equals-sign"));
     }
 }

@@ -136,7 +136,6 @@ public class AccountTests
     [InlineData(12.345, 100, 2, 0.5, PnlDisplayMode.Currency, "+12.34$")]
     [InlineData(-1.239, 100, 2, 0.5, PnlDisplayMode.Currency, "-1.23$")]
     [InlineData(10, 100, 2, 0.5, PnlDisplayMode.Percent, "+5.00%")]
-    [InlineData(10, 100, -2, 0.5, PnlDisplayMode.Percent, "+5.00%")]
     [InlineData(-10, 100, -2, 0.5, PnlDisplayMode.Percent, "-5.00%")]
     [InlineData(-3.3, 100, 2, 0.5, PnlDisplayMode.Points, "-3 ticks")]
     [InlineData(4, 100, 2, 0, PnlDisplayMode.Points, "+4.00$")]

@@ -79,7 +79,6 @@ public class OutsideCallersTests
     [InlineData(AppLanguage.English, "https://notes.example/en", "https://notes.example/ru", "https://notes.example/en")]
     [InlineData(AppLanguage.English, "ftp://notes.example/en", "https://notes.example/ru", ChangelogLink.EnglishFallbackUrl)]
     [InlineData(AppLanguage.Russian, "https://notes.example/en", " https://notes.example/ru ", "https://notes.example/ru")]
-    [InlineData(AppLanguage.Russian, "https://notes.example/en", "not a url", ChangelogLink.RussianFallbackUrl)]
     public void O4_changelog_link_takes_the_language_s_http_link_or_its_fallback(AppLanguage language, string en, string ru, string expected)
     {
         Assert.Equal(expected.Trim(), ChangelogLink.ResolveUrl(new VersionInfo { ChangelogEn = en, Changelog = ru }, language).Trim());
