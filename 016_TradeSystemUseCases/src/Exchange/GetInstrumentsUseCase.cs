@@ -385,9 +385,9 @@ public sealed class GetInstrumentsUseCase
         // order is returned, so a duplicate symbol that differs only in case resolves to the
         // ordinal-first entry.
         return s_memCache.TryGetValue(key, out var cached)
-            ? cached.FirstOrDefault(s =>
+            ? cached.Where(s =>
                 s.Symbol.Value.Equals(symbol, StringComparison.OrdinalIgnoreCase) &&
-                s.MarketType == marketType)
+                s.MarketType == marketType).Cast<Instrument?>().FirstOrDefault()
             : null;
     }
 

@@ -372,9 +372,6 @@ public sealed class OrderBookRenderSession(
                 volumePercentage: normVol
             ));
         }
-        // The update lists asks best (lowest) first, while the renderer takes asks highest first
-        // with the best ask last, as bids are listed highest first.
-        _tempAskLevels.Reverse();
 
         // Alternate between two snapshot buffers per side so the previously
         // returned data is not overwritten by this update.

@@ -84,6 +84,7 @@ public class OkxTests
             instruments.Select(i => (i.Symbol.Value, i.PricePrecision, i.QuantityPrecision, i.ContractSize, i.IsPreLaunch, i.BaseAsset)));
         Assert.Equal(2, all.Count);
         Assert.Equal("OKX", useCase.TryFindCached("OKX", "btc-usdt-swap", MarketType.Futures)?.ExchangeId);
+        Assert.Null(useCase.TryFindCached("OKX", "SUS-USDT-SWAP", MarketType.Futures));
     }
 
     // M2: the books snapshot and an update chained by seqId (checksums matching) give the book; trades-all gives trades.

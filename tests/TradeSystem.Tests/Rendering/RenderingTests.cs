@@ -43,7 +43,7 @@ public class RenderingTests
         var (sync, bitmap) = DrawLadder(session, scheme);
         using var _ = bitmap;
 
-        // The update lists asks best (lowest) first; the ladder must still take 100.1 as the best ask.
+        // The update lists asks worst first, best last; the ladder takes the lowest ask, 100.1, as the best ask.
         Assert.Equal(100.0m, sync.BestBid);
         Assert.Equal(100.1m, sync.BestAsk);
         Assert.Equal(0.1m, sync.EffectiveTickSize);
@@ -218,7 +218,7 @@ public class RenderingTests
 
     /// <summary>
     /// Draws the ladder through the use case's session: 12 bids from 100.0 down and 12 asks from 100.1
-    /// up, listed best first as an order-book update lists them; returns the sync state it reported.
+    /// up, bids best first and asks worst first, as the publishers list them; returns the sync state it reported.
     /// </summary>
     private static (RenderSyncState Sync, SKBitmap Bitmap) DrawLadder(OrderBookRenderSession session, OrderBookColorScheme scheme)
     {
@@ -228,7 +228,7 @@ public class RenderingTests
         session.UpdateColorScheme(scheme);
         session.SetTickSize(0.1m);
         var bids = Enumerable.Range(0, 12).Select(i => new OrderBookLevel(new Price(100.0m - i * 0.1m), new Quantity(i == 11 ? 10m : 1m))).ToList();
-        var asks = Enumerable.Range(0, 12).Select(i => new OrderBookLevel(new Price(100.1m + i * 0.1m), new Quantity(1m))).ToList();
+        var asks = Enumerable.Range(0, 12).Select(i => new OrderBookLevel(new Price(101.2m - i * 0.1m), new Quantity(1m))).ToList();
         var data = session.ToRenderData(new OrderBookUpdate(new Symbol("BTCUSDT"), bids, asks, 1, 1));
 
         var bitmap = new SKBitmap(Width, Height);
