@@ -69,25 +69,20 @@ public sealed class JsonInstrumentSettingsStorage : IInstrumentSettingsStorage
             return;
 
         var data = await _tradingDataStorage.Load();
-        // Copies the loaded dictionary so later edits here do not change data.InstrumentSettings
-        // until Save assigns a new copy.
-        _settings = new Dictionary<string, InstrumentSettingsEntry>(data.InstrumentSettings);
+        // Shares the stored map, so entries that LevelService and ChartDrawingService add to it
+        // are kept by the next save here.
+        _settings = data.InstrumentSettings;
 
         _logger.LogDebug("Instrument settings loaded: {Count} entries", _settings.Count);
     }
 
     /// <summary>
-    /// Caller must hold _lock. Replaces the stored map with a fresh copy of the whole local
-    /// dictionary, so an entry removed from the store elsewhere after load comes back on the next
-    /// save.
+    /// Caller must hold _lock. Writes the shared map as it stands, with what others added to it.
     /// </summary>
     private async Task Save()
     {
         // Сохраняем через ITradingDataStorage
         var data = _tradingDataStorage.CurrentData;
-        // An empty dictionary is written when nothing was loaded, which would clear stored
-        // instrument settings; every caller runs LoadCore first, so _settings is set here.
-        data.InstrumentSettings = new Dictionary<string, InstrumentSettingsEntry>(_settings ?? []);
 
         await _tradingDataStorage.Save(data);
     }

@@ -135,6 +135,11 @@ public sealed class RestoreWorkspaceLayoutUseCase
                 restored = RestoreLegacyLayout(layout.Tabs);
             }
 
+            if (layout.ActiveTabId != null && _tabService.FindTabByContentId(layout.ActiveTabId) != null)
+            {
+                _tabService.SelectTab(layout.ActiveTabId);
+            }
+
             _logger.LogInformation(
                 RestoreWorkspaceLayoutLogMessages.FinalRestoreState,
                 _tabService.TabGroups.Count,

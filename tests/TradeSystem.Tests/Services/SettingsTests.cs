@@ -80,7 +80,7 @@ public class SettingsTests
             screener.LinkChannel = ScreenerChannel.Green;
             screener.ScreenerSettingsJson = """{"minVolume":1000000}""";
             tabs.CreateEmptyTab(); // a market-data tab without an instrument is not kept
-            tabs.SelectTab(chartTabId);
+            tabs.SelectTab(screenerTabId);
 
             await host.Get<SaveWorkspaceLayoutUseCase>().Execute();
         }
@@ -106,6 +106,7 @@ public class SettingsTests
             Assert.Equal(TabContentType.Screener, screener.ContentType);
             Assert.Equal(ScreenerChannel.Green, screener.LinkChannel);
             Assert.Equal("""{"minVolume":1000000}""", screener.ScreenerSettingsJson);
+            Assert.Same(screener, tabs.ActiveTab);
         }
     }
 
@@ -202,12 +203,14 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task S7_levels_and_drawings_keep_their_types_through_moves_and_a_restart()
+    public async Task S7_levels_and_drawings_keep_their_types_through_moves_another_symbols_settings_save_and_a_restart()
     {
         var key = "Aster:" + UniqueSymbol("LVL") + ":Futures";
         await using (var host = TestHost.Create())
         {
             await LoadSettings(host);
+            var instrumentSettings = host.Get<IInstrumentSettingsStorage>();
+            await instrumentSettings.Load();
             var levels = host.Get<ILevelService>();
             await levels.AddLevel(key, 100.5m, "ray");
             await levels.AddLevel(key, 101m);
@@ -216,6 +219,9 @@ public class SettingsTests
             await levels.UpdateLevel(key, 100.75m, 101m); // cannot move onto another level
             var drawings = host.Get<IChartDrawingService>();
             await drawings.SetDrawings(key, """[{"type":"line"}]""", this);
+            await instrumentSettings.SaveLeverage("Aster:" + UniqueSymbol("LEV") + ":Futures", 5);
+            Assert.Equal(new[] { 100.75m, 101m }, levels.GetLevels(key));
+            Assert.Equal("""[{"type":"line"}]""", drawings.GetDrawings(key));
         }
 
         await using (var restarted = TestHost.Create())
