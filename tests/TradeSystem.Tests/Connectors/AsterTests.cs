@@ -510,6 +510,24 @@ public class AsterTests
         Assert.Contains(host.Server.Requests, q => q.Method == "POST" && q.Path == "/fapi/v3/listenKey" && q.Body.Contains("signature=0x"));
     }
 
+    // A4 rule: a stream waiting for keys connects as soon as they are saved, not on its next check a minute later.
+    [Fact]
+    public async Task A4_user_data_stream_connects_once_keys_are_saved()
+    {
+        await using var host = Host();
+        var credentials = host.Get<ICredentialStorage>();
+        await credentials.Delete("Aster");
+        host.Server.AddHttpRoute("POST", "/fapi/v3/listenKey", """{"listenKey":"LK1"}""");
+        host.Server.AddWebSocketRule("/ws/LK1");
+        using var subscription = host.Get<SubscribeToUserDataUseCase>().SubscribeExecutionReports(_ => { });
+        // Nothing outside shows the stream finding no keys; this gives it the time to.
+        await Task.Delay(TimeSpan.FromSeconds(2));
+
+        await credentials.Save(new AsterCredentials("Aster", Signer, PrivateKey, User));
+
+        await host.Server.WaitForClientAsync("/ws/LK1", TimeSpan.FromSeconds(10));
+    }
+
     // A6: the futures trade history, and the position's average price worked back from it.
     [Fact]
     public async Task A6_trade_history_and_the_average_price_of_the_position()

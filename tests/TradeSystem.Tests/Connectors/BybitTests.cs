@@ -202,17 +202,21 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task T3_spot_open_orders_with_the_filled_part_taken_off()
+    public async Task T3_spot_open_orders_with_the_filled_part_taken_off_and_a_plain_limit_cancelled_in_bulk()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
         host.Server.AddHttpRoute("GET", "/v5/order/realtime", Result("{\"category\":\"spot\",\"list\":[{\"orderId\":\"1321003749386327552\",\"orderLinkId\":\"abc\",\"symbol\":\"BTCUSDT\",\"side\":\"Buy\",\"orderType\":\"Limit\",\"orderStatus\":\"New\",\"price\":\"49000\",\"qty\":\"0.01\",\"cumExecQty\":\"0.004\",\"triggerPrice\":\"0\",\"stopOrderType\":\"\",\"createdTime\":\"1700000000000\"}]}"), query: "category=spot");
+        host.Server.AddHttpRoute("POST", "/v5/order/cancel", Result("{\"orderId\":\"1321003749386327552\",\"orderLinkId\":\"abc\"}"));
 
         var orders = await host.Get<BybitSpotOpenOrdersLoader>().LoadOpenOrders();
-
         var order = orders.First();
-        Assert.Equal((1321003749386327552L, 49000m, 0.01m, 0.006m, "Bybit"), (order.OrderId, order.Price, order.OriginalQuantity, order.RemainingQuantity, order.ExchangeId));
+        host.Get<IActiveOrderStore>().AddOrUpdate(order);
+        var cancelled = await host.Get<CancelAllLimitOrdersUseCase>().Execute("Bybit", MarketType.Spot, "BTCUSDT", regularKindOnly: true);
+
+        Assert.Equal((1321003749386327552L, 49000m, 0.01m, 0.006m, "Bybit", ActiveOrderKind.Regular), (order.OrderId, order.Price, order.OriginalQuantity, order.RemainingQuantity, order.ExchangeId, order.Kind));
         AssertSigned(Last(host, "/v5/order/realtime"));
+        Assert.Equal(1, cancelled.SuccessCount);
     }
 
     [Fact]

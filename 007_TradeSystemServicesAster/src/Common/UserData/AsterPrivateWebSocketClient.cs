@@ -25,7 +25,8 @@ public sealed class AsterPrivateWebSocketClient : IDisposable
     private const string ExchangeId = "Aster";
     private const string ListenKeyExpiredEvent = "listenKeyExpired";
 
-    // Без ключей переподключаться бессмысленно — повторная проверка раз в минуту.
+    // Без ключей переподключаться бессмысленно — ждём сигнал connectSignal (ключи сохранены
+    // или новая подписка) до интервала проверки.
     private static readonly TimeSpan NoCredentialsRetryInterval = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(3);
     // Listen key живёт 60 минут; продлеваем вдвое чаще.
@@ -43,6 +44,7 @@ public sealed class AsterPrivateWebSocketClient : IDisposable
     private readonly object _sync = new();
     private readonly Dictionary<string, List<Action<string>>> _subscriptions = new();
     private readonly Timer _keepAliveTimer;
+    private readonly ManualResetEventSlim _connectSignal = new(false);
 
     private ClientWebSocket? _socket;
     private string? _listenKey;
@@ -71,6 +73,7 @@ public sealed class AsterPrivateWebSocketClient : IDisposable
         _statusNotifier = statusNotifier;
         _logger = logger;
         _keepAliveTimer = new Timer(_ => _ = KeepAliveAsync(), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+        _credentialStorage.CredentialsChanged += _connectSignal.Set;
 
         _logger.LogInformation("[WebSocket] [Aster] [{Label}] [Private] Client created for {Url}", _label, _wsBaseUrl);
     }
@@ -99,6 +102,7 @@ public sealed class AsterPrivateWebSocketClient : IDisposable
                 _loopRunning = true;
         }
 
+        _connectSignal.Set();
         if (startLoop)
             _ = Task.Run(RunAsync);
 
@@ -153,6 +157,8 @@ public sealed class AsterPrivateWebSocketClient : IDisposable
         var token = _cts.Token;
         while (!token.IsCancellationRequested)
         {
+            // Сброс до проверки ключей, чтобы сигнал, поданный после неё, не потерялся.
+            _connectSignal.Reset();
             var credentials = await _credentialStorage.Get(ExchangeId).ConfigureAwait(false);
             if (credentials is null || !credentials.IsValid)
             {
@@ -162,7 +168,8 @@ public sealed class AsterPrivateWebSocketClient : IDisposable
                     _logger.LogWarning("[WebSocket] [Aster] [{Label}] [Private] Учётные данные не найдены или невалидны — ждём ключи", _label);
                 }
 
-                if (!await DelayAsync(NoCredentialsRetryInterval, token).ConfigureAwait(false))
+                WaitHandle.WaitAny(new[] { _connectSignal.WaitHandle, token.WaitHandle }, NoCredentialsRetryInterval);
+                if (token.IsCancellationRequested)
                     return;
                 continue;
             }
@@ -405,6 +412,7 @@ public sealed class AsterPrivateWebSocketClient : IDisposable
             _socket = null;
         }
 
+        _credentialStorage.CredentialsChanged -= _connectSignal.Set;
         _keepAliveTimer.Dispose();
         _cts.Cancel();
         try

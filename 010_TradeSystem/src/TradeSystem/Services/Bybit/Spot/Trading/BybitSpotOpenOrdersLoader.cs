@@ -261,12 +261,12 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
         var upper = (orderType ?? string.Empty).ToUpperInvariant();
         if (upper == NormalOrderType.Limit || upper == NormalOrderType.LimitMaker)
         {
-            return ActiveOrderKind.TakeProfit;
+            return ActiveOrderKind.Regular;
         }
 
         if (upper is NormalOrderType.Market)
         {
-            return ActiveOrderKind.StopLoss;
+            return ActiveOrderKind.Regular;
         }
 
         return ActiveOrderKind.Regular;
