@@ -103,7 +103,11 @@ public abstract class GateIoListingSourceBase : IListingAnnouncementSource, IDis
     private async Task<IReadOnlyList<Listing>> BuildSnapshotAsync(CancellationToken cancellationToken)
     {
         var now = DateTime.UtcNow;
-        var restRows = await FetchRestSnapshotAsync(now, cancellationToken).ConfigureAwait(false);
+        // A pair still Upcoming past its launch time is reported Live here, as the launch timer would.
+        var restRows = (await FetchRestSnapshotAsync(now, cancellationToken).ConfigureAwait(false))
+            .Select(l => l.Status == ListingStatus.Upcoming && l.ScheduledLaunchAt <= now
+                ? l with { Status = ListingStatus.Live, FirstSeenLiveAt = l.ScheduledLaunchAt } : l)
+            .ToList();
 
         if (_feed is null)
             return restRows;

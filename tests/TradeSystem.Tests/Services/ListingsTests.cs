@@ -43,4 +43,18 @@ public class ListingsTests
         }
         Assert.Equal(ListingStatus.Live, Assert.Single(await getListings.Execute(filter, CancellationToken.None)).Status);
     }
+
+    [Fact]
+    public async Task M6_a_gateio_contract_whose_launch_time_has_passed_is_stored_live_at_start()
+    {
+        await using var host = TestHost.Create();
+        var symbol = UniqueSymbol("PRE") + "_USDT";
+        host.Server.AddHttpRoute("GET", "/api/v4/futures/usdt/contracts",
+            $$"""[{"name":"{{symbol}}","status":"prelaunch","launch_time":{{DateTimeOffset.UtcNow.AddMinutes(-5).ToUnixTimeSeconds()}}}]""");
+
+        await host.Composition.StartAsync();
+
+        var filter = new ListingFilter { Exchanges = ["GateIo"], MarketType = MarketType.Futures, SymbolContains = symbol };
+        Assert.Equal(ListingStatus.Live, Assert.Single(await host.Get<GetListingsUseCase>().Execute(filter, CancellationToken.None)).Status);
+    }
 }
