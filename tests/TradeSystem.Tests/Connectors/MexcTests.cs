@@ -3,6 +3,7 @@ using System.Reactive.Threading.Tasks;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
+using Google.Protobuf;
 using StandInServer;
 using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.Exchange;
@@ -17,6 +18,7 @@ using TradeSystem.Core.Screener;
 using TradeSystem.Core.Trading;
 using TradeSystem.Core.UserData;
 using TradeSystem.Services.Mexc.Futures.Trading;
+using TradeSystem.Services.Mexc.Proto;
 using TradeSystem.UseCases.Account;
 using TradeSystem.UseCases.Chart;
 using TradeSystem.UseCases.Exchange;
@@ -154,6 +156,32 @@ public class MexcTests
         Assert.Equal(("BTC_USDT", 50010m, 1m, 50009m), (t.Symbol, t.LastPrice, t.PriceChangePercent, t.BidPrice));
         var k = await kline;
         Assert.Equal(("BTC_USDT", ScreenerTimeFrame.M1, 101m, 1000m), (k.Symbol, k.TimeFrame, k.ClosePrice, k.QuoteVolume));
+    }
+
+    // M4: the screener's spot kline stream: one SUBSCRIPTION frame for the kline channel; the protobuf push is handed on
+    // as the kline body's JSON, whose o/h/l/c are the prices and v the base volume (times close: quote volume).
+    [Fact]
+    public async Task M4_spot_kline_stream_reads_the_protobuf_kline_push()
+    {
+        await using var host = Host();
+        host.Server.AddWebSocketRule("/ws");
+        var klineStream = host.Get<IKlineStreamServiceFactory>().GetService("mexc", MarketType.Spot)!;
+        var kline = klineStream.Stream.FirstAsync().Timeout(Wait).ToTask();
+
+        using var registration = klineStream.RegisterSubscriber();
+        registration.Update(new[] { ("BTCUSDT", ScreenerTimeFrame.M1) });
+        const string channel = "spot@public.kline.v3.api.pb@BTCUSDT@Min1";
+        await host.Server.WaitForMessageAsync(m => m.Text == $$"""{"method":"SUBSCRIPTION","params":["{{channel}}"]}""", Wait);
+        await host.Server.SendBinaryAsync("/ws", new PushDataV3ApiWrapper
+        {
+            Channel = channel, Symbol = "BTCUSDT", SendTime = 1700000000100,
+            PublicSpotKline = new PublicSpotKlineV3Api { Interval = "Min1", WindowStart = 1700000000, OpeningPrice = "100",
+                ClosingPrice = "101", HighestPrice = "102", LowestPrice = "99", Volume = "2.5", Amount = "252", WindowEnd = 1700000060 },
+        }.ToByteArray());
+
+        var k = await kline;
+        Assert.Equal(("BTCUSDT", ScreenerTimeFrame.M1, 100m, 102m, 99m, 101m, 252.5m),
+            (k.Symbol, k.TimeFrame, k.OpenPrice, k.HighPrice, k.LowPrice, k.ClosePrice, k.QuoteVolume));
     }
 
     // M6: at start the listings coordinator seeds from the contract list (future openingTime: Upcoming; opened within

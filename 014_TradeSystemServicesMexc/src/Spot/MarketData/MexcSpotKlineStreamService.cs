@@ -132,13 +132,12 @@ public sealed class MexcSpotKlineStreamService : IKlineStreamService, IDisposabl
             using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
 
-            // The protocol hands on the PublicSpotKlineV3Api body in protobuf JSON form.
-            var open = ReadDecimalProperty(root, "openingPrice");
-            var close = ReadDecimalProperty(root, "closingPrice");
-            var high = ReadDecimalProperty(root, "highestPrice");
-            var low = ReadDecimalProperty(root, "lowestPrice");
-            // Volume is reported in quote terms. For example, volume=2.5 with close=40000 gives 100000.
-            var volume = ReadDecimalProperty(root, "volume") * close;
+            var open = ReadDecimalProperty(root, "o");
+            var close = ReadDecimalProperty(root, "c");
+            var high = ReadDecimalProperty(root, "h");
+            var low = ReadDecimalProperty(root, "l");
+            // Volume is reported in quote terms. For example, v=2.5 with c=40000 gives 100000.
+            var volume = ReadDecimalProperty(root, "v") * close;
 
             var candle = new KlineUpdate(
                 ExchangeId,
