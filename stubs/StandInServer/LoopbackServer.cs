@@ -126,6 +126,10 @@ public sealed class LoopbackServer : IAsyncDisposable, IDisposable
 
     public int ClientCount(string path) => _clients.Values.Count(p => SamePath(p, path));
 
+    /// <summary>Closes every client connected on <paramref name="path"/> from the server's side (a close frame).</summary>
+    public Task CloseClientsAsync(string path) => Task.WhenAll(_clients.Where(c => SamePath(c.Value, path))
+        .Select(c => c.Key.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None)));
+
     public Task WaitForClientAsync(string path, TimeSpan timeout) =>
         WaitUntilAsync(() => ClientCount(path) > 0, timeout, $"a WebSocket client on {path}");
 

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using StandInServer;
+using TradeSystem.Abstractions.Exchange;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -54,5 +55,23 @@ internal sealed class TestHost : IAsyncDisposable
     {
         await Composition.DisposeAsync();
         await Server.DisposeAsync();
+    }
+}
+
+internal static class CompositionTestExtensions
+{
+    /// <summary>
+    /// Starts the composition and waits until a private socket of <paramref name="exchangeId"/> has reported its status:
+    /// until then orders on that exchange are held back.
+    /// </summary>
+    public static async Task StartWithPrivateStream(this Composition composition, string exchangeId)
+    {
+        await composition.StartAsync();
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!composition.Services.GetRequiredService<IPrivateConnectionCheck>().IsPrivateConnectionReady(exchangeId))
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"No private socket of {exchangeId} reported within 30 s.");
+            await Task.Delay(20);
+        }
     }
 }

@@ -34,6 +34,7 @@ using TradeSystem.Abstractions.UserData;
 using TradeSystem.Abstractions.WebSocket;
 using TradeSystem.Abstractions.Workspace;
 using TradeSystem.Core.Common;
+using TradeSystem.Services.BingX;
 using TradeSystem.Services.Cluster;
 using TradeSystem.Services.Common.Streams;
 using TradeSystem.Services.Credentials;
@@ -42,6 +43,9 @@ using TradeSystem.Services.Diagnostics;
 using TradeSystem.Services.Exchange;
 using TradeSystem.Services.ExternalScreener;
 using TradeSystem.Services.Flip;
+using TradeSystem.Services.GateIo;
+using TradeSystem.Services.Hyperliquid;
+using TradeSystem.Services.KuCoin;
 using TradeSystem.Services.Levels;
 using TradeSystem.Services.Listings;
 using TradeSystem.Services.Lk;
@@ -265,8 +269,24 @@ public sealed partial class Composition
         ?? ActivatorUtilities.CreateInstance(sp, descriptor.ImplementationType!);
 
     /// <summary>
+    /// The connectors' private user-data sockets that report their status: the exchange id and the service name the
+    /// socket reports (the connection check takes the exchange id from the name's first word). Bybit and OKX register
+    /// no private socket; Bitget's is started by nothing (its user-data stream reads the hidden-string table) and MEXC's
+    /// never connects (its listen key is asked for under a hidden string): tracked, they would hold every order back.
+    /// </summary>
+    private static readonly (string ExchangeId, string ServiceName)[] PrivateStatusServices =
+    {
+        (ExchangeIds.Aster, "Aster Spot Private"), (ExchangeIds.Aster, "Aster Futures Private"),
+        (BingXExchange.Id, "BingX Spot User Data"), (BingXExchange.Id, "BingX Swap User Data"),
+        (GateIoExchange.Id, "GateIo Spot User Data"), (GateIoExchange.Id, GateIoPositionStreamService.ExchangeNameValue),
+        (ExchangeIds.Hyperliquid, HyperliquidExchange.Id),
+        (KuCoinExchange.Id, "KuCoin Spot User Data"), (KuCoinExchange.Id, "KuCoin Futures User Data"),
+    };
+
+    /// <summary>
     /// Hands the connectors' trading parts to the registries: execution and leverage services, open-order loaders
-    /// and the user-data streams of each market.
+    /// and the user-data streams of each market; orders on an exchange wait until one of its private sockets has
+    /// reported.
     /// </summary>
     private static void JoinConnectors(IServiceProvider sp)
     {
@@ -286,6 +306,10 @@ public sealed partial class Composition
         foreach (var market in Enum.GetValues<MarketType>())
             foreach (var stream in sp.GetKeyedServices<IUserDataStreamService>(market))
                 userDataSync.Register(market, stream);
+
+        var privateCheck = sp.GetRequiredService<CompositePrivateConnectionCheck>();
+        foreach (var (exchangeId, serviceName) in PrivateStatusServices)
+            privateCheck.TrackService(exchangeId, serviceName);
     }
 
     /// <summary>The parts that run by themselves.</summary>

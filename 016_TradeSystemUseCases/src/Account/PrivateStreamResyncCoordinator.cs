@@ -92,6 +92,7 @@ public sealed class PrivateStreamResyncCoordinator : IDisposable
 
         switch (status.State)
         {
+            case ConnectionState.Reconnected:
             case ConnectionState.Connected:
                 lock (sync)
                 {
@@ -105,6 +106,7 @@ public sealed class PrivateStreamResyncCoordinator : IDisposable
                 }
 
                 break;
+            case ConnectionState.Reconnecting:
             case ConnectionState.Disconnected:
                 lock (sync)
                 {

@@ -294,7 +294,9 @@ public class AsterTests
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/fapi/v3/positionSide/dual", """{"dualSidePosition":false}""");
         host.Server.AddHttpRoute("POST", "/fapi/v3/order", """{"orderId":777,"clientOrderId":"abc","symbol":"BTCUSDT","status":"NEW","type":"LIMIT","side":"BUY","price":"100","origQty":"0.512","executedQty":"0"}""");
-        await host.Composition.StartAsync();
+        host.Server.AddHttpRoute("POST", "/fapi/v3/listenKey", """{"listenKey":"LK1"}""");
+        host.Server.AddWebSocketRule("/ws/LK1");
+        await host.Composition.StartWithPrivateStream("Aster");
         var placeOrder = host.Get<PlaceOrderUseCase>();
         var result = new TaskCompletionSource<OrderExecutionResult>();
         using var results = placeOrder.SubscribeToResults((_, r) => result.TrySetResult(r));

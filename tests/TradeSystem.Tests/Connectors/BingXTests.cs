@@ -284,7 +284,11 @@ public class BingXTests
         host.Server.AddHttpRoute("GET", "/openApi/swap/v2/server/time", $$$"""{"code":0,"msg":"","data":{"serverTime":{{{serverTime}}}}}""");
         host.Server.AddHttpRoute("GET", "/openApi/swap/v1/positionSide/dual", """{"code":0,"msg":"","data":{"dualSidePosition":"false"}}""");
         host.Server.AddHttpRoute("POST", "/openApi/swap/v2/trade/order", """{"code":0,"msg":"","data":{"order":{"symbol":"ETH-USDT","orderId":1735950529123455001,"side":"SELL","positionSide":"BOTH","type":"LIMIT","clientOrderID":"cid-1","status":"NEW"}}}""");
-        await host.Composition.StartAsync();
+        // Orders wait for the private socket.
+        host.Server.AddHttpRoute("POST", "/openApi/user/auth/userDataStream", """{"listenKey":"LK-123"}""");
+        host.Server.AddWebSocketRule("/swap-private");
+        host.Server.AddWebSocketRule("/spot-private");
+        await host.Composition.StartWithPrivateStream("BingX");
         var placeOrder = host.Get<PlaceOrderUseCase>();
         var result = new TaskCompletionSource<OrderExecutionResult>();
         using var results = placeOrder.SubscribeToResults((_, r) => result.TrySetResult(r));

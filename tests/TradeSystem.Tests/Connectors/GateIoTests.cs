@@ -1,9 +1,11 @@
 using System.Reactive.Linq;
 using System.Text.Json;
 using StandInServer;
+using TradeSystem.Abstractions.Account;
 using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.Flip;
 using TradeSystem.Abstractions.MarketData;
+using TradeSystem.Abstractions.Notifications;
 using TradeSystem.Abstractions.Settings;
 using TradeSystem.Abstractions.Trading;
 using TradeSystem.Core.Chart;
@@ -57,6 +59,15 @@ public class GateIoTests
 
     private static async Task SaveCredentials(TestHost host) =>
         await host.Get<ICredentialStorage>().Save(new ExchangeCredentials("GateIo", Key, Secret));
+
+    /// <summary>With the keys saved: the composition started and a private socket up (orders wait for one).</summary>
+    private static async Task PrivateStreamUp(TestHost host)
+    {
+        host.Server.AddHttpRoute("GET", "/api/v4/account/detail", "{\"user_id\":10001}");
+        host.Server.AddWebSocketRule(SpotWs);
+        host.Server.AddWebSocketRule(FuturesWs);
+        await host.Composition.StartWithPrivateStream("GateIo");
+    }
 
     /// <summary>Gate.io APIv4: SIGN = hex(HMAC-SHA512(method\npath\nquery\nhex(SHA512(body))\ntimestamp)).</summary>
     private static void AssertSigned(RecordedRequest request)
@@ -255,7 +266,7 @@ public class GateIoTests
         await SaveCredentials(host);
         host.Server.AddHttpRoute("POST", "/api/v4/spot/orders",
             "{\"id\":\"12345\",\"text\":\"t-abc\",\"currency_pair\":\"BTC_USDT\",\"status\":\"open\",\"type\":\"limit\",\"side\":\"buy\",\"amount\":\"0.01\",\"price\":\"100\",\"left\":\"0.01\",\"filled_amount\":\"0\"}");
-        await host.Composition.StartAsync();
+        await PrivateStreamUp(host);
         var results = new GkbKit.Collector<OrderExecutionResult>();
         using var resultSubscription = host.Get<PlaceOrderUseCase>().SubscribeToResults((_, result) => results.Add(result));
 
@@ -281,6 +292,7 @@ public class GateIoTests
         host.Server.AddHttpRoute("GET", "/api/v4/futures/usdt/accounts", "{\"user\":10001,\"currency\":\"USDT\",\"total\":\"500\",\"available\":\"400\",\"in_dual_mode\":false}");
         host.Server.AddHttpRoute("POST", "/api/v4/futures/usdt/orders", "{\"id\":777,\"contract\":\"BTC_USDT\",\"size\":10,\"left\":10,\"price\":\"100\",\"status\":\"open\",\"text\":\"t-f1\",\"tif\":\"gtc\"}");
         host.Server.AddHttpRoute("POST", "/api/v4/futures/usdt/price_orders", "{\"id\":9101}");
+        await PrivateStreamUp(host);
         var execute = host.Get<ExecuteOrderUseCase>();
 
         var limit = await execute.Execute(new OrderIntent(BtcFutures, new Price(100m), new Quantity(0.001m), OrderSide.Buy, OrderType.Limit, TimeInForce.GTC, OrderIntentSource.OrderBook));
@@ -307,6 +319,7 @@ public class GateIoTests
         await using var host = Host();
         await SaveCredentials(host);
         host.Server.AddHttpRoute("POST", "/api/v4/spot/orders", "{\"label\":\"BALANCE_NOT_ENOUGH\",\"message\":\"Not enough balance\"}", 400);
+        await PrivateStreamUp(host);
 
         var result = await host.Get<ExecuteOrderUseCase>().Execute(new OrderIntent(BtcSpot, new Price(100m), new Quantity(0.01m), OrderSide.Buy, OrderType.Limit, TimeInForce.GTC, OrderIntentSource.OrderBook));
 
@@ -457,6 +470,35 @@ public class GateIoTests
         var time = frame.RootElement.GetProperty("time").GetInt64();
         Assert.Equal(GkbKit.HmacSha512Hex(Secret, $"channel=futures.usertrades&event=subscribe&time={time}"), frame.RootElement.GetProperty("auth").GetProperty("SIGN").GetString());
         Assert.Equal("10001", frame.RootElement.GetProperty("payload")[0].GetString());
+    }
+
+    // A8: a drop of the futures private socket and its return each start a resync of Gate.io: the open orders are
+    // reloaded and Resynced is published.
+    [Fact]
+    public async Task A8_a_drop_of_the_futures_private_socket_and_its_return_each_resync_gate_io()
+    {
+        await using var host = Host();
+        await SaveCredentials(host);
+        AddInstruments(host.Server);
+        var events = new GkbKit.Collector<string>();
+        host.Get<IActiveConnectionLifecycle>().Resynced += (exchange, _) => { events.Add("Resynced " + exchange); return Task.CompletedTask; };
+        using var statuses = host.Get<IConnectionStatusNotifier>().StatusChanges
+            .Where(s => s.ServiceName == GateIoPositionStreamService.ExchangeNameValue).Subscribe(s => events.Add(s.State.ToString()));
+        await PrivateStreamUp(host);
+        await events.WaitFor(e => e == "Connected");
+        host.Server.AddHttpRoute("GET", "/api/v4/futures/usdt/orders", "[{\"id\":778,\"contract\":\"BTC_USDT\",\"size\":-20,\"left\":-20,\"price\":\"120\",\"status\":\"open\",\"text\":\"t-f2\",\"create_time\":" + Now + "}]");
+        host.Server.AddHttpRoute("GET", "/api/v4/futures/usdt/price_orders", "[]");
+
+        // The drop, with the keys removed so that the socket stays down.
+        await host.Get<ICredentialStorage>().Delete("GateIo");
+        await host.Server.CloseClientsAsync(FuturesWs);
+        await events.WaitFor(e => e == "Resynced GateIo");
+
+        // The return, once the keys are back.
+        await SaveCredentials(host);
+        await ServiceTestSupport.Eventually(() => events.Items.SkipWhile(e => e != "Reconnected").Contains("Resynced GateIo"),
+            "a resync after the socket's return");
+        Assert.NotNull(host.Get<IActiveOrderStore>().Get(778, "BTC_USDT"));
     }
 
     [Fact]

@@ -338,7 +338,7 @@ public class HyperliquidTests
             server.AddHttpRoute(ExchangeReply("order", """{"status":"ok","response":{"type":"order","data":{"statuses":[{"resting":{"oid":777}}]}}}""")));
         await WithCredentials(host, async () =>
         {
-            await host.Composition.StartAsync();
+            await host.Composition.StartWithPrivateStream(Exchange);
 
             var result = await PlaceAndWait(host, () => host.Get<PlaceOrderUseCase>().PlaceLimit(BtcPerp, OrderSide.Buy, 60000.4m, 0.001234m));
 

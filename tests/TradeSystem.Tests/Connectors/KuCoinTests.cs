@@ -75,6 +75,14 @@ public class KuCoinTests
     private static async Task SaveCredentials(KuCoinHost host) =>
         await host.Get<ICredentialStorage>().Save(new KuCoinCredentials("KuCoin", Key, Secret, Passphrase));
 
+    /// <summary>With the keys saved: the composition started and the spot private socket up (orders wait for one).</summary>
+    private static async Task PrivateStreamUp(KuCoinHost host)
+    {
+        host.Server.AddHttpRoute("POST", "/api/v1/bullet-private", Ok("{\"token\":\"tkn\",\"instanceServers\":[{\"endpoint\":\"" + host.Server.WsBaseUrl + "/private\",\"protocol\":\"websocket\",\"encrypt\":false,\"pingInterval\":18000,\"pingTimeout\":10000}]}"));
+        host.Server.AddWebSocketRule("/private", new WsRule { Frames = { WsFrame.OfText("{\"id\":\"w1\",\"type\":\"welcome\"}") } });
+        await host.Composition.StartWithPrivateStream("KuCoin");
+    }
+
     /// <summary>KC-API-SIGN = base64(HMAC-SHA256(timestamp + method + path?query + body)); the passphrase is signed too (key version 3).</summary>
     private static void AssertSigned(RecordedRequest request)
     {
@@ -253,7 +261,7 @@ public class KuCoinTests
         await SaveCredentials(host);
         AddInstruments(host.Server);
         AddFuturesTradingRoutes(host.Futures);
-        await host.Composition.StartAsync();
+        await PrivateStreamUp(host);
         var results = new GkbKit.Collector<OrderExecutionResult>();
         using var resultSubscription = host.Get<PlaceOrderUseCase>().SubscribeToResults((_, result) => results.Add(result));
 
@@ -275,6 +283,7 @@ public class KuCoinTests
         await SaveCredentials(host);
         AddInstruments(host.Server);
         AddFuturesTradingRoutes(host.Futures);
+        await PrivateStreamUp(host);
 
         var result = await host.Get<ExecuteOrderUseCase>().Execute(new OrderIntent(XbtFutures, new Price(48000m), new Quantity(0.002m), OrderSide.Sell, OrderType.StopLoss,
             TimeInForce.GTC, OrderIntentSource.Chart, bestBidPrice: 49999m, bestAskPrice: 50001m, stopPrice: 48000m));
@@ -295,6 +304,7 @@ public class KuCoinTests
         host.Futures.AddHttpRoute("GET", "/api/v2/getCrossUserLeverage", Ok("{\"symbol\":\"XBTUSDTM\",\"leverage\":\"5\"}"));
         host.Futures.AddHttpRoute("GET", "/api/v2/position/getPositionMode", Ok("{\"positionMode\":0}"));
         host.Futures.AddHttpRoute("POST", "/api/v1/orders", "{\"code\":\"300003\",\"msg\":\"Balance insufficient!\"}");
+        await PrivateStreamUp(host);
 
         var result = await host.Get<ExecuteOrderUseCase>().Execute(new OrderIntent(XbtFutures, new Price(49000m), new Quantity(0.005m), OrderSide.Buy, OrderType.Limit, TimeInForce.GTC, OrderIntentSource.OrderBook));
 
@@ -313,6 +323,7 @@ public class KuCoinTests
         const string orderId = "5c35c02703aa673ceec2a168";
         host.Futures.AddHttpRoute("GET", "/api/v1/orders/" + orderId, Ok("{\"id\":\"" + orderId + "\",\"symbol\":\"XBTUSDTM\",\"type\":\"limit\",\"side\":\"buy\",\"price\":\"49000\",\"size\":5,\"filledSize\":1,\"status\":\"open\",\"isActive\":true,\"marginMode\":\"CROSS\",\"leverage\":\"10\",\"timeInForce\":\"GTC\",\"clientOid\":\"abc\"}"));
         host.Futures.AddHttpRoute("DELETE", "/api/v1/orders/" + orderId, Ok("{\"cancelledOrderIds\":[\"" + orderId + "\"]}"));
+        await PrivateStreamUp(host);
         var placed = await host.Get<ExecuteOrderUseCase>().Execute(new OrderIntent(XbtFutures, new Price(49000m), new Quantity(0.005m), OrderSide.Buy, OrderType.Limit, TimeInForce.GTC, OrderIntentSource.OrderBook));
 
         var modified = await host.Get<ModifyOrderUseCase>().Execute("KuCoin", MarketType.Futures, "XBTUSDTM", placed.OrderId!.Value, placed.ClientOrderId!, 48500m, 0.005m, OrderSide.Buy, DateTimeOffset.UtcNow);

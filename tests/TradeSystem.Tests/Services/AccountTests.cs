@@ -84,7 +84,7 @@ public class AccountTests
         var check = host.Get<CompositePrivateConnectionCheck>();
         check.TrackService("Aster", "Aster Futures");
         Assert.False(check.IsPrivateConnectionReady("Aster"));
-        Assert.True(check.IsPrivateConnectionReady("BingX"));
+        Assert.True(check.IsPrivateConnectionReady("Bybit"));
         var seen = new List<ConnectionStatusInfo>();
         using var observing = host.Get<ObserveConnectionStatusUseCase>().Execute(info => { lock (seen) seen.Add(info); });
 

@@ -29,11 +29,16 @@ public class TradingTests
         "{\"code\":0,\"msg\":\"\",\"data\":{\"symbol\":\"BTC-USDT\",\"orderId\":" + orderId
         + ",\"status\":\"" + status + "\",\"executedQty\":\"0\"}}";
 
-    /// <summary>Runs <paramref name="body"/> with BingX credentials saved, and removes them afterwards (the file is shared by the run).</summary>
+    /// <summary>
+    /// Runs <paramref name="body"/> with BingX credentials saved, and removes them afterwards (the file is shared by the
+    /// run); the stand-in serves BingX's private socket, which orders wait for.
+    /// </summary>
     private static async Task WithBingXCredentials(TestHost host, Func<Task> body)
     {
         var storage = host.Get<ICredentialStorage>();
         await storage.Save(new ExchangeCredentials("BingX", "test-api-key", "test-secret"));
+        host.Server.AddHttpRoute("POST", "/openApi/user/auth/userDataStream", "{\"listenKey\":\"LK-1\"}");
+        host.Server.AddWebSocketRule("/");
         try { await body(); }
         finally { await storage.Delete("BingX"); }
     }
@@ -57,7 +62,7 @@ public class TradingTests
         host.Server.AddHttpRoute("POST", OrderPath, BingXOrder(4242, "NEW"));
         await WithBingXCredentials(host, async () =>
         {
-            await host.Composition.StartAsync();
+            await host.Composition.StartWithPrivateStream("BingX");
 
             var result = await PlaceLimitAndWait(host, BingXSpot);
 
@@ -81,7 +86,7 @@ public class TradingTests
         host.Server.AddHttpRoute("POST", OrderPath, BingXOrder(4343, "FILLED"));
         await WithBingXCredentials(host, async () =>
         {
-            await host.Composition.StartAsync();
+            await host.Composition.StartWithPrivateStream("BingX");
             var placeOrder = host.Get<PlaceOrderUseCase>();
             var done = new TaskCompletionSource<OrderExecutionResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var subscription = placeOrder.SubscribeToResults((_, result) => done.TrySetResult(result));
@@ -111,7 +116,7 @@ public class TradingTests
         var instrument = new Instrument(exchangeId, "BTC-USDT", MarketType.Spot, 2, 4);
         await WithBingXCredentials(host, async () =>
         {
-            await host.Composition.StartAsync();
+            await host.Composition.StartWithPrivateStream("BingX");
 
             var result = await PlaceLimitAndWait(host, instrument);
 
@@ -132,7 +137,7 @@ public class TradingTests
         using var subscription = host.Get<ILatencyMetricsService>().Metrics.Subscribe(m => { lock (metrics) metrics.Add(m); });
         await WithBingXCredentials(host, async () =>
         {
-            await host.Composition.StartAsync();
+            await host.Composition.StartWithPrivateStream("BingX");
             Assert.True((await PlaceLimitAndWait(host, BingXSpot)).Success);
 
             var sentAt = DateTimeOffset.UtcNow.AddSeconds(-1);
