@@ -28,6 +28,8 @@ public sealed class KlineSubscriberTracker
     /// later updates.
     /// </summary>
     private HashSet<KlineKey> _currentUnion = new();
+    private bool _delivering;
+    private bool _deliveryPending;
 
     public KlineSubscriberTracker(System.Action<IReadOnlyCollection<KlineKey>> onUnionChanged)
     {
@@ -76,7 +78,7 @@ public sealed class KlineSubscriberTracker
         // Invoked after releasing the lock, so the handler may call back into the tracker or into
         // external Subscribe/Unsubscribe without deadlocking.
         if (fire != null)
-            _onUnionChanged(fire);
+            DeliverUnion();
     }
 
     private void RemoveSubscriber(int id)
@@ -98,7 +100,42 @@ public sealed class KlineSubscriberTracker
             }
         }
         if (fire != null)
-            _onUnionChanged(fire);
+            DeliverUnion();
+    }
+
+    // One thread delivers at a time, always the latest union, so the handler ends with the current set.
+    private void DeliverUnion()
+    {
+        lock (_sync)
+        {
+            _deliveryPending = true;
+            if (_delivering)
+                return;
+            _delivering = true;
+        }
+        while (true)
+        {
+            IReadOnlyCollection<KlineKey> snapshot;
+            lock (_sync)
+            {
+                if (!_deliveryPending)
+                {
+                    _delivering = false;
+                    return;
+                }
+                _deliveryPending = false;
+                snapshot = _currentUnion;
+            }
+            try
+            {
+                _onUnionChanged(snapshot);
+            }
+            catch
+            {
+                lock (_sync) _delivering = false;
+                throw;
+            }
+        }
     }
 
     private sealed class Token : IKlineSubscription
