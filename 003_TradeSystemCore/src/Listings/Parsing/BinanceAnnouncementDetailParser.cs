@@ -16,8 +16,8 @@ public static class BinanceAnnouncementDetailParser
     /// </summary>
     private static readonly Regex PairPatternCn = new(@"(?<!USDⓈ-M )(?<b>[A-Z0-9]{2,10})(?:/|／)(?<q>[A-Z0-9]{2,10})", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     /// <summary>
-    /// An optional signed offset such as +8 is read before the zone label; without one the time is
-    /// taken as UTC whatever the label says.
+    /// An optional signed offset such as +8 is read before the zone label; without one, Beijing and
+    /// Singapore labels are taken as UTC+8 and UTC or GMT as UTC.
     /// </summary>
     private static readonly Regex TimePatternCn = new(
         @"(?<year>\d{4})\s*年\s*(?<month>\d{1,2})\s*月\s*(?<day>\d{1,2})\s*(?:日\s*)?(?<hour>\d{1,2})\s*:\s*(?<minute>\d{2})(?:\s*（?(?<tzOffset>[+-]\d{1,2})）?)? *[（(]?(?<label>UTC|GMT|北京時間|北京时间|新加坡時間|新加坡时间)[)）]?",
@@ -145,7 +145,7 @@ public static class BinanceAnnouncementDetailParser
                 int.Parse(cn.Groups["day"].Value, CultureInfo.InvariantCulture),
                 int.Parse(cn.Groups["hour"].Value, CultureInfo.InvariantCulture),
                 int.Parse(cn.Groups["minute"].Value, CultureInfo.InvariantCulture),
-                cn.Groups["tzOffset"].Value);
+                OffsetOrLabelDefault(cn));
         }
 
         var en = TimePatternEn.Match(text);
@@ -160,7 +160,7 @@ public static class BinanceAnnouncementDetailParser
                 int.Parse(en.Groups["day"].Value, CultureInfo.InvariantCulture),
                 int.Parse(en.Groups["hour"].Value, CultureInfo.InvariantCulture),
                 int.Parse(en.Groups["minute"].Value, CultureInfo.InvariantCulture),
-                en.Groups["tzOffset"].Value);
+                OffsetOrLabelDefault(en));
         }
 
         return null;
@@ -175,6 +175,20 @@ public static class BinanceAnnouncementDetailParser
         // The first three letters pick the month, so "Sept" gives 9; an unknown prefix gives -1 +
         // 1 = 0.
         return Array.FindIndex(MonthNamesEn, m => m.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) + 1;
+    }
+
+    private static string OffsetOrLabelDefault(Match match)
+    {
+        var offset = match.Groups["tzOffset"].Value;
+        if (offset.Length > 0)
+            return offset;
+
+        var label = match.Groups["label"].Value;
+        // Beijing and Singapore time are both UTC+8.
+        return string.Equals(label, "UTC", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(label, "GMT", StringComparison.OrdinalIgnoreCase)
+            ? string.Empty
+            : "+8";
     }
 
     private static DateTime? BuildUtcFromParts(int year, int month, int day, int hour, int minute, string tzOffset)
