@@ -31,7 +31,7 @@ public static class OkxDelistAnnouncementParser
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     private static readonly Regex BasePairRegex = new(
-        @"^(?<base>[A-Z0-9]+?)[-/](?<quote>USDT|USD)[-/]",
+        @"^(?<base>[A-Z0-9]+?)[-/](?<quote>USDT|USD)(?:[-/]|$)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>HTML-таблица.</summary>
@@ -66,8 +66,8 @@ public static class OkxDelistAnnouncementParser
         var titleMatch = PerpTitleRegex.Match(title);
         if (!titleMatch.Success) return null;
 
-        var symbol = titleMatch.Groups["pair"].Value.ToUpperInvariant();
-        var (baseAsset, quoteAsset) = SplitPair(symbol);
+        var symbol = $"{titleMatch.Groups["pair"].Value}-{titleMatch.Groups["quote"].Value}".ToUpperInvariant();
+        var (baseAsset, quoteAsset) = SplitPair(symbol.Replace("-", string.Empty));
 
         DateTime? delistTime = null;
 
@@ -148,7 +148,7 @@ public static class OkxDelistAnnouncementParser
 
     /// <summary>Дата вида "April 9, 2026, 08:00 (UTC)".</summary>
     private static readonly Regex DateRegex = new(
-        @"(?<month>[A-Za-z]+)\s+(?<day>[0-9]{1,2})(?<sep1>[, ]+\,)?\s+(?<year>[0-9]{4})[, ]+(?<hour>[0-9]{1,2})[:, ](?<tmin>[0-9]{2})(?:\,[:]*(?<tsec>[0-9]{2}))?\s*(?:AM|PM)?\s*(?<tgz>\(T1MUN8|\(T1MUN8\)|\(T1MUN8\)\s*)\s*(?:\((?<off>[+-][0-9]{1,2}:00)\))?",
+        @"(?<month>[A-Za-z]+)\s+(?<day>[0-9]{1,2})(?<sep1>[, ]*\,)?\s+(?<year>[0-9]{4})[, ]+(?<hour>[0-9]{1,2})[:, ](?<tmin>[0-9]{2})(?:\,[:]*(?<tsec>[0-9]{2}))?\s*(?<ampm>AM|PM)?\s*(?<tgz>\(T1MUN8|\(T1MUN8\)|\(T1MUN8\)\s*)\s*(?:\((?<off>[+-][0-9]{1,2}:00)\))?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>Первая таблица, в первой ячейке первой строки которой есть заданный ключ.</summary>
@@ -235,7 +235,7 @@ public static class OkxDelistAnnouncementParser
         if (!int.TryParse(match.Groups["year"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var year)) return null;
         if (!int.TryParse(match.Groups["hour"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var hour12)) return null;
         if (!int.TryParse(match.Groups["tmin"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var tmin)) return null;
-        var gmt = match.Groups["tgz"].Value.ToLowerInvariant();
+        var gmt = match.Groups["ampm"].Value.ToLowerInvariant();
 
         if (gmt == "pm")
         {
