@@ -91,8 +91,14 @@ public sealed class JsonFavoriteInstrumentsService : IFavoriteInstrumentsService
             if (_favorites == null)
             {
                 _lock.Release();
-                _ = await Load();
-                await _lock.WaitAsync();
+                try
+                {
+                    _ = await Load();
+                }
+                finally
+                {
+                    await _lock.WaitAsync();
+                }
             }
 
             // HashSet.Add returns false for an instrument already present, so a duplicate add
@@ -121,8 +127,14 @@ public sealed class JsonFavoriteInstrumentsService : IFavoriteInstrumentsService
             if (_favorites == null)
             {
                 _lock.Release();
-                _ = await Load();
-                await _lock.WaitAsync();
+                try
+                {
+                    _ = await Load();
+                }
+                finally
+                {
+                    await _lock.WaitAsync();
+                }
             }
 
             // Removing an instrument that is not present returns false, so nothing is saved.
