@@ -85,7 +85,7 @@ public sealed class LkKeySyncListener : ILkKeySyncListener, IDisposable
    await AcceptLoopAsync(listener,token);
    // After the accept loop ends on a listener failure, the outer loop builds a fresh listener
    // unless cancellation was requested.
-   lock(_sync){ _listener=null; }
+   lock(_sync){ if(ReferenceEquals(_listener,listener)) _listener=null; }
   }
  }
  private HttpListener? TryStartListener(string prefix)
