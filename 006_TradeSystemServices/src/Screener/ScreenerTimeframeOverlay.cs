@@ -176,6 +176,10 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
 
     private HashSet<OverlayKey> latestUnion = new HashSet<OverlayKey>();
 
+    private readonly object applyGate = new object();
+
+    private HashSet<OverlayKey> appliedUnion = new HashSet<OverlayKey>();
+
     private readonly Dictionary<(string ExchangeId, MarketType MarketType), KlineStreamBinding> klineServices = new Dictionary<(string, MarketType), KlineStreamBinding>();
 
     private readonly Dictionary<(string ExchangeId, MarketType MarketType, string Symbol), TradeAggregatorBinding> tradeAggregatorBindings = new Dictionary<(string, MarketType, string), TradeAggregatorBinding>();
@@ -264,7 +268,6 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
 
     private void UpdateSubscriber(int subscriberId, IReadOnlyCollection<OverlayKey> highPriority, IReadOnlyCollection<OverlayKey> lowPriority)
     {
-        HashSet<OverlayKey> oldUnion = null;
         HashSet<OverlayKey> hashSet = null;
         int num = 0;
         int num2 = 0;
@@ -297,7 +300,6 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
             {
                 return;
             }
-            oldUnion = latestUnion;
             hashSet = obj.FinalUnion;
             latestUnion = obj.FinalUnion;
             mexcHighSelected = obj.MexcHighSelected;
@@ -316,13 +318,19 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
                 dictionary[item.TimeFrame] = value + 1;
             }
             LoggerExtensions.LogInformation(logger, c.hy.chq(), subscriberId, num, num2, hashSet.Count, string.Join(c.hy.chr(), dictionary.Select(kvp => $"{kvp.Key}{c.hy.ccp()}{kvp.Value}")), mexcHighSelected, mexcHighDropped, mexcLowSelected, mexcLowDropped, 2700);
-            ApplyUnionChange(oldUnion, hashSet);
+            lock (applyGate)
+            {
+                if (ReferenceEquals(hashSet, Volatile.Read(ref latestUnion)))
+                {
+                    ApplyUnionChange(appliedUnion, hashSet);
+                    appliedUnion = hashSet;
+                }
+            }
         }
     }
 
     private void RemoveSubscriber(int subscriberId)
     {
-        HashSet<OverlayKey> oldUnion = null;
         HashSet<OverlayKey> hashSet = null;
         lock (gate)
         {
@@ -337,13 +345,19 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
             {
                 return;
             }
-            oldUnion = latestUnion;
             hashSet = obj.FinalUnion;
             latestUnion = obj.FinalUnion;
         }
         if (hashSet != null)
         {
-            ApplyUnionChange(oldUnion, hashSet);
+            lock (applyGate)
+            {
+                if (ReferenceEquals(hashSet, Volatile.Read(ref latestUnion)))
+                {
+                    ApplyUnionChange(appliedUnion, hashSet);
+                    appliedUnion = hashSet;
+                }
+            }
         }
     }
 
