@@ -85,11 +85,16 @@ public sealed class JsonSessionSnapshotStorage : ISessionSnapshotStorage
 
     public async Task Save(BalanceSnapshot snapshot)
     {
+        if (_cache == null)
+        {
+            await Load().ConfigureAwait(continueOnCapturedContext: false);
+        }
+
         await _lock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
         try
         {
-            // Save may run before Load, so the cache starts empty here; writing it then replaces
-            // any file contents that were never loaded.
+            // Load runs first when Save comes before it, so the file contents already persisted
+            // are kept in the cache and written back.
             _cache = _cache ?? new Dictionary<string, BalanceSnapshot>();
             string key = BuildKey(snapshot.ExchangeId, snapshot.MarketType);
             _cache[key] = snapshot;
