@@ -218,14 +218,14 @@ public sealed class JsonTradingDataStorage : ITradingDataStorage
         if (changed)
         {
             // SaveToFile serialises _cachedData rather than a parameter, so the cache must be
-            // assigned before the write. The legacy files are deleted only after this save, but a
-            // failed save is only logged, so the old files can be removed while the new file was
-            // never written.
+            // assigned before the write. The legacy files are deleted only when the new file exists
+            // after this save, since a failed save is only logged.
             _cachedData = data;
             await SaveToFile().ConfigureAwait(false);
 
             // Удаляем старые файлы после миграции
-            DeleteLegacyFiles();
+            if (File.Exists(_filePath))
+                DeleteLegacyFiles();
         }
 
         return data;
