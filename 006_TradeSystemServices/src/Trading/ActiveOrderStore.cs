@@ -107,9 +107,9 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
                 // 用 existing 的归属信息，保留 IntendedQuoteAmount/Price 等已知字段。
                 if (order.SourceWindowId == null && existing.SourceWindowId != null)
                 {
-                    // Remaining and original quantity always come from the cached copy on this
-                    // path. A price of zero in the update is treated as unknown and keeps the
-                    // cached price.
+                    // Remaining quantity comes from the update and original quantity from the
+                    // cached copy on this path. A price of zero in the update is treated as
+                    // unknown and keeps the cached price.
                     return new ActiveOrder(
                         orderId: order.OrderId,
                         clientOrderId: order.ClientOrderId,
@@ -117,7 +117,7 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
                         exchangeId: order.ExchangeId,
                         marketType: order.MarketType,
                         price: order.Price != 0 ? order.Price : existing.Price,
-                        remainingQuantity: existing.RemainingQuantity,
+                        remainingQuantity: order.RemainingQuantity,
                         originalQuantity: existing.OriginalQuantity,
                         side: order.Side,
                         status: order.Status,
@@ -201,9 +201,9 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
         // 从ClientOrderId索引中移除
         if (_orderKeysByClientOrderId.TryGetValue(symbolKey, out var clientIdMap))
         {
-            // The client-id entry is removed by key alone. If that id was remapped to a newer
-            // order, that mapping is dropped as well.
-            clientIdMap.TryRemove(removedOrder!.ClientOrderId, out _);
+            // The client-id entry is removed only while it still maps to this order, so a
+            // remapping to a newer order is kept.
+            clientIdMap.TryRemove(new KeyValuePair<string, string>(removedOrder!.ClientOrderId, orderKey));
         }
 
         // Δ 1086 诊断：记录被 Remove 的订单详情，便于排查"为什么该订单被移除"
@@ -453,10 +453,13 @@ public sealed class ActiveOrderStore : IActiveOrderStore, IActiveConnectionAware
         var removed = 0;
         foreach (var (orderId, symbol, marketType) in candidates)
         {
-            // Each removal stamps the TTL and raises Removed, so orders from a reset exchange stay
-            // blocked for 30 seconds.
+            // Each removal raises Removed and its TTL stamp is then dropped, so a resync can
+            // re-add orders from a reset exchange at once.
             if (RemoveSpecific(orderId, symbol, marketType))
+            {
+                _recentlyRemovedOrderKeys.TryRemove(BuildOrderKey(orderId, symbol, marketType), out _);
                 removed++;
+            }
         }
 
         _logger.LogInformation("[OrderLifecycle][ActiveOrderStore] RemovedByExchange Exchange={Exchange} Count={Count}", exchangeId, removed);

@@ -426,6 +426,25 @@ public class AsterTests
         Assert.Equal("1:95:0.6:Regular,2:90:0:StopLoss", string.Join(",", orders.Select(o => $"{o.OrderId}:{o.Price}:{o.RemainingQuantity}:{o.Kind}")));
     }
 
+    // T3: an order placed from a window takes the filled part from a later load, and a resync of Aster keeps it open.
+    [Fact]
+    public async Task T3_a_window_order_takes_the_fill_from_a_load_and_stays_open_after_a_resync()
+    {
+        await using var host = await HostWithCredentials();
+        var credentials = host.Get<ICredentialStorage>();
+        foreach (var exchange in (await credentials.GetAllExchangeIds()).Where(id => id != "Aster"))
+            await credentials.Delete(exchange);
+        host.Server.AddHttpRoute("GET", "/fapi/v3/openOrders", """[{"orderId":1,"clientOrderId":"x1","symbol":"BTCUSDT","status":"NEW","type":"LIMIT","side":"BUY","price":"95","origQty":"1","executedQty":"0.4","time":1700000000000}]""");
+        var store = host.Get<IActiveOrderStore>();
+        store.AddOrUpdate(new ActiveOrder(1, "x1", "BTCUSDT", "Aster", MarketType.Futures, 95m, 1m, 1m, OrderSide.Buy, OrderStatus.Pending, sourceWindowId: "w1"));
+        var sync = host.Get<IUserDataSyncServiceFactory>();
+
+        await sync.LoadOpenOrdersForSymbol("Aster", MarketType.Futures, "BTCUSDT");
+        Assert.Equal(0.6m, store.Get(1, "BTCUSDT")?.RemainingQuantity);
+        await sync.ReloadOpenOrdersForExchangeAsync("Aster", CancellationToken.None);
+        Assert.Equal(0.6m, store.Get(1, "BTCUSDT")?.RemainingQuantity);
+    }
+
     // T4: leverage change, maximum from the brackets, current from the position.
     [Fact]
     public async Task T4_leverage_is_changed_and_read()
