@@ -201,8 +201,8 @@ public abstract class AsterListingSourceBase : IListingAnnouncementSource, IDisp
         var info = JsonSerializer.Deserialize<AsterExchangeInfoDto>(
             await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
 
-        // An empty or unparsable response returns an empty list, and ApplyDelta then treats every
-        // known pair as missing.
+        // An empty or unparsable response returns an empty list; the background poll skips such a
+        // tick instead of treating every known pair as missing.
         if (info is null || info.Symbols.Count == 0)
         {
             Logger.LogWarning(
@@ -280,6 +280,7 @@ public abstract class AsterListingSourceBase : IListingAnnouncementSource, IDisp
         try
         {
             var snapshot = await FetchRestSnapshotAsync(_cts.Token).ConfigureAwait(false);
+            if (snapshot.Count == 0) return;
             ApplyDelta(snapshot);
         }
         catch (OperationCanceledException)
@@ -403,10 +404,10 @@ public abstract class AsterListingSourceBase : IListingAnnouncementSource, IDisp
 
     private void ScheduleLaunchTimer(Listing listing)
     {
-        if (listing.ScheduledLaunchAt is not { } launchAt) return;
-
         var key = listing.Symbol.Value;
         CancelLaunchTimer(key);
+
+        if (listing.ScheduledLaunchAt is not { } launchAt) return;
 
         var delay = launchAt - DateTime.UtcNow;
         // A launch time already past fires at once, so an overdue Upcoming pair is promoted on the
