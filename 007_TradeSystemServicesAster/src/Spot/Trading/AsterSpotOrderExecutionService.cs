@@ -488,24 +488,43 @@ public sealed class AsterSpotOrderExecutionService : IOrderExecutionService
             return OrderModifyResult.Failed(
                 TradingError.Key("Trading.Error.ModifyRestored", $"{ex.Code}: {ex.Message}"));
         }
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            // Network error or timeout on the replacement: try to put the original back.
+            _logger.LogError(ex, Tag + " Ошибка выставления замены при переносе: {Symbol}", symbol);
+            await TryRestore(symbol, restoreBody, credentials, cancellationToken).ConfigureAwait(false);
+            return OrderModifyResult.Failed(
+                TradingError.Key("Trading.Error.ModifyRestored", ex.Message));
+        }
     }
 
+    /// <summary>
+    /// A failed or empty restore is logged and thrown as <see cref="InvalidOperationException"/>,
+    /// so Modify reports a failure instead of a restore; the order then stays off the book.
+    /// </summary>
     private async Task TryRestore(string symbol, Dictionary<string, string> restoreBody,
         Core.Credentials.ExchangeCredentials credentials, CancellationToken cancellationToken)
     {
+        OrderExecutionResult restored;
         try
         {
-            // Every exception from the restore is logged and swallowed, so the caller still
-            // receives ModifyRestored whether or not the original came back.
-            var restored = await Place(restoreBody, symbol, credentials, cancellationToken).ConfigureAwait(false);
-            _logger.LogWarning(Tag + " Ордер восстановлен на старом месте: {Symbol} id={Id}",
-                symbol, restored.OrderId);
+            restored = await Place(restoreBody, symbol, credentials, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception restoreEx)
         {
             _logger.LogError(restoreEx,
                 Tag + " НЕ УДАЛОСЬ восстановить ордер после неудачного переноса: {Symbol} — требуется ручная постановка",
                 symbol);
+            throw new InvalidOperationException($"restore failed for {symbol}: {restoreEx.Message}", restoreEx);
         }
+        if (!restored.Success || restored.OrderId is not > 0)
+        {
+            _logger.LogError(Tag + " НЕ УДАЛОСЬ восстановить ордер после неудачного переноса: {Symbol} — требуется ручная постановка",
+                symbol);
+            throw new InvalidOperationException(
+                $"restore failed for {symbol}: {restored.ErrorMessage ?? "empty response"}");
+        }
+        _logger.LogWarning(Tag + " Ордер восстановлен на старом месте: {Symbol} id={Id}",
+            symbol, restored.OrderId);
     }
 }
