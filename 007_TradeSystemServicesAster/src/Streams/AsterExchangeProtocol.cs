@@ -134,9 +134,15 @@ public sealed class AsterExchangeProtocol : IExchangeProtocol
                     return (null, null);
 
                 // For a raw message the name is rebuilt from "e" and a lowercased "s", so it may
-                // not match the subscribed name: a kline interval is lost, and depth always
-                // becomes "@100ms".
-                var stream = symbol + "@" + MapEventTypeToStreamSuffix(eventType);
+                // not match the subscribed name: depth always becomes "@100ms". A kline takes its
+                // interval from "k.i".
+                var suffix = MapEventTypeToStreamSuffix(eventType);
+                if (eventType == "kline" && root.TryGetProperty("k", out var klineEl)
+                    && klineEl.ValueKind == JsonValueKind.Object
+                    && klineEl.TryGetProperty("i", out var intervalEl)
+                    && intervalEl.ValueKind == JsonValueKind.String)
+                    suffix += "_" + intervalEl.GetString();
+                var stream = symbol + "@" + suffix;
                 return (stream, text);
             }
 
