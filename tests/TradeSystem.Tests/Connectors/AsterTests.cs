@@ -378,7 +378,7 @@ public class AsterTests
     }
 
     // T2 rules: cancelling an order the exchange no longer knows (-2011) counts as done; moving a stop is cancel + place,
-    // and when the new stop is rejected the old one is put back at its old trigger.
+    // and when the new stop is rejected the old one is put back at its old trigger; a rejected restore is a failure.
     [Fact]
     public async Task T2_cancel_of_a_gone_order_succeeds_and_a_rejected_stop_move_restores_the_old_stop()
     {
@@ -391,8 +391,12 @@ public class AsterTests
             Assert.True(cancelled.Success);
         }
 
-        await using (var host = await HostWithCredentials())
+        foreach (var restoreAccepted in new[] { true, false })
         {
+            await using var host = await HostWithCredentials();
+            if (restoreAccepted)
+                host.Server.AddHttpRoute(new HttpRoute { Method = "POST", Path = "/fapi/v3/order", BodyContains = "stopPrice=90&",
+                    Body = """{"orderId":901,"clientOrderId":"SLdef","symbol":"BTCUSDT","status":"NEW","type":"STOP_MARKET","side":"SELL","stopPrice":"90"}""" });
             host.Server.AddHttpRoute("GET", "/fapi/v3/order", """{"orderId":900,"clientOrderId":"SLabc","symbol":"BTCUSDT","status":"NEW","type":"STOP_MARKET","side":"SELL","price":"0","stopPrice":"90","origQty":"0","closePosition":true,"workingType":"MARK_PRICE"}""");
             host.Server.AddHttpRoute("DELETE", "/fapi/v3/order", """{"orderId":900,"clientOrderId":"SLabc","symbol":"BTCUSDT","status":"CANCELED"}""");
             host.Server.AddHttpRoute("POST", "/fapi/v3/order", """{"code":-2021,"msg":"Order would immediately trigger."}""", status: 400);
@@ -401,7 +405,7 @@ public class AsterTests
                 .Modify("BTCUSDT", 900, "SLabc", 95m, 0m, OrderSide.Sell, ActiveOrderKind.StopLoss);
 
             Assert.False(moved.Success);
-            Assert.StartsWith("Trading.Error.ModifyRestored", moved.ErrorMessage);
+            Assert.StartsWith(restoreAccepted ? "Trading.Error.ModifyRestored" : "Trading.Error.ModifyFailed", moved.ErrorMessage);
             var posts = host.Server.Requests.Where(r => r.Method == "POST" && r.Path == "/fapi/v3/order")
                 .Select(r => HttpUtility.ParseQueryString(r.Body)).ToList();
             Assert.Equal(new[] { "95", "90" }, posts.Select(p => p["stopPrice"]));

@@ -538,15 +538,21 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
         }
         catch (AsterApiException ex)
         {
-            // Exceptions other than exchange errors propagate to Modify without a restore attempt.
             await TryRestore(symbol, restoreBody, credentials, cancellationToken).ConfigureAwait(false);
             return OrderModifyResult.Failed(TradingError.Key(TradingError.ModifyRestored, $"{ex.Code}: {ex.Message}"));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            // Network error or timeout on the replacement: try to put the original back.
+            _logger.LogError(ex, Tag + " Ошибка выставления замены при переносе условного: {Symbol}", symbol);
+            await TryRestore(symbol, restoreBody, credentials, cancellationToken).ConfigureAwait(false);
+            return OrderModifyResult.Failed(TradingError.Key(TradingError.ModifyRestored, ex.Message));
         }
     }
 
     /// <summary>
-    /// Any failure here is only logged, never rethrown, so the caller still reports the restore
-    /// outcome; a failed restore leaves the order off the book.
+    /// A failed or empty restore is logged and thrown as <see cref="InvalidOperationException"/>,
+    /// so Modify reports a failure instead of a restore; the order then stays off the book.
     /// </summary>
     private async Task TryRestore(
         string symbol,
@@ -554,17 +560,26 @@ public sealed class AsterFuturesOrderExecutionService : IOrderExecutionService
         ExchangeCredentials credentials,
         CancellationToken cancellationToken)
     {
+        OrderExecutionResult restored;
         try
         {
-            var restored = await Place(restoreBody, symbol, credentials, cancellationToken).ConfigureAwait(false);
-            _logger.LogWarning(Tag + " Ордер восстановлен на старом месте: {Symbol} id={Id}",
-                symbol, restored.OrderId);
+            restored = await Place(restoreBody, symbol, credentials, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, Tag + " НЕ УДАЛОСЬ восстановить ордер после неудачного переноса: {Symbol} — требуется ручная постановка",
                 symbol);
+            throw new InvalidOperationException($"restore failed for {symbol}: {ex.Message}", ex);
         }
+        if (!restored.Success || restored.OrderId is not > 0)
+        {
+            _logger.LogError(Tag + " НЕ УДАЛОСЬ восстановить ордер после неудачного переноса: {Symbol} — требуется ручная постановка",
+                symbol);
+            throw new InvalidOperationException(
+                $"restore failed for {symbol}: {restored.ErrorMessage ?? "empty response"}");
+        }
+        _logger.LogWarning(Tag + " Ордер восстановлен на старом месте: {Symbol} id={Id}",
+            symbol, restored.OrderId);
     }
 
     /// <summary>
