@@ -463,9 +463,9 @@ public sealed class BingXPrivateWebSocketClient : IDisposable
             List<Action<string>>? callbacks;
             lock (_sync)
             {
-                // The handler list is read under the lock but iterated outside it, so a concurrent
-                // Subscribe or Unsubscribe on the same topic can change it during the loop.
-                _subscriptions.TryGetValue(eventType, out callbacks);
+                // The handler list is copied under the lock and iterated outside it, so a concurrent
+                // Subscribe or Unsubscribe on the same topic cannot change it during the loop.
+                callbacks = _subscriptions.TryGetValue(eventType, out var list) ? list.ToList() : null;
             }
 
             if (callbacks == null)
