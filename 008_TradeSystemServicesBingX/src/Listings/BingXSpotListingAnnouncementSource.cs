@@ -23,6 +23,7 @@ public sealed class BingXSpotListingAnnouncementSource : IListingAnnouncementSou
     private static readonly TimeSpan LiveListingWindow = TimeSpan.FromDays(30);
     private static readonly TimeSpan DelistedWindow   = TimeSpan.FromDays(30);
     private const int StatusActive = 1;
+    private static readonly Listing[] FailedSnapshot = new Listing[0];
 
     private readonly HttpClient _httpClient;
     private readonly ILogger<BingXSpotListingAnnouncementSource> _logger;
@@ -88,6 +89,7 @@ public sealed class BingXSpotListingAnnouncementSource : IListingAnnouncementSou
         try
         {
             var rest = await FetchRestSnapshotAsync(_cts.Token).ConfigureAwait(false);
+            if (ReferenceEquals(rest, FailedSnapshot)) return;
             ApplyDelta(rest);
         }
         catch (OperationCanceledException) { }
@@ -99,8 +101,8 @@ public sealed class BingXSpotListingAnnouncementSource : IListingAnnouncementSou
 
     /// <summary>
     /// Compares a fresh snapshot with the known set and emits Added, StatusChanged, ScheduleChanged
-    /// and Removed notices. A symbol missing from the snapshot counts as removed, so an empty
-    /// snapshot from an error response removes every known coin.
+    /// and Removed notices. A symbol missing from the snapshot counts as removed; snapshots from
+    /// error responses are not passed here.
     /// </summary>
     private void ApplyDelta(IReadOnlyList<Listing> incoming)
     {
@@ -240,7 +242,7 @@ public sealed class BingXSpotListingAnnouncementSource : IListingAnnouncementSou
         {
             _logger.LogWarning("[Service] [BingX] [Listings] [Spot] REST пусто или code != 0 (code={Code}, msg={Msg})",
                 code, BingXRestParse.ReadString(root, "msg"));
-            return Array.Empty<Listing>();
+            return FailedSnapshot;
         }
 
         var result = new List<Listing>();
