@@ -32,6 +32,7 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
 
     private const int StatusActive = 1; // BingX status=1 → Open (торгуется)
     private const string QuoteUsdt = "USDT";
+    private static readonly Listing[] FailedSnapshot = new Listing[0];
 
     private readonly HttpClient _httpClient;
     private readonly ILogger<BingXUsdtFuturesListingAnnouncementSource> _logger;
@@ -113,6 +114,7 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
         try
         {
             var snapshot = await FetchRestSnapshotAsync(_cts.Token).ConfigureAwait(false);
+            if (ReferenceEquals(snapshot, FailedSnapshot)) return;
             ApplyDelta(snapshot);
         }
         catch (OperationCanceledException) { /* shutdown */ }
@@ -288,14 +290,14 @@ public sealed class BingXUsdtFuturesListingAnnouncementSource : IListingAnnounce
 
         var root = doc.RootElement;
         var code = BingXRestParse.ReadInt(root, "code", defaultValue: -1);
-        // A non-zero code or missing data array gives an empty list. ApplyDelta then treats every
-        // known symbol as Removed.
+        // A non-zero code or missing data array gives an empty list that the background poll skips,
+        // so the known state is kept as is.
         if (code != 0 || !root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Array)
         {
             _logger.LogWarning(
                 "[Service] [BingX] [Listings] [USDT-Futures] REST пусто или code != 0 (code={Code}, msg={Msg})",
                 code, BingXRestParse.ReadString(root, "msg"));
-            return Array.Empty<Listing>();
+            return FailedSnapshot;
         }
 
         var result = new List<Listing>();
