@@ -105,7 +105,13 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
                         string.Equals(report.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
                         report.ExecutionType == ExecutionType.Trade)
                     .Subscribe(
-                        report => ProcessExecutionReport(tracker, report, observer),
+                        report =>
+                        {
+                            // Only the tracker currently registered for the symbol records fills, so a
+                            // tracker dropped by a reset cannot claim them in the shared order map.
+                            if (_trackers.TryGetValue(symbol, out var current) && ReferenceEquals(current, tracker))
+                                ProcessExecutionReport(tracker, report, observer);
+                        },
                         error =>
                         {
                             _logger.LogError(error, "[Service] [BingX] [Spot] [Position] Ошибка execution reports: {Symbol}", symbol);
