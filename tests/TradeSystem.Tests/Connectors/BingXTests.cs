@@ -347,6 +347,23 @@ public class BingXTests
         Assert.Equal(("MARKET", "BUY", "65", null), (q["type"], q["side"], q["quoteOrderQty"], q["quantity"]));
     }
 
+    // T2 rule (spot): a trigger market buy is moved by cancel + place, sized in quote at the new trigger (0.002 x 61000).
+    [Fact]
+    public async Task T2_spot_trigger_market_buy_is_moved_sized_in_quote()
+    {
+        await using var host = await HostWithCredentials();
+        host.Server.AddHttpRoute("GET", "/openApi/spot/v1/trade/query", """{"code":0,"msg":"","data":{"symbol":"BTC-USDT","orderId":700,"price":"0","stopPrice":"60000","origQty":"0.002","executedQty":"0","status":"NEW","type":"TRIGGER_MARKET","side":"BUY"}}""");
+        host.Server.AddHttpRoute("POST", "/openApi/spot/v1/trade/cancel", """{"code":0,"msg":"","data":{"symbol":"BTC-USDT","orderId":700,"status":"CANCELED"}}""");
+        host.Server.AddHttpRoute("POST", "/openApi/spot/v1/trade/order", """{"code":0,"msg":"","data":{"symbol":"BTC-USDT","orderId":701,"status":"NEW","type":"TRIGGER_MARKET","side":"BUY"}}""");
+
+        var moved = await host.Get<IOrderExecutionServiceFactory>().GetService("BingX", MarketType.Spot)!
+            .Modify("BTC-USDT", 700, null, 61000m, 0.002m, OrderSide.Buy, ActiveOrderKind.PendingStop);
+
+        Assert.True(moved.Success, moved.ErrorMessage);
+        var q = Query(host.Server.Requests.Single(r => r.Path == "/openApi/spot/v1/trade/order"));
+        Assert.Equal(("TRIGGER_MARKET", "61000", "122", null), (q["type"], q["stopPrice"], q["quoteOrderQty"], q["quantity"]));
+    }
+
     // T2: a perpetual order is moved with cancelReplace for its remaining quantity (1.5 - 0.4 = 1.1), then cancelled.
     [Fact]
     public async Task T2_modify_replaces_the_remaining_quantity_and_cancel_deletes()

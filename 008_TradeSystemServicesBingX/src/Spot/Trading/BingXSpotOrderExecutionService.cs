@@ -601,6 +601,14 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
         if (!cancelResult.Success)
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyCancelFailed", cancelResult.ErrorMessage));
 
+        // Cancel also succeeds for filled or missing orders, so the remainder is read again.
+        var (afterCancel, _, afterCancelError) = await QueryOrder(symbol, oldOrderId, null, credentials, cancellationToken);
+        if (afterCancel == null)
+            return OrderModifyResult.Failed(afterCancelError ?? "Trading.Error.OrderNotFound");
+        remainingQty = Math.Max(0, ParseDecimal(afterCancel.OrigQty) - ParseDecimal(afterCancel.ExecutedQty));
+        if (remainingQty <= 0)
+            return OrderModifyResult.Failed("Trading.Error.OrderFilled");
+
         try
         {
             var parameters = new Dictionary<string, string>
@@ -608,10 +616,10 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
                 ["symbol"] = symbol,
                 ["side"] = ConvertSide(side),
                 ["type"] = currentType,
-                ["quantity"] = FormatDecimal(remainingQty),
                 ["newClientOrderId"] = newClientOrderId,
                 ["stopPrice"] = FormatDecimal(newPrice)
             };
+            SetOrderSize(parameters, side, currentType, remainingQty, newPrice);
             // For *_LIMIT types the new price is used as both trigger and limit price.
             if (currentType.EndsWith("_LIMIT", StringComparison.Ordinal))
                 parameters["price"] = FormatDecimal(newPrice);
@@ -725,7 +733,8 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
 
     /// <summary>
     /// Восстанавливает ордер обычным place после неудачного переноса.
-    /// Вызывается когда старый ордер снят, а новый не создан.
+    /// Вызывается когда старый ордер снят, а новый не создан. A failed or empty restore is
+    /// logged and thrown, so Modify reports a failure instead of a restore.
     /// </summary>
     private async System.Threading.Tasks.Task TryRestoreOrder(
         string symbol, OrderSide side, BingXSpotOrderDto current,
@@ -741,7 +750,6 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
                 ["symbol"] = symbol,
                 ["side"] = ConvertSide(side),
                 ["type"] = currentType,
-                ["quantity"] = FormatDecimal(remainingQty),
                 ["newClientOrderId"] = newClientOrderId
             };
 
@@ -752,6 +760,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
             var oldStop = ParseDecimal(current.EffectiveStopPrice);
             if (oldStop > 0)
                 parameters["stopPrice"] = FormatDecimal(oldStop);
+            SetOrderSize(parameters, side, currentType, remainingQty, oldStop > 0 ? oldStop : oldPrice);
             if (oldPrice > 0 && currentType is "LIMIT" or "TAKE_STOP_LIMIT" or "TRIGGER_LIMIT")
                 parameters["price"] = FormatDecimal(oldPrice);
             // Restored plain limit orders are always GTC, whatever time in force the original had.
@@ -759,12 +768,15 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
                 parameters["timeInForce"] = "GTC";
 
             var response = await PostSigned<BingXSpotOrderDto>(OrderEndpoint, parameters, credentials, cancellationToken);
+            if ((response.Data?.OrderId ?? 0) <= 0)
+                throw new InvalidOperationException("empty response");
             Logger.LogInformation("[Service] [BingX] [Spot] [Trading] Ордер восстановлен после неудачного переноса: {Symbol} OrderId={OrderId}, Price={Price}, Stop={Stop}, Qty={Qty}",
-                symbol, response.Data?.OrderId ?? 0, oldPrice, oldStop, remainingQty);
+                symbol, response.Data!.OrderId, oldPrice, oldStop, remainingQty);
         }
         catch (Exception ex)
         {
             Logger.LogError(ex, "[Service] [BingX] [Spot] [Trading] НЕ УДАЛОСЬ восстановить ордер после неудачного переноса: {Symbol} — требуется ручная постановка", symbol);
+            throw new InvalidOperationException($"restore failed for {symbol}: {ex.Message}", ex);
         }
     }
 
@@ -809,6 +821,15 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
     /// <summary>Ордер остаётся «живым» при статусах NEW / PENDING / PARTIALLY_FILLED.</summary>
     private static bool IsAliveStatus(string? status)
         => status?.ToUpperInvariant() is "NEW" or "PENDING" or "PARTIALLY_FILLED";
+
+    /// <summary>Размер ордера: для рыночной покупки — quoteOrderQty, иначе quantity.</summary>
+    private static void SetOrderSize(Dictionary<string, string> parameters, OrderSide side, string type, decimal qty, decimal pivot)
+    {
+        if (side == OrderSide.Buy && type.EndsWith("_MARKET", StringComparison.Ordinal) && pivot > 0)
+            parameters["quoteOrderQty"] = FormatDecimal(qty * pivot);
+        else
+            parameters["quantity"] = FormatDecimal(qty);
+    }
 
     #endregion
 
@@ -863,7 +884,7 @@ public sealed class BingXSpotOrderExecutionService : BingXAuthenticatedHttpServi
 
     /// <summary>Форматирует decimal для API в инвариантной культуре (точка как разделитель).</summary>
     private static string FormatDecimal(decimal value) =>
-        value.ToString("0.########", CultureInfo.InvariantCulture);
+        value.ToString("0.############################", CultureInfo.InvariantCulture);
 
     /// <summary>Парсит decimal из string (не null + TryParse + InvariantCulture).</summary>
     private static decimal ParseDecimal(string? value) =>
