@@ -388,6 +388,7 @@ public class BingXTests
 
     // T3: the user-data sync loads the open orders into the active-order store (remaining quantity, stop kind, trigger
     // as price). Other exchanges' keys are removed first: the composite loader fails as a whole when one of them does.
+    // A reload whose request fails keeps the stored orders.
     [Fact]
     public async Task T3_open_orders_are_loaded_into_the_active_order_store()
     {
@@ -395,12 +396,18 @@ public class BingXTests
         var credentials = host.Get<ICredentialStorage>();
         foreach (var exchange in (await credentials.GetAllExchangeIds()).Where(id => id != "BingX"))
             await credentials.Delete(exchange);
-        host.Server.AddHttpRoute("GET", "/openApi/swap/v2/trade/openOrders", """{"code":0,"msg":"","data":{"orders":[{"symbol":"ETH-USDT","orderId":901,"price":"3100","origQty":"2","executedQty":"0.5","status":"PARTIALLY_FILLED","type":"LIMIT","side":"SELL","clientOrderId":"f1","time":1700000000000},{"symbol":"ETH-USDT","orderId":902,"price":"0","stopPrice":"2800","origQty":"2","executedQty":"0","status":"NEW","type":"STOP_MARKET","side":"SELL","time":1700000000000}]}}""");
+        host.Server.AddHttpRoute("GET", "/openApi/spot/v1/trade/openOrders", """{"code":0,"msg":"","data":{"orders":[]}}""");
+        host.Server.AddHttpRoute("GET", "/openApi/swap/v2/trade/openOrders", """{"code":0,"msg":"","data":{"orders":[{"symbol":"ETH-USDT","orderId":901,"price":"3100","origQty":"2","executedQty":"0.5","status":"PARTIALLY_FILLED","type":"LIMIT","side":"SELL","clientOrderId":"f1","time":1700000000000},{"symbol":"ETH-USDT","orderId":902,"price":"0","stopPrice":"2800","origQty":"2","executedQty":"0","status":"NEW","type":"STOP_MARKET","side":"SELL","time":1700000000000}]}}""", query: "symbol=ETH-USDT");
+        host.Server.AddHttpRoute("GET", "/openApi/swap/v2/trade/openOrders", """{"code":100500,"msg":"system busy"}""");
+        var sync = host.Get<IUserDataSyncServiceFactory>();
+        string Stored() => string.Join(",", host.Get<IActiveOrderStore>().GetBySymbol("ETH-USDT").Where(o => o.ExchangeId == "BingX")
+            .OrderBy(o => o.OrderId).Select(o => $"{o.OrderId}:{o.Price}:{o.RemainingQuantity}:{o.Kind}"));
 
-        await host.Get<IUserDataSyncServiceFactory>().LoadOpenOrdersForSymbol("BingX", MarketType.Futures, "ETH-USDT");
+        await sync.LoadOpenOrdersForSymbol("BingX", MarketType.Futures, "ETH-USDT");
+        Assert.Equal("901:3100:1.5:Regular,902:2800:2:StopLoss", Stored());
 
-        var orders = host.Get<IActiveOrderStore>().GetBySymbol("ETH-USDT").Where(o => o.ExchangeId == "BingX").OrderBy(o => o.OrderId).ToList();
-        Assert.Equal("901:3100:1.5:Regular,902:2800:2:StopLoss", string.Join(",", orders.Select(o => $"{o.OrderId}:{o.Price}:{o.RemainingQuantity}:{o.Kind}")));
+        await Assert.ThrowsAnyAsync<Exception>(() => sync.ReloadOpenOrdersForExchangeAsync("BingX", CancellationToken.None));
+        Assert.Equal("901:3100:1.5:Regular,902:2800:2:StopLoss", Stored());
     }
 
     // T4: leverage change (one-way: side BOTH) and the maximum and current leverage.

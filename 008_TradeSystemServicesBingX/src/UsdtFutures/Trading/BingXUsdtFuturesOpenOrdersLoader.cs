@@ -72,7 +72,7 @@ public sealed class BingXUsdtFuturesOpenOrdersLoader : IOpenOrdersLoader
         catch (Exception ex)
         {
             _logger.LogError(ex, "[Service] [BingX] [Swap] [OpenOrders] Ошибка загрузки открытых ордеров");
-            return Array.Empty<ActiveOrder>();
+            throw;
         }
     }
 
