@@ -451,9 +451,10 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
                 Logger.LogWarning(
                     "[Service] [BingX] [Swap] [Trading] cancelReplace: cancel={Cancel}, replace fail ({Msg}) — восстанавливаем ордер на старом месте",
                     brDto.CancelResult, replaceError);
-                // Замена не удалась: восстанавливаем ордер по старой цене/объёму/стопу
-                // до возврата ошибки.
-                await TryRestoreOrder(symbol, side, current, currentType, remainingQty, credentials, cancellationToken);
+                // Замена не удалась: если старый ордер был снят, восстанавливаем его
+                // по старой цене/объёму/стопу до возврата ошибки.
+                if (string.Equals(brDto.CancelResult, "true", StringComparison.OrdinalIgnoreCase))
+                    await TryRestoreOrder(symbol, side, current, currentType, remainingQty, credentials, cancellationToken);
                 return OrderModifyResult.Failed(
                     TradingError.Key("Trading.Error.ModifyRejected", replaceError));
             }
@@ -617,7 +618,7 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
     /// Форматирует decimal без научной нотации и с инвариантной культурой (BingX ожидает "0.001").
     /// </summary>
     private static string FormatDecimal(decimal value) =>
-        value.ToString("0.########", CultureInfo.InvariantCulture);
+        value.ToString("0.############################", CultureInfo.InvariantCulture);
 
     private static decimal ParseDecimal(string? value) =>
         decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
