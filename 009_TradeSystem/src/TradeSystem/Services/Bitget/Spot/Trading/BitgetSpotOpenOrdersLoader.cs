@@ -133,8 +133,8 @@ public sealed class BitgetSpotOpenOrdersLoader : BitgetAuthenticatedHttpService,
         ExchangeCredentials credentials,
         CancellationToken cancellationToken)
     {
-        // Any failure, including cancellation, is logged and turned into an empty list, so one
-        // failing symbol or endpoint never fails the combined result.
+        // Any failure, including cancellation, is logged and rethrown, so a failed query is never
+        // mistaken for having no open orders.
         try
         {
             // The symbol is appended to the query prefix without escaping; when called from
@@ -168,7 +168,7 @@ public sealed class BitgetSpotOpenOrdersLoader : BitgetAuthenticatedHttpService,
             Logger.LogError(
                 ex,
                 StringCache.GetString482());
-            return new List<ActiveOrder>();
+            throw;
         }
     }
 
@@ -183,8 +183,8 @@ public sealed class BitgetSpotOpenOrdersLoader : BitgetAuthenticatedHttpService,
     {
         var currentPlanOrderEndpoint = StringCache.GetString479();
 
-        // Errors are swallowed the same way as for regular orders, so a failed trigger query still
-        // lets that symbol's regular orders come through.
+        // Errors are logged and rethrown the same way as for regular orders, so a failed trigger
+        // query is never mistaken for having no trigger orders.
         try
         {
             var queryString = string.IsNullOrEmpty(symbol)
@@ -220,7 +220,7 @@ public sealed class BitgetSpotOpenOrdersLoader : BitgetAuthenticatedHttpService,
             Logger.LogError(
                 ex,
                 StringCache.GetString480());
-            return new List<ActiveOrder>();
+            throw;
         }
     }
 
