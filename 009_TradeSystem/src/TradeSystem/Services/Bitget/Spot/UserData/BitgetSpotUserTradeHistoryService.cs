@@ -141,9 +141,10 @@ namespace TradeSystem.Services.Bitget.Spot.UserData
             var trades = MapFills(response.Data);
 
             string? nextCursor = null;
-            // Only a full page suggests more fills. Since unmappable records are dropped, a full
-            // server page with some skipped rows can look short and end paging early.
-            if (trades.Count >= actualLimit)
+            // Only a full page suggests more fills. The server page size is checked, since
+            // unmappable records are dropped from the mapped list.
+            var rawCount = response.Data?.Count ?? 0;
+            if (rawCount >= actualLimit)
             {
                 // The smallest positive trade id becomes the next cursor; for ids 905, 903 and 910
                 // the cursor is "903".
