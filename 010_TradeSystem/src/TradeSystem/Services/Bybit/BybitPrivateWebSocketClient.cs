@@ -48,6 +48,11 @@ public sealed class BybitPrivateWebSocketClient : IDisposable
     private readonly object _lock;
 
     /// <summary>
+    /// Serializes sends so only one SendAsync runs on the socket at a time.
+    /// </summary>
+    private readonly object _sendLock = new object();
+
+    /// <summary>
     /// 등록된 구독: Topic → Handlers (장기 유지)
     /// </summary>
     private readonly Dictionary<string, List<Action<string>>> _subscriptions;
@@ -735,7 +740,10 @@ public sealed class BybitPrivateWebSocketClient : IDisposable
             var bytes = Encoding.UTF8.GetBytes(json);
             // Blocks the calling thread until the send completes, including timer threads and
             // callers holding _lock.
-            socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts.Token).GetAwaiter().GetResult();
+            lock (_sendLock)
+            {
+                socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts.Token).GetAwaiter().GetResult();
+            }
         }
         catch (Exception ex)
         {
