@@ -388,9 +388,11 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         // Если новая цена условия лежит по другую сторону рынка, заявку нужно выставить заново с другим triggerDirection
         if (kind == ActiveOrderKind.PendingStop)
         {
-            // Derives the current direction from side alone as for a stop-loss (Sell gives 2, Buy
-            // gives 1), so a take-profit condition is read with the stop-loss rule.
-            var orderTriggerDirection = BybitOrderExecutionService.GetTriggerDirection(side);
+            // Derives the current direction from side: an orderLinkId starting with "take-" is read
+            // as a take-profit (Sell gives 1, Buy gives 2), any other as a stop-loss (Sell gives 2, Buy gives 1).
+            var orderTriggerDirection = clientOrderId?.StartsWith("take-", StringComparison.Ordinal) == true
+                ? (side == OrderSide.Sell ? 1 : 2)
+                : BybitOrderExecutionService.GetTriggerDirection(side);
 
             var correctTriggerDirection = DefineCorrectTriggerDirection(symbol, newPrice);
             // Recreating happens only when book data is available and the directions differ; in
@@ -495,8 +497,8 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
                 MarketTypeLabel, newPrice, triggerDirection);
 
             // Builds a 19-character id ("stop-" plus 14 hex chars), unlike the 16-character ids
-            // made in Execute; it is always "stop-" whatever the original order's kind was.
-            var newOrderLinkId = "stop-" + Guid.NewGuid().ToString("N")[..14];
+            // made in Execute; it keeps "take-" when the original orderLinkId had it, otherwise "stop-".
+            var newOrderLinkId = (clientOrderId?.StartsWith("take-", StringComparison.Ordinal) == true ? "take-" : "stop-") + Guid.NewGuid().ToString("N")[..14];
             var sideValue = GetSide(side);
             // Truncating to the value's own scale keeps every digit, so the quantity is sent as
             // given and is not cut to the instrument precision the way Execute cuts it.
