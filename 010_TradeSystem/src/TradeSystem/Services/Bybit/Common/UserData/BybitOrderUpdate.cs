@@ -84,7 +84,10 @@ public sealed class BybitOrderUpdate : IExecutionReport
     public TimeInForce TimeInForce => TimeInForce.GTC;
 
     /// <inheritdoc/>
-    public ExecutionType ExecutionType => ExecutionType.Trade;
+    public ExecutionType ExecutionType =>
+        _lastExecutedQuantity == 0m && System.Enum.TryParse(_orderStatus.ToString(), out ExecutionType executionType)
+            ? executionType
+            : ExecutionType.Trade;
 
     /// <inheritdoc/>
     public string RejectReason => string.Empty;
