@@ -1,5 +1,6 @@
 using App.Text;
 using Microsoft.Extensions.Logging;
+using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -50,9 +51,6 @@ public sealed class BybitLinearPositionStreamService : IPositionStreamService, I
         // off; the socket topic is released when the count reaches zero.
         return Observable.Create<IPosition>(async (observer, ct) =>
         {
-            // Lazy subscribe to WS topic
-            EnsureWsSubscribed();
-
             Subject<BybitPositionItemDto> subject;
             lock (_lock)
             {
@@ -62,6 +60,11 @@ public sealed class BybitLinearPositionStreamService : IPositionStreamService, I
                 subject = _subject;
             }
 
+            // Lazy subscribe to WS topic
+            EnsureWsSubscribed();
+
+            var gate = new object();
+            var liveSeen = false;
             var subscription = subject
                 .Where(p => string.Equals(p.Symbol, symbol, StringComparison.OrdinalIgnoreCase))
                 .Select(p => (IPosition)new BybitLinearPosition(p))
@@ -71,15 +74,25 @@ public sealed class BybitLinearPositionStreamService : IPositionStreamService, I
                         _logger.LogInformation(
                             StringTable.GetString271(),
                             position.Symbol, position.PositionAmt, position.EntryPrice, position.UnrealizedProfit);
-                        observer.OnNext(position);
+                        lock (gate)
+                        {
+                            liveSeen = true;
+                            observer.OnNext(position);
+                        }
                     },
                     observer.OnError,
                     observer.OnCompleted);
 
-            // Runs after the live subscription is attached, so a live update arriving during the
-            // REST call can be delivered before this snapshot and then be followed by an older
-            // one.
-            await SubscribeToPositionInternal(symbol, observer, ct);
+            // Runs after the live subscription is attached; the snapshot is skipped once a live
+            // update has been delivered, so an older value never follows a newer one.
+            await SubscribeToPositionInternal(symbol, Observer.Create<IPosition>(p =>
+            {
+                lock (gate)
+                {
+                    if (!liveSeen)
+                        observer.OnNext(p);
+                }
+            }), ct);
 
             return Disposable.Create(() =>
             {
@@ -138,9 +151,6 @@ public sealed class BybitLinearPositionStreamService : IPositionStreamService, I
 
     private IDisposable SubscribeToAllPositionsInternal(IObserver<IPosition> observer)
     {
-        // Lazy subscribe to WS topic
-        EnsureWsSubscribed();
-
         Subject<BybitPositionItemDto> subject;
         lock (_lock)
         {
@@ -149,6 +159,9 @@ public sealed class BybitLinearPositionStreamService : IPositionStreamService, I
                 _subject = new Subject<BybitPositionItemDto>();
             subject = _subject;
         }
+
+        // Lazy subscribe to WS topic
+        EnsureWsSubscribed();
 
         var subscription = subject
             .Select(p => (IPosition)new BybitLinearPosition(p))
