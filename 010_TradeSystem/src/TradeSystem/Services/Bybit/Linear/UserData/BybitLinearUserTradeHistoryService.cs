@@ -70,8 +70,8 @@ public sealed class BybitLinearUserTradeHistoryService : BaseBybitSignedHttpServ
                 query,
                 credentials);
 
-            // A non-zero retCode is logged and turned into an empty list rather than an exception,
-            // so callers cannot tell an exchange error from an empty history.
+            // A non-zero retCode is logged and raised as an exception, so callers can tell an
+            // exchange error from an empty history.
             if (response.RetCode != 0)
             {
                 this.Logger.LogWarning(
@@ -79,7 +79,8 @@ public sealed class BybitLinearUserTradeHistoryService : BaseBybitSignedHttpServ
                     response.RetCode,
                     response.RetMsg);
 
-                return Array.Empty<IUserTrade>();
+                throw new InvalidOperationException(
+                    $"Bybit linear trade history error: retCode={response.RetCode}, retMsg={response.RetMsg}");
             }
 
             // Keep only Trade executions; rows without an execType are kept as fills.
@@ -119,8 +120,8 @@ public sealed class BybitLinearUserTradeHistoryService : BaseBybitSignedHttpServ
                 ex,
                 "Exception while fetching Bybit linear trade history");
 
-            // Transport and deserialization failures are logged and rethrown, unlike the
-            // credential and retCode cases, which return empty.
+            // Transport, deserialization and retCode failures are logged and rethrown, unlike the
+            // missing-credential case, which returns empty.
             throw;
         }
     }
