@@ -2,6 +2,7 @@ using StandInServer;
 using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.MarketData;
 using TradeSystem.Abstractions.Trading;
+using TradeSystem.Abstractions.UserData;
 using TradeSystem.Core.Chart;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.Credentials;
@@ -217,6 +218,24 @@ public class BybitTests
         Assert.Equal((1321003749386327552L, 49000m, 0.01m, 0.006m, "Bybit", ActiveOrderKind.Regular), (order.OrderId, order.Price, order.OriginalQuantity, order.RemainingQuantity, order.ExchangeId, order.Kind));
         AssertSigned(Last(host, "/v5/order/realtime"));
         Assert.Equal(1, cancelled.SuccessCount);
+    }
+
+    // Other exchanges' keys are removed first, so only the Bybit loader sends a request.
+    [Fact]
+    public async Task T3_a_failed_open_orders_reload_keeps_the_tracked_orders()
+    {
+        await using var host = TestHost.Create();
+        var credentials = host.Get<ICredentialStorage>();
+        foreach (var exchange in (await credentials.GetAllExchangeIds()).Where(id => id != "Bybit"))
+            await credentials.Delete(exchange);
+        await SaveCredentials(host);
+        host.Server.AddHttpRoute("GET", "/v5/order/realtime", "{}", status: 500);
+        var store = host.Get<IActiveOrderStore>();
+        store.AddOrUpdate(new ActiveOrder(1321003749386327552, "abc", "BTCUSDT", "Bybit", MarketType.Spot, 49000m, 0.01m, 0.01m, OrderSide.Buy, OrderStatus.New));
+
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => host.Get<IUserDataSyncServiceFactory>().ReloadOpenOrdersForExchangeAsync("Bybit", CancellationToken.None));
+
+        Assert.NotNull(store.Get(1321003749386327552, "BTCUSDT"));
     }
 
     [Fact]

@@ -55,20 +55,26 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
             }
 
             var results = new List<ActiveOrder>();
-            // The two queries are concatenated without de-duplication, so an order returned by
-            // both appears twice in the result.
+            // The two queries are merged, and an order returned identically by both appears once
+            // in the result.
             results.AddRange(await LoadOpenOrdersCore(credentials, symbol, null, cancellationToken));
-            results.AddRange(await LoadOpenOrdersCore(credentials, symbol, OpenOnly.PartiallyFilledStopOrders, cancellationToken));
+            foreach (var filteredOrder in await LoadOpenOrdersCore(credentials, symbol, OpenOnly.PartiallyFilledStopOrders, cancellationToken))
+            {
+                if (!results.Contains(filteredOrder))
+                {
+                    results.Add(filteredOrder);
+                }
+            }
 
             Logger.LogInformation("Loaded {Count} Bybit SPOT open orders", results.Count);
             return results;
         }
         catch (Exception ex)
         {
-            // Any failure, including one from the first query, discards orders already loaded and
-            // yields an empty list.
+            // Any failure, including cancellation, is logged and rethrown, so a failed load is
+            // never mistaken for having no open orders.
             Logger.LogError(ex, "Failed to load Bybit SPOT open orders");
-            return Array.Empty<ActiveOrder>();
+            throw;
         }
     }
 
