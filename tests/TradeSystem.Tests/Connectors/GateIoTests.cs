@@ -348,6 +348,19 @@ public class GateIoTests
     }
 
     [Fact]
+    public async Task T2_a_spot_move_sends_a_price_finer_than_eight_decimals_as_is()
+    {
+        await using var host = Host();
+        await SaveCredentials(host);
+        host.Server.AddHttpRoute("PATCH", "/api/v4/spot/orders/12345", "{\"id\":\"12345\",\"text\":\"t-abc\",\"currency_pair\":\"PEPE_USDT\",\"status\":\"open\",\"price\":\"0.0000000123\"}");
+
+        var modified = await host.Get<ModifyOrderUseCase>().Execute("GateIo", MarketType.Spot, "PEPE_USDT", 12345, "t-abc", 0.0000000123m, 1000000m, OrderSide.Buy, DateTimeOffset.UtcNow);
+
+        Assert.True(modified.Success, modified.ErrorMessage);
+        Assert.Contains("\"price\":\"0.0000000123\"", Last(host, "PATCH", "/api/v4/spot/orders/12345").Body);
+    }
+
+    [Fact]
     public async Task T3_open_orders_of_both_markets_load_with_futures_sizes_in_coins()
     {
         await using var host = Host();

@@ -44,7 +44,7 @@ internal static class GateIoTradingMath
 
     /// <summary> Число в тексте тела запроса: без хвостовых нулей, в инвариантной культуре. </summary>
     public static string FormatDecimal(decimal value) =>
-        value.ToString("0.########", CultureInfo.InvariantCulture);
+        value.ToString("0.############################", CultureInfo.InvariantCulture);
 
     /// <summary> Размер для поля <c>size</c> со знаком стороны: отрицательный — продажа. </summary>
     public static string FormatSignedSize(decimal contracts, bool isSell) =>
