@@ -33,6 +33,11 @@ public sealed class GateIoPrivateWebSocketClient : IDisposable
     /// last one is removed.
     /// </summary>
     private readonly Dictionary<string, (GateIoPrivateChannel Channel, List<Action<string>> Callbacks)> _subscriptions = new();
+    /// <summary>
+    /// Subscribe and unsubscribe frames from Subscribe and Unsubscribe run one after another in the
+    /// order they were queued under _sync.
+    /// </summary>
+    private Task _frameChain = Task.CompletedTask;
     private readonly Timer _pingTimer;
 
     private const int ReconnectDelaySeconds = 3;
@@ -94,17 +99,16 @@ public sealed class GateIoPrivateWebSocketClient : IDisposable
             // channel in the dictionary once the socket opens, so the new channel is picked up
             // there.
             needSubscribeFrame = _connected && isNew;
+            if (needSubscribeFrame)
+            {
+                // Sent on the thread pool through one ordered chain, because building the frame
+                // awaits the credential storage and then does a blocking send.
+                EnqueueFrame(channel, "subscribe");
+            }
 
             _logger.LogInformation(
                 "[WebSocket] [GateIo] [{Label}] [Private] Subscribe: {Channel}, New={IsNew}, Count={Count}",
                 _label, channel.Channel, isNew, existing.Callbacks.Count);
-        }
-
-        if (needSubscribeFrame)
-        {
-            // Sent off the lock and on the thread pool, because building the frame awaits the
-            // credential storage and then does a blocking send.
-            _ = Task.Run(() => SendSubscribeFrameAsync(channel, "subscribe"));
         }
 
         // The connection and the receive loop start lazily on the first Subscribe. Later calls are
@@ -137,12 +141,20 @@ public sealed class GateIoPrivateWebSocketClient : IDisposable
                 if (_connected)
                     toUnsubscribe = entry.Channel;
             }
-        }
 
-        if (toUnsubscribe is not null)
-        {
-            _ = Task.Run(() => SendSubscribeFrameAsync(toUnsubscribe, "unsubscribe"));
+            if (toUnsubscribe is not null)
+            {
+                EnqueueFrame(toUnsubscribe, "unsubscribe");
+            }
         }
+    }
+
+    // Called under _sync.
+    private void EnqueueFrame(GateIoPrivateChannel channel, string eventName)
+    {
+        _frameChain = _frameChain
+            .ContinueWith(_ => SendSubscribeFrameAsync(channel, eventName), TaskScheduler.Default)
+            .Unwrap();
     }
 
     private void EnsureConnected()
