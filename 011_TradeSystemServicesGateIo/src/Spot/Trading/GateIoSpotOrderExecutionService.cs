@@ -612,9 +612,8 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
                 ["put"] = put,
             };
 
-            // Only an error other than "order gone" aborts the modify; if the old order has
-            // already vanished, the flow still posts the new version, since there is nothing left
-            // to conflict with.
+            // An error other than "order gone" aborts the modify here; "order gone" reaches
+            // Modify, which reports the order as not found and posts no new version.
             try
             {
                 using var cancelDoc = await _http.DeleteAsync(
@@ -655,17 +654,22 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
             catch (GateIoApiException ex)
             {
                 // Any exchange rejection of the new post triggers a restore. Other exceptions,
-                // such as network errors or cancellation, go up to Modify's general handler
-                // without a restore attempt.
+                // such as network errors or cancellation, also trigger a restore below, which is
+                // not bound to the caller's cancellation token.
                 await TryRestoreConditional(symbol, oldBody, kind, credentials, cancellationToken);
                 return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyRestored", ex.ErrorCode + ": " + ex.Message));
+            }
+            catch (Exception ex)
+            {
+                await TryRestoreConditional(symbol, oldBody, kind, credentials, CancellationToken.None);
+                return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyRestored", ex.Message));
             }
         }
     }
 
     /// <summary>
-    /// The restore is best effort and never throws. A failure is only logged for manual placement,
-    /// and the caller still reports ModifyRestored, because the exception is swallowed here.
+    /// A failed or empty restore is logged and thrown as <see cref="InvalidOperationException"/>,
+    /// so Modify reports a failure instead of a restore.
     /// </summary>
     private async Task TryRestoreConditional(
         string symbol, Dictionary<string, object?> oldBody, ActiveOrderKind kind,
@@ -676,10 +680,10 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
             using var restoreDoc = await _http.PostAsync(
                 PriceOrdersPath, null, GateIoTradingMath.ToJson(oldBody), credentials, cancellationToken: cancellationToken);
             var restored = GateIoTradingMath.ReadId(restoreDoc.RootElement);
-            // The restored order gets a new exchange id, and it is registered under that id only
-            // when the response carries one.
-            if (restored > 0)
-                _registry.Set(MarketType.Spot, symbol, restored, kind);
+            if (restored <= 0)
+                throw new InvalidOperationException("empty response");
+            // The restored order gets a new exchange id, and it is registered under that id.
+            _registry.Set(MarketType.Spot, symbol, restored, kind);
             _logger.LogWarning(
                 "[Service] [GateIo] [Spot] [Trading] Условный ордер восстановлен на старом месте: {Symbol} id={Id}",
                 symbol, restored);
@@ -691,6 +695,7 @@ public sealed class GateIoSpotOrderExecutionService : IOrderExecutionService
                 "[Service] [GateIo] [Spot] [Trading] НЕ УДАЛОСЬ восстановить условный ордер после неудачного переноса: " +
                 "{Symbol} — требуется ручная постановка",
                 symbol);
+            throw new InvalidOperationException($"restore failed for {symbol}: {restoreEx.Message}", restoreEx);
         }
     }
 
