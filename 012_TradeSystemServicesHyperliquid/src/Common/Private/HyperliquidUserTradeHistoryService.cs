@@ -65,8 +65,8 @@ public sealed class HyperliquidUserTradeHistoryService : IUserTradeHistoryServic
 
     /// <inheritdoc />
     /// <summary>
-    /// Постраничный вариант: курсор — <c>startTime</c> следующей страницы (следующая миллисекунда
-    /// после последней сделки в текущей). Без курсора — с начала истории.
+    /// Постраничный вариант: курсор — <c>startTime</c> следующей страницы (миллисекунда последней
+    /// сделки в текущей; перекрытие снимается дедупом по TradeId). Без курсора — с начала истории.
     /// </summary>
     public async Task<(IReadOnlyList<IUserTrade> Trades, string NextCursor)> GetTradeHistoryByCursor(
         string? symbol, string? cursor, int limit)
@@ -82,9 +82,9 @@ public sealed class HyperliquidUserTradeHistoryService : IUserTradeHistoryServic
             .ConfigureAwait(false);
         var trades = Map(raw, symbol).OrderBy(t => t.Time).ThenBy(t => t.TradeId).ToList();
         // Only a full page of PageLimit fills yields a next cursor: for example, 2000 fills whose
-        // latest time is 1000 give cursor "1001". Fills sharing that last millisecond beyond the
-        // page would be skipped.
-        var next = raw.Count >= PageLimit ? (raw.Max(f => f.Time) + 1).ToString() : null;
+        // latest time is 1000 give cursor "1000", so fills sharing that millisecond beyond the page
+        // are read again; a page all within the cursor's millisecond moves on by one.
+        var next = raw.Count >= PageLimit ? Math.Max(raw.Max(f => f.Time), start + 1).ToString() : null;
         return (trades, next);
     }
 
@@ -108,10 +108,10 @@ public sealed class HyperliquidUserTradeHistoryService : IUserTradeHistoryServic
                 break;
             var max = raw.Max(f => f.Time);
             // Время не продвинулось вперёд — выход, чтобы не запрашивать ту же страницу.
-            if (max < cursor)
+            if (max <= cursor)
                 break;
-            // The next page starts one millisecond after the newest fill of this page.
-            cursor = max + 1;
+            // The next page starts at the newest fill's millisecond of this page; overlaps dedup by Tid.
+            cursor = max;
         }
         // Newest trades come first, and a limit of zero or less still returns one trade.
         return byTid.Values.OrderByDescending(t => t.Time).ThenByDescending(t => t.TradeId).Take(Math.Max(limit, 1)).ToList();
