@@ -119,7 +119,9 @@ public static class HyperliquidOrderActions
         // empty list rather than throwing.
         return root.ValueKind == JsonValueKind.Object
                && root.TryGetProperty("response", out var resp)
+               && resp.ValueKind == JsonValueKind.Object
                && resp.TryGetProperty("data", out var data)
+               && data.ValueKind == JsonValueKind.Object
                && data.TryGetProperty("statuses", out statuses)
                && statuses.ValueKind == JsonValueKind.Array;
     }
