@@ -515,7 +515,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
     }
 
     /// <summary>
-    /// Перенос не прошёл на бирже. Если старый ордер ещё открыт — сообщаем об отказе;
+    /// Перенос не прошёл на бирже. Если старый ордер ещё открыт или уже исполнен — сообщаем об отказе;
     /// иначе выставляем его заново на прежнем месте.
     /// </summary>
     private async Task<OrderModifyResult> AfterModifyFailure(string symbol, HyperliquidOpenOrder old, HyperliquidMarket market,
@@ -529,6 +529,10 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
         // A null status counts as not open, so it also leads to a restore attempt.
         if (now?.Status == "open")
             return OrderModifyResult.Failed(HyperliquidTradingErrors.ToMessage(error, "Trading.Error.ModifyRejected"), null, DateTimeOffset.UtcNow);
+        // A filled or triggered order has already executed, so it is not put back.
+        if (now?.Status is "filled" or "triggered")
+            return OrderModifyResult.Failed(now!.Status == "filled" ? "Trading.Error.OrderFilled"
+                : TradingError.Key("Trading.Error.OrderNotActive", now!.Status));
 
         // Новый client id с тем же префиксом, что у исходного ордера.
         var prefix = HyperliquidOrderIds.ExtractPrefix(HyperliquidOrderIds.FromCloid(cloid));
@@ -601,9 +605,9 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
     {
         var open = await _info.FrontendOpenOrdersAsync(user, ct).ConfigureAwait(false);
         // The newest open order on the same coin and side, other than the old oid and with the
-        // same cloid, is taken as the moved order. With a null cloid, any such order matches.
+        // same cloid, is taken as the moved order. With a null cloid, no order matches.
         var candidate = open
-            .Where(x => x.Coin == market.Coin && x.Side == old.Side && x.Oid != old.Oid && (cloid is null || x.Cloid == cloid))
+            .Where(x => x.Coin == market.Coin && x.Side == old.Side && x.Oid != old.Oid && (cloid is not null && x.Cloid == cloid))
             .OrderByDescending(x => x.Timestamp)
             .FirstOrDefault();
         if (candidate is not null) return candidate.Oid;
