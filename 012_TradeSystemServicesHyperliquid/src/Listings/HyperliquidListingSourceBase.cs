@@ -284,6 +284,7 @@ public abstract class HyperliquidListingSourceBase : IListingAnnouncementSource,
                     if (now - entry.ObservedAt > DelistedWindow)
                     {
                         _known.Remove(symbol);
+                        _launchAt.TryRemove(symbol, out _);
                         emit.Add(new ListingChange(ListingChangeKind.Removed, entry, entry.Status));
                     }
                 }
