@@ -86,10 +86,6 @@ public sealed class KuCoinClassicSpotPositionStreamService : IPositionStreamServ
             baseAsset = instrument.BaseAsset;
             quoteAsset = instrument.QuoteAsset;
         }
-        // Non-empty asset fields on the instrument take priority over the split symbol; the split
-        // only fills in what the instrument leaves empty.
-        if (!string.IsNullOrEmpty(instrument.BaseAsset)) baseAsset = instrument.BaseAsset;
-        if (!string.IsNullOrEmpty(instrument.QuoteAsset)) quoteAsset = instrument.QuoteAsset;
 
         _logger.LogInformation("[Service] [KuCoin] [Spot] [Position] Подписка на позицию: {Symbol}", symbol);
 
