@@ -112,7 +112,7 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
         /// <summary>
         /// Плечо, которое получит ордер по символу:
         ///   - открытая позиция с известным плечом → её плечо;
-        ///   - isolated → плечо, выбранное через ChangeLeverage;
+        ///   - isolated или режим неизвестен → плечо, выбранное через ChangeLeverage;
         ///   - иначе cross-плечо аккаунта, затем плечо из режима символа.
         /// 3 — последний fallback.
         /// </summary>
@@ -120,13 +120,13 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
             string symbol, ExchangeCredentials credentials, CancellationToken cancellationToken)
         {
             // Order of checks: the leverage of an open position wins, then the stored isolated
-            // choice, then the account cross leverage, then the mode leverage, then 3.
+            // choice (also for an unknown mode), then the account cross leverage, then the mode leverage, then 3.
             var mode = await _modes.GetSymbolModeAsync(symbol, credentials, cancellationToken);
             if (mode is not null && mode.HasPosition && mode.Leverage > 0)
                 return mode.Leverage;
-            // The stored choice applies only when the mode is known to be isolated, while
-            // ChangeLeverage also stores it when the mode is unknown.
-            if (mode is not null && mode.Isolated && _isolatedChoice.TryGetValue(symbol, out int chosen) && chosen > 0)
+            // The stored choice applies when the mode is isolated or unknown, the same cases in
+            // which ChangeLeverage stores it.
+            if (mode?.Isolated != false && _isolatedChoice.TryGetValue(symbol, out int chosen) && chosen > 0)
                 return chosen;
 
             // The cross query also runs for isolated symbols with no stored choice; any failure
