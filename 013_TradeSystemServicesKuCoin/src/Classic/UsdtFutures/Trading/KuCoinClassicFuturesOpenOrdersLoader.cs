@@ -113,6 +113,7 @@ namespace TradeSystem.Services.KuCoin.Classic.UsdtFutures.Trading
             catch (Exception ex)
             {
                 _logger.LogError(ex, "[Service] [KuCoin] [Futures] [OpenOrders] Ошибка загрузки {Path}", path);
+                throw;
             }
             return result;
         }
