@@ -620,7 +620,7 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
             if (restoreBody.ContainsKey("stopPrice"))
                 restoreBody["stopPrice"] = KuCoinTradingMath.Price(oldStop);
 
-            // 2) Снимаем старый ордер; «ордера уже нет» — не помеха переносу
+            // 2) Снимаем старый ордер; «ордера уже нет» — перенос прекращается (ордер исполнен/сработал)
             try
             {
                 // The old order is removed before the new one is placed, so for a moment neither
@@ -653,16 +653,21 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
             }
             catch (KuCoinApiException ex)
             {
-                // Only exchange errors trigger a restore here. Other exceptions reach Modify's
-                // generic catch with the old order already cancelled.
                 await TryRestore(symbol, restoreBody, credentials, cancellationToken);
                 return OrderModifyResult.Failed(
                     TradingError.Key("Trading.Error.ModifyRestored", ex.ErrorCode + ": " + ex.Message));
             }
+            catch (Exception ex)
+            {
+                // A network error, timeout or cancellation also restores the already cancelled
+                // old order, without the caller's cancellation token.
+                await TryRestore(symbol, restoreBody, credentials, CancellationToken.None);
+                return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyRestored", ex.Message));
+            }
         }
     }
 
-    /// <summary>Восстановление старого ордера после неудачного переноса; сбой только логируется.</summary>
+    /// <summary>Восстановление старого ордера после неудачного переноса; сбой логируется и бросается дальше.</summary>
     private async Task TryRestore(
         string symbol, Dictionary<string, object> restoreBody, ExchangeCredentials credentials, CancellationToken cancellationToken)
     {
@@ -671,6 +676,8 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
             // Place registers the restored order under a new internal id. The caller receives only
             // the ModifyRestored error and does not learn that id.
             var restored = await Place(restoreBody, symbol, (string)restoreBody["clientOid"], credentials, cancellationToken);
+            if (!restored.Success || restored.OrderId is not > 0)
+                throw new InvalidOperationException(restored.ErrorMessage ?? "empty response");
             _logger.LogWarning(
                 "[Service] [KuCoin] [Futures] [Trading] Ордер восстановлен на старом месте: {Symbol} id={Id}",
                 symbol, restored.OrderId);
@@ -680,6 +687,7 @@ public sealed class KuCoinClassicFuturesOrderExecutionService : IOrderExecutionS
             _logger.LogError(ex,
                 "[Service] [KuCoin] [Futures] [Trading] НЕ УДАЛОСЬ восстановить ордер после неудачного переноса: {Symbol} — требуется ручная постановка",
                 symbol);
+            throw new InvalidOperationException($"restore failed for {symbol}: {ex.Message}", ex);
         }
     }
 }
