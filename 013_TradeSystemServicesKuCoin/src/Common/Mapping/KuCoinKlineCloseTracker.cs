@@ -22,6 +22,7 @@ public sealed class KuCoinKlineCloseTracker
     public Candle? Process(Candle candle, out Candle? emit)
     {
         var last = _last;
+        var lastClosedOpenTime = _lastClosedOpenTime;
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // A candle counts as live until its window plus a 2 s clock allowance has passed, e.g. a
         // 60 s candle opened at 1000 is closed from now = 1062.
@@ -42,10 +43,10 @@ public sealed class KuCoinKlineCloseTracker
         Candle? closed = null;
         // The previous candle closes only when a newer window starts and it has not been closed
         // yet, so each open time closes at most once.
-        if (last is not null && candle.OpenTime > last.OpenTime && last.OpenTime > _lastClosedOpenTime)
+        if (last is not null && candle.OpenTime > last.OpenTime && last.OpenTime > lastClosedOpenTime)
         {
             closed = AsClosed(last);
-            _lastClosedOpenTime = last.OpenTime;
+            _lastClosedOpenTime = Math.Max(_lastClosedOpenTime, last.OpenTime);
         }
 
         // An older candle never replaces the tracked one, so late updates cannot push the tracker
