@@ -48,8 +48,7 @@ public abstract partial class BaseMexcSpotSignedHttpService
     }
 
     /// <summary>
-    /// Unlike PutWithApiKey, a failed status is only logged and never thrown, so callers cannot see
-    /// the failure.
+    /// Like PutWithApiKey, a non-success status is logged and thrown.
     /// </summary>
     protected async Task DeleteWithApiKey(string endpoint, string queryString,
         ExchangeCredentials credentials, CancellationToken cancellationToken = default)
@@ -67,6 +66,7 @@ public abstract partial class BaseMexcSpotSignedHttpService
             var errorContent = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             Logger.LogWarning("[MEXC {MarketType}] {Status}: {Body}",
                 MarketTypeLabel, response.StatusCode, errorContent);
+            throw new HttpRequestException($"MEXC {MarketTypeLabel} request failed: {response.StatusCode}, {errorContent}");
         }
     }
 
