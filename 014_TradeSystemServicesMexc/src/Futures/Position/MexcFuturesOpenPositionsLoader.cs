@@ -78,11 +78,10 @@ public sealed class MexcFuturesOpenPositionsLoader : BaseMexcFuturesSignedHttpSe
         }
         catch (Exception ex)
         {
-            // 加载失败返回空列表,不向上抛
+            // 加载失败记录后向上抛
             Logger.LogError(ex, StringTable.CachedString794());
-            // Any failure, including cancellation, is logged and yields an empty list; callers
-            // never see the exception.
-            return Array.Empty<MexcFuturesPosition>();
+            // Any failure, including cancellation, is logged and then passed on to the caller.
+            throw;
         }
     }
 
