@@ -238,14 +238,14 @@ public sealed class MexcFuturesOpenOrdersLoader : BaseMexcFuturesSignedHttpServi
         var hasLongPosition = posAmt > 0;
         var hasShortPosition = posAmt < 0;
 
-        // Side 4 with a long position: trigger type 1 is tagged StopLoss and anything else
-        // TakeProfit.
-        if (p.Side == 4 && hasLongPosition)
-            return p.TriggerType == 1 ? ActiveOrderKind.StopLoss : ActiveOrderKind.TakeProfit;
-        // Side 2 with a short position: the trigger type mapping is reversed, so type 2 is
+        // Side 4 with a long position: trigger type 1 is tagged TakeProfit and anything else
         // StopLoss.
+        if (p.Side == 4 && hasLongPosition)
+            return p.TriggerType == 1 ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss;
+        // Side 2 with a short position: the trigger type mapping is reversed, so type 2 is
+        // TakeProfit.
         if (p.Side == 2 && hasShortPosition)
-            return p.TriggerType == 2 ? ActiveOrderKind.StopLoss : ActiveOrderKind.TakeProfit;
+            return p.TriggerType == 2 ? ActiveOrderKind.TakeProfit : ActiveOrderKind.StopLoss;
 
         return ActiveOrderKind.Normal;
     }
