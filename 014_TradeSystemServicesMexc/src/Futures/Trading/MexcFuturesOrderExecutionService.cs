@@ -733,9 +733,12 @@ public sealed class MexcFuturesOrderExecutionService : BaseMexcFuturesSignedHttp
                     $"{StringTable.CachedString769()}{quantity}{StringTable.CachedString770()}{volume}{StringTable.CachedString771()}{StringTable.CachedString772()}{meta.MinVol}{StringTable.CachedString773()}");
             }
 
-            // The replacement always uses an open side (reduceOnly false) and market execution
-            // (type 5), whatever the original plan order was.
-            var mexcSide = MapSide(side, false);
+            // The side is inferred from the cached position, as in the standard Modify path, and
+            // execution is always market (type 5), whatever the original plan order was.
+            var positionAmt = positionCache.GetPositionAmt(symbol);
+            var reduceOnly = positionAmt > 0m && side == OrderSide.Sell
+                            || positionAmt < 0m && side == OrderSide.Buy;
+            var mexcSide = MapSide(side, reduceOnly);
             var openType = marginModeCache.GetOrDefault(symbol);
             int? leverage = openType == 1
                 ? leverageCache.GetOrDefault(symbol)
