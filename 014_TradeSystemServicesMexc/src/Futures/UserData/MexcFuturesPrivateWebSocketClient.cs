@@ -442,7 +442,7 @@ public sealed class MexcFuturesPrivateWebSocketClient : IDisposable
                     List<Action<string>>? handlers;
                     lock (gate)
                     {
-                        subscribers.TryGetValue(key: channel, out handlers);
+                        handlers = subscribers.TryGetValue(key: channel, out List<Action<string>>? current) ? new List<Action<string>>(collection: current) : null;
                     }
 
                     if (handlers != null)
