@@ -37,9 +37,9 @@ public sealed class MexcFuturesUserDataStreamService
     private readonly object _lock = new();
 
     /// <summary>
-    /// Set to 1 by the first position subscription and never reset in the shown code, so the open
-    /// positions are loaded from the exchange only once per instance, even after all position
-    /// subscribers leave and new ones arrive.
+    /// Set to 1 by the first position subscription and reset when the last position subscriber
+    /// leaves, so the open positions are loaded from the exchange again when new subscribers
+    /// arrive.
     /// </summary>
     private int _reconnecting;
     private Subject<IExecutionReport>? _executionSubject;
@@ -77,15 +77,14 @@ public sealed class MexcFuturesUserDataStreamService
     {
         return Observable.Create<IExecutionReport>(observer =>
         {
-            // The websocket channel is opened before the reference count rises. After Dispose this
-            // returns early, yet a fresh subject is still created and handed to the observer, and
-            // nothing will ever push to it.
-            EnsureOrderSubscription();
-
+            // The websocket channel is opened under the lock after the reference count rises. After
+            // Dispose this returns early, yet a fresh subject is still created and handed to the
+            // observer, and nothing will ever push to it.
             Subject<IExecutionReport> subject;
             lock (_lock)
             {
                 _orderRefCount++;
+                EnsureOrderSubscription();
                 // The subject is created lazily and shared by all execution subscribers; the last
                 // one to leave completes and drops it, and the next subscriber gets a new one.
                 subject = _executionSubject ??= new Subject<IExecutionReport>();
@@ -230,12 +229,11 @@ public sealed class MexcFuturesUserDataStreamService
     {
         return Observable.Create<IAccountPositionUpdate>(observer =>
         {
-            EnsurePositionSubscription();
-
             Subject<IAccountPositionUpdate> subject;
             lock (_lock)
             {
                 _positionRefCount++;
+                EnsurePositionSubscription();
                 subject = _positionSubject ??= new Subject<IAccountPositionUpdate>();
             }
 
@@ -395,6 +393,7 @@ public sealed class MexcFuturesUserDataStreamService
             _positionSubject?.OnCompleted();
             _positionSubject?.Dispose();
             _positionSubject = null;
+            Interlocked.Exchange(ref _reconnecting, 0);
         }
     }
 
@@ -405,12 +404,11 @@ public sealed class MexcFuturesUserDataStreamService
     {
         return Observable.Create<IBalanceUpdate>(observer =>
         {
-            EnsureAssetSubscription();
-
             Subject<IBalanceUpdate> subject;
             lock (_lock)
             {
                 _balanceRefCount++;
+                EnsureAssetSubscription();
                 subject = _balanceSubject ??= new Subject<IBalanceUpdate>();
             }
 
@@ -557,12 +555,15 @@ public sealed class MexcFuturesUserDataStreamService
 
             _executionSubject?.OnCompleted();
             _executionSubject?.Dispose();
+            _executionSubject = null;
 
             _positionSubject?.OnCompleted();
             _positionSubject?.Dispose();
+            _positionSubject = null;
 
             _balanceSubject?.OnCompleted();
             _balanceSubject?.Dispose();
+            _balanceSubject = null;
         }
     }
 }
