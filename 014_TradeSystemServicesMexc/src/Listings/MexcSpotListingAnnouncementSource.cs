@@ -222,8 +222,8 @@ public sealed class MexcSpotListingAnnouncementSource : IListingAnnouncementSour
         if (parsed?.Symbols is null)
         {
             _logger.LogWarning("MEXC exchangeInfo 응답에 symbols 배열이 없다.");
-            // An empty result here makes the next diff report every tracked symbol as REMOVED.
-            return [];
+            // Raised to the caller so the snapshot is left as it was.
+            throw new InvalidOperationException("MEXC exchangeInfo 응답에 symbols 배열이 없다.");
         }
 
         List<Listing> listings = [];

@@ -211,6 +211,31 @@ public class MexcTests
             listings.Select(l => $"{l.Symbol.Value}/{l.MarketType}/{l.Status}").OrderBy(x => x, StringComparer.Ordinal));
     }
 
+    // M6 error path: an exchangeInfo answer without its symbols array is a failed load, so the spot listings stored
+    // before stay rather than being removed as gone.
+    [Fact]
+    public async Task M6_exchangeInfo_without_symbols_keeps_the_stored_spot_listings()
+    {
+        var tag = "Q" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        var opened = DateTimeOffset.UtcNow.AddDays(-2).ToUnixTimeMilliseconds();
+        await using (var first = Host())
+        {
+            first.Server.AddHttpRoute("GET", "/api/v3/exchangeInfo",
+                $$"""{"symbols":[{"symbol":"{{tag}}SPOTUSDT","status":"1","baseAsset":"SPOT","quoteAsset":"USDT","isSpotTradingAllowed":true,"firstOpenTime":{{opened}}}]}""");
+            await first.Composition.StartAsync();
+            await first.Composition.StopAsync();
+        }
+
+        await using var host = Host();
+        host.Server.AddHttpRoute("GET", "/api/v3/exchangeInfo", """{"code":10001,"msg":"busy"}""");
+        await host.Composition.StartAsync();
+        var listings = await host.Get<GetListingsUseCase>().Execute(
+            new ListingFilter { Exchanges = new[] { "mexc" }, SymbolContains = tag }, CancellationToken.None);
+        await host.Composition.StopAsync();
+
+        Assert.Equal($"{tag}SPOTUSDT", Assert.Single(listings).Symbol.Value);
+    }
+
     // M7: the futures top of book (the flip screener's input) from push.depth.full.
     [Fact]
     public async Task M7_futures_top_of_book_follows_the_full_depth_channel()
