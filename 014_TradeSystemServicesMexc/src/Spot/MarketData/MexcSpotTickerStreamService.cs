@@ -138,7 +138,7 @@ public sealed class MexcSpotTickerStreamService : ITickerStreamService, IDisposa
                         _subject.OnNext(filtered);
                     }
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "Error polling MEXC Spot tickers");
