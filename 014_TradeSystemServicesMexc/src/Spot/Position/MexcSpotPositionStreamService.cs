@@ -30,6 +30,8 @@ public sealed class MexcSpotPositionStreamService(
     /// string, so differing case gives separate trackers.
     /// </summary>
     private readonly ConcurrentDictionary<string, SpotPositionTracker> _trackers = new();
+    private readonly Dictionary<string, int> _subscriberCounts = new();
+    private readonly object _subscriberLock = new();
 
     /// <inheritdoc />
     public bool SupportsPositions => true;
@@ -84,10 +86,16 @@ public sealed class MexcSpotPositionStreamService(
             {
                 // Two concurrent first subscribers can both see an uninitialized tracker and both
                 // run history loading before either marks it initialized.
-                var tracker = _trackers.GetOrAdd(symbol, _ => new SpotPositionTracker(symbol, baseAsset, quoteAsset, _logger));
+                SpotPositionTracker tracker;
+                lock (_subscriberLock)
+                {
+                    tracker = _trackers.GetOrAdd(symbol, _ => new SpotPositionTracker(symbol, baseAsset, quoteAsset, _logger));
+                    _subscriberCounts[symbol] = _subscriberCounts.TryGetValue(symbol, out var count) ? count + 1 : 1;
+                }
+                disposables.Add(Disposable.Create(() => ReleaseTracker(symbol)));
 
-                // History is loaded only once per tracker; later subscribers get the cached state
-                // immediately.
+                // History is loaded only once per tracker, which is dropped when its last subscriber
+                // leaves; later subscribers get the cached state immediately.
                 if (!tracker.IsInitialized)
                 {
                     await InitializeTrackerFromHistoryAsync(tracker, symbol, cancellationToken).ConfigureAwait(false);
@@ -120,6 +128,22 @@ public sealed class MexcSpotPositionStreamService(
 
             return disposables;
         });
+    }
+
+    private void ReleaseTracker(string symbol)
+    {
+        lock (_subscriberLock)
+        {
+            if (!_subscriberCounts.TryGetValue(symbol, out var count))
+                return;
+            if (count > 1)
+            {
+                _subscriberCounts[symbol] = count - 1;
+                return;
+            }
+            _subscriberCounts.Remove(symbol);
+            _trackers.TryRemove(symbol, out _);
+        }
     }
 
     /// <summary>Инициализирует трекер по полной постраничной истории сделок MEXC.</summary>
