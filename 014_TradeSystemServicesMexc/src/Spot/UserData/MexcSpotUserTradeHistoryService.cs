@@ -141,13 +141,19 @@ public sealed class MexcSpotUserTradeHistoryService : BaseMexcSpotSignedHttpServ
         // against the page, a full server page with bad rows also ends paging.
         if (trades.Count >= effectiveLimit)
         {
-            // The oldest trade time becomes the next endTime. Oldest trade at 1700000000000 gives
-            // cursor "1700000000000". Whether trades at that exact time come back again depends on
-            // the server's endTime bound.
+            // The oldest trade time becomes the next endTime, which the server treats as inclusive,
+            // so the trades at that millisecond are left to the next page, which returns them all.
+            // Oldest trade at 1700000000000 gives cursor "1700000000000". A page that lies wholly in
+            // one millisecond gives the millisecond before it, "1699999999999", so paging moves on.
             long minTime = long.MaxValue;
             for (var i = 0; i < trades.Count; i++)
                 if (trades[i].Time < minTime) minTime = trades[i].Time;
-            if (minTime != long.MaxValue) next = minTime.ToString(CultureInfo.InvariantCulture);
+            if (trades.Exists(t => t.Time != minTime))
+            {
+                trades.RemoveAll(t => t.Time == minTime);
+                next = minTime.ToString(CultureInfo.InvariantCulture);
+            }
+            else if (minTime != long.MaxValue) next = (minTime - 1).ToString(CultureInfo.InvariantCulture);
         }
 
         Logger.LogDebug("Fetched Spot trades symbol={Symbol} fromId={Cursor} count={Count} hasMore={HasMore}",
