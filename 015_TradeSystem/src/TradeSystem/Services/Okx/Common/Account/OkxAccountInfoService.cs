@@ -30,9 +30,11 @@ public sealed class OkxAccountInfoService : OkxAuthenticatedHttpService, IAccoun
     {
         Logger.LogInformation("[Okx][Account] Retrieving account balances");
 
-        // An empty query string requests balances for all currencies; the response code is not
-        // checked here, so an error response maps to an empty account.
+        // An empty query string requests balances for all currencies; an error response code
+        // is raised as an exception rather than mapped to an account.
         var resp = await GetSigned<AccountBalanceResponse>(OkxRestEndpoints.AccountBalance, string.Empty, credentials, cancellationToken);
+        if (resp.Code != OkxRestEndpoints.SuccessCode)
+            throw new InvalidOperationException($"[Okx][Account] Balance request failed: {resp.Code} - {resp.Msg}");
         return ToAccountInfo(resp, omitZeroBalances);
     }
 
