@@ -99,7 +99,7 @@ public sealed class OkxOcoOrderService : OkxAuthenticatedHttpService, IOcoOrderS
                 SlTriggerPx = FormatDecimal(request.StopTriggerPrice),
                 SlOrdPx = "-1",
                 ReduceOnly = request.Instrument.MarketType == MarketType.Swap ? (true as bool?) : null,
-                PosSide = request.Instrument.MarketType == MarketType.Swap ? "long" : null,
+                PosSide = request.Instrument.MarketType == MarketType.Swap ? (request.Side == OrderSide.Buy ? "short" : "long") : null,
                 AlgoClOrdId = algoClOrdId
             };
 
