@@ -108,8 +108,8 @@ public sealed class OkxUserDataStreamService : IUserDataStreamService, IReconnec
                 _executionReportSubject = new Subject<IExecutionReport>();
             }
 
-            // The count goes up when this method is called, not when the returned observable is
-            // subscribed. An observable that is never subscribed never runs its teardown, so its
+            // The count goes up when this method is called, and again for each further subscription
+            // to the returned observable. An observable that is never subscribed never runs its teardown, so its
             // count is never given back and the channels stay open.
             _executionReportSubscribers++;
 
@@ -150,8 +150,15 @@ public sealed class OkxUserDataStreamService : IUserDataStreamService, IReconnec
             subject.HasObservers,
             _executionReportSubscribers);
 
+        var countTaken = false;
         return Observable.Create<IExecutionReport>(observer =>
         {
+            lock (_subscriberLock)
+            {
+                // The call above counted the first subscription; each further one adds its own.
+                if (countTaken) SubscribeExecutionReports();
+                countTaken = true;
+            }
             var innerSubscription = subject.Subscribe(observer);
 
             _logger.LogInformation(
@@ -219,8 +226,15 @@ public sealed class OkxUserDataStreamService : IUserDataStreamService, IReconnec
 
         var subject = _accountPositionSubject!;
 
+        var countTaken = false;
         return Observable.Create<IAccountPositionUpdate>(observer =>
         {
+            lock (_subscriberLock)
+            {
+                // The call above counted the first subscription; each further one adds its own.
+                if (countTaken) SubscribeAccountPositions();
+                countTaken = true;
+            }
             var innerSubscription = subject.Subscribe(observer);
 
             return () =>
