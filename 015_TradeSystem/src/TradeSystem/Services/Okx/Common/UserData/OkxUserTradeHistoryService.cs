@@ -238,9 +238,9 @@ public sealed class OkxUserTradeHistoryService : OkxAuthenticatedHttpService, IU
         string queryString = $"instType={_instType}&instId={symbol}&limit={fetchLimit}";
         if (!string.IsNullOrEmpty(cursor))
         {
-            // The cursor is sent as the before parameter. A null or empty cursor sends none, which
+            // The cursor is sent as the after parameter (rows older than it). A null or empty cursor sends none, which
             // starts from the newest rows.
-            queryString += $"&before={cursor}";
+            queryString += $"&after={cursor}";
         }
 
         var data = await GetSigned<OkxFillsResponse>("/api/v5/trade/fills", queryString, credentials);
