@@ -229,12 +229,12 @@ public sealed class OkxListingAnnouncementSource : IListingAnnouncementSource, I
         response.EnsureSuccessStatusCode();
         var payload = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         var envelope = JsonSerializer.Deserialize<OkxResponse<OkxInstrumentTickDto>>(payload);
-        // An error envelope gives an empty list. A poll that hits this passes the empty list to
-        // Apply as a full snapshot, so every cached listing is reported as Removed.
+        // An error envelope throws instead of giving an empty list, so a poll that hits it leaves
+        // the cache untouched rather than reporting every cached listing as Removed.
         if (envelope is null || envelope.Code != OkxConstants.SuccessCode || envelope.Data is null)
         {
             logger.LogWarning("OKX {InstType} /public/instruments 返回异常 code={Code} msg={Msg}", instType, envelope?.Code, envelope?.Msg);
-            return Array.Empty<Listing>();
+            throw new InvalidOperationException($"OKX {instType} /public/instruments returned code={envelope?.Code}");
         }
 
         var list = new List<Listing>(envelope.Data.Count);
