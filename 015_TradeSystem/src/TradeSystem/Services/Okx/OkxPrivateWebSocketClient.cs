@@ -36,6 +36,7 @@ public sealed class OkxPrivateWebSocketClient : IDisposable
     private readonly ILogger<OkxPrivateWebSocketClient> _logger;
     private readonly CancellationTokenSource _cts = new();
     private readonly object _lock = new();
+    private readonly object _sendLock = new();
 
     // 路由表：频道 Key（如 "orders:BTC-USDT-SWAP"）→ 回调列表
     private readonly Dictionary<string, List<Action<string>>> _routes = new();
@@ -369,8 +370,9 @@ public sealed class OkxPrivateWebSocketClient : IDisposable
             var bytes = Encoding.UTF8.GetBytes(message);
             // Blocks the calling thread, including timer and receive-loop threads, until the send
             // finishes.
-            s.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts.Token)
-             .GetAwaiter().GetResult();
+            lock (_sendLock)
+                s.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts.Token)
+                 .GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
@@ -565,9 +567,9 @@ public sealed class OkxPrivateWebSocketClient : IDisposable
                 ? $"{channel}{OkxConstant.CHANNEL_KEY_SPLIT}{instId}"
                 : channel;
             
-            List<Action<string>> callbacks;
+            List<Action<string>>? callbacks;
             lock (_lock!)
-                _routes.TryGetValue(channelKey, out callbacks!);
+                callbacks = _routes.TryGetValue(channelKey, out var list) ? new List<Action<string>>(list) : null;
 
             if (callbacks is not null)
             {
