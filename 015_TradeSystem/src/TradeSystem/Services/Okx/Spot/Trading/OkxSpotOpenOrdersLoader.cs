@@ -84,10 +84,10 @@ public sealed class OkxSpotOpenOrdersLoader : Services.Okx.Common.OkxAuthenticat
         }
         catch (Exception ex)
         {
-            // Every failure, including cancellation, is logged and turned into an empty list, so
-            // callers cannot tell "no orders" from "query failed".
+            // Every failure, including cancellation, is logged and rethrown, so callers can tell
+            // "no orders" from "query failed".
             Logger.LogError(ex, StringTable.GetString353());
-            return Array.Empty<ActiveOrder>();
+            throw;
         }
     }
 
