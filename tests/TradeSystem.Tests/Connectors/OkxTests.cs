@@ -12,6 +12,7 @@ using TradeSystem.Core.Listings;
 using TradeSystem.Core.Market;
 using TradeSystem.Core.OrderBook;
 using TradeSystem.Core.Screener;
+using TradeSystem.Services.Okx.Swap.MarketData;
 using TradeSystem.UseCases.Chart;
 using TradeSystem.UseCases.Exchange;
 using TradeSystem.UseCases.Listings;
@@ -85,6 +86,20 @@ public class OkxTests
         Assert.Equal(2, all.Count);
         Assert.Equal("OKX", useCase.TryFindCached("OKX", "btc-usdt-swap", MarketType.Futures)?.ExchangeId);
         Assert.Null(useCase.TryFindCached("OKX", "SUS-USDT-SWAP", MarketType.Futures));
+    }
+
+    // M1 rule: an error reply to the first contract-size load is tried again on the next call, so sizes do not stay at 1.
+    [Fact]
+    public async Task M1_contract_sizes_load_again_after_an_error_reply()
+    {
+        await using var host = Host();
+        var route = new HttpRoute { Method = "GET", Path = "/api/v5/public/instruments", Query = "instType=SWAP", Body = """{"code":"50011","msg":"Too Many Requests","data":[]}""" };
+        host.Server.AddHttpRoute(route);
+        var instruments = host.Get<OkxSwapInstrumentService>();
+
+        Assert.Equal(1m, await instruments.GetContractSize("BTC-USDT-SWAP"));
+        route.Body = SwapInstruments(BtcInstrument);
+        Assert.Equal(0.01m, await instruments.GetContractSize("BTC-USDT-SWAP"));
     }
 
     // M2: the books snapshot and an update chained by seqId (checksums matching) give the book; trades-all gives trades.

@@ -66,10 +66,11 @@ public sealed class OkxSwapInstrumentService : IInstrumentService
             {
                 if (!_hasLoadedOnce)
                 {
-                    await GetInstruments(cancellationToken).ConfigureAwait(false);
-                    // Only reached when the load completed; if it throws, the flag stays false and
-                    // the next call retries.
-                    _hasLoadedOnce = true;
+                    var loaded = await GetInstruments(cancellationToken).ConfigureAwait(false);
+                    // Only set when the load returned instruments; if it throws or returns an empty
+                    // list, the flag stays false and the next call retries.
+                    if (loaded.Count > 0)
+                        _hasLoadedOnce = true;
                 }
             }
             finally
