@@ -274,7 +274,13 @@ public sealed class ManageNamedConnectionsUseCase(
         // reconnect. Inactive edits stay in the named store.
         if (target?.IsActive == true)
         {
-            await _credentialStorage.Save(newCredentials);
+            var saved = await _credentialStorage.Save(newCredentials);
+            if (!saved)
+            {
+                _logger.LogError("MANAGE|Active connection credentials save failed|Id={Id}|ExchangeId={ExchangeId}",
+                    connectionId, newCredentials.ExchangeId);
+                return CredentialValidationResult.SaveError;
+            }
             try
             {
                 // A notification failure here is logged, and the update still reports Success,
