@@ -248,7 +248,14 @@ internal sealed class KlineAggregationAndThrottle : IDisposable
         // Sample emits only the latest in-progress candle per 100 ms window, e.g. 30 trades in 100
         // ms give one screen update.
         var throttled = _throttledSubject
-            .Sample(TimeSpan.FromMilliseconds(ThrottleMs), DefaultScheduler.Instance);
+            .Sample(TimeSpan.FromMilliseconds(ThrottleMs), DefaultScheduler.Instance)
+            .Where(c =>
+            {
+                lock (_lock)
+                {
+                    return _currentBucket != null && c.OpenTime == _currentBucket.OpenTime;
+                }
+            });
 
         // Historical, kline and confirmed candles go through unthrottled so none is dropped; only
         // in-progress trade updates are sampled.
@@ -289,13 +296,18 @@ internal sealed class KlineAggregationAndThrottle : IDisposable
 
         // Live subscriptions start only after the REST load ends or fails, so trades arriving
         // during the load are not aggregated into this stream.
-        _klineSubscription = _klineStream.Subscribe(
-            candle => ProcessKlineUpdate(candle),
-            error => _logger.LogError(error, "Kline受信エラー"));
+        lock (_lock)
+        {
+            if (_disposed || cancellationToken.IsCancellationRequested) return;
 
-        _tradeSubscription = _tradeStream.Subscribe(
-            trade => ProcessTradeUpdate(trade),
-            error => _logger.LogError(error, "Trade受信エラー"));
+            _klineSubscription = _klineStream.Subscribe(
+                candle => ProcessKlineUpdate(candle),
+                error => _logger.LogError(error, "Kline受信エラー"));
+
+            _tradeSubscription = _tradeStream.Subscribe(
+                trade => ProcessTradeUpdate(trade),
+                error => _logger.LogError(error, "Trade受信エラー"));
+        }
     }
 
     private void ProcessKlineUpdate(Candle candle)
@@ -362,8 +374,11 @@ internal sealed class KlineAggregationAndThrottle : IDisposable
 
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
+        lock (_lock)
+        {
+            if (_disposed) return;
+            _disposed = true;
+        }
         // Sources are detached before completing the subjects, so no update is pushed into a
         // completed subject.
         _klineSubscription?.Dispose();

@@ -187,6 +187,28 @@ public class AsterTests
         await Eventually(() => { lock (candles) return candles.Any(c => c.OpenTime == 1700000120 && c.Close == 107m); });
     }
 
+    // M3: a trade for the open candle, then within the same 100 ms a kline of the next period: the sampled trade update
+    // of the older candle is not sent after the newer one.
+    [Fact]
+    public async Task M3_a_sampled_trade_update_does_not_follow_a_newer_kline()
+    {
+        await using var host = Host();
+        host.Server.AddWebSocketRule("/fstream");
+        host.Server.AddHttpRoute(new HttpRoute { Method = "GET", Path = "/fapi/v3/klines", Query = "symbol=BTCUSDT&interval=1m",
+            Body = """[[1700000040000,"105","106","104","105.5","1",1700000099999,"105",3,"0","0","0"]]""" });
+
+        var candles = new List<Candle>();
+        using var live = host.Get<ChartDataUseCase>().SubscribeRealtime(BtcFutures, ChartTimeFrame.OneMinute).Subscribe(c => { lock (candles) candles.Add(c); });
+        await StreamRequested(host, "/fstream", "btcusdt@kline_1m");
+        await StreamRequested(host, "/fstream", "btcusdt@aggTrade");
+        await host.Server.SendAsync("/fstream", """{"stream":"btcusdt@aggTrade","data":{"e":"aggTrade","E":1700000041000,"s":"BTCUSDT","a":1,"p":"106","q":"1","T":1700000041000,"m":false}}""");
+        await host.Server.SendAsync("/fstream", """{"stream":"btcusdt@kline_1m","data":{"e":"kline","E":1700000100500,"s":"BTCUSDT","k":{"t":1700000100000,"T":1700000159999,"s":"BTCUSDT","i":"1m","o":"106","c":"107","h":"107","l":"106","v":"5","n":7,"x":false,"q":"535"}}}""");
+        await Eventually(() => { lock (candles) return candles.Any(c => c.OpenTime == 1700000100); });
+        await Task.Delay(300);
+
+        lock (candles) Assert.Equal(1700000100, candles.Last().OpenTime);
+    }
+
     // M4: screener rows from the 24h tickers joined with the instruments (quote asset), bid/ask from bookTicker, and
     // non-perpetuals dropped; the futures tickers carry funding in percent (0.0001 -> 0.01) with its interval.
     [Fact]
