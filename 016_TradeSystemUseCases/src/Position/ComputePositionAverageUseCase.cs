@@ -132,9 +132,9 @@ public sealed class ComputePositionAverageUseCase
                 break;
             }
 
-            // The next page ends one millisecond before the oldest fill seen so far. Fills sharing
-            // that exact millisecond but left off this page are not fetched again.
-            endTimeMs = minTime - 1;
+            // After a full page the next page ends at the oldest fill's millisecond, so fills sharing
+            // it but left off this page are fetched; seen ones are skipped by TradeId.
+            endTimeMs = rows.Count >= PageSize ? minTime : minTime - 1;
         }
 
         _logger.LogInformation(

@@ -591,6 +591,25 @@ public class AsterTests
         Assert.Equal(105m, average.AvgPrice);
     }
 
+    // A6: a full page of 1000 fills whose oldest millisecond holds one more fill; the next page is asked up to and
+    // including that millisecond, so the fill left off the first page still counts.
+    [Fact]
+    public async Task A6_fills_sharing_the_oldest_millisecond_of_a_full_page_are_fetched()
+    {
+        await using var host = await HostWithCredentials();
+        const long T = 1700000000000;
+        static string Fill(int id, long time, string price, string qty) =>
+            $$"""{"symbol":"BTCUSDT","id":{{id}},"orderId":{{id}},"side":"BUY","price":"{{price}}","qty":"{{qty}}","realizedPnl":"0","commission":"0","commissionAsset":"USDT","time":{{time}},"maker":false,"buyer":true,"positionSide":"BOTH"}""";
+        var firstPage = Enumerable.Range(2, 1000).Select(id => Fill(id, id == 2 ? T : T + id, "100", "0.001"));
+        host.Server.AddHttpRoute("GET", "/fapi/v3/userTrades", $"[{Fill(2, T, "100", "0.001")},{Fill(1, T, "200", "1")}]", query: $"endTime={T}");
+        host.Server.AddHttpRoute("GET", "/fapi/v3/userTrades", $"[{string.Join(",", firstPage)}]");
+
+        var average = await host.Get<ComputePositionAverageUseCase>().Compute("Aster", MarketType.Futures, "BTCUSDT", "BTC", AverageCostMethod.Fifo, 2m);
+
+        Assert.True(average!.IsComplete);
+        Assert.Equal(150m, average.AvgPrice);
+    }
+
     /// <summary>
     /// Checks, independently of the connector's signer, that the signature at the end of <paramref name="body"/> is the
     /// API wallet's ECDSA signature of the EIP-712 digest of the text before it: domain AsterSignTransaction / 1 /
