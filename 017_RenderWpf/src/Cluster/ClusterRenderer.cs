@@ -176,6 +176,7 @@ public sealed class ClusterRenderer : IClusterRenderer, IDisposable
     public void Clear()
     {
         _currentData = null;
+        _aggregationCache.Clear();
         _context.Clear(_settings.ColorScheme.Background);
     }
 
