@@ -2939,15 +2939,16 @@ namespace Render.Wpf.OrderBook
 
                 int badgeHeight = _settings.RowHeight + BadgeGap * 2;
                 int badgeY = refCenterY - badgeHeight / 2;
+                bool hasStopTakeAtRow = HasStopTakeAtRow(refCenterY);
 
-                if (groupCount == 1)
+                if (groupCount == 1 && !hasStopTakeAtRow)
                 {
                     int standaloneStartX = ComputeBadgeStartX(ComputeStandaloneBadgeWidth(groupScratch[0]));
                     int hit = HitTestSingleBadge(groupScratch[0], standaloneStartX, badgeY, badgeHeight, x, y);
                     if (hit >= 0)
                         return hit;
                 }
-                else if (groupCount > 1)
+                else if (groupCount > 1 || hasStopTakeAtRow)
                 {
                     int groupStackedStartX = ComputeBadgeStartX(ComputeBadgeWidthInGroup(groupScratch[0]));
 
