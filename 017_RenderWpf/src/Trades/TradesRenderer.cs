@@ -241,6 +241,7 @@ public sealed class TradesRenderer : ITradesRenderer, IDisposable
         
         if (_ticksBuffer.Count == 0)
         {
+            DrawRuler();
             _context.EndFrame();
             return;
         }
@@ -252,6 +253,7 @@ public sealed class TradesRenderer : ITradesRenderer, IDisposable
         // maps to a row; the frame must still be closed.
         if (_tickRenderInfos.Count == 0)
         {
+            DrawRuler();
             _context.EndFrame();
             return;
         }
@@ -262,6 +264,8 @@ public sealed class TradesRenderer : ITradesRenderer, IDisposable
         // 5. Рисуем все кружки по порядку (от новых к старым, но т.к. предрассчитано — просто рисуем)
         DrawAllTicks();
         
+        DrawRuler();
+
         // 6. Заканчиваем кадр
         _context.EndFrame();
     }
