@@ -19,6 +19,8 @@ public sealed class SymbolSubscriberTracker
     /// symbol.
     /// </summary>
     private HashSet<string> _currentUnion = new(StringComparer.OrdinalIgnoreCase);
+    private bool _delivering;
+    private bool _deliveryPending;
 
     public SymbolSubscriberTracker(System.Action<IReadOnlyCollection<string>> onUnionChanged)
     {
@@ -62,7 +64,7 @@ public sealed class SymbolSubscriberTracker
         // Called outside the lock so the handler can subscribe or unsubscribe upstream
         // synchronously.
         if (fire != null)
-            _onUnionChanged(fire);
+            DeliverUnion();
     }
 
     private void RemoveSubscriber(int id)
@@ -84,7 +86,42 @@ public sealed class SymbolSubscriberTracker
             }
         }
         if (fire != null)
-            _onUnionChanged(fire);
+            DeliverUnion();
+    }
+
+    // One thread delivers at a time, always the latest union, so the handler ends with the current set.
+    private void DeliverUnion()
+    {
+        lock (_sync)
+        {
+            _deliveryPending = true;
+            if (_delivering)
+                return;
+            _delivering = true;
+        }
+        while (true)
+        {
+            IReadOnlyCollection<string> snapshot;
+            lock (_sync)
+            {
+                if (!_deliveryPending)
+                {
+                    _delivering = false;
+                    return;
+                }
+                _deliveryPending = false;
+                snapshot = _currentUnion;
+            }
+            try
+            {
+                _onUnionChanged(snapshot);
+            }
+            catch
+            {
+                lock (_sync) _delivering = false;
+                throw;
+            }
+        }
     }
 
     private sealed class Token : ITickerSymbolSubscription
