@@ -52,9 +52,8 @@ public sealed class BingXSpotOpenOrdersLoader : IOpenOrdersLoader
     /// Загружает открытые спотовые ордера BingX через REST:
     /// <c>GET /openApi/spot/v1/trade/openOrders</c>. При непустом
     /// <paramref name="symbol"/> запрос фильтруется по инструменту.
-    /// Ошибки API и транспорта перехватываются: для ошибочного ответа или
-    /// невалидной учётной записи возвращается пустой список, не перебрасывая
-    /// исключение в вызывающий код.
+    /// Ошибки API и транспорта логируются и перебрасываются в вызывающий код;
+    /// для невалидной учётной записи возвращается пустой список.
     /// </summary>
     public async Task<IReadOnlyList<ActiveOrder>> LoadOpenOrders(
         string? symbol = null,
@@ -107,7 +106,7 @@ public sealed class BingXSpotOpenOrdersLoader : IOpenOrdersLoader
         catch (Exception ex)
         {
             _logger.LogError(ex, "[Service] [BingX] [Spot] [OpenOrders] Ошибка загрузки открытых ордеров");
-            return Array.Empty<ActiveOrder>();
+            throw;
         }
     }
 
