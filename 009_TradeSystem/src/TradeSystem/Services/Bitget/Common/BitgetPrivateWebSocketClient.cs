@@ -31,6 +31,8 @@ public sealed class BitgetPrivateWebSocketClient : IDisposable
 
     private readonly CancellationTokenSource _cts = new();
     private readonly object _lockObj = new();
+    // Serializes sends, so the ping timer and a subscribe never send on the socket at once.
+    private readonly object _sendLock = new();
     private readonly Dictionary<string, List<Action<string>>> _subscriptions = new();
 
     private ClientWebSocket? _socket;
@@ -497,8 +499,11 @@ public sealed class BitgetPrivateWebSocketClient : IDisposable
         try
         {
             var bytes = Encoding.UTF8.GetBytes(message);
-            socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts.Token)
-                .GetAwaiter().GetResult();
+            lock (_sendLock)
+            {
+                socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts.Token)
+                    .GetAwaiter().GetResult();
+            }
         }
         catch (Exception ex)
         {
