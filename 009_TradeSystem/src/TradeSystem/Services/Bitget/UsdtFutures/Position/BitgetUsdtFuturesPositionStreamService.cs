@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -72,10 +73,6 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
 
         return Observable.Create<IPosition>(async (observer, ct) =>
         {
-            // Opening the feed before taking a reference means a message arriving in between finds
-            // no subject and is dropped by OnWsMessage.
-            EnsureWsSubscribed();
-
             Subject<BitgetUsdtFuturesPositionWsItem> subject;
             lock (_gate)
             {
@@ -84,6 +81,13 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
                 _allRefCount++;
                 subject = _itemSubject ??= new Subject<BitgetUsdtFuturesPositionWsItem>();
             }
+
+            // The feed is opened after the reference is taken, so a last subscriber leaving in
+            // between cannot close it under this one.
+            EnsureWsSubscribed();
+
+            var liveGate = new object();
+            var liveSeen = false;
 
             // Symbol matching ignores case, so the feed's instId and the caller's symbol may
             // differ in casing.
@@ -96,7 +100,11 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
                         _logger.LogInformation(
                             "Position 推送，symbol: {Symbol}，数量: {PositionAmt}，开仓均价: {EntryPrice}，未实现盈亏: {UnrealizedProfit}",
                             p.Symbol, p.PositionAmt, p.EntryPrice, p.UnrealizedProfit);
-                        observer.OnNext(p);
+                        lock (liveGate)
+                        {
+                            liveSeen = true;
+                            observer.OnNext(p);
+                        }
                     },
                     observer.OnError,
                     observer.OnCompleted);
@@ -108,8 +116,16 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
                 .Subscribe(report => _ = RefreshOnFillAsync(symbol, observer, ct));
 
             // The initial snapshot is awaited before the disposable is returned, so the caller
-            // gets a REST value even if the feed stays quiet.
-            await RefreshSymbolAsync(symbol, observer, ct);
+            // gets a REST value even if the feed stays quiet; it is skipped once a feed update has
+            // been delivered, so an older value never follows a newer one.
+            await RefreshSymbolAsync(symbol, Observer.Create<IPosition>(p =>
+            {
+                lock (liveGate)
+                {
+                    if (!liveSeen)
+                        observer.OnNext(p);
+                }
+            }), ct);
 
             return Disposable.Create(() =>
             {
@@ -127,14 +143,14 @@ public sealed class BitgetUsdtFuturesPositionStreamService : IPositionStreamServ
 
         return Observable.Create<IPosition>(observer =>
         {
-            EnsureWsSubscribed();
-
             Subject<BitgetUsdtFuturesPositionWsItem> subject;
             lock (_gate)
             {
                 _allRefCount++;
                 subject = _itemSubject ??= new Subject<BitgetUsdtFuturesPositionWsItem>();
             }
+
+            EnsureWsSubscribed();
 
             var subscription = subject
                 .Select(item => BitgetUsdtFuturesPosition.FromWsItem(item))
