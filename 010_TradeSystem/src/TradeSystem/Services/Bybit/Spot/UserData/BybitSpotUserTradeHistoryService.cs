@@ -63,12 +63,12 @@ public sealed class BybitSpotUserTradeHistoryService : BaseBybitSignedHttpServic
                 queryString,
                 credentials);
 
-            // A nonzero RetCode is logged and yields an empty list, so callers cannot tell an API
+            // A nonzero RetCode is logged and raised as an exception, so callers can tell an API
             // error from a symbol with no trades.
             if (result.RetCode != 0)
             {
                 Logger.LogWarning("API error: {RetCode} - {RetMsg}", result.RetCode, result.RetMsg);
-                return Array.Empty<IUserTrade>();
+                throw new InvalidOperationException($"Bybit spot trade history error: retCode={result.RetCode}, retMsg={result.RetMsg}");
             }
 
             var executions = result.Result?.List ?? new List<BybitUserTradeItem>();
@@ -204,9 +204,8 @@ public sealed class BybitSpotUserTradeHistoryService : BaseBybitSignedHttpServic
         if (result.RetCode != 0)
         {
             Logger.LogWarning("API error: {RetCode} - {RetMsg}", result.RetCode, result.RetMsg);
-            // On API error the next cursor is null, so a paging loop stops exactly as it would at
-            // the last page.
-            return (Array.Empty<IUserTrade>(), null);
+            // An API error is raised, so a paging loop sees a failed page rather than the last one.
+            throw new InvalidOperationException($"Bybit spot trade history error: retCode={result.RetCode}, retMsg={result.RetMsg}");
         }
 
         var executions = result.Result?.List ?? new List<BybitUserTradeItem>();
