@@ -64,8 +64,8 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
       return Array.Empty<ActiveOrder>();
     }
 
-    // The three requests run one after another, and each catches its own errors. A failed part
-    // becomes an empty list, and the other parts are still returned.
+    // The three requests run one after another. A failed part is logged and rethrown, so a failed
+    // query is never mistaken for having no open orders.
     var pendingOrders = await FetchPendingOrders(symbol, credentials, cancellationToken);
     var planOrders = await FetchPlanOrders(symbol, StringCache.GetText44(), credentials, cancellationToken);
     var secondaryPlanOrders = await FetchPlanOrders(symbol, StringCache.GetString383(), credentials, cancellationToken);
@@ -88,8 +88,8 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
   }
 
   /// <summary>
-  /// Запрашивает обычные ордера и мапит в <see cref="ActiveOrder"/>. Ловит любые ошибки и
-  /// возвращает пустой список — сбой одного запроса не обнуляет всю выдачу открытых заявок.
+  /// Запрашивает обычные ордера и мапит в <see cref="ActiveOrder"/>. Ошибки логирует и
+  /// пробрасывает дальше — сбой запроса не выдаётся за отсутствие открытых заявок.
   /// </summary>
   private async Task<List<ActiveOrder>> FetchPendingOrders(
     string? symbol,
@@ -123,14 +123,14 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
     catch (Exception ex)
     {
       Logger.LogError(ex, StringCache.GetString392());
-      return new List<ActiveOrder>();
+      throw;
     }
   }
 
   /// <summary>
   /// Запрашивает plan-ордера заданного <paramref name="planType"/> и мапит в
-  /// <see cref="ActiveOrder"/>. Ловит любые ошибки и возвращает пустой список — сбой одного
-  /// запроса не обнуляет всю выдачу открытых заявок.
+  /// <see cref="ActiveOrder"/>. Ошибки логирует и пробрасывает дальше — сбой запроса не
+  /// выдаётся за отсутствие открытых заявок.
   /// </summary>
   private async Task<List<ActiveOrder>> FetchPlanOrders(
     string? symbol,
@@ -166,7 +166,7 @@ public sealed class BitgetUsdtFuturesOpenOrdersLoader : BitgetAuthenticatedHttpS
     catch (Exception ex)
     {
       Logger.LogError(ex, StringCache.GetString388(), planType);
-      return new List<ActiveOrder>();
+      throw;
     }
   }
 
