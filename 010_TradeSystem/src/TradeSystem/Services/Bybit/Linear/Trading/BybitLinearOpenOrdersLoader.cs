@@ -44,8 +44,8 @@ public sealed class BybitLinearOpenOrdersLoader
     }
 
     /// <summary>
-    /// Never throws: no credentials, any exception or an API error on both passes all end in an
-    /// empty list rather than a failure.
+    /// No credentials or an API error on both passes end in an empty list; any exception is
+    /// logged and rethrown, so a failed load is never mistaken for having no open orders.
     /// </summary>
     public async Task<IReadOnlyList<ActiveOrder>> LoadOpenOrders(
          string? symbol = null,
@@ -61,14 +61,19 @@ public sealed class BybitLinearOpenOrdersLoader
                 return Array.Empty<ActiveOrder>();
             }
 
-            // Both passes are appended to one list with no de-duplication, so an order returned by
-            // both requests would appear twice.
+            // Both passes are merged, and an order returned by both requests appears once.
             var result = new List<ActiveOrder>();
 
             // 1) Обычные ордера (без orderFilter).
             result.AddRange(await LoadOpenOrdersInner(credentials, symbol, orderFilter: null, cancellationToken));
             // 2) Условные: тейк, стоп, трейлинг и тд.
-            result.AddRange(await LoadOpenOrdersInner(credentials, symbol, StringTable.GetString204(), cancellationToken));
+            foreach (var filteredOrder in await LoadOpenOrdersInner(credentials, symbol, StringTable.GetString204(), cancellationToken))
+            {
+                if (!result.Contains(filteredOrder))
+                {
+                    result.Add(filteredOrder);
+                }
+            }
 
             Logger.LogInformation(StringTable.CachedString411(), result.Count);
             return result;
@@ -76,7 +81,7 @@ public sealed class BybitLinearOpenOrdersLoader
         catch (Exception ex)
         {
             Logger.LogError(ex, StringTable.CachedString412());
-            return Array.Empty<ActiveOrder>();
+            throw;
         }
     }
     /// <summary>
