@@ -101,9 +101,9 @@ public sealed class BitgetUsdtFuturesUserTradeHistoryService : BitgetAuthenticat
         var response = await GetSigned<BitgetUsdtFuturesFillWsMessage>("/api/v2/mix/order/fills", q, credential).ConfigureAwait(false);
         var fillList = MapToTrades(response.Data?.FillList);
         string? nextCursor = null;
-        // A short page counts as the last one. The test runs after dropping unmappable fills, so a
-        // full page with one bad fill also ends paging.
-        if (fillList.Count >= queryLimit)
+        // A short page counts as the last one. The server page size is checked, since unmappable
+        // fills are dropped from the mapped list.
+        if ((response.Data?.FillList?.Count ?? 0) >= queryLimit)
         {
             // 取最小 TradeId 字符串作为下一次游标
             long minId = long.MaxValue;
