@@ -191,7 +191,8 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
         }
         catch (GateIoApiException ex) when (GateIoTradingErrors.IsOrderGone(ex))
         {
-            // Ордер исчез между зондом и DELETE — идём дальше (place).
+            // Ордер исчез между зондом и DELETE (сработал или снят) — новый не ставим.
+            return OrderModifyResult.Failed("Trading.Error.OrderNotFound");
         }
         catch (GateIoApiException exCancel)
         {
@@ -224,11 +225,17 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
             await TryRestoreConditional(symbol, oldBody, resolvedKind, credentials, cancellationToken);
             return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyRestored", $"{exPlace.ErrorCode}: {exPlace.Message}"));
         }
+        catch (Exception exPlace)
+        {
+            // Сеть, таймаут или отмена: старый ордер уже снят — восстанавливаем без токена вызывающего.
+            await TryRestoreConditional(symbol, oldBody, resolvedKind, credentials, CancellationToken.None);
+            return OrderModifyResult.Failed(TradingError.Key("Trading.Error.ModifyRestored", exPlace.Message));
+        }
     }
 
     /// <summary>
-    /// Best-effort восстановление условного ордера на старом месте после неудачного переноса.
-    /// Ошибка восстановления только логируется.
+    /// Восстановление условного ордера на старом месте после неудачного переноса.
+    /// Ошибка или пустой ответ логируются и бросаются дальше, так что Modify сообщает о сбое, а не о восстановлении.
     /// </summary>
     private async Task TryRestoreConditional(
         string symbol,
@@ -241,17 +248,16 @@ public sealed partial class GateIoUsdtFuturesOrderExecutionService
         {
             using var restore = await _http.PostAsync(PriceOrdersPath, null, GateIoTradingMath.ToJson(oldBody), credentials, cancellationToken);
             long restoredId = GateIoTradingMath.ReadId(restore.RootElement);
-            // A restored order gets a new exchange id; it is registered only when the response
-            // carries a positive one.
-            if (restoredId > 0)
-                _registry.Set(MarketType.Futures, symbol, restoredId, kind);
+            if (restoredId <= 0)
+                throw new InvalidOperationException("empty response");
+            // A restored order gets a new exchange id, and it is registered under that id.
+            _registry.Set(MarketType.Futures, symbol, restoredId, kind);
             _logger.LogWarning("[Service] [GateIo] [Futures] [Trading] Условный ордер восстановлен на старом месте: {Symbol} id={Id}", symbol, restoredId);
         }
         catch (Exception ex)
         {
-            // Failure here leaves no order on the exchange, so it is logged as an error rather
-            // than thrown.
             _logger.LogError(ex, "[Service] [GateIo] [Futures] [Trading] НЕ УДАЛОСЬ восстановить условный ордер после неудачного переноса: {Symbol} — требуется ручная постановка", symbol);
+            throw new InvalidOperationException($"restore failed for {symbol}: {ex.Message}", ex);
         }
     }
 
