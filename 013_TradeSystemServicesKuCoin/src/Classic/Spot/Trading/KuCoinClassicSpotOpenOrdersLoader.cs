@@ -46,8 +46,8 @@ public sealed class KuCoinClassicSpotOpenOrdersLoader : IOpenOrdersLoader {
         if (credentials == null || !credentials.IsValid) return Array.Empty<ActiveOrder>();
 
         var orders = new List<ActiveOrder>();
-        // Regular orders load before stop orders. Each loader catches its own errors, so a failure
-        // in one still returns the other's orders.
+        // Regular orders load before stop orders. A failure in either is logged and rethrown, so
+        // no partial list is returned as the complete set.
         orders.AddRange(await LoadHf(symbol, credentials, cancellationToken));
         orders.AddRange(await LoadStops(symbol, credentials, cancellationToken));
 
@@ -92,9 +92,8 @@ public sealed class KuCoinClassicSpotOpenOrdersLoader : IOpenOrdersLoader {
             }
         } catch (OperationCanceledException) { throw; }
           catch (Exception ex) {
-              // Cancellation is rethrown above. Any other error is logged and the orders mapped
-              // before it are still returned.
               _logger.LogError(ex, "[Service] [KuCoin] [Spot] [OpenOrders] Ошибка загрузки hf/orders/active");
+              throw;
           }
         return result;
     }
@@ -202,9 +201,8 @@ public sealed class KuCoinClassicSpotOpenOrdersLoader : IOpenOrdersLoader {
             }
         } catch (OperationCanceledException) { throw; }
           catch (Exception ex) {
-              // Cancellation is rethrown above. Other errors are logged and any stop orders mapped
-              // so far are returned.
               _logger.LogError(ex, "[Service] [KuCoin] [Spot] [OpenOrders] Ошибка загрузки stop-order");
+              throw;
           }
         return result;
     }
