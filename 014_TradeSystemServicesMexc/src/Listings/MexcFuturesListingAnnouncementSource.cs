@@ -242,12 +242,11 @@ public sealed class MexcFuturesListingAnnouncementSource : TradeSystem.Abstracti
         var json = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         var model = JsonSerializer.Deserialize<MexcContractListModel>(json);
 
-        // A missing or null data array yields an empty list. After a refresh, ApplyState treats an
-        // empty list as every cached symbol being removed.
+        // A missing or null data array is raised to the caller, so the cache is left as it was.
         if (model?.Data is null)
         {
             _logger.LogWarning(AppLog.L503013);
-            return [];
+            throw new InvalidOperationException(AppLog.L503013);
         }
 
         var listings = new List<Listing>();
