@@ -54,6 +54,10 @@ namespace TradeSystem.Services.Okx.Swap.Account
 
             var accountData = accountTask.Result;
             var positionsData = positionsTask.Result;
+            if (accountData.Code != OkxApiCodes.Success)
+            {
+                throw new InvalidOperationException($"Failed to fetch OKX Swap balance: {accountData.Code} - {accountData.Msg}");
+            }
 
             return MapAccountInfo(accountData, positionsData, omitZeroBalances);
         }
