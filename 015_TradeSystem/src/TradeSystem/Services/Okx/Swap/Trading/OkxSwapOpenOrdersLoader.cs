@@ -48,8 +48,8 @@ public sealed class OkxSwapOpenOrdersLoader
     public MarketType MarketType => MarketType.Swap;
 
     /// <summary>
-    /// Returns limit orders first, then trigger orders appended after them. Any failure, including
-    /// missing credentials or a non-success code, yields an empty list rather than throwing.
+    /// Returns limit orders first, then trigger orders appended after them. Missing credentials or
+    /// a non-success code yield an empty list; any other failure is rethrown.
     /// </summary>
     public async Task<IReadOnlyList<ActiveOrder>> LoadOpenOrders(
         string? symbol = null,
@@ -115,9 +115,10 @@ public sealed class OkxSwapOpenOrdersLoader
         }
         catch (Exception ex)
         {
-            // Cancellation also lands here and is reported as an empty list, not rethrown.
+            // Cancellation also lands here; every failure is logged and rethrown, so callers can
+            // tell "no orders" from "query failed".
             Logger.LogError(ex, StringTable.GetString340());
-            return Array.Empty<ActiveOrder>();
+            throw;
         }
     }
 
