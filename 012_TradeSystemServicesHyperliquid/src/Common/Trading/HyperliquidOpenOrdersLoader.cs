@@ -118,14 +118,14 @@ public sealed class HyperliquidOpenOrdersLoader : IOpenOrdersLoader
         }
         catch (OperationCanceledException)
         {
-            // Cancellation is passed on to the caller. Any other failure is logged and returns an
-            // empty list.
+            // Cancellation is passed on to the caller. Any other failure is logged and rethrown, so
+            // no empty list is taken for the complete set.
             throw;
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, Tag + " Ошибка загрузки открытых ордеров — список пуст");
-            return Array.Empty<ActiveOrder>();
+            _logger.LogError(ex, Tag + " Ошибка загрузки открытых ордеров");
+            throw;
         }
     }
 
