@@ -1,15 +1,18 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using StandInServer;
 using TradeSystem.Abstractions.Exchange;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TradeSystem.Tests.NoStoredKeys]
 
 namespace TradeSystem.Tests;
 
 /// <summary>
 /// The program's composition with its endpoints pointed at a stand-in server on 127.0.0.1, and its files in a
-/// temporary folder (HOME and XDG_DATA_HOME are set for the whole test run).
+/// temporary folder (HOME and XDG_DATA_HOME are set for the whole test run; stored keys are removed before each test).
 /// </summary>
 internal sealed class TestHost : IAsyncDisposable
 {
@@ -73,5 +76,20 @@ internal static class CompositionTestExtensions
             if (DateTime.UtcNow > deadline) throw new TimeoutException($"No private socket of {exchangeId} reported within 30 s.");
             await Task.Delay(20);
         }
+    }
+}
+
+/// <summary>
+/// Removes the stored exchange keys before each test, so that keys an earlier test saved for another exchange (whose
+/// open-orders loader would then call a stand-in that does not answer it) are not seen.
+/// </summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+internal sealed class NoStoredKeysAttribute : BeforeAfterTestAttribute
+{
+    public override void Before(MethodInfo methodUnderTest)
+    {
+        var keys = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TradeSystem", "credentials.dat");
+        if (File.Exists(keys))
+            File.Delete(keys);
     }
 }
