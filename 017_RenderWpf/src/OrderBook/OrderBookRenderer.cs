@@ -1617,7 +1617,7 @@ namespace Render.Wpf.OrderBook
             const int stripLabelPadding = 4;
             int itemFontSize = _settings.FontSize - 1;
             int rightEdge = _area.X + _area.Width - 1;
-            int leftLimit = _area.X + StripArrowMargin + 8 + 4;
+            int leftLimit = _area.X + StripArrowMargin + 8 + stripLabelPadding;
 
             int droppedCount = CountFittingChips(items, itemFontSize, leftLimit, rightEdge);
             int missing = items.Count - droppedCount;
@@ -1727,8 +1727,7 @@ namespace Render.Wpf.OrderBook
                 if (pinToEdge)
                 {
                     int halfRow = _settings.RowHeight / 2;
-                    int clampedY = Math.Max(halfRow, Math.Min(nearestY, _area.Height - halfRow));
-                    return clampedY;
+                    return Math.Max(halfRow, Math.Min(nearestY, _area.Height - halfRow));
                 }
                 return null;
             }
@@ -1736,8 +1735,7 @@ namespace Render.Wpf.OrderBook
             if (pinToEdge)
             {
                 int halfRow = _settings.RowHeight / 2;
-                int clampedY = Math.Max(halfRow, Math.Min(nearestY, _area.Height - halfRow));
-                return clampedY;
+                return Math.Max(halfRow, Math.Min(nearestY, _area.Height - halfRow));
             }
 
             return nearestY >= 0 && nearestY < _area.Height ? nearestY : null;
@@ -2627,8 +2625,8 @@ namespace Render.Wpf.OrderBook
             int stackedStartX = ComputeBadgeStartX(ComputeBadgeWidthInGroup(groupIndices[0]));
 
             int stackedStTotal = 0;
-            RenderColor[] stStacectionedColors = new RenderColor[2];
-            string[] stStacectionedLabels = new string[2];
+            RenderColor[] stackedStColors = new RenderColor[2];
+            string[] stackedStLabels = new string[2];
             if (_stopTakeLineInfo.HasValue)
             {
                 var lineInfo = _stopTakeLineInfo.Value;
@@ -2638,8 +2636,8 @@ namespace Render.Wpf.OrderBook
                     var stpNullable = GetBadgeCenterY(lineInfo.TakeProfitPrice.Value);
                     if (stpNullable.HasValue && Math.Abs(stpNullable.Value - centerY) <= halfRow)
                     {
-                        stStacectionedColors[stackedStTotal] = _colorScheme.TakeProfitLine;
-                        stStacectionedLabels[stackedStTotal] = "TP";
+                        stackedStColors[stackedStTotal] = _colorScheme.TakeProfitLine;
+                        stackedStLabels[stackedStTotal] = "TP";
                         stackedStTotal++;
                     }
                 }
@@ -2648,8 +2646,8 @@ namespace Render.Wpf.OrderBook
                     var slyNullable = GetBadgeCenterY(lineInfo.StopLossPrice.Value);
                     if (slyNullable.HasValue && Math.Abs(slyNullable.Value - centerY) <= halfRow && stackedStTotal < 2)
                     {
-                        stStacectionedColors[stackedStTotal] = _colorScheme.StopLossLine;
-                        stStacectionedLabels[stackedStTotal] = "SL";
+                        stackedStColors[stackedStTotal] = _colorScheme.StopLossLine;
+                        stackedStLabels[stackedStTotal] = "SL";
                         stackedStTotal++;
                     }
                 }
@@ -2667,7 +2665,7 @@ namespace Render.Wpf.OrderBook
                 }
                 for (int s = 0; s < stackedStTotal; s++)
                 {
-                    var sl = stStacectionedLabels[s];
+                    var sl = stackedStLabels[s];
                     int sw = _context.MeasureText(sl, _settings.FontSize - 1).Width + BadgePadding * 2;
                     totalGroupWidth += sw + CancelSectionWidth + BadgeExpandGap;
                 }
@@ -2696,11 +2694,11 @@ namespace Render.Wpf.OrderBook
 
                 for (int s = 0; s < stackedStTotal; s++)
                 {
-                    var label = stStacectionedLabels[s];
+                    var label = stackedStLabels[s];
                     int labelWidth = _context.MeasureText(label, _settings.FontSize - 1).Width + BadgePadding * 2;
                     int badgeWidth = labelWidth + CancelSectionWidth;
                     int badgeY = centerY - badgeHeight / 2;
-                    _context.DrawRoundedRectangle(expandedEnd0, badgeY, badgeWidth, badgeHeight, stStacectionedColors[s], filled: true, radius: BadgeLeftRadius);
+                    _context.DrawRoundedRectangle(expandedEnd0, badgeY, badgeWidth, badgeHeight, stackedStColors[s], filled: true, radius: BadgeLeftRadius);
                     int labelFontSize = _settings.FontSize - 1;
                     int labelX = expandedEnd0 + BadgePadding;
                     int labelY = badgeY + (badgeHeight - labelFontSize) / 2;
@@ -2734,7 +2732,7 @@ namespace Render.Wpf.OrderBook
                     int tailIndex = (groupCount - 1) + s;
                     int tailX = stackedStartX - (tailIndex + 1) * BadgeTailPeek;
                     int badgeY = centerY - badgeHeight / 2;
-                    _context.DrawRoundedRectangle(tailX, badgeY, BadgeTailWidth, badgeHeight, stStacectionedColors[s], filled: true, radius: 0);
+                    _context.DrawRoundedRectangle(tailX, badgeY, BadgeTailWidth, badgeHeight, stackedStColors[s], filled: true, radius: 0);
                 }
 
                 for (int i = groupCount - 1; i >= 1; i--)
@@ -3327,8 +3325,7 @@ namespace Render.Wpf.OrderBook
                 var badge = _orderBadges[_hoveredBadgeIndex];
                 if (IsDraggableKind(badge.Kind))
                 {
-                    var badge2 = _orderBadges[_hoveredBadgeIndex];
-                    var centerY = GetBadgeCenterY(badge2.Price);
+                    var centerY = GetBadgeCenterY(badge.Price);
                     if (!centerY.HasValue)
                         return;
                     int rowTop = centerY.Value - _settings.RowHeight / 2;
@@ -3678,8 +3675,8 @@ namespace Render.Wpf.OrderBook
                 int currentX = expandedStartX;
                 for (int b = 0; b < groupCount; b++)
                 {
-                    var b2 = _orderBadges[groupScratch[b]];
-                    string text = GetBadgeDisplayText(b2);
+                    var badge = _orderBadges[groupScratch[b]];
+                    string text = GetBadgeDisplayText(badge);
                     int w = _context.MeasureText(text, _settings.FontSize - 1).Width + BadgePadding * 2;
                     currentX += w + CancelSectionWidth + BadgeExpandGap;
                 }
