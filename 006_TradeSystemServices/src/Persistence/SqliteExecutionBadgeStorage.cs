@@ -68,9 +68,9 @@ public sealed class SqliteExecutionBadgeStorage : IExecutionBadgeStorage
         // above, so that error is expected and ignored.
         try
         {
-            await using var alterCmd2 = conn.CreateCommand();
-            alterCmd2.CommandText = "ALTER TABLE execution_badges ADD COLUMN net_quantity_quote TEXT NOT NULL DEFAULT '0'";
-            await alterCmd2.ExecuteNonQueryAsync().ConfigureAwait(false);
+            await using var addColumnCmd = conn.CreateCommand();
+            addColumnCmd.CommandText = "ALTER TABLE execution_badges ADD COLUMN net_quantity_quote TEXT NOT NULL DEFAULT '0'";
+            await addColumnCmd.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
         catch (SqliteException)
         {

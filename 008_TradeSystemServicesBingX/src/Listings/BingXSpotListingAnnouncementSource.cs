@@ -289,8 +289,8 @@ public sealed class BingXSpotListingAnnouncementSource : IListingAnnouncementSou
         if (timeOnline.Value > now) status = ListingStatus.Upcoming;
         else
         {
-            var status01 = BingXRestParse.ReadInt(sym, "status", 0);
-            if (status01 != StatusActive) return null;
+            var statusCode = BingXRestParse.ReadInt(sym, "status", 0);
+            if (statusCode != StatusActive) return null;
             if (now - timeOnline.Value > LiveListingWindow) return null;
             status = ListingStatus.Live;
         }

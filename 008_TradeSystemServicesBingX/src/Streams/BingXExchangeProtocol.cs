@@ -119,15 +119,15 @@ public sealed class BingXExchangeProtocol : IExchangeProtocol
                 || dataType.ValueKind != JsonValueKind.String)
                 return (null, null);
 
-            var dataType2 = dataType.GetString();
-            if (string.IsNullOrEmpty(dataType2)) return (null, null);
+            var dataTypeName = dataType.GetString();
+            if (string.IsNullOrEmpty(dataTypeName)) return (null, null);
 
             // ACK и ошибочные конверты без поля data в поток не передаются.
             if (!json.RootElement.TryGetProperty("data", out _)) return (null, null);
 
             // The whole original text is returned, not just the data element, so consumers must
             // unwrap data themselves.
-            return (dataType2, text);
+            return (dataTypeName, text);
         }
         catch (JsonException)
         {

@@ -256,7 +256,7 @@ public sealed class OrderBookRenderSession(
         _tempAskLevels.Clear();
 
         var isQuoteMode = renderer.GetQuoteVolumeMode();
-        decimal maxVolume = 0m;
+        decimal maxLevelPrice = 0m;
         decimal rawMax = 0m;
         var maxIndex = -1; // index in respective source side
         var maxSide = '-'; // 'B' bid, 'A' ask
@@ -275,9 +275,8 @@ public sealed class OrderBookRenderSession(
             var bmetric = isQuoteMode ? bprice * bqty : bqty;
             if (bmetric > rawMax) {
                 rawMax = bmetric;
-                // Despite its name, maxVolume stores the price of the max-metric level. That price
-                // is used only in the log output.
-                maxVolume = bprice;
+                // The price of the max-metric level is used only in the log output.
+                maxLevelPrice = bprice;
                 maxIndex = i;
                 maxSide = 'B';
             }
@@ -292,7 +291,7 @@ public sealed class OrderBookRenderSession(
             var ametric = isQuoteMode ? aprice * aqty : aqty;
             if (ametric > rawMax) {
                 rawMax = ametric;
-                maxVolume = aprice;
+                maxLevelPrice = aprice;
                 maxIndex = i;
                 maxSide = 'A';
             }
@@ -329,8 +328,8 @@ public sealed class OrderBookRenderSession(
                 "RenderOrderBookUseCase.ToRenderData CustomBase session={Session} bids={BidCount} asks={AskCount} density={Density} maxVol={MaxVol} maxPrice={MaxPrice} side={Side} idx={Idx} deltaToBestBid={DeltaBid} bestBid={BestBid} bestAsk={BestAsk} base={CustomBase} baseApplied={BaseApplied} bestBidQty={BidQty} baseRatioBid={BidRatio}% bestAskQty={AskQty} baseRatioAsk={AskRatio}%",
                 renderer.GetHashCode(),
                 update.Bids.Count, update.Asks.Count, VolumeDensityLevels,
-                rawMax, maxVolume, maxSide, maxIndex,
-                maxSide == 'B' ? bestBid - maxVolume : maxSide == 'A' ? maxVolume - bestAsk : 0m,
+                rawMax, maxLevelPrice, maxSide, maxIndex,
+                maxSide == 'B' ? bestBid - maxLevelPrice : maxSide == 'A' ? maxLevelPrice - bestAsk : 0m,
                 bestBid, bestAsk,
                 CustomBaseVolume is decimal d ? d.ToString() : "(null)",
                 baseVolume,

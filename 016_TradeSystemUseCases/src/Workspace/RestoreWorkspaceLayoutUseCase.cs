@@ -343,7 +343,7 @@ public sealed class RestoreWorkspaceLayoutUseCase
 
             // Восстанавливаем PreferredMarketType
             MarketType? preferredMarketType = null;
-            string markaetTypeKind;
+            string marketTypeKind;
 
             // A missing or unparsable preferred market type falls back to the panel's own market
             // type, so after this block it is never null.
@@ -351,13 +351,13 @@ public sealed class RestoreWorkspaceLayoutUseCase
                 Enum.TryParse<MarketType>(tabInfo.PreferredMarketType, out var savedPreferred))
             {
                 preferredMarketType = savedPreferred;
-                markaetTypeKind = RestoreWorkspaceLayoutLogMessages.DeserializedPreferredMarketTypeLabel;
+                marketTypeKind = RestoreWorkspaceLayoutLogMessages.DeserializedPreferredMarketTypeLabel;
             }
             else
             {
                 // По умолчанию = текущий MarketType панели
                 preferredMarketType = marketType;
-                markaetTypeKind = RestoreWorkspaceLayoutLogMessages.DefaultedPreferredMarketTypeLabel;
+                marketTypeKind = RestoreWorkspaceLayoutLogMessages.DefaultedPreferredMarketTypeLabel;
             }
 
             // The tab is looked up again after assignment, and the log records whether the
@@ -368,7 +368,7 @@ public sealed class RestoreWorkspaceLayoutUseCase
                 addedTab.PreferredMarketType = pmt;
                 _logger.LogInformation(
                     RestoreWorkspaceLayoutLogMessages.PreferredMarketTypeSet,
-                    panelTabId, instrument.DisplayName, pmt, markaetTypeKind);
+                    panelTabId, instrument.DisplayName, pmt, marketTypeKind);
             }
             else
             {

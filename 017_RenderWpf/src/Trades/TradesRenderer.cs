@@ -789,8 +789,7 @@ public sealed class TradesRenderer : ITradesRenderer, IDisposable
         RenderColor defaultHoverColor = isLightBg ? LevelColorDarkHover : LevelColorLightHover;
 
         int areaX = _area.X;
-        // Despite its name this is the right edge X, used as the line end and the handle position.
-        int areaW = _area.X + _area.Width;
+        int areaRight = _area.X + _area.Width;
         
         // Рисуем линии уровней и ручки
         foreach (PriceRenderLevel level in _priceLevels)
@@ -811,12 +810,12 @@ public sealed class TradesRenderer : ITradesRenderer, IDisposable
             int thickness = isHovered ? Math.Max(lineWidth + 1, 2) : lineWidth;
 
             // Рисуем горизонтальную линию на всю ширину области слоя
-            _context.DrawLine(areaX, y.Value, areaW, y.Value, isHovered ? defaultHoverColor : color, thickness);
+            _context.DrawLine(areaX, y.Value, areaRight, y.Value, isHovered ? defaultHoverColor : color, thickness);
 
             // Рисуем ручку для перетаскивания
             if (isHovered)
             {
-                DrawDragHandle(areaW - DragHandleOffsetFromEdge, y.Value, color);
+                DrawDragHandle(areaRight - DragHandleOffsetFromEdge, y.Value, color);
             }
         }
     }

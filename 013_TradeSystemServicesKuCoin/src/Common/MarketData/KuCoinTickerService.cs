@@ -111,15 +111,15 @@ public sealed class KuCoinTickerService : ITickerService
                     quoteAsset = "USDT";
                 }
 
-                (decimal Rate, DateTime? NextFundingTime, int? IntervalHours)? funding0 = null;
+                (decimal Rate, DateTime? NextFundingTime, int? IntervalHours)? symbolFunding = null;
                 // Symbols missing from the funding map still produce a ticker, with null funding
                 // fields.
                 if (funding is not null && funding.TryGetValue(symbol, out var entry))
                 {
-                    funding0 = entry;
+                    symbolFunding = entry;
                 }
 
-                var ticker = KuCoinTickerMapper.Map(t, symbol, quoteAsset, _isSpot, funding0);
+                var ticker = KuCoinTickerMapper.Map(t, symbol, quoteAsset, _isSpot, symbolFunding);
                 if (ticker is not null)
                 {
                     result.Add(ticker);

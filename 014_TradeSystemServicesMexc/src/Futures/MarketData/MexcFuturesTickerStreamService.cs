@@ -161,8 +161,7 @@ public sealed class MexcFuturesTickerStreamService : ITickerStreamService, IDisp
         _lastStatsUtc = now;
 
         int subscribedCount;
-        // Despite the name, this holds the subscriber count and is logged as subscribers.
-        int aggregatedCount = _tracker.SubscriberCount;
+        int subscriberCount = _tracker.SubscriberCount;
         lock (_gate)
         {
             subscribedCount = _subscribedSymbols.Count;
@@ -170,7 +169,7 @@ public sealed class MexcFuturesTickerStreamService : ITickerStreamService, IDisp
 
         _logger.LogInformation(
             "[MEXC Futures][WS] Скорость обновлений tickers: ~{PerSecond}/сек (всего: {Total}, символов: {SymbolCount}, подписчиков: {Subscribers})",
-            perSecond, current, subscribedCount, aggregatedCount);
+            perSecond, current, subscribedCount, subscriberCount);
     }
 
     private static TickerData? ConvertToRecord(TickerPayload? raw)

@@ -233,10 +233,10 @@ public sealed class MexcSpotOrderExecutionService : BaseMexcSpotSignedHttpServic
             Logger.LogError(ex, MexcOrderLogMessages.CancelFailed, ex.Message);
             return OrderCancelResult.Failed(friendly);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Logger.LogError(ex2, MexcOrderLogMessages.CancelError);
-            return OrderCancelResult.Failed(ex2.Message);
+            Logger.LogError(ex, MexcOrderLogMessages.CancelError);
+            return OrderCancelResult.Failed(ex.Message);
         }
     }
 
