@@ -8,7 +8,6 @@ using TradeSystem.Core.Trading;
 using TradeSystem.Core.UserData;
 using TradeSystem.Services.Hyperliquid.Common.Private;
 using Microsoft.Extensions.Logging;
-using ExecuteFailed = TradeSystem.Abstractions.Trading.OrderExecutionResult;
 
 namespace TradeSystem.Services.Hyperliquid.Common.Trading;
 
@@ -114,18 +113,18 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
 
         var (valid, reason) = Validate(intent);
         if (!valid)
-            return ExecuteFailed.Failed(reason ?? "Trading.Error.Unknown");
+            return OrderExecutionResult.Failed(reason ?? "Trading.Error.Unknown");
 
         var creds = await CredentialsAsync().ConfigureAwait(false);
         if (creds is null)
-            return ExecuteFailed.Failed(TradingError.Key("Trading.Error.CredentialsMissing", ExchangeLabel));
+            return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.CredentialsMissing", ExchangeLabel));
 
         try
         {
             var market = await _info.Catalog.ResolveAsync(intent.Instrument.Symbol, _marketType, cancellationToken)
                 .ConfigureAwait(false);
             if (market is null)
-                return ExecuteFailed.Failed(TradingError.Key("Trading.Error.UnknownSymbol", symbol));
+                return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.UnknownSymbol", symbol));
 
             var isBuy = intent.Side == OrderSide.Buy;
             // reduceOnly у спота игнорируется биржей — и нам отчитываться о редьюсе нечестно.
@@ -154,7 +153,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                     // mark, and zero if none is known.
                     var slipBase = isBuy ? intent.BestAskPrice ?? market.MidPx ?? market.MarkPx ?? 0 : intent.BestBidPrice ?? market.MidPx ?? market.MarkPx ?? 0;
                     if (slipBase <= 0)
-                        return ExecuteFailed.Failed(TradingError.Key("Trading.Error.PlaceFailed", "нет цены для рыночного ордера"));
+                        return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.PlaceFailed", "нет цены для рыночного ордера"));
                     // The last argument is the slippage fraction. At 0.05 a buy at base 2.0 is
                     // limited near 2.1 and a sell near 1.9, before normalisation.
                     price = HyperliquidTradingMath.SlippagePrice(slipBase, intent.Side, market.SzDecimals, IsSpot, 0.05m);
@@ -190,7 +189,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                             ? HyperliquidTradingMath.TruncateSize(intent.Quantity.Value, market.SzDecimals)
                             : await PositionSizeAsync(creds.WalletAddress, market, cancellationToken).ConfigureAwait(false);
                         if (size <= 0)
-                            return ExecuteFailed.Failed(TradingError.Key("Trading.Error.StopTakeFailed", "позиция не найдена"));
+                            return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.StopTakeFailed", "позиция не найдена"));
                     }
                     else
                     {
@@ -212,14 +211,14 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                     break;
 
                 default:
-                    return ExecuteFailed.Failed(TradingError.Key(
+                    return OrderExecutionResult.Failed(TradingError.Key(
                         "Trading.Error.OrderTypeUnsupported", intent.Type, ExchangeLabel));
             }
 
             // Truncating to szDecimals can bring a tiny size down to zero. For example, 0.0004
             // with szDecimals 3 becomes 0.
             if (size <= 0)
-                return ExecuteFailed.Failed("Trading.Error.VolumeTooSmall");
+                return OrderExecutionResult.Failed("Trading.Error.VolumeTooSmall");
 
             var clientOrderId = HyperliquidOrderIds.NewClientOrderId(intent.Type, intent.Source);
             var cloid = HyperliquidOrderIds.ToCloid(clientOrderId);
@@ -231,7 +230,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
             if (result.IsError)
             {
                 _logger.LogWarning(Tag + " Ордер отклонён биржей: {Error}", result.Error);
-                return ExecuteFailed.Failed(HyperliquidTradingErrors.ToMessage(result.Error, "Trading.Error.PlaceFailed"), null, DateTimeOffset.UtcNow);
+                return OrderExecutionResult.Failed(HyperliquidTradingErrors.ToMessage(result.Error, "Trading.Error.PlaceFailed"), null, DateTimeOffset.UtcNow);
             }
 
             // Биржа приняла ордер, но oid не вернула — ищем его по cloid (до 3 попыток с паузой).
@@ -242,7 +241,7 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                 {
                     _logger.LogWarning(Tag + " Ордер принят ({Status}), но oid по cloid не найден: {Cloid}",
                         result.Status, cloid);
-                    return ExecuteFailed.Failed(TradingError.Key("Trading.Error.EmptyResponse", result.Status));
+                    return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.EmptyResponse", result.Status));
                 }
 
                 result = result with { Oid = resolved };
@@ -261,17 +260,17 @@ public sealed class HyperliquidOrderExecutionService : IOrderExecutionService
                 + "totalSz={TotalSz} avgPx={AvgPx}",
                 symbol, result.Oid, clientOrderId, result.Status, result.TotalSz, result.AvgPx);
 
-            return ExecuteFailed.Succeeded(result.Oid, clientOrderId, status, result.TotalSz, DateTimeOffset.UtcNow);
+            return OrderExecutionResult.Succeeded(result.Oid, clientOrderId, status, result.TotalSz, DateTimeOffset.UtcNow);
         }
         catch (HyperliquidApiException ex)
         {
             _logger.LogWarning(Tag + " Отказ биржи: [{Kind}] {Message}", ex.Kind, ex.Message);
-            return ExecuteFailed.Failed(HyperliquidTradingErrors.ToMessage(ex, "Trading.Error.PlaceFailed"), null, DateTimeOffset.UtcNow);
+            return OrderExecutionResult.Failed(HyperliquidTradingErrors.ToMessage(ex, "Trading.Error.PlaceFailed"), null, DateTimeOffset.UtcNow);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, Tag + " Ошибка выставления ордера");
-            return ExecuteFailed.Failed(TradingError.Key("Trading.Error.PlaceFailed", ex.Message));
+            return OrderExecutionResult.Failed(TradingError.Key("Trading.Error.PlaceFailed", ex.Message));
         }
     }
 
