@@ -132,8 +132,7 @@ public sealed class ExecuteOrderUseCase : IDisposable
     {
         // Manual execution shares the same path as auto execution, including result publishing and
         // active-order tracking. Unlike OnOrderIntent, exceptions here propagate to the caller.
-        var result = await ExecuteOrder(intent, cancellationToken);
-        return result;
+        return await ExecuteOrder(intent, cancellationToken);
     }
     
     #endregion

@@ -80,9 +80,7 @@ namespace Render.Wpf.Common
             
             // Never shows fewer digits than the value holds; e.g. 0.0012345678 has 2 leading
             // zeros, so 6 required, but 10 actual digits win.
-            var totalDecimals = Math.Max(requiredDecimals, actualDecimalDigits);
-            
-            return totalDecimals;
+            return Math.Max(requiredDecimals, actualDecimalDigits);
         }
 
         /// <summary>
@@ -349,8 +347,7 @@ namespace Render.Wpf.Common
             // Math.Pow goes through double, exact for the small powers of ten used here; e.g. 2
             // decimals gives multiplier 100, 1,239 → 123,9 → 123 → 1,23.
             var multiplier = (decimal)Math.Pow(10, decimals);
-            var truncated = Math.Truncate(value * multiplier) / multiplier;
-            return truncated;
+            return Math.Truncate(value * multiplier) / multiplier;
         }
 
         /// <summary>
