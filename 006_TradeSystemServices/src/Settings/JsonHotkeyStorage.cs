@@ -248,7 +248,7 @@ public sealed class JsonHotkeyStorage : IHotkeyStorage
         }
     }
 
-    // BUG-04: version 2 -> 3 добавляет горячую клавишу chart.chartScrollToEnd (End). Не сбрасываем всё
+    // Version 2 -> 3 добавляет горячую клавишу chart.chartScrollToEnd (End). Не сбрасываем всё
     // подряд, чтобы не уничтожать пользовательские биндинги, — только переносим назначенные биндинги.
     private void MigrateV2ToV3(HotkeySettings loaded, string json)
     {

@@ -59,7 +59,7 @@ public sealed class LightweightWsClient : IDisposable
     /// null이면 상태 알림 생략.
     /// </param>
     /// <param name="statusNotifier">
-    /// [P3] 연결 상태 알림 (Connecting/Connected/Disconnected/Reconnecting).
+    /// 연결 상태 알림 (Connecting/Connected/Disconnected/Reconnecting).
     /// null이면 상태 알림 생략.
     /// </param>
     public LightweightWsClient(string baseUrl, string label, IExchangeProtocol protocol, Action<string, string> onMessage, ILogger logger, string? serviceName = null, IConnectionStatusNotifier? statusNotifier = null)
@@ -369,7 +369,7 @@ public sealed class LightweightWsClient : IDisposable
     }
 
     /// <summary>
-    /// [P3] 연결 상태 알림 (서비스별 ConnectionStatusNotifier가 주입되지 않으면 생략)
+    /// 연결 상태 알림 (서비스별 ConnectionStatusNotifier가 주입되지 않으면 생략)
     /// </summary>
     private void NotifyStatus(ConnectionState state)
     {
