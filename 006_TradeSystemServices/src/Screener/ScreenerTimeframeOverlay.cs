@@ -317,7 +317,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
                 dictionary.TryGetValue(item.TimeFrame, out var value);
                 dictionary[item.TimeFrame] = value + 1;
             }
-            LoggerExtensions.LogInformation(logger, c.hy.chq(), subscriberId, num, num2, hashSet.Count, string.Join(c.hy.chr(), dictionary.Select(kvp => $"{kvp.Key}{c.hy.ccp()}{kvp.Value}")), mexcHighSelected, mexcHighDropped, mexcLowSelected, mexcLowDropped, 2700);
+            LoggerExtensions.LogInformation(logger, c.hy.chq(), subscriberId, num, num2, hashSet.Count, string.Join(c.hy.chr(), dictionary.Select(kvp => $"{kvp.Key}{c.hy.ccp()}{kvp.Value}")), mexcHighSelected, mexcHighDropped, mexcLowSelected, mexcLowDropped, MexcKeyCapacity);
             lock (applyGate)
             {
                 if (ReferenceEquals(hashSet, Volatile.Read(ref latestUnion)))
@@ -432,7 +432,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
         // Keys for the capped exchange are chosen fairly across subscribers, one key per
         // subscriber per pass, so a single viewer with a long list cannot use up the whole
         // 2700-key budget.
-        HashSet<OverlayKey> hashSet6 = SelectRoundRobin(list, 2700);
+        HashSet<OverlayKey> hashSet6 = SelectRoundRobin(list, MexcKeyCapacity);
         foreach (OverlayKey item8 in hashSet6)
         {
             hashSet3.Add(item8);
@@ -440,7 +440,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
         // Low-priority keys for the capped exchange only get what high priority left over. For
         // example, 2500 high keys selected leaves 200 low slots, and a full high selection leaves
         // 0, so no low keys are taken.
-        int capacity = Math.Max(0, 2700 - hashSet6.Count);
+        int capacity = Math.Max(0, MexcKeyCapacity - hashSet6.Count);
         HashSet<OverlayKey> hashSet7 = SelectRoundRobin(list2, capacity);
         foreach (OverlayKey item9 in hashSet7)
         {
@@ -682,7 +682,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
             List<OverlayKey> list = new List<OverlayKey>();
             // Keys missed more than 60 s ago are evicted. Since the timer ticks every 20 s, a key
             // can stay up to about 80 s after it leaves the union.
-            DateTime dateTime = DateTime.UtcNow.AddMilliseconds(-60000.0);
+            DateTime dateTime = DateTime.UtcNow.AddMilliseconds(-MissRetentionMs);
             foreach (KeyValuePair<OverlayKey, DateTime> missTimestamp in missTimestamps)
             {
                 if (missTimestamp.Value < dateTime)
@@ -715,7 +715,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
             // binding while it is being torn down.
             lock (gate)
             {
-                DateTime dateTime = DateTime.UtcNow.AddMilliseconds(-15000.0);
+                DateTime dateTime = DateTime.UtcNow.AddMilliseconds(-StaleBindingGraceMs);
                 foreach (KeyValuePair<(string ExchangeId, MarketType MarketType, string Symbol), DateTime> staleTradeAggregatorBinding in staleTradeAggregatorBindings)
                 {
                     if (staleTradeAggregatorBinding.Value < dateTime)
@@ -746,7 +746,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
             }
             if (list.Count > 0)
             {
-                LoggerExtensions.LogInformation(logger, c.hy.chw(), list.Count, 15000);
+                LoggerExtensions.LogInformation(logger, c.hy.chw(), list.Count, StaleBindingGraceMs);
             }
         }
         catch (Exception ex)
@@ -779,7 +779,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
             {
                 // The batch timer starts on the first update and then keeps firing every
                 // BatchIntervalMs. Empty ticks return early.
-                batchTimer = new Timer(FlushBatch, null, 3000, 3000);
+                batchTimer = new Timer(FlushBatch, null, BatchIntervalMs, BatchIntervalMs);
             }
         }
     }
@@ -799,7 +799,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
             pendingBatchUpdates[overlayKey] = timeframeStats;
             if (batchTimer == null)
             {
-                batchTimer = new Timer(FlushBatch, null, 3000, 3000);
+                batchTimer = new Timer(FlushBatch, null, BatchIntervalMs, BatchIntervalMs);
             }
         }
     }
@@ -963,7 +963,7 @@ public sealed class ScreenerTimeframeOverlay : IScreenerTimeframeOverlay, IDispo
                         pendingBatchUpdates[key] = timeframeStats;
                         if (batchTimer == null)
                         {
-                            batchTimer = new Timer(FlushBatch, null, 3000, 3000);
+                            batchTimer = new Timer(FlushBatch, null, BatchIntervalMs, BatchIntervalMs);
                         }
                     }
                 }
