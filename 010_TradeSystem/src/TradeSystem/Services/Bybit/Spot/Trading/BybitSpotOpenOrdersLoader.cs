@@ -233,17 +233,17 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
     {
         if (!string.IsNullOrEmpty(orderLinkId))
         {
-            if (orderLinkId.StartsWith(ClientOrderIdConstants.Grid, StringComparison.Ordinal))
+            if (orderLinkId.StartsWith(ClientOrderIdConstants.ManualStop, StringComparison.Ordinal))
             {
                 return ActiveOrderKind.PendingStop;
             }
 
-            if (orderLinkId.StartsWith(ClientOrderIdConstants.Dca, StringComparison.Ordinal))
+            if (orderLinkId.StartsWith(ClientOrderIdConstants.TakeProfit, StringComparison.Ordinal))
             {
                 return ActiveOrderKind.TakeProfit;
             }
 
-            if (orderLinkId.StartsWith(ClientOrderIdConstants.Terminator, StringComparison.Ordinal))
+            if (orderLinkId.StartsWith(ClientOrderIdConstants.ProtectiveStopLoss, StringComparison.Ordinal))
             {
                 return ActiveOrderKind.StopLoss;
             }

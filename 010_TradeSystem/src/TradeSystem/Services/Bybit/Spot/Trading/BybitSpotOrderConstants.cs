@@ -73,7 +73,7 @@ public static class ExchangeConstants
 /// </summary>
 public static class ClientOrderIdConstants
 {
-    public const string Grid = "stop-";
-    public const string Terminator = "fill-";
-    public const string Dca = "take-";
+    public const string ManualStop = "stop-";
+    public const string ProtectiveStopLoss = "fill-";
+    public const string TakeProfit = "take-";
 }
