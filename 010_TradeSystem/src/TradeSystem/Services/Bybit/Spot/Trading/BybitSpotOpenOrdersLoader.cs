@@ -86,7 +86,7 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
     {
         // The filter is appended before the symbol, so a non-empty filter and a non-empty symbol
         // give "category...&openOnly=...&symbol=...".
-        var queryString = BuildQueryString(TestRestConstants.Spot, symbol, orderFilter);
+        var queryString = BuildQueryString(ConstBybitSpot.CategoryValue, symbol, orderFilter);
 
         var orders = await GetSigned<OrderListResponse>(
             "/v5/order/realtime",

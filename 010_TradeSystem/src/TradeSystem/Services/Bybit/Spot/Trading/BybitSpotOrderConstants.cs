@@ -34,12 +34,6 @@ public static class NormalCategoryConstants
     public const string UseDefault = "default";
 }
 
-/// <summary>category value of spot requests.</summary>
-public static class TestRestConstants
-{
-    public const string Spot = "spot";
-}
-
 /// <summary>orderStatus values of open orders.</summary>
 public static class NormalOrderStatus
 {
