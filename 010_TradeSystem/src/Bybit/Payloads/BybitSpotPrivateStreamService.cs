@@ -86,7 +86,7 @@ internal sealed class ClosedPnlRecord : IClosedPnl
     /// This never throws on bad input. Null strings become empty strings and unparsable numbers
     /// become 0, so a zero may mean either a real zero or a missing value.
     /// </summary>
-    public ClosedPnlRecord(ClosedPnlRecord2 raw)
+    public ClosedPnlRecord(RawClosedPnlRecord raw)
     {
         Symbol = raw.Symbol ?? string.Empty;
         Side = raw.Side ?? string.Empty;
@@ -129,10 +129,10 @@ internal sealed class ClosedPnlResponse
 internal sealed class ClosedPnlResult
 {
     /// <summary>
-    /// Raw rows are ClosedPnlRecord2. They become ClosedPnlRecord only through its constructor.
+    /// Raw rows are RawClosedPnlRecord. They become ClosedPnlRecord only through its constructor.
     /// </summary>
     [JsonPropertyName("list")]
-    public List<ClosedPnlRecord2>? List { get; set; }
+    public List<RawClosedPnlRecord>? List { get; set; }
 
     /// <summary>
     /// This is the cursor for requesting the following page. It is null or empty when no more pages

@@ -63,7 +63,7 @@ public sealed class BybitLinearClosedPnlService : BaseBybitSignedHttpService, IC
             }
 
             // A missing result or list is treated as zero records rather than an error.
-            var list = response.Result?.List ?? new List<ClosedPnlRecord2>();
+            var list = response.Result?.List ?? new List<RawClosedPnlRecord>();
             var items = new List<IClosedPnl>(list.Count);
             foreach (var dto in list) {
                 // Records without a symbol are dropped, so the count returned can be below the

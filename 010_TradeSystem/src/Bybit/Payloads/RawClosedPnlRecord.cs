@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 /// 거래소 응답 직접 매핑, internal 가시성.
 /// </summary>
 
-internal sealed class ClosedPnlRecord2 {
+internal sealed class RawClosedPnlRecord {
     /// <summary>
     /// Can be null or empty after deserialization; the service skips such records.
     /// </summary>
