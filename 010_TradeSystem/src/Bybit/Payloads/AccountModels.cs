@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 /// Contract specification for one instrument as read from JSON; every member is nullable because
 /// any field may be absent from the payload.
 /// </summary>
-internal sealed class InstrumentInfo2
+internal sealed class LinearInstrumentInfo
 {
     [JsonPropertyName("symbol")]
     public string? Symbol { get; set; }
@@ -31,22 +31,22 @@ internal sealed class InstrumentInfo2
     /// invariant culture.
     /// </summary>
     [JsonPropertyName("priceFilter")]
-    public PriceFilterInfo2? PriceFilter { get; set; }
+    public LinearPriceFilterInfo? PriceFilter { get; set; }
 
     [JsonPropertyName("lotSizeFilter")]
-    public LotSizeFilterInfo2? LotSizeFilter { get; set; }
+    public LinearLotSizeFilterInfo? LotSizeFilter { get; set; }
 
     [JsonPropertyName("leverageFilter")]
     public LeverageFilterInfo? LeverageFilter { get; set; }
 }
 
-internal sealed class PriceFilterInfo2
+internal sealed class LinearPriceFilterInfo
 {
     [JsonPropertyName("tickSize")]
     public string? TickSize { get; set; }
 }
 
-internal sealed class LotSizeFilterInfo2
+internal sealed class LinearLotSizeFilterInfo
 {
     [JsonPropertyName("qtyStep")]
     public string? QtyStep { get; set; }

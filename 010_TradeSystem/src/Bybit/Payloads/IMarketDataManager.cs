@@ -7,7 +7,7 @@ namespace Bybit.Payloads;
 internal sealed class PagedTickerResult
 {
     [System.Text.Json.Serialization.JsonPropertyName("list")]
-    public List<InstrumentInfo2>? List { get; set; }
+    public List<LinearInstrumentInfo>? List { get; set; }
 
     [System.Text.Json.Serialization.JsonPropertyName("nextPageCursor")]
     public string? NextPageCursor { get; set; }
