@@ -4,7 +4,7 @@ namespace Bybit.Payloads;
 /// One page of results plus the cursor for the next request; a null or empty cursor presumably ends
 /// paging.
 /// </summary>
-internal sealed class PagedTickerResult
+internal sealed class PagedInstrumentsResult
 {
     [System.Text.Json.Serialization.JsonPropertyName("list")]
     public List<LinearInstrumentInfo>? List { get; set; }
@@ -13,11 +13,11 @@ internal sealed class PagedTickerResult
     public string? NextPageCursor { get; set; }
 }
 
-internal sealed class PagedTickerResponse
+internal sealed class PagedInstrumentsResponse
 {
     [System.Text.Json.Serialization.JsonPropertyName("retCode")]
     public int RetCode { get; set; }
 
     [System.Text.Json.Serialization.JsonPropertyName("result")]
-    public PagedTickerResult? Result { get; set; }
+    public PagedInstrumentsResult? Result { get; set; }
 }

@@ -224,12 +224,12 @@ public sealed class BybitLinearInstrumentService : IInstrumentService
         return url;
     }
 
-    private async Task<PagedTickerResult?> GetInstrumentsPageAsync(string url, CancellationToken cancellationToken)
+    private async Task<PagedInstrumentsResult?> GetInstrumentsPageAsync(string url, CancellationToken cancellationToken)
     {
         using var response = await httpClient.GetAsync(url, cancellationToken);
         // A non-success HTTP status throws here, separate from the API-level code checked below.
         response.EnsureSuccessStatusCode();
-        var payload = System.Text.Json.JsonSerializer.Deserialize<PagedTickerResponse>(
+        var payload = System.Text.Json.JsonSerializer.Deserialize<PagedInstrumentsResponse>(
             await response.Content.ReadAsStringAsync(cancellationToken));
 
         // A body that parses to null or has a non-zero RetCode returns null, which the callers

@@ -43,7 +43,7 @@ public sealed class BybitLinearLeverageService : BaseBybitSignedHttpService, ILe
         try
         {
             string path = string.Concat(StringTable.CachedString402(), symbol);
-            PagedTickerResponse response = await GetJson<PagedTickerResponse>(StringTable.CachedString406(), path, cancellationToken);
+            PagedInstrumentsResponse response = await GetJson<PagedInstrumentsResponse>(StringTable.CachedString406(), path, cancellationToken);
             // A non-zero retCode or an empty list is treated as unknown and yields null instead of
             // throwing.
             if (response.RetCode == 0 && response.Result?.List != null && response.Result.List.Count != 0)
