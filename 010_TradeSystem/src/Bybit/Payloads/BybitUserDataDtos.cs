@@ -72,7 +72,7 @@ internal sealed class BybitUserTradeItem
 /// <summary>
 /// Spot user trade exposed as IUserTrade.
 /// </summary>
-internal sealed class BybitUserTrade2 : IUserTrade
+internal sealed class BybitSpotUserTrade : IUserTrade
 {
     private readonly string _symbol;
     private readonly long _tradeId;
@@ -104,7 +104,7 @@ internal sealed class BybitUserTrade2 : IUserTrade
     /// </summary>
     public string PositionSide => null; // Spot has no position side
 
-    public BybitUserTrade2(
+    public BybitSpotUserTrade(
         string symbol,
         long tradeId,
         long orderId,

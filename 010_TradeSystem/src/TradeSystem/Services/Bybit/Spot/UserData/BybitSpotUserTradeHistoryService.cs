@@ -148,7 +148,7 @@ public sealed class BybitSpotUserTradeHistoryService : BaseBybitSignedHttpServic
             _ => OrderSide.Buy
         };
 
-        return new BybitUserTrade2(
+        return new BybitSpotUserTrade(
             item.Symbol,
             ParseLongOrNeg(item.ExecId),
             ParseLongOrNeg(item.OrderId),
