@@ -188,7 +188,7 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
 
         // The default arm cannot be reached, because the status check above already returned null
         // for anything else.
-        var status2 = status switch
+        var orderStatus = status switch
         {
             // "Untriggered" is intentionally merged into exchangeStatus:new for UI consumption.
             NormalOrderStatus.New or QueryConstants.Untriggered => OrderStatus.New,
@@ -218,7 +218,7 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
             remainingQty,
             originalQty,
             side,
-            status2,
+            orderStatus,
             createdAt: createdAt,
             kind: kind);
 
