@@ -702,8 +702,7 @@ public sealed class BybitPrivateWebSocketClient : IDisposable
 
         try
         {
-            var ok = await _authResponseTcs.Task.WaitAsync(timeoutCts.Token);
-            return ok;
+            return await _authResponseTcs.Task.WaitAsync(timeoutCts.Token);
         }
         catch (OperationCanceledException)
         {

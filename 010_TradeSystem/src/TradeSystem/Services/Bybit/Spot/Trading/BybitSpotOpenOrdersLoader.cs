@@ -208,7 +208,7 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
             createdAt = DateTimeOffset.FromUnixTimeMilliseconds(creationTimestampMs);
         }
 
-        var activeOrder = new ActiveOrder(
+        return new ActiveOrder(
             orderIdValue,
             dto.OrderLinkId ?? string.Empty,
             dto.Symbol,
@@ -221,8 +221,6 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
             orderStatus,
             createdAt: createdAt,
             kind: kind);
-
-        return activeOrder;
     }
 
     /// <summary>
