@@ -173,10 +173,10 @@ public sealed class BybitLinearOpenOrdersLoader
 
         // Only the three accepted statuses pass; a missing status falls back to a value that none
         // of them matches and the row is dropped.
-        var clsRaw = row.OrderStatus ?? StringTable.GetString13();
-        if (clsRaw != StringTable.GetString193()
-            && clsRaw != StringTable.GetString194()
-            && clsRaw != StringTable.GetString235())
+        var rawStatus = row.OrderStatus ?? StringTable.GetString13();
+        if (rawStatus != StringTable.GetString193()
+            && rawStatus != StringTable.GetString194()
+            && rawStatus != StringTable.GetString235())
         {
             return null;
         }
@@ -209,7 +209,7 @@ public sealed class BybitLinearOpenOrdersLoader
 
         // Two of the accepted statuses both map to New; the default arm cannot be reached because
         // unknown statuses were already rejected above.
-        var status = clsRaw switch
+        var status = rawStatus switch
         {
             var s when s == StringTable.GetString193()   => OrderStatus.New,
             var s when s == StringTable.GetString235()   => OrderStatus.New,
