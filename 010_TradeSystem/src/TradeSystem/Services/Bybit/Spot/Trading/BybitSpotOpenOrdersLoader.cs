@@ -98,7 +98,7 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
         {
             // A non-zero RetCode drops only this query's orders; the other query's results are
             // still returned.
-            Logger.LogWarning("Bybit open orders query failed, openOnly={OpenOnly}: {RetCode} {RetMsg}", orderFilter ?? NormalCategoryConstants.UseDefault, orders.RetCode, orders.RetMsg);
+            Logger.LogWarning("Bybit open orders query failed, openOnly={OpenOnly}: {RetCode} {RetMsg}", orderFilter ?? OpenOnlyLogText.UseDefault, orders.RetCode, orders.RetMsg);
             return new List<ActiveOrder>();
         }
 
@@ -113,13 +113,13 @@ public sealed class BybitSpotOpenOrdersLoader : BaseBybitSignedHttpService, IOpe
             }
         }
 
-        Logger.LogDebug("Loaded Bybit SPOT open orders, openOnly={OpenOnly}: {Count}", orderFilter ?? NormalCategoryConstants.UseDefault, mapped.Count);
+        Logger.LogDebug("Loaded Bybit SPOT open orders, openOnly={OpenOnly}: {Count}", orderFilter ?? OpenOnlyLogText.UseDefault, mapped.Count);
         return mapped;
     }
 
     private static string BuildQueryString(string category, string? symbol, string? orderFilter)
     {
-        var query = $"{QueryConstants.Category}={category}{QueryConstants.CategorySuffix}";
+        var query = $"{QueryConstants.Category}={category}{QueryConstants.PageLimitSuffix}";
         if (!string.IsNullOrEmpty(orderFilter))
         {
             query += $"&{QueryConstants.OpenOnly}={orderFilter}";

@@ -6,7 +6,7 @@ public static class QueryConstants
     public const string Category = "category";
 
     /// <summary>Appended after the category: the largest page the endpoint gives.</summary>
-    public const string CategorySuffix = "&limit=50";
+    public const string PageLimitSuffix = "&limit=50";
 
     public const string OpenOnly = "openOnly";
     public const string Symbol = "symbol";
@@ -29,7 +29,7 @@ public static class OpenOnly
 }
 
 /// <summary>Text logged for a query sent without openOnly.</summary>
-public static class NormalCategoryConstants
+public static class OpenOnlyLogText
 {
     public const string UseDefault = "default";
 }
