@@ -93,7 +93,7 @@ public class AsterTests
 
     // M1: futures keep perpetuals only, price precision comes from the tick size (0.10 -> 1), not from pricePrecision.
     [Fact]
-    public async Task M1_instruments_come_from_exchangeInfo_of_each_market()
+    public async Task Instruments_come_from_exchangeInfo_of_each_market()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/fapi/v3/exchangeInfo", FuturesExchangeInfo);
@@ -111,7 +111,7 @@ public class AsterTests
 
     // M2: REST snapshot plus buffered depth diffs give the book; aggTrade gives trades (m=true: the seller took).
     [Fact]
-    public async Task M2_order_book_and_trades_stream_through_the_use_cases()
+    public async Task Order_book_and_trades_stream_through_the_use_cases()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/fstream");
@@ -144,7 +144,7 @@ public class AsterTests
     // M2 rule: a diff whose pu is not the last applied u is a gap: the book is rebuilt from a new snapshot, and the
     // changes of the diffs before the gap are gone.
     [Fact]
-    public async Task M2_order_book_gap_reloads_the_snapshot()
+    public async Task Order_book_gap_reloads_the_snapshot()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/fstream");
@@ -167,7 +167,7 @@ public class AsterTests
 
     // M3: REST history (the last, still open candle is not closed) and the live kline stream.
     [Fact]
-    public async Task M3_chart_loads_history_and_follows_the_kline_stream()
+    public async Task Chart_loads_history_and_follows_the_kline_stream()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/fstream");
@@ -190,7 +190,7 @@ public class AsterTests
     // M3: a trade for the open candle, then within the same 100 ms a kline of the next period: the sampled trade update
     // of the older candle is not sent after the newer one.
     [Fact]
-    public async Task M3_a_sampled_trade_update_does_not_follow_a_newer_kline()
+    public async Task A_sampled_trade_update_does_not_follow_a_newer_kline()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/fstream");
@@ -212,7 +212,7 @@ public class AsterTests
     // M4: screener rows from the 24h tickers joined with the instruments (quote asset), bid/ask from bookTicker, and
     // non-perpetuals dropped; the futures tickers carry funding in percent (0.0001 -> 0.01) with its interval.
     [Fact]
-    public async Task M4_screener_rows_join_tickers_book_tops_and_funding()
+    public async Task Screener_rows_join_tickers_book_tops_and_funding()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/fapi/v3/exchangeInfo", FuturesExchangeInfo);
@@ -232,7 +232,7 @@ public class AsterTests
 
     // M4: the screener's ticker and kline streams (all-market ticker array filtered to the registered symbols).
     [Fact]
-    public async Task M4_ticker_and_kline_streams_feed_the_screener()
+    public async Task Ticker_and_kline_streams_feed_the_screener()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/fstream");
@@ -259,7 +259,7 @@ public class AsterTests
 
     // M5: the pre-launch monitor polls the instrument list and hands on the listed instrument with its precisions.
     [Fact]
-    public async Task M5_prelaunch_monitor_emits_the_instrument_once_it_trades()
+    public async Task Prelaunch_monitor_emits_the_instrument_once_it_trades()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/fstream");
@@ -273,7 +273,7 @@ public class AsterTests
 
     // M6: at start the listings coordinator seeds the store from exchangeInfo: a future onboard date is Upcoming.
     [Fact]
-    public async Task M6_listings_are_seeded_from_exchangeInfo_at_start()
+    public async Task Listings_are_seeded_from_exchangeInfo_at_start()
     {
         await using var host = Host();
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -292,7 +292,7 @@ public class AsterTests
 
     // M7: the futures top-of-book feed (the flip screener's input) from bookTicker.
     [Fact]
-    public async Task M7_top_of_book_feed_follows_bookTicker()
+    public async Task Top_of_book_feed_follows_bookTicker()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/fstream");
@@ -311,7 +311,7 @@ public class AsterTests
     // T1: a limit order from the use case is executed by the auto-execution: one-way mode checked, quantity cut to the
     // instrument's step (0.5129 -> 0.512), the form body signed with EIP-712 by the API wallet's key.
     [Fact]
-    public async Task T1_limit_order_is_placed_with_a_valid_EIP712_signature()
+    public async Task Limit_order_is_placed_with_a_valid_EIP712_signature()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/fapi/v3/positionSide/dual", """{"dualSidePosition":false}""");
@@ -343,7 +343,7 @@ public class AsterTests
     [InlineData("hedge", "Trading.Error.HedgeModeManual", null)]
     [InlineData("tiny", "Trading.Error.VolumeTooSmall", null)]
     [InlineData("rejected", "Trading.Error.InsufficientFunds", -2019)]
-    public async Task T1_futures_order_refusals_become_failed_results(string scenario, string error, int? code)
+    public async Task Futures_order_refusals_become_failed_results(string scenario, string error, int? code)
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/fapi/v3/positionSide/dual", $$"""{"dualSidePosition":{{(scenario == "hedge" ? "true" : "false")}}}""");
@@ -362,7 +362,7 @@ public class AsterTests
     // T1 rule (spot): a market buy with an intended quote amount is sized in quote, cut to the quote precision
     // (25.555 -> 25.55), with no base quantity; the spot order is signed the same way.
     [Fact]
-    public async Task T1_spot_market_buy_is_sized_in_quote()
+    public async Task Spot_market_buy_is_sized_in_quote()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("POST", "/api/v3/order", """{"orderId":88,"clientOrderId":"s1","symbol":"BTCUSDT","status":"FILLED","executedQty":"0.001"}""");
@@ -381,7 +381,7 @@ public class AsterTests
 
     // T2: a limit order is moved in place (PUT with the remaining quantity) and cancelled (DELETE by order id).
     [Fact]
-    public async Task T2_modify_amends_the_remaining_quantity_and_cancel_deletes()
+    public async Task Modify_amends_the_remaining_quantity_and_cancel_deletes()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/fapi/v3/order", """{"orderId":777,"clientOrderId":"abc","symbol":"BTCUSDT","status":"PARTIALLY_FILLED","type":"LIMIT","side":"BUY","price":"100","origQty":"0.5","executedQty":"0.2","timeInForce":"GTC"}""");
@@ -402,7 +402,7 @@ public class AsterTests
     // T2 rules: cancelling an order the exchange no longer knows (-2011) counts as done; moving a stop is cancel + place,
     // and when the new stop is rejected the old one is put back at its old trigger; a rejected restore is a failure.
     [Fact]
-    public async Task T2_cancel_of_a_gone_order_succeeds_and_a_rejected_stop_move_restores_the_old_stop()
+    public async Task Cancel_of_a_gone_order_succeeds_and_a_rejected_stop_move_restores_the_old_stop()
     {
         await using (var host = await HostWithCredentials())
         {
@@ -438,7 +438,7 @@ public class AsterTests
     // T3: the user-data sync loads the open orders into the active-order store: remaining quantity, stop kind by trigger.
     // Other exchanges' keys are removed first: the composite loader fails as a whole when one of them does.
     [Fact]
-    public async Task T3_open_orders_are_loaded_into_the_active_order_store()
+    public async Task Open_orders_are_loaded_into_the_active_order_store()
     {
         await using var host = await HostWithCredentials();
         var credentials = host.Get<ICredentialStorage>();
@@ -454,7 +454,7 @@ public class AsterTests
 
     // T3: an order placed from a window takes the filled part from a later load, and a resync of Aster keeps it open.
     [Fact]
-    public async Task T3_a_window_order_takes_the_fill_from_a_load_and_stays_open_after_a_resync()
+    public async Task A_window_order_takes_the_fill_from_a_load_and_stays_open_after_a_resync()
     {
         await using var host = await HostWithCredentials();
         var credentials = host.Get<ICredentialStorage>();
@@ -473,7 +473,7 @@ public class AsterTests
 
     // T4: leverage change, maximum from the brackets, current from the position.
     [Fact]
-    public async Task T4_leverage_is_changed_and_read()
+    public async Task Leverage_is_changed_and_read()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("POST", "/fapi/v3/leverage", """{"leverage":10,"maxNotionalValue":"1000000","symbol":"BTCUSDT"}""");
@@ -493,7 +493,7 @@ public class AsterTests
     // A1: keys that both markets accept are saved with both market types; a signature rejection (-1022) is reported as
     // invalid credentials and nothing is saved.
     [Fact]
-    public async Task A1_credentials_are_validated_against_both_markets_before_saving()
+    public async Task Credentials_are_validated_against_both_markets_before_saving()
     {
         await using (var host = Host())
         {
@@ -521,7 +521,7 @@ public class AsterTests
 
     // A3: balances of both markets; spot leaves out empty assets and adds free and locked.
     [Fact]
-    public async Task A3_account_info_gives_the_balances_of_each_market()
+    public async Task Account_info_gives_the_balances_of_each_market()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/fapi/v3/account", """{"canTrade":true,"totalWalletBalance":"1000.5","availableBalance":"900","assets":[{"asset":"USDT","walletBalance":"1000.5","availableBalance":"900"}],"positions":[]}""");
@@ -539,7 +539,7 @@ public class AsterTests
 
     // A4: the private stream opens with a listen key and turns ORDER_TRADE_UPDATE into an execution report.
     [Fact]
-    public async Task A4_user_data_stream_reports_order_fills()
+    public async Task User_data_stream_reports_order_fills()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("POST", "/fapi/v3/listenKey", """{"listenKey":"LK1"}""");
@@ -559,7 +559,7 @@ public class AsterTests
 
     // A4 rule: a stream waiting for keys connects as soon as they are saved, not on its next check a minute later.
     [Fact]
-    public async Task A4_user_data_stream_connects_once_keys_are_saved()
+    public async Task User_data_stream_connects_once_keys_are_saved()
     {
         await using var host = Host();
         var credentials = host.Get<ICredentialStorage>();
@@ -577,7 +577,7 @@ public class AsterTests
 
     // A6: the futures trade history, and the position's average price worked back from it.
     [Fact]
-    public async Task A6_trade_history_and_the_average_price_of_the_position()
+    public async Task Trade_history_and_the_average_price_of_the_position()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/fapi/v3/userTrades", """[{"symbol":"BTCUSDT","id":2,"orderId":777,"side":"BUY","price":"110","qty":"0.5","realizedPnl":"0","commission":"0.02","commissionAsset":"USDT","time":1700000001000,"maker":true,"buyer":true,"positionSide":"BOTH"},{"symbol":"BTCUSDT","id":1,"orderId":776,"side":"BUY","price":"100","qty":"0.5","realizedPnl":"0","commission":"0.01","commissionAsset":"USDT","time":1700000000000,"maker":false,"buyer":true,"positionSide":"BOTH"}]""");
@@ -594,7 +594,7 @@ public class AsterTests
     // A6: a full page of 1000 fills whose oldest millisecond holds one more fill; the next page is asked up to and
     // including that millisecond, so the fill left off the first page still counts.
     [Fact]
-    public async Task A6_fills_sharing_the_oldest_millisecond_of_a_full_page_are_fetched()
+    public async Task Fills_sharing_the_oldest_millisecond_of_a_full_page_are_fetched()
     {
         await using var host = await HostWithCredentials();
         const long T = 1700000000000;

@@ -94,7 +94,7 @@ public class BingXTests
 
     // M1: spot precisions come from tickSize/stepSize and suspended symbols (status 0) are left out; futures from contracts.
     [Fact]
-    public async Task M1_instruments_of_both_markets()
+    public async Task Instruments_of_both_markets()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/openApi/spot/v1/common/symbols",
@@ -112,7 +112,7 @@ public class BingXTests
     // M2: the incrDepth stream ("all" then "update" frames, gzip) gives the book, the trade stream the trades; the
     // socket answers the server's gzip "Ping" with "Pong".
     [Fact]
-    public async Task M2_order_book_and_trades_stream_through_the_use_cases()
+    public async Task Order_book_and_trades_stream_through_the_use_cases()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/swap-market", OnSubscribe("ETH-USDT@incrDepth",
@@ -137,7 +137,7 @@ public class BingXTests
     // M2 rule: an update whose lastUpdateId is not the previous + 1 drops the book and subscribes again, so the server
     // sends a full book ("all") that replaces it; the update after the gap is never applied.
     [Fact]
-    public async Task M2_order_book_gap_subscribes_again_for_a_full_book()
+    public async Task Order_book_gap_subscribes_again_for_a_full_book()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/swap-market", OnSubscribe("ETH-USDT@incrDepth",
@@ -157,7 +157,7 @@ public class BingXTests
     // M3: REST history of both markets (spot rows come newest first and are put in time order; times in seconds) and the
     // live kline stream of the futures.
     [Fact]
-    public async Task M3_chart_loads_history_and_follows_the_kline_stream()
+    public async Task Chart_loads_history_and_follows_the_kline_stream()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/openApi/spot/v2/market/kline",
@@ -181,7 +181,7 @@ public class BingXTests
 
     // M4: screener rows from the perpetual tickers joined with the contracts; the tickers carry funding in percent.
     [Fact]
-    public async Task M4_screener_rows_from_tickers_and_contracts()
+    public async Task Screener_rows_from_tickers_and_contracts()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/openApi/swap/v2/quote/contracts", Contracts);
@@ -200,7 +200,7 @@ public class BingXTests
 
     // M4: the screener's ticker stream (futures) and kline stream (spot, "1min" interval names).
     [Fact]
-    public async Task M4_ticker_and_kline_streams_feed_the_screener()
+    public async Task Ticker_and_kline_streams_feed_the_screener()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/swap-market", OnSubscribe("ETH-USDT@ticker",
@@ -225,7 +225,7 @@ public class BingXTests
 
     // M5: the pre-launch monitor hands on the contract once it is listed, with its precisions.
     [Fact]
-    public async Task M5_prelaunch_monitor_emits_the_listed_contract()
+    public async Task Prelaunch_monitor_emits_the_listed_contract()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/swap-market");
@@ -240,7 +240,7 @@ public class BingXTests
     // M6: at start the listings coordinator seeds the store: spot by timeOnline (past: Live, future: Upcoming, old: left
     // out), futures by launch/off time (an off time ahead is a scheduled delisting).
     [Fact]
-    public async Task M6_listings_are_seeded_at_start()
+    public async Task Listings_are_seeded_at_start()
     {
         await using var host = Host();
         var now = DateTimeOffset.UtcNow;
@@ -259,7 +259,7 @@ public class BingXTests
 
     // M7: the perpetual top-of-book feed from bookTicker, with the exchange's time.
     [Fact]
-    public async Task M7_top_of_book_feed_follows_bookTicker()
+    public async Task Top_of_book_feed_follows_bookTicker()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/swap-market", OnSubscribe("ETH-USDT@bookTicker",
@@ -277,7 +277,7 @@ public class BingXTests
     // T1: at start the clock offset to the server is measured; a limit order from the use case is then executed by the
     // auto-execution, signed, timestamped in server time, its quantity cut to the contract's step (0.509 -> 0.5).
     [Fact]
-    public async Task T1_limit_order_is_placed_signed_in_server_time()
+    public async Task Limit_order_is_placed_signed_in_server_time()
     {
         await using var host = await HostWithCredentials();
         var serverTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 60_000;
@@ -310,7 +310,7 @@ public class BingXTests
     // the exchange refuses (109400) is sent again as a reduce-only stop of fixed size; an error code in an HTTP 200
     // body becomes a failed result carrying that code.
     [Fact]
-    public async Task T1_hedge_mode_is_switched_and_a_refused_position_stop_falls_back_to_a_sized_stop()
+    public async Task Hedge_mode_is_switched_and_a_refused_position_stop_falls_back_to_a_sized_stop()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/openApi/swap/v1/positionSide/dual", """{"code":0,"msg":"","data":{"dualSidePosition":"true"}}""");
@@ -333,7 +333,7 @@ public class BingXTests
 
     // T1 rule (spot): a market buy is sized in quote: quoteOrderQty = quantity x best ask.
     [Fact]
-    public async Task T1_spot_market_buy_is_sized_in_quote()
+    public async Task Spot_market_buy_is_sized_in_quote()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("POST", "/openApi/spot/v1/trade/order", """{"code":0,"msg":"","data":{"symbol":"BTC-USDT","orderId":555,"transactTime":1700000000000,"price":"65000","origQty":"0.001","executedQty":"0.001","status":"FILLED","type":"MARKET","side":"BUY","clientOrderID":"scid-1"}}""");
@@ -349,7 +349,7 @@ public class BingXTests
 
     // T2 rule (spot): a trigger market buy is moved by cancel + place, sized in quote at the new trigger (0.002 x 61000).
     [Fact]
-    public async Task T2_spot_trigger_market_buy_is_moved_sized_in_quote()
+    public async Task Spot_trigger_market_buy_is_moved_sized_in_quote()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/openApi/spot/v1/trade/query", """{"code":0,"msg":"","data":{"symbol":"BTC-USDT","orderId":700,"price":"0","stopPrice":"60000","origQty":"0.002","executedQty":"0","status":"NEW","type":"TRIGGER_MARKET","side":"BUY"}}""");
@@ -366,7 +366,7 @@ public class BingXTests
 
     // T2: a perpetual order is moved with cancelReplace for its remaining quantity (1.5 - 0.4 = 1.1), then cancelled.
     [Fact]
-    public async Task T2_modify_replaces_the_remaining_quantity_and_cancel_deletes()
+    public async Task Modify_replaces_the_remaining_quantity_and_cancel_deletes()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/openApi/swap/v2/trade/order", """{"code":0,"msg":"","data":{"order":{"symbol":"ETH-USDT","orderId":1735950529123455001,"side":"BUY","type":"LIMIT","status":"PARTIALLY_FILLED","price":"3000","origQty":"1.5","executedQty":"0.4"}}}""");
@@ -390,7 +390,7 @@ public class BingXTests
     // as price). Other exchanges' keys are removed first: the composite loader fails as a whole when one of them does.
     // A reload whose request fails keeps the stored orders.
     [Fact]
-    public async Task T3_open_orders_are_loaded_into_the_active_order_store()
+    public async Task Open_orders_are_loaded_into_the_active_order_store()
     {
         await using var host = await HostWithCredentials();
         var credentials = host.Get<ICredentialStorage>();
@@ -412,7 +412,7 @@ public class BingXTests
 
     // T4: leverage change (one-way: side BOTH) and the maximum and current leverage.
     [Fact]
-    public async Task T4_leverage_is_changed_and_read()
+    public async Task Leverage_is_changed_and_read()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("POST", "/openApi/swap/v2/trade/leverage", """{"code":0,"msg":"","data":{"leverage":10,"symbol":"ETH-USDT"}}""");
@@ -431,7 +431,7 @@ public class BingXTests
     // A1: keys both markets accept are saved with both market types; an error code in the body (100001, bad signature)
     // is reported as invalid credentials and nothing is saved.
     [Fact]
-    public async Task A1_credentials_are_validated_against_both_markets_before_saving()
+    public async Task Credentials_are_validated_against_both_markets_before_saving()
     {
         await using (var host = Host())
         {
@@ -459,7 +459,7 @@ public class BingXTests
     // A3: balances of both markets: spot leaves out empty assets; futures free is the available margin, locked the used
     // plus frozen margin, and a SHORT position is negative.
     [Fact]
-    public async Task A3_account_info_gives_the_balances_of_each_market()
+    public async Task Account_info_gives_the_balances_of_each_market()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/openApi/spot/v1/account/balance", """{"code":0,"msg":"","data":{"balances":[{"asset":"USDT","free":"100.5","locked":"1"},{"asset":"DOGE","free":"0","locked":"0"}]}}""");
@@ -480,7 +480,7 @@ public class BingXTests
     // A4: the private perpetual socket opens with a signed listen key, turns ORDER_TRADE_UPDATE (gzip) into an execution
     // report, and answers the server's "Ping" with "Pong".
     [Fact]
-    public async Task A4_user_data_stream_reports_order_fills()
+    public async Task User_data_stream_reports_order_fills()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("POST", "/openApi/user/auth/userDataStream", """{"listenKey":"LK-123"}""");
@@ -504,7 +504,7 @@ public class BingXTests
     // GetUserTradeHistoryUseCase looks its service up by market alone (the first connector's), so the exchange-aware
     // use cases are the ones that reach BingX.
     [Fact]
-    public async Task A6_fill_history_gives_the_average_price_of_the_position()
+    public async Task Fill_history_gives_the_average_price_of_the_position()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("GET", "/openApi/swap/v1/trade/fillHistory", """{"code":0,"msg":"","data":{"fill_history_orders":[{"tradeId":"502","symbol":"ETH-USDT","orderId":"902","side":"BUY","price":"3100","qty":"1","realisedPNL":"0","commission":"-0.31","currency":"USDT","filledTime":"2023-11-14T22:13:21.000+08:00","positionSide":"BOTH"},{"tradeId":"501","symbol":"ETH-USDT","orderId":"901","side":"BUY","price":"3000","qty":"1","realisedPNL":"0","commission":"-0.3","currency":"USDT","filledTime":"2023-11-14T22:13:20.000+08:00","positionSide":"BOTH"}]}}""");

@@ -78,7 +78,7 @@ public class BitgetTests
     }
 
     [Fact]
-    public async Task M4_tickers_of_both_markets_are_read_with_the_daily_change_as_a_percent()
+    public async Task Tickers_of_both_markets_are_read_with_the_daily_change_as_a_percent()
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute("GET", "/api/v2/spot/market/tickers", Ok("[{\"symbol\":\"BTCUSDT\",\"lastPr\":\"30000.5\",\"change24h\":\"0.0123\",\"quoteVolume\":\"1234567\",\"high24h\":\"31000\",\"low24h\":\"29000\",\"bidPr\":\"30000\",\"askPr\":\"30001\"},{\"lastPr\":\"1\"}]"));
@@ -96,7 +96,7 @@ public class BitgetTests
     }
 
     [Fact]
-    public async Task M4_kline_stream_subscribes_the_candle_channel_and_reports_quote_volume()
+    public async Task Kline_stream_subscribes_the_candle_channel_and_reports_quote_volume()
     {
         await using var host = CreateHost();
         host.Server.AddWebSocketRule(PublicWs, "candle1m",
@@ -116,7 +116,7 @@ public class BitgetTests
     }
 
     [Fact]
-    public async Task T1_limit_order_placed_through_the_use_case_is_sent_signed_to_the_spot_endpoint()
+    public async Task Limit_order_placed_through_the_use_case_is_sent_signed_to_the_spot_endpoint()
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute("POST", PlaceOrderPath, Ok("{\"orderId\":\"1001\",\"clientOid\":\"cid-1001\"}"));
@@ -136,7 +136,7 @@ public class BitgetTests
     }
 
     [Fact]
-    public async Task T1_market_buy_is_sized_in_quote_and_a_stop_goes_to_the_plan_endpoint_and_an_api_error_fails_the_order()
+    public async Task Market_buy_is_sized_in_quote_and_a_stop_goes_to_the_plan_endpoint_and_an_api_error_fails_the_order()
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute(new StandInServer.HttpRoute { Method = "POST", Path = PlaceOrderPath, BodyContains = "\"orderType\":\"market\"", Body = Ok("{\"orderId\":\"1002\"}") });
@@ -174,7 +174,7 @@ public class BitgetTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task T2_cancel_falls_back_to_the_plan_order_when_the_order_is_not_found(bool isPlanOrder)
+    public async Task Cancel_falls_back_to_the_plan_order_when_the_order_is_not_found(bool isPlanOrder)
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute("POST", CancelOrderPath, isPlanOrder ? Error("43001", "The order does not exist") : Ok("{\"orderId\":\"1001\",\"clientOid\":\"cid-1001\"}"), status: isPlanOrder ? 400 : 200);
@@ -192,7 +192,7 @@ public class BitgetTests
     }
 
     [Fact]
-    public async Task T2_modify_is_a_cancel_replace_that_keeps_the_stop_prefix_of_the_client_id()
+    public async Task Modify_is_a_cancel_replace_that_keeps_the_stop_prefix_of_the_client_id()
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute("POST", ModifyOrderPath, Ok("{\"orderId\":\"1002\",\"clientOid\":\"\"}"));
@@ -213,7 +213,7 @@ public class BitgetTests
     [InlineData(200, null, CredentialValidationResult.Success)]
     [InlineData(400, "40014", CredentialValidationResult.InsufficientPermissions)]
     [InlineData(400, "40037", CredentialValidationResult.InvalidCredentials)]
-    public async Task A1_keys_are_validated_against_the_futures_account_and_saved_only_when_accepted(int status, string? code, CredentialValidationResult expected)
+    public async Task Keys_are_validated_against_the_futures_account_and_saved_only_when_accepted(int status, string? code, CredentialValidationResult expected)
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute("GET", AccountsPath, code is null ? Ok("[]") : Error(code, "rejected"), status);
@@ -240,7 +240,7 @@ public class BitgetTests
     }
 
     [Fact]
-    public async Task A3_futures_account_sums_the_wallet_without_unrealized_pnl_and_signs_short_positions()
+    public async Task Futures_account_sums_the_wallet_without_unrealized_pnl_and_signs_short_positions()
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute("GET", AccountsPath, Ok("[{\"marginCoin\":\"USDT\",\"locked\":\"10\",\"available\":\"900\",\"equity\":\"1000\",\"unrealizedPL\":\"5\"},{\"marginCoin\":\"USDC\",\"available\":\"0\",\"equity\":\"0\",\"unrealizedPL\":\"0\"}]"));
@@ -263,7 +263,7 @@ public class BitgetTests
     }
 
     [Fact]
-    public async Task A6_spot_fills_for_the_chart_and_the_futures_position_average_come_from_the_fills_endpoints()
+    public async Task Spot_fills_for_the_chart_and_the_futures_position_average_come_from_the_fills_endpoints()
     {
         await using var host = CreateHost();
         host.Server.AddHttpRoute("GET", "/api/v2/spot/trade/fills", Ok("[{\"symbol\":\"BTCUSDT\",\"orderId\":\"888\",\"tradeId\":\"999\",\"side\":\"sell\",\"priceAvg\":\"30000\",\"size\":\"0.02\",\"feeDetail\":{\"feeCoin\":\"USDT\",\"totalFee\":\"-0.6\"},\"tradeScope\":\"maker\",\"cTime\":\"1700000000000\",\"uTime\":\"1700000000001\"}]"));

@@ -57,7 +57,7 @@ public class BybitTests
     private static RecordedRequest Last(TestHost host, string path) => host.Server.Requests.Last(r => r.Path == path);
 
     [Fact]
-    public async Task M1_instruments_of_spot_and_linear_with_precisions_from_the_steps()
+    public async Task Instruments_of_spot_and_linear_with_precisions_from_the_steps()
     {
         await using var host = TestHost.Create();
         AddInstruments(host.Server);
@@ -74,7 +74,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task M3_chart_history_comes_oldest_first_from_the_newest_first_list()
+    public async Task Chart_history_comes_oldest_first_from_the_newest_first_list()
     {
         await using var host = TestHost.Create();
         host.Server.AddHttpRoute("GET", "/v5/market/kline", Result("{\"category\":\"linear\",\"symbol\":\"ETHUSDT\",\"list\":[[\"1700000060000\",\"2001\",\"2010\",\"1999\",\"2005\",\"12\",\"24000\"],[\"1700000000000\",\"2000\",\"2002\",\"1998\",\"2001\",\"10\",\"20000\"]]}"), query: "category=linear");
@@ -90,7 +90,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task M4_screener_rows_from_tickers_of_listed_instruments()
+    public async Task Screener_rows_from_tickers_of_listed_instruments()
     {
         await using var host = TestHost.Create();
         AddInstruments(host.Server);
@@ -107,7 +107,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task M5_pre_launch_monitor_emits_the_listed_contract()
+    public async Task Pre_launch_monitor_emits_the_listed_contract()
     {
         await using var host = TestHost.Create();
         AddInstruments(host.Server);
@@ -119,7 +119,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task T1_spot_limit_order_is_executed_signed_with_the_quantity_cut_to_the_step()
+    public async Task Spot_limit_order_is_executed_signed_with_the_quantity_cut_to_the_step()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
@@ -141,7 +141,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task T1_linear_stop_is_a_triggered_market_order_and_a_commodity_needs_the_agreement_first()
+    public async Task Linear_stop_is_a_triggered_market_order_and_a_commodity_needs_the_agreement_first()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
@@ -170,7 +170,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task T1_an_insufficient_balance_refusal_becomes_a_failed_result_with_its_reason()
+    public async Task An_insufficient_balance_refusal_becomes_a_failed_result_with_its_reason()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
@@ -184,7 +184,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task T2_spot_order_is_amended_and_cancelled_by_its_link_id()
+    public async Task Spot_order_is_amended_and_cancelled_by_its_link_id()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
@@ -203,7 +203,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task T3_spot_open_orders_with_the_filled_part_taken_off_and_a_plain_limit_cancelled_in_bulk()
+    public async Task Spot_open_orders_with_the_filled_part_taken_off_and_a_plain_limit_cancelled_in_bulk()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
@@ -222,7 +222,7 @@ public class BybitTests
 
     // Other exchanges' keys are removed first, so only the Bybit loader sends a request.
     [Fact]
-    public async Task T3_a_failed_open_orders_reload_keeps_the_tracked_orders()
+    public async Task A_failed_open_orders_reload_keeps_the_tracked_orders()
     {
         await using var host = TestHost.Create();
         var credentials = host.Get<ICredentialStorage>();
@@ -239,7 +239,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task A1_credentials_are_validated_by_a_signed_call_and_saved_and_a_rejected_key_is_not()
+    public async Task Credentials_are_validated_by_a_signed_call_and_saved_and_a_rejected_key_is_not()
     {
         await using var host = TestHost.Create();
         var useCase = host.Get<ManageCredentialsUseCase>();
@@ -263,7 +263,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task A3_unified_account_balance_without_empty_coins()
+    public async Task Unified_account_balance_without_empty_coins()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
@@ -276,7 +276,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task A6_trade_history_for_the_chart_of_both_markets_without_funding_entries()
+    public async Task Trade_history_for_the_chart_of_both_markets_without_funding_entries()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);
@@ -296,7 +296,7 @@ public class BybitTests
     }
 
     [Fact]
-    public async Task A7_closed_pnl_of_linear_positions()
+    public async Task Closed_pnl_of_linear_positions()
     {
         await using var host = TestHost.Create();
         await SaveCredentials(host);

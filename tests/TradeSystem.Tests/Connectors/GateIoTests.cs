@@ -81,7 +81,7 @@ public class GateIoTests
         host.Server.Requests.Last(r => r.Method == method && r.Path == path);
 
     [Fact]
-    public async Task M1_instruments_of_both_markets_with_precisions_and_contract_size()
+    public async Task Instruments_of_both_markets_with_precisions_and_contract_size()
     {
         await using var host = Host();
         AddInstruments(host.Server);
@@ -98,7 +98,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M2_spot_trades_reach_the_subscriber()
+    public async Task Spot_trades_reach_the_subscriber()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule(SpotWs, "\"channel\":\"spot.trades\",\"event\":\"subscribe\"",
@@ -113,7 +113,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M2_futures_order_book_merges_snapshot_and_diff_and_a_gap_resubscribes()
+    public async Task Futures_order_book_merges_snapshot_and_diff_and_a_gap_resubscribes()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule(FuturesWs, "\"channel\":\"futures.obu\",\"event\":\"subscribe\"",
@@ -136,7 +136,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M2_depth_change_caps_the_levels_the_book_gives()
+    public async Task Depth_change_caps_the_levels_the_book_gives()
     {
         await using var host = Host();
         var bids = string.Join(",", Enumerable.Range(0, 120).Select(i => $"[\"{1000 - i}\",\"1\"]"));
@@ -155,7 +155,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M3_chart_loads_spot_history_and_follows_the_kline_stream()
+    public async Task Chart_loads_spot_history_and_follows_the_kline_stream()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/api/v4/spot/candlesticks",
@@ -175,7 +175,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M4_screener_rows_from_tickers_and_instruments_and_the_ticker_and_kline_streams()
+    public async Task Screener_rows_from_tickers_and_instruments_and_the_ticker_and_kline_streams()
     {
         await using var host = Host();
         AddInstruments(host.Server);
@@ -212,7 +212,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M5_pre_launch_monitor_emits_the_listed_contract()
+    public async Task Pre_launch_monitor_emits_the_listed_contract()
     {
         await using var host = Host();
         AddInstruments(host.Server);
@@ -224,7 +224,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M6_listings_are_seeded_from_the_pair_list_and_the_announcements()
+    public async Task Listings_are_seeded_from_the_pair_list_and_the_announcements()
     {
         await using var host = Host();
         AddInstruments(host.Server);
@@ -244,7 +244,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task M7_futures_top_of_book_feed_gives_best_bid_and_ask()
+    public async Task Futures_top_of_book_feed_gives_best_bid_and_ask()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule(FuturesWs, "\"channel\":\"futures.book_ticker\",\"event\":\"subscribe\"",
@@ -260,7 +260,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task T1_limit_order_from_the_order_book_is_executed_signed_and_tracked()
+    public async Task Limit_order_from_the_order_book_is_executed_signed_and_tracked()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -284,7 +284,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task T1_futures_orders_go_in_contracts_and_a_stop_becomes_a_price_triggered_order()
+    public async Task Futures_orders_go_in_contracts_and_a_stop_becomes_a_price_triggered_order()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -314,7 +314,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task T1_an_insufficient_balance_refusal_becomes_a_failed_result_with_its_reason()
+    public async Task An_insufficient_balance_refusal_becomes_a_failed_result_with_its_reason()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -329,7 +329,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task T2_spot_order_is_modified_and_cancelled()
+    public async Task Spot_order_is_modified_and_cancelled()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -348,7 +348,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task T2_a_spot_move_sends_a_price_finer_than_eight_decimals_as_is()
+    public async Task A_spot_move_sends_a_price_finer_than_eight_decimals_as_is()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -361,7 +361,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task T3_open_orders_of_both_markets_load_with_futures_sizes_in_coins()
+    public async Task Open_orders_of_both_markets_load_with_futures_sizes_in_coins()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -383,7 +383,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task T4_leverage_is_changed_and_read()
+    public async Task Leverage_is_changed_and_read()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -403,7 +403,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task A1_credentials_are_validated_by_a_signed_call_and_saved_and_a_rejected_key_is_not()
+    public async Task Credentials_are_validated_by_a_signed_call_and_saved_and_a_rejected_key_is_not()
     {
         await using var host = Host();
         var useCase = host.Get<ManageCredentialsUseCase>();
@@ -426,7 +426,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task A3_balances_of_spot_and_futures_with_the_open_position()
+    public async Task Balances_of_spot_and_futures_with_the_open_position()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -447,7 +447,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task A4_private_channels_are_signed_and_give_execution_reports_and_balances()
+    public async Task Private_channels_are_signed_and_give_execution_reports_and_balances()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -488,7 +488,7 @@ public class GateIoTests
     // A8: a drop of the futures private socket and its return each start a resync of Gate.io: the open orders are
     // reloaded and Resynced is published.
     [Fact]
-    public async Task A8_a_drop_of_the_futures_private_socket_and_its_return_each_resync_gate_io()
+    public async Task A_drop_of_the_futures_private_socket_and_its_return_each_resync_gate_io()
     {
         await using var host = Host();
         await SaveCredentials(host);
@@ -515,7 +515,7 @@ public class GateIoTests
     }
 
     [Fact]
-    public async Task A6_trade_history_for_the_chart_with_futures_sizes_in_coins()
+    public async Task Trade_history_for_the_chart_with_futures_sizes_in_coins()
     {
         await using var host = Host();
         await SaveCredentials(host);

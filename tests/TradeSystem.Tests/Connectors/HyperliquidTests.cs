@@ -157,7 +157,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M1_instruments_are_named_base_plus_quote_with_five_significant_price_digits_and_no_delisted_perp()
+    public async Task Instruments_are_named_base_plus_quote_with_five_significant_price_digits_and_no_delisted_perp()
     {
         await using var host = CreateHost();
         var instruments = host.Get<GetInstrumentsUseCase>();
@@ -175,7 +175,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M2_order_book_takes_the_l2_snapshot_then_the_best_bid_and_offer_and_trades_stream_by_coin()
+    public async Task Order_book_takes_the_l2_snapshot_then_the_best_bid_and_offer_and_trades_stream_by_coin()
     {
         await using var host = CreateHost(server =>
         {
@@ -204,7 +204,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M3_history_marks_only_finished_candles_closed_and_realtime_follows_the_candle_channel()
+    public async Task History_marks_only_finished_candles_closed_and_realtime_follows_the_candle_channel()
     {
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); // the closed flag is judged against the clock
         await using var host = CreateHost(server =>
@@ -228,7 +228,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M4_screener_rows_take_the_mid_price_and_the_change_against_the_previous_day()
+    public async Task Screener_rows_take_the_mid_price_and_the_change_against_the_previous_day()
     {
         await using var host = CreateHost();
 
@@ -243,7 +243,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M4_ticker_and_kline_streams_follow_the_subscribed_symbols()
+    public async Task Ticker_and_kline_streams_follow_the_subscribed_symbols()
     {
         await using var host = CreateHost(server =>
         {
@@ -273,7 +273,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M5_pre_launch_monitor_reports_the_instrument_once_the_catalog_lists_it()
+    public async Task Pre_launch_monitor_reports_the_instrument_once_the_catalog_lists_it()
     {
         await using var host = CreateHost();
         var upcoming = new Instrument(Exchange, "ETHUSDC", MarketType.Futures, isPreLaunch: true);
@@ -285,7 +285,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M6_a_perp_first_traded_within_thirty_days_is_announced_live_from_its_first_hourly_candle()
+    public async Task A_perp_first_traded_within_thirty_days_is_announced_live_from_its_first_hourly_candle()
     {
         const long day = 24L * 60 * 60 * 1000;
         var firstDay = (Now / day - 5) * day;
@@ -313,7 +313,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task M7_top_of_book_feed_streams_the_best_bid_and_offer_of_a_perp()
+    public async Task Top_of_book_feed_streams_the_best_bid_and_offer_of_a_perp()
     {
         await using var host = CreateHost(server =>
             server.AddWebSocketRule(Ws, "\"type\":\"bbo\",\"coin\":\"BTC\"",
@@ -332,7 +332,7 @@ public class HyperliquidTests
     // ---------------------------------------------------------------- trading
 
     [Fact]
-    public async Task T1_limit_order_is_rounded_to_the_exchange_grid_signed_and_sent_to_exchange()
+    public async Task Limit_order_is_rounded_to_the_exchange_grid_signed_and_sent_to_exchange()
     {
         await using var host = CreateHost(server =>
             server.AddHttpRoute(ExchangeReply("order", """{"status":"ok","response":{"type":"order","data":{"statuses":[{"resting":{"oid":777}}]}}}""")));
@@ -353,7 +353,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task T1_market_order_is_an_ioc_limit_five_percent_through_the_book_and_spot_uses_the_spot_asset_id_and_a_rejection_fails()
+    public async Task Market_order_is_an_ioc_limit_five_percent_through_the_book_and_spot_uses_the_spot_asset_id_and_a_rejection_fails()
     {
         await using var host = CreateHost(server =>
         {
@@ -384,7 +384,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task T2_cancel_goes_by_asset_and_order_id_and_a_modify_finds_the_moved_order_by_its_cloid()
+    public async Task Cancel_goes_by_asset_and_order_id_and_a_modify_finds_the_moved_order_by_its_cloid()
     {
         await using var host = CreateHost(server =>
         {
@@ -415,7 +415,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task T3_open_orders_of_the_perp_market_are_loaded_with_their_kind_and_client_id()
+    public async Task Open_orders_of_the_perp_market_are_loaded_with_their_kind_and_client_id()
     {
         await using var host = CreateHost(server =>
             server.AddHttpRoute(Info("frontendOpenOrders", $$$$"""[{"coin":"BTC","side":"B","limitPx":"60000.0","sz":"0.001","oid":777,"timestamp":{{{{Now}}}},"origSz":"0.002","cloid":"0x00aabbccddeeff0011223344556677aa","orderType":"Limit","tif":"Gtc","reduceOnly":false,"isTrigger":false,"triggerPx":"0.0","triggerCondition":"N/A","isPositionTpsl":false},{"coin":"BTC","side":"A","limitPx":"55000.0","sz":"0.01","oid":778,"timestamp":{{{{Now}}}},"origSz":"0.01","cloid":null,"orderType":"Stop Market","tif":null,"reduceOnly":true,"isTrigger":true,"triggerPx":"55000.0","triggerCondition":"Price below 55000","isPositionTpsl":true},{"coin":"@107","side":"B","limitPx":"20.0","sz":"1.0","oid":779,"timestamp":{{{{Now}}}},"origSz":"1.0","orderType":"Limit","tif":"Gtc","reduceOnly":false,"isTrigger":false,"triggerPx":"0.0","isPositionTpsl":false}]""")));
@@ -433,7 +433,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task T4_leverage_change_keeps_the_current_margin_mode_and_reads_max_and_current_leverage()
+    public async Task Leverage_change_keeps_the_current_margin_mode_and_reads_max_and_current_leverage()
     {
         await using var host = CreateHost(server =>
         {
@@ -462,7 +462,7 @@ public class HyperliquidTests
     [InlineData("user", 0L, CredentialValidationResult.Success)]                   // an API agent of the wallet without expiry
     [InlineData("user", 1L, CredentialValidationResult.InvalidCredentials)]        // an agent that expired
     [InlineData("missing", null, CredentialValidationResult.InvalidCredentials)]   // no such wallet
-    public async Task A1_a_key_is_valid_for_its_own_wallet_or_as_a_live_api_agent_of_it(string role, long? agentValidUntil, CredentialValidationResult expected)
+    public async Task A_key_is_valid_for_its_own_wallet_or_as_a_live_api_agent_of_it(string role, long? agentValidUntil, CredentialValidationResult expected)
     {
         const string otherWallet = "0x1111111111111111111111111111111111111111";
         var wallet = agentValidUntil is null ? Wallet : otherWallet;
@@ -488,7 +488,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task A3_perp_account_is_the_margin_summary_with_open_positions_and_spot_lists_nonzero_tokens()
+    public async Task Perp_account_is_the_margin_summary_with_open_positions_and_spot_lists_nonzero_tokens()
     {
         await using var host = CreateHost(server =>
         {
@@ -513,7 +513,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task A4_order_updates_and_fills_of_the_private_socket_reach_the_execution_reports()
+    public async Task Order_updates_and_fills_of_the_private_socket_reach_the_execution_reports()
     {
         await using var host = CreateHost(server =>
         {
@@ -541,7 +541,7 @@ public class HyperliquidTests
     }
 
     [Fact]
-    public async Task A6_fills_are_split_by_market_and_give_the_position_average()
+    public async Task Fills_are_split_by_market_and_give_the_position_average()
     {
         await using var host = CreateHost(server =>
             server.AddHttpRoute(Info("userFillsByTime", $$$$"""[{"coin":"BTC","px":"61000.0","sz":"0.01","side":"B","time":{{{{Now - 5000}}}},"startPosition":"0.0","dir":"Open Long","closedPnl":"0.0","hash":"0x3","oid":777,"crossed":true,"fee":"0.27","tid":5001,"feeToken":"USDC"},{"coin":"BTC","px":"62000.0","sz":"0.01","side":"B","time":{{{{Now - 4500}}}},"startPosition":"0.01","dir":"Open Long","closedPnl":"0.0","hash":"0x4","oid":780,"crossed":false,"fee":"0.1","tid":5003,"feeToken":"USDC"},{"coin":"@107","px":"25.0","sz":"1.0","side":"B","time":{{{{Now - 4000}}}},"startPosition":"2.0","dir":"Buy","closedPnl":"0.0","hash":"0x4","oid":779,"crossed":false,"fee":"0.01","tid":5002,"feeToken":"HYPE"}]""")));

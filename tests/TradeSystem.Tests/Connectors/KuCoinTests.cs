@@ -102,7 +102,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M1_instruments_of_both_markets_with_precisions_and_contract_size()
+    public async Task Instruments_of_both_markets_with_precisions_and_contract_size()
     {
         await using var host = new KuCoinHost();
         AddInstruments(host.Server);
@@ -120,7 +120,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M2_spot_trades_reach_the_subscriber()
+    public async Task Spot_trades_reach_the_subscriber()
     {
         await using var host = new KuCoinHost();
         host.Server.AddWebSocketRule("/spot", new WsRule { WhenContains = "\"channel\":\"trade\"",
@@ -134,7 +134,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M2_order_book_merges_increments_into_the_snapshot_drops_the_snapshot_channel_and_resyncs_on_a_gap()
+    public async Task Order_book_merges_increments_into_the_snapshot_drops_the_snapshot_channel_and_resyncs_on_a_gap()
     {
         await using var host = new KuCoinHost();
         host.Server.AddWebSocketRule("/spot", new WsRule { WhenContains = "\"depth\":\"50\"",
@@ -159,7 +159,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M3_chart_loads_history_and_follows_the_kline_stream_and_recent_trades()
+    public async Task Chart_loads_history_and_follows_the_kline_stream_and_recent_trades()
     {
         await using var host = new KuCoinHost();
         host.Server.AddHttpRoute("GET", "/api/ua/v2/market/kline", Ok("{\"list\":[[1700000000,\"1\",\"2\",\"0.5\",\"1.5\",\"10\",\"15\"],[1700000060,\"1.5\",\"2.5\",\"1\",\"2\",\"20\",\"40\"]]}"), query: "tradeType=SPOT");
@@ -179,7 +179,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M4_screener_rows_with_change_percent_and_funding_and_the_ticker_stream()
+    public async Task Screener_rows_with_change_percent_and_funding_and_the_ticker_stream()
     {
         await using var host = new KuCoinHost();
         AddInstruments(host.Server);
@@ -205,7 +205,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M5_pre_launch_monitor_emits_the_listed_contract()
+    public async Task Pre_launch_monitor_emits_the_listed_contract()
     {
         await using var host = new KuCoinHost();
         AddInstruments(host.Server);
@@ -217,7 +217,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M6_listings_are_seeded_from_the_instrument_lists()
+    public async Task Listings_are_seeded_from_the_instrument_lists()
     {
         await using var host = new KuCoinHost();
         AddInstruments(host.Server);
@@ -232,7 +232,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task M7_futures_top_of_book_feed_gives_best_bid_and_ask()
+    public async Task Futures_top_of_book_feed_gives_best_bid_and_ask()
     {
         await using var host = new KuCoinHost();
         host.Server.AddWebSocketRule("/futures", new WsRule { WhenContains = "\"depth\":\"1\"",
@@ -255,7 +255,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task T1_futures_limit_order_is_executed_on_the_futures_host_in_contracts()
+    public async Task Futures_limit_order_is_executed_on_the_futures_host_in_contracts()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -277,7 +277,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task T1_a_stop_becomes_a_conditional_market_order_marked_as_pending_stop()
+    public async Task A_stop_becomes_a_conditional_market_order_marked_as_pending_stop()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -295,7 +295,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task T1_an_insufficient_balance_refusal_becomes_a_failed_result_with_its_reason()
+    public async Task An_insufficient_balance_refusal_becomes_a_failed_result_with_its_reason()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -314,7 +314,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task T2_modify_cancels_and_places_the_unfilled_rest_and_cancel_deletes()
+    public async Task Modify_cancels_and_places_the_unfilled_rest_and_cancel_deletes()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -339,7 +339,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task T3_open_orders_of_both_markets_with_the_filled_part_taken_off()
+    public async Task Open_orders_of_both_markets_with_the_filled_part_taken_off()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -360,7 +360,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task T4_cross_leverage_is_changed_and_the_maximum_read()
+    public async Task Cross_leverage_is_changed_and_the_maximum_read()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -379,7 +379,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task A1_credentials_are_validated_by_a_signed_call_and_saved_and_a_rejected_key_is_not()
+    public async Task Credentials_are_validated_by_a_signed_call_and_saved_and_a_rejected_key_is_not()
     {
         await using var host = new KuCoinHost();
         var useCase = host.Get<ManageCredentialsUseCase>();
@@ -401,7 +401,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task A3_balances_of_spot_and_futures()
+    public async Task Balances_of_spot_and_futures()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -423,7 +423,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task A4_private_sockets_of_both_hosts_give_execution_reports_and_balances()
+    public async Task Private_sockets_of_both_hosts_give_execution_reports_and_balances()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);
@@ -456,7 +456,7 @@ public class KuCoinTests
     }
 
     [Fact]
-    public async Task A6_trade_history_for_the_chart_with_futures_sizes_in_coins()
+    public async Task Trade_history_for_the_chart_with_futures_sizes_in_coins()
     {
         await using var host = new KuCoinHost();
         await SaveCredentials(host);

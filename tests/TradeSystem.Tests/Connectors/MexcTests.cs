@@ -79,7 +79,7 @@ public class MexcTests
     // M1: only symbols with status "1" that allow spot trading; price precision from quotePrecision (0 falls back to
     // quoteAssetPrecision), quantity precision from baseAssetPrecision.
     [Fact]
-    public async Task M1_spot_instruments_keep_trading_symbols_with_their_precisions()
+    public async Task Spot_instruments_keep_trading_symbols_with_their_precisions()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/api/v3/exchangeInfo", """
@@ -99,7 +99,7 @@ public class MexcTests
     // M3: spot history from /api/v3/klines (open time in ms turned into seconds); futures history from the contract
     // kline path under the /api/v1/ base, with its start time sent in seconds and Min1 as the interval.
     [Fact]
-    public async Task M3_chart_history_loads_spot_and_futures_candles()
+    public async Task Chart_history_loads_spot_and_futures_candles()
     {
         await using var host = Host();
         host.Server.AddHttpRoute(new HttpRoute { Method = "GET", Path = "/api/v3/klines", Query = "symbol=BTCUSDT&interval=1m",
@@ -118,7 +118,7 @@ public class MexcTests
 
     // M4: the futures 24h tickers ("contract/ticker" under the /api/v1/ base): riseFallRate is a fraction, shown in percent.
     [Fact]
-    public async Task M4_futures_tickers_give_the_change_in_percent()
+    public async Task Futures_tickers_give_the_change_in_percent()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/api/v1/contract/ticker", """{"success":true,"code":0,"data":[{"symbol":"BTC_USDT","lastPrice":50000.5,"riseFallRate":0.0123,"amount24":1000000,"volume24":20,"high24Price":51000,"lower24Price":49000,"bid1":50000,"ask1":50001},{"lastPrice":1}]}""");
@@ -132,7 +132,7 @@ public class MexcTests
     // M4: the screener's futures ticker and kline streams: one sub frame per stream; a kline push of another interval
     // has its own stream key and does not reach the Min1 subscriber.
     [Fact]
-    public async Task M4_futures_ticker_and_kline_streams_feed_the_screener()
+    public async Task Futures_ticker_and_kline_streams_feed_the_screener()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/edge");
@@ -161,7 +161,7 @@ public class MexcTests
     // M4: the screener's spot kline stream: one SUBSCRIPTION frame for the kline channel; the protobuf push is handed on
     // as the kline body's JSON, whose o/h/l/c are the prices and v the base volume (times close: quote volume).
     [Fact]
-    public async Task M4_spot_kline_stream_reads_the_protobuf_kline_push()
+    public async Task Spot_kline_stream_reads_the_protobuf_kline_push()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/ws");
@@ -187,7 +187,7 @@ public class MexcTests
     // M6: at start the listings coordinator seeds from the contract list (future openingTime: Upcoming; opened within
     // 30 days: Live; older or state other than 0: left out) and from spot exchangeInfo (recent firstOpenTime: Live).
     [Fact]
-    public async Task M6_listings_are_seeded_from_the_contract_list_and_exchangeInfo_at_start()
+    public async Task Listings_are_seeded_from_the_contract_list_and_exchangeInfo_at_start()
     {
         await using var host = Host();
         var tag = "Q" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
@@ -214,7 +214,7 @@ public class MexcTests
     // M6 error path: an exchangeInfo answer without its symbols array is a failed load, so the spot listings stored
     // before stay rather than being removed as gone.
     [Fact]
-    public async Task M6_exchangeInfo_without_symbols_keeps_the_stored_spot_listings()
+    public async Task ExchangeInfo_without_symbols_keeps_the_stored_spot_listings()
     {
         var tag = "Q" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
         var opened = DateTimeOffset.UtcNow.AddDays(-2).ToUnixTimeMilliseconds();
@@ -238,7 +238,7 @@ public class MexcTests
 
     // M7: the futures top of book (the flip screener's input) from push.depth.full.
     [Fact]
-    public async Task M7_futures_top_of_book_follows_the_full_depth_channel()
+    public async Task Futures_top_of_book_follows_the_full_depth_channel()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule("/edge");
@@ -257,7 +257,7 @@ public class MexcTests
     // T1 and T2: a limit order from the use case is placed by the auto-execution (signed query on POST /api/v3/order);
     // the exchange's text order id comes back as a number, and cancelling by that number sends the text id again.
     [Fact]
-    public async Task T1_T2_spot_limit_order_is_placed_signed_and_cancelled_by_the_exchange_id()
+    public async Task Spot_limit_order_is_placed_signed_and_cancelled_by_the_exchange_id()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("POST", "/api/v3/order", """{"symbol":"BTCUSDT","orderId":"C02__443776347957968896088","price":"50000","origQty":"0.001","type":"LIMIT","side":"BUY","transactTime":1700000000000}""");
@@ -287,7 +287,7 @@ public class MexcTests
 
     // T1 error path: a rejection (HTTP 400 with the exchange's code) is a failed result with the mapped text.
     [Fact]
-    public async Task T1_rejected_spot_order_is_a_failed_result_with_the_mapped_message()
+    public async Task Rejected_spot_order_is_a_failed_result_with_the_mapped_message()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("POST", "/api/v3/order", """{"code":30004,"msg":"Insufficient position"}""", status: 400);
@@ -306,7 +306,7 @@ public class MexcTests
     // A3: spot balances (signed GET /api/v3/account, zero balances left out) and futures balances (signed by headers
     // over key + time, available and frozen as free and locked).
     [Fact]
-    public async Task A3_spot_and_futures_balances_are_read_with_signed_requests()
+    public async Task Spot_and_futures_balances_are_read_with_signed_requests()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/api/v3/account", """{"canTrade":true,"accountType":"SPOT","balances":[{"asset":"USDT","free":"100.5","locked":"1"},{"asset":"BTC","free":"0","locked":"0"}]}""");
@@ -333,7 +333,7 @@ public class MexcTests
     // quantities (2 and 3 contracts of 0.0001 BTC), from which the position's average price is worked back. The
     // request is signed over its parameters in sorted order.
     [Fact]
-    public async Task A6_futures_fills_in_contracts_give_base_quantities_and_the_average_price()
+    public async Task Futures_fills_in_contracts_give_base_quantities_and_the_average_price()
     {
         await using var host = Host();
         host.Server.AddHttpRoute("GET", "/api/v1/contract/detail", """{"success":true,"code":0,"data":[{"symbol":"BTC_USDT","baseCoin":"BTC","quoteCoin":"USDT","contractSize":0.0001,"minVol":1,"volUnit":1,"maxLeverage":200,"state":0}]}""");

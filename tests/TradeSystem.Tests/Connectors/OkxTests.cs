@@ -70,7 +70,7 @@ public class OkxTests
     // M1: SWAP instruments: precisions from tickSz/lotSz, contract size from ctVal, preopen is pre-launch, suspended
     // ones are left out; ExecuteAll caches the list for the cross-exchange lookup.
     [Fact]
-    public async Task M1_swap_instruments_carry_precisions_contract_size_and_prelaunch_state()
+    public async Task Swap_instruments_carry_precisions_contract_size_and_prelaunch_state()
     {
         await using var host = Host();
         host.Server.AddHttpRoute(new HttpRoute { Method = "GET", Path = "/api/v5/public/instruments", Query = "instType=SWAP", Body = SwapInstruments(BtcInstrument,
@@ -90,7 +90,7 @@ public class OkxTests
 
     // M1 rule: an error reply to the first contract-size load is tried again on the next call, so sizes do not stay at 1.
     [Fact]
-    public async Task M1_contract_sizes_load_again_after_an_error_reply()
+    public async Task Contract_sizes_load_again_after_an_error_reply()
     {
         await using var host = Host();
         var route = new HttpRoute { Method = "GET", Path = "/api/v5/public/instruments", Query = "instType=SWAP", Body = """{"code":"50011","msg":"Too Many Requests","data":[]}""" };
@@ -105,7 +105,7 @@ public class OkxTests
     // M2: the books snapshot and an update chained by seqId (checksums matching) give the book; trades-all gives trades.
     // A depth change re-publishes the live book.
     [Fact]
-    public async Task M2_order_book_and_trades_stream_through_the_use_cases()
+    public async Task Order_book_and_trades_stream_through_the_use_cases()
     {
         await using var host = Host();
         host.Server.AddWebSocketRule(Public, "\"op\":\"subscribe\",\"args\":[{\"channel\":\"books\"", Snapshot);
@@ -138,7 +138,7 @@ public class OkxTests
     [Theory]
     [InlineData("checksum")]
     [InlineData("sequence")]
-    public async Task M2_checksum_mismatch_or_sequence_gap_resubscribes_for_a_new_snapshot(string fault)
+    public async Task Checksum_mismatch_or_sequence_gap_resubscribes_for_a_new_snapshot(string fault)
     {
         await using var host = Host();
         host.Server.AddWebSocketRule(Public, "\"op\":\"subscribe\",\"args\":[{\"channel\":\"books\"", Snapshot);
@@ -164,7 +164,7 @@ public class OkxTests
     // M3: history from history-candles (a limit above 300 is capped, newest-first rows come back oldest first, times in
     // seconds); the realtime chart then follows the candle1m push (confirm "0": not closed).
     [Fact]
-    public async Task M3_chart_loads_history_and_follows_the_candle_channel()
+    public async Task Chart_loads_history_and_follows_the_candle_channel()
     {
         await using var host = Host();
         host.Server.AddHttpRoute(new HttpRoute { Method = "GET", Path = "/api/v5/market/history-candles", Query = "instId=BTC-USDT-SWAP&bar=1m&limit=300",
@@ -184,7 +184,7 @@ public class OkxTests
     // M4: the screener's streams on both markets' sockets: futures tickers (change worked out from open24h) and spot
     // candles (quote volume from volCcyQuote).
     [Fact]
-    public async Task M4_ticker_and_kline_streams_feed_the_screener()
+    public async Task Ticker_and_kline_streams_feed_the_screener()
     {
         await using var host = Host();
         var tickerStream = host.Get<ITickerStreamServiceFactory>().GetService("OKX", MarketType.Futures)!;
@@ -210,7 +210,7 @@ public class OkxTests
 
     // M5: the pre-launch monitor hands on the listed instrument with what the list gives (precisions, contract size).
     [Fact]
-    public async Task M5_prelaunch_monitor_emits_the_instrument_once_it_is_live()
+    public async Task Prelaunch_monitor_emits_the_instrument_once_it_is_live()
     {
         await using var host = Host();
         host.Server.AddHttpRoute(new HttpRoute { Method = "GET", Path = "/api/v5/public/instruments", Query = "instType=SWAP", Body = SwapInstruments(BtcInstrument) });
@@ -224,7 +224,7 @@ public class OkxTests
     // M6: at start the listings coordinator seeds from both markets' instrument lists: preopen is Upcoming at its
     // listTime, live within 30 days is Live, suspended is Delisted, older live ones are left out.
     [Fact]
-    public async Task M6_listings_are_seeded_from_the_instrument_lists_at_start()
+    public async Task Listings_are_seeded_from_the_instrument_lists_at_start()
     {
         await using var host = Host();
         var tag = "Q" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
@@ -248,7 +248,7 @@ public class OkxTests
 
     // M7: the swap top of book (the flip screener's input) from bbo-tbt.
     [Fact]
-    public async Task M7_top_of_book_feed_follows_bbo_tbt()
+    public async Task Top_of_book_feed_follows_bbo_tbt()
     {
         await using var host = Host();
         var feed = host.Get<ITopOfBookFeedFactory>().GetFeed("OKX", MarketType.Futures)!;

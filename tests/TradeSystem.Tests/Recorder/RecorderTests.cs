@@ -19,7 +19,7 @@ public class RecorderTests
     });
 
     [Fact]
-    public void P2_devices_prints_one_json_line_with_the_monitors_microphones_and_outputs()
+    public void Devices_prints_one_json_line_with_the_monitors_microphones_and_outputs()
     {
         using var recorder = RecorderProcess.Start("--devices");
         var line = recorder.Next();
@@ -36,7 +36,7 @@ public class RecorderTests
     }
 
     [Fact]
-    public void P3_a_session_reports_ready_each_state_and_completion_and_writes_the_file()
+    public void A_session_reports_ready_each_state_and_completion_and_writes_the_file()
     {
         var file = NewFilePath();
         using var recorder = RecorderProcess.Start();
@@ -65,7 +65,7 @@ public class RecorderTests
     }
 
     [Fact]
-    public void P3_end_of_input_stops_the_recording_and_completes_it()
+    public void End_of_input_stops_the_recording_and_completes_it()
     {
         var file = NewFilePath();
         using var recorder = RecorderProcess.Start();
@@ -81,7 +81,7 @@ public class RecorderTests
     }
 
     [Fact]
-    public void P3_bad_commands_give_failed_lines()
+    public void Bad_commands_give_failed_lines()
     {
         // A line that is no JSON is reported and reading goes on; a start without settings ends the helper.
         using (var recorder = RecorderProcess.Start())

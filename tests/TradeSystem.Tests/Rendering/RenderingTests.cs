@@ -32,7 +32,7 @@ public class RenderingTests
     private const int Height = 400;
 
     [Fact]
-    public async Task O2_order_book_ladder_colours_the_best_rows_reports_its_rows_and_hit_tests_a_click()
+    public async Task Order_book_ladder_colours_the_best_rows_reports_its_rows_and_hit_tests_a_click()
     {
         await using var host = TestHost.Create();
         using var session = host.Get<RenderOrderBookUseCase>().CreateRenderSession();
@@ -70,7 +70,7 @@ public class RenderingTests
     }
 
     [Fact]
-    public async Task O2_trade_bubbles_sit_on_the_ladder_rows_of_their_prices_in_their_side_colours()
+    public async Task Trade_bubbles_sit_on_the_ladder_rows_of_their_prices_in_their_side_colours()
     {
         await using var host = TestHost.Create();
         using var ladder = host.Get<RenderOrderBookUseCase>().CreateRenderSession();
@@ -102,7 +102,7 @@ public class RenderingTests
     }
 
     [Fact]
-    public async Task O2_cluster_heatmap_fills_each_level_row_with_the_colour_of_its_dominant_side()
+    public async Task Cluster_heatmap_fills_each_level_row_with_the_colour_of_its_dominant_side()
     {
         await using var host = TestHost.Create();
         using var ladder = host.Get<RenderOrderBookUseCase>().CreateRenderSession();
@@ -144,7 +144,7 @@ public class RenderingTests
     }
 
     [Fact]
-    public async Task O2_pnl_panel_shows_the_position_side_and_the_sign_of_its_profit()
+    public async Task Pnl_panel_shows_the_position_side_and_the_sign_of_its_profit()
     {
         await using var host = TestHost.Create();
         var useCase = host.Get<RenderPnlUseCase>();
@@ -199,7 +199,7 @@ public class RenderingTests
     }
 
     [Fact]
-    public async Task S6_an_exported_theme_imports_with_every_colour_it_had()
+    public async Task An_exported_theme_imports_with_every_colour_it_had()
     {
         await using var host = TestHost.Create();
         var sharing = host.Get<ThemeSharingService>();

@@ -25,7 +25,7 @@ public class AccountTests
     private const string Pin = "2468";
 
     [Fact]
-    public async Task A2_named_connections_are_pin_encrypted_and_activation_moves_the_keys_into_the_credential_store()
+    public async Task Named_connections_are_pin_encrypted_and_activation_moves_the_keys_into_the_credential_store()
     {
         var exchangeId = UniqueSymbol("PinEx");
         string mainId, spareId;
@@ -77,7 +77,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task A8_a_stream_connecting_reaches_the_status_observers_and_readies_the_tracked_exchange()
+    public async Task A_stream_connecting_reaches_the_status_observers_and_readies_the_tracked_exchange()
     {
         await using var host = TestHost.Create("aster.futures.ws=/stream");
         host.Server.AddWebSocketRule("/stream");
@@ -97,7 +97,7 @@ public class AccountTests
     }
 
     [Fact]
-    public void A8_repeated_reconnecting_notices_reach_observers_once_per_outage()
+    public void Repeated_reconnecting_notices_reach_observers_once_per_outage()
     {
         using var hostScope = new SyncHost();
         var notifier = hostScope.Host.Get<IConnectionStatusNotifier>();
@@ -112,7 +112,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task A8_a_private_stream_reconnect_is_debounced_into_one_resync_of_its_exchange()
+    public async Task A_private_stream_reconnect_is_debounced_into_one_resync_of_its_exchange()
     {
         await using var host = TestHost.Create();
         _ = host.Get<PrivateStreamResyncCoordinator>(); // as the composition's start does
@@ -140,14 +140,14 @@ public class AccountTests
     [InlineData(-3.3, 100, 2, 0.5, PnlDisplayMode.Points, "-3 ticks")]
     [InlineData(4, 100, 2, 0, PnlDisplayMode.Points, "+4.00$")]
     [InlineData(4, 100, 0, 0.5, PnlDisplayMode.Percent, "—")]
-    public void A9_pnl_text_follows_the_display_mode_and_the_position_side(
+    public void Pnl_text_follows_the_display_mode_and_the_position_side(
         double profit, double entry, double amount, double tick, PnlDisplayMode mode, string expected)
     {
         Assert.Equal(expected, PositionsPnlFormatter.FormatPnl((decimal)profit, (decimal)entry, (decimal)amount, (decimal)tick, mode));
     }
 
     [Fact]
-    public void A9_volume_text_is_unsigned_in_base_or_quote()
+    public void Volume_text_is_unsigned_in_base_or_quote()
     {
         Assert.Equal("0.0015", PositionsPnlFormatter.FormatVolume(-0.0015m, 100m, PositionsVolumeDisplayMode.Base));
         Assert.Equal("201.00$", PositionsPnlFormatter.FormatVolume(-2m, 100.5m, PositionsVolumeDisplayMode.Quote));
@@ -155,7 +155,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task L1_login_against_the_account_server_authorizes_the_session_and_is_kept_for_the_next_start()
+    public async Task Login_against_the_account_server_authorizes_the_session_and_is_kept_for_the_next_start()
     {
         await using (var host = TestHost.Create())
         {
@@ -185,7 +185,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task L2_trader_diary_reads_trades_with_the_session_token_and_reports_an_expired_session()
+    public async Task Trader_diary_reads_trades_with_the_session_token_and_reports_an_expired_session()
     {
         await using var host = TestHost.Create();
         var diary = host.Get<ITraderDiaryClient>();

@@ -18,7 +18,7 @@ namespace TradeSystem.Tests;
 public class ClusterTests
 {
     [Fact]
-    public async Task M8_trades_aggregate_into_price_buckets_and_the_cluster_round_trips_through_the_repository()
+    public async Task Trades_aggregate_into_price_buckets_and_the_cluster_round_trips_through_the_repository()
     {
         await using var host = TestHost.Create();
         var symbol = new Symbol(UniqueSymbol("CLU") + "USDT");
@@ -57,7 +57,7 @@ public class ClusterTests
     }
 
     [Fact]
-    public async Task M8_kline_envelope_feed_takes_history_over_rest_and_replaces_candles_from_the_stream()
+    public async Task Kline_envelope_feed_takes_history_over_rest_and_replaces_candles_from_the_stream()
     {
         await using var host = TestHost.Create("aster.futures.ws=/stream");
         host.Server.AddHttpRoute("GET", "/fapi/v3/klines",

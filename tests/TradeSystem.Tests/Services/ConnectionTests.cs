@@ -13,7 +13,7 @@ public class ConnectionTests
     private const string OrderPath = "/openApi/spot/v1/trade/order";
 
     [Fact]
-    public async Task A8_an_order_is_held_back_until_the_private_stream_of_its_exchange_is_up()
+    public async Task An_order_is_held_back_until_the_private_stream_of_its_exchange_is_up()
     {
         await using var host = TestHost.Create("bingx.spot.privatews=/spot-private", "bingx.futures.privatews=/swap-private");
         var storage = host.Get<ICredentialStorage>();

@@ -9,7 +9,7 @@ namespace TradeSystem.Tests;
 public class ListingsTests
 {
     [Fact]
-    public async Task M6_an_upcoming_listing_is_seeded_at_start_and_its_launch_is_relayed_and_stored()
+    public async Task An_upcoming_listing_is_seeded_at_start_and_its_launch_is_relayed_and_stored()
     {
         await using var host = TestHost.Create();
         var upcoming = UniqueSymbol("NEW") + "USDT";
@@ -45,7 +45,7 @@ public class ListingsTests
     }
 
     [Fact]
-    public async Task M6_a_gateio_contract_whose_launch_time_has_passed_is_stored_live_at_start()
+    public async Task A_gateio_contract_whose_launch_time_has_passed_is_stored_live_at_start()
     {
         await using var host = TestHost.Create();
         var symbol = UniqueSymbol("PRE") + "_USDT";

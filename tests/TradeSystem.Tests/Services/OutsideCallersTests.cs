@@ -20,7 +20,7 @@ namespace TradeSystem.Tests;
 public class OutsideCallersTests
 {
     [Fact]
-    public async Task O1_an_open_request_on_the_listener_port_reaches_the_desktop_ui_handler()
+    public async Task An_open_request_on_the_listener_port_reaches_the_desktop_ui_handler()
     {
         await using var host = TestHost.Create();
         await host.Composition.StartAsync();
@@ -48,7 +48,7 @@ public class OutsideCallersTests
     }
 
     [Fact]
-    public async Task O3_the_composition_s_diagnostics_collector_logs_a_stream_reconnect()
+    public async Task The_composition_s_diagnostics_collector_logs_a_stream_reconnect()
     {
         var logs = new CapturingLoggerProvider();
         var server = new LoopbackServer().Start();
@@ -79,13 +79,13 @@ public class OutsideCallersTests
     [InlineData(AppLanguage.English, "https://notes.example/en", "https://notes.example/ru", "https://notes.example/en")]
     [InlineData(AppLanguage.English, "ftp://notes.example/en", "https://notes.example/ru", ChangelogLink.EnglishFallbackUrl)]
     [InlineData(AppLanguage.Russian, "https://notes.example/en", " https://notes.example/ru ", "https://notes.example/ru")]
-    public void O4_changelog_link_takes_the_language_s_http_link_or_its_fallback(AppLanguage language, string en, string ru, string expected)
+    public void Changelog_link_takes_the_language_s_http_link_or_its_fallback(AppLanguage language, string en, string ru, string expected)
     {
         Assert.Equal(expected.Trim(), ChangelogLink.ResolveUrl(new VersionInfo { ChangelogEn = en, Changelog = ru }, language).Trim());
     }
 
     [Fact]
-    public void O4_release_notes_fall_back_to_the_other_language_and_drop_blank_lines()
+    public void Release_notes_fall_back_to_the_other_language_and_drop_blank_lines()
     {
         var info = new VersionInfo { Notes = new ReleaseNotesInfo { Ru = ["  Исправления ", " "], En = [" ", ""] } };
         Assert.Equal(new[] { "Исправления" }, ChangelogLink.ResolveNotes(info, AppLanguage.English));

@@ -23,7 +23,7 @@ namespace TradeSystem.Tests;
 public class SettingsTests
 {
     [Fact]
-    public async Task S1_S2_favorites_and_price_step_multipliers_persist_side_by_side_in_the_trading_data()
+    public async Task Favorites_and_price_step_multipliers_persist_side_by_side_in_the_trading_data()
     {
         var favorite = new Instrument("Aster", UniqueSymbol("FAV") + "USDT", MarketType.Futures, 1, 3);
         await using (var host = TestHost.Create())
@@ -60,7 +60,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task S3_workspace_layout_saved_from_the_tabs_is_restored_into_a_fresh_tab_service()
+    public async Task Workspace_layout_saved_from_the_tabs_is_restored_into_a_fresh_tab_service()
     {
         string groupId, chartTabId, screenerTabId;
         var instrument = new Instrument("Aster", "BTCUSDT", MarketType.Futures, 1, 3, "BTC", "USDT");
@@ -111,7 +111,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task S4_settings_files_are_read_back_by_the_next_start()
+    public async Task Settings_files_are_read_back_by_the_next_start()
     {
         var instrumentKey = "Aster:" + UniqueSymbol("SET") + ":Futures";
         await using (var host = TestHost.Create())
@@ -153,7 +153,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task S5_changed_hotkeys_are_saved_and_loaded_by_the_next_start()
+    public async Task Changed_hotkeys_are_saved_and_loaded_by_the_next_start()
     {
         await using (var host = TestHost.Create())
         {
@@ -175,7 +175,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task S6_exported_themes_import_as_user_themes_with_fresh_ids_and_unique_names()
+    public async Task Exported_themes_import_as_user_themes_with_fresh_ids_and_unique_names()
     {
         await using var host = TestHost.Create();
         var sharing = host.Get<ThemeSharingService>();
@@ -203,7 +203,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task S7_levels_and_drawings_keep_their_types_through_moves_another_symbols_settings_save_and_a_restart()
+    public async Task Levels_and_drawings_keep_their_types_through_moves_another_symbols_settings_save_and_a_restart()
     {
         var key = "Aster:" + UniqueSymbol("LVL") + ":Futures";
         await using (var host = TestHost.Create())
@@ -241,7 +241,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task S8_a_trade_crossing_a_signal_level_raises_one_alert_and_records_it_in_the_history()
+    public async Task A_trade_crossing_a_signal_level_raises_one_alert_and_records_it_in_the_history()
     {
         await using var host = TestHost.Create("aster.futures.ws=/stream");
         host.Server.AddWebSocketRule("/stream");

@@ -56,7 +56,7 @@ public class TradingTests
     }
 
     [Fact]
-    public async Task T1_placed_limit_order_is_executed_by_the_started_composition_and_tracked_as_active()
+    public async Task Placed_limit_order_is_executed_by_the_started_composition_and_tracked_as_active()
     {
         await using var host = TestHost.Create();
         host.Server.AddHttpRoute("POST", OrderPath, BingXOrder(4242, "NEW"));
@@ -80,7 +80,7 @@ public class TradingTests
     }
 
     [Fact]
-    public async Task T1_market_order_filled_at_once_is_not_tracked_as_open()
+    public async Task Market_order_filled_at_once_is_not_tracked_as_open()
     {
         await using var host = TestHost.Create();
         host.Server.AddHttpRoute("POST", OrderPath, BingXOrder(4343, "FILLED"));
@@ -109,7 +109,7 @@ public class TradingTests
     [Theory]
     [InlineData("BingX", """{"code":100400,"msg":"insufficient balance"}""", 100400)]
     [InlineData("NoSuchExchange", null, null)]
-    public async Task T1_rejected_or_unroutable_intent_publishes_a_failed_result(string exchangeId, string? reply, int? errorCode)
+    public async Task Rejected_or_unroutable_intent_publishes_a_failed_result(string exchangeId, string? reply, int? errorCode)
     {
         await using var host = TestHost.Create();
         if (reply is not null) host.Server.AddHttpRoute("POST", OrderPath, reply);
@@ -128,7 +128,7 @@ public class TradingTests
     }
 
     [Fact]
-    public async Task T8_latency_metrics_are_published_for_placed_and_cancelled_orders()
+    public async Task Latency_metrics_are_published_for_placed_and_cancelled_orders()
     {
         await using var host = TestHost.Create();
         host.Server.AddHttpRoute("POST", OrderPath, BingXOrder(77, "NEW"));
@@ -157,7 +157,7 @@ public class TradingTests
     }
 
     [Fact]
-    public void T5_local_stop_take_fires_on_price_and_exchange_mode_is_left_to_the_exchange()
+    public void Local_stop_take_fires_on_price_and_exchange_mode_is_left_to_the_exchange()
     {
         using var hostScope = new SyncHost();
         var manager = hostScope.Host.Get<IStopTakeManager>();
@@ -194,7 +194,7 @@ public class TradingTests
     }
 
     [Fact]
-    public void T5_exchange_mode_order_is_bound_to_its_exchange_id_and_a_router_cancel_is_absorbed_once()
+    public void Exchange_mode_order_is_bound_to_its_exchange_id_and_a_router_cancel_is_absorbed_once()
     {
         using var hostScope = new SyncHost();
         var manager = hostScope.Host.Get<IStopTakeManager>();
@@ -217,7 +217,7 @@ public class TradingTests
     }
 
     [Fact]
-    public async Task T7_fills_net_into_badges_newest_first_and_the_badges_survive_a_restart()
+    public async Task Fills_net_into_badges_newest_first_and_the_badges_survive_a_restart()
     {
         var symbol = UniqueSymbol("BADGE") + "-USDT";
         await using (var host = TestHost.Create())
