@@ -91,7 +91,7 @@ public class AsterTests
     private static string Levels(IReadOnlyList<OrderBookLevel> levels) =>
         string.Join(",", levels.Select(l => $"{l.Price.Value}:{l.Quantity.Value}"));
 
-    // M1: futures keep perpetuals only, price precision comes from the tick size (0.10 -> 1), not from pricePrecision.
+    // Futures keep perpetuals only, price precision comes from the tick size (0.10 -> 1), not from pricePrecision.
     [Fact]
     public async Task Instruments_come_from_exchangeInfo_of_each_market()
     {
@@ -109,7 +109,7 @@ public class AsterTests
         Assert.Equal("ASTERUSDT", Assert.Single(spot).Symbol.Value);
     }
 
-    // M2: REST snapshot plus buffered depth diffs give the book; aggTrade gives trades (m=true: the seller took).
+    // REST snapshot plus buffered depth diffs give the book; aggTrade gives trades (m=true: the seller took).
     [Fact]
     public async Task Order_book_and_trades_stream_through_the_use_cases()
     {
@@ -141,7 +141,7 @@ public class AsterTests
         await Eventually(() => { lock (books) return books.Count > before; });
     }
 
-    // M2 rule: a diff whose pu is not the last applied u is a gap: the book is rebuilt from a new snapshot, and the
+    // Rule: a diff whose pu is not the last applied u is a gap: the book is rebuilt from a new snapshot, and the
     // changes of the diffs before the gap are gone.
     [Fact]
     public async Task Order_book_gap_reloads_the_snapshot()
@@ -165,7 +165,7 @@ public class AsterTests
         Assert.Equal("100:1,99:2,97:4", Levels(books.Last().Bids));
     }
 
-    // M3: REST history (the last, still open candle is not closed) and the live kline stream.
+    // REST history (the last, still open candle is not closed) and the live kline stream.
     [Fact]
     public async Task Chart_loads_history_and_follows_the_kline_stream()
     {
@@ -187,7 +187,7 @@ public class AsterTests
         await Eventually(() => { lock (candles) return candles.Any(c => c.OpenTime == 1700000120 && c.Close == 107m); });
     }
 
-    // M3: a trade for the open candle, then within the same 100 ms a kline of the next period: the sampled trade update
+    // A trade for the open candle, then within the same 100 ms a kline of the next period: the sampled trade update
     // of the older candle is not sent after the newer one.
     [Fact]
     public async Task A_sampled_trade_update_does_not_follow_a_newer_kline()
@@ -209,7 +209,7 @@ public class AsterTests
         lock (candles) Assert.Equal(1700000100, candles.Last().OpenTime);
     }
 
-    // M4: screener rows from the 24h tickers joined with the instruments (quote asset), bid/ask from bookTicker, and
+    // Screener rows from the 24h tickers joined with the instruments (quote asset), bid/ask from bookTicker, and
     // non-perpetuals dropped; the futures tickers carry funding in percent (0.0001 -> 0.01) with its interval.
     [Fact]
     public async Task Screener_rows_join_tickers_book_tops_and_funding()
@@ -230,7 +230,7 @@ public class AsterTests
         Assert.Equal((0.01m, 4), (funded.FundingRate, funded.FundingIntervalHours));
     }
 
-    // M4: the screener's ticker and kline streams (all-market ticker array filtered to the registered symbols).
+    // The screener's ticker and kline streams (all-market ticker array filtered to the registered symbols).
     [Fact]
     public async Task Ticker_and_kline_streams_feed_the_screener()
     {
@@ -257,7 +257,7 @@ public class AsterTests
         Assert.Equal((103m, 515m, ScreenerTimeFrame.M5), (k.ClosePrice, k.QuoteVolume, k.TimeFrame));
     }
 
-    // M5: the pre-launch monitor polls the instrument list and hands on the listed instrument with its precisions.
+    // The pre-launch monitor polls the instrument list and hands on the listed instrument with its precisions.
     [Fact]
     public async Task Prelaunch_monitor_emits_the_instrument_once_it_trades()
     {
@@ -271,7 +271,7 @@ public class AsterTests
         Assert.Equal((1, 3), (listed.PricePrecision, listed.QuantityPrecision));
     }
 
-    // M6: at start the listings coordinator seeds the store from exchangeInfo: a future onboard date is Upcoming.
+    // At start the listings coordinator seeds the store from exchangeInfo: a future onboard date is Upcoming.
     [Fact]
     public async Task Listings_are_seeded_from_exchangeInfo_at_start()
     {
@@ -290,7 +290,7 @@ public class AsterTests
         await host.Composition.StopAsync();
     }
 
-    // M7: the futures top-of-book feed (the flip screener's input) from bookTicker.
+    // The futures top-of-book feed (the flip screener's input) from bookTicker.
     [Fact]
     public async Task Top_of_book_feed_follows_bookTicker()
     {
@@ -308,7 +308,7 @@ public class AsterTests
         Assert.Equal(("BTCUSDT", 99.9m, 3m, 100.1m, 4m), (q.Symbol, q.Bid, q.BidQuantity, q.Ask, q.AskQuantity));
     }
 
-    // T1: a limit order from the use case is executed by the auto-execution: one-way mode checked, quantity cut to the
+    // A limit order from the use case is executed by the auto-execution: one-way mode checked, quantity cut to the
     // instrument's step (0.5129 -> 0.512), the form body signed with EIP-712 by the API wallet's key.
     [Fact]
     public async Task Limit_order_is_placed_with_a_valid_EIP712_signature()
@@ -337,7 +337,7 @@ public class AsterTests
         await host.Composition.StopAsync();
     }
 
-    // T1 rules: hedge mode is refused and a quantity below one step is refused, both before any order is sent; an
+    // Rules: hedge mode is refused and a quantity below one step is refused, both before any order is sent; an
     // exchange error becomes a failed result with its code and message key.
     [Theory]
     [InlineData("hedge", "Trading.Error.HedgeModeManual", null)]
@@ -359,7 +359,7 @@ public class AsterTests
         Assert.Equal(code is null ? 0 : 1, host.Server.Requests.Count(r => r.Method == "POST" && r.Path == "/fapi/v3/order"));
     }
 
-    // T1 rule (spot): a market buy with an intended quote amount is sized in quote, cut to the quote precision
+    // Rule (spot): a market buy with an intended quote amount is sized in quote, cut to the quote precision
     // (25.555 -> 25.55), with no base quantity; the spot order is signed the same way.
     [Fact]
     public async Task Spot_market_buy_is_sized_in_quote()
@@ -379,7 +379,7 @@ public class AsterTests
         AssertEip712Signed(body);
     }
 
-    // T2: a limit order is moved in place (PUT with the remaining quantity) and cancelled (DELETE by order id).
+    // A limit order is moved in place (PUT with the remaining quantity) and cancelled (DELETE by order id).
     [Fact]
     public async Task Modify_amends_the_remaining_quantity_and_cancel_deletes()
     {
@@ -399,7 +399,7 @@ public class AsterTests
         Assert.Equal(("BTCUSDT", "777"), (delete["symbol"], delete["orderId"]));
     }
 
-    // T2 rules: cancelling an order the exchange no longer knows (-2011) counts as done; moving a stop is cancel + place,
+    // Rules: cancelling an order the exchange no longer knows (-2011) counts as done; moving a stop is cancel + place,
     // and when the new stop is rejected the old one is put back at its old trigger; a rejected restore is a failure.
     [Fact]
     public async Task Cancel_of_a_gone_order_succeeds_and_a_rejected_stop_move_restores_the_old_stop()
@@ -435,7 +435,7 @@ public class AsterTests
         }
     }
 
-    // T3: the user-data sync loads the open orders into the active-order store: remaining quantity, stop kind by trigger.
+    // The user-data sync loads the open orders into the active-order store: remaining quantity, stop kind by trigger.
     // Other exchanges' keys are removed first: the composite loader fails as a whole when one of them does.
     [Fact]
     public async Task Open_orders_are_loaded_into_the_active_order_store()
@@ -452,7 +452,7 @@ public class AsterTests
         Assert.Equal("1:95:0.6:Regular,2:90:0:StopLoss", string.Join(",", orders.Select(o => $"{o.OrderId}:{o.Price}:{o.RemainingQuantity}:{o.Kind}")));
     }
 
-    // T3: an order placed from a window takes the filled part from a later load, and a resync of Aster keeps it open.
+    // An order placed from a window takes the filled part from a later load, and a resync of Aster keeps it open.
     [Fact]
     public async Task A_window_order_takes_the_fill_from_a_load_and_stays_open_after_a_resync()
     {
@@ -471,7 +471,7 @@ public class AsterTests
         Assert.Equal(0.6m, store.Get(1, "BTCUSDT")?.RemainingQuantity);
     }
 
-    // T4: leverage change, maximum from the brackets, current from the position.
+    // Leverage change, maximum from the brackets, current from the position.
     [Fact]
     public async Task Leverage_is_changed_and_read()
     {
@@ -490,7 +490,7 @@ public class AsterTests
         Assert.Equal(10, await useCase.GetCurrentLeverage(BtcFutures));
     }
 
-    // A1: keys that both markets accept are saved with both market types; a signature rejection (-1022) is reported as
+    // Keys that both markets accept are saved with both market types; a signature rejection (-1022) is reported as
     // invalid credentials and nothing is saved.
     [Fact]
     public async Task Credentials_are_validated_against_both_markets_before_saving()
@@ -519,7 +519,7 @@ public class AsterTests
         }
     }
 
-    // A3: balances of both markets; spot leaves out empty assets and adds free and locked.
+    // Balances of both markets; spot leaves out empty assets and adds free and locked.
     [Fact]
     public async Task Account_info_gives_the_balances_of_each_market()
     {
@@ -537,7 +537,7 @@ public class AsterTests
         Assert.Equal(("USDT", 55m), (usdt.Asset, usdt.Total));
     }
 
-    // A4: the private stream opens with a listen key and turns ORDER_TRADE_UPDATE into an execution report.
+    // The private stream opens with a listen key and turns ORDER_TRADE_UPDATE into an execution report.
     [Fact]
     public async Task User_data_stream_reports_order_fills()
     {
@@ -557,7 +557,7 @@ public class AsterTests
         Assert.Contains(host.Server.Requests, q => q.Method == "POST" && q.Path == "/fapi/v3/listenKey" && q.Body.Contains("signature=0x"));
     }
 
-    // A4 rule: a stream waiting for keys connects as soon as they are saved, not on its next check a minute later.
+    // Rule: a stream waiting for keys connects as soon as they are saved, not on its next check a minute later.
     [Fact]
     public async Task User_data_stream_connects_once_keys_are_saved()
     {
@@ -575,7 +575,7 @@ public class AsterTests
         await host.Server.WaitForClientAsync("/ws/LK1", TimeSpan.FromSeconds(10));
     }
 
-    // A6: the futures trade history, and the position's average price worked back from it.
+    // The futures trade history, and the position's average price worked back from it.
     [Fact]
     public async Task Trade_history_and_the_average_price_of_the_position()
     {
@@ -591,7 +591,7 @@ public class AsterTests
         Assert.Equal(105m, average.AvgPrice);
     }
 
-    // A6: a full page of 1000 fills whose oldest millisecond holds one more fill; the next page is asked up to and
+    // A full page of 1000 fills whose oldest millisecond holds one more fill; the next page is asked up to and
     // including that millisecond, so the fill left off the first page still counts.
     [Fact]
     public async Task Fills_sharing_the_oldest_millisecond_of_a_full_page_are_fetched()

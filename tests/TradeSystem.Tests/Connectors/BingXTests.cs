@@ -92,7 +92,7 @@ public class BingXTests
 
     private static System.Collections.Specialized.NameValueCollection Query(RecordedRequest request) => HttpUtility.ParseQueryString(request.Query);
 
-    // M1: spot precisions come from tickSize/stepSize and suspended symbols (status 0) are left out; futures from contracts.
+    // Spot precisions come from tickSize/stepSize and suspended symbols (status 0) are left out; futures from contracts.
     [Fact]
     public async Task Instruments_of_both_markets()
     {
@@ -109,7 +109,7 @@ public class BingXTests
         Assert.Equal(("ETH-USDT", 2, 2, "ETH", MarketType.Futures), (futures.Symbol.Value, futures.PricePrecision, futures.QuantityPrecision, futures.BaseAsset, futures.MarketType));
     }
 
-    // M2: the incrDepth stream ("all" then "update" frames, gzip) gives the book, the trade stream the trades; the
+    // The incrDepth stream ("all" then "update" frames, gzip) gives the book, the trade stream the trades; the
     // socket answers the server's gzip "Ping" with "Pong".
     [Fact]
     public async Task Order_book_and_trades_stream_through_the_use_cases()
@@ -134,7 +134,7 @@ public class BingXTests
         await host.Server.WaitForMessageAsync(m => m.Path == "/swap-market" && m.Text == "Pong", Wait);
     }
 
-    // M2 rule: an update whose lastUpdateId is not the previous + 1 drops the book and subscribes again, so the server
+    // Rule: an update whose lastUpdateId is not the previous + 1 drops the book and subscribes again, so the server
     // sends a full book ("all") that replaces it; the update after the gap is never applied.
     [Fact]
     public async Task Order_book_gap_subscribes_again_for_a_full_book()
@@ -154,7 +154,7 @@ public class BingXTests
         Assert.Equal((10L, "3000:1"), books.Last());
     }
 
-    // M3: REST history of both markets (spot rows come newest first and are put in time order; times in seconds) and the
+    // REST history of both markets (spot rows come newest first and are put in time order; times in seconds) and the
     // live kline stream of the futures.
     [Fact]
     public async Task Chart_loads_history_and_follows_the_kline_stream()
@@ -179,7 +179,7 @@ public class BingXTests
         Assert.Equal((1700000000L, 3020m), (Assert.Single(futures).OpenTime, futures[0].High));
     }
 
-    // M4: screener rows from the perpetual tickers joined with the contracts; the tickers carry funding in percent.
+    // Screener rows from the perpetual tickers joined with the contracts; the tickers carry funding in percent.
     [Fact]
     public async Task Screener_rows_from_tickers_and_contracts()
     {
@@ -198,7 +198,7 @@ public class BingXTests
         Assert.Equal(0.01m, Assert.Single(tickers).FundingRate);
     }
 
-    // M4: the screener's ticker stream (futures) and kline stream (spot, "1min" interval names).
+    // The screener's ticker stream (futures) and kline stream (spot, "1min" interval names).
     [Fact]
     public async Task Ticker_and_kline_streams_feed_the_screener()
     {
@@ -223,7 +223,7 @@ public class BingXTests
         Assert.Equal((65010m, 97500m, 42L, ScreenerTimeFrame.M1), (k.ClosePrice, k.QuoteVolume, (long)k.TradeCount, k.TimeFrame));
     }
 
-    // M5: the pre-launch monitor hands on the contract once it is listed, with its precisions.
+    // The pre-launch monitor hands on the contract once it is listed, with its precisions.
     [Fact]
     public async Task Prelaunch_monitor_emits_the_listed_contract()
     {
@@ -237,7 +237,7 @@ public class BingXTests
         Assert.Equal((2, 2), (listed.PricePrecision, listed.QuantityPrecision));
     }
 
-    // M6: at start the listings coordinator seeds the store: spot by timeOnline (past: Live, future: Upcoming, old: left
+    // At start the listings coordinator seeds the store: spot by timeOnline (past: Live, future: Upcoming, old: left
     // out), futures by launch/off time (an off time ahead is a scheduled delisting).
     [Fact]
     public async Task Listings_are_seeded_at_start()
@@ -257,7 +257,7 @@ public class BingXTests
         await host.Composition.StopAsync();
     }
 
-    // M7: the perpetual top-of-book feed from bookTicker, with the exchange's time.
+    // The perpetual top-of-book feed from bookTicker, with the exchange's time.
     [Fact]
     public async Task Top_of_book_feed_follows_bookTicker()
     {
@@ -274,7 +274,7 @@ public class BingXTests
         Assert.Equal(("ETH-USDT", 3000.1m, 5m, 3000.2m, 6m, 1700000000499L), (q.Symbol, q.Bid, q.BidQuantity, q.Ask, q.AskQuantity, q.ExchangeTimeMs));
     }
 
-    // T1: at start the clock offset to the server is measured; a limit order from the use case is then executed by the
+    // At start the clock offset to the server is measured; a limit order from the use case is then executed by the
     // auto-execution, signed, timestamped in server time, its quantity cut to the contract's step (0.509 -> 0.5).
     [Fact]
     public async Task Limit_order_is_placed_signed_in_server_time()
@@ -306,7 +306,7 @@ public class BingXTests
         await host.Composition.StopAsync();
     }
 
-    // T1 rules (perpetual): an account in hedge mode is switched to one-way before the order; a closePosition stop that
+    // Rules (perpetual): an account in hedge mode is switched to one-way before the order; a closePosition stop that
     // the exchange refuses (109400) is sent again as a reduce-only stop of fixed size; an error code in an HTTP 200
     // body becomes a failed result carrying that code.
     [Fact]
@@ -331,7 +331,7 @@ public class BingXTests
         Assert.Equal(109400, result.ErrorCode);
     }
 
-    // T1 rule (spot): a market buy is sized in quote: quoteOrderQty = quantity x best ask.
+    // Rule (spot): a market buy is sized in quote: quoteOrderQty = quantity x best ask.
     [Fact]
     public async Task Spot_market_buy_is_sized_in_quote()
     {
@@ -347,7 +347,7 @@ public class BingXTests
         Assert.Equal(("MARKET", "BUY", "65", null), (q["type"], q["side"], q["quoteOrderQty"], q["quantity"]));
     }
 
-    // T2 rule (spot): a trigger market buy is moved by cancel + place, sized in quote at the new trigger (0.002 x 61000).
+    // Rule (spot): a trigger market buy is moved by cancel + place, sized in quote at the new trigger (0.002 x 61000).
     [Fact]
     public async Task Spot_trigger_market_buy_is_moved_sized_in_quote()
     {
@@ -364,7 +364,7 @@ public class BingXTests
         Assert.Equal(("TRIGGER_MARKET", "61000", "122", null), (q["type"], q["stopPrice"], q["quoteOrderQty"], q["quantity"]));
     }
 
-    // T2: a perpetual order is moved with cancelReplace for its remaining quantity (1.5 - 0.4 = 1.1), then cancelled.
+    // A perpetual order is moved with cancelReplace for its remaining quantity (1.5 - 0.4 = 1.1), then cancelled.
     [Fact]
     public async Task Modify_replaces_the_remaining_quantity_and_cancel_deletes()
     {
@@ -386,7 +386,7 @@ public class BingXTests
         Assert.Equal("1735950529123455002", Query(delete)["orderId"]);
     }
 
-    // T3: the user-data sync loads the open orders into the active-order store (remaining quantity, stop kind, trigger
+    // The user-data sync loads the open orders into the active-order store (remaining quantity, stop kind, trigger
     // as price). Other exchanges' keys are removed first: the composite loader fails as a whole when one of them does.
     // A reload whose request fails keeps the stored orders.
     [Fact]
@@ -410,7 +410,7 @@ public class BingXTests
         Assert.Equal("901:3100:1.5:Regular,902:2800:2:StopLoss", Stored());
     }
 
-    // T4: leverage change (one-way: side BOTH) and the maximum and current leverage.
+    // Leverage change (one-way: side BOTH) and the maximum and current leverage.
     [Fact]
     public async Task Leverage_is_changed_and_read()
     {
@@ -428,7 +428,7 @@ public class BingXTests
         Assert.Equal(5, await useCase.GetCurrentLeverage(EthFutures));
     }
 
-    // A1: keys both markets accept are saved with both market types; an error code in the body (100001, bad signature)
+    // Keys both markets accept are saved with both market types; an error code in the body (100001, bad signature)
     // is reported as invalid credentials and nothing is saved.
     [Fact]
     public async Task Credentials_are_validated_against_both_markets_before_saving()
@@ -456,7 +456,7 @@ public class BingXTests
         }
     }
 
-    // A3: balances of both markets: spot leaves out empty assets; futures free is the available margin, locked the used
+    // Balances of both markets: spot leaves out empty assets; futures free is the available margin, locked the used
     // plus frozen margin, and a SHORT position is negative.
     [Fact]
     public async Task Account_info_gives_the_balances_of_each_market()
@@ -477,7 +477,7 @@ public class BingXTests
         Assert.Equal(-2m, Assert.Single(futures.Positions).PositionAmt);
     }
 
-    // A4: the private perpetual socket opens with a signed listen key, turns ORDER_TRADE_UPDATE (gzip) into an execution
+    // The private perpetual socket opens with a signed listen key, turns ORDER_TRADE_UPDATE (gzip) into an execution
     // report, and answers the server's "Ping" with "Pong".
     [Fact]
     public async Task User_data_stream_reports_order_fills()
@@ -500,7 +500,7 @@ public class BingXTests
         await host.Server.WaitForMessageAsync(m => m.Path == "/swap-private" && m.Text == "Pong", Wait);
     }
 
-    // A6: the perpetual fill history (fees as positive costs) and the position's average price worked back from it.
+    // The perpetual fill history (fees as positive costs) and the position's average price worked back from it.
     // GetUserTradeHistoryUseCase looks its service up by market alone (the first connector's), so the exchange-aware
     // use cases are the ones that reach BingX.
     [Fact]

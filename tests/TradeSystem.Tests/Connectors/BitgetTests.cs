@@ -20,7 +20,7 @@ namespace TradeSystem.Tests;
 
 /// <summary>
 /// The Bitget connector (009) through the program's composition, against the stand-in: tickers and the screener
-/// kline stream (M4), spot orders (T1, T2), credentials (A1), the USDT-futures account (A3) and trade history (A6).
+/// kline stream, spot orders, credentials, the USDT-futures account and trade history.
 /// Parts that read the absent hidden-string table (the futures order book and trading, the ticker stream,
 /// leverage, the user-data streams) are not tested here.
 /// </summary>

@@ -485,7 +485,7 @@ public class GateIoTests
         Assert.Equal("10001", frame.RootElement.GetProperty("payload")[0].GetString());
     }
 
-    // A8: a drop of the futures private socket and its return each start a resync of Gate.io: the open orders are
+    // A drop of the futures private socket and its return each start a resync of Gate.io: the open orders are
     // reloaded and Resynced is published.
     [Fact]
     public async Task A_drop_of_the_futures_private_socket_and_its_return_each_resync_gate_io()

@@ -33,7 +33,9 @@ namespace TradeSystem.Tests;
 /// <summary>
 /// The Hyperliquid connector (012) through the program's composition, against the stand-in: every REST read is a
 /// POST /info told apart by its body's "type", every trading action a signed POST /exchange, and one WebSocket path
-/// (/ws) carries the public and private channels. Jobs: M1–M7, T1–T4, A1, A3, A4, A6.
+/// (/ws) carries the public and private channels. Covered: market data (instruments to the top-of-book feed),
+/// placing, moving and cancelling orders, open orders, leverage, credentials, balances, the user-data stream and
+/// trade history.
 /// </summary>
 public class HyperliquidTests
 {

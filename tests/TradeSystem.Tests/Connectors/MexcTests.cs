@@ -76,7 +76,7 @@ public class MexcTests
         return await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
-    // M1: only symbols with status "1" that allow spot trading; price precision from quotePrecision (0 falls back to
+    // Only symbols with status "1" that allow spot trading; price precision from quotePrecision (0 falls back to
     // quoteAssetPrecision), quantity precision from baseAssetPrecision.
     [Fact]
     public async Task Spot_instruments_keep_trading_symbols_with_their_precisions()
@@ -96,7 +96,7 @@ public class MexcTests
             instruments.Select(i => (i.ExchangeId, i.Symbol.Value, i.PricePrecision, i.QuantityPrecision, i.BaseAsset)));
     }
 
-    // M3: spot history from /api/v3/klines (open time in ms turned into seconds); futures history from the contract
+    // Spot history from /api/v3/klines (open time in ms turned into seconds); futures history from the contract
     // kline path under the /api/v1/ base, with its start time sent in seconds and Min1 as the interval.
     [Fact]
     public async Task Chart_history_loads_spot_and_futures_candles()
@@ -116,7 +116,7 @@ public class MexcTests
         Assert.Equal(new[] { (1700000000L, 1.5m, 10m), (1700000060L, 2.5m, 20m) }, futures.Select(c => (c.OpenTime, c.Close, c.Volume)));
     }
 
-    // M4: the futures 24h tickers ("contract/ticker" under the /api/v1/ base): riseFallRate is a fraction, shown in percent.
+    // The futures 24h tickers ("contract/ticker" under the /api/v1/ base): riseFallRate is a fraction, shown in percent.
     [Fact]
     public async Task Futures_tickers_give_the_change_in_percent()
     {
@@ -129,7 +129,7 @@ public class MexcTests
         Assert.Equal(("BTC_USDT", 50000.5m, 1.23m, 1000000m, 50000m, 50001m), (t.Symbol, t.LastPrice, t.PriceChangePercent, t.QuoteVolume, t.BidPrice, t.AskPrice));
     }
 
-    // M4: the screener's futures ticker and kline streams: one sub frame per stream; a kline push of another interval
+    // The screener's futures ticker and kline streams: one sub frame per stream; a kline push of another interval
     // has its own stream key and does not reach the Min1 subscriber.
     [Fact]
     public async Task Futures_ticker_and_kline_streams_feed_the_screener()
@@ -158,7 +158,7 @@ public class MexcTests
         Assert.Equal(("BTC_USDT", ScreenerTimeFrame.M1, 101m, 1000m), (k.Symbol, k.TimeFrame, k.ClosePrice, k.QuoteVolume));
     }
 
-    // M4: the screener's spot kline stream: one SUBSCRIPTION frame for the kline channel; the protobuf push is handed on
+    // The screener's spot kline stream: one SUBSCRIPTION frame for the kline channel; the protobuf push is handed on
     // as the kline body's JSON, whose o/h/l/c are the prices and v the base volume (times close: quote volume).
     [Fact]
     public async Task Spot_kline_stream_reads_the_protobuf_kline_push()
@@ -184,7 +184,7 @@ public class MexcTests
             (k.Symbol, k.TimeFrame, k.OpenPrice, k.HighPrice, k.LowPrice, k.ClosePrice, k.QuoteVolume));
     }
 
-    // M6: at start the listings coordinator seeds from the contract list (future openingTime: Upcoming; opened within
+    // At start the listings coordinator seeds from the contract list (future openingTime: Upcoming; opened within
     // 30 days: Live; older or state other than 0: left out) and from spot exchangeInfo (recent firstOpenTime: Live).
     [Fact]
     public async Task Listings_are_seeded_from_the_contract_list_and_exchangeInfo_at_start()
@@ -211,7 +211,7 @@ public class MexcTests
             listings.Select(l => $"{l.Symbol.Value}/{l.MarketType}/{l.Status}").OrderBy(x => x, StringComparer.Ordinal));
     }
 
-    // M6 error path: an exchangeInfo answer without its symbols array is a failed load, so the spot listings stored
+    // Error path: an exchangeInfo answer without its symbols array is a failed load, so the spot listings stored
     // before stay rather than being removed as gone.
     [Fact]
     public async Task ExchangeInfo_without_symbols_keeps_the_stored_spot_listings()
@@ -236,7 +236,7 @@ public class MexcTests
         Assert.Equal($"{tag}SPOTUSDT", Assert.Single(listings).Symbol.Value);
     }
 
-    // M7: the futures top of book (the flip screener's input) from push.depth.full.
+    // The futures top of book (the flip screener's input) from push.depth.full.
     [Fact]
     public async Task Futures_top_of_book_follows_the_full_depth_channel()
     {
@@ -254,7 +254,7 @@ public class MexcTests
         Assert.Equal(("BTC_USDT", 50000m, 3m, 50001m, 5m), (q.Symbol, q.Bid, q.BidQuantity, q.Ask, q.AskQuantity));
     }
 
-    // T1 and T2: a limit order from the use case is placed by the auto-execution (signed query on POST /api/v3/order);
+    // A limit order from the use case is placed by the auto-execution (signed query on POST /api/v3/order);
     // the exchange's text order id comes back as a number, and cancelling by that number sends the text id again.
     [Fact]
     public async Task Spot_limit_order_is_placed_signed_and_cancelled_by_the_exchange_id()
@@ -285,7 +285,7 @@ public class MexcTests
         });
     }
 
-    // T1 error path: a rejection (HTTP 400 with the exchange's code) is a failed result with the mapped text.
+    // Error path: a rejection (HTTP 400 with the exchange's code) is a failed result with the mapped text.
     [Fact]
     public async Task Rejected_spot_order_is_a_failed_result_with_the_mapped_message()
     {
@@ -303,7 +303,7 @@ public class MexcTests
         });
     }
 
-    // A3: spot balances (signed GET /api/v3/account, zero balances left out) and futures balances (signed by headers
+    // Spot balances (signed GET /api/v3/account, zero balances left out) and futures balances (signed by headers
     // over key + time, available and frozen as free and locked).
     [Fact]
     public async Task Spot_and_futures_balances_are_read_with_signed_requests()
@@ -329,7 +329,7 @@ public class MexcTests
         });
     }
 
-    // A6: futures fills come in contracts; with the contract sizes the started composition loads, they become base
+    // Futures fills come in contracts; with the contract sizes the started composition loads, they become base
     // quantities (2 and 3 contracts of 0.0001 BTC), from which the position's average price is worked back. The
     // request is signed over its parameters in sorted order.
     [Fact]

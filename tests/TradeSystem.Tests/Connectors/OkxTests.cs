@@ -67,7 +67,7 @@ public class OkxTests
     private static async Task Eventually(Func<bool> condition) =>
         await ServiceTestSupport.Eventually(condition, "condition", Wait.TotalSeconds);
 
-    // M1: SWAP instruments: precisions from tickSz/lotSz, contract size from ctVal, preopen is pre-launch, suspended
+    // SWAP instruments: precisions from tickSz/lotSz, contract size from ctVal, preopen is pre-launch, suspended
     // ones are left out; ExecuteAll caches the list for the cross-exchange lookup.
     [Fact]
     public async Task Swap_instruments_carry_precisions_contract_size_and_prelaunch_state()
@@ -88,7 +88,7 @@ public class OkxTests
         Assert.Null(useCase.TryFindCached("OKX", "SUS-USDT-SWAP", MarketType.Futures));
     }
 
-    // M1 rule: an error reply to the first contract-size load is tried again on the next call, so sizes do not stay at 1.
+    // Rule: an error reply to the first contract-size load is tried again on the next call, so sizes do not stay at 1.
     [Fact]
     public async Task Contract_sizes_load_again_after_an_error_reply()
     {
@@ -102,7 +102,7 @@ public class OkxTests
         Assert.Equal(0.01m, await instruments.GetContractSize("BTC-USDT-SWAP"));
     }
 
-    // M2: the books snapshot and an update chained by seqId (checksums matching) give the book; trades-all gives trades.
+    // The books snapshot and an update chained by seqId (checksums matching) give the book; trades-all gives trades.
     // A depth change re-publishes the live book.
     [Fact]
     public async Task Order_book_and_trades_stream_through_the_use_cases()
@@ -133,7 +133,7 @@ public class OkxTests
         await Eventually(() => { lock (books) return books.Count == 3; });
     }
 
-    // M2 rule: an update whose checksum does not match the book, or whose prevSeqId is not the last seqId, drops the book
+    // Rule: an update whose checksum does not match the book, or whose prevSeqId is not the last seqId, drops the book
     // and subscribes again; the new snapshot rebuilds it, and the broken update's levels are never published.
     [Theory]
     [InlineData("checksum")]
@@ -161,7 +161,7 @@ public class OkxTests
         }
     }
 
-    // M3: history from history-candles (a limit above 300 is capped, newest-first rows come back oldest first, times in
+    // History from history-candles (a limit above 300 is capped, newest-first rows come back oldest first, times in
     // seconds); the realtime chart then follows the candle1m push (confirm "0": not closed).
     [Fact]
     public async Task Chart_loads_history_and_follows_the_candle_channel()
@@ -181,7 +181,7 @@ public class OkxTests
         await Eventually(() => { lock (candles) return candles.Any(c => c.OpenTime == 1597026500 && c.Close == 8555.5m && !c.IsClosed); });
     }
 
-    // M4: the screener's streams on both markets' sockets: futures tickers (change worked out from open24h) and spot
+    // The screener's streams on both markets' sockets: futures tickers (change worked out from open24h) and spot
     // candles (quote volume from volCcyQuote).
     [Fact]
     public async Task Ticker_and_kline_streams_feed_the_screener()
@@ -208,7 +208,7 @@ public class OkxTests
         Assert.Equal(("ABC-USDT", MarketType.Spot, ScreenerTimeFrame.M5, 1.5m, 16m), (k.Symbol, k.MarketType, k.TimeFrame, k.ClosePrice, k.QuoteVolume));
     }
 
-    // M5: the pre-launch monitor hands on the listed instrument with what the list gives (precisions, contract size).
+    // The pre-launch monitor hands on the listed instrument with what the list gives (precisions, contract size).
     [Fact]
     public async Task Prelaunch_monitor_emits_the_instrument_once_it_is_live()
     {
@@ -221,7 +221,7 @@ public class OkxTests
         Assert.Equal((1, 2, 0.01m, false), (listed.PricePrecision, listed.QuantityPrecision, listed.ContractSize, listed.IsPreLaunch));
     }
 
-    // M6: at start the listings coordinator seeds from both markets' instrument lists: preopen is Upcoming at its
+    // At start the listings coordinator seeds from both markets' instrument lists: preopen is Upcoming at its
     // listTime, live within 30 days is Live, suspended is Delisted, older live ones are left out.
     [Fact]
     public async Task Listings_are_seeded_from_the_instrument_lists_at_start()
@@ -246,7 +246,7 @@ public class OkxTests
             listings.Select(l => $"{l.Symbol.Value}/{l.MarketType}/{l.Status}").OrderBy(x => x, StringComparer.Ordinal));
     }
 
-    // M7: the swap top of book (the flip screener's input) from bbo-tbt.
+    // The swap top of book (the flip screener's input) from bbo-tbt.
     [Fact]
     public async Task Top_of_book_feed_follows_bbo_tbt()
     {

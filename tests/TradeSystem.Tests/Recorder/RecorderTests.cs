@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace TradeSystem.Tests;
 
 /// <summary>
-/// P2, P3: the recorder helper run as the parent runs it, a child process speaking JSON lines, with the
+/// The recorder helper run as the parent runs it, a child process speaking JSON lines, with the
 /// ScreenRecorderLib stand-in in place of the capture library. HOME and XDG_DATA_HOME of the test run are
 /// handed on to it.
 /// </summary>

@@ -23,7 +23,7 @@ using RenderClusterDirection = Render.Abstractions.Cluster.Models.ClusterDirecti
 namespace TradeSystem.Tests;
 
 /// <summary>
-/// O2: the 016 render use cases, resolved from the composition, drawing through 017 on an offscreen
+/// The 016 render use cases, resolved from the composition, drawing through 017 on an offscreen
 /// SkiaSharp canvas, as the absent UI would. A ladder of 0.1 steps: bids 100.0 down, asks 100.1 up.
 /// </summary>
 public class RenderingTests

@@ -17,7 +17,7 @@ using static TradeSystem.Tests.ServiceTestSupport;
 namespace TradeSystem.Tests;
 
 /// <summary>
-/// A2 named connections, A8 connection status and resync, A9 PnL text, L1 login and L2 trader diary (the
+/// Named connections, connection status and resync, PnL text, login and trader diary (the
 /// personal-account server is the stand-in, endpoint "lk.rest").
 /// </summary>
 public class AccountTests

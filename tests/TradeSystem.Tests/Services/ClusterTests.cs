@@ -14,7 +14,7 @@ using static TradeSystem.Tests.ServiceTestSupport;
 
 namespace TradeSystem.Tests;
 
-/// <summary>M8 clusters: the factory's aggregators, the SQLite cluster store and the kline envelope feed.</summary>
+/// <summary>Clusters: the factory's aggregators, the SQLite cluster store and the kline envelope feed.</summary>
 public class ClusterTests
 {
     [Fact]

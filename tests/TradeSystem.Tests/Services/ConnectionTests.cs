@@ -7,7 +7,7 @@ using TradeSystem.UseCases.Trading;
 
 namespace TradeSystem.Tests;
 
-/// <summary>A8 private-connection check: orders on an exchange wait until its private user-data socket has reported.</summary>
+/// <summary>Private-connection check: orders on an exchange wait until its private user-data socket has reported.</summary>
 public class ConnectionTests
 {
     private const string OrderPath = "/openApi/spot/v1/trade/order";

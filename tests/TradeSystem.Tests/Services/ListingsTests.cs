@@ -5,7 +5,7 @@ using static TradeSystem.Tests.ServiceTestSupport;
 
 namespace TradeSystem.Tests;
 
-/// <summary>M6 listings: the started coordinator seeds from the announcement sources and relays their changes.</summary>
+/// <summary>Listings: the started coordinator seeds from the announcement sources and relays their changes.</summary>
 public class ListingsTests
 {
     [Fact]

@@ -16,7 +16,7 @@ using static TradeSystem.Tests.ServiceTestSupport;
 
 namespace TradeSystem.Tests;
 
-/// <summary>O1 external-screener listener, O3 diagnostics and O4 release-notes link.</summary>
+/// <summary>External-screener listener, diagnostics and release-notes link.</summary>
 public class OutsideCallersTests
 {
     [Fact]

@@ -17,7 +17,7 @@ using static TradeSystem.Tests.ServiceTestSupport;
 namespace TradeSystem.Tests;
 
 /// <summary>
-/// S1–S8: favorites, price-step multiplier, workspace layout, settings files, hotkeys, themes, levels and drawings,
+/// Favorites, price-step multiplier, workspace layout, settings files, hotkeys, themes, levels and drawings,
 /// and price alerts. Each setting is saved by one composition and read back by a fresh one over the same files.
 /// </summary>
 public class SettingsTests

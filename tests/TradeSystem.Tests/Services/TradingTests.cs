@@ -16,7 +16,7 @@ using static TradeSystem.Tests.ServiceTestSupport;
 namespace TradeSystem.Tests;
 
 /// <summary>
-/// T1 auto-execution, T5 stop/take, T7 execution badges and T8 latency metrics, through the composition. Orders go
+/// Auto-execution, stop/take, execution badges and latency metrics, through the composition. Orders go
 /// to the BingX spot connector on the stand-in (any connector's IOrderExecutionService serves the shared path).
 /// </summary>
 public class TradingTests
