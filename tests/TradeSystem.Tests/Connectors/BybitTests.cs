@@ -51,7 +51,7 @@ public class BybitTests
     {
         var signed = request.Method == "GET" ? request.Query : request.Body;
         Assert.Equal(Key, request.Headers["X-BAPI-API-KEY"]);
-        Assert.Equal(GkbKit.HmacSha256Hex(Secret, request.Headers["X-BAPI-TIMESTAMP"] + Key + request.Headers["X-BAPI-RECV-WINDOW"] + signed), request.Headers["X-BAPI-SIGN"]);
+        Assert.Equal(ConnectorTestKit.HmacSha256Hex(Secret, request.Headers["X-BAPI-TIMESTAMP"] + Key + request.Headers["X-BAPI-RECV-WINDOW"] + signed), request.Headers["X-BAPI-SIGN"]);
     }
 
     private static RecordedRequest Last(TestHost host, string path) => host.Server.Requests.Last(r => r.Path == path);
@@ -113,7 +113,7 @@ public class BybitTests
         AddInstruments(host.Server);
         var upcoming = new Instrument("Bybit", "XAUUSDT", MarketType.Futures, 2, 2, "XAU", "USDT", true);
 
-        var listed = await GkbKit.First(host.Get<MonitorUpcomingInstrumentUseCase>().Execute(upcoming, DateTime.UtcNow.AddSeconds(5)));
+        var listed = await ConnectorTestKit.First(host.Get<MonitorUpcomingInstrumentUseCase>().Execute(upcoming, DateTime.UtcNow.AddSeconds(5)));
 
         Assert.Equal(("XAUUSDT", 1, false), (listed.Symbol.Value, listed.PricePrecision, listed.IsPreLaunch));
     }
@@ -125,7 +125,7 @@ public class BybitTests
         await SaveCredentials(host);
         host.Server.AddHttpRoute("POST", "/v5/order/create", Result("{\"orderId\":\"1321003749386327552\",\"orderLinkId\":\"abc\"}"));
         await host.Composition.StartAsync();
-        var results = new GkbKit.Collector<OrderExecutionResult>();
+        var results = new ConnectorTestKit.Collector<OrderExecutionResult>();
         using var resultSubscription = host.Get<PlaceOrderUseCase>().SubscribeToResults((_, result) => results.Add(result));
 
         Assert.True(host.Get<PlaceOrderUseCase>().PlaceLimit(BtcSpot, OrderSide.Buy, 49000m, 0.0100009m, source: OrderIntentSource.OrderBook));

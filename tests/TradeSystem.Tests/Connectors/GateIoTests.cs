@@ -73,8 +73,8 @@ public class GateIoTests
     private static void AssertSigned(RecordedRequest request)
     {
         Assert.Equal(Key, request.Headers["KEY"]);
-        var payload = $"{request.Method}\n{request.Path}\n{request.Query}\n{GkbKit.Sha512Hex(request.Body)}\n{request.Headers["Timestamp"]}";
-        Assert.Equal(GkbKit.HmacSha512Hex(Secret, payload), request.Headers["SIGN"]);
+        var payload = $"{request.Method}\n{request.Path}\n{request.Query}\n{ConnectorTestKit.Sha512Hex(request.Body)}\n{request.Headers["Timestamp"]}";
+        Assert.Equal(ConnectorTestKit.HmacSha512Hex(Secret, payload), request.Headers["SIGN"]);
     }
 
     private static RecordedRequest Last(TestHost host, string method, string path) =>
@@ -104,7 +104,7 @@ public class GateIoTests
         host.Server.AddWebSocketRule(SpotWs, "\"channel\":\"spot.trades\",\"event\":\"subscribe\"",
             "{\"time\":" + Now + ",\"channel\":\"spot.trades\",\"event\":\"update\",\"result\":{\"id\":309143071,\"create_time\":" + Now +
             ",\"create_time_ms\":\"" + Now + "000.457\",\"side\":\"sell\",\"currency_pair\":\"BTC_USDT\",\"amount\":\"0.5\",\"price\":\"101.5\"}}");
-        var trades = new GkbKit.Collector<Trade>();
+        var trades = new ConnectorTestKit.Collector<Trade>();
 
         using var subscription = host.Get<SubscribeToTradesUseCase>().Execute(BtcSpot, "s1", trades.Add);
 
@@ -119,7 +119,7 @@ public class GateIoTests
         host.Server.AddWebSocketRule(FuturesWs, "\"channel\":\"futures.obu\",\"event\":\"subscribe\"",
             "{\"time\":" + Now + ",\"channel\":\"futures.obu\",\"event\":\"update\",\"result\":{\"t\":" + Now + "000,\"full\":true,\"s\":\"ob.BTC_USDT.400\",\"u\":100,\"b\":[[\"100.0\",\"5\"],[\"99.9\",\"3\"]],\"a\":[[\"100.1\",\"2\"],[\"100.2\",\"4\"]]}}",
             "{\"time\":" + Now + ",\"channel\":\"futures.obu\",\"event\":\"update\",\"result\":{\"t\":" + Now + "001,\"s\":\"ob.BTC_USDT.400\",\"U\":101,\"u\":102,\"b\":[[\"99.9\",\"0\"],[\"99.8\",\"7\"]],\"a\":[[\"100.1\",\"6\"]]}}");
-        var books = new GkbKit.Collector<OrderBookUpdate>();
+        var books = new ConnectorTestKit.Collector<OrderBookUpdate>();
 
         using var subscription = host.Get<SubscribeToOrderBookUseCase>().Execute(BtcFutures, "s2",
             u => books.Add(new OrderBookUpdate(u.Symbol, u.Bids.ToList(), u.Asks.ToList(), u.FirstUpdateId, u.LastUpdateId)));
@@ -132,7 +132,7 @@ public class GateIoTests
         host.Server.ClearRecords();
         await host.Server.SendAsync(FuturesWs, "{\"time\":" + Now + ",\"channel\":\"futures.obu\",\"event\":\"update\",\"result\":{\"t\":" + Now +
             "002,\"s\":\"ob.BTC_USDT.400\",\"U\":200,\"u\":201,\"b\":[],\"a\":[]}}");
-        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"channel\":\"futures.obu\",\"event\":\"subscribe\""), GkbKit.Timeout);
+        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"channel\":\"futures.obu\",\"event\":\"subscribe\""), ConnectorTestKit.Timeout);
     }
 
     [Fact]
@@ -142,7 +142,7 @@ public class GateIoTests
         var bids = string.Join(",", Enumerable.Range(0, 120).Select(i => $"[\"{1000 - i}\",\"1\"]"));
         host.Server.AddWebSocketRule(FuturesWs, "\"channel\":\"futures.obu\",\"event\":\"subscribe\"",
             "{\"time\":" + Now + ",\"channel\":\"futures.obu\",\"event\":\"update\",\"result\":{\"t\":" + Now + "000,\"full\":true,\"s\":\"ob.BTC_USDT.400\",\"u\":100,\"b\":[" + bids + "],\"a\":[[\"1001\",\"2\"]]}}");
-        var books = new GkbKit.Collector<(long Id, int Bids)>();
+        var books = new ConnectorTestKit.Collector<(long Id, int Bids)>();
         using var subscription = host.Get<SubscribeToOrderBookUseCase>().Execute(BtcFutures, "s3", u => books.Add((u.LastUpdateId, u.Bids.Count)));
         Assert.Equal(120, (await books.WaitFor(b => b.Id == 100)).Bids);
 
@@ -167,7 +167,7 @@ public class GateIoTests
         var chart = host.Get<ChartDataUseCase>();
 
         var history = await chart.LoadHistory(BtcSpot, ChartTimeFrame.OneMinute, limit: 2);
-        var live = await GkbKit.First(chart.SubscribeRealtime(BtcSpot, ChartTimeFrame.OneMinute), c => c.Close == 105m);
+        var live = await ConnectorTestKit.First(chart.SubscribeRealtime(BtcSpot, ChartTimeFrame.OneMinute), c => c.Close == 105m);
 
         Assert.Equal(2, history.Length);
         Assert.Equal((100.0m, 102.0m, 99.0m, 101.0m), (history[0].Open, history[0].High, history[0].Low, history[0].Close));
@@ -199,13 +199,13 @@ public class GateIoTests
         Assert.Equal(2.5m, rows.Single(r => r.MarketType == MarketType.Spot).Ticker.PriceChangePercent);
 
         var tickerStream = host.Get<ITickerStreamServiceFactory>().GetService("GateIo", MarketType.Spot)!;
-        var ticker = GkbKit.First(tickerStream.Stream.SelectMany(t => t));
+        var ticker = ConnectorTestKit.First(tickerStream.Stream.SelectMany(t => t));
         using var tickerSubscriber = tickerStream.RegisterSubscriber();
         tickerSubscriber.Update(new[] { "BTC_USDT" });
         Assert.Equal(102.5m, (await ticker).LastPrice);
 
         var klineStream = host.Get<IKlineStreamServiceFactory>().GetService("GateIo", MarketType.Futures)!;
-        var kline = GkbKit.First(klineStream.Stream);
+        var kline = ConnectorTestKit.First(klineStream.Stream);
         using var klineSubscriber = klineStream.RegisterSubscriber();
         klineSubscriber.Update(new[] { ("BTC_USDT", ScreenerTimeFrame.M5) });
         Assert.Equal((101m, 105m), ((await kline).OpenPrice, (await kline).ClosePrice));
@@ -218,7 +218,7 @@ public class GateIoTests
         AddInstruments(host.Server);
         var upcoming = new Instrument("GateIo", "ETH_USDT", MarketType.Futures, 2, 0, "ETH", "USDT", true);
 
-        var listed = await GkbKit.First(host.Get<MonitorUpcomingInstrumentUseCase>().Execute(upcoming, DateTime.UtcNow.AddSeconds(5)));
+        var listed = await ConnectorTestKit.First(host.Get<MonitorUpcomingInstrumentUseCase>().Execute(upcoming, DateTime.UtcNow.AddSeconds(5)));
 
         Assert.Equal(("ETH_USDT", 0.01m), (listed.Symbol.Value, listed.ContractSize));
     }
@@ -252,7 +252,7 @@ public class GateIoTests
             "000,\"u\":112930375762,\"s\":\"BTC_USDT\",\"b\":\"77653.2\",\"B\":34,\"a\":\"77653.3\",\"A\":114}}");
         var feed = host.Get<ITopOfBookFeedFactory>().GetFeed("GateIo", MarketType.Futures)!;
 
-        var quote = GkbKit.First(feed.Quotes);
+        var quote = ConnectorTestKit.First(feed.Quotes);
         using var subscriber = feed.RegisterSubscriber();
         subscriber.Update(new[] { "BTC_USDT" });
 
@@ -267,7 +267,7 @@ public class GateIoTests
         host.Server.AddHttpRoute("POST", "/api/v4/spot/orders",
             "{\"id\":\"12345\",\"text\":\"t-abc\",\"currency_pair\":\"BTC_USDT\",\"status\":\"open\",\"type\":\"limit\",\"side\":\"buy\",\"amount\":\"0.01\",\"price\":\"100\",\"left\":\"0.01\",\"filled_amount\":\"0\"}");
         await PrivateStreamUp(host);
-        var results = new GkbKit.Collector<OrderExecutionResult>();
+        var results = new ConnectorTestKit.Collector<OrderExecutionResult>();
         using var resultSubscription = host.Get<PlaceOrderUseCase>().SubscribeToResults((_, result) => results.Add(result));
 
         Assert.True(host.Get<PlaceOrderUseCase>().PlaceLimit(BtcSpot, OrderSide.Buy, 100m, 0.01m, source: OrderIntentSource.OrderBook));
@@ -464,8 +464,8 @@ public class GateIoTests
             "{\"time\":" + Now + ",\"time_ms\":" + nowMs + ",\"channel\":\"futures.usertrades\",\"event\":\"update\",\"result\":[{\"contract\":\"BTC_USDT\",\"create_time\":" + Now + ",\"create_time_ms\":" + nowMs +
             ",\"id\":\"6002\",\"order_id\":\"778\",\"price\":\"120\",\"size\":-5,\"role\":\"taker\",\"fee\":\"0.01\",\"text\":\"t-f2\"}]}");
         var useCase = host.Get<SubscribeToUserDataUseCase>();
-        var reports = new GkbKit.Collector<IExecutionReport>();
-        var balances = new GkbKit.Collector<IAccountPositionUpdate>();
+        var reports = new ConnectorTestKit.Collector<IExecutionReport>();
+        var balances = new ConnectorTestKit.Collector<IAccountPositionUpdate>();
 
         using var reportSubscription = useCase.SubscribeExecutionReports(reports.Add);
         using var balanceSubscription = useCase.SubscribeAccountPositions(balances.Add);
@@ -481,7 +481,7 @@ public class GateIoTests
         var subscribe = host.Server.Messages.First(m => m.Text.Contains("\"channel\":\"futures.usertrades\",\"event\":\"subscribe\""));
         using var frame = JsonDocument.Parse(subscribe.Text);
         var time = frame.RootElement.GetProperty("time").GetInt64();
-        Assert.Equal(GkbKit.HmacSha512Hex(Secret, $"channel=futures.usertrades&event=subscribe&time={time}"), frame.RootElement.GetProperty("auth").GetProperty("SIGN").GetString());
+        Assert.Equal(ConnectorTestKit.HmacSha512Hex(Secret, $"channel=futures.usertrades&event=subscribe&time={time}"), frame.RootElement.GetProperty("auth").GetProperty("SIGN").GetString());
         Assert.Equal("10001", frame.RootElement.GetProperty("payload")[0].GetString());
     }
 
@@ -493,7 +493,7 @@ public class GateIoTests
         await using var host = Host();
         await SaveCredentials(host);
         AddInstruments(host.Server);
-        var events = new GkbKit.Collector<string>();
+        var events = new ConnectorTestKit.Collector<string>();
         host.Get<IActiveConnectionLifecycle>().Resynced += (exchange, _) => { events.Add("Resynced " + exchange); return Task.CompletedTask; };
         using var statuses = host.Get<IConnectionStatusNotifier>().StatusChanges
             .Where(s => s.ServiceName == GateIoPositionStreamService.ExchangeNameValue).Subscribe(s => events.Add(s.State.ToString()));

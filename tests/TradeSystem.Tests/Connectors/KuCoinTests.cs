@@ -88,8 +88,8 @@ public class KuCoinTests
     {
         var pathAndQuery = request.Path + (request.Query.Length > 0 ? "?" + request.Query : "");
         Assert.Equal(Key, request.Headers["KC-API-KEY"]);
-        Assert.Equal(GkbKit.HmacSha256Base64(Secret, request.Headers["KC-API-TIMESTAMP"] + request.Method + pathAndQuery + request.Body), request.Headers["KC-API-SIGN"]);
-        Assert.Equal(GkbKit.HmacSha256Base64(Secret, Passphrase), request.Headers["KC-API-PASSPHRASE"]);
+        Assert.Equal(ConnectorTestKit.HmacSha256Base64(Secret, request.Headers["KC-API-TIMESTAMP"] + request.Method + pathAndQuery + request.Body), request.Headers["KC-API-SIGN"]);
+        Assert.Equal(ConnectorTestKit.HmacSha256Base64(Secret, Passphrase), request.Headers["KC-API-PASSPHRASE"]);
         Assert.Equal("3", request.Headers["KC-API-KEY-VERSION"]);
     }
 
@@ -125,7 +125,7 @@ public class KuCoinTests
         await using var host = new KuCoinHost();
         host.Server.AddWebSocketRule("/spot", new WsRule { WhenContains = "\"channel\":\"trade\"",
             Frames = { WsFrame.OfText("{\"T\":\"trade\",\"d\":{\"s\":\"BTC-USDT\",\"p\":\"50000.5\",\"q\":\"0.01\",\"S\":\"sell\",\"t\":1700000000123,\"i\":\"42\"}}") } });
-        var trades = new GkbKit.Collector<Trade>();
+        var trades = new ConnectorTestKit.Collector<Trade>();
 
         using var subscription = host.Get<SubscribeToTradesUseCase>().Execute(BtcSpot, "s1", trades.Add);
 
@@ -139,22 +139,22 @@ public class KuCoinTests
         await using var host = new KuCoinHost();
         host.Server.AddWebSocketRule("/spot", new WsRule { WhenContains = "\"depth\":\"50\"",
             Frames = { WsFrame.OfText("{\"T\":\"obu\",\"dp\":\"50\",\"d\":{\"s\":\"BTC-USDT\",\"b\":[[\"100\",\"1\"],[\"99\",\"2\"]],\"a\":[[\"101\",\"1\"],[\"102\",\"3\"]],\"M\":1700000000000,\"C\":10}}") } });
-        var books = new GkbKit.Collector<OrderBookUpdate>();
+        var books = new ConnectorTestKit.Collector<OrderBookUpdate>();
 
         using var subscription = host.Get<SubscribeToOrderBookUseCase>().Execute(BtcSpot, "s1", books.Add);
         await books.WaitFor(_ => true);
-        await host.Server.WaitForMessageAsync(m => m.Text.Contains("increment@10ms") && m.Text.Contains("SUBSCRIBE"), GkbKit.Timeout);
+        await host.Server.WaitForMessageAsync(m => m.Text.Contains("increment@10ms") && m.Text.Contains("SUBSCRIBE"), ConnectorTestKit.Timeout);
         await host.Server.SendAsync("/spot", "{\"T\":\"obu\",\"dp\":\"increment@10ms\",\"d\":{\"s\":\"BTC-USDT\",\"O\":11,\"C\":11,\"b\":[[\"100\",\"0\"],[\"99.5\",\"4\"]],\"a\":[[\"101\",\"2\"]],\"M\":1700000000100}}");
 
         var merged = await books.WaitFor(b => b.Bids.Any(l => l.Price.Value == 99.5m));
         Assert.Equal("99.5:4 99:2", string.Join(" ", merged.Bids.Select(l => l.Price.Value + ":" + l.Quantity.Value)));
         Assert.Equal("102:3 101:2", string.Join(" ", merged.Asks.Select(l => l.Price.Value + ":" + l.Quantity.Value)));
-        await host.Server.WaitForMessageAsync(m => m.Text.Contains("UNSUBSCRIBE") && m.Text.Contains("\"depth\":\"50\""), GkbKit.Timeout);
+        await host.Server.WaitForMessageAsync(m => m.Text.Contains("UNSUBSCRIBE") && m.Text.Contains("\"depth\":\"50\""), ConnectorTestKit.Timeout);
 
         // The next increment must start at 12: one starting at 20 is a gap, and the snapshot is taken again.
         host.Server.ClearRecords();
         await host.Server.SendAsync("/spot", "{\"T\":\"obu\",\"dp\":\"increment@10ms\",\"d\":{\"s\":\"BTC-USDT\",\"O\":20,\"C\":21,\"b\":[[\"98\",\"1\"]],\"a\":[],\"M\":1700000000200}}");
-        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"SUBSCRIBE\"") && m.Text.Contains("\"depth\":\"50\""), GkbKit.Timeout);
+        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"SUBSCRIBE\"") && m.Text.Contains("\"depth\":\"50\""), ConnectorTestKit.Timeout);
         Assert.DoesNotContain(books.Items, b => b.Bids.Any(l => l.Price.Value == 98m));
     }
 
@@ -169,7 +169,7 @@ public class KuCoinTests
         var chart = host.Get<ChartDataUseCase>();
 
         var history = await chart.LoadHistory(BtcSpot, ChartTimeFrame.OneMinute, limit: 100);
-        var live = await GkbKit.First(chart.SubscribeRealtime(BtcSpot, ChartTimeFrame.OneMinute), c => !c.IsClosed && c.Close == 1.5m);
+        var live = await ConnectorTestKit.First(chart.SubscribeRealtime(BtcSpot, ChartTimeFrame.OneMinute), c => !c.IsClosed && c.Close == 1.5m);
         var recent = await host.Get<IRecentTradesRestServiceFactory>().GetService("KuCoin", MarketType.Spot)!.GetRecentTrades(new Symbol("BTC-USDT"), 10);
 
         Assert.Equal(2, history.Length);
@@ -198,7 +198,7 @@ public class KuCoinTests
         Assert.Equal((0.01m, 8), (futuresTicker.FundingRate, futuresTicker.FundingIntervalHours));
 
         var stream = host.Get<ITickerStreamServiceFactory>().GetService("KuCoin", MarketType.Spot)!;
-        var ticker = GkbKit.First(stream.Stream.SelectMany(t => t));
+        var ticker = ConnectorTestKit.First(stream.Stream.SelectMany(t => t));
         using var subscriber = stream.RegisterSubscriber();
         subscriber.Update(new[] { "BTC-USDT" });
         Assert.Equal(100m, (await ticker).LastPrice);
@@ -211,7 +211,7 @@ public class KuCoinTests
         AddInstruments(host.Server);
         var upcoming = new Instrument("KuCoin", "XBTUSDTM", MarketType.Futures, 1, 0, "BTC", "USDT", true);
 
-        var listed = await GkbKit.First(host.Get<MonitorUpcomingInstrumentUseCase>().Execute(upcoming, DateTime.UtcNow.AddSeconds(5)));
+        var listed = await ConnectorTestKit.First(host.Get<MonitorUpcomingInstrumentUseCase>().Execute(upcoming, DateTime.UtcNow.AddSeconds(5)));
 
         Assert.Equal(("XBTUSDTM", 0.001m, false), (listed.Symbol.Value, listed.ContractSize, listed.IsPreLaunch));
     }
@@ -239,7 +239,7 @@ public class KuCoinTests
             Frames = { WsFrame.OfText("{\"T\":\"obu\",\"dp\":\"1\",\"d\":{\"s\":\"XBTUSDTM\",\"b\":[[\"49999\",\"5\"]],\"a\":[[\"50001\",\"7\"]],\"M\":1700000000000}}") } });
         var feed = host.Get<ITopOfBookFeedFactory>().GetFeed("KuCoin", MarketType.Futures)!;
 
-        var quote = GkbKit.First(feed.Quotes);
+        var quote = ConnectorTestKit.First(feed.Quotes);
         using var subscriber = feed.RegisterSubscriber();
         subscriber.Update(new[] { "XBTUSDTM" });
 
@@ -262,7 +262,7 @@ public class KuCoinTests
         AddInstruments(host.Server);
         AddFuturesTradingRoutes(host.Futures);
         await PrivateStreamUp(host);
-        var results = new GkbKit.Collector<OrderExecutionResult>();
+        var results = new ConnectorTestKit.Collector<OrderExecutionResult>();
         using var resultSubscription = host.Get<PlaceOrderUseCase>().SubscribeToResults((_, result) => results.Add(result));
 
         Assert.True(host.Get<PlaceOrderUseCase>().PlaceLimit(XbtFutures, OrderSide.Buy, 49000m, 0.005m, source: OrderIntentSource.OrderBook));
@@ -433,14 +433,14 @@ public class KuCoinTests
         host.Server.AddWebSocketRule("/private", new WsRule { Frames = { WsFrame.OfText("{\"id\":\"w1\",\"type\":\"welcome\"}") } });
         host.Futures.AddWebSocketRule("/private", new WsRule { Frames = { WsFrame.OfText("{\"id\":\"w2\",\"type\":\"welcome\"}") } });
         var useCase = host.Get<SubscribeToUserDataUseCase>();
-        var reports = new GkbKit.Collector<IExecutionReport>();
-        var balances = new GkbKit.Collector<IAccountPositionUpdate>();
+        var reports = new ConnectorTestKit.Collector<IExecutionReport>();
+        var balances = new ConnectorTestKit.Collector<IAccountPositionUpdate>();
 
         using var reportSubscription = useCase.SubscribeExecutionReports(reports.Add);
         using var balanceSubscription = useCase.SubscribeAccountPositions(balances.Add);
-        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"subscribe\",\"topic\":\"/spotMarket/tradeOrdersV2\""), GkbKit.Timeout);
-        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"subscribe\",\"topic\":\"/account/balance\""), GkbKit.Timeout);
-        await host.Futures.WaitForMessageAsync(m => m.Text.Contains("\"subscribe\",\"topic\":\"/contractMarket/tradeOrders\""), GkbKit.Timeout);
+        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"subscribe\",\"topic\":\"/spotMarket/tradeOrdersV2\""), ConnectorTestKit.Timeout);
+        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"subscribe\",\"topic\":\"/account/balance\""), ConnectorTestKit.Timeout);
+        await host.Futures.WaitForMessageAsync(m => m.Text.Contains("\"subscribe\",\"topic\":\"/contractMarket/tradeOrders\""), ConnectorTestKit.Timeout);
         await host.Server.SendAsync("/private", "{\"type\":\"message\",\"topic\":\"/spotMarket/tradeOrdersV2\",\"subject\":\"orderChange\",\"channelType\":\"private\",\"data\":{\"symbol\":\"BTC-USDT\",\"orderType\":\"limit\",\"side\":\"buy\",\"type\":\"match\",\"orderId\":\"o-77\",\"clientOid\":\"c-77\",\"price\":\"100\",\"size\":\"1\",\"filledSize\":\"0.4\",\"remainSize\":\"0.6\",\"matchPrice\":\"100\",\"matchSize\":\"0.4\",\"tradeId\":\"77\",\"liquidity\":\"taker\",\"status\":\"match\",\"ts\":1700000000000000000,\"orderTime\":1700000000000000000}}");
         await host.Server.SendAsync("/private", "{\"type\":\"message\",\"topic\":\"/account/balance\",\"subject\":\"account.balance\",\"data\":{\"currency\":\"USDT\",\"available\":\"60\",\"hold\":\"40\",\"total\":\"100\",\"relationEvent\":\"trade.hold\",\"time\":\"1700000000000\"}}");
         await host.Futures.SendAsync("/private", "{\"type\":\"message\",\"topic\":\"/contractMarket/tradeOrders\",\"subject\":\"orderChange\",\"channelType\":\"private\",\"data\":{\"symbol\":\"XBTUSDTM\",\"orderType\":\"limit\",\"side\":\"sell\",\"type\":\"filled\",\"orderId\":\"f-1\",\"clientOid\":\"cf-1\",\"price\":\"51000\",\"size\":\"3\",\"filledSize\":\"3\",\"remainSize\":\"0\",\"status\":\"done\",\"ts\":1700000000000000000}}");

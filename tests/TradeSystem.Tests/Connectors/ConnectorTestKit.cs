@@ -6,7 +6,7 @@ using System.Text;
 namespace TradeSystem.Tests;
 
 /// <summary>Small waits and signatures shared by the Gate.io, KuCoin and Bybit connector tests.</summary>
-internal static class GkbKit
+internal static class ConnectorTestKit
 {
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
