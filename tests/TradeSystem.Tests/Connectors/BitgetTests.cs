@@ -37,6 +37,7 @@ public class BitgetTests
     private const string PublicWs = "/v2/ws/public";
 
     private static readonly Instrument BtcSpot = new(Exchange, "BTCUSDT", MarketType.Spot, 2, 4, "BTC", "USDT", quotePrecision: 2);
+    private static readonly Instrument PepeSpot = new(Exchange, "PEPEUSDT", MarketType.Spot, 10, 0, "PEPE", "USDT", quotePrecision: 2);
 
     private static string Ok(string data) => "{\"code\":\"00000\",\"msg\":\"success\",\"requestTime\":1700000000000,\"data\":" + data + "}";
 
@@ -132,6 +133,11 @@ public class BitgetTests
             AssertSigned(sent);
             foreach (var part in new[] { "\"symbol\":\"BTCUSDT\"", "\"side\":\"buy\"", "\"orderType\":\"limit\"", "\"force\":\"gtc\"", "\"price\":\"30000\"", "\"size\":\"0.01\"" })
                 Assert.Contains(part, sent.Body);
+
+            // A low-priced token's price goes out in plain digits, not in exponent notation.
+            var small = await PlaceAndWait(host, () => host.Get<PlaceOrderUseCase>().PlaceLimit(PepeSpot, OrderSide.Buy, 0.0000012m, 1000000m));
+            Assert.True(small.Success, small.ErrorMessage);
+            Assert.Contains("\"price\":\"0.0000012\"", host.Server.Requests.Last(r => r.Path == PlaceOrderPath).Body);
         });
     }
 

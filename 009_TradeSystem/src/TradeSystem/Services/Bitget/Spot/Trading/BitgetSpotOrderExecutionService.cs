@@ -758,11 +758,12 @@ public sealed class BitgetSpotOrderExecutionService : BitgetAuthenticatedHttpSer
     }
 
     /// <summary>
-    /// Invariant culture keeps '.' as the decimal separator whatever the host locale is. G29 drops
-    /// trailing zeros, so 1.2300m becomes "1.23".
+    /// Invariant culture keeps '.' as the decimal separator whatever the host locale is. The format
+    /// drops trailing zeros and never uses exponent notation, so 1.2300m becomes "1.23" and
+    /// 0.0000012m "0.0000012".
     /// </summary>
     private static string FormatPrice(decimal value)
-        => value.ToString("G29", CultureInfo.InvariantCulture);
+        => value.ToString("0.############################", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Returns 0 for a missing or non-numeric id, so 0 means the id is unknown rather than a real
