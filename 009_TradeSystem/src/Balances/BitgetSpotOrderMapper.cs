@@ -59,7 +59,7 @@ internal static class BitgetSpotOrderMapper
         var limitPrice = ParseDecimal(order.Price);
         var priceAverage = ParseDecimal(order.PriceAvg);
         var filledBase = ParseDecimal(order.AccBaseVolume);
-        var remainingPlacedQuantity = ParseDecimal(order.NewSize);
+        var lastFilledBase = ParseDecimal(order.BaseVolume);
         var lastPrice = ParseDecimal(order.FillPrice);
         var lastQuantity = ParseDecimal(order.FillTotalAmount);
         var recordedNotional = ParseDecimal(order.Notional);
@@ -134,7 +134,7 @@ internal static class BitgetSpotOrderMapper
             executionType: executionType,
             orderId: orderId,
             cumulativeFilledQuantity: filledBase,
-            lastExecutedQuantity: remainingPlacedQuantity,
+            lastExecutedQuantity: lastFilledBase,
             lastExecutedPrice: lastPrice > 0m ? lastPrice : priceAverage,
             cumulativeQuoteQuantity: referencePrice,
             lastQuoteQuantity: lastQuantity,

@@ -45,6 +45,9 @@ public sealed class BitgetSpotOrderWsItem
     [JsonPropertyName("priceAvg")]
     public string? PriceAvg { get; set; }
 
+    [JsonPropertyName("baseVolume")]
+    public string? BaseVolume { get; set; }
+
     [JsonPropertyName("accBaseVolume")]
     public string? AccBaseVolume { get; set; }
 
