@@ -202,6 +202,22 @@ public class BybitTests
         Assert.Equal("{\"category\":\"spot\",\"symbol\":\"BTCUSDT\",\"orderLinkId\":\"abc\"}", Last(host, "/v5/order/cancel").Body);
     }
 
+    // An order placed elsewhere has no link id; it is named by its orderId.
+    [Fact]
+    public async Task Spot_order_without_a_link_id_is_amended_and_cancelled_by_its_order_id()
+    {
+        await using var host = TestHost.Create();
+        await SaveCredentials(host);
+        host.Server.AddHttpRoute("POST", "/v5/order/amend", Result("{\"orderId\":\"1321003749386327552\",\"orderLinkId\":\"\"}"));
+        host.Server.AddHttpRoute("POST", "/v5/order/cancel", Result("{\"orderId\":\"1321003749386327552\",\"orderLinkId\":\"\"}"));
+
+        await host.Get<ModifyOrderUseCase>().Execute("Bybit", MarketType.Spot, "BTCUSDT", 1321003749386327552, "", 48500m, 0.01m, OrderSide.Buy, DateTimeOffset.UtcNow);
+        await host.Get<CancelOrderUseCase>().Execute("Bybit", MarketType.Spot, "BTCUSDT", 1321003749386327552, "", DateTimeOffset.UtcNow);
+
+        Assert.Equal("{\"category\":\"spot\",\"symbol\":\"BTCUSDT\",\"orderId\":\"1321003749386327552\",\"price\":\"48500\"}", Last(host, "/v5/order/amend").Body);
+        Assert.Equal("{\"category\":\"spot\",\"symbol\":\"BTCUSDT\",\"orderId\":\"1321003749386327552\"}", Last(host, "/v5/order/cancel").Body);
+    }
+
     [Fact]
     public async Task Spot_open_orders_with_the_filled_part_taken_off_and_a_plain_limit_cancelled_in_bulk()
     {

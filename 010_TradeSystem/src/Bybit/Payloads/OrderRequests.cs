@@ -52,7 +52,7 @@ internal sealed class CreateOrderRequest
     public int? PositionIdx { get; set; }
 }
 
-/// <summary>Body of <c>POST /v5/order/cancel</c>: the order is named by its orderLinkId.</summary>
+/// <summary>Body of <c>POST /v5/order/cancel</c>: the order is named by its orderLinkId, or else by its orderId.</summary>
 internal sealed class OrderRequest
 {
     [JsonPropertyName("category")]
@@ -60,6 +60,9 @@ internal sealed class OrderRequest
 
     [JsonPropertyName("symbol")]
     public string? Symbol { get; set; }
+
+    [JsonPropertyName("orderId")]
+    public string? OrderId { get; set; }
 
     [JsonPropertyName("orderLinkId")]
     public string? OrderLinkId { get; set; }
@@ -73,6 +76,9 @@ internal sealed class AmendOrderRequest
 
     [JsonPropertyName("symbol")]
     public string? Symbol { get; set; }
+
+    [JsonPropertyName("orderId")]
+    public string? OrderId { get; set; }
 
     [JsonPropertyName("orderLinkId")]
     public string? OrderLinkId { get; set; }

@@ -255,7 +255,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
         }
     }
 
-    /// <summary>Отменяет выставленную заявку REST-ом по symbol и orderLinkId.</summary>
+    /// <summary>Отменяет выставленную заявку REST-ом по symbol и orderLinkId, а без него по orderId.</summary>
     public async Task<OrderCancelResult> Cancel(
         string symbol,
         long? orderId,
@@ -285,12 +285,12 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
 
         try
         {
-            // Only orderLinkId is sent; orderId is logged and checked but never put into the
-            // request, so a call with orderId and no clientOrderId sends no order identifier.
+            // orderLinkId names the order; orderId is sent only when no clientOrderId is given.
             var request = new OrderRequest
             {
                 Category = category,
                 Symbol = symbol,
+                OrderId = string.IsNullOrEmpty(clientOrderId) ? orderId?.ToString(CultureInfo.InvariantCulture) : null,
                 OrderLinkId = !string.IsNullOrEmpty(clientOrderId) ? clientOrderId : null
             };
 
@@ -408,11 +408,12 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
 
         try
         {
-            // As in Cancel, only orderLinkId identifies the order, and orderId is never sent.
+            // As in Cancel, orderLinkId identifies the order, and orderId only when no clientOrderId is given.
             var request = new AmendOrderRequest
             {
                 Category = category,
                 Symbol = symbol,
+                OrderId = string.IsNullOrEmpty(clientOrderId) ? orderId?.ToString(CultureInfo.InvariantCulture) : null,
                 OrderLinkId = !string.IsNullOrEmpty(clientOrderId) ? clientOrderId : null,
             };
 
@@ -475,6 +476,7 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
             {
                 Category = category,
                 Symbol = symbol,
+                OrderId = string.IsNullOrEmpty(clientOrderId) ? orderId?.ToString(CultureInfo.InvariantCulture) : null,
                 OrderLinkId = !string.IsNullOrEmpty(clientOrderId) ? clientOrderId : null
             };
 
