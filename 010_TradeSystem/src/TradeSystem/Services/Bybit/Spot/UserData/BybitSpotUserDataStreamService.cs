@@ -68,15 +68,15 @@ public sealed class BybitSpotUserDataStreamService : IUserDataStreamService, IRe
 
     private IDisposable SubscribeInternal<T>(ref Subject<T> subject, IObserver<T> observer, string typeName)
     {
-        // Runs before taking the lock for the count; it takes the same lock itself and does
-        // nothing once a subscription exists or after disposal.
-        EnsureWsSubscription();
-
         lock (_lock)
         {
             // Each increment is matched by the decrement in OnSubscriberDisposed when that
             // subscriber's disposable runs.
             _refCount++;
+
+            // Runs under the lock after the count rises, so a last subscriber leaving cannot close
+            // the feed under this one; it does nothing once a subscription exists or after disposal.
+            EnsureWsSubscription();
 
             if (subject == null)
             {
