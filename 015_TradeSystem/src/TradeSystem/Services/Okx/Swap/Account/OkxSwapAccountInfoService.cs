@@ -59,6 +59,10 @@ namespace TradeSystem.Services.Okx.Swap.Account
                 throw new InvalidOperationException($"Failed to fetch OKX Swap balance: {accountData.Code} - {accountData.Msg}");
             }
 
+            // Loads the contract sizes on the first call, so positions are scaled to base units
+            // rather than left in contracts.
+            await _instrumentService.GetContractSize(string.Empty, cancellationToken).ConfigureAwait(false);
+
             return MapAccountInfo(accountData, positionsData, omitZeroBalances);
         }
 
