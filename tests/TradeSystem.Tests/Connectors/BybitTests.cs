@@ -32,6 +32,7 @@ public class BybitTests
     private const string Ok0 = "\"retCode\":0,\"retMsg\":\"OK\"";
 
     private static readonly Instrument BtcSpot = new("Bybit", "BTCUSDT", MarketType.Spot, 2, 6, "BTC", "USDT");
+    private static readonly Instrument PepeSpot = new("Bybit", "PEPEUSDT", MarketType.Spot, 10, 0, "PEPE", "USDT");
     private static readonly Instrument EthLinear = new("Bybit", "ETHUSDT", MarketType.Futures, 2, 3, "ETH", "USDT");
 
     private static string Result(string result) => "{" + Ok0 + ",\"result\":" + result + "}";
@@ -138,6 +139,11 @@ public class BybitTests
         foreach (var part in new[] { "\"category\":\"spot\"", "\"side\":\"Buy\"", "\"orderType\":\"Limit\"", "\"qty\":\"0.01\"", "\"price\":\"49000\"", "\"timeInForce\":\"GTC\"" })
             Assert.Contains(part, create.Body);
         Assert.NotNull(host.Get<IActiveOrderStore>().Get(1321003749386327552, "BTCUSDT"));
+
+        // A low-priced token's price goes out in plain digits, not in exponent notation.
+        Assert.True(host.Get<PlaceOrderUseCase>().PlaceLimit(PepeSpot, OrderSide.Buy, 0.0000012m, 1000000m));
+        await ServiceTestSupport.Eventually(() => results.Items.Count == 2, "the second order result");
+        Assert.Contains("\"price\":\"0.0000012\"", Last(host, "/v5/order/create").Body);
     }
 
     [Fact]

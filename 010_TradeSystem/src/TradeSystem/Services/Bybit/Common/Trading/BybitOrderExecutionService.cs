@@ -692,9 +692,9 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
 
     private static string FormatDecimal(decimal value)
     {
-        // G29 with the invariant culture prints all significant digits with a dot separator and no
-        // trailing zeros, e.g. 0.0100m becomes "0.01".
-        return value.ToString("G29", CultureInfo.InvariantCulture);
+        // The invariant culture prints all significant digits with a dot separator, no trailing
+        // zeros and no exponent, e.g. 0.0100m becomes "0.01" and 0.0000012m "0.0000012".
+        return value.ToString("0.############################", CultureInfo.InvariantCulture);
     }
 
     private static decimal TruncateDecimal(decimal value, int decimalPlaces)
