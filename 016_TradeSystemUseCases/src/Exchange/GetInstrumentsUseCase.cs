@@ -145,7 +145,9 @@ public sealed class GetInstrumentsUseCase
 
             // ── 層 3：兩層都沒 → 上游 API 抓取 ──
             var fetched = await FetchFromUpstreamAsync(exchangeId, cancellationToken);
-            s_memCache[memKey] = fetched;
+            // An empty result (both markets failed or the caller cancelled) is not cached, so the
+            // next call asks the exchange again.
+            if (fetched.Count > 0) s_memCache[memKey] = fetched;
             // The disk write runs in the background with the caller's data. A refresh writing the
             // same file at the same time can collide; the collision is caught and logged by
             // WriteToDiskSafe.

@@ -109,6 +109,18 @@ public class AsterTests
         Assert.Equal("ASTERUSDT", Assert.Single(spot).Symbol.Value);
     }
 
+    // A load that found nothing (both markets failed) is not kept: the next call asks the exchange again.
+    [Fact]
+    public async Task All_instruments_load_on_the_call_after_a_failed_one()
+    {
+        await using var host = Host();
+        var useCase = host.Get<GetInstrumentsUseCase>();
+        Assert.Empty(await useCase.ExecuteAll("Aster"));
+
+        host.Server.AddHttpRoute("GET", "/fapi/v3/exchangeInfo", FuturesExchangeInfo);
+        Assert.Equal("BTCUSDT", Assert.Single(await useCase.ExecuteAll("Aster")).Symbol.Value);
+    }
+
     // REST snapshot plus buffered depth diffs give the book; aggTrade gives trades (m=true: the seller took).
     [Fact]
     public async Task Order_book_and_trades_stream_through_the_use_cases()
