@@ -296,10 +296,13 @@ public sealed class SignalLevelMonitoringService : IDisposable
         symbolSubscription.Subscription?.Dispose();
 
         // スナップ削除タイマーをキャンセル
-        foreach (var cts in symbolSubscription.AutoDeleteTimers.Values)
+        lock (symbolSubscription.AutoDeleteTimers)
         {
-            cts.Cancel();
-            cts.Dispose();
+            foreach (var cts in symbolSubscription.AutoDeleteTimers.Values)
+            {
+                cts.Cancel();
+                cts.Dispose();
+            }
         }
 
         _logger.LogInformation(
@@ -389,15 +392,15 @@ public sealed class SignalLevelMonitoringService : IDisposable
         // Timers are cancelled when monitoring stops or the service is disposed, so a pending
         // removal does not delete a level afterwards.
         var cts = new CancellationTokenSource();
-        subscription.AutoDeleteTimers[price] = cts;
+        lock (subscription.AutoDeleteTimers) subscription.AutoDeleteTimers[price] = cts;
 
         Task.Delay(3000, cts.Token).ContinueWith(t =>
         {
             if (!t.IsCanceled)
             {
-                // This continuation runs on the thread pool and touches AutoDeleteTimers without
-                // _lock.
-                subscription.AutoDeleteTimers.Remove(price);
+                // This continuation runs on the thread pool, so AutoDeleteTimers is locked as in
+                // StopMonitoring and Dispose.
+                lock (subscription.AutoDeleteTimers) subscription.AutoDeleteTimers.Remove(price);
                 _signalLevelService.RemoveSignalLevel(instrumentKey, price);
             }
         }, TaskScheduler.Default);
@@ -470,10 +473,13 @@ public sealed class SignalLevelMonitoringService : IDisposable
             symbolSubscription.Subscription?.Dispose();
 
             // スナップ削除タイマーをキャンセル
-            foreach (var cts in symbolSubscription.AutoDeleteTimers.Values)
+            lock (symbolSubscription.AutoDeleteTimers)
             {
-                cts.Cancel();
-                cts.Dispose();
+                foreach (var cts in symbolSubscription.AutoDeleteTimers.Values)
+                {
+                    cts.Cancel();
+                    cts.Dispose();
+                }
             }
         }
     }
