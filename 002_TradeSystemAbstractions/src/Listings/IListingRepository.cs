@@ -40,6 +40,9 @@ public interface IListingRepository : IDisposable
     /// Returns deleted count.</summary>
     Task<int> PurgeExchangesNotInAsync(IReadOnlyList<string> supportedExchangeIds, CancellationToken cancellationToken);
 
+    /// <summary>Deletes the row with this key, if there is one.</summary>
+    Task DeleteAsync(string exchangeId, Symbol symbol, MarketType marketType, CancellationToken cancellationToken);
+
     /// <summary>Deletes cached listings for the given (exchange, marketType) pair whose symbol is not present
     /// in <paramref name="presentSymbols"/>. Returns the number of deleted rows.</summary>
     Task<int> DeleteMissingForExchangeMarketAsync(string exchangeId, MarketType marketType, IReadOnlyCollection<string> presentSymbols, CancellationToken cancellationToken);

@@ -167,14 +167,17 @@ public sealed class ListingsCoordinator : IListingsCoordinator
                 listing.FirstSeenLiveAt?.ToString("O") ?? "n/a",
                 listing.Source);
 
-            // Removed changes are published but never written here. The stored row stays until the
-            // next start's reseed or the age prune deletes it.
+            // A Removed change deletes the stored row; every other change upserts it.
             if (change.Kind != ListingChangeKind.Removed)
             {
                 await _repository.UpsertAsync(new[] { change.Listing }, _cts.Token).ConfigureAwait(false);
             }
+            else
+            {
+                await _repository.DeleteAsync(listing.ExchangeId, listing.Symbol, listing.MarketType, _cts.Token).ConfigureAwait(false);
+            }
 
-            // Publishing comes after the upsert, so a change whose write fails is logged and never
+            // Publishing comes after the write, so a change whose write fails is logged and never
             // reaches subscribers.
             _changes.OnNext(change);
         }

@@ -159,6 +159,17 @@ public sealed class SqliteListingRepository : IListingRepository
         return await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    public async Task DeleteAsync(string exchangeId, Symbol symbol, MarketType marketType, CancellationToken cancellationToken)
+    {
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var cmd = connection.CreateCommand();
+        cmd.CommandText = "DELETE FROM listings WHERE exchange_id = $exchange_id AND market_type = $market_type AND symbol = $symbol";
+        cmd.Parameters.AddWithValue("$exchange_id", exchangeId);
+        cmd.Parameters.AddWithValue("$market_type", marketType.ToString());
+        cmd.Parameters.AddWithValue("$symbol", symbol.Value);
+        await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
+
     public async Task<int> DeleteMissingForExchangeMarketAsync(string exchangeId, MarketType marketType, IReadOnlyCollection<string> presentSymbols, CancellationToken cancellationToken)
     {
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);

@@ -1,3 +1,4 @@
+using StandInServer;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.Listings;
 using TradeSystem.UseCases.Listings;
@@ -42,6 +43,25 @@ public class ListingsTests
                 (launch.Kind, launch.Listing.Status, launch.PreviousStatus));
         }
         Assert.Equal(ListingStatus.Live, Assert.Single(await getListings.Execute(filter, CancellationToken.None)).Status);
+    }
+
+    // The source polls once a minute; an upcoming pair gone from the next poll is removed from the store too.
+    [Fact]
+    public async Task An_upcoming_listing_gone_from_the_source_is_removed_from_the_store()
+    {
+        await using var host = TestHost.Create();
+        var (gone, kept) = (UniqueSymbol("GONE") + "USDT", UniqueSymbol("KEPT") + "USDT");
+        var launch = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeMilliseconds();
+        string Pair(string symbol) => $$"""{"symbol":"{{symbol}}","status":"TRADING","baseAsset":"X","quoteAsset":"USDT","listingTime":{{launch}}}""";
+        var route = new HttpRoute { Method = "GET", Path = "/api/v3/exchangeInfo", Body = $$"""{"symbols":[{{Pair(gone)}},{{Pair(kept)}}]}""" };
+        host.Server.AddHttpRoute(route);
+        await host.Composition.StartAsync();
+        var getListings = host.Get<GetListingsUseCase>();
+        var filter = new ListingFilter { Exchanges = ["Aster"], MarketType = MarketType.Spot, SymbolContains = gone };
+        Assert.Single(await getListings.Execute(filter, CancellationToken.None));
+
+        route.Body = $$"""{"symbols":[{{Pair(kept)}}]}""";
+        await Eventually(async () => (await getListings.Execute(filter, CancellationToken.None)).Count == 0, "the removal to reach the store", seconds: 90);
     }
 
     [Fact]
