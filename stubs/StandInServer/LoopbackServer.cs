@@ -189,6 +189,7 @@ public sealed class LoopbackServer : IAsyncDisposable, IDisposable
             }
 
             var route = FindHttpRoute(request.HttpMethod, path, request.QueryString, body);
+            if (route is { DelayMs: > 0 }) await Task.Delay(route.DelayMs, ct);
             var status = route?.Status ?? 404;
             Record(new RecordedRequest(request.HttpMethod, path, query, headers, body, status));
             var bytes = Encoding.UTF8.GetBytes(route?.Body ?? "{}");

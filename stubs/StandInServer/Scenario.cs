@@ -39,6 +39,8 @@ public sealed class HttpRoute
     public int Status { get; set; } = 200;
     public string Body { get; set; } = "";
     public string? ContentType { get; set; }
+    /// <summary>Milliseconds to wait before the request is recorded and answered (a slow server).</summary>
+    public int DelayMs { get; set; }
 }
 
 /// <summary>A WebSocket path the stand-in accepts, with its message rules and ping answers.</summary>

@@ -2,6 +2,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Text;
 using System.Web;
+using Microsoft.Extensions.DependencyInjection;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -267,6 +268,34 @@ public class AsterTests
         Assert.Equal(("BTCUSDT", 100.5m), (Assert.Single(list).Symbol, list[0].LastPrice));
         var k = await kline;
         Assert.Equal((103m, 515m, ScreenerTimeFrame.M5), (k.ClosePrice, k.QuoteVolume, k.TimeFrame));
+    }
+
+    // Rule: a bookTicker request that times out does not end the poll; the next poll, after the back-off, brings the
+    // tickers their bid/ask.
+    [Fact]
+    public async Task Ticker_stream_polls_bookTicker_again_after_a_timeout()
+    {
+        await using var host = Host();
+        host.Server.AddWebSocketRule("/fstream");
+        var bookTicker = new HttpRoute { Method = "GET", Path = "/fapi/v3/ticker/bookTicker", DelayMs = 2000,
+            Body = """[{"symbol":"BTCUSDT","bidPrice":"99.9","askPrice":"100.1"}]""" };
+        host.Server.AddHttpRoute(bookTicker);
+        host.Composition.Services.GetRequiredKeyedService<HttpClient>("aster.futures").Timeout = TimeSpan.FromSeconds(1);
+        var tickerStream = host.Get<ITickerStreamServiceFactory>().GetService("Aster", MarketType.Futures)!;
+        var quoted = tickerStream.Stream.Where(l => l.Any(t => t.BidPrice == 99.9m)).FirstAsync().Timeout(Wait).ToTask();
+
+        using var registration = tickerStream.RegisterSubscriber();
+        registration.Update(new[] { "BTCUSDT" });
+        await StreamRequested(host, "/fstream", "!ticker@arr");
+        await Eventually(() => host.Server.Requests.Any(r => r.Path == bookTicker.Path));
+        bookTicker.DelayMs = 0;
+        while (!quoted.IsCompleted)
+        {
+            await host.Server.SendAsync("/fstream", """{"stream":"!ticker@arr","data":[{"e":"24hrTicker","s":"BTCUSDT","c":"100","n":1}]}""");
+            await Task.Delay(200);
+        }
+
+        Assert.Equal(100.1m, Assert.Single(await quoted).AskPrice);
     }
 
     // The pre-launch monitor polls the instrument list and hands on the listed instrument with its precisions.

@@ -206,7 +206,7 @@ public sealed class AsterTickerStreamService : ITickerStreamService, IDisposable
                         _bookTop[symbol] = book;
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 break;
             }
