@@ -235,7 +235,7 @@ public sealed class HyperliquidTickerStreamService : ITickerStreamService, IDisp
                 if (!cancellationToken.IsCancellationRequested) {
                     EmitBatch(changed);
                 }
-            } catch (OperationCanceledException) {
+            } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
                 break;
             } catch (Exception ex) {
                 _logger.LogWarning(

@@ -133,7 +133,7 @@ public sealed class KuCoinTickerStreamService : ITickerStreamService, IDisposabl
                     _subject.OnNext(changed);
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 break;
             }
@@ -143,8 +143,8 @@ public sealed class KuCoinTickerStreamService : ITickerStreamService, IDisposabl
                     "[Service] [Screener] [KuCoin] [{Market}] Опрос тикеров не удался ({Error}), повтор через {Seconds} с",
                     MarketType, ex.GetType().Name, (int)ErrorBackoff.TotalSeconds);
 
-                // Any failure other than cancellation waits 10 s instead of 3 s before the next
-                // attempt.
+                // Any failure other than this loop's cancellation, a request timeout included,
+                // waits 10 s instead of 3 s before the next attempt.
                 delay = ErrorBackoff;
             }
 
