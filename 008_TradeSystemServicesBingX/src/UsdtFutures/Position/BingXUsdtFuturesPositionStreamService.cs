@@ -60,11 +60,13 @@ public sealed class BingXUsdtFuturesPositionStreamService : IPositionStreamServi
         // WS link and subject live exactly as long as at least one subscriber exists.
         return Observable.Create<IPosition>(async (observer, cancellationToken) =>
         {
-            EnsureConnected();
             Subject<BingXAccountWsPosition> subject;
             lock (_sync)
             {
                 _subscriberCount++;
+                // Connected after the count rises, so a last subscriber leaving on another thread
+                // cannot drop the socket under this one.
+                EnsureConnected();
                 // Created lazily because cleanup nulls it out; a later subscriber after full
                 // teardown gets a fresh subject rather than a completed one.
                 _positionSubject ??= new Subject<BingXAccountWsPosition>();
@@ -113,11 +115,11 @@ public sealed class BingXUsdtFuturesPositionStreamService : IPositionStreamServi
 
         return Observable.Create<IPosition>(observer =>
         {
-            EnsureConnected();
             Subject<BingXAccountWsPosition> subject;
             lock (_sync)
             {
                 _subscriberCount++;
+                EnsureConnected();
                 _positionSubject ??= new Subject<BingXAccountWsPosition>();
                 subject = _positionSubject;
             }
