@@ -364,12 +364,13 @@ public class BingXTests
         Assert.Equal(("TRIGGER_MARKET", "61000", "122", null), (q["type"], q["stopPrice"], q["quoteOrderQty"], q["quantity"]));
     }
 
-    // A perpetual order is moved with cancelReplace for its remaining quantity (1.5 - 0.4 = 1.1), then cancelled.
+    // A perpetual order is moved with cancelReplace for its remaining quantity (1.5 - 0.4 = 1.1), reduce-only as it was,
+    // then cancelled.
     [Fact]
     public async Task Modify_replaces_the_remaining_quantity_and_cancel_deletes()
     {
         await using var host = await HostWithCredentials();
-        host.Server.AddHttpRoute("GET", "/openApi/swap/v2/trade/order", """{"code":0,"msg":"","data":{"order":{"symbol":"ETH-USDT","orderId":1735950529123455001,"side":"BUY","type":"LIMIT","status":"PARTIALLY_FILLED","price":"3000","origQty":"1.5","executedQty":"0.4"}}}""");
+        host.Server.AddHttpRoute("GET", "/openApi/swap/v2/trade/order", """{"code":0,"msg":"","data":{"order":{"symbol":"ETH-USDT","orderId":1735950529123455001,"side":"BUY","type":"LIMIT","status":"PARTIALLY_FILLED","price":"3000","origQty":"1.5","executedQty":"0.4","reduceOnly":true}}}""");
         host.Server.AddHttpRoute("POST", "/openApi/swap/v1/trade/cancelReplace", """{"code":0,"msg":"","data":{"cancelResult":"true","replaceResult":"true","newOrderResponse":{"orderId":1735950529123455002,"clientOrderID":"cid-2","status":"NEW"}}}""");
         host.Server.AddHttpRoute("DELETE", "/openApi/swap/v2/trade/order", """{"code":0,"msg":"","data":{"order":{"symbol":"ETH-USDT","orderId":1735950529123455002,"status":"CANCELLED"}}}""");
 
@@ -379,7 +380,7 @@ public class BingXTests
         Assert.True(modified.Success, modified.ErrorMessage);
         Assert.Equal(1735950529123455002, modified.OrderId);
         var replace = Query(host.Server.Requests.Single(r => r.Path == "/openApi/swap/v1/trade/cancelReplace"));
-        Assert.Equal(("1735950529123455001", "3010", "1.1"), (replace["cancelOrderId"], replace["price"], replace["quantity"]));
+        Assert.Equal(("1735950529123455001", "3010", "1.1", "true"), (replace["cancelOrderId"], replace["price"], replace["quantity"], replace["reduceOnly"]));
         Assert.True(cancelled.Success);
         var delete = host.Server.Requests.Single(r => r.Method == "DELETE");
         AssertSigned(delete);

@@ -435,6 +435,11 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
                 parameters["timeInForce"] = "GTC";
             }
 
+            // A reduce-only order stays reduce-only when moved, so it cannot open the opposite
+            // position.
+            if (string.Equals(current.ReduceOnly, "true", StringComparison.OrdinalIgnoreCase))
+                parameters["reduceOnly"] = "true";
+
             var response = await PostSigned<BingXUsdtFuturesCancelReplaceResponseDto>(
                 CancelReplaceEndpoint, parameters, credentials, cancellationToken);
 
@@ -517,6 +522,8 @@ public sealed class BingXUsdtFuturesOrderExecutionService : BingXAuthenticatedHt
             // Only plain LIMIT orders get a time in force; trigger orders are sent without one.
             if (currentType == "LIMIT")
                 parameters["timeInForce"] = "GTC";
+            if (string.Equals(current.ReduceOnly, "true", StringComparison.OrdinalIgnoreCase))
+                parameters["reduceOnly"] = "true";
 
             var response = await PostSigned<BingXUsdtFuturesOrderEnvelope>(
                 OrderEndpoint, parameters, credentials, cancellationToken);

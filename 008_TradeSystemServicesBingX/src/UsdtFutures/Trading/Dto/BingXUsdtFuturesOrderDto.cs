@@ -70,6 +70,10 @@ public sealed class BingXUsdtFuturesOrderResponseDto
     [JsonPropertyName("executedQty")]
     [JsonConverter(typeof(BingXFlexibleStringConverter))]
     public string? ExecutedQty { get; set; }
+
+    [JsonPropertyName("reduceOnly")]
+    [JsonConverter(typeof(BingXFlexibleStringConverter))]
+    public string? ReduceOnly { get; set; }
 }
 
 /// <summary>
