@@ -19,6 +19,7 @@ using TradeSystem.Core.OrderBook;
 using TradeSystem.Core.Screener;
 using TradeSystem.Core.Trading;
 using TradeSystem.Core.UserData;
+using TradeSystem.Services.BingX.Spot.Position;
 using TradeSystem.UseCases.Account;
 using TradeSystem.UseCases.Chart;
 using TradeSystem.UseCases.Exchange;
@@ -499,6 +500,38 @@ public class BingXTests
         Assert.Contains(host.Server.Requests, q => q.Path == "/swap-private" && q.Query.Contains("listenKey=LK-123"));
         AssertSigned(host.Server.Requests.First(q => q.Method == "POST" && q.Path == "/openApi/user/auth/userDataStream"));
         await host.Server.WaitForMessageAsync(m => m.Path == "/swap-private" && m.Text == "Pong", Wait);
+    }
+
+    // The spot position starts from the fill history and follows fills; one made while the starting position goes out
+    // (after the history was read) still counts, and the one the history holds is not counted again.
+    [Fact]
+    public async Task Spot_position_counts_a_fill_made_while_it_starts()
+    {
+        await using var host = await HostWithCredentials();
+        host.Server.AddHttpRoute("POST", "/openApi/user/auth/userDataStream", """{"listenKey":"LK-123"}""");
+        host.Server.AddWebSocketRule("/spot-private");
+        host.Server.AddWebSocketRule("/swap-private");
+        host.Server.AddHttpRoute("GET", "/openApi/spot/v1/trade/myTrades", """{"code":0,"msg":"","data":{"fills":[{"symbol":"BTC-USDT","id":1,"orderId":900,"price":"60000","qty":"0.001","commission":"0","commissionAsset":"USDT","time":1700000000000,"isBuyer":true}]}}""");
+        string Fill(long orderId, string cumulative) => $$$"""{"dataType":"spot.executionReport","data":{"e":"executionReport","E":1700000000100,"s":"BTC-USDT","S":"BUY","o":"LIMIT","q":"{{{cumulative}}}","p":"60000","x":"TRADE","X":"FILLED","i":{{{orderId}}},"l":"{{{cumulative}}}","z":"{{{cumulative}}}","L":"60000","n":"0","N":"USDT","T":1700000000100}}""";
+        var seen = 0;
+        using var reports = host.Get<SubscribeToUserDataUseCase>().SubscribeExecutionReports(r => { if (r.Symbol == "BTC-USDT") Interlocked.Increment(ref seen); });
+        await host.Server.WaitForClientAsync("/spot-private", Wait);
+        var amounts = new List<decimal>();
+
+        using var position = host.Get<BingXSpotPositionStreamService>().SubscribePosition(BtcSpot).Subscribe(p =>
+        {
+            if (amounts.Count == 0)
+            {
+                host.Server.SendBinaryAsync("/spot-private", Gzip(Fill(900, "0.001"))).Wait();
+                host.Server.SendBinaryAsync("/spot-private", Gzip(Fill(901, "0.002"))).Wait();
+                Eventually(() => Volatile.Read(ref seen) == 2).Wait();
+            }
+            lock (amounts) amounts.Add(p.PositionAmt);
+        });
+
+        await Eventually(() => { lock (amounts) return amounts.Contains(0.003m); });
+        Assert.Equal(0.001m, amounts[0]);
+        Assert.DoesNotContain(0.004m, amounts);
     }
 
     // The perpetual fill history (fees as positive costs) and the position's average price worked back from it.

@@ -80,6 +80,38 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
             // Per-key tracker — разные символы не делят общий tracker (BingX Spot audit C9).
             var tracker = _trackers.GetOrAdd(symbol, s => new SpotPositionTracker(s, baseAsset, quoteAsset, _logger));
             
+            // Fills are taken from before the history load and held until the initial position is
+            // out, so a fill made in between is not lost; one the history already holds is skipped
+            // by its order's filled total.
+            var heldReports = new List<IExecutionReport>();
+            var holding = true;
+            // Подписка на execution reports
+            var executionReportSubscription = _userDataStreamService
+                .SubscribeExecutionReports()
+                .Where(report => 
+                    string.Equals(report.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
+                    report.ExecutionType == ExecutionType.Trade)
+                .Subscribe(
+                    report =>
+                    {
+                        lock (heldReports)
+                        {
+                            if (holding)
+                                heldReports.Add(report);
+                            // Only the tracker currently registered for the symbol records fills, so a
+                            // tracker dropped by a reset cannot claim them in the shared order map.
+                            else if (_trackers.TryGetValue(symbol, out var current) && ReferenceEquals(current, tracker))
+                                ProcessExecutionReport(tracker, report, observer);
+                        }
+                    },
+                    error =>
+                    {
+                        _logger.LogError(error, "[Service] [BingX] [Spot] [Position] Ошибка execution reports: {Symbol}", symbol);
+                        // A stream error ends this subscriber's sequence; the tracker itself
+                        // is kept for other subscribers.
+                        observer.OnError(error);
+                    });
+
             try
             {
                 // Инициализация из истории (per-key — у каждого символа, который впервые подписан на стрим)
@@ -91,34 +123,21 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
                 }
                 
                 var initialPosition = SpotPosition.FromTracker(tracker, tracker.EntryPrice);
-                // The initial snapshot is emitted before live fills are attached, so a subscriber
+                // The initial snapshot is emitted before held live fills are applied, so a subscriber
                 // always gets a position even when no trade arrives.
                 observer.OnNext(initialPosition);
                 
                 _logger.LogInformation("[Service] [BingX] [Spot] [Position] Начальная позиция {Symbol}: Qty={Qty}, Entry={Entry}",
                     symbol, tracker.Quantity, tracker.EntryPrice);
-                
-                // Подписка на execution reports
-                var executionReportSubscription = _userDataStreamService
-                    .SubscribeExecutionReports()
-                    .Where(report => 
-                        string.Equals(report.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
-                        report.ExecutionType == ExecutionType.Trade)
-                    .Subscribe(
-                        report =>
-                        {
-                            // Only the tracker currently registered for the symbol records fills, so a
-                            // tracker dropped by a reset cannot claim them in the shared order map.
-                            if (_trackers.TryGetValue(symbol, out var current) && ReferenceEquals(current, tracker))
-                                ProcessExecutionReport(tracker, report, observer);
-                        },
-                        error =>
-                        {
-                            _logger.LogError(error, "[Service] [BingX] [Spot] [Position] Ошибка execution reports: {Symbol}", symbol);
-                            // A stream error ends this subscriber's sequence; the tracker itself
-                            // is kept for other subscribers.
-                            observer.OnError(error);
-                        });
+
+                lock (heldReports)
+                {
+                    holding = false;
+                    if (_trackers.TryGetValue(symbol, out var current) && ReferenceEquals(current, tracker))
+                        foreach (var report in heldReports)
+                            ProcessExecutionReport(tracker, report, observer);
+                    heldReports.Clear();
+                }
                 
                 // audit C9: Disposable.Create без finally _trackers.TryRemove — tracker
                 // остаётся per-key для следующих подписчиков того же символа (стабильный).
@@ -133,6 +152,7 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
             catch (Exception ex)
             {
                 _logger.LogError(ex, "[Service] [BingX] [Spot] [Position] Ошибка инициализации: {Symbol}", symbol);
+                executionReportSubscription.Dispose();
                 observer.OnError(ex);
                 // After OnError nothing remains to release, so an empty disposable is returned.
                 return Disposable.Empty;
@@ -204,6 +224,10 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
                 // of buys and sells.
                 var trades = history.Fills.OrderBy(t => t.Time).ToList();
                 tracker.InitializeFromTrades(trades);
+                // Each order's filled total in the history is where its live reports start to
+                // count, so a report for a fill the history already holds is not applied again.
+                foreach (var order in trades.GroupBy(t => t.OrderId))
+                    _lastAccBaseByOrder[order.Key] = order.Sum(t => t.Quantity);
 
                 _logger.LogInformation(
                     "[Service] [BingX] [Spot] [Position] История загружена: {Symbol}, {Count} сделок за {Pages} страниц, Qty={Qty}, Entry={Entry}",
