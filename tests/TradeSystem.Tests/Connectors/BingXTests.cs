@@ -503,22 +503,25 @@ public class BingXTests
     }
 
     // The spot position starts from the fill history and follows fills; one made while the starting position goes out
-    // (after the history was read) still counts, and the one the history holds is not counted again.
+    // (after the history was read) still counts, and the one the history holds is not counted again. Once nobody
+    // follows it, the next subscriber starts from the history again, with the fills made meanwhile.
     [Fact]
-    public async Task Spot_position_counts_a_fill_made_while_it_starts()
+    public async Task Spot_position_counts_fills_made_while_it_starts_or_while_nobody_follows_it()
     {
         await using var host = await HostWithCredentials();
         host.Server.AddHttpRoute("POST", "/openApi/user/auth/userDataStream", """{"listenKey":"LK-123"}""");
         host.Server.AddWebSocketRule("/spot-private");
         host.Server.AddWebSocketRule("/swap-private");
-        host.Server.AddHttpRoute("GET", "/openApi/spot/v1/trade/myTrades", """{"code":0,"msg":"","data":{"fills":[{"symbol":"BTC-USDT","id":1,"orderId":900,"price":"60000","qty":"0.001","commission":"0","commissionAsset":"USDT","time":1700000000000,"isBuyer":true}]}}""");
+        var history = new HttpRoute { Method = "GET", Path = "/openApi/spot/v1/trade/myTrades", Body = """{"code":0,"msg":"","data":{"fills":[{"symbol":"BTC-USDT","id":1,"orderId":900,"price":"60000","qty":"0.001","commission":"0","commissionAsset":"USDT","time":1700000000000,"isBuyer":true}]}}""" };
+        host.Server.AddHttpRoute(history);
         string Fill(long orderId, string cumulative) => $$$"""{"dataType":"spot.executionReport","data":{"e":"executionReport","E":1700000000100,"s":"BTC-USDT","S":"BUY","o":"LIMIT","q":"{{{cumulative}}}","p":"60000","x":"TRADE","X":"FILLED","i":{{{orderId}}},"l":"{{{cumulative}}}","z":"{{{cumulative}}}","L":"60000","n":"0","N":"USDT","T":1700000000100}}""";
         var seen = 0;
         using var reports = host.Get<SubscribeToUserDataUseCase>().SubscribeExecutionReports(r => { if (r.Symbol == "BTC-USDT") Interlocked.Increment(ref seen); });
         await host.Server.WaitForClientAsync("/spot-private", Wait);
         var amounts = new List<decimal>();
 
-        using var position = host.Get<BingXSpotPositionStreamService>().SubscribePosition(BtcSpot).Subscribe(p =>
+        var positions = host.Get<BingXSpotPositionStreamService>();
+        var position = positions.SubscribePosition(BtcSpot).Subscribe(p =>
         {
             if (amounts.Count == 0)
             {
@@ -532,6 +535,9 @@ public class BingXTests
         await Eventually(() => { lock (amounts) return amounts.Contains(0.003m); });
         Assert.Equal(0.001m, amounts[0]);
         Assert.DoesNotContain(0.004m, amounts);
+        position.Dispose();
+        history.Body = history.Body.Replace("}]}}", """},{"symbol":"BTC-USDT","id":2,"orderId":901,"price":"60000","qty":"0.002","time":1700000000100,"isBuyer":true},{"symbol":"BTC-USDT","id":3,"orderId":902,"price":"60000","qty":"0.004","time":1700000000200,"isBuyer":true}]}}""");
+        Assert.Equal(0.007m, (await positions.SubscribePosition(BtcSpot).FirstAsync().ToTask().WaitAsync(Wait)).PositionAmt);
     }
 
     // The perpetual fill history (fees as positive costs) and the position's average price worked back from it.

@@ -36,6 +36,8 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
     /// for the same fill is not applied twice.
     /// </summary>
     private readonly ConcurrentDictionary<long, decimal> _lastAccBaseByOrder = new();
+    private readonly Dictionary<string, int> _subscriberCounts = new();
+    private readonly object _subscriberLock = new();
 
     public bool SupportsPositions => true;
 
@@ -78,7 +80,12 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
         return Observable.Create<IPosition>(async (observer, cancellationToken) =>
         {
             // Per-key tracker — разные символы не делят общий tracker (BingX Spot audit C9).
-            var tracker = _trackers.GetOrAdd(symbol, s => new SpotPositionTracker(s, baseAsset, quoteAsset, _logger));
+            SpotPositionTracker tracker;
+            lock (_subscriberLock)
+            {
+                tracker = _trackers.GetOrAdd(symbol, s => new SpotPositionTracker(s, baseAsset, quoteAsset, _logger));
+                _subscriberCounts[symbol] = _subscriberCounts.TryGetValue(symbol, out var count) ? count + 1 : 1;
+            }
             
             // Fills are taken from before the history load and held until the initial position is
             // out, so a fill made in between is not lost; one the history already holds is skipped
@@ -117,8 +124,8 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
                 // Инициализация из истории (per-key — у каждого символа, который впервые подписан на стрим)
                 if (!tracker.IsInitialized)
                 {
-                    // Only the first subscriber of a symbol (or the first after a reset) loads
-                    // history; later ones see the tracker already initialized.
+                    // Only the first subscriber of a symbol (or the first after a reset or after the
+                    // last one left) loads history; later ones see the tracker already initialized.
                     await InitializeTrackerFromHistory(tracker, symbol, cancellationToken);
                 }
                 
@@ -139,13 +146,14 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
                     heldReports.Clear();
                 }
                 
-                // audit C9: Disposable.Create без finally _trackers.TryRemove — tracker
-                // остаётся per-key для следующих подписчиков того же символа (стабильный).
+                // The tracker is dropped when its last subscriber leaves, so the next one reloads
+                // history and fills made while nobody followed the symbol are not missed.
                 return new CompositeDisposable(
                     executionReportSubscription,
                     Disposable.Create(() =>
                     {
                         _logger.LogInformation("[Service] [BingX] [Spot] [Position] Отписка от позиции: {Symbol}", symbol);
+                        ReleaseTracker(symbol);
                     })
                 );
             }
@@ -153,6 +161,7 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
             {
                 _logger.LogError(ex, "[Service] [BingX] [Spot] [Position] Ошибка инициализации: {Symbol}", symbol);
                 executionReportSubscription.Dispose();
+                ReleaseTracker(symbol);
                 observer.OnError(ex);
                 // After OnError nothing remains to release, so an empty disposable is returned.
                 return Disposable.Empty;
@@ -160,6 +169,22 @@ public sealed class BingXSpotPositionStreamService : IPositionStreamService, IAc
         });
     }
     
+    private void ReleaseTracker(string symbol)
+    {
+        lock (_subscriberLock)
+        {
+            if (!_subscriberCounts.TryGetValue(symbol, out var count))
+                return;
+            if (count > 1)
+            {
+                _subscriberCounts[symbol] = count - 1;
+                return;
+            }
+            _subscriberCounts.Remove(symbol);
+            _trackers.TryRemove(symbol, out _);
+        }
+    }
+
     /// <summary>
     /// Only reacts to resets for BingX; other exchange ids are ignored.
     /// </summary>
