@@ -83,18 +83,11 @@ public sealed class HyperliquidSpotPositionStreamService(
                 var tracker = _trackers.GetOrAdd(symbol,
                     s => new SpotPositionTracker(s, baseAsset, quoteAsset, logger));
 
-                // HTTP-сверка истории сделок выполняется один раз за время жизни трекера
-                if (!tracker.IsInitialized)
-                    await InitializeFromHistoryAsync(tracker, symbol, cancellationToken)
-                        .ConfigureAwait(false);
-
-                // The first value is published before the fill subscription starts, so a
-                // subscriber always receives a starting position, even when history failed and the
-                // tracker was reset to empty.
-                observer.OnNext(SpotPosition.FromTracker(tracker, tracker.EntryPrice));
-                logger.LogInformation("{Tag} Начальная позиция {Symbol}: Qty={Qty}, Entry={Entry}",
-                    Tag, symbol, tracker.Quantity, tracker.EntryPrice);
-
+                // Fills are taken from before the history load and held until the first value is
+                // out, so a fill made in between is not lost; one the history already holds is
+                // skipped by the tracker by its trade id.
+                var heldReports = new List<IExecutionReport>();
+                var holding = true;
                 // Only standalone trade fills with a positive executed quantity move the position;
                 // other report types and zero-size fills are dropped here before they reach the
                 // tracker.
@@ -104,12 +97,41 @@ public sealed class HyperliquidSpotPositionStreamService(
                                 && r.IsStandaloneFill
                                 && r.LastExecutedQuantity > 0m)
                     .Subscribe(
-                        report => ProcessFill(tracker, report, observer),
+                        report =>
+                        {
+                            lock (heldReports)
+                            {
+                                if (holding)
+                                    heldReports.Add(report);
+                                else
+                                    ProcessFill(tracker, report, observer);
+                            }
+                        },
                         exception =>
                         {
                             logger.LogError(exception, "{Tag} Ошибка execution reports: {Symbol}", Tag, symbol);
                             observer.OnError(exception);
                         }));
+
+                // HTTP-сверка истории сделок выполняется один раз за время жизни трекера
+                if (!tracker.IsInitialized)
+                    await InitializeFromHistoryAsync(tracker, symbol, cancellationToken)
+                        .ConfigureAwait(false);
+
+                // The first value is published before held fills are applied, so a subscriber
+                // always receives a starting position, even when history failed and the tracker
+                // was reset to empty.
+                observer.OnNext(SpotPosition.FromTracker(tracker, tracker.EntryPrice));
+                logger.LogInformation("{Tag} Начальная позиция {Symbol}: Qty={Qty}, Entry={Entry}",
+                    Tag, symbol, tracker.Quantity, tracker.EntryPrice);
+
+                lock (heldReports)
+                {
+                    holding = false;
+                    foreach (var report in heldReports)
+                        ProcessFill(tracker, report, observer);
+                    heldReports.Clear();
+                }
             }
             catch (Exception ex)
             {
