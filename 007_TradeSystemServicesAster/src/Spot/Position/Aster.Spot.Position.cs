@@ -105,6 +105,12 @@ public sealed class AsterSpotPositionStreamService : IPositionStreamService, IAc
 
         return Observable.Create<IPosition>(async (observer, cancellationToken) =>
         {
+            // Fills are taken from before the history load and held until the initial snapshot is
+            // out, so a fill made in between is not lost; one the history already holds is skipped
+            // by its trade id.
+            var heldReports = new List<IExecutionReport>();
+            var holding = true;
+            var subscription = new CompositeDisposable();
             try
             {
                 // Trackers are shared between subscribers to the same symbol; only the first
@@ -112,6 +118,30 @@ public sealed class AsterSpotPositionStreamService : IPositionStreamService, IAc
                 var tracker = _trackers.GetOrAdd(
                     symbol,
                     s => new SpotPositionTracker(s, baseAsset, quoteAsset, _logger));
+
+                subscription.Add(
+                    _userDataStream.SubscribeExecutionReports()
+                        .Where(r =>
+                            string.Equals(r.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
+                            r.ExecutionType == ExecutionType.Trade)
+                        .Subscribe(
+                            report =>
+                            {
+                                lock (heldReports)
+                                {
+                                    if (holding)
+                                        heldReports.Add(report);
+                                    else
+                                        ProcessFill(tracker, report, observer);
+                                }
+                            },
+                            error =>
+                            {
+                                _logger.LogError(error,
+                                    "[Service] [Aster] [Spot] [Position] Ошибка execution reports: {Symbol}",
+                                    symbol);
+                                observer.OnError(error);
+                            }));
 
                 if (!tracker.IsInitialized)
                 {
@@ -126,22 +156,13 @@ public sealed class AsterSpotPositionStreamService : IPositionStreamService, IAc
                     "[Service] [Aster] [Spot] [Position] Начальная позиция {Symbol}: Qty={Qty}, Entry={Entry}",
                     symbol, tracker.Quantity, tracker.EntryPrice);
 
-                var subscription = new CompositeDisposable();
-
-                subscription.Add(
-                    _userDataStream.SubscribeExecutionReports()
-                        .Where(r =>
-                            string.Equals(r.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
-                            r.ExecutionType == ExecutionType.Trade)
-                        .Subscribe(
-                            report => ProcessFill(tracker, report, observer),
-                            error =>
-                            {
-                                _logger.LogError(error,
-                                    "[Service] [Aster] [Spot] [Position] Ошибка execution reports: {Symbol}",
-                                    symbol);
-                                observer.OnError(error);
-                            }));
+                lock (heldReports)
+                {
+                    holding = false;
+                    foreach (var report in heldReports)
+                        ProcessFill(tracker, report, observer);
+                    heldReports.Clear();
+                }
 
                 return subscription;
             }
@@ -152,6 +173,7 @@ public sealed class AsterSpotPositionStreamService : IPositionStreamService, IAc
                     symbol);
                 // The history loader swallows its own failures, so this path mostly catches
                 // tracker or snapshot errors; the sequence ends with no subscription left open.
+                subscription.Dispose();
                 observer.OnError(ex);
                 return Disposable.Empty;
             }
