@@ -94,6 +94,31 @@ public sealed class MexcSpotPositionStreamService(
                 }
                 disposables.Add(Disposable.Create(() => ReleaseTracker(symbol)));
 
+                // Fills are taken from before the history load and held until the initial snapshot
+                // is out, so a fill made in between is not lost; one the history already holds is
+                // skipped by its trade id.
+                var heldReports = new List<IExecutionReport>();
+                var holding = true;
+                var subscription = _userDataStreamService.SubscribeExecutionReports()
+                    .Where(rep => string.Equals(rep.Symbol, symbol, StringComparison.OrdinalIgnoreCase) && rep.ExecutionType == ExecutionType.Trade)
+                    .Subscribe(
+                        report =>
+                        {
+                            lock (heldReports)
+                            {
+                                if (holding)
+                                    heldReports.Add(report);
+                                else
+                                    ProcessExecutionReport(tracker, report, observer);
+                            }
+                        },
+                        ex => {
+                            _logger.LogError(ex, "Ошибка в потоке исполнений спотового трекера для {Symbol}", symbol);
+                            observer.OnError(ex);
+                        });
+
+                disposables.Add(subscription);
+
                 // History is loaded only once per tracker, which is dropped when its last subscriber
                 // leaves; later subscribers get the cached state immediately.
                 if (!tracker.IsInitialized)
@@ -101,21 +126,19 @@ public sealed class MexcSpotPositionStreamService(
                     await InitializeTrackerFromHistoryAsync(tracker, symbol, cancellationToken).ConfigureAwait(false);
                 }
 
-                // The initial snapshot is emitted before subscribing to the feed, so a fill
-                // arriving between the two is not applied here.
+                // The initial snapshot is emitted before the held fills are applied, so a
+                // subscriber always gets a position even when no trade arrives.
                 var initialPosition = SpotPosition.FromTracker(tracker, tracker.EntryPrice);
                 observer.OnNext(initialPosition);
 
-                var subscription = _userDataStreamService.SubscribeExecutionReports()
-                    .Where(rep => string.Equals(rep.Symbol, symbol, StringComparison.OrdinalIgnoreCase) && rep.ExecutionType == ExecutionType.Trade)
-                    .Subscribe(
-                        report => ProcessExecutionReport(tracker, report, observer),
-                        ex => {
-                            _logger.LogError(ex, "Ошибка в потоке исполнений спотового трекера для {Symbol}", symbol);
-                            observer.OnError(ex);
-                        });
+                lock (heldReports)
+                {
+                    holding = false;
+                    foreach (var report in heldReports)
+                        ProcessExecutionReport(tracker, report, observer);
+                    heldReports.Clear();
+                }
 
-                disposables.Add(subscription);
                 disposables.Add(Disposable.Create(() => _logger.LogInformation("Отписка от позиций трекера {Symbol}.", symbol)));
             }
             catch (Exception ex)
