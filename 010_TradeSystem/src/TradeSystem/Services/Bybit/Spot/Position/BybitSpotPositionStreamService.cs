@@ -34,6 +34,10 @@ public sealed class BybitSpotPositionStreamService : IPositionStreamService, IAc
     // 跨端切换时需要重置所有现货持仓跟踪器。
     private readonly ConcurrentDictionary<string, SpotPositionTracker> _trackers = new();
 
+    // Order updates carry no trade id, so each order's filled total already counted (from history
+    // or an earlier report) keeps a report from being applied twice.
+    private readonly ConcurrentDictionary<long, decimal> _filledByOrder = new();
+
     // ==================== 构造函数 ====================
 
     public BybitSpotPositionStreamService(
@@ -80,9 +84,9 @@ public sealed class BybitSpotPositionStreamService : IPositionStreamService, IAc
 
     /// <summary>
     /// 订阅指定 instrument 的现货持仓流。
-    /// 1. 拉取历史记录并初始化 tracker
-    /// 2. 发射初始持仓
-    /// 3. 订阅私有 WS execution 频道，实时更新相关成交记录
+    /// 1. 订阅私有 WS execution 频道，实时更新相关成交记录（初始持仓发射前先暂存）
+    /// 2. 拉取历史记录并初始化 tracker
+    /// 3. 发射初始持仓，再应用暂存的成交
     /// </summary>
     public IObservable<IPosition> SubscribePosition(Instrument instrument)
     {
@@ -100,8 +104,38 @@ public sealed class BybitSpotPositionStreamService : IPositionStreamService, IAc
             var disposable = new CompositeDisposable();
             try
             {
-                // 1. 确保 tracker 初始化完成，再订阅成交流
+                // 1. 先订阅成交流，再确保 tracker 初始化完成
                 var tracker = _trackers.GetOrAdd(symbol, _ => new SpotPositionTracker(symbol, baseAsset, quoteAsset, _logger));
+
+                // Fills are taken from before the history load and held until the initial snapshot
+                // is out, so a fill made in between is not lost; one the history already holds is
+                // skipped by its order's filled total.
+                var heldReports = new List<IExecutionReport>();
+                var holding = true;
+                // 订阅实时 execution 推送
+                var subscription = _userDataStreamService.SubscribeExecutionReports()
+                    .Where(report =>
+                        string.Equals(report.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
+                        report.ExecutionType == ExecutionType.Trade)
+                    .Subscribe(
+                        report =>
+                        {
+                            lock (heldReports)
+                            {
+                                if (holding)
+                                    heldReports.Add(report);
+                                else
+                                    ProcessExecution(tracker, report, observer);
+                            }
+                        },
+                        error =>
+                        {
+                            _logger.LogError(error, "Bybit 现货持仓订阅出错，Symbol={Symbol}", symbol);
+                            observer.OnError(error);
+                        });
+
+                disposable.Add(subscription);
+
                 // A failed or empty history load leaves the tracker reset, so the next
                 // subscription to this symbol retries the load instead of streaming from a wrong
                 // base.
@@ -117,20 +151,14 @@ public sealed class BybitSpotPositionStreamService : IPositionStreamService, IAc
                     tracker.Quantity,
                     tracker.EntryPrice);
 
-                // 2. 订阅实时 execution 推送
-                var subscription = _userDataStreamService.SubscribeExecutionReports()
-                    .Where(report =>
-                        string.Equals(report.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
-                        report.ExecutionType == ExecutionType.Trade)
-                    .Subscribe(
-                        report => ProcessExecution(tracker, report, observer),
-                        error =>
-                        {
-                            _logger.LogError(error, "Bybit 现货持仓订阅出错，Symbol={Symbol}", symbol);
-                            observer.OnError(error);
-                        });
+                lock (heldReports)
+                {
+                    holding = false;
+                    foreach (var report in heldReports)
+                        ProcessExecution(tracker, report, observer);
+                    heldReports.Clear();
+                }
 
-                disposable.Add(subscription);
                 disposable.Add(Disposable.Create(() =>
                     _logger.LogInformation("Bybit 现货持仓订阅已取消，Symbol={Symbol}", symbol)));
             }
@@ -153,6 +181,15 @@ public sealed class BybitSpotPositionStreamService : IPositionStreamService, IAc
     {
         try
         {
+            // A report whose filled total is already counted for its order only re-emits the
+            // current snapshot.
+            if (report.CumulativeFilledQuantity <= _filledByOrder.GetValueOrDefault(report.OrderId, 0m))
+            {
+                observer.OnNext(SpotPosition.FromTracker(tracker, tracker.EntryPrice));
+                return;
+            }
+            _filledByOrder[report.OrderId] = report.CumulativeFilledQuantity;
+
             var trade = new ExecutionTrade(
                 report.Symbol, report.TradeId, report.OrderId, report.Side,
                 report.LastExecutedPrice, report.LastExecutedQuantity, report.CommissionAmount,
@@ -222,6 +259,8 @@ public sealed class BybitSpotPositionStreamService : IPositionStreamService, IAc
                 // execution order, whatever order the pages came back in.
                 var rawList = result.Fills.OrderBy(t => t.Time).ToList();
                 tracker.InitializeFromTrades(rawList);
+                foreach (var order in rawList.GroupBy(t => t.OrderId))
+                    _filledByOrder[order.Key] = order.Sum(t => t.Quantity);
 
                 _logger.LogInformation("Bybit 现货交易历史初始化完成，Symbol={Symbol}, 记录数={Count}, pages={Pages}, 持仓={Qty}@{Entry}",
                     symbol, rawList.Count, result.PagesLoaded, tracker.Quantity, tracker.EntryPrice);
