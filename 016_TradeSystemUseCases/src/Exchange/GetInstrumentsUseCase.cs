@@ -145,8 +145,8 @@ public sealed class GetInstrumentsUseCase
 
             // ── 層 3：兩層都沒 → 上游 API 抓取 ──
             var fetched = await FetchFromUpstreamAsync(exchangeId, cancellationToken);
-            // An empty result (both markets failed or the caller cancelled) is not cached, so the
-            // next call asks the exchange again.
+            // An empty result (both markets failed) is not cached, so the next call asks the
+            // exchange again. A cancelled call throws here and caches nothing.
             if (fetched.Count > 0) s_memCache[memKey] = fetched;
             // The disk write runs in the background with the caller's data. A refresh writing the
             // same file at the same time can collide; the collision is caught and logged by
@@ -240,8 +240,8 @@ public sealed class GetInstrumentsUseCase
         var t = FetchAnyMarketAsync(exchangeId, MarketType.Futures, cancellationToken);
         var s = FetchAnyMarketAsync(exchangeId, MarketType.Spot, cancellationToken);
         // Both tasks are started before the await, so the two markets load at the same time.
-        // FetchAnyMarketAsync never throws, so WhenAll never faults here, and reading Result
-        // afterwards does not block.
+        // FetchAnyMarketAsync throws only when the caller cancels, which WhenAll passes on;
+        // otherwise reading Result afterwards does not block.
         await Task.WhenAll(t, s);
 
         var linearList = t.Result;
@@ -268,6 +268,8 @@ public sealed class GetInstrumentsUseCase
 
     /// <summary>
     /// 取得單一市場的合約清單；交易所不支援該市場或載入失敗時回傳空集合，不拋例外。
+    /// A load stopped by the caller's cancellation is not a failure: it throws, so a cancelled
+    /// call is not returned or cached as a list.
     /// </summary>
     private async Task<IReadOnlyCollection<Instrument>> FetchAnyMarketAsync(
         string exchangeId,
@@ -290,7 +292,7 @@ public sealed class GetInstrumentsUseCase
                 result.Count, exchangeId, marketType);
             return result;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex,
                 "合約載入失敗，以空清單代替：{ExchangeId}, {MarketType}",

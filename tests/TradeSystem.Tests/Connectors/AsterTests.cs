@@ -111,15 +111,23 @@ public class AsterTests
     }
 
     // A load that found nothing (both markets failed) is not kept: the next call asks the exchange again.
+    // A call cancelled while one market still loads throws instead of keeping the other market alone.
     [Fact]
-    public async Task All_instruments_load_on_the_call_after_a_failed_one()
+    public async Task All_instruments_load_on_the_call_after_a_failed_or_cancelled_one()
     {
         await using var host = Host();
         var useCase = host.Get<GetInstrumentsUseCase>();
         Assert.Empty(await useCase.ExecuteAll("Aster"));
 
         host.Server.AddHttpRoute("GET", "/fapi/v3/exchangeInfo", FuturesExchangeInfo);
-        Assert.Equal("BTCUSDT", Assert.Single(await useCase.ExecuteAll("Aster")).Symbol.Value);
+        var spot = new HttpRoute { Method = "GET", Path = "/api/v3/exchangeInfo", DelayMs = 3000,
+            Body = """{"symbols":[{"symbol":"ASTERUSDT","status":"TRADING","baseAsset":"ASTER","quoteAsset":"USDT"}]}""" };
+        host.Server.AddHttpRoute(spot);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => useCase.ExecuteAll("Aster", cancel.Token));
+
+        spot.DelayMs = 0;
+        Assert.Equal(new[] { "ASTERUSDT", "BTCUSDT" }, (await useCase.ExecuteAll("Aster")).Select(i => i.Symbol.Value));
     }
 
     // REST snapshot plus buffered depth diffs give the book; aggTrade gives trades (m=true: the seller took).
