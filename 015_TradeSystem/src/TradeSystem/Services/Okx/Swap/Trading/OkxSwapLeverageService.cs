@@ -280,7 +280,7 @@ public sealed class OkxSwapLeverageService : OkxAuthenticatedHttpService, ILever
                 return cachedMgnMode;
 
             var result = await GetSigned<AccountConfigResponse>(
-                OkxEndpoints.AccountBalance, string.Empty, credentials, cancellationToken);
+                OkxEndpoints.AccountConfig, string.Empty, credentials, cancellationToken);
 
             // Cross is the default and is cached even when the request fails or returns no rows. A
             // failed first lookup therefore fixes cross for the life of the instance.
