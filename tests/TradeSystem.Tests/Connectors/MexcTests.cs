@@ -25,6 +25,7 @@ using TradeSystem.UseCases.Exchange;
 using TradeSystem.UseCases.Listings;
 using TradeSystem.UseCases.Position;
 using TradeSystem.UseCases.Trading;
+using TradeSystem.UseCases.UserData;
 
 namespace TradeSystem.Tests;
 
@@ -356,6 +357,25 @@ public class MexcTests
                 request.Query.Split('&').Select(p => p.Split('=')[0]));
             Assert.Equal(Hmac(ApiKey + request.Headers["Request-Time"] + request.Query), request.Headers["Signature"]);
             await host.Composition.StopAsync();
+        });
+    }
+
+    // The futures fill endpoint gives at most 100 fills a page, so the chart's 500 fills are read page by page until a
+    // short page: 100 on page 1 and one more on page 2 give 101.
+    [Fact]
+    public async Task Futures_fill_history_reads_on_past_the_first_page_of_100()
+    {
+        await using var host = Host();
+        string Fill(int id) => $$"""{"id":"{{id}}","symbol":"BTC_USDT","side":1,"vol":1,"price":100,"feeCurrency":"USDT","fee":0,"timestamp":{{1700000000000 + id}},"profit":0,"orderId":"{{id}}","taker":true}""";
+        host.Server.AddHttpRoute(new HttpRoute { Method = "GET", Path = "/api/v1/private/order/list/order_deals", Query = "page_num=1",
+            Body = $$"""{"success":true,"code":0,"data":[{{string.Join(",", Enumerable.Range(1, 100).Select(Fill))}}]}""" });
+        host.Server.AddHttpRoute(new HttpRoute { Method = "GET", Path = "/api/v1/private/order/list/order_deals", Query = "page_num=2",
+            Body = $$"""{"success":true,"code":0,"data":[{{Fill(101)}}]}""" });
+        await WithCredentials(host, async () =>
+        {
+            var futures = await host.Get<GetCompletedTradesForChartUseCase>().LoadFillsAndTradesSnapshot("mexc", MarketType.Futures, "BTC_USDT");
+
+            Assert.Equal(Enumerable.Range(1, 101).Select(id => (long)id), futures.Fills.Select(f => f.TradeId).Order());
         });
     }
 }

@@ -92,9 +92,14 @@ public sealed class MexcFuturesUserTradeHistoryService
             }
 
             var allTrades = new List<MexcFuturesUserTradeDto>();
-            // Fetch symbols one after another.
+            // Fetch symbols one after another, each page by page until a short page or the limit.
             foreach (var quoteAsset in quoteAssets)
-                allTrades.AddRange(await FetchTradesForSymbol(quoteAsset, pageSize, effectiveStartTime, effectiveEndTime, credentials).ConfigureAwait(false));
+                for (var pageNum = 1; allTrades.Count < limit; pageNum++)
+                {
+                    var page = await FetchTradesForSymbol(quoteAsset, pageNum, pageSize, effectiveStartTime, effectiveEndTime, credentials).ConfigureAwait(false);
+                    allTrades.AddRange(page.Take(limit - allTrades.Count));
+                    if (page.Count < pageSize) break;
+                }
 
             var allTradesList = new List<IUserTrade>(allTrades.Count);
             foreach (var dto in allTrades)
@@ -150,7 +155,7 @@ public sealed class MexcFuturesUserTradeHistoryService
         {
             // 1 page limit=1 for discovery
             var testTrades = await FetchTradesForSymbol(
-                $"BTC_{s_quoteAssets[0]}", 1, startTime, endTime, credentials).ConfigureAwait(false);
+                $"BTC_{s_quoteAssets[0]}", 1, 1, startTime, endTime, credentials).ConfigureAwait(false);
             if (testTrades.Count == 0)
             {
                 // If BTC_USDT returns nothing, just use USDT as primary
@@ -175,7 +180,7 @@ public sealed class MexcFuturesUserTradeHistoryService
     }
 
     private async Task<List<MexcFuturesUserTradeDto>> FetchTradesForSymbol(
-        string symbol, int pageSize, long startTime, long endTime, ExchangeCredentials credentials)
+        string symbol, int pageNum, int pageSize, long startTime, long endTime, ExchangeCredentials credentials)
     {
         var timeDivisor = Volatile.Read(ref s_timeDivisor);
         // A known unit is used directly. If the API returns error 6003, detection is reset and the
@@ -184,7 +189,7 @@ public sealed class MexcFuturesUserTradeHistoryService
         {
             try
             {
-                return await FetchTradesInner(symbol, pageSize, startTime, endTime, timeDivisor, credentials).ConfigureAwait(false);
+                return await FetchTradesInner(symbol, pageNum, pageSize, startTime, endTime, timeDivisor, credentials).ConfigureAwait(false);
             }
             catch (MexcFuturesApiException ex) when (ex.Code == 6003)
             {
@@ -198,7 +203,7 @@ public sealed class MexcFuturesUserTradeHistoryService
         {
             // Detection tries milliseconds first and stores the unit only after a request
             // succeeds. Errors other than 6003 propagate without anything being stored.
-            var trades = await FetchTradesInner(symbol, pageSize, startTime, endTime, 1, credentials).ConfigureAwait(false);
+            var trades = await FetchTradesInner(symbol, pageNum, pageSize, startTime, endTime, 1, credentials).ConfigureAwait(false);
             Volatile.Write(ref s_timeDivisor, 1);
             Logger.LogInformation("Trade history: millisecond timestamps accepted.");
             return trades;
@@ -210,17 +215,17 @@ public sealed class MexcFuturesUserTradeHistoryService
 
         // A seconds value is the millisecond timestamp divided by 1000, which truncates, so
         // 1700000000999 becomes 1700000000.
-        var retry = await FetchTradesInner(symbol, pageSize, startTime, endTime, 1000, credentials).ConfigureAwait(false);
+        var retry = await FetchTradesInner(symbol, pageNum, pageSize, startTime, endTime, 1000, credentials).ConfigureAwait(false);
         Volatile.Write(ref s_timeDivisor, 1000);
         Logger.LogInformation("Trade history: second timestamps accepted.");
         return retry;
     }
 
     private Task<List<MexcFuturesUserTradeDto>> FetchTradesInner(
-        string symbol, int pageSize, long startTime, long endTime, int timeDivisor, ExchangeCredentials credentials)
+        string symbol, int pageNum, int pageSize, long startTime, long endTime, int timeDivisor, ExchangeCredentials credentials)
     {
         var query = $"symbol={symbol}" +
-            $"&page_num=1&page_size={pageSize}" +
+            $"&page_num={pageNum}&page_size={pageSize}" +
             $"&start_time={startTime / timeDivisor}&end_time={endTime / timeDivisor}";
         return GetSigned<List<MexcFuturesUserTradeDto>>("/api/v1/private/order/list/order_deals", query, credentials);
     }
