@@ -65,6 +65,9 @@ internal sealed class OrderItem
     [JsonPropertyName("stopOrderType")]
     public string? StopOrderType { get; set; }
 
+    [JsonPropertyName("reduceOnly")]
+    public bool? ReduceOnly { get; set; }
+
     /// <summary>
     /// No mapper shown here reads this field.
     /// </summary>

@@ -472,6 +472,21 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
     {
         try
         {
+            // The replacement keeps the condition's order type, limit price and reduce-only flag,
+            // so the condition is read before it is cancelled.
+            var originalResponse = await GetSigned<OrderListResponse>(
+                "/v5/order/realtime",
+                $"category={category}&symbol={symbol}&" + (string.IsNullOrEmpty(clientOrderId) ? "orderId=" + orderId?.ToString(CultureInfo.InvariantCulture) : "orderLinkId=" + clientOrderId),
+                credentials,
+                cancellationToken);
+            var original = originalResponse.Result?.List?.FirstOrDefault();
+            if (original is null)
+            {
+                var readError = $"Разворот заявки прерван: условие не найдено, RetCode {originalResponse.RetCode}: {originalResponse.RetMsg ?? "нет"}";
+                Logger.LogWarning("[{MarketType}] {Message}", MarketTypeLabel, readError);
+                return OrderModifyResult.Failed(readError, originalResponse.RetCode);
+            }
+
             var cancelRequest = new OrderRequest
             {
                 Category = category,
@@ -507,22 +522,22 @@ public sealed class BybitOrderExecutionService : BaseBybitSignedHttpService, IOr
             var formattedQuantity = FormatDecimal(TruncateDecimal(quantity, GetDecimalPlaces(quantity)));
             var triggerPrice = FormatDecimal(newPrice);
 
-            // The replacement is always a conditional Market order with no reduceOnly flag, even
-            // if the cancelled order was a Limit condition or reduce-only.
+            // A Limit condition stays Limit at its own price, and a reduce-only one stays reduce-only.
+            var isLimit = original.OrderType == "Limit";
             var createRequest = new CreateOrderRequest
             {
                 Category = category,
                 Symbol = symbol,
                 Side = sideValue,
-                OrderType = "Market",
+                OrderType = isLimit ? "Limit" : "Market",
                 Qty = formattedQuantity,
-                Price = null,
+                Price = isLimit ? original.Price : null,
                 TimeInForce = null,
                 TriggerPrice = triggerPrice,
                 TriggerBy = "LastPrice",
                 TriggerDirection = triggerDirection,
                 OrderLinkId = newOrderLinkId,
-                ReduceOnly = null,
+                ReduceOnly = original.ReduceOnly == true ? true : null,
                 OrderFilter = category == "linear" ? "StopOrder" : null,
                 PositionIdx = null
             };
