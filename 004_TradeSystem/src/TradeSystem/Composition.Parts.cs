@@ -155,6 +155,7 @@ public sealed partial class Composition
         services.AddSingleton<ITabService, InMemoryTabService>();
         services.AddSingleton<ISoundService, LoggingSoundService>();
         services.AddSingleton<IExternalScreenerHandler, LoggingExternalScreenerHandler>();
+        services.AddSingleton<IOrderBookStateProvider, InMemoryOrderBookStateProvider>();
     }
 
     private static void AddUseCases(IServiceCollection services)

@@ -224,6 +224,27 @@ public class BybitTests
         Assert.Equal("{\"category\":\"spot\",\"symbol\":\"BTCUSDT\",\"orderId\":\"1321003749386327552\"}", Last(host, "/v5/order/cancel").Body);
     }
 
+    // A sell stop moved above the market (mid 2001) must fire on a rise: it is cancelled and placed again with
+    // triggerDirection 1, keeping its limit price and reduce-only flag.
+    [Fact]
+    public async Task Linear_condition_moved_past_the_market_is_placed_again_on_the_other_side_as_it_was()
+    {
+        await using var host = TestHost.Create();
+        await SaveCredentials(host);
+        host.Server.AddHttpRoute("GET", "/v5/order/realtime", Result("{\"list\":[{\"orderId\":\"1321003749386327552\",\"orderLinkId\":\"abc\",\"symbol\":\"ETHUSDT\",\"orderType\":\"Limit\",\"price\":\"1890\",\"reduceOnly\":true}]}"));
+        host.Server.AddHttpRoute("POST", "/v5/order/cancel", Result("{\"orderId\":\"1321003749386327552\",\"orderLinkId\":\"abc\"}"));
+        host.Server.AddHttpRoute("POST", "/v5/order/create", Result("{\"orderId\":\"1321003749386327553\",\"orderLinkId\":\"stop-1\"}"));
+        host.Get<IOrderBookStateProvider>().UpdateBestPrices("ETHUSDT", 2000m, 2002m);
+
+        var modified = await host.Get<ModifyOrderUseCase>().Execute("Bybit", MarketType.Futures, "ETHUSDT", 1321003749386327552, "abc", 2100m, 0.5m, OrderSide.Sell, DateTimeOffset.UtcNow, kind: ActiveOrderKind.PendingStop);
+
+        Assert.True(modified.Success, modified.ErrorMessage);
+        Assert.Equal("{\"category\":\"linear\",\"symbol\":\"ETHUSDT\",\"orderLinkId\":\"abc\"}", Last(host, "/v5/order/cancel").Body);
+        var create = Last(host, "/v5/order/create").Body;
+        foreach (var part in new[] { "\"orderType\":\"Limit\"", "\"price\":\"1890\"", "\"triggerPrice\":\"2100\"", "\"triggerDirection\":1", "\"reduceOnly\":true" })
+            Assert.Contains(part, create);
+    }
+
     [Fact]
     public async Task Spot_open_orders_with_the_filled_part_taken_off_and_a_plain_limit_cancelled_in_bulk()
     {
