@@ -485,6 +485,23 @@ public class GateIoTests
         Assert.Equal("10001", frame.RootElement.GetProperty("payload")[0].GetString());
     }
 
+    [Fact]
+    public async Task A_partly_filled_spot_order_keeps_in_the_active_orders_what_is_left()
+    {
+        await using var host = Host();
+        await SaveCredentials(host);
+        var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        host.Server.AddWebSocketRule(SpotWs, "\"channel\":\"spot.orders\",\"event\":\"subscribe\"",
+            "{\"time\":" + Now + ",\"time_ms\":" + nowMs + ",\"channel\":\"spot.orders\",\"event\":\"update\",\"result\":[{\"id\":\"12348\",\"text\":\"t-part\",\"create_time_ms\":\"" + nowMs + "\",\"update_time_ms\":\"" + nowMs +
+            "\",\"event\":\"update\",\"currency_pair\":\"BTC_USDT\",\"type\":\"limit\",\"side\":\"sell\",\"amount\":\"0.5\",\"price\":\"120\",\"time_in_force\":\"gtc\",\"left\":\"0.2\",\"filled_total\":\"36\",\"avg_deal_price\":\"120\"}]}");
+
+        await PrivateStreamUp(host);
+
+        // 0.3 of 0.5 filled: 0.2 is left.
+        await ServiceTestSupport.Eventually(() => host.Get<IActiveOrderStore>().Get(12348, "BTC_USDT") is { } order
+            && order.Status == OrderStatus.PartiallyFilled && order.RemainingQuantity == 0.2m, "the partly filled order with 0.2 left");
+    }
+
     // A drop of the futures private socket and its return each start a resync of Gate.io: the open orders are
     // reloaded and Resynced is published.
     [Fact]

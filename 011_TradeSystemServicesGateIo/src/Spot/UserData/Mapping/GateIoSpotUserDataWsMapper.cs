@@ -88,7 +88,7 @@ internal static class GateIoSpotUserDataWsMapper
             ExecutionType: type,
             OrderId: orderId,
             LastQuantity: executedBase,
-            CumulativeQuantity: 0m,
+            CumulativeQuantity: executedBase,
             LastPrice: avgDealPrice,
             LastQuoteQuantity: filledTotal,
             CommissionAmount: Math.Abs(GateIoJson.ReadDecimalOrDefault(item, "fee")),

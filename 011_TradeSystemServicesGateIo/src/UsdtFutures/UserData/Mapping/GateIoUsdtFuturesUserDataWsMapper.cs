@@ -83,7 +83,7 @@ internal static class GateIoUsdtFuturesUserDataWsMapper
             mappedExecution,
             orderId,
             filledBase,
-            decimal.Zero,
+            filledBase,
             average,
             filledBase * average,
             decimal.Zero,
