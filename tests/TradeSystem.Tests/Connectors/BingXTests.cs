@@ -7,6 +7,7 @@ using StandInServer;
 using TradeSystem.Abstractions.Credentials;
 using TradeSystem.Abstractions.Flip;
 using TradeSystem.Abstractions.MarketData;
+using TradeSystem.Abstractions.Notifications;
 using TradeSystem.Abstractions.Settings;
 using TradeSystem.Abstractions.Trading;
 using TradeSystem.Abstractions.UserData;
@@ -25,6 +26,7 @@ using TradeSystem.UseCases.Chart;
 using TradeSystem.UseCases.Exchange;
 using TradeSystem.UseCases.Listings;
 using TradeSystem.UseCases.MarketData;
+using TradeSystem.UseCases.Notifications;
 using TradeSystem.UseCases.Position;
 using TradeSystem.UseCases.Screener;
 using TradeSystem.UseCases.Trading;
@@ -500,6 +502,25 @@ public class BingXTests
         Assert.Contains(host.Server.Requests, q => q.Path == "/swap-private" && q.Query.Contains("listenKey=LK-123"));
         AssertSigned(host.Server.Requests.First(q => q.Method == "POST" && q.Path == "/openApi/user/auth/userDataStream"));
         await host.Server.WaitForMessageAsync(m => m.Path == "/swap-private" && m.Text == "Pong", Wait);
+    }
+
+    // A drop of the private perpetual socket by the server after it was announced as connected is published as
+    // Disconnected, so the status shown for it does not stay up.
+    [Fact]
+    public async Task A_dropped_private_socket_is_reported_disconnected()
+    {
+        await using var host = await HostWithCredentials();
+        host.Server.AddHttpRoute("POST", "/openApi/user/auth/userDataStream", """{"listenKey":"LK-123"}""");
+        host.Server.AddWebSocketRule("/swap-private");
+        host.Server.AddWebSocketRule("/spot-private");
+        var states = new ConnectorTestKit.Collector<ConnectionState>();
+        using var observing = host.Get<ObserveConnectionStatusUseCase>().Execute(info => { if (info.ServiceName == "BingX Swap User Data") states.Add(info.State); });
+        using var subscription = host.Get<SubscribeToUserDataUseCase>().SubscribeExecutionReports(_ => { });
+        await states.WaitFor(s => s == ConnectionState.Connected);
+
+        await host.Server.CloseClientsAsync("/swap-private");
+
+        await states.WaitFor(s => s == ConnectionState.Disconnected);
     }
 
     // The spot position starts from the fill history and follows fills; one made while the starting position goes out

@@ -377,7 +377,10 @@ public sealed class BingXPrivateWebSocketClient : IDisposable
                 if (!_disposed && !_cts.IsCancellationRequested)
                 {
                     _logger.LogWarning(ex, "[WebSocket] [BingX] [{Label}] [Private] Ошибка в receive loop, переподключение...", _label);
-                    lock (_sync) { _connected = false; }
+                    bool wasConnected;
+                    lock (_sync) { wasConnected = _connected; _connected = false; }
+                    if (wasConnected)
+                        _statusNotifier.Notify(new ConnectionStatusInfo(ConnectionState.Disconnected, _serviceName));
                     // Together with the sleep inside TryReconnect, a failure waits about 6 seconds
                     // before the next attempt.
                     Thread.Sleep(TimeSpan.FromSeconds(ReconnectDelaySeconds));
@@ -390,6 +393,7 @@ public sealed class BingXPrivateWebSocketClient : IDisposable
     private void TryReconnect()
     {
         bool shouldReconnect;
+        var wasConnected = false;
         lock (_sync)
         {
             // The socket state is checked again, so a connection already restored by another path
@@ -399,9 +403,13 @@ public sealed class BingXPrivateWebSocketClient : IDisposable
             if (shouldReconnect)
             {
                 _connectTaskRunning = true;
+                wasConnected = _connected;
                 _connected = false;
             }
         }
+
+        if (wasConnected)
+            _statusNotifier.Notify(new ConnectionStatusInfo(ConnectionState.Disconnected, _serviceName));
 
         if (shouldReconnect)
         {
@@ -528,6 +536,7 @@ public sealed class BingXPrivateWebSocketClient : IDisposable
 
     public void ForceReconnect()
     {
+        bool wasConnected;
         lock (_sync)
         {
             if (_disposed)
@@ -541,9 +550,13 @@ public sealed class BingXPrivateWebSocketClient : IDisposable
             }
 
             _logger.LogInformation("[WebSocket] [BingX] [{Label}] [Private] ForceReconnect запрошен", _label);
+            wasConnected = _connected;
             _connected = false;
             _connectTaskRunning = true;
         }
+
+        if (wasConnected)
+            _statusNotifier.Notify(new ConnectionStatusInfo(ConnectionState.Disconnected, _serviceName));
 
         try
         {
