@@ -398,7 +398,11 @@ public sealed class MexcSpotPrivateWebSocketClient : IDisposable
 
                     // Three seconds pass here and ScheduleReconnect may wait three more, so after
                     // an error the next connect starts about 6 s later.
-                    lock (_subscribersLock) _isConnected = false;
+                    bool wasConnected;
+                    lock (_subscribersLock) { wasConnected = _isConnected; _isConnected = false; }
+                    if (wasConnected)
+                        _statusNotifier.Notify(new ConnectionStatusInfo(
+                            ConnectionState.Disconnected, Exchanges.MexcSpot));
                     Thread.Sleep(TimeSpan.FromSeconds(ReconnectDelaySeconds));
                     ScheduleReconnect();
                 }
@@ -531,6 +535,7 @@ public sealed class MexcSpotPrivateWebSocketClient : IDisposable
     private void ScheduleReconnect()
     {
         bool shouldReconnect;
+        var wasConnected = false;
         
         lock (_subscribersLock)
         {
@@ -538,10 +543,15 @@ public sealed class MexcSpotPrivateWebSocketClient : IDisposable
                               && (_ws == null || _ws.State != WebSocketState.Open);
             if (shouldReconnect)
             {
+                wasConnected    = _isConnected;
                 _isReconnecting = true;
                 _isConnected    = false;
             }
         }
+
+        if (wasConnected)
+            _statusNotifier.Notify(new ConnectionStatusInfo(
+                ConnectionState.Disconnected, Exchanges.MexcSpot));
 
         if (!shouldReconnect) return;
 
@@ -556,6 +566,7 @@ public sealed class MexcSpotPrivateWebSocketClient : IDisposable
     /// </summary>
     public void ForceReconnect()
     {
+        bool wasConnected;
         lock (_subscribersLock)
         {
             if (_disposed)
@@ -568,9 +579,14 @@ public sealed class MexcSpotPrivateWebSocketClient : IDisposable
             }
             
             _logger.LogInformation("Принудительная инициация переподключения");
+            wasConnected = _isConnected;
             _isConnected = false;
             _isReconnecting = true;
         }
+
+        if (wasConnected)
+            _statusNotifier.Notify(new ConnectionStatusInfo(
+                ConnectionState.Disconnected, Exchanges.MexcSpot));
 
         try
         {
