@@ -8,6 +8,7 @@ using TradeSystem.Abstractions.Flip;
 using TradeSystem.Abstractions.Listings;
 using TradeSystem.Abstractions.MarketData;
 using TradeSystem.Abstractions.Trading;
+using TradeSystem.Abstractions.UserData;
 using TradeSystem.Core.Chart;
 using TradeSystem.Core.Common;
 using TradeSystem.Core.Credentials;
@@ -186,8 +187,9 @@ public class HyperliquidTests
                 $$$$"""{"channel":"l2Book","data":{"coin":"BTC","time":{{{{Now}}}},"levels":[[{"px":"61000.0","sz":"1.5","n":3},{"px":"60999.0","sz":"2.0","n":1}],[{"px":"61001.0","sz":"0.5","n":1},{"px":"61002.0","sz":"1.0","n":2}]]}}""");
             server.AddWebSocketRule(Ws, "\"type\":\"bbo\",\"coin\":\"BTC\"",
                 $$$$"""{"channel":"bbo","data":{"coin":"BTC","time":{{{{Now + 10}}}},"bbo":[{"px":"61000.5","sz":"0.7","n":1},{"px":"61001.0","sz":"0.4","n":1}]}}""");
+            // The trade is stamped now, not at the class's start: the first trades batch keeps only trades of the last 5 s.
             server.AddWebSocketRule(Ws, "\"type\":\"trades\",\"coin\":\"BTC\"",
-                $$$$"""{"channel":"trades","data":[{"coin":"BTC","side":"B","px":"61000.5","sz":"0.1","time":{{{{Now}}}},"hash":"0xa","tid":900}]}""");
+                $$$$"""{"channel":"trades","data":[{"coin":"BTC","side":"B","px":"61000.5","sz":"0.1","time":{{{{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}}}},"hash":"0xa","tid":900}]}""");
         });
         await host.Get<GetInstrumentsUseCase>().Execute(Exchange, MarketType.Futures);
         var books = new List<OrderBookUpdate>();
@@ -539,6 +541,51 @@ public class HyperliquidTests
             }
             var subscribe = await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"type\":\"userFills\""), TimeSpan.FromSeconds(30));
             Assert.Contains(Wallet, subscribe.Text);
+        });
+    }
+
+    [Fact]
+    public async Task A_loaded_stop_order_keeps_its_meta_and_fill_total_across_a_reconnect_and_a_fill_after_its_filled_status()
+    {
+        // A stop-loss of 0.01 with 0.002 filled before the load.
+        await using var host = CreateHost(server =>
+            server.AddHttpRoute(Info("frontendOpenOrders", $$$$"""[{"coin":"BTC","side":"A","limitPx":"55000.0","sz":"0.008","oid":778,"timestamp":{{{{Now}}}},"origSz":"0.01","cloid":null,"orderType":"Stop Market","tif":null,"reduceOnly":true,"isTrigger":true,"triggerPx":"55000.0","isPositionTpsl":false}]""")));
+        string Fill(long tid, string size) =>
+            $$$$"""{"channel":"userFills","data":{"isSnapshot":false,"user":"{{{{Wallet}}}}","fills":[{"coin":"BTC","px":"55000.0","sz":"{{{{size}}}}","side":"A","time":{{{{Now}}}},"startPosition":"0.01","dir":"Close Long","closedPnl":"0.0","hash":"0x6","oid":778,"crossed":true,"fee":"0.01","tid":{{{{tid}}}},"feeToken":"USDC"}]}}""";
+        var reports = new List<IExecutionReport>();
+        // The frame is sent again until its report has come, as a reconnect may drop it; the stream drops repeats.
+        async Task Push(string frame, Func<IExecutionReport, bool> match)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (true)
+            {
+                lock (reports) if (reports.Any(match)) return;
+                if (DateTime.UtcNow > deadline) throw new TimeoutException(frame);
+                await host.Server.SendAsync(Ws, frame);
+                await Task.Delay(250);
+            }
+        }
+        await WithCredentials(host, async () =>
+        {
+            await host.Composition.Services.GetServices<IOpenOrdersLoader>().Single(l => l.MarketType == MarketType.Futures && l.GetType().Name.StartsWith(Exchange)).LoadOpenOrders();
+            using var subscription = host.Get<SubscribeToUserDataUseCase>().SubscribeExecutionReports(r => { lock (reports) reports.Add(r); });
+            await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"type\":\"userFills\""), TimeSpan.FromSeconds(30));
+            await Push(Fill(7001, "0.003"), r => r.TradeId == 7001);
+
+            // The connection switch reconnects the stream while the order is live.
+            foreach (var stream in host.Composition.Services.GetServices<IReconnectableUserDataStream>().Where(s => s.ExchangeId == Exchange))
+                await stream.ReconnectAsync();
+
+            // The filled status is handled before the order's last fill.
+            await Push($$$$"""{"channel":"orderUpdates","data":[{"order":{"coin":"BTC","side":"A","limitPx":"55000.0","sz":"0.0","oid":778,"timestamp":{{{{Now}}}},"origSz":"0.01"},"status":"filled","statusTimestamp":{{{{Now + 1}}}}}]}""",
+                r => r.OrderStatus == OrderStatus.Filled);
+            await Push(Fill(7002, "0.005"), r => r.TradeId == 7002);
+
+            lock (reports)
+            {
+                var last = reports.Single(r => r.TradeId == 7002);
+                Assert.Equal((OrderType.StopLoss, 55000m, 0.01m), (last.OrderType, last.StopPrice, last.CumulativeFilledQuantity));
+            }
         });
     }
 

@@ -157,9 +157,12 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
     public Task ReconnectAsync()
     {
         _logger.LogInformation(Tag + " Принудительное переподключение");
-        // Caches and dedup sets are cleared before reconnecting so the replayed state is processed
-        // afresh; in-flight orders lose meta until it is fetched or rebuilt from the cloid.
-        _orders.Clear();
+        // Dedup sets are cleared before reconnecting so the replayed state is processed afresh;
+        // only finished orders' meta is dropped, so live orders keep their stop price, reduce-only
+        // flag and fill total.
+        foreach (var (oid, meta) in _orders)
+            if (meta.FinalFilled is not null)
+                _orders.TryRemove(oid, out _);
         _seenStatuses.Clear();
         _seenFills.Clear();
         _wsClient.ForceReconnect();
@@ -217,12 +220,18 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
             var meta = await ResolveMetaAsync(order, status).ConfigureAwait(false);
             var (orderStatus, executionType, triggered) = MapStatus(status);
 
-            // Terminal statuses drop the cached meta, so any fill processed after this point finds
-            // no meta and reports only its own size as cumulative quantity.
+            // Terminal statuses drop the cached meta once the fills add up to the executed
+            // quantity; until then it stays for the fills still being processed, and the fill that
+            // completes the total drops it.
             if (orderStatus is OrderStatus.Filled or OrderStatus.Canceled
                 or OrderStatus.Expired or OrderStatus.Rejected)
             {
-                _orders.TryRemove(order.Oid, out _);
+                lock (meta)
+                {
+                    meta.FinalFilled = Math.Max(0m, (order.OrigSz > 0 ? order.OrigSz : meta.OrigSz) - order.Sz);
+                    if (meta.Filled >= meta.FinalFilled)
+                        _orders.TryRemove(order.Oid, out _);
+                }
             }
 
             // When the stream omits the original size (zero or less), the cached meta size is
@@ -311,7 +320,12 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
                 ? OrderType.Market
                 : OrderType.Limit);
 
-        return new OrderMeta(clientOrderId, type, o.TriggerPx, o.ReduceOnly, o.IsPositionTpsl, o.OrigSz);
+        // The part already filled counts into the running total, so later fills report the whole
+        // cumulative quantity.
+        return new OrderMeta(clientOrderId, type, o.TriggerPx, o.ReduceOnly, o.IsPositionTpsl, o.OrigSz)
+        {
+            Filled = Math.Max(0m, o.OrigSz - o.Sz)
+        };
     }
 
     /// <summary>
@@ -431,6 +445,8 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
                 {
                     meta.Filled += fill.Sz;
                     cumQty = meta.Filled;
+                    if (meta.Filled >= meta.FinalFilled)
+                        _orders.TryRemove(fill.Oid, out _);
                 }
             }
 
@@ -570,6 +586,9 @@ public sealed class HyperliquidUserDataStreamService : IUserDataStreamService, I
     {
         /// <summary>Накопленный исполненный объём по филлам.</summary>
         public decimal Filled { get; set; }
+
+        /// <summary>Исполненный объём по финальному статусу; null, пока ордер не завершён.</summary>
+        public decimal? FinalFilled { get; set; }
     }
 
     private enum ActiveOrderKindHint
