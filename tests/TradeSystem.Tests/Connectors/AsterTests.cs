@@ -175,8 +175,8 @@ public class AsterTests
         var books = new List<OrderBookUpdate>();
         using var book = host.Get<SubscribeToOrderBookUseCase>().Execute(BtcFutures, "s1", u => { lock (books) books.Add(u); });
         await StreamRequested(host, "/fstream", "btcusdt@depth@100ms");
-        await Eventually(() => { lock (books) return books.Count > 0; });
 
+        // The first diff is applied over the snapshot, or held until the snapshot is in.
         await host.Server.SendAsync("/fstream", """{"stream":"btcusdt@depth@100ms","data":{"e":"depthUpdate","E":1,"s":"BTCUSDT","U":95,"u":105,"pu":94,"b":[["98","5"]],"a":[]}}""");
         await Eventually(() => { lock (books) return books.Any(b => b.LastUpdateId == 105); });
         await host.Server.SendAsync("/fstream", """{"stream":"btcusdt@depth@100ms","data":{"e":"depthUpdate","E":2,"s":"BTCUSDT","U":101,"u":120,"pu":100,"b":[["97","4"]],"a":[]}}""");

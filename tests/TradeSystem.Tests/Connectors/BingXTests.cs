@@ -558,7 +558,9 @@ public class BingXTests
         Assert.DoesNotContain(0.004m, amounts);
         position.Dispose();
         history.Body = history.Body.Replace("}]}}", """},{"symbol":"BTC-USDT","id":2,"orderId":901,"price":"60000","qty":"0.002","time":1700000000100,"isBuyer":true},{"symbol":"BTC-USDT","id":3,"orderId":902,"price":"60000","qty":"0.004","time":1700000000200,"isBuyer":true}]}}""");
-        Assert.Equal(0.007m, (await positions.SubscribePosition(BtcSpot).FirstAsync().ToTask().WaitAsync(Wait)).PositionAmt);
+        // The last subscriber lets go of the symbol when its subscribe body ends, which can be just after Dispose.
+        await ServiceTestSupport.Eventually(async () => (await positions.SubscribePosition(BtcSpot).FirstAsync().ToTask().WaitAsync(Wait)).PositionAmt == 0.007m,
+            "the position reloaded with the fills made while nobody followed it");
     }
 
     // The perpetual fill history (fees as positive costs) and the position's average price worked back from it.

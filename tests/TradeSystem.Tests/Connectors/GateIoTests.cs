@@ -161,13 +161,17 @@ public class GateIoTests
         host.Server.AddHttpRoute("GET", "/api/v4/spot/candlesticks",
             "[[\"1700000000\",\"1000.5\",\"101.0\",\"102.0\",\"99.0\",\"100.0\",\"10.1\",\"true\"],[\"1700000060\",\"2000\",\"102.0\",\"103.0\",\"100.0\",\"101.0\",\"20\",\"false\"]]",
             query: "currency_pair=BTC_USDT&interval=1m");
-        host.Server.AddWebSocketRule(SpotWs, "\"channel\":\"spot.candlesticks\",\"event\":\"subscribe\"",
-            "{\"time\":" + Now + ",\"channel\":\"spot.candlesticks\",\"event\":\"update\",\"result\":{\"t\":\"" + Now / 60 * 60 +
-            "\",\"v\":\"2000\",\"c\":\"105\",\"h\":\"106\",\"l\":\"100\",\"o\":\"101\",\"n\":\"1m_BTC_USDT\",\"a\":\"20\",\"w\":false}}");
+        host.Server.AddWebSocketRule(SpotWs);
         var chart = host.Get<ChartDataUseCase>();
 
         var history = await chart.LoadHistory(BtcSpot, ChartTimeFrame.OneMinute, limit: 2);
-        var live = await ConnectorTestKit.First(chart.SubscribeRealtime(BtcSpot, ChartTimeFrame.OneMinute), c => c.Close == 105m);
+        // The candle is pushed once the subscribe is seen, as a push that answered the subscribe itself could come
+        // before the chart's stream has its subscriber.
+        var next = ConnectorTestKit.First(chart.SubscribeRealtime(BtcSpot, ChartTimeFrame.OneMinute), c => c.Close == 105m);
+        await host.Server.WaitForMessageAsync(m => m.Text.Contains("\"channel\":\"spot.candlesticks\",\"event\":\"subscribe\""), ConnectorTestKit.Timeout);
+        await host.Server.SendAsync(SpotWs, "{\"time\":" + Now + ",\"channel\":\"spot.candlesticks\",\"event\":\"update\",\"result\":{\"t\":\"" + Now / 60 * 60 +
+            "\",\"v\":\"2000\",\"c\":\"105\",\"h\":\"106\",\"l\":\"100\",\"o\":\"101\",\"n\":\"1m_BTC_USDT\",\"a\":\"20\",\"w\":false}}");
+        var live = await next;
 
         Assert.Equal(2, history.Length);
         Assert.Equal((100.0m, 102.0m, 99.0m, 101.0m), (history[0].Open, history[0].High, history[0].Low, history[0].Close));
